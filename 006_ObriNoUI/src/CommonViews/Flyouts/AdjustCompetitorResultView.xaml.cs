@@ -1,0 +1,9 @@
+namespace ObriNo.UI.CommonViews.Flyouts
+{
+    public partial class AdjustCompetitorResultView
+    {
+        public AdjustCompetitorResultView()
+        {
+        }
+    }
+}

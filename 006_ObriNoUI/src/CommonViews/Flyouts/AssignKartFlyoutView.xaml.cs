@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.CommonViews.Flyouts
+{
+    public partial class AssignKartFlyoutView : UserControl
+    {
+        public AssignKartFlyoutView()
+        {
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using ObriNo.Core.Enums;
+using ObriNo.Core.UI.Infrastructure;
+using ObriNo.Core.UI.Infrastructure.FlyoutService;
+using ObriNo.UI.CommonViewModels;
+using Caliburn.Micro;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace ObriNo.UI.CommonViews.Flyouts
+{
+    /// <summary>
+    /// Print options for grids, offering three layouts and always starting with one selected.
+    /// </summary>
+    public class PrintGridOptionsViewModel : NotifyObject, IPrintOptions
+    {
+        private SelectionItem<GridReportFormat> _selectedGridFormat;
+
+        public PrintGridOptionsViewModel(GridReportFormat defaultFormat)
+        {
+            GridFormats = new BindableCollection<SelectionItem<GridReportFormat>>
+            {
+                new SelectionItem<GridReportFormat>{Name = "Full sheet", Item = GridReportFormat.A4Landscape },
+                new SelectionItem<GridReportFormat>{Name = "Full sheet inverse", Item = GridReportFormat.A4LandscapeInverse },
+                new SelectionItem<GridReportFormat>{Name = "List", Item = GridReportFormat.A4Portrait },
+            };
+
+            // Falls back to the first layout when the default is not in the list, so IsValid is
+            // true from construction.
+            SelectedGridFormat = GridFormats.FirstOrDefault(x => x.Item == defaultFormat) ?? GridFormats.FirstOrDefault();
+        }
+
+        public IObservableCollection<SelectionItem<GridReportFormat>> GridFormats { get; }
+
+        public SelectionItem<GridReportFormat> SelectedGridFormat
+        {
+            get { return _selectedGridFormat; }
+            set { Set(ref _selectedGridFormat, value, "SelectedGridFormat"); }
+        }
+
+        /// <summary>
+        /// Nothing to load; returns a completed task to satisfy IPrintOptions.
+        /// </summary>
+        public Task Initialize()
+        {
+            return Task.FromResult(true);
+        }
+
+        public bool IsValid => SelectedGridFormat != null;
+    }
+}

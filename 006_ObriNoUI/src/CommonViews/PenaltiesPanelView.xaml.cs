@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.CommonViews
+{
+    public partial class PenaltiesPanelView : UserControl
+    {
+        public PenaltiesPanelView()
+        {
+            // Builds the named controls that Caliburn.Micro matches to view-model members by name.
+            InitializeComponent();
+        }
+    }
+}

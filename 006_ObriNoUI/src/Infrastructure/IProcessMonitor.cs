@@ -1,0 +1,24 @@
+using System;
+
+namespace ObriNo.UI.Infrastructure
+{
+    /// <summary>
+    /// Starts and watches external processes, reporting their lifecycle through ProcessState.
+    /// </summary>
+    public interface IProcessMonitor
+    {
+        IObservable<string> StartupMessages { get; }
+
+        IObservable<ProcessState> StateChanged { get; }
+
+        /// <summary>
+        /// Processes are identified by executable name, which is also the key used to detach.
+        /// </summary>
+        void Attatch(string processExecutable, string processPath);
+        void Detatch(string processExecutable);
+
+        void ShutDown();
+
+        void DetatchAll();
+    }
+}

@@ -1,0 +1,13 @@
+namespace ObriNo.UI.Infrastructure
+{
+    /// <summary>
+    /// Lifecycle states reported by IProcessMonitor.StateChanged.
+    /// </summary>
+    public enum ProcessState
+    {
+        Starting,
+        Started,
+        StartupFailed,
+        Stopped
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using Caliburn.Micro;
+
+namespace ObriNo.UI.Infrastructure
+{
+    /// <summary>
+    /// Screen base with its own activation and deactivation; the display name defaults to the full
+    /// type name.
+    /// </summary>
+    public class ScreenEx : ViewAware, IScreen
+    {
+        private bool _isActive;
+        private bool _isInitialized;
+
+        public ScreenEx()
+        {
+            _displayName = GetType().FullName;
+        }
+
+        private object _parent;
+
+        public virtual object Parent
+        {
+            get { return _parent; }
+            set
+            {
+                Set(ref _parent, value);
+            }
+        }
+
+        private string _displayName;
+
+        public virtual string DisplayName
+        {
+            get { return _displayName; }
+
+            set { Set(ref _displayName, value); }
+        }
+
+        public bool IsActive
+        {
+            get { return _isActive; }
+            private set
+            {
+                Set(ref _isActive, value);
+            }
+        }
+
+        public bool IsInitialized
+        {
+            get { return _isInitialized; }
+            private set
+            {
+                Set(ref _isInitialized, value);
+            }
+        }
+
+        /// <summary>
+        /// Repeated activation is a no-op while active. OnInitialize runs once, before the first
+        /// OnActivate, and only that activation reports WasInitialized true.
+        /// </summary>
+        void IActivate.Activate()
+        {
+            if (IsActive)
+            {
+                return;
+            }
+
+            var initialized = false;
+
+            if (!IsInitialized)
+            {
+                IsInitialized = initialized = true;
+                OnInitialize();
+            }
+
+            IsActive = true;
+            Log.Info("Activating {0}.", this);
+            OnActivate();
+
+            Activated(this, new ActivationEventArgs
+            {
+                WasInitialized = initialized
+            });
+        }
+
+        protected virtual void OnInitialize() { }
+
+        protected virtual void OnActivate() { }
+
+        void IDeactivate.Deactivate(bool close)
+        {
+            // Also runs when closing an initialized but inactive screen, so closing still raises
+            // the events and clears the views. Deactivating an inactive screen without closing
+            // does nothing.
+            if (IsActive || (IsInitialized && close))
+            {
+                // Raised while IsActive is still true; Deactivated follows only after
+                // OnDeactivate.
+                AttemptingDeactivation(this, new DeactivationEventArgs {
+                    WasClosed = close
+                });
+
+                IsActive = false;
+                Log.Info("Deactivating {0}.", this);
+                OnDeactivate(close);
+
+                Deactivated(this, new DeactivationEventArgs {
+                    WasClosed = close
+                });
+
+                if (close)
+                {
+                    Views.Clear();
+                    Log.Info("Closed {0}.", this);
+                }
+                else
+                {
+                    Log.Warn("View {0} deactivated without being closed", this);
+                }
+            }
+        }
+
+        public event EventHandler<ActivationEventArgs> Activated = (s, e) => { };
+        public event EventHandler<DeactivationEventArgs> AttemptingDeactivation = (s, e) => { };
+        public event EventHandler<DeactivationEventArgs> Deactivated = (s, e) => { };
+
+        protected virtual void OnDeactivate(bool close) { }
+
+        /// <summary>
+        /// Never vetoes a close.
+        /// </summary>
+        public virtual void CanClose(Action<bool> callback)
+        {
+            callback(true);
+        }
+
+        public virtual void TryClose(bool? dialogResult = null)
+        {
+            var viewCloseAction = PlatformProvider.Current.GetViewCloseAction(this, Views.Values, dialogResult);
+            // The close action touches WPF windows, so it runs on the UI thread.
+            Execute.OnUIThread(viewCloseAction);
+        }
+
+        /// <summary>
+        /// Returns the property name from a lambda such as () =&gt; Foo; a field or method call
+        /// throws ArgumentException.
+        /// </summary>
+        protected static string GetPropertyName<T>(System.Linq.Expressions.Expression<Func<T>> propertyExpression)
+        {
+            if (propertyExpression == null)
+                throw new ArgumentNullException("propertyExpression");
+
+            var body = propertyExpression.Body as System.Linq.Expressions.MemberExpression;
+
+            if (body == null)
+                throw new ArgumentException("Invalid argument", "propertyExpression");
+
+            var property = body.Member as System.Reflection.PropertyInfo;
+
+            if (property == null)
+                throw new ArgumentException("Argument is not a property", "propertyExpression");
+
+            return property.Name;
+        }
+
+        /// <summary>
+        /// Logged under Caliburn's Screen type, so entries share that logger name.
+        /// </summary>
+        private static readonly ILog Log = LogManager.GetLog(typeof(Screen));
+    }
+}

@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+
+namespace ObriNo.UI.Modules.Events
+{
+    /// <summary>
+    /// Flyout for exporting an event's results.
+    /// </summary>
+    public interface IExportFiaIrkResultFlyoutViewModel : Infrastructure.IFlyoutBaseViewModel
+    {
+        Task Show(int eventId);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObriNo.UI.Modules.Events
+{
+    /// <summary>
+    /// Interaction logic for OpenEventsFlyoutView
+    /// </summary>
+    public partial class OpenEventsFlyoutView
+    {
+    }
+}

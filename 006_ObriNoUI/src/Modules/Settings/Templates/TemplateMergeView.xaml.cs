@@ -1,0 +1,20 @@
+using ObriNo.Core;
+using ObriNo.Core.UI.Controls;
+using ObriNoService.Contracts.DataContracts;
+using Caliburn.Micro;
+using RaceManagement.Core.Components;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ObriNo.UI.Modules.Settings.Templates
+{
+  /// <summary>
+  /// Interaction logic for TemplateMergeView.xaml
+  /// </summary>
+  public partial class TemplateMergeView : UserControl
+  {
+    public TemplateMergeView()
+    {
+    }
+  }
+}

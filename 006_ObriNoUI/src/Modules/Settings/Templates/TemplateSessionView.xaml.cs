@@ -1,0 +1,21 @@
+using ObriNo.Core;
+using ObriNo.Core.UI.Controls;
+using ObriNoService.Contracts.DataContracts;
+using Caliburn.Micro;
+using RaceManagement.Core.Components;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace ObriNo.UI.Modules.Settings.Templates
+{
+  /// <summary>
+  /// Interaction logic for TemplateSessionView.xaml
+  /// </summary>
+  public partial class TemplateSessionView : System.Windows.Controls.UserControl
+  {
+    public TemplateSessionView()
+    {
+    }
+  }
+}

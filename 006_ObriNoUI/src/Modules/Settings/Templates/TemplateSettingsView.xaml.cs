@@ -1,0 +1,20 @@
+using ObriNo.Client.ServiceClient;
+using ObriNo.Core;
+using ObriNo.Core.UI.Controls;
+using ObriNoService.Contracts.DataContracts;
+using Caliburn.Micro;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ObriNo.UI.Modules.Settings.Templates
+{
+  /// <summary>
+  /// Interaction logic for TemplateSettingsView.xaml
+  /// </summary>
+  public partial class TemplateSettingsView : UserControl
+  {
+    public TemplateSettingsView()
+    {
+    }
+  }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.Modules.Settings.Transponders
+{
+    public partial class TransponderDetailsView : UserControl
+    {
+    }
+}

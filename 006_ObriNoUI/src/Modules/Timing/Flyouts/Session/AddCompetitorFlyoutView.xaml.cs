@@ -1,0 +1,11 @@
+using MahApps.Metro.Controls;
+
+namespace ObriNo.UI.Modules.Timing.Flyouts.Session
+{
+    public partial class AddCompetitorFlyoutView
+    {
+        public AddCompetitorFlyoutView()
+        {
+        }
+    }
+}

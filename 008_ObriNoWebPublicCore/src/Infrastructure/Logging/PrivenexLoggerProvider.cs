@@ -1,0 +1,20 @@
+using ObriNo.Core.Infrastructure.Logging;
+
+using Microsoft.Extensions.Logging;
+
+
+namespace ObriNo.Web.Public.Core.Infrastructure.Logging;
+
+public class PrivenexLoggerProvider : ILoggerProvider
+{
+    public ILogger CreateLogger(string categoryName)
+    {
+        var logger = new PrivenexLoggerAdapter(Log4NetLogger.LoggerFor(categoryName));
+        return logger;
+    }
+
+    public void Dispose()
+    {
+        // do not dispose log4net
+    }
+}

@@ -1,0 +1,17 @@
+using ObriNoService.Contracts.Command;
+using ObriNoService.Contracts.Model;
+using ObriNoService.Contracts.Service;
+
+namespace ObriNoService.Command
+{
+	/// <summary>
+	/// Uses PhotocellPassingArgs as both its arguments and its command name.
+	/// </summary>
+	public class DiscardPhotocellPassing : CommandBase<PhotocellPassingArgs, PhotocellPassingArgs.Response, DiscardPhotocellPassingImpl>
+	{
+		public override string Name
+		{
+			get { return ObriNoService.Contracts.Command.PhotocellPassingArgs.Command; }
+		}
+	}
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using RaceManagement.Core.Model;
+using ObriNoService.Contracts.Command.SessionGrids;
+using ObriNoService.Contracts.Dto;
+
+namespace ObriNoService.Command.SessionGrids
+{
+    public class RamdomizeSessionGrid : CommandBase<RamdomizeSessionGridArgs, RamdomizeSessionGridArgs.Response, RamdomizeSessionGridImpl>
+    {
+        public override string Name => RamdomizeSessionGridArgs.Command;
+    }
+    
+    /// <summary>
+    /// Shuffles the competitors, within each class block when split, and renumbers them from zero.
+    /// Qualification data is cleared because the new order no longer comes from qualifying.
+    /// </summary>
+    public class RamdomizeSessionGridImpl : SessionGridCommandImplBase<RamdomizeSessionGridArgs, RamdomizeSessionGridArgs.Response>
+    {
+        public override RamdomizeSessionGridArgs.Response Execute(RamdomizeSessionGridArgs args)
+        {
+            var rtnCompetitors = new List<SessionCompetitorInfo>();
+
+            foreach (var group in GroupCompetitors(args.SplitGridByClass, args.SessionCompetitors))
+            {
+                group.Competitors.Shuffle();
+                rtnCompetitors.AddRange(group.Competitors);
+            }
+
+            for (var i = 0; i < rtnCompetitors.Count; i++)
+            {
+                // Positions run 0..n-1 across all groups, so each class block follows the one
+                // before it.
+                rtnCompetitors[i].GridPosition = i;
+                rtnCompetitors[i].Qualification = "";
+                rtnCompetitors[i].QualificationBreakdown = Array.Empty<string>();
+            }
+
+            return Success(new RamdomizeSessionGridArgs.Response { SessionCompetitors = rtnCompetitors.ToArray() });
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Reactive.Disposables;
+using ObriNo.Core.Data;
+using ObriNo.Core.Data.Race;
+using ObriNo.Core.Extensions;
+using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Core.Model;
+using ObriNo.Core.Results;
+using ObriNo.Core.Template;
+using NHibernate;
+using NHibernate.Transform;
+using RaceManagement.Exports.Sessions.Administration.Admin;
+using RaceManagement.Exports.Sessions.Administration.Responses;
+using Microsoft.CSharp.RuntimeBinder;
+
+namespace ObriNoService.Displays
+{
+    public partial class ResultsWebPublisher : IResultsWebPublisher
+    {
+        /// <summary>
+        /// Marks where a booking came from. None is pinned to zero, so a default or uninitialised
+        /// value reads as no source.
+        /// </summary>
+        enum BookingSource
+        {
+            None = 0,
+            Jalnotia,
+            Ams,
+            Other
+        }
+    }
+}

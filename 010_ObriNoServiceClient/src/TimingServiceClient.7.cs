@@ -1,0 +1,444 @@
+using ObriNoService.Contracts.Command;
+using ObriNoService.Contracts.Command.Displays;
+using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Notification;
+using System;
+using System.Threading.Tasks;
+
+namespace ObriNoService.Client
+{
+    public partial class TimingServiceClient : ITimingServiceClient, IDisposable
+    {
+        #region ITimingServiceClient Members
+
+        /// <summary>
+        /// Every command method follows the same pattern. It builds the args object and passes it
+        /// to Query together with that args type's Command constant and its nested Response type.
+        /// The constant, args type and response type must all come from the same Args class, or the
+        /// request and reply will not match.
+        /// </summary>
+        public Task<RegisterTyresArgs.Response> RegisterTyres(int sessionId, int eventCompetitorId, TyreTypeInfo tyreType, string engine)
+        {
+            return Query<RegisterTyresArgs, RegisterTyresArgs.Response>(RegisterTyresArgs.Command, new RegisterTyresArgs
+            {
+                SessionId = sessionId,
+                EventCompetitorId = eventCompetitorId,
+                TyreType = tyreType,
+                Engine = engine
+            });
+        }
+
+
+        /// <summary>
+        /// externalCompetitorId is sent as given and is looked up within the given eventId.
+        /// </summary>
+        public Task<LookupEventCompetitorArgs.Response> LookupEventCompetitor(int eventId, string externalCompetitorId)
+        {
+            return Query<LookupEventCompetitorArgs, LookupEventCompetitorArgs.Response>(LookupEventCompetitorArgs.Command, new LookupEventCompetitorArgs
+            {
+                EventId = eventId,
+                ExternalCompetitorId = externalCompetitorId
+            });
+        }
+
+        /// <summary>
+        /// This is the only command in this class that passes an extra argument (120) to Query.
+        /// Every other command relies on Query's default for that parameter, so removing it changes
+        /// this call's behaviour only. The uploadId is forwarded unchanged so the caller can
+        /// correlate this upload.
+        /// </summary>
+        public Task<UploadResultArgs.Response> UploadResult(int eventId, DateTime eventDate, String eventName, String eventCode, int[] sessionIds, int[] mergeIds, bool showInWebsiteEventList, Guid uploadId)
+        {
+            return Query<UploadResultArgs, UploadResultArgs.Response>(UploadResultArgs.Command, new UploadResultArgs
+            {
+                EventId = eventId,
+                EventCode = eventCode,
+                EventDate = eventDate,
+                EventName = eventName,
+                SessionIds = sessionIds,
+                MergeIds = mergeIds,
+                ShowInWebsiteEventList = showInWebsiteEventList,
+                UploadId = uploadId
+            }, 120);
+        }
+
+        /// <summary>
+        /// This takes the same event fields as UploadResult except uploadId, and it does not pass
+        /// the extra 120 argument to Query.
+        /// </summary>
+        public Task<SaveUploadResultFileArgs.Response> SaveUploadResultFile(int eventId, DateTime eventDate, String eventName, String eventCode, int[] sessionIds, int[] mergeIds, bool showInWebsiteEventList)
+        {
+            return Query<SaveUploadResultFileArgs, SaveUploadResultFileArgs.Response>(SaveUploadResultFileArgs.Command, new SaveUploadResultFileArgs
+            {
+                EventId = eventId,
+                EventCode = eventCode,
+                EventDate = eventDate,
+                EventName = eventName,
+                SessionIds = sessionIds,
+                MergeIds = mergeIds,
+                ShowInWebsiteEventList = showInWebsiteEventList
+            });
+        }
+
+        /// <summary>
+        /// Only the event id is sent.
+        /// </summary>
+        public Task<SaveTkzExportFileArgs.Response> SaveTkzExportFile(int eventId)
+        {
+            return Query<SaveTkzExportFileArgs, SaveTkzExportFileArgs.Response>(SaveTkzExportFileArgs.Command, new SaveTkzExportFileArgs
+            {
+                EventId = eventId
+            });
+        }
+
+        /// <summary>
+        /// Only the championship id is sent.
+        /// </summary>
+        public Task<UploadChampionshipTableArgs.Response> UploadChamptionshipTable(int championshipId)
+        {
+            return Query<UploadChampionshipTableArgs, UploadChampionshipTableArgs.Response>(UploadChampionshipTableArgs.Command, new UploadChampionshipTableArgs
+            {
+                ChampionshipId = championshipId
+            });
+        }
+
+        /// <summary>
+        /// The display is identified by name here. TestDisplay identifies it by numeric id instead.
+        /// </summary>
+        public Task<EnableDisplayArgs.Response> EnableDisplay(string displayName)
+        {
+            return Query<EnableDisplayArgs, EnableDisplayArgs.Response>(EnableDisplayArgs.Command, new EnableDisplayArgs
+            {
+                DisplayName = displayName
+            });
+        }
+
+        /// <summary>
+        /// Null sessionId or mergeId is sent as 0, so the service cannot tell "not given" from an
+        /// explicit 0. Callers must not use 0 as a real id here. For example,
+        /// GetSessionsRequiringGrids(5, null, 7) sends SessionId = 0 and MergeId = 7.
+        /// </summary>
+        public Task<GetSessionsRequiringGridsArgs.Response> GetSessionsRequiringGrids(int eventId, int? sessionId, int? mergeId)
+        {
+            return Query<GetSessionsRequiringGridsArgs, GetSessionsRequiringGridsArgs.Response>(GetSessionsRequiringGridsArgs.Command, new GetSessionsRequiringGridsArgs
+            {
+                EventId = eventId,
+                SessionId = sessionId ?? 0,
+                MergeId = mergeId ?? 0
+            });
+        }
+
+        /// <summary>
+        /// The weather object replaces the session's weather as a whole and is sent without a null
+        /// check.
+        /// </summary>
+        public Task<SetSessionWeatherArgs.Response> SetSessionWeather(int sessionId, WeatherStatusInfo weather)
+        {
+            return Query<SetSessionWeatherArgs, SetSessionWeatherArgs.Response>(SetSessionWeatherArgs.Command, new SetSessionWeatherArgs
+            {
+                SessionId = sessionId,
+                Weather = weather
+            });
+        }
+
+        public Task<GetSessionWeatherArgs.Response> GetSessionWeather(int sessionId)
+        {
+            return Query<GetSessionWeatherArgs, GetSessionWeatherArgs.Response>(GetSessionWeatherArgs.Command, new GetSessionWeatherArgs
+            {
+                SessionId = sessionId
+            });
+        }
+
+        /// <summary>
+        /// The classes array is passed through without a null or empty check.
+        /// </summary>
+        public Task<AddClassesToEventArgs.Response> AddClassesToEvent(int eventId, RaceClassSelectionDto[] classes)
+        {
+            return Query<AddClassesToEventArgs, AddClassesToEventArgs.Response>(AddClassesToEventArgs.Command, new AddClassesToEventArgs
+            {
+                EventId = eventId,
+                Classes = classes,
+            });
+        }
+
+        /// <summary>
+        /// firstTx and missingTxps are copied into FirstTransponderNumber and
+        /// MissingTransponderNumbers. The array reference is assigned as given, so a null or empty
+        /// array reaches the service unchanged.
+        /// </summary>
+        public Task<AllocateTranspondersArgs.Response> AllocateTransponders(int eventId, int championshipId, int firstTx, int[] missingTxps, AllocationTypeInfo allocationType)
+        {
+            return Query<AllocateTranspondersArgs, AllocateTranspondersArgs.Response>(AllocateTranspondersArgs.Command, new AllocateTranspondersArgs
+            {
+                EventId = eventId,
+                ChampionshipId = championshipId,
+                FirstTransponderNumber = firstTx,
+                MissingTransponderNumbers = missingTxps,
+                AllocationType = allocationType,
+            });
+        }
+
+        /// <summary>
+        /// includeArchived is sent as given.
+        /// </summary>
+        public Task<GetPenaltySchemesArgs.Response> GetPenaltySchemes(bool includeArchived)
+        {
+            return Query<GetPenaltySchemesArgs, GetPenaltySchemesArgs.Response>(GetPenaltySchemesArgs.Command, new GetPenaltySchemesArgs
+            {
+                IncludeArchived = includeArchived
+            });
+        }
+
+        public Task<GetPenaltySchemeArgs.Response> GetPenaltyScheme(int penaltySchemeId)
+        {
+            return Query<GetPenaltySchemeArgs, GetPenaltySchemeArgs.Response>(GetPenaltySchemeArgs.Command, new GetPenaltySchemeArgs
+            {
+                PenaltySchemeId = penaltySchemeId
+            });
+        }
+
+        public Task<AddPenaltySchemeArgs.Response> AddPenaltyScheme(PenaltySchemeInfo ps)
+        {
+            return Query<AddPenaltySchemeArgs, AddPenaltySchemeArgs.Response>(AddPenaltySchemeArgs.Command, new AddPenaltySchemeArgs
+            {
+                PenaltyScheme = ps
+            });
+        }
+
+        public Task<UpdatePenaltySchemeArgs.Response> UpdatePenaltyScheme(PenaltySchemeInfo ps)
+        {
+            return Query<UpdatePenaltySchemeArgs, UpdatePenaltySchemeArgs.Response>(UpdatePenaltySchemeArgs.Command, new UpdatePenaltySchemeArgs
+            {
+                PenaltyScheme = ps
+            });
+        }
+
+        /// <summary>
+        /// This command carries no parameters. An empty args object is still required because Query
+        /// needs a payload of the matching type.
+        /// </summary>
+        public Task<RestartDecodersArgs.Response> RestartDecoders()
+        {
+            return Query<RestartDecodersArgs, RestartDecodersArgs.Response>(RestartDecodersArgs.Command, new RestartDecodersArgs());
+        }
+
+        public Task<StartDecodersArgs.Response> StartDecoders()
+        {
+            return Query<StartDecodersArgs, StartDecodersArgs.Response>(StartDecodersArgs.Command, new StartDecodersArgs());
+        }
+
+        public Task<GetReportImagesArgs.Response> GetReportImages()
+        {
+            return Query<GetReportImagesArgs, GetReportImagesArgs.Response>(GetReportImagesArgs.Command, new GetReportImagesArgs());
+        }
+
+        /// <summary>
+        /// The file name and raw image bytes are sent as given in one command. There is no size
+        /// limit or content check on this side.
+        /// </summary>
+        public Task<AddReportImageArgs.Response> AddReportImage(string fileName, byte[] data)
+        {
+            return Query<AddReportImageArgs, AddReportImageArgs.Response>(AddReportImageArgs.Command, new AddReportImageArgs
+            {
+                FileName = fileName,
+                ImageData = data
+            });
+        }
+
+        public Task<GetSignatureImagesArgs.Response> GetSignatureImages()
+        {
+            return Query<GetSignatureImagesArgs, GetSignatureImagesArgs.Response>(GetSignatureImagesArgs.Command, new GetSignatureImagesArgs());
+        }
+
+        /// <summary>
+        /// This has the same shape as AddReportImage but a different command constant, so report
+        /// and signature images stay separate.
+        /// </summary>
+        public Task<AddSignatureImageArgs.Response> AddSignatureImage(string fileName, byte[] data)
+        {
+            return Query<AddSignatureImageArgs, AddSignatureImageArgs.Response>(AddSignatureImageArgs.Command, new AddSignatureImageArgs
+            {
+                FileName = fileName,
+                ImageData = data
+            });
+        }
+
+        public Task<GetDisplaySettingsArgs.Response> GetDisplaySettings()
+        {
+            return Query<GetDisplaySettingsArgs, GetDisplaySettingsArgs.Response>(GetDisplaySettingsArgs.Command, new GetDisplaySettingsArgs());
+        }
+
+        /// <summary>
+        /// All display settings are sent in one command, including the multi-line settings and flag
+        /// point arrays. Any argument left null is sent as null rather than being filled from the
+        /// current settings. Callers that change one part should start from GetDisplaySettings.
+        /// </summary>
+        public Task<UpdateDisplaySettingsArgs.Response> UpdateDisplaySettings(SingleLineDisplaySettings sld, MultiLineDisplaySettings[] mld, LiveTimingDisplaySettings lt, EflagDisplaySettings ef, SafetyLightDisplaySettings safetyLightSettings, FlagPointInfo[] flagPoints, RMonitorDisplaySettings rMonitorSettings)
+        {
+            return Query<UpdateDisplaySettingsArgs, UpdateDisplaySettingsArgs.Response>(UpdateDisplaySettingsArgs.Command, new UpdateDisplaySettingsArgs
+            {
+                SingleLineDisplaySettings = sld,
+                MultiLineDisplaySettings = mld,
+                LiveTimingSettings = lt,
+                EflagDisplaySettings = ef,
+                SafetyLightSettings = safetyLightSettings,
+                FlagPoints = flagPoints,
+                RMonitorSettings = rMonitorSettings
+            });
+        }
+
+        /// <summary>
+        /// The display is identified by numeric id here, unlike EnableDisplay, which uses a name.
+        /// </summary>
+        public Task<TestDisplayArgs.Response> TestDisplay(int displayId)
+        {
+            return Query<TestDisplayArgs, TestDisplayArgs.Response>(TestDisplayArgs.Command, new TestDisplayArgs
+            {
+                DisplayId = displayId
+            });
+        }
+
+        public Task<GetArriveAndDriveRunsArgs.Response> GetArriveAndDriveRuns(int eventId)
+        {
+            return Query<GetArriveAndDriveRunsArgs, GetArriveAndDriveRunsArgs.Response>(GetArriveAndDriveRunsArgs.Command, new GetArriveAndDriveRunsArgs
+            {
+                EventId = eventId
+            });
+        }
+
+        public Task<ShowClockOnLapCounterArgs.Response> ShowClockOnLapCounter()
+        {
+            return Query<ShowClockOnLapCounterArgs, ShowClockOnLapCounterArgs.Response>(ShowClockOnLapCounterArgs.Command, new ShowClockOnLapCounterArgs());
+        }
+
+        public Task<RefreshRMonitorArgs.Response> RefreshRMonitor()
+        {
+            return Query<RefreshRMonitorArgs, RefreshRMonitorArgs.Response>(RefreshRMonitorArgs.Command, new RefreshRMonitorArgs());
+        }
+
+        #endregion ITimingServiceClient Members
+
+        /// <summary>
+        /// Each notification property is expression-bodied, so every read of it calls the register
+        /// method again rather than returning a stored observable. The string key ties the property
+        /// to a notification name on the wire and must match the service's name exactly. Renaming
+        /// the property is harmless, but changing the key silently stops delivery.
+        /// </summary>
+        public IObservable<KartAdded> KartAdded => RegisterObservalbe<KartAdded>("N_KARTADD");
+
+        public IObservable<KartUpdated> KartUpdated => RegisterObservalbe<KartUpdated>("N_UPDKART");
+
+        public IObservable<TrackUpdated> TrackUpdated => RegisterObservalbe<TrackUpdated>("N_UPDTRK");
+
+        public IObservable<TrackAdded> TrackAdded => RegisterObservalbe<TrackAdded>("N_ADDTRK");
+
+        public IObservable<TrackRecordAdded> TrackRecordAdded => RegisterObservalbe<TrackRecordAdded>("N_ADDTRKRCD");
+
+        public IObservable<TrackRecordUpdated> TrackRecordUpdated => RegisterObservalbe<TrackRecordUpdated>("N_UPDTRKRCD");
+
+        public IObservable<TrackRecordDeleted> TrackRecordDeleted => RegisterObservalbe<TrackRecordDeleted>("N_DELTRKRCD");
+
+        public IObservable<PromoterAdded> PromoterAdded => RegisterObservalbe<PromoterAdded>("N_ADDPRMTR");
+
+        public IObservable<PromoterUpdated> PromoterUpdated => RegisterObservalbe<PromoterUpdated>("N_UODPRMTR");
+
+        public IObservable<RaceClassAdded> RaceClassAdded => RegisterObservalbe<RaceClassAdded>("N_ADDRACLS");
+
+        public IObservable<RaceClassUpdated> RaceClassUpdated => RegisterObservalbe<RaceClassUpdated>("N_UPDCLS");
+
+        public IObservable<PrinterAdded> PrinterAdded => RegisterObservalbe<PrinterAdded>("N_ADDPRT");
+
+        public IObservable<PrinterUpdated> PrinterUpdated => RegisterObservalbe<PrinterUpdated>("N_UPDDPRT");
+
+        public IObservable<PrinterDeleted> PrinterDeleted => RegisterObservalbe<PrinterDeleted>("N_PRTSDEL");
+
+        public IObservable<PointSchemeAdded> PointSchemeAdded => RegisterObservalbe<PointSchemeAdded>("N_ADDPTSCHM");
+
+        public IObservable<PointSchemeUpdated> PointSchemeUpdated => RegisterObservalbe<PointSchemeUpdated>("N_UPDPTSCHM");
+
+        public IObservable<RemainingDurationChanged> RemainingDurationChanged => RegisterObservalbe<RemainingDurationChanged>("N_REMDUR");
+
+        public IObservable<NextSessionCountdownChanged> NextSessionCountdownChanged => RegisterObservalbe<NextSessionCountdownChanged>("N_NSESCNTD");
+
+        public IObservable<SessionTimeChanged> SessionTimeChanged => RegisterObservalbe<SessionTimeChanged>("N_SESTIME");
+
+        /// <summary>
+        /// Unlike every other notification in this class, TimingStateChanged goes through
+        /// RegisterMemoizedObservalbe rather than RegisterObservalbe. Keep that distinction if this
+        /// line is rewritten or the notifications are regrouped.
+        /// </summary>
+        public IObservable<TimingStateChanged> TimingStateChanged => RegisterMemoizedObservalbe<TimingStateChanged>("N_TSTATE");
+
+        public IObservable<SessionTimerPaused> SessionTimerPaused => RegisterObservalbe<SessionTimerPaused>("N_SESTMRPSD");
+
+        public IObservable<SessionTimerResumed> SessionTimerResumed => RegisterObservalbe<SessionTimerResumed>("N_SESTMRRES");
+
+        public IObservable<SessionStateChanged> SessionStateChanged => RegisterObservalbe<SessionStateChanged>("N_SESSTATE");
+
+        public IObservable<SessionWarning> SessionWarning => RegisterObservalbe<SessionWarning>("N_WARN");
+
+        public IObservable<SessionEventAdded> SessionEventAdded => RegisterObservalbe<SessionEventAdded>("N_SESEVTADD");
+
+        public IObservable<SessionEventUpdated> SessionEventUpdated => RegisterObservalbe<SessionEventUpdated>("N_SESEVTUPD");
+
+        public IObservable<SessionResultChanged> SessionResultChanged => RegisterObservalbe<SessionResultChanged>("N_RESULT");
+
+        /// <summary>
+        /// ConfirmedResultChanged and MergeResultChanged are separate keys from
+        /// SessionResultChanged. Subscribing to one does not deliver the others.
+        /// </summary>
+        public IObservable<ConfirmedResultChanged> ConfirmedResultChanged => RegisterObservalbe<ConfirmedResultChanged>("N_UPDSESCNFRES");
+
+        public IObservable<MergeResultChanged> MergeResultChanged => RegisterObservalbe<MergeResultChanged>("N_UPDMERGRES");
+        
+        public IObservable<TyresRegistered> TyresRegistered => RegisterObservalbe<TyresRegistered>("N_TYREREG");
+
+        public IObservable<KartComponentChanged> KartComponentChanged => RegisterObservalbe<KartComponentChanged>("N_KARTCMPCHG");
+
+        public IObservable<KartItemServiced> KartItemServiced => RegisterObservalbe<KartItemServiced>("N_KARTITMSRVC");
+
+        public IObservable<KartSafetyChecked> KartSafetyChecked => RegisterObservalbe<KartSafetyChecked>("N_KARTSFTYCHK");
+
+        public IObservable<KartReportAdded> KartReportAdded => RegisterObservalbe<KartReportAdded>("N_ADKTRPT");
+
+        public IObservable<CircuitSafetyChecksComplete> CircuitSafetyChecksComplete => RegisterObservalbe<CircuitSafetyChecksComplete>("N_CIRCHKCMPLT");
+
+        public IObservable<TransponderUpdated> TransponderUpdated => RegisterObservalbe<TransponderUpdated>("N_UPDTXP");
+
+        public IObservable<TransponderMapUpdated> TransponderMapUpdated => RegisterObservalbe<TransponderMapUpdated>("N_TXMAPUPD");
+
+        public IObservable<ChampionshipUpdated> ChampionshipUpdated => RegisterObservalbe<ChampionshipUpdated>("N_UPDCHAMP");
+
+        public IObservable<ChampionshipAdded> ChampionshipAdded => RegisterObservalbe<ChampionshipAdded>("N_ADDCHAMP");
+
+        public IObservable<PassingAdded> PassingAdded => RegisterObservalbe<PassingAdded>("N_PASADD");
+
+        public IObservable<AuxInputAdded> AuxInputAdded => RegisterObservalbe<AuxInputAdded>("N_AUXINPADD");
+
+        public IObservable<FirstContactReceived> FirstContactReceived => RegisterObservalbe<FirstContactReceived>("N_FSTCTRCV");
+
+        /// <summary>
+        /// The property is named PassingUpdated but its payload type is PassingsUpdated. Callers
+        /// bind to the property name.
+        /// </summary>
+        public IObservable<PassingsUpdated> PassingUpdated => RegisterObservalbe<PassingsUpdated>("N_PASUPD");
+
+        public IObservable<LapsChanged> LapsChanged => RegisterObservalbe<LapsChanged>("N_LPSCHG");
+
+        public IObservable<CompetitorAdded> CompetitorAdded => RegisterObservalbe<CompetitorAdded>("N_ADDCOMP");
+
+        public IObservable<CompetitorUpdated> CompetitorUpdated => RegisterObservalbe<CompetitorUpdated>("N_UPDCOMP");
+        
+        public IObservable<CompetitorDeleted> CompetitorDeleted => RegisterObservalbe<CompetitorDeleted>("N_DLTCOMP");
+
+        public IObservable<CompetitorMerged> CompetitorMerged => RegisterObservalbe<CompetitorMerged>("N_COMPMRGD");
+
+        public IObservable<ChampionshipChanged> ChampionshipChanged => RegisterObservalbe<ChampionshipChanged>("N_CHAMPCHGD");
+
+        public IObservable<CompetitorGroupsChanged> CompetitorGroupsChanged => RegisterObservalbe<CompetitorGroupsChanged>("N_COMPGRPSCHG");
+
+        public IObservable<EventAdded> EventAdded => RegisterObservalbe<EventAdded>("N_ADDEVT");
+
+        public IObservable<EventUpdated> EventUpdated => RegisterObservalbe<EventUpdated>("N_UPDEVT");
+    }
+}

@@ -1,0 +1,22 @@
+using ObriNoService.Contracts.Dto.Template;
+
+namespace ObriNoService.Contracts.Command
+{
+    /// <summary>
+    /// Builds one event from several group templates.
+    /// </summary>
+    public class CreateCompositeEventArgs : CommandArgsBase<CreateCompositeEventArgs.Response>
+    {
+        public static readonly string Command = "CRTCMPEVT";
+        
+        public string Name { get; set; }
+
+        public EventTemplateArgs[] GroupEventInfos { get; set; }
+
+        public class Response : CommandResponseBase
+        {
+            public override string CommandId => Command;
+            public int NewEventId { get; set; }
+        }
+    }
+}

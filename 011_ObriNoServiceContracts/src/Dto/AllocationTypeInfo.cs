@@ -1,0 +1,11 @@
+namespace ObriNoService.Contracts.Dto
+{
+    /// <summary>
+    /// Written as a number by default, so do not reorder the members.
+    /// </summary>
+    public enum AllocationTypeInfo
+    {
+        Sequential,
+        Corresponding
+    }
+}

@@ -1,0 +1,12 @@
+namespace ObriNoService.Contracts.Dto
+{
+    /// <summary>
+    /// Unknown is 0, so it is the default.
+    /// </summary>
+    public enum RollbackModeInfo
+    {
+        Unknown,
+        RedFlag,
+        RaceEnd
+    }
+}

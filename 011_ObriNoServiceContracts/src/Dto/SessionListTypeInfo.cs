@@ -1,0 +1,13 @@
+namespace ObriNoService.Contracts.Dto
+{
+    /// <summary>
+    /// Unknown is 0, so it is the default.
+    /// </summary>
+    public enum SessionListTypeInfo
+    {
+        Unknown,
+        Session,
+        Merge,
+        Break
+    }
+}

@@ -1,0 +1,24 @@
+using ObriNo.Core.Model;
+using ObriNoService.Contracts.Dto;
+using System;
+
+namespace ObriNoService.Contracts.Notification
+{
+    /// <summary>
+    /// A logged session entry was changed; same fields as on add.
+    /// </summary>
+    public class SessionEventUpdated
+    {
+        public const string Key = "N_SESEVTUPD";
+
+        public int SessionEventId { get; set; }
+        public int SessionId { get; set; }
+        public SessionEventTypeInfo Type { get; set; }
+        public DateTime EventDateTime { get; set; }
+        /// <summary>
+        /// Null when the log entry has no timing timestamp.
+        /// </summary>
+        public TimeStamp? Timestamp { get; set; }
+        public string Text { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace ObriNoService.Contracts.Notification
+{
+    /// <summary>
+    /// Signature image file was stored.
+    /// </summary>
+    public class SignatureImageAdded
+    {
+        public const string Key = "N_ADDSIGIMG";
+
+        public string FileName { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace ObriNoService.Contracts.Notification
+{
+    /// <summary>
+    /// TV configuration changed; clients refetch by id.
+    /// </summary>
+    public class TvConfigurationUpdated
+    {
+        public const string Key = "N_UPDTVCFG";
+
+        public int TvConfigId { get; set; }
+    }
+}

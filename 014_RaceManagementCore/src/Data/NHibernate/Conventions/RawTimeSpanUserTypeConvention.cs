@@ -1,0 +1,10 @@
+using FluentNHibernate.Conventions;
+using RaceManagement.Core.NHibernateTypes;
+
+namespace RaceManagement.Core.Data.NHibernate.Conventions {
+    /// <summary>
+    /// Convention that maps every property of the type RawTimeStampType handles through that user
+    /// type.
+    /// </summary>
+    public class RawTimeSpanUserTypeConvention : UserTypeConvention<RawTimeStampType> { }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace RaceManagement.Core.Infrastructure.PubSub
+{
+    public class MessageHandlerFactory
+    {
+        public IMessageHandler GetHandlerFor(Type messageType)
+        {
+            var handlerType = typeof(MesssageHandler<>).MakeGenericType(messageType);
+            return (IMessageHandler)Activator.CreateInstance(handlerType);
+        }
+    }
+}

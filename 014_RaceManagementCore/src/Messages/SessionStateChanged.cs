@@ -1,0 +1,20 @@
+using RaceManagement.Core.Infrastructure.PubSub;
+using System;
+using System.Runtime.Serialization;
+
+namespace RaceManagement.Core.Messages
+{
+    /// <summary>
+    /// Announces a change of session state; serializable for sending between applications.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    public class SessionStateChanged : IMessage
+    {
+        [DataMember]
+        public int SessionId { get; set; }
+
+        [DataMember]
+        public Guid PublisherId { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using RaceManagement.Core.Interfaces.Penalties;
+
+namespace RaceManagement.Core.Model.Penalties
+{
+    /// <summary>
+    /// Factory for grid penalties. The value set on the template is passed to the penalty.
+    /// </summary>
+    public class GridPenaltyType: PenaltyTypeBase
+    {
+        public override PenaltyBase CreatePenalty(float penaltyValue, RaceCompetitor competitor, string comment, bool applyToChamp, int? champPenalty)
+        {
+            return CreatePenalty<GridPenalty>(penaltyValue, competitor, comment, applyToChamp, champPenalty);
+        }
+
+        public override bool CannotHaveValue
+        {
+            get { return false; }
+        }
+
+        public override int PenaltyTypeOrder
+        {
+            get { return 8; }
+        }
+    }
+}

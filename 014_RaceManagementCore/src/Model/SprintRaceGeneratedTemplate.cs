@@ -1,0 +1,11 @@
+namespace RaceManagement.Core.Model;
+
+/// <summary>
+/// Holds no state or behaviour yet.
+/// </summary>
+class SprintRaceGeneratedTemplate
+{
+    public SprintRaceGeneratedTemplate()
+    {
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using RaceManagement.Core.Data.NHibernate;
+
+namespace RaceManagement.Exports
+{
+    public abstract class ExportBase
+    {
+        private readonly IReadOnlySession _nhSesion;
+        private readonly string _filePath;
+
+        protected abstract void ExportToStream(StreamWriter sw, IReadOnlySession nhSession);
+        protected abstract string FileName { get; }
+
+        /// <summary>
+        /// filePath is the target folder; the file name comes from the subclass.
+        /// </summary>
+        protected ExportBase(IReadOnlySession nhSesion, string filePath)
+        {
+            _nhSesion = nhSesion;
+            _filePath = filePath;
+        }
+
+        public string Export()
+        {
+            // Overwrites any existing file; the writer is closed even if the export throws.
+            using (StreamWriter sw = new StreamWriter(FullFilename, false))
+            {
+                ExportToStream(sw, _nhSesion);
+            }
+            return FullFilename;
+        }
+
+        /// <summary>
+        /// Fields are joined without quoting, so a delimiter inside a value shifts the columns.
+        /// </summary>
+        protected void WriteRow(StreamWriter sw, IEnumerable<string> rowData, string delimter = ",") => sw.WriteLine(string.Join(delimter, rowData));
+
+        protected string FullFilename => Path.Combine(_filePath, FileName);
+    }
+}

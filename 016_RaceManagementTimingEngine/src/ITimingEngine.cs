@@ -1,0 +1,38 @@
+using ObriNo.Core.Model;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Reactive.Disposables;
+using NHibernate;
+using NHibernate.Criterion;
+using RaceManagement.Core.Model;
+using RaceManagement.Core.Messages;
+using RaceManagement.Core.Data;
+using ObriNo.Core;
+using ObriNo.Core.Enums;
+using RaceManagement.Core;
+using System.Collections.Concurrent;
+using Maintenance = RaceManagement.Core.Model.Maintenance;
+using SafetyLights = RaceManagement.Timing.Engine.SafetyLights;
+using System.Reactive.Concurrency;
+using NHibernate.Linq;
+using ObriNo.Core.Model.Timing;
+using SDKWrapper;
+using System.Runtime.Serialization.Formatters.Binary;
+using RaceManagement.Timing.Engine.ChequeredFlags;
+using RaceManagement.Timing.Engine.Grids;
+using RaceManagement.Timing.Engine.Candidates;
+
+namespace RaceManagement.Timing.Engine
+{
+    /// <summary>
+    /// Start and Stop run the timing engine's lifecycle.
+    /// </summary>
+    public interface ITimingEngine
+    {
+        void Start();
+        /// <summary>
+        /// Stop stops timing but does not dispose the engine; disposal is separate.
+        /// </summary>
+        void Stop();
+    }
+}

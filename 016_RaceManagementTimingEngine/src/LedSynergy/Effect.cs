@@ -1,0 +1,82 @@
+namespace RaceManagement.Timing.Engine.LedSynergy
+{
+    /// <summary>
+    /// Values are native effect codes and have gaps, such as 0x37, 0x38, 0x3B and 0x44; do not
+    /// renumber them.
+    /// </summary>
+    public enum Effect
+    {
+        Draw = 0x00,
+        OpenFromLeft = 0x01,
+        OpenFromRight = 0x02,
+        OpenFromCenterHorizontal = 0x03,
+        OpenFromCenterVertical = 0x04,
+        VerticalShutter = 0x05,
+        MoveToLeft = 0x06,
+        MoveToRight = 0x07,
+        MoveUp = 0x08,
+        MoveDown = 0x09,
+        ScrollUp = 0x0A,
+        ScrollToLeft = 0x0B,
+        ScrollToRight = 0x0C,
+        Flicker = 0x0D,
+        ContinuousScrollToLeft = 0x0E,
+        ContinuousScrollToRight = 0x0F,
+        HorizontalShutter = 0x10,
+        ClockwiseOpenOut = 0x11,
+        AnticlockwiseOpenOut = 0x12,
+        Windmill = 0x13,
+        AnticlockwiseWindmill = 0x14,
+        RectangleForth = 0x15,
+        RectangleEndtad = 0x16,
+        QuadrangleForth = 0x17,
+        QuadrangleEndtad = 0x18,
+        CircleForth = 0x19,
+        CircleEndtad = 0x1A,
+        OpenOutFromLeftUpCorner = 0x1B,
+        OpenOutFromRightUpCorner = 0x1C,
+        OpenOutFromLeftBottomCorner = 0x1D,
+        OpenOutFromRightBottomCorner = 0x1E,
+        BevelOpenOut = 0x1F,
+        AntiBevelOpenOut = 0x20,
+        EnterIntoFromLeftUpCorner = 0x21,
+        EnterIntoFromRightUpCorner = 0x22,
+        EnterIntoFromLeftBottomCorner = 0x23,
+        EnterIntoFromRightBottomCorner = 0x24,
+        BevelEnterInto = 0x25,
+        AntiBevelEnterInto = 0x26,
+        HorizontalZebraCrossing = 0x27,
+        VerticalZebraCrossing = 0x28,
+        BigMosaic = 0x29,
+        SmallMosaic = 0x2A,
+        RadiationUp = 0x2B,
+        RadiationDown = 0x2C,
+        Amass = 0x2D,
+        Drop = 0x2E,
+        CombinationHorizontal = 0x2F,
+        CombinationVertical = 0x30,
+        Backout = 0x31,
+        ScrewIn = 0x32,
+        ChessboardHorizontal = 0x33,
+        ChessboardVertical = 0x34,
+        ContinuousScrollUp = 0x35,
+        ContinuousScrollDown = 0x36,
+        GradualBiggerUp = 0x39,
+        GradualSmallerDown = 0x3A,
+        GradualBiggerVertical = 0x3C,
+        FlickerHorizontal = 0x3D,
+        FlickerVertical = 0x3E,
+        Snow = 0x3F,
+        ScrollDown = 0x40,
+        ScrollFromLeftToRight = 0x41,
+        OpenOutFromTopToBottom = 0x42,
+        SectorExpand = 0x43,
+        ZebraCrossingHorizontal = 0x45,
+        ZebraCrossingVertical = 0x46,
+        /// <summary>
+        /// Sits well above the sequential codes, at 0x8000.
+        /// </summary>
+        RandomEffect = 0x8000
+
+    }
+}
