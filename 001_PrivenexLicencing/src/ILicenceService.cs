@@ -19,11 +19,12 @@ public interface ILicenceServiceClient
     DateTime LicenceExpiration { get; }
 
     /// <summary>
-    /// Returns CanRenew separately from IsValid.
+    /// Returns Indeterminate (no definite answer, e.g. the server could not be reached)
+    /// separately from IsValid.
     /// </summary>
-    Task<(bool IsValid, string Status, bool CanRenew)> ValidateLocalLicence();
+    Task<(bool IsValid, string Message, bool Indeterminate)> ValidateLocalLicence();
     void ImportFromFile(string licenseText);
-    Task<(bool Success, string Message)> RedeemAccessCode(string accessCode);
+    Task<(bool Success, string Result)> RedeemAccessCode(string accessCode);
     AuthenticationHeaderValue CreateAuthHeader();
 }
 

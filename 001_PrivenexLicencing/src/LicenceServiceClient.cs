@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -54,6 +55,13 @@ namespace Privenex.Licencing
         public string LicenceErrorMessage { get; private set; }
 
         public IObservable<Unit> LicenceStateChanged => _licenceStateChanged;
+
+        /// <summary>
+        /// Base address of the licensing server: the LicenceServerUrl app setting, else the
+        /// public server.
+        /// </summary>
+        private static string LicenceServerUrl =>
+            System.Configuration.ConfigurationManager.AppSettings["LicenceServerUrl"] ?? "https://licensing.example";
 
         public void ImportFromFile(string licenseText)
         {
@@ -160,7 +168,7 @@ namespace Privenex.Licencing
 
                 using (var client = new HttpClient())
                 {
-                    var url = $"https://licensing.example/api/v1/licence/validate";
+                    var url = $"{LicenceServerUrl}/api/v1/licence/validate";
 
                     var request = new HttpRequestMessage(HttpMethod.Post, url);
                     request.Headers.Add("Accept", "application/json");
@@ -257,7 +265,7 @@ namespace Privenex.Licencing
                 };
                 using (var client = new HttpClient())
                 {
-                    var url = "https://licensing.example/api/v1/licence/redeemAccessCode";
+                    var url = $"{LicenceServerUrl}/api/v1/licence/redeemAccessCode";
 
                     var request = new HttpRequestMessage(HttpMethod.Post, url);
                     request.Headers.Add("Accept", "application/json");

@@ -696,7 +696,7 @@ namespace ObriNo.Core.Data
     /// </summary>
     private SQLiteConnection CreateWebDbConnection()
     {
-      var webFilePath = PrivenexFolders.GetDbPath("web.db");
+      var webFilePath = PrivenexFolders.GetDbPath("web.db", null);
       return new SQLiteConnection("Data Source=" + webFilePath + "; Version=3;");
     }
   }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using RaceManagement.Core;
 
 namespace ObriNo.Reports

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -9,16 +7,17 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Reports.Extensions;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using PDFtoImage;
 using RaceManagement.Core;
 using RaceManagement.Core.Model;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using Color = MigraDocCore.DocumentObjectModel.Color;
 
 namespace ObriNo.Reports
 {
@@ -53,7 +52,7 @@ namespace ObriNo.Reports
         {
             var dummyDocument = new PdfDocument();
             var page = dummyDocument.AddPage();
-            page.Orientation = PdfSharp.PageOrientation.Portrait;
+            page.Orientation = PdfSharpCore.PageOrientation.Portrait;
             page.Width = XUnit.FromCentimeter(21); page.Height = XUnit.FromCentimeter(29.7);
             return XGraphics.FromPdfPage(page);
         });
@@ -66,7 +65,7 @@ namespace ObriNo.Reports
         {
             var dummyDocument = new PdfDocument();
             var page = dummyDocument.AddPage();
-            page.Orientation = PdfSharp.PageOrientation.Landscape;
+            page.Orientation = PdfSharpCore.PageOrientation.Landscape;
             page.Width = XUnit.FromCentimeter(29.7); page.Height = XUnit.FromCentimeter(21);
             return XGraphics.FromPdfPage(page);
         });
@@ -75,6 +74,12 @@ namespace ObriNo.Reports
         protected abstract string FolderName { get; }
         protected abstract string ReportName { get; }
 
+
+        static ReportBase()
+        {
+            // Reports name Windows fonts; PdfSharpCore must find files for them on any machine.
+            ReportFontResolver.Install();
+        }
 
         protected ReportBase(IPrintProcessor printProcessor)
         {
@@ -88,7 +93,7 @@ namespace ObriNo.Reports
         }
 
 
-        public (string filename, string subfolder, string name, bool tempfile) ExportToPdf(
+        public (string TempFilePath, string PageFilename, string ImageFilename, bool IsTempFile) ExportToPdf(
             bool tempFile, string pathOverride = null)
         {
             if (_document == null)
@@ -106,8 +111,8 @@ namespace ObriNo.Reports
                 pdfPage.Orientation = pageInfo.Orientation;
                 // For landscape pages, PageInfo reports the portrait dimensions, so width and
                 // height are swapped here to give the PDF page its landscape shape.
-                pdfPage.Width = pageInfo.Orientation == PdfSharp.PageOrientation.Landscape ? pageInfo.Height : pageInfo.Width;
-                pdfPage.Height = pageInfo.Orientation == PdfSharp.PageOrientation.Landscape ? pageInfo.Width : pageInfo.Height;
+                pdfPage.Width = pageInfo.Orientation == PdfSharpCore.PageOrientation.Landscape ? pageInfo.Height : pageInfo.Width;
+                pdfPage.Height = pageInfo.Orientation == PdfSharpCore.PageOrientation.Landscape ? pageInfo.Width : pageInfo.Height;
                 using (var gfx = XGraphics.FromPdfPage(pdfPage))
                 {
                     // The font encoding must match the renderer's Unicode setting. Otherwise
@@ -138,7 +143,7 @@ namespace ObriNo.Reports
             return (filename: fullPath, subfolder: FolderName, name: niceName, tempFile);
         }
 
-        public List<(string filename, string subfolder, string name, bool tempfile)> ExportToImage(
+        public List<(string TempFilePath, string PageFilename, string ImageFilename, bool IsTempFile)> ExportToImage(
             bool tempFile)
         {
             if (_document == null)
@@ -152,24 +157,19 @@ namespace ObriNo.Reports
             var fileInfo = new List<(string filename, string subfolder, string name, bool tempfile)>(pageCount);
             for (int page = 1; page <= pageCount; page++)
             {
-                var pdfPage = renderer.PdfDocument.AddPage();
+                // Each page is drawn into a PDF of its own, which is then rasterised.
+                var pdfPage = new PdfDocument().AddPage();
                 var pageInfo = renderer.DocumentRenderer.FormattedDocument.GetPageInfo(page);
                 pdfPage.Orientation = pageInfo.Orientation;
-                pdfPage.Width = pageInfo.Orientation == PdfSharp.PageOrientation.Landscape ? pageInfo.Height : pageInfo.Width;
-                pdfPage.Height = pageInfo.Orientation == PdfSharp.PageOrientation.Landscape ? pageInfo.Width : pageInfo.Height;
+                pdfPage.Width = pageInfo.Orientation == PdfSharpCore.PageOrientation.Landscape ? pageInfo.Height : pageInfo.Width;
+                pdfPage.Height = pageInfo.Orientation == PdfSharpCore.PageOrientation.Landscape ? pageInfo.Width : pageInfo.Height;
 
                 var dpi = 300;
                 // Renders at 300 dpi. An A4 portrait page of 8.27 x 11.69 inches becomes a bitmap
                 // of about 2480 x 3507 pixels.
-                var bmp = new Bitmap((int)(pdfPage.Width.Inch * dpi), (int)(pdfPage.Height.Inch * dpi), PixelFormat.Format32bppRgb);
-                var gr = Graphics.FromImage(bmp);
-                gr.Clear(System.Drawing.Color.White);
-                // Scale Graphics object to measurements used in PDF
-                var sf = (float)(dpi / 72.0);
-                gr.ScaleTransform(sf, sf);
-
-                using (var gfx = XGraphics.FromGraphics(gr, new XSize(pdfPage.Width.Point, pdfPage.Height.Point)))
+                using (var gfx = XGraphics.FromPdfPage(pdfPage))
                 {
+                    gfx.MUH = renderer.Unicode ? PdfFontEncoding.Unicode : PdfFontEncoding.WinAnsi;
                     renderer.DocumentRenderer.RenderPage(gfx, page);
                 }
 
@@ -193,7 +193,12 @@ namespace ObriNo.Reports
                 var filename = CleanFilenameString(tempFile ? (Guid.NewGuid() + ".png") : niceName);
                 var niceFilename = CleanFilenameString(niceName);
                 var fullPath = Path.Combine(directoryPath, filename);
-                bmp.Save(fullPath, ImageFormat.Png);
+                using (var pdfStream = new MemoryStream())
+                using (var pngStream = File.Create(fullPath))
+                {
+                    pdfPage.Owner.Save(pdfStream, false);
+                    Conversion.SavePng(pngStream, pdfStream.ToArray(), 0, options: new RenderOptions(Dpi: dpi));
+                }
 
                 fileInfo.Add((filename: fullPath, subfolder: FolderName, name: niceFilename, tempFile));
             }
@@ -328,7 +333,7 @@ namespace ObriNo.Reports
 
             // Measurement uses a graphics context for a page of the same orientation as the
             // section. That way the text metrics match the page being laid out.
-            var graphics = (pageSetup.Orientation == MigraDoc.DocumentObjectModel.Orientation.Landscape
+            var graphics = (pageSetup.Orientation == MigraDocCore.DocumentObjectModel.Orientation.Landscape
                 ? LandscapeGraphics
                 : PortraitGraphics);
             var xFont = new XFont(styleFont.Name, (double)fontsize, fontStyle);
@@ -357,12 +362,12 @@ namespace ObriNo.Reports
 
         protected static PageSetup ConfigurePortraitReport(Document doc, PaperSize paperSize)
         {
-            return CommonPageSetup(doc, MigraDoc.DocumentObjectModel.Orientation.Portrait, paperSize);
+            return CommonPageSetup(doc, MigraDocCore.DocumentObjectModel.Orientation.Portrait, paperSize);
         }
 
         protected static PageSetup ConfigureLandscapeReport(Document doc, PaperSize paperSize)
         {
-            return CommonPageSetup(doc, MigraDoc.DocumentObjectModel.Orientation.Landscape, paperSize);
+            return CommonPageSetup(doc, MigraDocCore.DocumentObjectModel.Orientation.Landscape, paperSize);
         }
 
         protected static Section CreateSection(Document doc, PageSetup setup)
@@ -375,7 +380,7 @@ namespace ObriNo.Reports
             return section;
         }
 
-        private static PageSetup CommonPageSetup(Document doc, MigraDoc.DocumentObjectModel.Orientation orientation, PaperSize paperSize)
+        private static PageSetup CommonPageSetup(Document doc, MigraDocCore.DocumentObjectModel.Orientation orientation, PaperSize paperSize)
         {
             // Starts from a clone of the document default so that the default itself is left
             // unchanged.

@@ -103,7 +103,7 @@ namespace ObriNo.UI
                 _container.Register(Component.For<ILicense>().ImplementedBy<RhinoLicense>()
                     .DependsOn(Dependency.OnValue("legacyFileName", "license.xml"))
                     .DependsOn(Dependency.OnValue("fileName", "timinglicence.dat"))
-                    .DependsOn(Dependency.OnValue("licenceType", LicenceType.StandardTiming))
+                    .DependsOn(Dependency.OnValue("licenceType", LicenceType.Timing))
                     .LifeStyle.Singleton);
 
                 _container.Register(Component.For<ILicenceServiceClient>().ImplementedBy<LicenceServiceClient>()

@@ -252,7 +252,7 @@ namespace ObriNoService
                                     // all come from the completed session's event.
                                     var evt = nextSessions.First().Event;
                                     ReportBase report;
-                                    if (evt.Promoter.DefaultGridReportFormat != GridReportFormat.SessionList)
+                                    if (evt.Promoter.DefaultGridReportFormat != GridReportFormat.GridList)
                                     {
                                         report = new FullPageGridReport(printProcessor, evt, nextSessions.ToSessionGridV2(), false);
                                     }

@@ -356,7 +356,7 @@ namespace ObriNoService
                     FirstContact = new FirstContactInfo
                     {
                         Transponder = fc.TransponderNumber,
-                        Timestamp = fc.Timestamp.ToTimeStamp(TimeStamp.Precision.Millisecond),
+                        Timestamp = fc.Timestamp.ToTimeStamp(TimeStamp.Precision.Thousandths),
                         Source = fc.Source,
                         IsStart = fc.Loop.IsStart,
                         IsFinish = fc.Loop.IsFinish,
@@ -807,7 +807,7 @@ namespace ObriNoService
                     // 0, so an unfound id gets position 0, not the last value.
                     lookup.TryGetValue(competitor.RaceCompetitorId, out gridPosition);
 
-                    var gridStatus = GridStatus.NoGrid;
+                    var gridStatus = GridStatus.None;
                     if (isRace)
                     {
                         // Grid status is worked out only for a race that has a start time and a

@@ -18,7 +18,6 @@ using RaceManagement.Timing.Engine.Notification;
 using Newtonsoft.Json;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Protocol;
-using SuperSocket.SocketEngine.Configuration;
 using SuperSocket.WebSocket;
 using SuperSocket.WebSocket.Protocol;
 using SuperSocket.WebSocket.SubProtocol;
@@ -28,7 +27,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reflection;
 using ObriNoService.Contracts.Notification.Incidents;
-using SuperSocket.Common.Protocol;
 using ObriNoService.Contracts.Notification.Maintenance;
 
 namespace ObriNoService

@@ -13,7 +13,7 @@ namespace ObriNoService.Client
         /// forceRefresh asks for the list to be fetched again instead of reused.
         /// </summary>
         [WebSocketClientMethod]
-        Task<GetEventTemplatesArgs.Response> GetEventTemplates(bool forceRefresh);
+        Task<GetEventTemplatesArgs.Response> GetEventTemplates(bool forceRefresh = false);
 
         [WebSocketClientMethod]
         Task<GetEventTemplateArgs.Response> GetEventTemplate(int templateId);

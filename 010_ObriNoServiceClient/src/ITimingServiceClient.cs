@@ -207,7 +207,7 @@ namespace ObriNoService.Client
         /// Unlike FindEvents, both bounds are required here.
         /// </summary>
         Task<FindSessionsArgs.Response> FindSessions(DateTime from, DateTime to);
-        Task<GetTracksArgs.Response> GetTracks(bool forceReload);
+        Task<GetTracksArgs.Response> GetTracks(bool forceReload = false);
         Task<GetTrackArgs.Response> GetTrack(int trackId);
         Task<GetTrackRecordsArgs.Response> GetTrackRecords(int id);
         /// <summary>
@@ -250,8 +250,8 @@ namespace ObriNoService.Client
         Task<GetPreviousResultArgs.Response> GetPreviousResult(int? eventId = null);
         Task<GetCompetitorArgs.Response> GetCompetitor(int eventCompetitorId);
         Task<GetRaceCompetitorArgs.Response> GetRaceCompetitor(int raceCompetitorId);
-        Task<GetRaceClassesArgs.Response> GetRaceClasses(bool includeArchived);
-        Task<GetChampionshipsArgs.Response> GetChampionships(bool includeArchived);
+        Task<GetRaceClassesArgs.Response> GetRaceClasses(bool includeArchived = false);
+        Task<GetChampionshipsArgs.Response> GetChampionships(bool includeArchived = false);
         Task<GetRaceClassArgs.Response> GetRaceClass(int raceClassId);
         /// <summary>
         /// Only eventId, raceClassId and name are required. nationality defaults to an empty string

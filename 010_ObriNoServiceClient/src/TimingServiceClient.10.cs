@@ -3,8 +3,6 @@ using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Command.DriverNotification;
 using ObriNoService.Contracts.Command.Reports;
-using ObriNoService.Contracts.Command.Scoreboard;
-using ObriNoService.Contracts.Command.Mtl;
 
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;

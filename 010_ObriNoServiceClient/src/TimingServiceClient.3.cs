@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Model.TimeStamp;
+using static ObriNo.Core.Model.TimeStamp;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Command.Reports;
 using ObriNoService.Contracts.Dto;

@@ -3,17 +3,12 @@ using Newtonsoft.Json;
 using WebSocket4Net;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using ObriNoService.Contracts.Rpc;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Query;
 using ObriNo.Core.Enums;
 using ObriNoService.Contracts.Dto.Template;
-using ObriNoService.Contracts.Dto.Common;
 using State = WebSocket4Net.WebSocketState;
 using ObriNoService.Contracts.Dto.Import;
-using ObriNoService.Contracts.Dto.Site.Display;
-using ObriNoService.Contracts.Dto.Admin;
 
 namespace ObriNoService.Client
 {

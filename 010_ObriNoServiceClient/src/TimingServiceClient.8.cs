@@ -1,24 +1,9 @@
-using ObriNo.Core.Analysis;
-using ObriNo.Core.Analysis.Loop;
-using ObriNo.Core.Argument;
-using ObriNo.Core.Argument.Timing;
-using ObriNo.Core.Compatibility.Websocket;
-using ObriNo.Core.Dto;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Event;
-using ObriNo.Core.Import;
-using ObriNo.Core.Import.Upload;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Print;
-using ObriNo.Core.Printing;
-using ObriNo.Core.Timing;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Command.ArriveAndDrive;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Command.Reports;
-using ObriNoService.Contracts.Command.Sessions;
 using ObriNoService.Contracts.Command.Templates;
-using ObriNoService.Contracts.Command.WebServices;
 using ObriNoService.Contracts.Dto;
 using Newtonsoft.Json.Linq;
 using System;
@@ -29,15 +14,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using ObriNoService.Contracts.Dto.Report;
 using Timer = System.Timers.Timer;
-using ObriNoService.Contracts.Notification.BrowserFiles;
-using ObriNoService.Contracts.Notification.BrowserFiles.Recordings;
-using ObriNoService.Contracts.Command.BrowserFiles;
-using ObriNoService.Contracts.Command.BrowserFiles.Recordings;
-using RecordingsRecordingUploadResult = ObriNoService.Contracts.Command.BrowserFiles.Recordings.RecordingUploadResult;
-using RecordingsFileRecordingUploadResult = ObriNoService.Contracts.Command.BrowserFiles.Recordings.FileRecordingUploadResult;
-using RecordingsRecordingMetadataUploadResult = ObriNoService.Contracts.Command.BrowserFiles.Recordings.RecordingMetadataUploadResult;
 
 namespace ObriNoService.Client
 {

@@ -9,7 +9,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
-using ObriNo.Core.Network;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Command.Displays;

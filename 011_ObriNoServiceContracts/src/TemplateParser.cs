@@ -102,8 +102,8 @@ namespace ObriNoService.Contracts
 
                         template.RaceClassIds = classIds.ToArray();
                         break;
-                    case int classId:
-                        template.RaceClassIds = new[] { classId };
+                    case long classId:
+                        template.RaceClassIds = new[] { (int)classId };
                         break;
                     // Any other shape, such as a string or object, leaves the event with no
                     // classes rather than failing.
@@ -142,8 +142,8 @@ namespace ObriNoService.Contracts
 
                         template.ChampionshipIds = champIds.ToArray();
                         break;
-                    case int champId:
-                        template.ChampionshipIds = new[] { champId };
+                    case long champId:
+                        template.ChampionshipIds = new[] { (int)champId };
                         break;
                     default:
                         template.ChampionshipIds = Array.Empty<int>();
@@ -160,9 +160,9 @@ namespace ObriNoService.Contracts
             if (eventTemplate.KartAssignment != null)
             {
                 template.KartAssignmentType = eventTemplate.KartAssignment.Value;
-                // Default in the template means "use the caller's default", so it is swapped for
+                // None in the template means "use the caller's default", so it is swapped for
                 // defaultKartAssignmentType.
-                if (template.KartAssignmentType == KartAssignmentType.Default)
+                if (template.KartAssignmentType == KartAssignmentType.None)
                 {
                     template.KartAssignmentType = defaultKartAssignmentType;
                 }
@@ -229,7 +229,7 @@ namespace ObriNoService.Contracts
             }
 
             // Setup auto-grid settings
-            var gridSettings = ParseGridSettings(eventTemplate.GridSettings);
+            EventTemplateGridSettings[] gridSettings = ParseGridSettings(eventTemplate.GridSettings);
             // Grid settings may be one object or an array; both are normalised to an array of
             // options.
             template.GenerateGridsForGroups = gridSettings
@@ -377,8 +377,8 @@ namespace ObriNoService.Contracts
 
                             session.PointsSchemeIds = schemeIds.ToArray();
                             break;
-                        case int schemeId:
-                            session.PointsSchemeIds = new[] { schemeId };
+                        case long schemeId:
+                            session.PointsSchemeIds = new[] { (int)schemeId };
                             break;
                         // A non-numeric string leaves PointsSchemeIds unset instead of empty,
                         // unlike the other fallbacks.
@@ -416,8 +416,8 @@ namespace ObriNoService.Contracts
 
                             session.ChampPointsSchemeIds = schemeIds.ToArray();
                             break;
-                        case int schemeId:
-                            session.ChampPointsSchemeIds = new[] { schemeId };
+                        case long schemeId:
+                            session.ChampPointsSchemeIds = new[] { (int)schemeId };
                             break;
                         // A non-numeric string leaves ChampPointsSchemeIds unset.
                         case string strId:
@@ -505,7 +505,7 @@ namespace ObriNoService.Contracts
 
                     // Merge groups only come from an array; a single value is ignored, and they
                     // are set only when a grid exists.
-                    if (grid.MergeGroups != null && grid.MergeGroups is IEnumerable<object> mergeGrpList)
+                    if (grid.MergeGroups is IEnumerable<object> mergeGrpList)
                     {
                         session.MergeGroups = mergeGrpList.Select(g => g.ToString()).ToArray();
                     }
@@ -558,7 +558,7 @@ namespace ObriNoService.Contracts
                     SplitBySubClass = mergeTemplate.SplitBySubClass,
                     SplitByClass = mergeTemplate.SplitByClass,
                     NumberOfGroups = mergeTemplate.NumberOfGroups,
-                    BreakdownOption = mergeTemplate.BreakdownOption == MergeBreakdownOption.ByClasses ? MergeBreakdownOption.ByClasses : MergeBreakdownOption.ByGroups,
+                    BreakdownOption = mergeTemplate.BreakdownOption == MergeBreakdownOption.Combined ? MergeBreakdownOption.Combined : MergeBreakdownOption.Breakdown,
                     PublishAsLeaderboard = mergeTemplate.PublishLeaderboard,
                     PlaceNonStartersAtBack = mergeTemplate.PlaceNonStartersAtBack,
                     DefaultBestLaptimeOption = mergeTemplate.DefaultBestLaptimeOption,
@@ -571,7 +571,7 @@ namespace ObriNoService.Contracts
                     mergeInfo.MergeTiebreak = new MergeTiebreakTemplateInfo
                     {
                         TiebreakId = mergeTemplate.Tiebreak.Value,
-                        AppliesTo = MergeTiebreakApplication.FinalResult,
+                        AppliesTo = MergeTiebreakApplication.NotDropped,
                     };
                 }
                 else if (mergeTemplate.Tiebreaks != null)
@@ -616,8 +616,8 @@ namespace ObriNoService.Contracts
 
                             mergeInfo.ChampPointsSchemeIds = schemeIds.ToArray();
                             break;
-                        case int schemeId:
-                            mergeInfo.ChampPointsSchemeIds = new[] { schemeId };
+                        case long schemeId:
+                            mergeInfo.ChampPointsSchemeIds = new[] { (int)schemeId };
                             break;
                         default:
                             mergeInfo.ChampPointsSchemeIds = Array.Empty<int>();

@@ -42,7 +42,7 @@ namespace RaceManagement.Exports
                 .Future()
                 .SelectMany(ses => ses.GetAllLaps(), (ses, l) => new {ses, l}) // all laps, tying session with them
                 .Where(t => t.l.LapNumber > 0
-                            && t.l.Status == ObriNo.Core.Enums.LapStatus.Ok
+                            && t.l.Status == ObriNo.Core.Enums.LapStatus.Valid
                             && t.l.RaceCompetitor != null)
                 .OrderBy(as1 => as1.l.Session.Number).ThenBy(cr => cr.l.RaceCompetitor.EventCompetitor.Competitor.Number).ThenBy(cr => cr.l.LapNumber)
                 .Select(t =>

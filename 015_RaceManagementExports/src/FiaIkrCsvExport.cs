@@ -58,7 +58,7 @@ namespace RaceManagement.Exports
             if (merge == null) return new List<ExportCompetitor>();
 
             // A merge that is not final is recalculated before reading its results.
-            if (merge.Status != ObriNo.Core.Enums.MergeStatus.Final)
+            if (merge.Status != ObriNo.Core.Enums.MergeStatus.Complete)
             {
                 merge.RecalculateResult();
             }

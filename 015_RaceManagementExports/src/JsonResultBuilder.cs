@@ -381,7 +381,7 @@ namespace RaceManagement.Exports
                 ShowVersion = isOwnerDriver
             };
 
-            if (s.WeatherStatus != null && s.WeatherStatus.Weather != Weather.None)
+            if (s.WeatherStatus != null && s.WeatherStatus.Weather != Weather.Unknown)
             {
                 output.Weather = s.WeatherStatus.Weather.Description();
                 if (s.WeatherStatus.Temperature.HasValue)
@@ -389,7 +389,7 @@ namespace RaceManagement.Exports
                     output.Temperature = s.WeatherStatus.Temperature;
                 }
 
-                if (s.WeatherStatus.TrackCondition != TrackCondition.None)
+                if (s.WeatherStatus.TrackCondition != TrackCondition.Unknown)
                 {
                     output.TrackCondition = s.WeatherStatus.TrackCondition.Description();
                 }

@@ -27,7 +27,7 @@ namespace RaceManagement.Exports
             var merges = nhSession.QueryOver<Merge>()
                 .JoinAlias(m => m.Events, () => mergeEvent)
                 .Where(() => mergeEvent.Id == evt.Id)
-                .And(m => m.Status == MergeStatus.Running)
+                .And(m => m.Status == MergeStatus.Complete)
                 .List();
 
             // Keyed by session id; only valid laps with a non-negative lap number are kept,

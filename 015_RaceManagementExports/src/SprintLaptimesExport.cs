@@ -46,7 +46,7 @@ namespace RaceManagement.Exports
             var rows = from ses in nhSession.QueryOver<Session>()
                 .JoinAlias(x => x.Event, () => e).Where(() => e.Id == _event.Id).Future()
                        from l in ses.GetAllLaps()
-                       where l.LapNumber > 0 && l.Status == LapStatus.Normal && l.RaceCompetitor != null
+                       where l.LapNumber > 0 && l.Status == LapStatus.Valid && l.RaceCompetitor != null
                        orderby l.Session.Number, l.RaceCompetitor.EventCompetitor.Competitor.Number, l.LapNumber
                        select new
                        {

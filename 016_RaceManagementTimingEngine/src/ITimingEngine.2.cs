@@ -17,7 +17,7 @@ namespace RaceManagement.Timing.Engine
     /// Central contract for running timed sessions; state changes are published as observables so
     /// screens, boards and publishers can react without polling.
     /// </summary>
-    public interface ITimingEngine: IDisposable
+    public partial interface ITimingEngine: IDisposable
     {
         /// <summary>
         /// Streams that carry a leading int use it as the session id, so subscribers can drop

@@ -27,7 +27,7 @@ namespace RaceManagement.Timing.Engine
     /// <summary>
     /// Start and Stop run the timing engine's lifecycle.
     /// </summary>
-    public interface ITimingEngine
+    public partial interface ITimingEngine
     {
         void Start();
         /// <summary>

@@ -377,7 +377,7 @@ namespace RaceManagement.Timing.Engine
         {
             try
             {                
-                await ShowNotification(DriverNotificationType.Green, null, null, string.Empty);
+                await ShowNotification(DriverNotificationType.FlashingGreenFlag, null, null, string.Empty);
                 await Task.Delay(delay);
                 await ShowNotification(DriverNotificationType.None, null, null, string.Empty);
             }
@@ -454,42 +454,42 @@ namespace RaceManagement.Timing.Engine
                 {
                     // Flag commands with flash set to true make the panel flash. Driver commands
                     // carry up to two kart numbers with their colours.
-                    case DriverNotificationType.Battenberg:
+                    case DriverNotificationType.BattenburgFlag:
                         await SendCommand("BATTENBURG_FLAG");
                         break;
-                    case DriverNotificationType.Black:
+                    case DriverNotificationType.BlackFlag:
                         await SendDriverCommand("BLACK_FLAG", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Blue:
+                    case DriverNotificationType.FlashingBlueFlag:
                         await SendCommand("BLUE_FLAG", true);
                         break;
-                    case DriverNotificationType.BlueOff:
+                    case DriverNotificationType.StationaryBlueFlag:
                         await SendCommand("BLUE_FLAG");
                         break;
-                    case DriverNotificationType.WhiteOn:
+                    case DriverNotificationType.FlashingWhiteFlag:
                         await SendCommand("WHITE_FLAG", true);
                         break;
-                    case DriverNotificationType.WhiteOff:
+                    case DriverNotificationType.StationaryWhiteFlag:
                         await SendCommand("WHITE_FLAG");
                         break;
-                    case DriverNotificationType.Chequered:
+                    case DriverNotificationType.ChequeredFlag:
                         await SendCommand("CHEQUERED_FLAG");
                         break;
                     case DriverNotificationType.ConePenalty:
                         await SendDriverCommand("CONE_PENALTY", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Orange:
-                    case DriverNotificationType.ThreeSecondWarning:
-                    case DriverNotificationType.FiveSecondWarning:
+                    case DriverNotificationType.Penalty:
+                    case DriverNotificationType.KerbPenalty:
+                    case DriverNotificationType.ContactPenalty:
                         await SendDriverCommand("PENALTY", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.WarningCone:
+                    case DriverNotificationType.Cones:
                         await SendDriverCommand("WARN_CONE", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.WarningContact:
+                    case DriverNotificationType.Contact:
                         await SendDriverCommand("WARN_CONTACT", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.WarningOutByTheyEx:
+                    case DriverNotificationType.OTY:
                         await SendDriverCommand("WARN_OTY", firstNumber, secondNumber);
                         break;
                     case DriverNotificationType.FalseStart:
@@ -498,22 +498,22 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.Warning:
                         await SendDriverCommand("WARNING", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Green:
+                    case DriverNotificationType.FlashingGreenFlag:
                         await SendCommand("GREEN_FLAG", true);
                         break;
-                    case DriverNotificationType.GreenOff:
+                    case DriverNotificationType.StationaryGreenFlag:
                         await SendCommand("GREEN_FLAG");
                         break;
-                    case DriverNotificationType.WarningKerb:
+                    case DriverNotificationType.Kerbs:
                         await SendDriverCommand("WARN_KERB", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.WarningFlags:
+                    case DriverNotificationType.Flags:
                         await SendDriverCommand("WARN_FLAGS", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.WarningTrackLimit:
+                    case DriverNotificationType.TrackLimits:
                         await SendDriverCommand("WARN_TRKLIM", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Retirement:
+                    case DriverNotificationType.Mechanical:
                         await SendDriverCommand("MECHANICAL", firstNumber, secondNumber);
                         break;
                     case DriverNotificationType.Knob:
@@ -522,31 +522,31 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.Visor:
                         await SendDriverCommand("VISOR", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Red:
+                    case DriverNotificationType.FlashingRedFlag:
                         await SendCommand("RED_FLAG", true);
                         break;
-                    case DriverNotificationType.RedOff:
+                    case DriverNotificationType.StationaryRedFlag:
                         await SendCommand("RED_FLAG");
                         break;
-                    case DriverNotificationType.Slippery:
+                    case DriverNotificationType.SlipperyFlag:
                         await SendCommand("SLIPPERY_FLAG", true);
                         break;
-                    case DriverNotificationType.Yellow:
+                    case DriverNotificationType.StationaryYellowFlag:
                         await SendCommand("YELLOW_FLAG");
                         break;
-                    case DriverNotificationType.YellowDouble:
+                    case DriverNotificationType.FlashingYellowFlag:
                         await SendCommand("YELLOW_FLAG", true);
                         break;
-                    case DriverNotificationType.FinalLap:
+                    case DriverNotificationType.LastLap:
                         await SendCommand("FINAL_LAP");
                         break;
-                    case DriverNotificationType.UserDefined:
+                    case DriverNotificationType.ShowText:
                         await SendCommand("MESSAGE", comment);
                         break;
-                    // Clock sends nothing, but still reports success and "connected" below.
-                    case DriverNotificationType.Clock:
+                    // TimeAndTemp sends nothing, but still reports success and "connected" below.
+                    case DriverNotificationType.TimeAndTemp:
                         break;
-                    case DriverNotificationType.StartingLights:
+                    case DriverNotificationType.GreenLights:
                         await SendCommand("START_LIGHTS");
                         break;
                     case DriverNotificationType.FormationLights:
@@ -555,13 +555,13 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.RedLights:
                         await SendCommand("RED_LIGHTS");
                         break;
-                    case DriverNotificationType.CikStartingLights:
+                    case DriverNotificationType.CikStartLights:
                         await SendCommand("CIK_START_LIGHTS");
                         break;
-                    case DriverNotificationType.CikStartingLightsAbort:
+                    case DriverNotificationType.CikStartAbort:
                         await SendCommand("CIK_START_ABORT");
                         break;
-                    case DriverNotificationType.PostDriverSlowly:
+                    case DriverNotificationType.PoleDriverSlowDown:
                         await SendCommand("POLD_DRIVER_SLOW");
                         break;
                     case DriverNotificationType.SlowDown:
@@ -585,10 +585,10 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.DriveThrough:
                         await SendDriverCommand("DRIVE_THROUGH", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.FuelOpen:
+                    case DriverNotificationType.FuelBayOpen:
                         await SendCommand("FUEL_OPEN");
                         break;
-                    case DriverNotificationType.FuelClosed:
+                    case DriverNotificationType.FuelBayClosed:
                         await SendCommand("FUEL_CLOSED");
                         break;
                     case DriverNotificationType.NationalFlag:
@@ -600,7 +600,7 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.CalmDown:
                         await SendDriverCommand("CALM_DOWN", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.NoAction:
+                    case DriverNotificationType.NoFurtherAction:
                         await SendDriverCommand("NO_ACTION", firstNumber, secondNumber);
                         break;
                     case DriverNotificationType.Pedals:
@@ -612,7 +612,7 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.Abc:
                         await SendDriverCommand("ABC", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.GoInGrid:
+                    case DriverNotificationType.ComeIn:
                         await SendDriverCommand("COME_IN", firstNumber, secondNumber);
                         break;
                     case DriverNotificationType.Service:
@@ -621,19 +621,19 @@ namespace RaceManagement.Timing.Engine
                     case DriverNotificationType.NoBumping:
                         await SendDriverCommand("NO_BUMPING", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.Slow:
+                    case DriverNotificationType.SlowBoard:
                         await SendCommand("SLOW");
                         break;
-                    case DriverNotificationType.Clear:
+                    case DriverNotificationType.ClearGrid:
                         await SendCommand("CLEAR_GRID");
                         break;
-                    case DriverNotificationType.TransmitterFailure:
+                    case DriverNotificationType.TxFail:
                         await SendDriverCommand("TX_FAIL", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.ThreeSecondPenalty:
+                    case DriverNotificationType.PenaltyThreeSeconds:
                         await SendDriverCommand("3S_PENALTY", firstNumber, secondNumber);
                         break;
-                    case DriverNotificationType.FiveSecondPenalty:
+                    case DriverNotificationType.PenaltyFiveSeconds:
                         await SendDriverCommand("5S_PENALTY", firstNumber, secondNumber);
                         break;
                     default:

@@ -37,7 +37,6 @@ using Newtonsoft.Json.Linq;
 using RaceManagement.Core.Infrastructure.Serialisation;
 using RaceManagement.Core.Model.Extensions;
 using RaceManagement.Core.Model.Slots.Queries;
-using Timer = ObriNo.Core.Infrastructure.Timer;
 
 namespace RaceManagement.Timing.Engine
 {
@@ -109,7 +108,7 @@ namespace RaceManagement.Timing.Engine
                 
                 // If the clock start mode is "on first passing", set the start time
                 // based on the timestamp of the first passing.
-                if (this._sessionTimingConfiguration.Value.ClockStartMode == ClockStartMode.OnFirstPassing)
+                if (this._sessionTimingConfiguration.Value.ClockStartMode == ClockStartMode.FirstPassingReceived)
                 {
                     // If the clock is already running, the start is moved to this passing rather
                     // than restarted, so a later first passing replaces the earlier start time.

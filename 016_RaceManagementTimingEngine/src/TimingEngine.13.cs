@@ -47,9 +47,9 @@ namespace RaceManagement.Timing.Engine
                         isRunComplete = numberOfLaps >= raceCompetitor.BookedDuration.Laps;
                         break;
                     case SessionDuration.Unit.Time:
-                    // TimeAndLaps is judged on time alone in this method; the booked lap count
+                    // TimePlusLap is judged on time alone in this method; the booked lap count
                     // plays no part.
-                    case SessionDuration.Unit.TimeAndLaps:
+                    case SessionDuration.Unit.TimePlusLap:
                         // Race time is measured from the competitor's last crossing, so reaching
                         // the booked duration on it completes the run directly.
                         if (raceTime >= raceCompetitor.BookedDuration.ToTimeStamp()) isRunComplete = true;
@@ -221,7 +221,7 @@ namespace RaceManagement.Timing.Engine
                             // printed.
                             if (raceCompetitorIds.Length == 0)
                                 raceCompetitorIds = s.ActiveRaceCompetitors.Select(rc => rc.Id).ToArray();
-                            var report = new CompetitorResultReport(_printProcessor, s.Event, new List<Session> { s }, false, CompetitorResultSort.ByPosition, customFilter: raceCompetitorIds);
+                            var report = new CompetitorResultReport(_printProcessor, s.Event, new List<Session> { s }, false, CompetitorResultSort.Position, customFilter: raceCompetitorIds);
                             var result = report.PrepareDocument();
                             // Only printers flagged as default receive the report, each with the
                             // requested number of copies. With none flagged, nothing is printed.

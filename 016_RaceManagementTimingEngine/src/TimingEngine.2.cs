@@ -224,7 +224,7 @@ namespace RaceManagement.Timing.Engine
                         // Only sessions timed in hours or minutes and shorter than one hour have
                         // their clock rolled back to the moment of the last red flag; lap-count
                         // sessions and sessions of an hour or more keep their clock as it stands.
-                        if (Duration != null && (Duration.Units == SessionDuration.Unit.Hours || Duration.Units == SessionDuration.Unit.Minutes))
+                        if (Duration != null && (Duration.Units == SessionDuration.Unit.Time || Duration.Units == SessionDuration.Unit.TimePlusLap))
                         {
                             if (Duration.ToTimeSpan() < 1.Hour())
                             {
@@ -387,7 +387,7 @@ namespace RaceManagement.Timing.Engine
                 }
                 
                 var clockStartMode = _sessionTimingConfiguration.Value.ClockStartMode;
-                if (clockStartMode == ClockStartMode.Loop)
+                if (clockStartMode == ClockStartMode.FirstPassingReceived)
                 {
                     // Loop-start sessions that have not started yet are started from this passing,
                     // so the green flag and clock take the passing's own timestamp rather than the
@@ -597,10 +597,10 @@ namespace RaceManagement.Timing.Engine
                 }
             }
 
-            // In Auto clock start mode the clock starts together with the race, but only when the
+            // In GreenFlag clock start mode the clock starts together with the race, but only when the
             // timer has no session start time yet; this runs outside the lock because
             // StartRaceClock takes it itself.
-            if (_sessionTimingConfiguration.Value?.ClockStartMode == ClockStartMode.Auto)
+            if (_sessionTimingConfiguration.Value?.ClockStartMode == ClockStartMode.GreenFlag)
             {
                 if (_sessionTimer.SessionStartTime == null)
                 {

@@ -91,7 +91,7 @@ namespace RaceManagement.Timing.Engine
                     // with a known race start, pauses the session clock; lap-based or longer
                     // durations keep the timer running through the red flag.
                     if (Duration != null
-                        && (Duration.Units == SessionDuration.Unit.Minutes || Duration.Units == SessionDuration.Unit.Seconds) && Duration.ToTimeSpan() < 1.Hour()
+                        && (Duration.Units == SessionDuration.Unit.Time || Duration.Units == SessionDuration.Unit.TimePlusLap) && Duration.ToTimeSpan() < 1.Hour()
                         && Race.RaceStartTime.HasValue)
                     {
                         // The red flag's event time minus the race start gives the elapsed session
@@ -249,7 +249,7 @@ namespace RaceManagement.Timing.Engine
                     {
                         switch (rolledBackLapStatus)
                         {
-                            case PassingStatus.ChequeredFlag:
+                            case PassingStatus.AwaitingCrossedFinishLine:
                                 IsLastLap = true;
                                 // Only positive transponder ids enter the last-lap set.
                                 if (transponderId > 0)
@@ -257,7 +257,7 @@ namespace RaceManagement.Timing.Engine
                                     _competitorsOnLastLap.Add(transponderId);
                                 }
                                 break;
-                            case PassingStatus.RedFlag:
+                            case PassingStatus.NoRecordRed:
                                 _competitorsSeenUnderRedFlag.Add(transponderId);
                                 break;
                         }

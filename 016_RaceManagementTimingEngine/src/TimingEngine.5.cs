@@ -16,7 +16,6 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
-using ObriNo.Core.PassingSource;
 using ObriNo.Core.Results;
 using Newtonsoft.Json;
 using NHibernate;

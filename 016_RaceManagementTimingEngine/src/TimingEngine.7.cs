@@ -513,7 +513,7 @@ namespace RaceManagement.Timing.Engine
 
         private void SetDisplayAdvance()
         {
-            var advance = _settings[TimingSettingKey.DataAdvance];
+            var advance = _settings[TimingSettingKey.DisplayAdvance];
             int offset;
             // A missing or non-numeric setting gives an advance of 0.
             offset = (advance != null && int.TryParse(advance, out var parsedOffset)) ? parsedOffset : 0;

@@ -248,7 +248,7 @@ namespace RaceManagement.Timing.Engine
 
             // Kiosk checkpoint passings only assign a kart to a competitor and are never recorded
             // as timing passings. Both paths always ask for an acknowledgement.
-            if (passing.Loop.LoopType != LoopType.KioskCheckpoint)
+            if (passing.Loop.LoopType != LoopType.Assignment)
             {
                 (acknowledge, passingId) = ProcessPassing(passing.Loop, passing);
             }
@@ -269,7 +269,7 @@ namespace RaceManagement.Timing.Engine
         {
             if (Event != null)
             {
-                if (Event.KartAssignmentType == KartAssignmentType.TagOnCheckpoint)
+                if (Event.KartAssignmentType == KartAssignmentType.FirstLoopPassing)
                 {
                     var tx = passing.TransponderNumber;
                     var txId = GetTransponderId(tx);
@@ -321,7 +321,7 @@ namespace RaceManagement.Timing.Engine
             return (true, 0);
         }
 
-        private TimeStamp.Precision MaxPrecision => Race?.MaxPrecision ?? TimeStamp.Precision.Millisecond;
+        private TimeStamp.Precision MaxPrecision => Race?.MaxPrecision ?? TimeStamp.Precision.Thousandths;
 
         private (bool, long) ProcessPassing(Loop loop, PassingRecord passing)
         {
@@ -407,8 +407,8 @@ namespace RaceManagement.Timing.Engine
 
                         if (previousPassing != null)
                         {
-                            if (previousPassing.Status == PassingStatus.New ||
-                                previousPassing.Status == PassingStatus.Exec)
+                            if (previousPassing.Status == PassingStatus.Valid ||
+                                previousPassing.Status == PassingStatus.NoRecordRace)
                             {
                                 if (timestamp - previousPassing.PrimaryTimestamp.Item1 >
                                     new TimeStamp(_settings.IgnoreKartTimeout))
@@ -439,7 +439,7 @@ namespace RaceManagement.Timing.Engine
                                     .ToList();
                                 var lastComplete =
                                     lapsCmp.OrderByDescending(x => x.LatestSfTimestamp).FirstOrDefault();
-                                var previousCompleted = lapsCmp.Where(l => l.Status == LapStatus.Official && l.LapNumber > 0)
+                                var previousCompleted = lapsCmp.Where(l => l.Status == LapStatus.Valid && l.LapNumber > 0)
                                     .OrderBy(x => x.LapTime.Time).FirstOrDefault();
 
                                 if (lastComplete == null || previousCompleted == null ||
@@ -464,7 +464,7 @@ namespace RaceManagement.Timing.Engine
 
                     if (!competitorAssigned && tx > 0)
                     {
-                        if (Event != null && Event.KartAssignmentType == KartAssignmentType.TagOnCheckpoint)
+                        if (Event != null && Event.KartAssignmentType == KartAssignmentType.FirstLoopPassing)
                         {
                             competitor = AutoAssignCompetitor(Race, competitor, txId, kart);
                         }
@@ -519,7 +519,7 @@ namespace RaceManagement.Timing.Engine
                         if (passing.Source != PassingSource.CompetitorFile && passing.Source != PassingSource.Unknown &&
                             _competitorsOnLastLap.Contains(txId))
                         {
-                            passingStatus = PassingStatus.Old;
+                            passingStatus = PassingStatus.InSlow;
 
                             if (Race.Status == RaceStatus.Running)
                                 checkedFlag = true;
@@ -572,10 +572,10 @@ namespace RaceManagement.Timing.Engine
                         if (competitor == null && passing.Source != PassingSource.CompetitorFile && passing.Source != PassingSource.Unknown)
                         {
                             // An unassigned transponder with no official laps keeps its passing as
-                            // New, even after the flag.
-                            if (Race.GetLapsForTransponder(txId).All(l => l.Status != LapStatus.Official))
+                            // Valid, even after the flag.
+                            if (Race.GetLapsForTransponder(txId).All(l => l.Status != LapStatus.Valid))
                             {
-                                passingStatus = PassingStatus.New;
+                                passingStatus = PassingStatus.Valid;
                             }
                         }
                     }

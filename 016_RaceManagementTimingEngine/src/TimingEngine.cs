@@ -80,7 +80,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
     {
         TrackId = 0,
         TrackName = "",
-        ClockStartMode = ClockStartMode.ChequeredFlag,
+        ClockStartMode = ClockStartMode.StartRaceClockClicked,
         MinimumLaptime = null,
         StartLapNumber = 0,
     });
@@ -284,7 +284,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
                 _logger.Info("Updaing weather states...");
                 UpdateWeatherStatus(new WeatherStatus
                 {
-                    Weather = Weather.Clear,
+                    Weather = Weather.Unknown,
                     Temperature = null,
                     TrackCondition = TrackCondition.Dry,
                 }, false);

@@ -28,14 +28,14 @@ namespace ObriNo.Core.Extensions
                 case DriverNotificationType.BattenburgFlag:
                 case DriverNotificationType.SlipperyFlag:
                 case DriverNotificationType.ChequeredFlag:
-                case DriverNotificationType.FinalLap:
-                case DriverNotificationType.GeneralText:
+                case DriverNotificationType.LastLap:
+                case DriverNotificationType.ShowText:
                 case DriverNotificationType.TimeAndTemp:
                 case DriverNotificationType.Logo:
-                case DriverNotificationType.StartLights:
+                case DriverNotificationType.GreenLights:
                 case DriverNotificationType.FormationLights:
                 case DriverNotificationType.RedLights:
-                case DriverNotificationType.FlashingYellow:
+                case DriverNotificationType.FlashingYellowFlag:
                 case DriverNotificationType.PoleDriverSlowDown:
                 case DriverNotificationType.SlowDown:
                 case DriverNotificationType.StayInFormation:
@@ -50,7 +50,7 @@ namespace ObriNo.Core.Extensions
                 case DriverNotificationType.StationaryBlueFlag:
                 case DriverNotificationType.FlashingWhiteFlag:
                 case DriverNotificationType.StationaryWhiteFlag:
-                case DriverNotificationType.Slow:
+                case DriverNotificationType.SlowBoard:
                 case DriverNotificationType.ClearGrid:
                 case DriverNotificationType.CikStartLights:
                 case DriverNotificationType.CikStartAbort:

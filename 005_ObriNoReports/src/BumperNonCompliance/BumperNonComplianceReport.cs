@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using ObriNo.Core.Comparers;
 using ObriNo.Reports.Extensions;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.BumperNonCompliance

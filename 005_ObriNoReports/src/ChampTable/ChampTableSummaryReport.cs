@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using ObriNo.Core;
 
 namespace ObriNo.Reports.ChampTable

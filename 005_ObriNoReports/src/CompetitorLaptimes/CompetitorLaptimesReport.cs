@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Shapes;
 using System.IO;
 
 namespace ObriNo.Reports.CompetitorLaptimes
@@ -108,7 +108,7 @@ namespace ObriNo.Reports.CompetitorLaptimes
                         var laps = session.GetRaceLapsForCompetitor(rc).ToList();
                         // A completed lap numbered 0 at the start is dropped so the sheet begins
                         // at L1.
-                        if (laps.Count > 0 && laps[0].Status == LapStatus.Completed && laps[0].LapNumber == 0)
+                        if (laps.Count > 0 && laps[0].Status == LapStatus.Valid && laps[0].LapNumber == 0)
                         {
                             laps.RemoveAt(0);
                         }
@@ -161,8 +161,8 @@ namespace ObriNo.Reports.CompetitorLaptimes
                                 }
                             }
 
-                            var deletedLap = l.Status == LapStatus.Deleted || l.Status == LapStatus.DeletedOverlap;
-                            // Deleted laps show "DEL" instead of the lap number.
+                            var deletedLap = l.Status == LapStatus.Ignored || l.Status == LapStatus.Invalid;
+                            // Ignored laps show "DEL" instead of the lap number.
                             var lapNumberParagraph = lapRow.Cells[lapValues].AddParagraph(deletedLap ? "DEL" : string.Format("L{0}", l.LapNumber));
                             lapNumberParagraph.Format.SpaceBefore = Unit.FromMillimeter(0.75);
                             lapNumberParagraph.Format.SpaceAfter = Unit.FromMillimeter(0.75);

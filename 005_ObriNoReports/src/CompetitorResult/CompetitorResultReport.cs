@@ -14,24 +14,22 @@ namespace ObriNo.Reports.CompetitorResult
 	using Core.Extensions;
 	using Core.Infrastructure;
 	using Core.Model;
-	using Core.Printing;
-	using Core.Timing;
 
 	using Extensions;
 
-	using MigraDoc.DocumentObjectModel;
-	using MigraDoc.DocumentObjectModel.Shapes;
-	using MigraDoc.DocumentObjectModel.Shapes.Charts;
-	using MigraDoc.DocumentObjectModel.Tables;
+	using MigraDocCore.DocumentObjectModel;
+	using MigraDocCore.DocumentObjectModel.Shapes;
+	using MigraDocCore.DocumentObjectModel.Shapes.Charts;
+	using MigraDocCore.DocumentObjectModel.Tables;
 
 	using RaceManagement.Core.Model;
 
-	using Color = MigraDoc.DocumentObjectModel.Color;
-	using Document = MigraDoc.DocumentObjectModel.Document;
-	using Image = MigraDoc.DocumentObjectModel.Shapes.Image;
-	using Paragraph = MigraDoc.DocumentObjectModel.Paragraph;
-	using PdfSharp.Pdf;
-	using Table = MigraDoc.DocumentObjectModel.Tables.Table;
+	using Color = MigraDocCore.DocumentObjectModel.Color;
+	using Document = MigraDocCore.DocumentObjectModel.Document;
+	using Image = MigraDocCore.DocumentObjectModel.Shapes.Image;
+	using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
+	using PdfSharpCore.Pdf;
+	using Table = MigraDocCore.DocumentObjectModel.Tables.Table;
 
 	public class CompetitorResultReport : ReportBase
 	{
@@ -293,8 +291,8 @@ namespace ObriNo.Reports.CompetitorResult
 					if (laptimes.Count > 0)
 					{
 						// A lap numbered zero is dropped only when it is the first lap and has
-						// Normal status.
-						if (laptimes[0].Status == LapStatus.Normal && laptimes[0].LapNumber == 0)
+						// Valid status.
+						if (laptimes[0].Status == LapStatus.Valid && laptimes[0].LapNumber == 0)
 						{
 							// Remove lap zero
 							laptimes.RemoveAt(0);
@@ -305,7 +303,7 @@ namespace ObriNo.Reports.CompetitorResult
 					// assumed if sector 3 has a value, otherwise two if sector 2 has one,
 					// otherwise one.
 					var numberOfSectors = res.BestSector3Lap.HasValue ? 3 : res.BestSector2Lap.HasValue ? 2 : 1;
-					var laptimes2 = laptimes.Where(l => l.Status == LapStatus.Normal).ToList();
+					var laptimes2 = laptimes.Where(l => l.Status == LapStatus.Valid).ToList();
 					if (numberOfSectors > 1)
 					{
 						AddLaptimeChartWithSectors(frame, res, laptimes2, numberOfSectors);
@@ -442,9 +440,9 @@ namespace ObriNo.Reports.CompetitorResult
 					}
 				}
 
-				// Delete and CarryOn laps show as "DEL". These laps, and disallowed laps, appear
+				// Ignored and Invalid laps show as "DEL". These laps, and disallowed laps, appear
 				// in parentheses, in italics, and are never highlighted as the best lap.
-				var delete = lap.Status == LapStatus.Delete || lap.Status == LapStatus.CarryOn;
+				var delete = lap.Status == LapStatus.Ignored || lap.Status == LapStatus.Invalid;
 				Paragraph lapNumberPara =
 					itemRow3.Cells[position].AddParagraph(delete ? "DEL" : $"L{lap.LapNumber}");
 				lapNumberPara.Format.SpaceBefore = Unit.FromMillimeter(0.75);
@@ -606,7 +604,7 @@ namespace ObriNo.Reports.CompetitorResult
 			Track track,
 			ObriNo.Core.Model.TimeStamp.Precision precision)
 		{
-			var laptimes = laptimesAll.Where(l => l.Status == LapStatus.Normal && !l.LapTimeDisallowed).ToList();
+			var laptimes = laptimesAll.Where(l => l.Status == LapStatus.Valid && !l.LapTimeDisallowed).ToList();
 
 			infoFrame.AddParagraph();
 			Table summaryTable = infoFrame.AddTable();

@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using ObriNo.Core.Comparers;
 using ObriNo.Reports.PrintProcessing;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.Competitors

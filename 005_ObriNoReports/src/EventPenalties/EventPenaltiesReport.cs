@@ -1,18 +1,16 @@
 using System.IO;
 using System.Linq;
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
 using Qualifying = RaceManagement.Core.Model.Qualifying;
 using ObriNo.Reports.Extensions;
-using ObriNo.Reports.QuickStartGrid;
-using ObriNo.Reports.Resources;
-using MigraDoc.DocumentObjectModel.Fields;
-using ShapePosition = MigraDoc.DocumentObjectModel.Shapes.ShapePosition;
+using MigraDocCore.DocumentObjectModel.Fields;
+using ShapePosition = MigraDocCore.DocumentObjectModel.Shapes.ShapePosition;
 
 namespace ObriNo.Reports.EventPenalties
 {

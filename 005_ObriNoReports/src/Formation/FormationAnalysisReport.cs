@@ -1,8 +1,8 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Shapes.Charts;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Shapes.Charts;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using RaceManagement.Core.Model;
 using System;
 using System.Collections;
@@ -69,7 +69,7 @@ namespace ObriNo.Reports.Formation
             {
                 //Get all of the laps in this session and order them - using the finish passing as vertical axis ordering:
                 var laps = ses.GetSectorBySector(p =>
-                        p.Status == PassingStatus.Transponder || p.Status == PassingStatus.Deleted && p.LapNumber == 0)
+                        p.Status == PassingStatus.NoRecordNotStarted || p.Status == PassingStatus.Valid && p.LapNumber == 0)
                     .Where(s => s.CompetitorSectors.Any()).Select(s => (s.Loop, s.SessionLapNumber, s.CompetitorSectors.ToList())).ToList();
                 // Trailing timing lines after the last finish passing are dropped, so every page
                 // starts and ends on a finish line.
@@ -78,10 +78,10 @@ namespace ObriNo.Reports.Formation
                     laps.RemoveAt(laps.Count - 1);
                 }
 
-                // Non-starters are the competitors with no Deleted end passing, and this also
+                // Non-starters are the competitors with no Valid end passing, and this also
                 // covers those with no laps.
                 var nonStarters = new HashSet<int>(ses.ActiveRaceCompetitors
-                    .Where(rc => (ses.GetLapsForCompetitor(rc)?.Count(l => l.EndPassing?.Status == PassingStatus.Deleted) ?? 0) == 0)
+                    .Where(rc => (ses.GetLapsForCompetitor(rc)?.Count(l => l.EndPassing?.Status == PassingStatus.Valid) ?? 0) == 0)
                         .Select(rc => rc.Id));
 
                 CreateChart(doc, pageSetup, ses, laps, nonStarters);

@@ -1,7 +1,7 @@
 using ObriNo.Core.Extensions;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using ObriNo.Core.Enums;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 using System;
@@ -143,7 +143,7 @@ namespace ObriNo.Reports.Grid
                 // The underline spans every column. Its count is the qualification index plus 1
                 // plus the breakdown columns, e.g. 3+1+5 = 9 columns.
                 table.SetEdge(0, 0, qualificationPosOffset + 1 + maxlap, 1, Edge.Bottom, BorderStyle.Single, 0.75,
-                    MigraDoc.DocumentObjectModel.Colors.Black);
+                    MigraDocCore.DocumentObjectModel.Colors.Black);
 
                 // Rows follow overall order, but the Pos cell prints the class grid position.
                 foreach (var competitor in session.Competitors.OrderBy(x => x.OverallPosition))

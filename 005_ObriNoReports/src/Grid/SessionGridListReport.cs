@@ -1,8 +1,8 @@
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 using System;
@@ -144,7 +144,7 @@ namespace ObriNo.Reports.Grid
 
                 // The underline spans every column up to and including qualification.
                 table.SetEdge(0, 0, qualificationPosOffset + 1, 1, Edge.Bottom, BorderStyle.Single, 0.75,
-                    MigraDoc.DocumentObjectModel.Colors.Black);
+                    MigraDocCore.DocumentObjectModel.Colors.Black);
 
                 foreach (var competitor in session.Competitors.OrderBy(x => x.OverallPosition))
                 {

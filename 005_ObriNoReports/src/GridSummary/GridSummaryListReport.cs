@@ -5,8 +5,8 @@ using System.Linq;
 using System.Text;
 using ObriNo.Core.Extensions;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.GridSummary

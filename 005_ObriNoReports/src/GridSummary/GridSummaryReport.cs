@@ -1,10 +1,9 @@
 using ObriNo.Core.Extensions;
 using ObriNo.Reports.Extensions;
-using ObriNo.Reports.Helpers;
 using ObriNo.Reports.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using PdfSharp.Drawing;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using PdfSharpCore.Drawing;
 using RaceManagement.Core.Model;
 using System;
 using System.Collections.Generic;

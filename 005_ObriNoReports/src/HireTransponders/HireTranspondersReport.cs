@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using ObriNo.Reports.Extensions;
 using RaceManagement.Core.Model;
-using Section = MigraDoc.DocumentObjectModel.Section;
-using Table = MigraDoc.DocumentObjectModel.Tables.Table;
+using Section = MigraDocCore.DocumentObjectModel.Section;
+using Table = MigraDocCore.DocumentObjectModel.Tables.Table;
 
 namespace ObriNo.Reports.HireTransponders
 {

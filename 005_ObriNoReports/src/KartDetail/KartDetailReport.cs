@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using ObriNo.Core.Model;
 using ObriNo.Reports.Extensions;
-using ObriNo.Reports.ResultsTypes.ResultsModel;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.PointsCalculation;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model.Maintenance;
 
 namespace ObriNo.Reports.KartDetail

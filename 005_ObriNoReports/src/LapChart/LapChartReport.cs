@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.LapChart
@@ -23,10 +23,10 @@ namespace ObriNo.Reports.LapChart
         /// Lapped entries are grey, yellow-flag entries yellow, and a darker yellow marks an entry
         /// that is both lapped and under yellow.
         /// </summary>
-        private static readonly MigraDoc.DocumentObjectModel.Color LappedBackgroundColour = new MigraDoc.DocumentObjectModel.Color(202, 202, 202);
-        private static readonly MigraDoc.DocumentObjectModel.Color YellowFlagBackgroundColour = new MigraDoc.DocumentObjectModel.Color(252, 252, 33);
-        private static readonly MigraDoc.DocumentObjectModel.Color LappedYellowFlagBackgroundColour = new MigraDoc.DocumentObjectModel.Color(133, 133, 3);
-        readonly MigraDoc.DocumentObjectModel.Color PosBackgroundColour = new MigraDoc.DocumentObjectModel.Color(82, 82, 82);
+        private static readonly MigraDocCore.DocumentObjectModel.Color LappedBackgroundColour = new MigraDocCore.DocumentObjectModel.Color(202, 202, 202);
+        private static readonly MigraDocCore.DocumentObjectModel.Color YellowFlagBackgroundColour = new MigraDocCore.DocumentObjectModel.Color(252, 252, 33);
+        private static readonly MigraDocCore.DocumentObjectModel.Color LappedYellowFlagBackgroundColour = new MigraDocCore.DocumentObjectModel.Color(133, 133, 3);
+        readonly MigraDocCore.DocumentObjectModel.Color PosBackgroundColour = new MigraDocCore.DocumentObjectModel.Color(82, 82, 82);
 
         /// <summary>
         /// Not used in the shown code; the chart reads competitor sector data directly.
@@ -184,7 +184,7 @@ namespace ObriNo.Reports.LapChart
                     }
 
                     //draw a box around the header row
-                    table.SetEdge(0, table.Rows.Count - 1, table.Columns.Count, 1, MigraDoc.DocumentObjectModel.Tables.Edge.Box, BorderStyle.Single, 0.75, MigraDoc.DocumentObjectModel.Colors.Black);
+                    table.SetEdge(0, table.Rows.Count - 1, table.Columns.Count, 1, MigraDocCore.DocumentObjectModel.Tables.Edge.Box, BorderStyle.Single, 0.75, MigraDocCore.DocumentObjectModel.Colors.Black);
 
                     // One position row per place, as many as the busiest timing point; points with
                     // fewer crossings leave the lower cells blank.
@@ -199,11 +199,11 @@ namespace ObriNo.Reports.LapChart
                         if (j > 0)
                         {
                             diffRow = table.AddRow();
-                            diffRow.Height = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(1.25);
-                            diffRow.Format.LineSpacing = MigraDoc.DocumentObjectModel.Unit.Zero;
-                            diffRow.Format.Font.Size = MigraDoc.DocumentObjectModel.Unit.FromPoint(5);
-                            diffRow.Format.SpaceBefore = MigraDoc.DocumentObjectModel.Unit.Zero;
-                            diffRow.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.Zero;
+                            diffRow.Height = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(1.25);
+                            diffRow.Format.LineSpacing = MigraDocCore.DocumentObjectModel.Unit.Zero;
+                            diffRow.Format.Font.Size = MigraDocCore.DocumentObjectModel.Unit.FromPoint(5);
+                            diffRow.Format.SpaceBefore = MigraDocCore.DocumentObjectModel.Unit.Zero;
+                            diffRow.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.Zero;
                         }
 
                         var row = table.AddRow();
@@ -214,12 +214,12 @@ namespace ObriNo.Reports.LapChart
                         }
 
                         row.Format.LineSpacingRule = LineSpacingRule.Single;
-                        row.Height = MigraDoc.DocumentObjectModel.Unit.FromMillimeter(2.5);
-                        row.Format.LineSpacing = MigraDoc.DocumentObjectModel.Unit.Zero;
-                        row.Format.Font.Size = MigraDoc.DocumentObjectModel.Unit.FromPoint(9);
+                        row.Height = MigraDocCore.DocumentObjectModel.Unit.FromMillimeter(2.5);
+                        row.Format.LineSpacing = MigraDocCore.DocumentObjectModel.Unit.Zero;
+                        row.Format.Font.Size = MigraDocCore.DocumentObjectModel.Unit.FromPoint(9);
                         row.Format.Alignment = ParagraphAlignment.Center;
-                        row.Format.SpaceBefore = MigraDoc.DocumentObjectModel.Unit.Zero;
-                        row.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.Zero;
+                        row.Format.SpaceBefore = MigraDocCore.DocumentObjectModel.Unit.Zero;
+                        row.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.Zero;
 
                         if (diffRow != null)
                         {
@@ -231,7 +231,7 @@ namespace ObriNo.Reports.LapChart
                         var posCell = row.Cells[0];
                         posCell.Shading.Color = PosBackgroundColour;
                         posCell.Format.Font.Color = Colors.White;
-                        posCell.Format.Font.Size = MigraDoc.DocumentObjectModel.Unit.FromPoint(6);
+                        posCell.Format.Font.Size = MigraDocCore.DocumentObjectModel.Unit.FromPoint(6);
                         posCell.VerticalAlignment = VerticalAlignment.Center;
                         posCell.AddParagraph((j + 1).ToPosition());
 

@@ -5,9 +5,9 @@ using System.Linq;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
 using ObriNoService.Contracts.Dto;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 
@@ -120,7 +120,7 @@ namespace ObriNo.Reports.Leaderboard
             row.Cells[4].AddParagraph("Best Lap");
 
             // Boxes the header row only: five columns wide, one row high.
-            table.SetEdge(0, 0, 5, 1, MigraDoc.DocumentObjectModel.Tables.Edge.Box, BorderStyle.Single, 0.75, MigraDoc.DocumentObjectModel.Colors.Black);
+            table.SetEdge(0, 0, 5, 1, MigraDocCore.DocumentObjectModel.Tables.Edge.Box, BorderStyle.Single, 0.75, MigraDocCore.DocumentObjectModel.Colors.Black);
 
             foreach (var lb in l)
             {

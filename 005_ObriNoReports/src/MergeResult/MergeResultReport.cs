@@ -2,8 +2,8 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
 using Globalization = System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.MergeTypes;
 using System;
@@ -81,7 +81,7 @@ namespace ObriNo.Reports.MergeResult
 
                 var maxPrecision = thisMerge.MaxPrecision;
 
-                if (thisMerge.Status != MergeStatus.Completed)
+                if (thisMerge.Status != MergeStatus.Complete)
                 {
                     // Results that are not completed are recalculated before they are read. The
                     // report rows themselves were already built from the Results taken above.
@@ -98,12 +98,12 @@ namespace ObriNo.Reports.MergeResult
                     Unit headerHeight;
                     if (maxResultCount > (isLaptimeBasedReport ? 10 : 6))
                     {
-                        headerHeight = SetupLandscapeResultsHeader(mainSection.Headers.Primary, _event, thisMerge.Name, "Result", isOwnerDriverEvent, thisMerge.Status == MergeStatus.Completed, null, 0, null, _event.GetReportHeaderHeight());
+                        headerHeight = SetupLandscapeResultsHeader(mainSection.Headers.Primary, _event, thisMerge.Name, "Result", isOwnerDriverEvent, thisMerge.Status == MergeStatus.Complete, null, 0, null, _event.GetReportHeaderHeight());
                         SetupLandscapeFooter(mainSection, _event.Name, _event.GetEventReportFooterImage());
                     }
                     else
                     {
-                        headerHeight = SetupResultsHeader(mainSection.Headers.Primary, _event, thisMerge.Name, "Result", isOwnerDriverEvent, thisMerge.Status == MergeStatus.Completed, null, 0, null, _event.GetReportHeaderHeight());
+                        headerHeight = SetupResultsHeader(mainSection.Headers.Primary, _event, thisMerge.Name, "Result", isOwnerDriverEvent, thisMerge.Status == MergeStatus.Complete, null, 0, null, _event.GetReportHeaderHeight());
                         SetupStandardFooter(mainSection, _event);
                     }
                     // The top margin follows the actual header height so the table starts below
@@ -131,7 +131,7 @@ namespace ObriNo.Reports.MergeResult
             table.Rows.Alignment = RowAlignment.Center;
             AddColumn(table, 0.67, ParagraphAlignment.Right); // pos
 
-            if (m.MergeOn == MergeGrouping.CombinedClass)
+            if (m.MergeOn == MergeGrouping.Driver)
             {
                 AddColumn(table, 0.77, ParagraphAlignment.Right); // car No
             }
@@ -186,7 +186,7 @@ namespace ObriNo.Reports.MergeResult
             row.HeadingFormat = true;
             row.Format.Alignment = ParagraphAlignment.Center;
             row.Cells[columnIndex++].AddParagraph("Pos");
-            if (m.MergeOn == MergeGrouping.CombinedClass)
+            if (m.MergeOn == MergeGrouping.Driver)
             {
                 row.Cells[columnIndex++].AddParagraph("No.");
             }
@@ -285,7 +285,7 @@ namespace ObriNo.Reports.MergeResult
                 var newRow = AddStripedRow(table, 0, rowIndex);
                 newRow.Cells[columnIndex++].AddParagraph(result.ClassPosition.ToString());
 
-                if (m.MergeOn == MergeGrouping.CombinedClass)
+                if (m.MergeOn == MergeGrouping.Driver)
                 {
                     newRow.Cells[columnIndex++].AddParagraph(result.CompetitorNumber ?? string.Empty);
                 }

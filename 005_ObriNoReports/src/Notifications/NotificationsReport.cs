@@ -5,10 +5,10 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
-using ParagraphAlignment = MigraDoc.DocumentObjectModel.ParagraphAlignment;
+using ParagraphAlignment = MigraDocCore.DocumentObjectModel.ParagraphAlignment;
 
 
 namespace ObriNo.Reports.Notifications

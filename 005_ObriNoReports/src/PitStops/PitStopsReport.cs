@@ -1,13 +1,13 @@
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ObriNo.Core.Enums;
-using Unit = MigraDoc.DocumentObjectModel.Unit;
+using Unit = MigraDocCore.DocumentObjectModel.Unit;
 
 namespace ObriNo.Reports.PitStops
 {

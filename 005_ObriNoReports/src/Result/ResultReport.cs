@@ -12,11 +12,10 @@ using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
 using ObriNo.Reports.Extensions;
-using ObriNo.Reports.Image;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
@@ -57,16 +56,16 @@ namespace ObriNo.Reports.Result
         {
             {DriverNotificationType.BlackFlag, "BlackFlag.png"},
             {DriverNotificationType.Mechanical, "Mechanical.png"},
-            {DriverNotificationType.BlueFlag, "WarningFlag.png"},
-            {DriverNotificationType.Pit, "WarningFlag.png"},
-            {DriverNotificationType.PitViolation, "WarningFlag.png"},
-            {DriverNotificationType.BlackFlagAdjustment, "WarningFlag.png"},
-            {DriverNotificationType.Incident, "WarningFlag.png"},
+            {DriverNotificationType.Contact, "WarningFlag.png"},
+            {DriverNotificationType.Kerbs, "WarningFlag.png"},
+            {DriverNotificationType.Flags, "WarningFlag.png"},
+            {DriverNotificationType.Cones, "WarningFlag.png"},
+            {DriverNotificationType.OTY, "WarningFlag.png"},
             {DriverNotificationType.TrackLimits, "TrackLimitsWarning.png"},
-            {DriverNotificationType.ToolSurround, "Penalty.png"},
-            {DriverNotificationType.StopGo, "Penalty.png"},
-            {DriverNotificationType.StopGo15, "Penalty.png"},
-            {DriverNotificationType.Warning, "Penalty.png"}
+            {DriverNotificationType.ContactPenalty, "Penalty.png"},
+            {DriverNotificationType.KerbPenalty, "Penalty.png"},
+            {DriverNotificationType.ConePenalty, "Penalty.png"},
+            {DriverNotificationType.Penalty, "Penalty.png"}
         };
 
         /// <param name="separateResultByClass">When provided overwrites the setting on the session</param>
@@ -116,7 +115,7 @@ namespace ObriNo.Reports.Result
 
                 // Team drivers are shown only for owner-driver events where at least one active
                 // competitor has a non-blank driver name.
-                var isOwnerDrivers = session.Event.CompetitorType == EventCompetitorType.OwnerDriver &&
+                var isOwnerDrivers = session.Event.CompetitorType == EventCompetitorType.Team &&
                                      session.ActiveRaceCompetitors.Any(c => c.Drivers?.Any(d => !string.IsNullOrWhiteSpace(d)) == true);
 
                 var showHeatPts = session.HeatPoints.Any();
@@ -354,7 +353,7 @@ namespace ObriNo.Reports.Result
             sessionRow.Cells[0].AddParagraph("Start: " + (session.RaceStartTime?.FullDate() ?? "-"));
             sessionRow.Cells[1].AddParagraph("Track: " + session.Track.Name);
             sessionRow.Cells[1].MergeRight = 1;
-            if (session.WeatherStatus != null && session.WeatherStatus.Weather != Weather.NotSet)
+            if (session.WeatherStatus != null && session.WeatherStatus.Weather != Weather.Unknown)
             {
                 sessionRow.Cells[3].AddParagraph("Weather: " + session.WeatherStatus.Weather.Description());
                 sessionRow.Cells[3].MergeRight = 1;
@@ -386,7 +385,7 @@ namespace ObriNo.Reports.Result
                 }
             }
 
-            if (session.WeatherStatus != null && session.WeatherStatus.TrackCondition != TrackCondition.NotSet)
+            if (session.WeatherStatus != null && session.WeatherStatus.TrackCondition != TrackCondition.Unknown)
             {
                 addTemp = true;
                 tempStr.Append(" " + session.WeatherStatus.TrackCondition);
@@ -471,9 +470,9 @@ namespace ObriNo.Reports.Result
                 // start timestamp. This puts it on the lap timestamp scale, so it can be compared
                 // with LapStartTimestamp.
                 var rts = new RawTimeStamp(session.RaceStartTimestamp.Value.Add(new TimeStamp(notification.RequestedTime - session.RaceStartTime.Value)));
-                // The lap shown is the last "On" lap that started before the notification and that
+                // The lap shown is the last "Valid" lap that started before the notification and that
                 // at least one competitor completed.
-                var lastLap = laps.LastOrDefault(l => l.Status == LapStatus.On && l.LapStartTimestamp < rts && l.Competitors.Any((x => x.IsComplete)));
+                var lastLap = laps.LastOrDefault(l => l.Status == LapStatus.Valid && l.LapStartTimestamp < rts && l.Competitors.Any((x => x.IsComplete)));
                 inCell.Cells[cellIx].Format.Font.Size = 7;
                 inCell.Cells[cellIx++].AddParagraph($"#{notification.RaceCompetitor.CompetitorNumber}" + (lastLap == null ? "" : $", L{lastLap.LapNumber}"));
             }
@@ -1322,9 +1321,9 @@ namespace ObriNo.Reports.Result
         private void SetupLaptimesTable(Document doc, PageSetup pageSetup, Session session, int numberOfSectors, TimeStamp.Precision precision)
         {
             var comparer = new NumberComparer();
-            // Out laps (lap 0), incomplete laps, laps whose status is not "On" and laps without a
+            // Out laps (lap 0), incomplete laps, laps whose status is not "Valid" and laps without a
             // competitor are left out of the time sheet.
-            var laps = session.GetAllLaps().Where(l => l.IsComplete && l.Status == LapStatus.On && l.LapNumber > 0 && l.RaceCompetitor != null).ToList();
+            var laps = session.GetAllLaps().Where(l => l.IsComplete && l.Status == LapStatus.Valid && l.LapNumber > 0 && l.RaceCompetitor != null).ToList();
 
             // Only competitors with at least one qualifying lap get a column. Columns are ordered
             // by competitor number using NumberComparer rather than plain string order.

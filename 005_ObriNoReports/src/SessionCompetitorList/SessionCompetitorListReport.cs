@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using ObriNo.Core.Comparers;
 using ObriNo.Core.Enums;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.SessionCompetitorList
@@ -60,7 +60,7 @@ namespace ObriNo.Reports.SessionCompetitorList
 
         // The driver column appears only for endurance events, and only if at least one active
         // competitor has a driver. Otherwise the table keeps just number and name.
-        var showDrivers = session.Event.CompetitorType == EventCompetitorType.Endurance && session.ActiveRaceCompetitors.Any(c => c.Drivers != null && c.Drivers.Count > 0);
+        var showDrivers = session.Event.CompetitorType == EventCompetitorType.Team && session.ActiveRaceCompetitors.Any(c => c.Drivers != null && c.Drivers.Count > 0);
 
         var table = section.AddTable();
         table.Rows.Alignment = RowAlignment.Center;

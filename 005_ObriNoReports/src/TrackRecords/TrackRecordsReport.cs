@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Reports;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using RaceManagement.Core.Model;
 
 namespace ObriNo.Reports.TrackRecords

@@ -7,14 +7,15 @@ using System.Linq;
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using Model = RaceManagement.Core.Model;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 
 #endregion
 
 namespace ObriNo.Reports.Trophies
 {
+    using Model = RaceManagement.Core.Model;
+
     public class TrophyReport : ReportBase
     {
         private readonly Model.Event _evt;

@@ -122,9 +122,9 @@ namespace ObriNo.UI.CommonViews
         {
             try
             {
-                // Reinstating sets the status to Completed; the list is not touched here and
+                // Reinstating sets the status to Valid; the list is not touched here and
                 // changes only when the resulting update notification triggers a reload.
-                await _timingServiceClient.UpdatePassingStatus(_sessionId, lap.RaceCompetitorId, lap.LapPassingId, LapStatus.Completed);
+                await _timingServiceClient.UpdatePassingStatus(_sessionId, lap.RaceCompetitorId, lap.LapPassingId, LapStatus.Valid);
             }
             catch (Exception)
             {

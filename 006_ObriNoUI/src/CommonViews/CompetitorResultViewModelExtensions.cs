@@ -137,7 +137,7 @@ namespace ObriNo.UI.CommonViews
             cvm.Position = cr.GridPosition + 1;
             cvm.GridPosition = cr.GridPosition + 1;
             cvm.GridAlignment = cr.GridAlignment;
-            cvm.GridStatus = GridStatus.Unknown;
+            cvm.GridStatus = GridStatus.None;
             cvm.RaceCompetitorId = cr.RaceCompetitorId;
             cvm.EventCompetitorId = cr.EventCompetitorId;
             cvm.KartNumber = cr.KartNumber;

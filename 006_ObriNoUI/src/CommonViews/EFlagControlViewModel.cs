@@ -404,10 +404,10 @@ namespace ObriNo.UI.CommonViews
                 },
                 new DriverNotificationOptionViewModel
                 {
-                    NotificationType = DriverNotificationType.ABC,
+                    NotificationType = DriverNotificationType.Abc,
                     Image = GetImageUri("Abc.png"),
                     Text = "ABC",
-                    Apply = async (rc, num) => await AddDriverNotification(rc, num, DriverNotificationType.ABC)
+                    Apply = async (rc, num) => await AddDriverNotification(rc, num, DriverNotificationType.Abc)
                 },
                 new DriverNotificationOptionViewModel
                 {
@@ -550,9 +550,9 @@ namespace ObriNo.UI.CommonViews
         {
             try
             {
-                // Text notifications are cleared without a specific id, unlike ClearNotification
+                // ShowText notifications are cleared without a specific id, unlike ClearNotification
                 // below, which targets one entry.
-                await _timingServiceClient.DriverNotification.ClearCurrentNotification(DriverNotificationType.Text, null);
+                await _timingServiceClient.DriverNotification.ClearCurrentNotification(DriverNotificationType.ShowText, null);
             }
             catch (Exception ex)
             {
@@ -1055,7 +1055,7 @@ namespace ObriNo.UI.CommonViews
                     return "Warning";
                 case DriverNotificationType.FalseStart:
                     return "False start";
-                case DriverNotificationType.FinalLap:
+                case DriverNotificationType.LastLap:
                     return "Final Lap";
                 case DriverNotificationType.FlashingGreenFlag:
                 case DriverNotificationType.StationaryGreenFlag:
@@ -1090,7 +1090,7 @@ namespace ObriNo.UI.CommonViews
                     return "Pole driver slow";
                 case DriverNotificationType.SlowDown:
                     return "Slow down";
-                case DriverNotificationType.CIKMoveOver:
+                case DriverNotificationType.CikMoveOver:
                     return "CIK move over";
                 default:
                     return string.Empty;

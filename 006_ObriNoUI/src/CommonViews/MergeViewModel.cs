@@ -160,7 +160,7 @@ namespace ObriNo.UI.CommonViews
                             return "No result available";
                         case MergeStatus.Partial:
                             return "Partial result available";
-                        case MergeStatus.Incomplete:
+                        case MergeStatus.Official:
                             return "Full result available";
                         case MergeStatus.Complete:
                             return MergeInfo.ResultAmended ? "Result re-issued" : "Result issued";
@@ -337,14 +337,14 @@ namespace ObriNo.UI.CommonViews
                 // from the previous load.
                 switch (_mergeInfo.MergeOption)
                 {
-                    case MergeOptions.BestN:
+                    case MergeOptions.BestScore:
                         LapsHeading = "Best laps";
                         TimesHeading = "Best time";
                         LaptimeHeading = "Best lap";
                         PointsHeading = "Best pts";
                         PositionHeading = "Best pos";
                         break;
-                    case MergeOptions.Best:
+                    case MergeOptions.Sum:
                         LapsHeading = "Total laps";
                         TimesHeading = "Total time";
                         LaptimeHeading = "Total lap";
@@ -392,7 +392,7 @@ namespace ObriNo.UI.CommonViews
             GridOption? bestLap =
                 MergeInfo != null
                 && MergeTypeInfo.IsLaptimeBased(MergeInfo.MergeTypeId)
-                && MergeInfo.MergeOption == MergeOptions.BestN
+                && MergeInfo.MergeOption == MergeOptions.BestScore
                 && SelectedBestLaptimeOption != null
                     ? SelectedBestLaptimeOption.Item
                     : default(GridOption?);

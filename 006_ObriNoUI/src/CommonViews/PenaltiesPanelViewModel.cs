@@ -130,12 +130,12 @@ namespace ObriNo.UI.CommonViews
 		}
 
 		/// <summary>
-		/// The action stays available until the state reaches PenaltyApplied. After CanEscalate it
+		/// The action stays available until the state reaches InvestigationsConcludedPenaltiesApplied. After InvestigationsConcludedNoAction it
 		/// can still be run again.
 		/// </summary>
-		public bool CanAllSportingPenaltiesApplied => SportingState != InvestigatoryState.PenaltyApplied;
+		public bool CanAllSportingPenaltiesApplied => SportingState != InvestigatoryState.InvestigationsConcludedPenaltiesApplied;
 
-		public bool CanAllTechnicalPenaltiesApplied => TechnicalState != InvestigatoryState.PenaltyApplied;
+		public bool CanAllTechnicalPenaltiesApplied => TechnicalState != InvestigatoryState.InvestigationsConcludedPenaltiesApplied;
 
 		private void ClearFields()
 		{
@@ -227,14 +227,14 @@ namespace ObriNo.UI.CommonViews
 
 			// The technical state is passed through unchanged, so only the sporting state moves.
 			// The local properties are not updated here.
-			await UpdateInvestigatoryStates(competitorsHaveBeenPenalised ? InvestigatoryState.PenaltyApplied : InvestigatoryState.CanEscalate, TechnicalState);
+			await UpdateInvestigatoryStates(competitorsHaveBeenPenalised ? InvestigatoryState.InvestigationsConcludedPenaltiesApplied : InvestigatoryState.InvestigationsConcludedNoAction, TechnicalState);
 		}
 
 		public async Task AllTechnicalPenaltiesApplied()
 		{
 			var competitorsHaveBeenPenalised = SessionCompetitors.Any(x => !string.IsNullOrEmpty(x?.Item?.Penalty));
 
-			await UpdateInvestigatoryStates(SportingState, competitorsHaveBeenPenalised ? InvestigatoryState.PenaltyApplied : InvestigatoryState.CanEscalate);
+			await UpdateInvestigatoryStates(SportingState, competitorsHaveBeenPenalised ? InvestigatoryState.InvestigationsConcludedPenaltiesApplied : InvestigatoryState.InvestigationsConcludedNoAction);
 		}
 
 		private async Task UpdateInvestigatoryStates(InvestigatoryState sportingState, InvestigatoryState technicalState)

@@ -80,7 +80,7 @@ namespace ObriNo.UI.CommonViews
             SafetyFlags.Clear();
             SafetyFlags.AddRange(
                             lights
-                                .Where(x => x.FlagPointType == FlagPointType.SectorEnd)
+                                .Where(x => x.FlagPointType == FlagPointType.StatusBar)
                                 .OrderBy(x => x.Sequence )
                                 .Scan<SafetyLightInfo, SafetyFlagsViewModel>( (prev, x) => new SafetyFlagsViewModel
                                 {

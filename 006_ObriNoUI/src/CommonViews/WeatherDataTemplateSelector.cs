@@ -44,8 +44,8 @@ namespace ObriNo.UI.CommonViews
             
             switch (weather)
             {
-                // Clear is shown with the not-set icon.
-                case Weather.Clear:
+                // Unknown is shown with the not-set icon.
+                case Weather.Unknown:
                     return NotSetTemplate;
                 case Weather.Sun:
                     return SunTemplate;

@@ -16,9 +16,9 @@ namespace ObriNo.UI.Controls
 
 		static DurationControl()
 		{
-			// The default value is one shared FreeText duration of zero; the constructor assigns
+			// The default value is one shared blank Time duration of zero; the constructor assigns
 			// each instance its own.
-			SelectedDurationProperty = DependencyProperty.Register("SelectedDuration", typeof(SessionDuration), typeof(DurationControl), new UIPropertyMetadata(new SessionDuration(SessionDuration.Unit.FreeText, TimeSpan.Zero, 0), SelectedDurationPropertyChanged));
+			SelectedDurationProperty = DependencyProperty.Register("SelectedDuration", typeof(SessionDuration), typeof(DurationControl), new UIPropertyMetadata(new SessionDuration(SessionDuration.Unit.Time, TimeSpan.Zero, 0), SelectedDurationPropertyChanged));
 
 			SelectedDurationChangedEvent = EventManager.RegisterRoutedEvent("SelectedDurationChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<SessionDuration>), typeof(DurationControl));
 
@@ -27,7 +27,7 @@ namespace ObriNo.UI.Controls
 
 		public DurationControl()
 		{
-			SelectedDuration = new SessionDuration(SessionDuration.Unit.FreeText, TimeSpan.Zero, 0);
+			SelectedDuration = new SessionDuration(SessionDuration.Unit.Time, TimeSpan.Zero, 0);
 		}
 
 		public SessionDuration SelectedDuration

@@ -719,17 +719,17 @@ namespace ObriNo.UI.GridWizard
                         MergeTiebreaks.FirstOrDefault(mt=>mt.MergeTiebreakId == _settings.MergeSettings?.MergeTiebreak1Id) ?? MergeTiebreaks[0];
                     MergeTiebreakApplication1 = MergeTiebreakApplications.FirstOrDefault(mt =>
                         mt.Item == _settings.MergeSettings?.MergeApplication1)
-                   ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Position);
+                   ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Both);
 
                     MergeTiebreak2 = MergeTiebreaks.FirstOrDefault(mt=> mt.MergeTiebreakId == _settings.MergeSettings?.MergeTiebreak2Id) ?? MergeTiebreaks[0];
                     MergeTiebreakApplication2 = MergeTiebreakApplications.FirstOrDefault(mt =>
                                                     mt.Item == _settings.MergeSettings?.MergeApplication2)
-                                                ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Position);
+                                                ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Both);
 
                     MergeTiebreak3 = MergeTiebreaks.FirstOrDefault(mt=> mt.MergeTiebreakId == _settings.MergeSettings?.MergeTiebreak3Id) ?? MergeTiebreaks[0];
                     MergeTiebreakApplication3 = MergeTiebreakApplications.FirstOrDefault(mt =>
                                                     mt.Item == _settings.MergeSettings?.MergeApplication3)
-                                                ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Position);
+                                                ?? MergeTiebreakApplications.FirstOrDefault(x=>x.Item == MergeTiebreakApplication.Both);
                     MergeScoresToCount = _settings.MergeSettings?.ScoresToCount ?? 0;
 
                     // CanUpdateGrids depends on Grid.Count, so it is re-raised once the grid has
@@ -974,11 +974,11 @@ namespace ObriNo.UI.GridWizard
                     MergeTypeId = SelectedMergeType.MergeTypeId,
                     MergeOption = SelectedMergeOption.Item,
                     MergeTiebreak1Id = MergeTiebreak1?.MergeTiebreakId ?? 0,
-                    MergeApplication1 = MergeTiebreakApplication1?.Item ?? MergeTiebreakApplication.Position,
+                    MergeApplication1 = MergeTiebreakApplication1?.Item ?? MergeTiebreakApplication.Both,
                     MergeTiebreak2Id = MergeTiebreak2?.MergeTiebreakId ?? 0,
-                    MergeApplication2 = MergeTiebreakApplication2?.Item ?? MergeTiebreakApplication.Position,
+                    MergeApplication2 = MergeTiebreakApplication2?.Item ?? MergeTiebreakApplication.Both,
                     MergeTiebreak3Id = MergeTiebreak3?.MergeTiebreakId ?? 0,
-                    MergeApplication3 = MergeTiebreakApplication3?.Item ?? MergeTiebreakApplication.Position,
+                    MergeApplication3 = MergeTiebreakApplication3?.Item ?? MergeTiebreakApplication.Both,
                     ScoresToCount = MergeScoresToCount,
                     SplitByClass = SplitMergeByClass
                 };

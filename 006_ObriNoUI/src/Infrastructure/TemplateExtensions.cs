@@ -11,16 +11,16 @@ namespace ObriNo.UI.Infrastructure
         {
             switch (eventType)
             {
-                case EventType.Stage:
+                case EventType.General:
                     return "ST";
 
-                case EventType.Aggregate:
+                case EventType.ArriveAndDrive:
                     return "AD";
 
-                case EventType.Entrant:
+                case EventType.Endurance:
                     return "EN";
 
-                case EventType.Group:
+                case EventType.GrandPrix:
                     return "GP";
 
                 default:

@@ -214,13 +214,13 @@ public class TimingSettings : ITimingSettings
 
     public bool ShowTransponderMap
     {
-        get => _settings.TryGetValue(TimingSettingKey.ShowTransponderMap, out var setting)
+        get => _settings.TryGetValue(TimingSettingKey.UseTransponderMap, out var setting)
                && bool.TryParse(setting, out var result)
                && result;
         set
         {
-            _settings[TimingSettingKey.ShowTransponderMap] = value.ToString();
-            UpdateSetting(TimingSettingKey.ShowTransponderMap, value.ToString()).NotAwaited(_logger, nameof(ShowTransponderMap));
+            _settings[TimingSettingKey.UseTransponderMap] = value.ToString();
+            UpdateSetting(TimingSettingKey.UseTransponderMap, value.ToString()).NotAwaited(_logger, nameof(ShowTransponderMap));
         }
     }
 

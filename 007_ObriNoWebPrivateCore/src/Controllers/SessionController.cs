@@ -152,7 +152,7 @@ namespace ObriNo.Web.Private.Core.Controllers
                     {
                         c.RaceCompetitorId,
                         c.EventCompetitorId,
-                        Number = competitors.NumberDisplayMode == NumberDisplayMode.Kart ? c.Number : GetKartNumber(c),
+                        Number = competitors.NumberDisplayMode == NumberDisplayMode.KartNumber ? c.Number : GetKartNumber(c),
                         c.Name,
                         c.GridPosition,
                         c.Qualification,
@@ -203,7 +203,7 @@ namespace ObriNo.Web.Private.Core.Controllers
                     {
                         c.RaceCompetitorId,
                         c.EventCompetitorId,
-                        Number = response.NumberDisplayMode == NumberDisplayMode.Kart ? c.Number : GetKartNumber(c),
+                        Number = response.NumberDisplayMode == NumberDisplayMode.KartNumber ? c.Number : GetKartNumber(c),
                         c.Name,
                         c.GridPosition,
                         c.ClassGridPosition,

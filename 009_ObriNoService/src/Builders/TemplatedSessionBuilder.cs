@@ -549,7 +549,7 @@ namespace ObriNoService.Builders
                         SessionsToCount = m.ScoresToCount,
                         SplitResultsBySubClass = m.SplitBySubClass,
                         SplitResultsByClass = m.SplitByClass,
-                        BreakdownOption = m.BreakdownOption == MergeBreakdownOption.Session? MergeBreakdownOption.Session : MergeBreakdownOption.Heat,
+                        BreakdownOption = m.BreakdownOption == MergeBreakdownOption.Combined? MergeBreakdownOption.Combined : MergeBreakdownOption.Breakdown,
                         PublishAsLeaderboard = m.PublishAsLeaderboard,
                         PlaceNonStartersAtBack = m.PlaceNonStartersAtBack,
                         ChampSessionTypeCode = m.ChampSessionTypeCode

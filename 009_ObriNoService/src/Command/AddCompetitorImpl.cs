@@ -186,10 +186,10 @@ namespace ObriNoService.Command
 
                         competitorNew = true;
 
-                        // A kart is attached permanently only when assignment is Permanent and
+                        // A kart is attached permanently only when assignment is ByCompetitor and
                         // karts are retained across sessions. Otherwise it is used just for the
                         // session placement below.
-                        if (ec != null && kart != null && evt.KartAssignmentType == KartAssignmentType.Permanent &&
+                        if (ec != null && kart != null && evt.KartAssignmentType == KartAssignmentType.ByCompetitor &&
                             evt.RetainKartAcrossSessions)
                         {
                             if (ec.Karts == null)

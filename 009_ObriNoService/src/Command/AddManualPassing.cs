@@ -80,7 +80,7 @@ namespace ObriNoService.Command
                 var newPassing = Passing.Create(loop!, 0, new RawTimeStamp(args.TimeStamp!.Value.LongValue), 0, 0, session, null, passingStatus, PassingSource.Manual);
                 // Adding a passing can renumber or change other passings and laps; all changed
                 // passings must be saved too.
-                var (newPassings, _, _, updatedLaps) = session.AddPassing(newPassing, TimeStamp.Zero, ClockStartMode.KeepOriginal);
+                var (newPassings, _, _, updatedLaps) = session.AddPassing(newPassing, TimeStamp.Zero, ClockStartMode.StartRaceClockClicked);
                 _nhSession.Save(newPassing);
                 foreach (var passing in newPassings)
                 {

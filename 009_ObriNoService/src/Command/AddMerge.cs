@@ -67,7 +67,7 @@ namespace ObriNoService.Command
                         Tiebreak = mergeTiebreak,
                         ApplyTo = args.TiebreakApplication
                     },
-                    Status = MergeStatus.None,
+                    Status = MergeStatus.NoResult,
                     MergeOption = args.MergeOption,
                     SessionsToCount = args.SessionsToCount,
                     ChampRound = args.ChampRound,

@@ -100,8 +100,8 @@ namespace ObriNoService.Command
                     }
                 } ).OrderByDescending(x => x).FirstOrDefault();
 
-                // Trigger clock start mode is always used on this path.
-                var (passings, stoppedCompetitors, aux, changedLaps) = ses.AssignPhotocellPassing(auxInput, competitor, ClockStartMode.Trigger);
+                // FirstPassingReceived clock start mode is always used on this path.
+                var (passings, stoppedCompetitors, aux, changedLaps) = ses.AssignPhotocellPassing(auxInput, competitor, ClockStartMode.FirstPassingReceived);
 
                 foreach (var p in passings)
                 { 

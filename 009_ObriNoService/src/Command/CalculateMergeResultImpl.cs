@@ -59,7 +59,7 @@ namespace ObriNoService.Command
                 }
                 // A confirmed merge with results is left as stored unless forced, so confirming
                 // never silently reorders an accepted result.
-                if (merge.Results.Count == 0 || merge.Status != MergeStatus.Confirmed || force)
+                if (merge.Results.Count == 0 || merge.Status != MergeStatus.Complete || force)
                 {
                     merge.RecalculateResult();
                 }
@@ -68,7 +68,7 @@ namespace ObriNoService.Command
                 // both commit or neither does.
                 if (args.Confirm)
                 {
-                    merge.Status = MergeStatus.Confirmed;
+                    merge.Status = MergeStatus.Complete;
                     merge.ResultConfirmationTime = DateTime.UtcNow;
                 }
 
@@ -92,7 +92,7 @@ namespace ObriNoService.Command
                 {
                     // Only the best-of-best and cumulative two-session grid options compare times
                     // across sessions, where equal times need a tiebreak.
-                    if (merge.BestLaptimeOption == GridOption.BestBestLaptime || merge.BestLaptimeOption == GridOption.BestCumulativeLaptimeTwoSessions)
+                    if (merge.BestLaptimeOption == GridOption.OverallBestTime || merge.BestLaptimeOption == GridOption.BestCumulativeLaptimeTwoSessions)
                     {
                         if (qualySessionsWithoutTiebreaksSet.Count > 0)
                         {

@@ -140,7 +140,7 @@ namespace ObriNoService.Command
                     if (mergeSettings.MergeTiebreak3Id > 0)
                         mergeTiebreaks.Add(Tuple.Create(_nhSession.Load<MergeTiebreakBase>(mergeSettings.MergeTiebreak3Id), mergeSettings.MergeApplication3));
 
-                    builder.WithMerge(mergeType, mergeOption, MergeGrouping.CompetitorClassesSplitAcrossHeats, mergeTiebreaks, mergeSettings.ScoresToCount, mergeSettings.SplitByClass);
+                    builder.WithMerge(mergeType, mergeOption, MergeGrouping.Driver, mergeTiebreaks, mergeSettings.ScoresToCount, mergeSettings.SplitByClass);
 
                     // The key is read after WithMerge so it reflects the merge just configured; it
                     // finds an existing merge for this event to update.
@@ -232,7 +232,7 @@ namespace ObriNoService.Command
                                 // Start equals previous start plus its duration plus a 3-minute
                                 // gap; e.g. a 10:00 start lasting 15 minutes puts the next at
                                 // 10:18.
-                                ses.ScheduledStartTime = latestSession.ScheduledStartTime.Value.Add(latestSession.Duration.ToTimeSpan().Add(TimeSpanExtensions.Minutes(3)));
+                                ses.ScheduledStartTime = latestSession.ScheduledStartTime.Value.Add(latestSession.Duration.ToTimeSpan().Add(ObriNo.Core.Extensions.TimeSpanExtensions.Minutes(3)));
 
                                 var last = ses;
 
@@ -240,7 +240,7 @@ namespace ObriNoService.Command
                                 // 3-minute gap, so no overlap remains after the insert.
                                 foreach (var s in sessionsOfType.Where(s=> s != ses && s.ScheduledStartTime > latestSession.ScheduledStartTime))
                                 {
-                                    s.ScheduledStartTime = last.ScheduledStartTime.Value.Add(last.Duration.ToTimeSpan().Add(TimeSpanExtensions.Minutes(3)));
+                                    s.ScheduledStartTime = last.ScheduledStartTime.Value.Add(last.Duration.ToTimeSpan().Add(ObriNo.Core.Extensions.TimeSpanExtensions.Minutes(3)));
 
                                     last = s;
                                 }

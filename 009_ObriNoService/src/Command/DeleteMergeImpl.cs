@@ -34,7 +34,7 @@ namespace ObriNoService.Command
                 }
 
                 // A confirmed merge cannot be deleted; every other status can.
-                if (merge.Status == ObriNo.Core.Enums.MergeStatus.Confirmed)
+                if (merge.Status == ObriNo.Core.Enums.MergeStatus.Complete)
                 {
                     throw new System.Exception("Cannot delete a merge that has been confirmed");
                 }

@@ -64,7 +64,7 @@ namespace ObriNoService.Command
 
 				// Penalty type 9 when the exclusion carries a handicap, otherwise 6. Load gives a
 				// proxy, so a missing id fails only when the proxy is used.
-				var penaltyType = _nhSession.Load<PenaltyTypeBase>(args.ExclusionOption == ExcludeFromMeetingType.ExcludeWithHandicap ? 9 : 6);
+				var penaltyType = _nhSession.Load<PenaltyTypeBase>(args.ExclusionOption == ExcludeFromMeetingType.Disqualify ? 9 : 6);
 				// Every session the exclusion affects is returned. Sessions not in
 				// SessionIdsToReissue still get the penalty but are not recalculated or printed.
 				foreach (var ses in evt.ExludeFromMeeting(ec, args.ExclusionComment, penaltyType))

@@ -60,7 +60,7 @@ namespace ObriNoService.Command
                         RaceCompetitorId = x.Id,
                         CompetitorName = x.EventCompetitor.Name,
                         RunStartTime = x.RunStartTime.Value,
-                        NumberOfLaps = s.GetLapsForCompetitor(x).Count(l => l.Status == LapStatus.OnTrack && l.IsComplete && l.LapNumber > 0),
+                        NumberOfLaps = s.GetLapsForCompetitor(x).Count(l => l.Status == LapStatus.Valid && l.IsComplete && l.LapNumber > 0),
                     })
                     )
                 .Where(x => x.NumberOfLaps > 0)

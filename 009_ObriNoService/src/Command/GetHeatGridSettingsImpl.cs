@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
-using CommandImplBase = ObriNoService.Contracts.Command.CommandImplBase<
+using CommandImplBase = ObriNoService.Command.CommandImplBase<
     ObriNoService.Contracts.Command.GetHeatGridSettingsArgs,
     ObriNoService.Contracts.Command.GetHeatGridSettingsArgs.Response
 >;

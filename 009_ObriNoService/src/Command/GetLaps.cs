@@ -84,7 +84,7 @@ namespace ObriNoService.Command
             var numberOfSectors = ps.GroupBy(p => new { p.Loop.Id, p.Loop.LoopType, p.Loop.Sequence })
                                     .Select(x => x.Key)
                                     .ToList()
-                                    .Where(l => l.LoopType.HasFlag(ObriNo.Core.Enums.LoopType.SectorEnd))
+                                    .Where(l => l.LoopType.HasFlag(ObriNo.Core.Enums.LoopType.Sectors))
                                     .OrderByDescending(l => l.Sequence)
                                     .Select(s => s.Sequence)
                                     .FirstOrDefault() + 1; //remember to add one because this is a split sequence.  race crossing split will always be zero, but we still have a split sector

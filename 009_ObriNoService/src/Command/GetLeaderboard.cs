@@ -43,9 +43,9 @@ namespace ObriNoService.Command
     {
       var ev = _nhSession.Get<Event>(args.EventId);
 
-      // With a Grid final type, heats, sprints and both final parts all score points; otherwise
+      // With a TotalPoints final type, heats, sprints and both final parts all score points; otherwise
       // only heats count toward the leaderboard.
-      int[] sessionTypes = ev.GrandPrixFinalGridType == GrandPrixGridCalculationType.Grid
+      int[] sessionTypes = ev.GrandPrixFinalGridType == GrandPrixGridCalculationType.TotalPoints
         ? new int[] { 4 /*Heat*/, 9 /*Sprint*/, 10 /*Final Part 1*/, 7 /*Final*/ }
         : new int[] { 4 /*Heat*/ };
 

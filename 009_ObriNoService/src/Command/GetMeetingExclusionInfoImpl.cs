@@ -37,13 +37,13 @@ namespace ObriNoService.Command
 
             var isExcluded = competitor.ExcludedFromMeeting.IsTrue();
             var comment = competitor.ExclusionMessage;
-            // Exclusion type ids 6 and 9 map to Meeting and Practice; any other id, or no
+            // Exclusion type ids 6 and 9 map to Exclude and Disqualify; any other id, or no
             // exclusion type, maps to None.
             var exclusionType = competitor.ExclusionType?.Id
                 switch
                 {
-                    6 => Timing.Core.Enums.ExcludeFromMeetingType.Meeting,
-                    9 => Timing.Core.Enums.ExcludeFromMeetingType.Practice,
+                    6 => Timing.Core.Enums.ExcludeFromMeetingType.Exclude,
+                    9 => Timing.Core.Enums.ExcludeFromMeetingType.Disqualify,
                     _ => Timing.Core.Enums.ExcludeFromMeetingType.None
                 };
 

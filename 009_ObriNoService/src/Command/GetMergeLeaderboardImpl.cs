@@ -33,7 +33,7 @@ namespace ObriNoService.Command
         {
             var today = DateTime.Today;
             // Note split/grouping type is same
-            var mergeGrouping = args.Team ? Timing.Core.Enums.MergeGrouping.Team :  Timing.Core.Enums.MergeGrouping.Competitor;
+            var mergeGrouping = args.Team ? Timing.Core.Enums.MergeGrouping.Team :  Timing.Core.Enums.MergeGrouping.Driver;
 
             // Picks one published merge, grouped the same way as requested, with an undeleted
             // event running today.
@@ -53,7 +53,7 @@ namespace ObriNoService.Command
 
             // Results are recalculated only when the merge has sessions; otherwise the stored
             // results are sent as they are.
-            if (mergeInfo != null && mergeInfo.Status != Timing.Core.Enums.MergeStatus.NoSessions)
+            if (mergeInfo != null && mergeInfo.Status != Timing.Core.Enums.MergeStatus.NoResult)
             {
                 mergeInfo.RecalculateResult();
             }

@@ -74,7 +74,7 @@ namespace ObriNoService.Command
                             AllowPersonalTx = false,
                             IsChampionshipClass = false,
                             IsMsaClass = false,
-                            TimingPrecision = TimeStamp.Precision.OneThousandth,
+                            TimingPrecision = TimeStamp.Precision.Thousandths,
                             Archived = true
                         };
 

@@ -32,10 +32,10 @@ namespace ObriNoService.Command
             switch (args.Mode)
             {
                 case Contracts.Dto.RollbackModeInfo.Raw:
-                    passingStatus = PassingStatus.NotProcessed;
+                    passingStatus = PassingStatus.NoRecordRed;
                     break;
                 case Contracts.Dto.RollbackModeInfo.Official:
-                    passingStatus = PassingStatus.Verified;
+                    passingStatus = PassingStatus.AwaitingCrossedFinishLine;
                     break;
                 default:
                     throw new Exception("Mode is not set");

@@ -78,7 +78,7 @@ namespace ObriNoService.Command
             {
                 Session = s,
                 Laps = s.GetAllLaps()
-                    .Where(lap => lap.LapNumber >= 0 && lap.Status == LapStatus.Normal)
+                    .Where(lap => lap.LapNumber >= 0 && lap.Status == LapStatus.Valid)
                     .OrderBy(l => l.LatestSfTimestamp)
                     .ThenBy(p => p.RaceCompetitor != null ? p.RaceCompetitor.CompetitorNumber : p.DisplayTransponder.ToString())
                     .ToList()

@@ -87,9 +87,9 @@ namespace ObriNoService.Command
 				// Kart numbers are touched only when the display mode actually changes.
 				if (evt.NumberDisplayMode != args.NumberDisplayMode)
 				{
-					if (args.NumberDisplayMode == NumberDisplayMode.KartNumberBeside)
+					if (args.NumberDisplayMode == NumberDisplayMode.KartNumber)
 					{
-						evt.NumberDisplayMode = NumberDisplayMode.KartNumberBeside;
+						evt.NumberDisplayMode = NumberDisplayMode.KartNumber;
 						if (args.UseTransponderMap && evt.RetainKartAcrossSessions)
 						{
 							// copy race number to kart number for those blank ones
@@ -99,7 +99,7 @@ namespace ObriNoService.Command
 					}
 					else
 					{
-						evt.NumberDisplayMode = NumberDisplayMode.DriverNumber;
+						evt.NumberDisplayMode = NumberDisplayMode.CompetitorNumber;
 						// Leaving kart-number mode without a transponder map clears every
 						// competitor's kart number.
 						if (args.UseTransponderMap == false)

@@ -136,16 +136,16 @@ namespace ObriNoService.Extensions
             // Each model tyre type is mapped to the contract enum by name, not by value.
             switch (tyreType)
             {
-                case TyreType.NONE:
+                case TyreType.None:
                     return TyreTypeInfo.NONE;
 
-                case TyreType.STANDARD:
+                case TyreType.Prime:
                     return TyreTypeInfo.STANDARD;
 
-                case TyreType.TRAINING:
+                case TyreType.Option:
                     return TyreTypeInfo.TRAINING;
 
-                case TyreType.WET:
+                case TyreType.Wet:
                     return TyreTypeInfo.WET;
 
                 default:

@@ -30,7 +30,7 @@ namespace ObriNoService.Extensions
         {
             // Unmatched aux competitor laps appear only on the current lap and are dropped from
             // every other lap.
-            return lap.Status == LapStatus.Current || !c.IsUnmatchedAux();
+            return lap.Status == LapStatus.Valid || !c.IsUnmatchedAux();
         }
 
         public static CompetitorLapInfo ToCompetitorLapInfo(this CompetitorLap l, int numberOfSplits, TimeStamp? chequeredFlagTimestamp, Session session)
@@ -44,11 +44,11 @@ namespace ObriNoService.Extensions
 
             // Race time is left null for upcoming laps, before the race start is known, or while
             // the end timestamp is not yet positive.
-            TimeStamp? raceTime = lapStatus != LapStatus.Upcoming && l.Session.RaceStartTimestamp.HasValue && endTimestamp > TimeStamp.Zero ? endTimestamp - l.Session.RaceStartTimestamp.Value : (TimeStamp?)null;
+            TimeStamp? raceTime = lapStatus != LapStatus.Regular && l.Session.RaceStartTimestamp.HasValue && endTimestamp > TimeStamp.Zero ? endTimestamp - l.Session.RaceStartTimestamp.Value : (TimeStamp?)null;
             
-            // RaceFinished does not count as a status flag, so a finishing aux input keeps its
+            // Finish does not count as a status flag, so a finishing aux input keeps its
             // competitor number and can still be unassigned.
-            var isAuxStatusFlag = l.AuxInputFlags != AuxInputFlag.None && l.AuxInputFlags != AuxInputFlag.RaceFinished; 
+            var isAuxStatusFlag = l.AuxInputFlags != AuxInputFlag.None && l.AuxInputFlags != AuxInputFlag.Finish; 
             
             var isOwnerDriver = session.IsOwnerDriver();
 
@@ -91,7 +91,7 @@ namespace ObriNoService.Extensions
                 LowTxSignal = l.TxSignalLow(),
                 IsYellowFlag = l.IsYellowFlag,
                 IsPossibleMissedLap = isPossibleMissedLap,
-                PossibleDoubleLap = lapStatus == LapStatus.Current && l.PossibleDoubleLap,
+                PossibleDoubleLap = lapStatus == LapStatus.Valid && l.PossibleDoubleLap,
                 IsFinalFormationLap = l.IsFinalFormationLap,
                 LapTimeDisallowed = l.LapTimeDisallowed,
                 ChequeredFlag = TakenChequeredFlag(l, lapStatus, chequeredFlagTimestamp, latestSfTimestamp),
@@ -105,18 +105,18 @@ namespace ObriNoService.Extensions
         {
             // The flag counts only on the current, completed lap whose latest start/finish
             // crossing is positive and at or after the chequered flag time.
-            return status == LapStatus.Current && l.IsComplete && chequeredFlagTimestamp.HasValue && latestSfTimestamp> TimeStamp.Zero && latestSfTimestamp>= chequeredFlagTimestamp.Value;
+            return status == LapStatus.Valid && l.IsComplete && chequeredFlagTimestamp.HasValue && latestSfTimestamp> TimeStamp.Zero && latestSfTimestamp>= chequeredFlagTimestamp.Value;
         }
 
         /// <summary>
-        /// Order sets precedence: a lap both in pit and via pit reports IN.
+        /// Order sets precedence: a lap both in pit and via pit reports EnterPitLane.
         /// </summary>
         private static LapPitStatus MapPitStatus(CompetitorLap l)
         {
-            if (l.InPit) return LapPitStatus.IN;
-            if (l.LeftPits) return LapPitStatus.LEFT;
+            if (l.InPit) return LapPitStatus.EnterPitLane;
+            if (l.LeftPits) return LapPitStatus.LeavePitLane;
             if (l.ViaPit) return LapPitStatus.VIA;
-            return LapPitStatus.NONE;
+            return LapPitStatus.None;
         }
 
         private static TimeStamp? CalculateEstimatedRaceTime(CompetitorLap l)

@@ -120,8 +120,8 @@ namespace ObriNoService.Extensions
 		/// </summary>
 		private static MergeStatus CalculateStatus(Merge merge)
 		{
-			if (merge.Status == MergeStatus.Checked)
-				return MergeStatus.Checked;
+			if (merge.Status == MergeStatus.Complete)
+				return MergeStatus.Complete;
 
 			var statusLookup = merge.QualifyingSessions.ToLookup(x => x.Status);
 			// Count is the number of distinct statuses, so exactly one key that is Official means
@@ -129,8 +129,8 @@ namespace ObriNoService.Extensions
 			if (statusLookup.Count == 1 && statusLookup.Contains(RaceStatus.Official))
 				return MergeStatus.Official;
 			if (statusLookup.Contains(RaceStatus.Official))
-				return MergeStatus.PartOfficial;
-			return MergeStatus.NotStarted;
+				return MergeStatus.Partial;
+			return MergeStatus.NoResult;
 		}
 
 		public static MergeResultInfo[] ToMergeResultInfo(this IEnumerable<MergeResult> result, MergeTypeBase mergeType, MergeBreakdownOption breakdownOption)

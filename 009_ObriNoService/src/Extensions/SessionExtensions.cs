@@ -294,7 +294,7 @@ namespace ObriNoService.Extensions
         {
             // A merge awaiting its point scheme reports as issued no matter what its qualifying
             // sessions' statuses are.
-            if (merge.Status == MergeStatus.PendingPointScheme)
+            if (merge.Status == MergeStatus.Complete)
             {
                 return SessionListStatusInfo.Issued;
             }
@@ -410,7 +410,7 @@ namespace ObriNoService.Extensions
                 ExternalId = rc.EventCompetitor?.Competitor.ExternalId,
                 RaceCompetitorId = rc.Id,
                 CompetitorId = rc.EventCompetitor?.Competitor?.Id ?? -1,
-                Number = numberDisplayMode == NumberDisplayMode.KartNumbersInGrids ? rc.CompetitorNumber : (rc.EventCompetitor?.Number ?? "??"),
+                Number = numberDisplayMode == NumberDisplayMode.KartNumber ? rc.CompetitorNumber : (rc.EventCompetitor?.Number ?? "??"),
                 Name = rc.CompetitorName,
                 ClassCode = rc.RaceClassCode,
                 RaceClassId = rc.RaceClassId,
@@ -429,7 +429,7 @@ namespace ObriNoService.Extensions
                 TempTransponder = rc.TempTransponder,
                 TransponderNumber = rc.EventCompetitor?.TransponderNumber ?? 0,
                 AssignedKarts = hasKarts ? rc.Karts.Select(k => k.ToKartSummaryInfo()).ToArray() : new KartSummaryInfo[] {},
-                KartNumber = duplicateKartNumbers.Contains(rc.KartNumber ?? "") ? null : (numberDisplayMode == NumberDisplayMode.KartNumbersInGrids ? rc.KartNumber : ""),
+                KartNumber = duplicateKartNumbers.Contains(rc.KartNumber ?? "") ? null : (numberDisplayMode == NumberDisplayMode.KartNumber ? rc.KartNumber : ""),
                 KartUnassigned = rc.KartUnassigned,
                 IsKart = rc.EventCompetitor?.Competitor.IsKart.IsTrue() == true,
                 TyreType = rc.TyreType.ToTyreTypeInfo(),
@@ -583,7 +583,7 @@ namespace ObriNoService.Extensions
                 // A row without a race competitor takes its kart number from the transponder map.
                 // Otherwise the kart number is shown only in the kart-number display mode.
                 cri.KartNumber = cr.RaceCompetitor != null
-                    ? (numberDisplayMode == NumberDisplayMode.KartNumbersInGrids  
+                    ? (numberDisplayMode == NumberDisplayMode.KartNumber  
                         ? cr.RaceCompetitor.KartNumber ?? ""
                         : "") 
                     : txMap.TryGetValue(cr.Transponder, out var txk) ? txk : "";
@@ -734,7 +734,7 @@ namespace ObriNoService.Extensions
                 NumberOfQualifiers = nr.NumberOfQualifiers,
                 GridTypeId = nr.GridType == null ? 0 : nr.GridType.Id,
                 GridTiebreakId = nr.ExistingSession == null || nr.ExistingSession.GridTiebreak == null ? 0 : nr.ExistingSession.GridTiebreak.Id,
-                GridOption = nr.ExistingSession == null ? GridOption.OverallGrid : nr.ExistingSession.GridOption,
+                GridOption = nr.ExistingSession == null ? GridOption.OverallBestTime : nr.ExistingSession.GridOption,
                 SplitByClass = nr.SplitByClass,
                 SplitBySubClass = nr.SplitBySubClass,
                 ChampPointsSchemeIds = nr.ChampPointsScheme == null ? new int[] {} : nr.ChampPointsScheme.Select(x => x.Id).ToArray(),

@@ -141,7 +141,7 @@ namespace ObriNoService.Queries
 
                         // Workaround.  Get the laps directly.
                         var laps = lapsAll?.Where(l => l.IsComplete
-                                                       && l.Status == LapStatus.Normal
+                                                       && l.Status == LapStatus.Valid
                                                        && l.LapNumber > 0
                                                        && l.RaceCompetitorId == r.RaceCompetitorId
                                                        && l.TimeOfDay.HasValue)

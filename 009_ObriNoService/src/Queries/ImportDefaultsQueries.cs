@@ -61,7 +61,7 @@ namespace ObriNoService.Queries
                                 defaultInfo.HeatSettings.MergeSettings.MergeTiebreak = new MergeTiebreakSettingInfo
                                 {
                                     TiebreakId = mergeTiebreakId.Value<int>(),
-                                    ApplyTo = MergeTiebreakApplication.HeadToHead
+                                    ApplyTo = MergeTiebreakApplication.Both
                                 };
                             }
                         }

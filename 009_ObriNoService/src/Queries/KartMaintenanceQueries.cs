@@ -66,7 +66,7 @@ namespace ObriNoService.Queries
                                   && p.Time <= to
                                   && p.Session != null
                                   && (int)p.Status == 2
-                                  && l.LoopType.IsIn(new [] { LoopType.Finish, LoopType.Lap }))
+                                  && l.LoopType.IsIn(new [] { LoopType.FinishLine, LoopType.StartFinish }))
                         .SelectList(list => list
                                       .SelectGroup(() => p.RaceCompetitor.Id)
                                       .SelectMin(() => p.Time)

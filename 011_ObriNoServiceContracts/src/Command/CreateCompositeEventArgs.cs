@@ -11,7 +11,7 @@ namespace ObriNoService.Contracts.Command
         
         public string Name { get; set; }
 
-        public EventTemplateArgs[] GroupEventInfos { get; set; }
+        public Dto.Template.EventTemplateArgs[] GroupEventInfos { get; set; }
 
         public class Response : CommandResponseBase
         {

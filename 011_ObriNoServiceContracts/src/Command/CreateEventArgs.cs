@@ -11,7 +11,7 @@ namespace ObriNoService.Contracts.Command
         public static readonly string Command = "CRTEVT";
 
         public string EventName { get; set; }
-        public EventTemplateArgs TemplateArgs { get; set; }
+        public Dto.Template.EventTemplateArgs TemplateArgs { get; set; }
         public ImportEventDetailsInfo BookedEvent { get; set; }
 
         public class Response : CommandResponseBase

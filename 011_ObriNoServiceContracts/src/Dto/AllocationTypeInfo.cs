@@ -6,6 +6,8 @@ namespace ObriNoService.Contracts.Dto
     public enum AllocationTypeInfo
     {
         Sequential,
-        Corresponding
+        Corresponding,
+        SetSequentialTransponderNumbers = Sequential,
+        ByCompetitorNumber = Corresponding
     }
 }

@@ -7,5 +7,7 @@ namespace ObriNoService.Contracts.Dto
     {
         Group = 1,
         RaceClass = 2,
+        CompetitorGroup = Group,
+        ClassLevel = RaceClass
     }
 }

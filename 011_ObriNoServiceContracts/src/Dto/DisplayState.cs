@@ -9,6 +9,8 @@ namespace ObriNoService.Contracts.Dto
         Disconnected,
         Connected,
         Slow,
-        Errored
+        Errored,
+        Error = Errored,
+        Run = Connected
     }
 }

@@ -8,6 +8,8 @@ namespace ObriNoService.Contracts.Dto
         None,
         Good,
         Medium,
-        Poor
+        Poor,
+        Warning = Medium,
+        Bad = Poor
     }
 }

@@ -7,6 +7,21 @@ namespace ObriNoService.Contracts.Dto
     {
         Unspecified=0,
         Result=1,
-        Grid=2
+        Grid=2,
+        CompetitorList = 3,
+        HireTransponders = 4,
+        Html = 5,
+        Merge = 6,
+        Momentum = 7,
+        Predefined = 8,
+        RestartOrder = 9,
+        Run = 10,
+        Text = 11,
+        None = Unspecified,
+        Results = Result,
+        ResultReports = Result,
+        Grids = Grid,
+        GridReports = Grid,
+        HeatGrids = Grid
     }
 }

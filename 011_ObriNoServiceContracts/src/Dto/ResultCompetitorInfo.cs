@@ -10,7 +10,7 @@ namespace ObriNoService.Contracts.Dto
     /// The debugger display formats race time and best lap to thousandths whatever the class
     /// precision, so debugger values may show more digits than published results.
     /// </summary>
-    [DebuggerDisplay("{CompetitorNumber} {CompetitorName} p{Position} {NumberOfLaps}L rt:{RaceTime.ToString(TimeStamp.Precision.Thousands)} bl:{BestLaptime.ToString(TimeStamp.Precision.Thousands)}")]
+    [DebuggerDisplay("{CompetitorNumber} {CompetitorName} p{Position} {NumberOfLaps}L rt:{RaceTime.ToString(TimeStamp.Precision.Thousandths)} bl:{BestLaptime.ToString(TimeStamp.Precision.Thousandths)}")]
     [DataContract]
     [Serializable]
     public class ResultCompetitorInfo

@@ -7,6 +7,9 @@ namespace ObriNoService.Contracts.Dto
     {
         Unknown,
         RedFlag,
-        RaceEnd
+        RaceEnd,
+        Raw = RedFlag,
+        LapCompleted = RedFlag,
+        Official = RaceEnd
     }
 }

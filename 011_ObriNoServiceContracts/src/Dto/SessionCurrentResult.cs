@@ -52,7 +52,7 @@ namespace ObriNoService.Contracts.Dto
             // A null status, or weather that is not yet recorded, leaves Weather, Temperature and
             // TrackCondition all null. Track condition is only read once the weather itself is
             // known.
-            if (weatherStatus != null && weatherStatus.Weather != ObriNo.Core.Enums.Weather.NotYetRecorded)
+            if (weatherStatus != null && weatherStatus.Weather != ObriNo.Core.Enums.Weather.Unknown)
             {
                 Weather = weatherStatus.Weather.Description();
 
@@ -61,7 +61,7 @@ namespace ObriNoService.Contracts.Dto
                     Temperature = weatherStatus.AirTemp;
                 }
 
-                if (weatherStatus.TrackCondition != ObriNo.Core.Enums.TrackCondition.NotYetRecorded)
+                if (weatherStatus.TrackCondition != ObriNo.Core.Enums.TrackCondition.Unknown)
                 {
                     TrackCondition = weatherStatus.TrackCondition.Description();
                 }
@@ -80,8 +80,8 @@ namespace ObriNoService.Contracts.Dto
 
             switch (sessionDuration.Units)
             {
-                case SessionDuration.Unit.Minutes:
-                case SessionDuration.Unit.Seconds:
+                case SessionDuration.Unit.Time:
+                case SessionDuration.Unit.TimePlusLap:
                     {
                         TimeSpan timespan = sessionDuration.ToTimeSpan();
 
@@ -152,7 +152,7 @@ namespace ObriNoService.Contracts.Dto
 
             // This line can only be reached if none of the comparisons match, which cannot happen
             // for plain ints.
-            return GridStatus.NotYetRecorded;
+            return GridStatus.None;
         }
 
         [DataMember]

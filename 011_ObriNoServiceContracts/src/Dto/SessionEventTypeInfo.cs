@@ -13,6 +13,12 @@ namespace ObriNoService.Contracts.Dto
         ChequeredFlag,
         RedFlagRollback,
         FullCourseYellow,
-        EndFullCourseYellow
+        EndFullCourseYellow,
+        FirstPassingLine,
+        GridSent,
+        RedFlagFalseStart,
+        RestartAvailable,
+        RestartType,
+        SignalOff
     }
 }

@@ -8,6 +8,19 @@ namespace ObriNoService.Contracts.Dto
         Unknown,
         Session,
         Merge,
-        Break
+        Break,
+        Individual = Session,
+        Race = Session,
+        SessionTest = Session,
+        QualifyingSession = Session,
+        Standard = Session,
+        Competition = Session,
+        Performance = Session,
+        Result = Session,
+        Sm = Session,
+        Qualifying = Merge,
+        QualifyingMerge = Merge,
+        MergedSession = Merge,
+        Combined = Merge
     }
 }

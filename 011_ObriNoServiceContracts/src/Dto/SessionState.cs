@@ -10,6 +10,18 @@ namespace ObriNoService.Contracts.Dto
         InProgress,
         Finished,
         ResultConfirmed,
-        RedFlag
+        RedFlag,
+        Armed,
+        Cancelled,
+        Complete,
+        Confirmed,
+        Finalised,
+        Formation,
+        Paused,
+        Pending,
+        Ready,
+        ResultIssued,
+        Running,
+        Scheduled
     }
 }

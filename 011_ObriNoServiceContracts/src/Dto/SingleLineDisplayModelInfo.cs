@@ -11,6 +11,7 @@ namespace ObriNoService.Contracts.Dto
         E2000 = 4,
         Sigma3000 = 5,
         Alge = 6,
-        Sigma3000Tcp = 7
+        Sigma3000Tcp = 7,
+        NetworkedSigmaFont = 8
     }
 }

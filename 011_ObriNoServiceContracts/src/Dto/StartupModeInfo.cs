@@ -7,6 +7,9 @@ namespace ObriNoService.Contracts.Dto
     {
         Automatic = 1,
         Manual,
-        Disabled
+        Disabled,
+        Normal = 4,
+        RunOnStartup = 5,
+        StartUpAndConnect = 6
     }
 }

@@ -377,7 +377,7 @@ public static class NHibernateExtensions
     {
         return nhSession.Query<Passing>()
                  .Any( p => p.Session.Id == sessionId
-                            && p.Status == PassingStatus.IN
+                            && p.Status == PassingStatus.Valid
                             && ( p.Loop.LoopType & LoopType.PitLoop ) > 0 );
     }
 
@@ -393,7 +393,7 @@ public static class NHibernateExtensions
                                           .Where( s => sessionIds.Contains( s.Id ) &&
                                                        nhSession.Query<Passing>()
                                                                 .Any( p => p.Session.Id == s.Id
-                                                                           && p.Status == PassingStatus.IN
+                                                                           && p.Status == PassingStatus.Valid
                                                                            && ( p.Loop.LoopType & LoopType.PitLoop ) > 0 ) )
                                  .Select( s => s.Id )
                                  .ToList() );

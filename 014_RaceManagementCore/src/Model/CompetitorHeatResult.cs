@@ -298,7 +298,7 @@ namespace RaceManagement.Core.Model
         {
             // Race time and lap count come from the best race time over all merge tiebreaks; a
             // null tuple gives no race time and 0 laps.
-            Tuple<short, TimeStamp> bestRaceTime = mergeResult.BestRaceTime(MergeTiebreakApplication.All);
+            Tuple<short, TimeStamp> bestRaceTime = mergeResult.BestRaceTime(MergeTiebreakApplication.Both);
             return new Result(
                 sessionIndex: sessionIndex,
                 raceCompetitor: null,

@@ -17,7 +17,7 @@ namespace RaceManagement.Core.Model
     {
         public Event()
         {
-            PrimaryTimingSource = TimingSource.File;
+            PrimaryTimingSource = TimingSource.Passing;
             TimingUuid = Guid.NewGuid();
         }
 
@@ -716,7 +716,7 @@ namespace RaceManagement.Core.Model
                 sessionNumber++;
             }
 
-            foreach(var m in merges.Where(m => m.Status == MergeStatus.Completed).OrderBy(s => s.LastSessionStartTime))
+            foreach(var m in merges.Where(m => m.Status == MergeStatus.Complete).OrderBy(s => s.LastSessionStartTime))
             {
                 if (m.Results.Any(r => r != null))
                 {
@@ -1013,7 +1013,7 @@ namespace RaceManagement.Core.Model
 
                 // The new entry takes the next grid slot after the current active competitors.
                 RaceCompetitor rc = session.AddCompetitor(ec, (short)session.ActiveRaceCompetitors.Count, string.Empty, Enumerable.Empty<string>(), Enumerable.Empty<string>());
-                if (kart != null && KartAssignmentType == KartAssignmentType.SeasonAllocation && !RetainKartAcrossSessions)
+                if (kart != null && KartAssignmentType == KartAssignmentType.ByCompetitor && !RetainKartAcrossSessions)
                 {
                     rc.AssignKarts(kart, false, false);
                 }

@@ -63,7 +63,7 @@ namespace RaceManagement.Core.Model
         .ToList();
 
       // Only the first completed lap is reordered; later laps keep the comparer order.
-      if (status == LapStatus.Complete && sequence == 0)
+      if (status == LapStatus.Valid && sequence == 0)
       {
         if (ordered.Any(x => x is { IsComplete: false, RaceCompetitor: null }))
         {
@@ -111,7 +111,7 @@ namespace RaceManagement.Core.Model
       var calculatedLapStartTimestamp = ordered.Count == 0
         ? RawTimeStamp.Zero
         : ordered
-          .Select(x => new {x.LapNumber, ts = x.LapNumber == 0 && x.Status == LapStatus.Green && x.IsComplete ? x.LatestSfRawTimestamp : x.StartRawTimestamp})
+          .Select(x => new {x.LapNumber, ts = x.LapNumber == 0 && x.Status == LapStatus.Valid && x.IsComplete ? x.LatestSfRawTimestamp : x.StartRawTimestamp})
           .Where(x =>
             x.ts > RawTimeStamp.Zero
             && Math.Abs(x.LapNumber) >= lapNumber)

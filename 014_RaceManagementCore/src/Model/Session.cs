@@ -403,14 +403,14 @@ namespace RaceManagement.Core.Model
                 && Event.Promoter.AutoHoldResult
                 && SessionType.Id != 1) // never for practice sessions
             {
-                // Only a state that is Ok is moved to OnHold, so any state already under
+                // Only a state that is ClearNoInvestigations is moved to OnHold, so any state already under
                 // investigation is kept.
-                if (SportingState == InvestigatoryState.Ok)
+                if (SportingState == InvestigatoryState.ClearNoInvestigations)
                 {
                     SportingState = InvestigatoryState.OnHold;
                 }
 
-                if (TechnicalState == InvestigatoryState.Ok)
+                if (TechnicalState == InvestigatoryState.ClearNoInvestigations)
                 {
                     TechnicalState = InvestigatoryState.OnHold;
                 }
@@ -504,7 +504,7 @@ namespace RaceManagement.Core.Model
         public virtual bool UseKarts(List<int> kartClasses) 
             => Groups.All(g => kartClasses.Contains(g.RaceClass.Id) && !(g.RaceClass.IsOwnerDriver ?? false));
 
-        public virtual TimingSource PrimaryTimingSource => Event?.PrimaryTimingSource ?? TimingSource.TimingSystem;
+        public virtual TimingSource PrimaryTimingSource => Event?.PrimaryTimingSource ?? TimingSource.Passing;
 
         public static InvestigatoryState CombinedInvestigatoryState(
             InvestigatoryState technicalState,
@@ -517,23 +517,23 @@ namespace RaceManagement.Core.Model
                 return InvestigatoryState.OnHold;
             }
 
-            if ((technicalState == InvestigatoryState.Open||technicalState == InvestigatoryState.BOP)
-                && (sportingState == InvestigatoryState.Open||sportingState == InvestigatoryState.BOP))
+            if ((technicalState == InvestigatoryState.ClearNoInvestigations||technicalState == InvestigatoryState.InvestigationsConcludedNoAction)
+                && (sportingState == InvestigatoryState.ClearNoInvestigations||sportingState == InvestigatoryState.InvestigationsConcludedNoAction))
             {
-                return InvestigatoryState.Open;
+                return InvestigatoryState.ClearNoInvestigations;
             }
 
-            if (technicalState == InvestigatoryState.Protest || sportingState == InvestigatoryState.Protest)
+            if (technicalState == InvestigatoryState.InvestigationsConcludedPenalties || sportingState == InvestigatoryState.InvestigationsConcludedPenalties)
             {
-                return InvestigatoryState.Protest;
+                return InvestigatoryState.InvestigationsConcludedPenalties;
             }
 
-            if (technicalState == InvestigatoryState.Correct || sportingState == InvestigatoryState.Correct)
+            if (technicalState == InvestigatoryState.InvestigationsConcludedPenaltiesApplied || sportingState == InvestigatoryState.InvestigationsConcludedPenaltiesApplied)
             {
-                return InvestigatoryState.Correct;
+                return InvestigatoryState.InvestigationsConcludedPenaltiesApplied;
             }
 
-            return InvestigatoryState.Ok;
+            return InvestigatoryState.ClearNoInvestigations;
         }
 
         #endregion
@@ -838,7 +838,7 @@ namespace RaceManagement.Core.Model
             {
                 //Only set the start time based off the first passing
                 if (pass.Status == PassingStatus.Valid && pass.Loop.IsStart
-                    && clockStartMode == ClockStartMode.FirstPassing)
+                    && clockStartMode == ClockStartMode.FirstPassingReceived)
                 {
                     if ((RaceStartTimestamp == null || RaceStartTimestamp == TimeStamp.Zero)
                         || (pass.PrimaryTimestamp.Item1 < RaceStartTimestamp))
@@ -964,7 +964,7 @@ namespace RaceManagement.Core.Model
                         continue;
                     }
 
-                    if (lap.Status == LapStatus.PitInOut || lap.Status == LapStatus.PitIn)
+                    if (lap.Status == LapStatus.Checkered || lap.Status == LapStatus.RedFlag)
                     {
                         raceLaps.Add(lap);
                     }

@@ -539,7 +539,7 @@ namespace RaceManagement.Core.Model
             merge.Events = new HashSet<Event>(new[] { @event });
             merge.Name = _groupName + " Heat Points";
             merge.MergeType = _mergeType;
-            merge.Status = ObriNo.Core.Enums.MergeStatus.NotComplete;
+            merge.Status = ObriNo.Core.Enums.MergeStatus.NoResult;
             merge.MergeOption = _mergeOpt;
             merge.SessionsToCount = _mergeScoresToCount;
             merge.MergeOn = _mergeGrp;

@@ -50,7 +50,7 @@ namespace RaceManagement.Core.Model
             var qualifications = new List<Qualification>();
             // Best-lap grid options use lap-time comparison with tiebreak, and every other option
             // uses finishing position.
-            var comparer = _option != GridOption.BestLap && _option != GridOption.BestLapFirstSessionOnly
+            var comparer = _option != GridOption.OverallBestTime && _option != GridOption.BestLapFirstSessionOnly
                 ? (ICompetitorHeatResultComparer)new PositionInSessionComparer(_option, _lapTimeSelector)
                 : new BestLaptimeComparer(_tiebreak, null, _lapTimeSelector, _resultTimeSelector, _maxPrecision);
             

@@ -22,10 +22,10 @@ namespace RaceManagement.Core.Queries
             Event mergeEvent=null;
             var sessions = contextEvent.Sessions.ToList();
 
-            // Only merges already in Published status that include this event; drafts are left
+            // Only merges already in Complete status that include this event; drafts are left
             // out.
             var merges = nhSession.QueryOver<Merge>().JoinAlias(m => m.Events, () => mergeEvent).Where(() => mergeEvent.Id == contextEvent.Id)
-                .And(s => s.Status == MergeStatus.Published)
+                .And(s => s.Status == MergeStatus.Complete)
                 .List();
 
             // Keyed by session Id. Keeps valid laps with LapNumber of zero or more, ordered by

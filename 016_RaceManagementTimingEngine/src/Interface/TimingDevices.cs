@@ -198,12 +198,12 @@ namespace RaceManagement.Timing.Engine.Interface
                                                             return _serviceLocator.RootResolutionContext
                                                                                   .Resolve<X2DecoderProxy>(new { loop = l, connectionDetails = decoder.ConnectionDetails });
 
-                                                        case DecoderType.ChronelecCrr:
+                                                        case DecoderType.ChronelecSerial2:
 
                                                             return _serviceLocator.RootResolutionContext
                                                                                   .Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = decoder.ConnectionDetails });
 
-                                                        case DecoderType.ChronelecNetHub:
+                                                        case DecoderType.ChronelecEthernet2:
                                                             return _serviceLocator.RootResolutionContext
                                                                                   .Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = decoder.ConnectionDetails });
 

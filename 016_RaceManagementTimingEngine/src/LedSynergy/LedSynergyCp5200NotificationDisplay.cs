@@ -110,9 +110,9 @@ namespace RaceManagement.Timing.Engine.LedSynergy
                     // serial traffic to the controller.
                     lock (_displayLock)
                     {
-                        // Noop blanks the screen and returns before any program mapping, so it
+                        // None blanks the screen and returns before any program mapping, so it
                         // never reaches the ArgumentException in MapProgram.
-                        if (notificationType == DriverNotificationType.Noop)
+                        if (notificationType == DriverNotificationType.None)
                         {
                             _logger.DebugFormat("Clearing display");
                             ClearScreen();
@@ -187,27 +187,27 @@ namespace RaceManagement.Timing.Engine.LedSynergy
                 case DriverNotificationType.Warning:
                     return Tuple.Create((Program) 27, true);
                 // These three flags share one program.
-                case DriverNotificationType.Black:
+                case DriverNotificationType.BlackFlag:
                 case DriverNotificationType.BlackAndWhiteDiagonal:
-                case DriverNotificationType.Blue:
+                case DriverNotificationType.FlashingBlueFlag:
                     return Tuple.Create((Program) 7, true);
-                case DriverNotificationType.Green:
+                case DriverNotificationType.FlashingGreenFlag:
                     return Tuple.Create((Program) 2, true);
-                case DriverNotificationType.Meatball:
+                case DriverNotificationType.Mechanical:
                     return Tuple.Create((Program) 4, true);
                 case DriverNotificationType.YourLapTime:
                     return Tuple.Create((Program) 11, false);
-                case DriverNotificationType.Yellow:
+                case DriverNotificationType.StationaryYellowFlag:
                     return Tuple.Create((Program) 5, true);
                 case DriverNotificationType.HowManyLaps:
                     return Tuple.Create((Program) 9, false);
-                case DriverNotificationType.Red:
+                case DriverNotificationType.FlashingRedFlag:
                     return Tuple.Create((Program) 3, true);
                 case DriverNotificationType.Warning_Yellow:
                     return Tuple.Create((Program) 28, true);
                 case DriverNotificationType.Warning_Blue:
                     return Tuple.Create((Program) 26, true);
-                case DriverNotificationType.White:
+                case DriverNotificationType.FlashingWhiteFlag:
                     return Tuple.Create((Program) 8, true);
                 case DriverNotificationType.WhatWasMyLap:
                     return Tuple.Create((Program) 10, false);

@@ -64,7 +64,7 @@ namespace RaceManagement.Timing.Engine.Model
 						var d = l.Decoder;
 						switch (d.DecoderType)
 						{
-							case DecoderType.TranX2:
+							case DecoderType.Tranx2:
 								var tranX2DecoderProxy = _serviceLocator.RootResolutionContext.Resolve<Tranx2SerialDecoderProxy>(new { comPortName = d.ConnectionDetails });
 								tranX2DecoderProxy.Loop = l;
 								return tranX2DecoderProxy;
@@ -88,7 +88,7 @@ namespace RaceManagement.Timing.Engine.Model
 								// break falls through to the null return, which the Where filter
 								// removes.
 								break;
-							case DecoderType.TranX3Tcp:
+							case DecoderType.Tranx3:
 								var tr3Stuff = d.ConnectionDetails.Split(':');
 								if (IPAddress.TryParse(tr3Stuff.FirstOrDefault() ?? string.Empty, out var tr3IpAddress))
 								{
@@ -106,11 +106,11 @@ namespace RaceManagement.Timing.Engine.Model
 							case DecoderType.X2:
 								var x2DecoderProxy = _serviceLocator.RootResolutionContext.Resolve<X2DecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 								return x2DecoderProxy;
-							case DecoderType.Chronelec:
+							case DecoderType.ChronelecSerial2:
 								var chronProxy = _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 								return chronProxy;
 							
-							case DecoderType.Chronelec_NativeSM:
+							case DecoderType.ChronelecEthernet2:
 								var chronNativeProxy = _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 								return chronNativeProxy;
 							

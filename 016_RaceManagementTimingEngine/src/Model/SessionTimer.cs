@@ -392,7 +392,7 @@ public class SessionTimer : ISessionTimer, IDisposable
             // configured time and a result exists. After the swap Item2 is in laps, so the unit
             // check stops this from running again.
             if (_duration.Item1 != null &&
-                _duration.Item1.Units == SessionDuration.Unit.TimeOfDay &&
+                _duration.Item1.Units == SessionDuration.Unit.TimePlusLap &&
                 _duration.Item1.Units == _duration.Item2.Units &&
                 offsetSessionTime >= _duration.Item1.Time &&
                 _currentResult != null && _currentResult.Value.Result != null)
@@ -415,7 +415,7 @@ public class SessionTimer : ISessionTimer, IDisposable
                     sessionDuration = GetLapsRemainingDuration();
                     break;
                 case SessionDuration.Unit.Time:
-                case SessionDuration.Unit.TimeOfDay:
+                case SessionDuration.Unit.TimePlusLap:
                     sessionDuration = GetTimedSessionRemainingDuration();
                     break;
             }
@@ -500,7 +500,7 @@ public class SessionTimer : ISessionTimer, IDisposable
                 // it is one estimated lap earlier, so the lap that will cross the end is flagged
                 // in advance.
                 TimeStamp lastLapThreshold =
-                    duration.Units == SessionDuration.Unit.TimeOfDay
+                    duration.Units == SessionDuration.Unit.TimePlusLap
                         ? durationTimestamp
                         : durationTimestamp.Subtract(leader.EstimatedLaptime);
 
@@ -623,7 +623,7 @@ public class SessionTimer : ISessionTimer, IDisposable
 
         // This special case shows "0:00" when counting for a time-of-day session set to one extra
         // lap.
-        var timeText = _duration.Item1.Units == SessionDuration.Unit.TimeOfDay && _duration.Item1.Laps == 1 && lap == 2
+        var timeText = _duration.Item1.Units == SessionDuration.Unit.TimePlusLap && _duration.Item1.Laps == 1 && lap == 2
             ? "0:00"
             : FormatLaps(lap);
 
@@ -693,7 +693,7 @@ public class SessionTimer : ISessionTimer, IDisposable
         switch (duration.Units)
         {
             case SessionDuration.Unit.Time:
-            case SessionDuration.Unit.TimeOfDay:
+            case SessionDuration.Unit.TimePlusLap:
                 var time = duration.ToTimeSpan();
                 return time.Hours <= 0 ? time.ToString("m\\:ss") : time.ToString("h\\:mm\\:ss");
         }

@@ -145,11 +145,11 @@ namespace RaceManagement.Timing.Engine.Model
         public string BumperReportFooterText
         {
             // The default footer text is returned but not stored until it is set.
-            get => _settings.TryGetValue(TimingSettingKey.BumperReportText, out var val) ? val : "The karts marked (ticked) above DO NOT comply with MSA Blue Book regulation U2.3.4/U17.5.5";
+            get => _settings.TryGetValue(TimingSettingKey.BumperReportFooterText, out var val) ? val : "The karts marked (ticked) above DO NOT comply with MSA Blue Book regulation U2.3.4/U17.5.5";
             set
             {
-                _settings[TimingSettingKey.BumperReportText] = value;
-                UpdateSetting(TimingSettingKey.BumperReportText, value);
+                _settings[TimingSettingKey.BumperReportFooterText] = value;
+                UpdateSetting(TimingSettingKey.BumperReportFooterText, value);
             }
         }
 
@@ -157,7 +157,7 @@ namespace RaceManagement.Timing.Engine.Model
         {
             get => _settings.TryGetValue(TimingSettingKey.ClockStartMode, out var val) && Enum.TryParse(val, out ClockStartMode result)
                 ? result
-                : ClockStartMode.FirstCross;
+                : ClockStartMode.FirstPassingReceived;
             set
             {
                 _settings[TimingSettingKey.ClockStartMode] = value.ToString();

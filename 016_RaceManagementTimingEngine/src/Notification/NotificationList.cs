@@ -249,7 +249,7 @@ namespace RaceManagement.Timing.Engine.Notification
                             return (false, new List<DriverNotification>(), null, null);
                         }
 
-                        if (nt != DriverNotificationType.EndOfSession && nt != DriverNotificationType.LastLap)
+                        if (nt != DriverNotificationType.ChequeredFlag && nt != DriverNotificationType.LastLap)
                         {
                             if (currentFlag.Any(x => x.State == DriverNotificationItemState.Queued))
                             {
@@ -302,7 +302,7 @@ namespace RaceManagement.Timing.Engine.Notification
                 }
                 var displayed = _displayItems.Where(n => n.State == DriverNotificationItemState.Active).ToList();
                 var active = displayed.FirstOrDefault();
-                var currentNotificationType = active?.NotificationType ?? DriverNotificationType.NoNotification;
+                var currentNotificationType = active?.NotificationType ?? DriverNotificationType.None;
 
                 if (ShowNotificationImmediately(newItem.Item, currentNotificationType, lastLapOverridesWarnings, chequeredFlagOverridesWarnings))
                 {
@@ -405,7 +405,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             switch (notification.NotificationType)
             {
-                case DriverNotificationType.EndOfSession:
+                case DriverNotificationType.ChequeredFlag:
                     return !notification.IsAutomatic || chequeredFlagOverridesWarnings || currentNotificationType == DriverNotificationType.LastLap;
                 case DriverNotificationType.LastLap:
                     return !notification.IsAutomatic || lastLapOverridesWarnings;

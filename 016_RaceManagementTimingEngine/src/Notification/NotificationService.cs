@@ -445,7 +445,7 @@ namespace RaceManagement.Timing.Engine.Notification
             {
                 // If the competitor id does not resolve, an unspecific notification carrying only
                 // competitorNumber is created instead.
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.ContactWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Contact, 50, message));
             }
         }
 
@@ -453,7 +453,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddKerbWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.KerbWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Kerbs, 50, message));
             }
         }
 
@@ -461,7 +461,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddFlagsWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.FlagsWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Flags, 50, message));
             }
         }
 
@@ -469,7 +469,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddTrackLimitsWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.TrackLimitsWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.TrackLimits, 50, message));
             }
         }
 
@@ -477,7 +477,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddConeWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.ConeWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Cones, 50, message));
             }
         }
 
@@ -485,7 +485,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddOtyWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.OtyWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.OTY, 50, message));
             }
         }
 
@@ -493,7 +493,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddGeneralWarning)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.GeneralWarning, 50, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Warning, 50, message));
             }
         }
 
@@ -525,7 +525,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddGeneralPenalty)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.GeneralPenalty, 40, message));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Penalty, 40, message));
             }
         }
 
@@ -605,7 +605,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddPedals)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.PedalUsage, 40, comment));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.Pedals, 40, comment));
             }
         }
 
@@ -661,7 +661,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddThreeSecPenalty)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.ThreeSecPenalty, 40, comment));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.PenaltyThreeSeconds, 40, comment));
             }
         }
 
@@ -669,7 +669,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(AddFiveSecPenalty)))
             {
-                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.FiveSecPenalty, 40, comment));
+                await AddNotification(nhSession => CreateSpecificDriverNotification(nhSession, sessionId, raceCompetitorId, competitorNumber, DriverNotificationType.PenaltyFiveSeconds, 40, comment));
             }
         }
 

@@ -214,10 +214,10 @@ namespace ObriNo.UI.CommonViews.Flyouts
                                     // so a competitor can show "0 Laps" rather than "Not seen"
                                     // when only non-normal laps exist.
                                     seen = rollCallLaps.Any();
-                                    var realLaps = rollCallLaps.Where(l => l.Item2 == LapStatus.Normal).ToList();
-                                    // The count is the highest lap number among Normal laps, not
+                                    var realLaps = rollCallLaps.Where(l => l.Item2 == LapStatus.Valid).ToList();
+                                    // The count is the highest lap number among Valid laps, not
                                     // the number of entries, so gaps or non-normal laps do not
-                                    // inflate it; with no Normal laps it is 0 rather than letting
+                                    // inflate it; with no Valid laps it is 0 rather than letting
                                     // Max throw on an empty list.
                                     laps = realLaps.Count == 0 ? 0 : realLaps.Max(l => l.Item1);
 

@@ -63,9 +63,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
             ClassOrder = new BindableCollection<OrderedClass>();
             GridOptions = new BindableCollection<SelectionItem<GridOption>>(new[]
             {
-                new SelectionItem<GridOption>{Id = 1, Item = GridOption.BestTimeOverall, Name = "Overall best time"},
-                new SelectionItem<GridOption>{Id = 2, Item = GridOption.BestInSessionSessionFirst, Name = "Best in session (fastest session first)"},
-                new SelectionItem<GridOption>{Id = 3, Item = GridOption.BestInSessionRowByRow, Name = "Best in session (row by row fastest)"},
+                new SelectionItem<GridOption>{Id = 1, Item = GridOption.OverallBestTime, Name = "Overall best time"},
+                new SelectionItem<GridOption>{Id = 2, Item = GridOption.PerSessionFastestFirst, Name = "Best in session (fastest session first)"},
+                new SelectionItem<GridOption>{Id = 3, Item = GridOption.PerSessionFastestRow, Name = "Best in session (row by row fastest)"},
             });
         }
 

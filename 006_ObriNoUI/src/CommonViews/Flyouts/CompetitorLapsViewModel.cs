@@ -192,10 +192,10 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
                     laps.Add( lapViewModel );
 
-                    // Lap 0 is skipped, and only Normal laps with an allowed time count toward the
+                    // Lap 0 is skipped, and only Valid laps with an allowed time count toward the
                     // best lap.
                     if ( lap.LapNumber > 0
-                         && lap.Status == LapStatus.Normal
+                         && lap.Status == LapStatus.Valid
                          && lap.LapTime > minLaptime
                          && !lap.LapTimeDisallowed )
                     {
@@ -279,7 +279,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         /// </summary>
         private void RecaucluateBestLap()
         {
-            BestLap = Laps.Where( l => l.Status == LapStatus.Normal && !l.LapTimeDisallowed && l.LapNumber > 0 )
+            BestLap = Laps.Where( l => l.Status == LapStatus.Valid && !l.LapTimeDisallowed && l.LapNumber > 0 )
                           .OrderBy( x => x.LapTime )
                           .FirstOrDefault();
         }

@@ -767,7 +767,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 {
                     // Marks the best lap as ignored on the local lap view model only; no service
                     // call is made here.
-                    bestLap.Status = LapStatus.Ignore;
+                    bestLap.Status = LapStatus.Ignored;
                 }
                 Close();
             }

@@ -20,9 +20,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             GridFormats = new BindableCollection<SelectionItem<GridReportFormat>>
             {
-                new SelectionItem<GridReportFormat>{Name = "Full sheet", Item = GridReportFormat.A4Landscape },
-                new SelectionItem<GridReportFormat>{Name = "Full sheet inverse", Item = GridReportFormat.A4LandscapeInverse },
-                new SelectionItem<GridReportFormat>{Name = "List", Item = GridReportFormat.A4Portrait },
+                new SelectionItem<GridReportFormat>{Name = "Full sheet", Item = GridReportFormat.GridFull },
+                new SelectionItem<GridReportFormat>{Name = "Full sheet inverse", Item = GridReportFormat.GridFullInverse },
+                new SelectionItem<GridReportFormat>{Name = "List", Item = GridReportFormat.GridList },
             };
 
             // Falls back to the first layout when the default is not in the list, so IsValid is

@@ -94,7 +94,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         }
         else
         {
-          SelectedWeatherState = WeatherStates.FirstOrDefault(x => x.Item == Weather.Cloudy);
+          SelectedWeatherState = WeatherStates.FirstOrDefault(x => x.Item == Weather.LightCloud);
           SelectedTrackCondition = TrackConditions.FirstOrDefault(x => x.Item == TrackCondition.Dry);
           AirTemp = null;
         }
@@ -104,7 +104,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
       }
       catch (Exception ex)
       {
-        SelectedWeatherState = WeatherStates.FirstOrDefault(x => x.Item == Weather.Cloudy);
+        SelectedWeatherState = WeatherStates.FirstOrDefault(x => x.Item == Weather.LightCloud);
         SelectedTrackCondition = TrackConditions.FirstOrDefault(x => x.Item == TrackCondition.Dry);
         AirTemp = null;
       }

@@ -144,9 +144,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         {
             try
             {
-                // The lap is marked PendingException, not removed. Any failure is caught with no
+                // The lap is marked Ignored, not removed. Any failure is caught with no
                 // feedback to the operator.
-                await _setStatus(RaceCompetitorId, LapTime, LapNumber, LapStatus.PendingException);
+                await _setStatus(RaceCompetitorId, LapTime, LapNumber, LapStatus.Ignored);
             }
             catch (Exception)
             {

@@ -188,7 +188,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
         private static bool IsRedFlag(LapStatus lapStatus)
         {
-            return lapStatus == LapStatus.RedFlag || lapStatus == LapStatus.RestartNeeded;
+            return lapStatus == LapStatus.RedFlag || lapStatus == LapStatus.RedFlagStart;
         }
 
         private CompetitorLapViewModel SetCompetitorLapValues(CompetitorLapViewModel cVm,
@@ -210,7 +210,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             // Laps down is only computed in races and only for one- or two-laps-down statuses,
             // relative to the first competitor lap in the list, e.g. leader lap 12 minus
             // competitor lap 10 gives 2.
-            cVm.LapsDown = _isRace && (cl.Status == LapStatus.OneLapDown || cl.Status == LapStatus.TwoLapsDown) ?
+            cVm.LapsDown = _isRace && (cl.Status == LapStatus.Valid || cl.Status == LapStatus.Checkered) ?
                 lap.CompetitorLaps[0].LapNumber - cl.LapNumber : 0;
             cVm.IsRestartLap = isRestart;
             return cVm;

@@ -46,7 +46,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         private int _sessionId;
         private TimingSource _primaryTimingSource;
         private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
-        private TimeStamp.Precision _precision = TimeStamp.Precision.Milliseconds;
+        private TimeStamp.Precision _precision = TimeStamp.Precision.Thousandths;
 
 
         public TimingDetailViewModel(
@@ -186,7 +186,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 // final.
                 if (!IsCurrentSession || (IsCurrentSession && (CurrentTimingState.Item2 == TimingState.ResultActive || CurrentTimingState.Item2 == TimingState.ResultFinal)))
                 {
-                    if (lap.Status == LapStatus.Finisher || lap.Status == LapStatus.SlowDown)
+                    if (lap.Status == LapStatus.Valid || lap.Status == LapStatus.SlowDown)
                     {
                         items.Add(new MenuItemViewModel(_setFirstFinisher, x => SetAsFirstFinisher(lap.PassingId), null, "SetFirstFinisher") { CanCheck = false });
                     }
@@ -238,9 +238,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 statusItems.Add(new MenuItemViewModel("Race",
                     async x =>
                     {
-                        await SetLapStatus(laps, LapStatus.Finisher);
+                        await SetLapStatus(laps, LapStatus.Valid);
                     }
-                    , null, "SetRaceStatus") { CanCheck = true, Selected = selectedStatus == LapStatus.Finisher });
+                    , null, "SetRaceStatus") { CanCheck = true, Selected = selectedStatus == LapStatus.Valid });
                 statusItems.Add(new MenuItemViewModel("Slow down",
                     async x =>
                     {
@@ -854,10 +854,10 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                             previousCompetitorLap = cp;
                         }
 
-                        // On the lead lap when the source has no Passing flag, the first listed
+                        // On the lead lap when the source has no Transponder flag, the first listed
                         // lap number is 0, the session is not a race, or the lap number equals the
                         // first competitor's lap number.
-                        bool isOLL = (cp.Source & LapSource.Passing) == 0 || previousCompetitorLap.LapNumber == 0 || !_isRace || previousCompetitorLap.LapNumber == cp.LapNumber;
+                        bool isOLL = (cp.Source & LapSource.Transponder) == 0 || previousCompetitorLap.LapNumber == 0 || !_isRace || previousCompetitorLap.LapNumber == cp.LapNumber;
 
                         // Rows at or after insertionPoint are reused in order: a row for the same
                         // lap sequence is updated in place, anything else gets a new row inserted
@@ -920,9 +920,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                     isChanged = true;
                 }
 
-                // Grid status is only recalculated when a start row (Finisher with lap number 0)
+                // Grid status is only recalculated when a start row (Valid with lap number 0)
                 // is among the changes.
-                var lapStatusUnknown = changedLaps.Any(l => l.LapStatus == LapStatus.Finisher && l.LapNumber == 0);
+                var lapStatusUnknown = changedLaps.Any(l => l.LapStatus == LapStatus.Valid && l.LapNumber == 0);
                 if (lapStatusUnknown)
                 {
                     var alreadyMarked = new Dictionary<string, int>();
@@ -930,7 +930,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
                     foreach (var lap in Laps)
                     {
-                        if (lap.Status == LapStatus.Finisher)
+                        if (lap.Status == LapStatus.Valid)
                         {
                             if (lap.LapNumber == 0)
                             {
@@ -1015,12 +1015,12 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         {
             TimingDetailCompetitorLapViewModel top = null;
             // Searches from the newest row upwards for the latest complete row with a positive raw
-            // timestamp that is on the lead lap or not a Finisher lap. Index 0 is never picked,
+            // timestamp that is on the lead lap or not a Valid lap. Index 0 is never picked,
             // and MustShowLap becomes null when nothing qualifies.
             for (int i = Laps.Count - 1; i > 0 && top == null; i--)
             {
                 var l = Laps[i];
-                if (l.OnLeadLap || l.Status != LapStatus.Finisher)
+                if (l.OnLeadLap || l.Status != LapStatus.Valid)
                 {
                     if (l.IsComplete && l.PrimaryRawTimestamp > RawTimeStamp.Zero)
                     {
@@ -1047,7 +1047,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 cl.PitStatus != LapPitStatus.EnterPitLane &&
                 cl.PitStatus != LapPitStatus.LeavePitLane &&
                 (l.LapStatus == LapStatus.Regular ||
-                 (l.LapStatus == LapStatus.Finisher && l.LapNumber == 0)
+                 (l.LapStatus == LapStatus.Valid && l.LapNumber == 0)
                 );
 
             vm.GridPosition = mappedResult.ClassGridPosition ?? 0;
@@ -1186,9 +1186,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         {
             switch (status)
             {
-                case LapStatus.Finisher:
+                case LapStatus.Valid:
                 case LapStatus.SlowDown:
-                    // A Finisher or SlowDown lap with number 0 is the start.
+                    // A Valid or SlowDown lap with number 0 is the start.
                     return lapNumber != 0 ? string.Format("Lap {0}", lapNumber) : "START";
                 case LapStatus.RedFlag:
                 case LapStatus.RedFlagStart:
@@ -1271,7 +1271,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         private async Task UpdateLapStatusOnRaceCompetitor(int raceCompetitorId, TimeStamp bestLaptime, int bestLapNumber, LapStatus newStatus)
         {
             var lapToEdit = Laps.FirstOrDefault(cl =>
-                cl.LapStatus == LapStatus.Finisher &&
+                cl.LapStatus == LapStatus.Valid &&
                 cl.RaceCompetitorId == raceCompetitorId &&
                 cl.LapTime == bestLaptime &&
                 cl.Laps == bestLapNumber);
@@ -1301,7 +1301,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             {
                 // Unassigned passings are assigned by transponder, fallback laps by their lap id
                 // and timestamps.
-                if ((vm.Source & LapSource.Passing) != 0)
+                if ((vm.Source & LapSource.Transponder) != 0)
                 {
                     _assignCompetitor(vm.TransponderId);
                 }

@@ -440,19 +440,19 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 {
                     case Weather.Unknown:
                         return "Weather not set";
-                    case Weather.Overcast:
+                    case Weather.LightCloud:
                         weather = "Light cloud";
                         break;
-                    case Weather.Heavy_Cloud:
+                    case Weather.Overcast:
                         weather = "Overcast";
                         break;
-                    case Weather.Heavy_Rain:
+                    case Weather.Rain:
                         weather = "Raining";
                         break;
                     case Weather.Showers:
                         weather = "Showers";
                         break;
-                    case Weather.Sunny:
+                    case Weather.Sun:
                         weather = "Sunny";
                         break;
                     default:
@@ -561,9 +561,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         /// </summary>
         public string AutoPrintInterval => SessionInfo != null && SessionInfo.IntermediateResultInterval != 0 ? $"every {SessionInfo.IntermediateResultInterval}m" : string.Empty;
 
-        public ObriNo.Core.Enums.InvestigatoryState TechnicalState => SessionInfo?.TechnicalState ?? Core.Enums.InvestigatoryState.CLEAR;
+        public ObriNo.Core.Enums.InvestigatoryState TechnicalState => SessionInfo?.TechnicalState ?? Core.Enums.InvestigatoryState.ClearNoInvestigations;
 
-        public ObriNo.Core.Enums.InvestigatoryState SportingState => SessionInfo?.SportingState ?? Core.Enums.InvestigatoryState.CLEAR;
+        public ObriNo.Core.Enums.InvestigatoryState SportingState => SessionInfo?.SportingState ?? Core.Enums.InvestigatoryState.ClearNoInvestigations;
 
         public string InvestigatoryStateText => "Sporting: " + SportingState.ToLongStateString() + Environment.NewLine
                                                 + "Technical: " + TechnicalState.ToLongStateString();

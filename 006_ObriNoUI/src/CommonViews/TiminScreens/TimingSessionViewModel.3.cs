@@ -188,7 +188,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             ShowKart = (SessionInfo?.UserKarts.IsTrue() ?? false) || (MappedTransponders.Any() &&
                        (SessionInfo?.UseTransponderMap.IsTrue() ?? false) &&
                            _eventSettings?.DriverNumberDisplayMode ==
-                       NumberDisplayMode.Timing);
+                       NumberDisplayMode.TransponderNumber);
             ShowNumber = !ShowKart;
         }
 

@@ -113,10 +113,10 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                             return OperationResult<PrintCommandResponse>.Error("Please select a session");
                         }
 
-                        // This always prints in the FourArrowHorz format. The
+                        // This always prints in the GridFull format. The
                         // DefaultGridReportFormat given to the options view model plays no part in
                         // this call.
-                        return await _timingServiceClient.Reports.PrintGrid(new[] { options.SelectedSession.SessionId }, Core.Common.Utility.Enums.GridReportFormat.FourArrowHorz, pdf, copies);
+                        return await _timingServiceClient.Reports.PrintGrid(new[] { options.SelectedSession.SessionId }, Core.Common.Utility.Enums.GridReportFormat.GridFull, pdf, copies);
                     });
             }
             catch (Exception)

@@ -619,10 +619,10 @@ namespace ObriNo.UI.Modules.Events
 
     public async Task ResyncCompetitors()
     {
-      // A MyLaps source with resync allowed opens the resync flyout. Every other case asks the
+      // A CompetitorBookingApp source with resync allowed opens the resync flyout. Every other case asks the
       // service to re-import. The button is disabled while either runs and is always re-enabled
       // afterwards.
-      if (_eventSettings != null && _eventSettings.CanResyncCompetitors && _eventSettings.EventSource == EventSource.MyLaps)
+      if (_eventSettings != null && _eventSettings.CanResyncCompetitors && _eventSettings.EventSource == EventSource.CompetitorBookingApp)
       {
         CanResyncCompetitors = false;
         try
@@ -1072,7 +1072,7 @@ namespace ObriNo.UI.Modules.Events
             CompetitorDetailsViewModel.FocusNumber = string.IsNullOrWhiteSpace(_nextNumber);
             // Focuses the name when a number is already prefilled or the display mode requires
             // both fields. Otherwise only the number gets focus.
-            CompetitorDetailsViewModel.FocusName = _eventSettings.DriverNumberDisplayMode == NumberDisplayMode.BothRequired || !string.IsNullOrWhiteSpace(_nextNumber);
+            CompetitorDetailsViewModel.FocusName = _eventSettings.DriverNumberDisplayMode == NumberDisplayMode.CompetitorNumber || !string.IsNullOrWhiteSpace(_nextNumber);
 
             if (_selectedGroup != null)
               CompetitorDetailsViewModel.SelectedGroup = _selectedGroup;

@@ -182,7 +182,7 @@ namespace ObriNo.UI.Modules.Startup
                 RentalAmsToken,
 
                 UseTxMap,
-                LoopKartAssignment ? KartAssignmentType.Looping : KartAssignmentType.Manual);
+                LoopKartAssignment ? KartAssignmentType.FirstLoopPassing : KartAssignmentType.Manual);
 
             // On failure the screen stays open with the service's error so the user can correct
             // the fields and try again.

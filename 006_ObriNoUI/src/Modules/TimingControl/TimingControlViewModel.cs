@@ -143,7 +143,7 @@ namespace ObriNo.UI.Modules.TimingControl
             this.ClockStartModes = new BindableCollection<SelectionItem<ClockStartMode>>(new[]
             {
                 (ClockStartMode.FirstPassingReceived, "First passing received", "First passing"),
-                (ClockStartMode.GreenFlagClicked, "Green flag clicked", "Green flag"),
+                (ClockStartMode.GreenFlag, "Green flag clicked", "Green flag"),
                 (ClockStartMode.StartRaceClockClicked, "Start race clock clicked", "Manual")
             }.Select(x => new SelectionItem<ClockStartMode>
             {
@@ -908,8 +908,8 @@ namespace ObriNo.UI.Modules.TimingControl
             // Beeps only for live passings that match no competitor and were not entered manually
             // or replayed.
             if (passing.RaceCompetitorId <= 0 &&
-                passing.Source != PassingSource.ManualEntry &&
-                passing.Source != PassingSource.ReplayClient &&
+                passing.Source != PassingSource.Manual &&
+                passing.Source != PassingSource.Simulator &&
                 passing.IsLive)
             {
                 PlayUnmatchedTxBeep();
@@ -1018,7 +1018,7 @@ namespace ObriNo.UI.Modules.TimingControl
                 return;
             }
 
-            if (this._currentSession.EventType == EventType.ArriveDrive)
+            if (this._currentSession.EventType == EventType.ArriveAndDrive)
             {
                 // Uses the same lock as OnResultChanged so that rows are not recalculated while
                 // that method is adding or removing them.
@@ -1192,7 +1192,7 @@ namespace ObriNo.UI.Modules.TimingControl
                         // Remaining time must be calculated before Info reads it below.
                         // Arrive-and-drive rows show that remaining time instead of the gap.
                         position.CalculateRemainingTime(CurrentRaceTime);
-                        position.Info = this._currentSession.EventType == EventType.ArriveDrive ? position.RemainingTime : ci.Gap;
+                        position.Info = this._currentSession.EventType == EventType.ArriveAndDrive ? position.RemainingTime : ci.Gap;
 
                         if (isNew)
                         {
@@ -2009,8 +2009,8 @@ namespace ObriNo.UI.Modules.TimingControl
             // Once laps exist the restart list defaults to the running positions, otherwise to the
             // starting order.
             var defaultFormat = CurrentLapNumber > 0
-                    ? GridReportFormat.PositionGrid
-                    : GridReportFormat.StartingOrder;
+                    ? GridReportFormat.GridFull
+                    : GridReportFormat.GridList;
             var po = new PrintGridOptionsViewModel(defaultFormat);
             await _printOptionsFlyout.Show("Restart List", ReportTypeInfo.RestartOrder, true, po, async (pdf, copies) =>
             {

@@ -126,16 +126,16 @@ namespace ObriNoService.Command.Analysis
             if (val == null)
                 return 0;
 
-            if(   source == PassingSource.TTS_Dyn168
-               || source == PassingSource.TTS_Dyn32
-               || source == PassingSource.TTS_Dyn63
-               || source == PassingSource.TTS_OEM7
-               || source == PassingSource.TTS_Orbits1
-               || source == PassingSource.TTS_Orbits2
-               || source == PassingSource.TTS_Orbits_T4
-               || source == PassingSource.TTS_Orbits_TM20
-               || source == PassingSource.TTS_PassingsDir
-               || source == PassingSource.TTS_StartFinishDir)
+            if(   source == PassingSource.MyLapsGeneric
+               || source == PassingSource.MyLapsHafniumB
+               || source == PassingSource.MyLapsBeta
+               || source == PassingSource.EidsStandard
+               || source == PassingSource.EidsNxt
+               || source == PassingSource.EidsNxtA
+               || source == PassingSource.EidsNxtB
+               || source == PassingSource.EidsNxtC
+               || source == PassingSource.EidsLatest
+               || source == PassingSource.EidsGeneric)
                 return ((double) val).FromDbm();
 
             return (int)val;

@@ -80,13 +80,13 @@ namespace ObriNoService.Command.Decoder
             switch (decoderType)
             {
                 case ObriNo.Core.Enums.DecoderType.SolexLx4:
-                    ret.ServerAddress = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.LX4Server];
-                    ret.Username = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.LX4User];
-                    ret.Password = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.LX4Password];
+                    ret.ServerAddress = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.TagServerAddress];
+                    ret.Username = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.TagServerUsername];
+                    ret.Password = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.TagServerPassword];
                     break;
                 case ObriNo.Core.Enums.DecoderType.Chronelec:
                     // An unparsable or missing stored value falls back to FromSolexLoop.
-                    ret.TimeSyncMode = System.Enum.TryParse<TimeSyncModeInfo>(_timingSettings[ObriNo.Core.Enums.TimingSettingKey.ChronelecTimeSyncMode], out TimeSyncModeInfo result)
+                    ret.TimeSyncMode = System.Enum.TryParse<TimeSyncModeInfo>(_timingSettings[ObriNo.Core.Enums.TimingSettingKey.DecoderTimeSyncMode], out TimeSyncModeInfo result)
                         ? result
                         : TimeSyncModeInfo.FromSolexLoop;
                     break;

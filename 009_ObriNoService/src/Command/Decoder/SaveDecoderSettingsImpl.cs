@@ -125,19 +125,19 @@ public class SaveDecoderSettingsImpl : CommandImplBase<SaveDecoderSettingsArgs, 
         // Decoder types with no case here only get the threshold and photocell settings.
         switch (decoderType)
         {
-            case DecoderType.Tag:
+            case DecoderType.SolexLx4:
                 _timingSettings.UpdateSetting(TimingSettingKey.TagServerAddress, args.ServerAddress);
                 _timingSettings.UpdateSetting(TimingSettingKey.TagServerUsername, args.Username);
                 _timingSettings.UpdateSetting(TimingSettingKey.TagServerPassword, args.Password);
                 break;
             case DecoderType.Chronelec:
-                _timingSettings.UpdateSetting(TimingSettingKey.TimeSyncMode, args.TimeSyncMode.ToString());
+                _timingSettings.UpdateSetting(TimingSettingKey.DecoderTimeSyncMode, args.TimeSyncMode.ToString());
                 break;
-            case DecoderType.MyLaps_X2:
+            case DecoderType.X2:
                 // This decoder type always forces time sync off, ignoring the requested mode.
-                _timingSettings.UpdateSetting(TimingSettingKey.TimeSyncMode, TimeSyncMode.Off.ToString());
+                _timingSettings.UpdateSetting(TimingSettingKey.DecoderTimeSyncMode, TimeSyncMode.Off.ToString());
                 break;
-            case DecoderType.ChronelecDirect:
+            case DecoderType.ChronelecSerial2:
                 ChronelecSettings.Save(
                     PrivenexFolders.GetAppDataPath("chronelec.dat"),
                     new ChronelecSettings
@@ -148,7 +148,7 @@ public class SaveDecoderSettingsImpl : CommandImplBase<SaveDecoderSettingsArgs, 
                         DisableAck = args.DisableAck
                     });
                 break;
-            case DecoderType.ChronelecDirectUdp:
+            case DecoderType.ChronelecEthernet2:
                 var ipParts = args.ServerAddress.Split(':');
                 var ipAddress = ipParts.Length > 0 ? ipParts[0] : string.Empty;
                 var udpPort = ipParts.Length > 1 && int.TryParse(ipParts[1], out var p) ? p : 2008;

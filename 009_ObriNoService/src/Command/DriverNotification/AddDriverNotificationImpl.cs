@@ -32,7 +32,7 @@ namespace ObriNoService.Command.DriverNotification
                     result = _notificationService.AddContactWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Kerb:
+                case Timing.Core.Enums.DriverNotificationType.Kerbs:
                     result = _notificationService.AddKerbWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
@@ -40,7 +40,7 @@ namespace ObriNoService.Command.DriverNotification
                     result = _notificationService.AddFlagsWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.TrackLimitsWarning:
+                case Timing.Core.Enums.DriverNotificationType.TrackLimits:
                     result = _notificationService.AddTrackLimitsWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
@@ -56,7 +56,7 @@ namespace ObriNoService.Command.DriverNotification
                     result = _notificationService.AddConePenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.GeneralPenalty:
+                case Timing.Core.Enums.DriverNotificationType.Penalty:
                     result = _notificationService.AddGeneralPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
@@ -64,15 +64,15 @@ namespace ObriNoService.Command.DriverNotification
                     result = _notificationService.AddBlackFlag(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.GeneralWarning:
+                case Timing.Core.Enums.DriverNotificationType.Warning:
                     result = _notificationService.AddGeneralWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.ConeWarning:
+                case Timing.Core.Enums.DriverNotificationType.Cones:
                     result = _notificationService.AddConeWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.OtyWarning:
+                case Timing.Core.Enums.DriverNotificationType.OTY:
                     result = _notificationService.AddOtyWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
@@ -130,11 +130,11 @@ namespace ObriNoService.Command.DriverNotification
                     result = _notificationService.AddTxFail(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.ThreeSecPen:
+                case Timing.Core.Enums.DriverNotificationType.PenaltyThreeSeconds:
                     result = _notificationService.AddThreeSecPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.FiveSecPen:
+                case Timing.Core.Enums.DriverNotificationType.PenaltyFiveSeconds:
                     result = _notificationService.AddFiveSecPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 

@@ -57,7 +57,7 @@ namespace ObriNoService.Command.Import {
 
       // The import client needs a configured source, so an unset EventSource fails before any
       // remote call is made.
-      if (promoter.EventSource == EventSource.NotSet) {
+      if (promoter.EventSource == EventSource.None) {
         throw new Exception(
           $"EventSource not set on promoter {promoter.Id}");
       }

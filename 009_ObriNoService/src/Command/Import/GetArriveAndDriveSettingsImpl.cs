@@ -38,7 +38,7 @@ namespace ObriNoService.Command.Import
             var selectedTrackId = allTracks.Select(t => t.Id).FirstOrDefault();
             var allClasses = _nhSession.Query<RaceClass>().Where(c => !c.Archived).ToList();
             var selectedClassId = allClasses.Select(c => c.Id).FirstOrDefault();
-            var selectedKartAssignmentType = KartAssignmentType.RoundRobin;
+            var selectedKartAssignmentType = KartAssignmentType.CommunalSwap;
             var now = DateTime.Now;
             // Seconds and sub-second parts are dropped so the proposed start lands on a whole
             // minute, e.g. 14:37:52 becomes 14:37:00.

@@ -43,7 +43,7 @@ namespace ObriNoService.Command.Import {
       }
       // Checked after the transaction closes, so the promoter is loaded either way but an unset
       // source still stops the command.
-      if (promoter.EventSource == EventSource.NotSet) {
+      if (promoter.EventSource == EventSource.None) {
         throw new Exception(
           $"EventSource not set on promoter {promoter.Id}");
       }

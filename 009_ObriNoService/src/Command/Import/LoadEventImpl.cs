@@ -65,8 +65,8 @@ namespace ObriNoService.Command.Import
 
             var track = TryLoadTrack(eventDetails.TrackCode, eventDetails.TrackName);
 
-            // Stored defaults are only applied to MSA events; every other source gets null.
-            var defaultInfo = owner.EventSource == Timing.Core.Enums.EventSource.MSA 
+            // Stored defaults are only applied to MotorsportEvot events; every other source gets null.
+            var defaultInfo = owner.EventSource == Timing.Core.Enums.EventSource.MotorsportEvot 
                               ? ImportDefaultsQueries.LoadImportDefaults(_nhSession) 
                               : default(ImportDefaultInfo);
 

@@ -47,7 +47,7 @@ namespace ObriNoService.Command.Import {
         }
 
         promoter = evt.Promoter;
-        if (promoter.EventSource == EventSource.NotSet) {
+        if (promoter.EventSource == EventSource.None) {
           throw new Exception(
             $"EventSource not set on promoter {promoter.Id}");
         }

@@ -110,16 +110,16 @@ namespace ObriNoService.Command.Reports
                         _sessionsToUpdate.Add(session);
                     }
                 }
-                // RollGrid gives a list report. Any other format gives full pages, in landscape
+                // GridList gives a list report. Any other format gives full pages, in landscape
                 // only for Landscape.
-                if (args.Format == GridReportFormat.RollGrid)
+                if (args.Format == GridReportFormat.GridList)
                 {
                     report = new ObriNo.Reports.Grid.SessionGridListReport(_printProcessor, evt, sessions.ToSessionGridV2());
                 }
                 else
                 {
                     report = new ObriNo.Reports.Grid.FullPageGridReport(_printProcessor, evt, sessions.ToSessionGridV2(),
-                        args.Format == GridReportFormat.Landscape);
+                        args.Format == GridReportFormat.GridFullInverse);
                 }
 
                 report.PrepareDocument();

@@ -94,9 +94,9 @@ namespace ObriNoService.Command.Reports
 
             ReportBase report = null;
 
-            // The promoter's default format picks the layout: Portrait gives the summary report,
+            // The promoter's default format picks the layout: GridFull gives the summary report,
             // any other value gives the list report.
-            if (evt.Promoter.DefaultGridReportFormat == GridReportFormat.Portrait)
+            if (evt.Promoter.DefaultGridReportFormat == GridReportFormat.GridFull)
             { 
                 report = new GridSummaryReport(_printProcessor, gridList, evt, args.PrintPagePerClass);
             }

@@ -66,15 +66,15 @@ namespace ObriNoService.Command.Reports
 			// Live results are ordered by current position cast to short, shown using the event's
 			// number display mode.
 			var grid = hasData ? latestResult.Value.ToSessionGridV2(ci => (short)ci.Position, evt.NumberDisplayMode) : sess.ToSessionGridV2();
-			if (args.Format == GridReportFormat.List)
+			if (args.Format == GridReportFormat.GridList)
 			{
 				report = new SessionGridListReport(_printProcessor, evt, new[] { grid });
 			}
 			else
 			{
 				// Any format other than List gets the full page report, drawn graphically only for
-				// the Graphical format.
-				report = new FullPageGridReport(_printProcessor, evt, new[] { grid }, args.Format == GridReportFormat.Graphical);
+				// the GridFullInverse format.
+				report = new FullPageGridReport(_printProcessor, evt, new[] { grid }, args.Format == GridReportFormat.GridFullInverse);
 			}
 
 			report.PrepareDocument();

@@ -109,8 +109,8 @@ namespace ObriNoService.Command.Setup
                 updatedSettings[key] = value;
             }
 
-            //UseLegacyBibMode
-            UpdateSetting(TimingSettingKey.UseLegacyBibMode, (useRental && useTxMap).ToString());
+            //UseTransponderMap
+            UpdateSetting(TimingSettingKey.UseTransponderMap, (useRental && useTxMap).ToString());
             //LapCounterUsesTxMap
             UpdateSetting(TimingSettingKey.LapCounterUsesTxMap, (true).ToString());
             //ManualKartAssignment
@@ -135,18 +135,18 @@ namespace ObriNoService.Command.Setup
                 UpdateSetting(TimingSettingKey.TXMAP_ENABLED, "Enabled");
             }
 
-            //TimingMode
+            //SystemModeSetting
             var timingModeInt = 0;
             if (useCompetition) { timingModeInt += 2; }
             if (useRental) { timingModeInt += 1; }
 
-            UpdateSetting(TimingSettingKey.TimingMode, timingModeInt.ToString());
-            //ButtonStyle
-            UpdateSetting(TimingSettingKey.ButtonStyle, (useRental && !useCompetition ? TimingButtonsStyleInfo.Rental : TimingButtonsStyleInfo.Rm).ToString());
+            UpdateSetting(TimingSettingKey.SystemModeSetting, timingModeInt.ToString());
+            //TimingButtonsStyle
+            UpdateSetting(TimingSettingKey.TimingButtonsStyle, (useRental && !useCompetition ? TimingButtonsStyleInfo.Rental : TimingButtonsStyleInfo.Rm).ToString());
             //RespectFlagsWhenDriverPressesStart
             UpdateSetting(TimingSettingKey.RespectFlagsWhenDriverPressesStart, (true).ToString());
-            //PrintThresholdExceedMessage
-            UpdateSetting(TimingSettingKey.PrintThresholdExceedMessage, ("The karts marked (ticked) above DO NOT comply with MSA Blue Book regulation U2.3.4/U17.5.5"));
+            //BumperReportFooterText
+            UpdateSetting(TimingSettingKey.BumperReportFooterText, ("The karts marked (ticked) above DO NOT comply with MSA Blue Book regulation U2.3.4/U17.5.5"));
             //FastRaceTiming
             UpdateSetting(TimingSettingKey.FastRaceTiming, (true).ToString());
 
@@ -183,7 +183,7 @@ namespace ObriNoService.Command.Setup
             //Create new templates
             var newEventTemplate = new EventTemplate
             {
-                EventType = EventType.Competition,
+                EventType = EventType.Empty,
                 Sequence = 1050,
                 Name = "New event",
                 TemplateParameters = "",
@@ -193,7 +193,7 @@ namespace ObriNoService.Command.Setup
 
             var newDriverOnlyTemplate = new EventTemplate
             {
-                EventType = EventType.DriverOnly,
+                EventType = EventType.ArriveAndDrive,
                 Sequence = 2000,
                 Name = "Driver Only",
                 TemplateParameters = "{\"eventName\":\"\",\"kartAssignment\":\"1\",\"useSameKart\":\"true\",\"importDrivers\":\"True\",\"sessions\":[]}",
@@ -216,8 +216,8 @@ namespace ObriNoService.Command.Setup
                 AutoConfirmResults = false,
                 AutoHoldResult = false,
                 ClassificationOption = new StarterClassification(),
-                DefaultGridReportFormat = GridReportFormat.FullGridNoFooter,
-                DefaultKartAssignmentType = KartAssignmentType.Automatic,
+                DefaultGridReportFormat = GridReportFormat.GridFull,
+                DefaultKartAssignmentType = KartAssignmentType.FirstLoopPassing,
                 EventSource = EventSource.JALNOTIA,
                 ImportUrl = $"https://{jalnotiaSite}.kartvendor.example/",
                 ImportToken = jalnotiaToken,
@@ -248,7 +248,7 @@ namespace ObriNoService.Command.Setup
                 AutoConfirmResults = true,
                 AutoHoldResult = false,
                 ClassificationOption = new StarterClassification(),
-                DefaultGridReportFormat = GridReportFormat.FullGridNoFooter,
+                DefaultGridReportFormat = GridReportFormat.GridFull,
                 DefaultKartAssignmentType = kartAssignment,
                 EventSource = EventSource.AMS,
                 ImportUrl = $"https://ams.kartvendor.example",
@@ -258,7 +258,7 @@ namespace ObriNoService.Command.Setup
                 SearchStartOffset = 0,
                 SearchEndOffset = 0,
                 PlacePenaltyMode = PlacePenaltyMode.MinusPlaces,
-                DriverNumberDisplayMode = NumberDisplayMode.Kart,
+                DriverNumberDisplayMode = NumberDisplayMode.KartNumber,
                 RaceNumebrsForQual = false,
                 WebPublishUri = $"https://systems.kartvendor.example/data/{liveTimingSite}.json",
                 ResultApiUri = $"https://results.kartvendor.example/{resultsSite}/",

@@ -121,7 +121,7 @@ namespace ObriNoService.Command.Templates
                     if (hasTxs)
                     {
                         builder.WithTransponderMap();
-                        builder.WithNumberDisplayMode(NumberDisplayMode.Transponder);
+                        builder.WithNumberDisplayMode(NumberDisplayMode.TransponderNumber);
                     }
 
                     if (templates.Any(x => x.Value.TemplateArgs.RetainKartAcrossSessions))
@@ -894,7 +894,7 @@ namespace ObriNoService.Command.Templates
                         },
                         SessionsToCount = mergeOpts.SessionsToCount,
                         
-                        Status = MergeStatus.GatheringResults
+                        Status = MergeStatus.NoResult
                     };
                     foreach (var group in gnp.Key.Groups)
                     {

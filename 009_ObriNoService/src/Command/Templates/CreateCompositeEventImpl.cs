@@ -79,7 +79,7 @@ namespace ObriNoService.Command.Templates
                 }
 
                 var eventBuilder = new EventBuilder()
-                    .WithType(EventType.Generic)
+                    .WithType(EventType.General)
                     .WithName(args.Name)
                     .WithPromoter(promoter)
                     .WithDate(ea.EventDate.Date)
@@ -164,7 +164,7 @@ namespace ObriNoService.Command.Templates
                         // Last() forces the lazy Select to run so every competitor is added;
                         // without it WithCompetitor would never be called.
                         Enumerable.Range(1, ta.NumberOfCompetitors).Select(i => eventBuilder.WithCompetitor(
-                            (numberDisplayMode == NumberDisplayMode.StartingPosition ? string.Empty : i.ToString()),
+                            (numberDisplayMode == NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString()),
                             $"{prefix} {i} ", champ.RaceClass, grp: grp)).Last();
                     }
                 }

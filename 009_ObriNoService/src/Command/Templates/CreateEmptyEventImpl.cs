@@ -74,7 +74,7 @@ namespace ObriNoService.Command.Templates {
 
                 var builder = new EventBuilder()
                     .WithDate(args.ScheduledStartTime.Date)
-                    .WithType(EventType.Race)
+                    .WithType(EventType.General)
                     .WithStartTime(args.ScheduledStartTime)
                     .WithPromoter(promoter)
                     .WithTrack(track)

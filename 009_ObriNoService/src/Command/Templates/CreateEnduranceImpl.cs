@@ -66,7 +66,7 @@ namespace ObriNoService.Command.Templates
 
                 EventBuilder eb = new EventBuilder()
                     .WithDate(args.ScheduledStartTime.Date)
-                    .WithType(EventType.Practice)
+                    .WithType(EventType.Endurance)
                     .WithStartTime(args.ScheduledStartTime)
                     .WithPromoter(promoter)
                     .WithTrack(_nhSession.Load<Track>(args.TrackId))
@@ -137,7 +137,7 @@ namespace ObriNoService.Command.Templates
                             string number;
                             // Blank numbers are filled from the counter except in transponder
                             // display mode, where the blank number is kept.
-                            if (string.IsNullOrWhiteSpace(c.c.Number) && numberDisplayMode != NumberDisplayMode.Transponder)
+                            if (string.IsNullOrWhiteSpace(c.c.Number) && numberDisplayMode != NumberDisplayMode.TransponderNumber)
                             {
                                 number = (noFirstCount++).ToString();
                             }
@@ -394,14 +394,14 @@ namespace ObriNoService.Command.Templates
             {
                 switch (sd.Units)
                 {
-                    case SessionDuration.Unit.Mins:
+                    case SessionDuration.Unit.Time:
                         sessionDuration = sd.ToTimeSpan();
                         break;
                     case SessionDuration.Unit.Laps:
                         // Laps-based sessions get an extra minute on top of the converted time.
                         sessionDuration = sd.ToTimeSpan().Add(TimeSpan.FromMinutes(1));
                         break;
-                    case SessionDuration.Unit.Secs:
+                    case SessionDuration.Unit.TimePlusLap:
                         sessionDuration = sd.ToTimeSpan();
                         break;
                 }

@@ -145,7 +145,7 @@ namespace ObriNoService.Command.Templates
                 }
 
                 var evBuilder = new EventBuilder()
-                    .WithType(ObriNo.Core.Enums.EventType.Race)
+                    .WithType(ObriNo.Core.Enums.EventType.General)
                     .WithName(eventName)
                     .WithTrack(track)
                     .WithPromoter(promoter)
@@ -240,9 +240,9 @@ namespace ObriNoService.Command.Templates
                         evBuilder.WithBookingEventUri(eventCfg.ImportUri);
                         evBuilder.WithBookingEventSource(eventCfg.EventSource);
 
-                        // Display mode comes from the template if set, then Transponder when
+                        // Display mode comes from the template if set, then TransponderNumber when
                         // transponders are used, then the promoter's default.
-                        var numberDisplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.Transponder : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.Number);
+                        var numberDisplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.CompetitorNumber);
                         if (ta.ImportDrivers)
                         {
                             gridCompetitorsPopulated = true;
@@ -319,7 +319,7 @@ namespace ObriNoService.Command.Templates
                                     if (competitor == null)
                                     {
                                         evBuilder.WithCompetitor(
-                                            !string.IsNullOrWhiteSpace(c.Number) || (numberDisplayMode == ObriNo.Core.Enums.NumberDisplayMode.Transponder && (!useTransponders || numberDisplayMode != ObriNo.Core.Enums.NumberDisplayMode.Transponder || !ta.RetainKartAcrossSessions)) ?
+                                            !string.IsNullOrWhiteSpace(c.Number) || (numberDisplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber && (!useTransponders || numberDisplayMode != ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber || !ta.RetainKartAcrossSessions)) ?
                                             c.Number : (pos++).ToString(), c.Name, 
                                             cls, false, subClass, 
                                             c.TransponderNumber, c.ExternalId, 
@@ -347,17 +347,17 @@ namespace ObriNoService.Command.Templates
 
                 // Placeholder drivers are made only when no import filled the grid. They all go
                 // into the first mapped class, and Last() forces the lazy Select to run. In
-                // Transponder display mode they get empty numbers.
+                // TransponderNumber display mode they get empty numbers.
                 if(!gridCompetitorsPopulated && ta.NumberOfCompetitors > 0)
                 {
                     evBuilder.WithAllCompetitorsSignedOn();
                     var champ = classChampMap.Select(x => x.Value).FirstOrDefault().Item1;
-                    var numberDisaplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.Transponder : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.Number);
+                    var numberDisaplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.CompetitorNumber);
                     var prefix = ta.CompetitorPrefix ?? "Driver";
                     Enumerable.Range(1, ta.NumberOfCompetitors)
                         .Select(i =>
                         evBuilder.WithCompetitor(
-                            numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.Transponder ? string.Empty : i.ToString(),
+                            numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
                             $"{prefix} {i} ",
                             champ.RaceClass,
                             false)).Last();

@@ -58,7 +58,7 @@ namespace ObriNoService.Command.Templates
                     Id = -1,
                     Name = "",
                     GroupName = "",
-                    EventType = EventType.Generic,
+                    EventType = EventType.General,
                     TemplateParameters = ""
                 }
                 : templates.Select(t => new EventTemplateInfo
@@ -85,8 +85,8 @@ namespace ObriNoService.Command.Templates
 
             var canUseTxMap = _timingSettings.UseTransponderMap;
 
-            // When no promoter is flagged as default, the display mode falls back to NormalNumber.
-            var defaultNumberDisplayMode = defaultPromoter?.DriverNumberDisplayMode ?? NumberDisplayMode.NormalNumber;
+            // When no promoter is flagged as default, the display mode falls back to CompetitorNumber.
+            var defaultNumberDisplayMode = defaultPromoter?.DriverNumberDisplayMode ?? NumberDisplayMode.CompetitorNumber;
 
             return Success(new GetEventTemplateArgs.Response 
             {

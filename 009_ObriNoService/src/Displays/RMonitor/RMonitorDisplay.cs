@@ -8,7 +8,6 @@ using ObriNo.Core.Model;
 using ObriNoService.Contracts.Notification;
 using Newtonsoft.Json;
 using RaceManagement.Timing.Engine;
-using SuperSocket.SocketEngine;
 using RaceManagement.Timing.Engine.Model;
 using RaceManagement.Core.Model;
 using NHibernate;

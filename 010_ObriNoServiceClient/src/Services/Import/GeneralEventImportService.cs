@@ -12,7 +12,6 @@ using ObriNoService.Contracts.Command.Templates;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;
 using ObriNoService.Contracts.Dto.Template;
-using ObriNoService.Contracts.Enums;
 
 using ImportEventDetailsInfo = ObriNoService.Contracts.Dto.Import.ImportEventDetailsInfo;
 using EventTemplateArgs = ObriNoService.Contracts.Dto.Template.EventTemplateArgs;

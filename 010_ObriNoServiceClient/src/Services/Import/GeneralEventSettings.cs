@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Types;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;
 using ObriNoService.Contracts.Dto.Template;

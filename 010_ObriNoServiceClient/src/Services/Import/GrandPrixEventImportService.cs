@@ -118,9 +118,9 @@ namespace ObriNoService.Client.Services.Import
             }
 
             var rspKarts = await _timingServiceClient.GetKarts(false, false);
-            // Fixed numbering is chosen only when the server lists at least one kart. If the
+            // KartNumber numbering is chosen only when the server lists at least one kart. If the
             // request fails or returns none, numbers are assigned.
-            result.SelectedNumberDisplayOption = rspKarts.Success && rspKarts.Karts.Any() ? NumberDisplayMode.Fixed : NumberDisplayMode.Assigned;
+            result.SelectedNumberDisplayOption = rspKarts.Success && rspKarts.Karts.Any() ? NumberDisplayMode.KartNumber : NumberDisplayMode.CompetitorNumber;
 
             // Print counts used when the template has no heats or finals section.
             result.NumHeatResults = 1;

@@ -9,6 +9,12 @@ namespace ObriNoService.Contracts.Command.Reports
         Pdf,
         TemporaryPdf,
         Image,
-        TemporaryImage
+        TemporaryImage,
+        Default = Printer,
+        Print = Printer,
+        SaveAsPdf = Pdf,
+        PdfFromServer = TemporaryPdf,
+        SaveAsImage = Image,
+        ImageFromServerTemp = TemporaryImage
     }
 }

@@ -311,8 +311,8 @@ namespace RaceManagement.Core.Model.Championships
 
             return scores.Any(x => x.MustCountOverride.IsTrue()
                 || x.Excluded && (championship.CombineRoundScores
-                    || championship.MustCountExclusions == MustCountExclusionOption.ExcludeAll
-                    || (championship.MustCountExclusions == MustCountExclusionOption.ExcludeMain && x.SessionTypeCode == "F")));
+                    || championship.MustCountExclusions == MustCountExclusionOption.All
+                    || (championship.MustCountExclusions == MustCountExclusionOption.FinalOnly && x.SessionTypeCode == "F")));
         }
 
         private double CalculateDroppedScore(IEnumerable<ChampionshipScore> scores, int scoresToDrop, int numberOfRoundsSoFar, int abandonedRounds)

@@ -16,6 +16,8 @@ namespace RaceManagement.Core.Model.Display
         /// </summary>
         Automatic = 1,
         Manual = 2,
-        Disabled = 3
+        Disabled = 3,
+        AlwaysOn = Automatic,
+        Optional = Manual
     }
 }

@@ -54,7 +54,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 			IEnumerable<MergeResult> mergeResults = new List<MergeResult>();
 			switch (option)
 			{
-				case MergeOptions.Average:
+				case MergeOptions.BestScore:
 					// This takes only the top counted score, not a mean, and yields 0 when nothing
 					// is counted.
 					mergeResults = scoresByCompetitorWithDrops.Select(x => new MergeResult
@@ -71,7 +71,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 						BestResultSessionSequence = x.Counted.Select(r => r.SessionSequence).FirstOrDefault()
 					});
 					break;
-				case MergeOptions.Average_Rounded:
+				case MergeOptions.Average:
 					mergeResults = scoresByCompetitorWithDrops.Select(x => new MergeResult
 					{
 						EventCompetitor = x.Key.EventCompetitor,
@@ -85,7 +85,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 						OverallResult = x.Counted.Any() ? System.Math.Round(x.Counted.Average(r => r.Points), 0, System.MidpointRounding.AwayFromZero).ToString() : null
 					});
 					break;
-				case MergeOptions.Additive:
+				case MergeOptions.Sum:
 					mergeResults = scoresByCompetitorWithDrops.Select(x =>
 					{
 						// Null when nothing is counted, so the result text is empty rather than
@@ -105,7 +105,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 						};
 					});
 					break;
-				case MergeOptions.Best:
+				case MergeOptions.LastScore:
 					mergeResults = scoresByCompetitorWithDrops.Select(x => new MergeResult
 					{
 						EventCompetitor = x.Key.EventCompetitor,

@@ -29,7 +29,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 
             switch (option)
             {
-                case MergeOptions.KeepBestOnly:
+                case MergeOptions.BestScore:
                     // Only the single best (lowest) position counts, and every other session is
                     // marked as dropped.
                     mergeResults = from x in q select new
@@ -53,7 +53,7 @@ namespace RaceManagement.Core.Model.MergeTypes
                     };
                     break;
 
-                case MergeOptions.KeepAll:
+                case MergeOptions.Average:
                     // Averages the counted positions, so counted positions 2 and 4 give 3. A lower
                     // average ranks higher.
                     mergeResults = from x in q select new { x.Key, counted = x.OrderedResults.Take(toCount).Select(MarkAsCounted).ToList(), dropped = x.OrderedResults.Skip(toCount).Select(MarkAsDropped).ToList() } into y
@@ -70,7 +70,7 @@ namespace RaceManagement.Core.Model.MergeTypes
                         OverallResult = y.counted.Average(r => r.Position).ToString()
                     };
                     break;
-                case MergeOptions.KeepBestOf:
+                case MergeOptions.Sum:
                     // Adds up the counted positions. For example, the best two of 1, 3 and 5 give
                     // 4, and a lower total ranks higher.
                     mergeResults = from x in q select new { x.Key, counted = x.OrderedResults.Take(toCount).Select(MarkAsCounted).ToList(), dropped = x.OrderedResults.Skip(toCount).Select(MarkAsDropped).ToList() }

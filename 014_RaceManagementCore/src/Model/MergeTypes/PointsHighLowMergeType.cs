@@ -109,7 +109,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 
                 // With nothing counted, the points stay null and the result is an empty string,
                 // not 0.
-                case ObriNo.Core.Enums.MergeOptions.Points:
+                case ObriNo.Core.Enums.MergeOptions.Sum:
                     {
                         merged = source.Select(x =>
                         {

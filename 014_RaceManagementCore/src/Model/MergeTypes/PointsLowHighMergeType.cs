@@ -107,7 +107,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 
                 // Sums only the kept scores. With none, the points are null and the result text is
                 // empty.
-                case ObriNo.Core.Enums.MergeOptions.Points:
+                case ObriNo.Core.Enums.MergeOptions.Sum:
                     {
                         merged = source.Select(x =>
                         {

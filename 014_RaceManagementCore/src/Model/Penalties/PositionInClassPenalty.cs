@@ -55,7 +55,7 @@ namespace RaceManagement.Core.Model.Penalties
 					break;
 				}
 
-				if (penaltyApplicationOrder == ApplyPenaltiesIn.LifoOrder)
+				if (penaltyApplicationOrder == ApplyPenaltiesIn.RaceFinish)
 				{
 					// A same-class competitor originally behind with at least as many place
 					// penalties is not overtaken, so stacked penalties keep a stable order.

@@ -44,7 +44,7 @@ namespace RaceManagement.Core.Model.Penalties
 					break;
 				}
 
-				if (penaltyApplicationOrder == ApplyPenaltiesIn.LifoOrder)
+				if (penaltyApplicationOrder == ApplyPenaltiesIn.RaceFinish)
 				{
 					// if the competitor we are about to swap with was originally behind and has the same place penalties, stop the penalty movement
 					// penalties are removed in the opposite order that they are added

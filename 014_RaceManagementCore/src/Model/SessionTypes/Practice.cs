@@ -87,15 +87,15 @@ namespace RaceManagement.Core.Model.SessionTypes
                   }
                   else if (ci1.Status != ci2.Status)
                   {
-                      // Default and FlyingFirst count as one group, which sorts after any other
+                      // Regular and AfterFinish count as one group, which sorts after any other
                       // status; two statuses in the same group compare equal here.
-                      if (ci1.Status == LapStatus.Default || ci1.Status == LapStatus.FlyingFirst)
+                      if (ci1.Status == LapStatus.Regular || ci1.Status == LapStatus.AfterFinish)
                       {
-                          return (ci2.Status != LapStatus.FlyingFirst && ci2.Status != LapStatus.Default) ? 1 : 0;
+                          return (ci2.Status != LapStatus.AfterFinish && ci2.Status != LapStatus.Regular) ? 1 : 0;
                       }
-                      else if (ci2.Status == LapStatus.FlyingFirst || ci2.Status == LapStatus.Default)
+                      else if (ci2.Status == LapStatus.AfterFinish || ci2.Status == LapStatus.Regular)
                       {
-                          return (ci1.Status != LapStatus.FlyingFirst && ci1.Status != LapStatus.Default) ? -1 : 0;
+                          return (ci1.Status != LapStatus.AfterFinish && ci1.Status != LapStatus.Regular) ? -1 : 0;
                       }
                   }
                   else if (ci1.BestLaptime == TimeStamp.Zero && ci2.BestLaptime == TimeStamp.Zero)

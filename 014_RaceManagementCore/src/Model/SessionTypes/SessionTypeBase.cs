@@ -68,13 +68,13 @@ namespace RaceManagement.Core.Model.SessionTypes
             // qualifying laps, and anything else matches laps after the start.
             if (session.RaceStartTime == null && session.Status == RaceStatus.RedFlag)
             {
-                return LapStatus.Red;
+                return LapStatus.RedFlag;
             }
             if (session.Status == RaceStatus.NotStarted)
             {
-                return LapStatus.Qualifying;
+                return LapStatus.Regular;
             }
-            return LapStatus.AfterStart;
+            return LapStatus.Valid;
         }
         private IList<CompetitorInfo> CalculateCurrentResultV1(Session session, bool excludeAdjustments, TimeStamp? fromTime, TimeStamp? toTime, IDictionary<string, TimeStamp> records, TimeSpan arriveAndDriveDelay, bool isLive)
         {
@@ -328,8 +328,8 @@ namespace RaceManagement.Core.Model.SessionTypes
 
         private static CompetitorInfo FindLeader(IReadOnlyCollection<CompetitorInfo> result)
         {
-            var qual = result.Where(x => x.Seen && x.Status == LapStatus.Qualifying).ToList();
-            var run = result.Where(x => x.Seen && (x.Status == LapStatus.AfterStart || x.Status == LapStatus.AfterFinish || x.Status == LapStatus.Red || x.Status == LapStatus.Checkered)).ToList();
+            var qual = result.Where(x => x.Seen && x.Status == LapStatus.Regular).ToList();
+            var run = result.Where(x => x.Seen && (x.Status == LapStatus.Valid || x.Status == LapStatus.AfterFinish || x.Status == LapStatus.RedFlag || x.Status == LapStatus.Checkered)).ToList();
             List<CompetitorInfo> best;
             // Entries that are running or finished take precedence, and qualifying laps are used
             // only when none are running.

@@ -331,7 +331,7 @@ namespace RaceManagement.Timing.Engine.Interface.Microgate
                                         var now = await _decoderProxy.GetCurrentTimestamp();
                                         if (now > RawTimeStamp.Zero)
                                         {
-                                            NotifyAuxMessageReceived(now, now.DoubleValue, ms == 200 ? AuxInputFlag.ModeStart : AuxInputFlag.ModeFinish, val);
+                                            NotifyAuxMessageReceived(now, now.DoubleValue, ms == 200 ? AuxInputFlag.Start : AuxInputFlag.Finish, val);
                                         }
                                     }
                                 });

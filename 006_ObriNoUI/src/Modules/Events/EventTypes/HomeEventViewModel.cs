@@ -346,13 +346,13 @@ namespace ObriNo.UI.Modules.Events.EventTypes
                     Func<EventTemplateSelectionViewModel, Action, Task> createFunc = null;
                     switch (x.EventType)
                     {
-                        case EventType.AAD:
+                        case EventType.ArriveAndDrive:
                             createFunc = CreateArriveAndDrive;
                             break;
                         case EventType.Endurance:
                             createFunc = CreateEndurance;
                             break;
-                        case EventType.GrandsPrix:
+                        case EventType.GrandPrix:
                             createFunc = CreateGP;
                             break;
                         case EventType.Empty:
@@ -607,10 +607,10 @@ namespace ObriNo.UI.Modules.Events.EventTypes
             vm.Circuit = e.Circuit;
             vm.TemplateName = e.TemplateName;
             vm.PromoterId = promoterId;
-             // The lambda captures this booking's data. Bookings of type Event open the import
+             // The lambda captures this booking's data. Bookings of type Club open the import
              // flyout. Any other type toggles selection, and its template may then start event
              // creation.
-             vm.ImportEventFunc = eid => e.ImportEventType == EventType.Event
+             vm.ImportEventFunc = eid => e.ImportEventType == EventType.Club
                                              ? ImportEvent(promoterId, eid, e.DateTime, e.HasBeenImported,e.EventId,e.EventCreationDateTime)
                                              : this.SelectEvent(eid);
             vm.HasBeenImported = e.HasBeenImported;

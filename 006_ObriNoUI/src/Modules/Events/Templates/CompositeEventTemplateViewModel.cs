@@ -207,7 +207,7 @@ namespace ObriNo.UI.Modules.Events.Templates
                 group.GroupFormat.TemplateId,
                 group.GroupFormat.TemplateName,
                 TemplateParser.DeserializeTemplateParameters(templateDefinitionData, _logger),
-                KartAssignmentType.Default);
+                KartAssignmentType.None);
 
             var templateArgs = t1.TemplateArgs;
 

@@ -264,7 +264,7 @@ namespace ObriNo.UI.Modules.Settings.Classes
                     IsChampClass = false;
                     AllowPersonalTransponders = false;
                     IsOwnerDriver = false;
-                    Precision = Precision.FifthsOfASecond;
+                    Precision = Precision.Thousandths;
                     SelectedPenaltyScheme = PenaltySchemes.FirstOrDefault();
                     this.SelectedBackgroundColour = null;
                     this.SelectedTextColour = null;

@@ -49,11 +49,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
             LoopLocations = new[]
                             {
                                 new LoopLocationViewModel(LoopType.StartFinish, 1, "Start/Finish"),
-                                new LoopLocationViewModel(LoopType.Sector, 1, "Sector 1"),
-                                new LoopLocationViewModel(LoopType.Sector, 2, "Sector 2"),
-                                new LoopLocationViewModel(LoopType.Sector, 3, "Sector 3"),
-                                new LoopLocationViewModel(LoopType.PitIn, 1, "Pit in"),
-                                new LoopLocationViewModel(LoopType.PitOut, 1, "Pit out"),
+                                new LoopLocationViewModel(LoopType.Sectors, 1, "Sector 1"),
+                                new LoopLocationViewModel(LoopType.Sectors, 2, "Sector 2"),
+                                new LoopLocationViewModel(LoopType.Sectors, 3, "Sector 3"),
+                                new LoopLocationViewModel(LoopType.PitEntry, 1, "Pit in"),
+                                new LoopLocationViewModel(LoopType.PitExit, 1, "Pit out"),
                                 new LoopLocationViewModel(LoopType.Assignment, 1, "Assignment"),
                             };
 
@@ -136,7 +136,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                 // switch are lost.
                 switch (value.Item)
                 {
-                    case DecoderType.MyLaps_X2:
+                    case DecoderType.X2:
                         DecoderSpecificDetails = new MyLapsX2ConnectionDetailsViewModel
                                                  {
                                                      ServerAddress = _server,
@@ -145,7 +145,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                                  };
                         SetAuxChannels(_x2AuxChannels);
                         break;
-                    case DecoderType.MyLaps_Transponder:
+                    case DecoderType.Tranx2Tcp:
                         // The stored time sync mode becomes a single checkbox here; any mode other
                         // than Software shows as unticked.
                         DecoderSpecificDetails = new Tranx2DecoderSpecificDetailsViewModel
@@ -154,11 +154,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                                  };
                         SetAuxChannels(_tranxAuxChannels);
                         break;
-                    case DecoderType.MyLaps_T2Pro:
+                    case DecoderType.Tranx3:
                         DecoderSpecificDetails = null;
                         SetAuxChannels(_tranxAuxChannels);
                         break;
-                    case DecoderType.Chronelec_Serial:
+                    case DecoderType.ChronelecSerial2:
                         DecoderSpecificDetails = new ChronelecSerialConnectionDetailsViewModel
                                                  {
                                                      ComPort = _server, 
@@ -167,7 +167,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                                  };
                         SetAuxChannels(_chronelecAuxChannels);
                         break;
-                    case DecoderType.Chronelec_Udp:
+                    case DecoderType.ChronelecEthernet2:
                         var adrPort = (_server ?? string.Empty).Split(':');
                         var adrStr = adrPort.Length > 0 ? adrPort[0] : string.Empty;
                         int p;
@@ -355,20 +355,20 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                                  Photocell2Channel = string.IsNullOrWhiteSpace(l.Photocell2Channel) ? _noChannel : l.Photocell2Channel,
                                                  ManTriggerChannel = string.IsNullOrWhiteSpace(l.ManTriggerChannel) ? _noChannel : l.ManTriggerChannel,
                                                  TimeSyncChannel = string.IsNullOrWhiteSpace(l.TimeSyncChannel) ? _noChannel : l.TimeSyncChannel,
-                                                 IncrementLap = (l.LoopType.HasFlag(LoopType.PitIn) || l.LoopType.HasFlag(LoopType.PitOut)) && l.LoopType.HasFlag(LoopType.Finish)
+                                                 IncrementLap = (l.LoopType.HasFlag(LoopType.PitEntry) || l.LoopType.HasFlag(LoopType.PitExit)) && l.LoopType.HasFlag(LoopType.FinishLine)
                                              }));
         }
 
         private LoopLocationViewModel MapSelectedLocation(LoopSettingsInfo l)
         {
             var loopType = l.LoopType;
-            // A PitIn or PitOut loop saved with Finish set is shown under its plain pit location;
-            // the Finish flag comes back through IncrementLap in ReloadLoops instead.
-            if (loopType.HasFlag(LoopType.PitIn) || loopType.HasFlag(LoopType.PitOut) && loopType.HasFlag(LoopType.Finish))
+            // A PitEntry or PitExit loop saved with Finish set is shown under its plain pit location;
+            // the FinishLine flag comes back through IncrementLap in ReloadLoops instead.
+            if (loopType.HasFlag(LoopType.PitEntry) || loopType.HasFlag(LoopType.PitExit) && loopType.HasFlag(LoopType.FinishLine))
             {
-                // Keeps only the pit bits, so PitIn|Finish matches the "Pit in" entry with
-                // LoopType PitIn.
-                loopType &= (LoopType.PitIn | LoopType.PitOut);
+                // Keeps only the pit bits, so PitEntry|FinishLine matches the "Pit in" entry with
+                // LoopType PitEntry.
+                loopType &= (LoopType.PitEntry | LoopType.PitExit);
             }
 
             // Returns null when no entry matches both type and sequence, e.g. a Sector loop with
@@ -480,7 +480,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
             /// The IncrementLap option applies only to pit in and pit out locations.
             /// </summary>
             public bool ShowIncrementLap => SelectedLocation != null
-                                            && (SelectedLocation.LoopType.HasFlag(LoopType.PitIn) || SelectedLocation.LoopType.HasFlag(LoopType.PitOut));
+                                            && (SelectedLocation.LoopType.HasFlag(LoopType.PitEntry) || SelectedLocation.LoopType.HasFlag(LoopType.PitExit));
 
             private bool ConnectionDetailsValid
             {
@@ -515,11 +515,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                 {
                     switch (decoderType)
                     {
-                        case DecoderType.MyLaps_X2:
-                        case DecoderType.Chronelec_Serial:
-                        case DecoderType.Chronelec_Udp:
+                        case DecoderType.X2:
+                        case DecoderType.ChronelecSerial2:
+                        case DecoderType.ChronelecEthernet2:
                             break;
-                        case DecoderType.MyLaps_TranxSerial:
+                        case DecoderType.Tranx2:
                             // Accepts only a port name that exists on this machine right now, so
                             // the same settings can pass on one PC and fail on another.
                             if (SerialPort.GetPortNames().Any(p => p == ConnectionDetails)) 
@@ -528,8 +528,8 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                             ConnectionDetailsError = "Please enter a valid COM port, e.g COM3";
                             isValid = false;
                             break;
-                        case DecoderType.MyLaps_Transponder:
-                        case DecoderType.MyLaps_T2Pro:
+                        case DecoderType.Tranx2Tcp:
+                        case DecoderType.Tranx3:
                             var details = (ConnectionDetails ?? string.Empty).Split(':');
                             if (details.Length == 0)
                             {
@@ -559,11 +559,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                     ConnectionDetailsError = "Port must be a number between 1 and 65535";
                                     isValid = false;
                                 }
-                                else if (decoderType == DecoderType.MyLaps_Transponder && port == 5403)
+                                else if (decoderType == DecoderType.Tranx2Tcp && port == 5403)
                                 {
                                     ConnectionDetails = $"{details[0]}:5100";
                                 }
-                                else if (decoderType == DecoderType.MyLaps_T2Pro && port == 5100)
+                                else if (decoderType == DecoderType.Tranx3 && port == 5100)
                                 {
                                     ConnectionDetails = $"{details[0]}:5403";
                                 }
@@ -572,11 +572,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                     ConnectionDetails = $"{details[0]}:{port}";
                                 }
                             }
-                            else if (decoderType == DecoderType.MyLaps_Transponder)
+                            else if (decoderType == DecoderType.Tranx2Tcp)
                             {
                                 ConnectionDetails = $"{details[0]}:5100";
                             }
-                            else if (decoderType == DecoderType.MyLaps_T2Pro)
+                            else if (decoderType == DecoderType.Tranx3)
                             {
                                 ConnectionDetails = $"{details[0]}:5403";
                             }
@@ -658,7 +658,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                 // None and acknowledgement enabled.
                 switch (decoderType)
                 {
-                    case DecoderType.MyLaps_X2:
+                    case DecoderType.X2:
                         var x2Settings = DecoderSpecificDetails as MyLapsX2ConnectionDetailsViewModel;
                         if (x2Settings != null)
                         {
@@ -668,8 +668,8 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                         }
                         
                         break;
-                    case DecoderType.MyLaps_TranxSerial:
-                    case DecoderType.MyLaps_Transponder:
+                    case DecoderType.Tranx2:
+                    case DecoderType.Tranx2Tcp:
                         var tranxSettings = DecoderSpecificDetails as Tranx2DecoderSpecificDetailsViewModel;
                         if (tranxSettings != null)
                         {
@@ -679,7 +679,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                         }
                         
                         break;
-                    case DecoderType.Chronelec_Serial:
+                    case DecoderType.ChronelecSerial2:
                         var serialSettings = DecoderSpecificDetails as ChronelecSerialConnectionDetailsViewModel;
                         if (serialSettings != null)
                         {
@@ -689,7 +689,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                         }
 
                         break;
-                    case DecoderType.Chronelec_Udp:
+                    case DecoderType.ChronelecEthernet2:
                         var udpSettings = DecoderSpecificDetails as ChronelecUdpConnectionDetailsViewModel;
                         if (udpSettings != null)
                         {
@@ -721,11 +721,11 @@ namespace ObriNo.UI.Modules.Settings.Decoders
                                 var locationType = l.SelectedLocation.LoopType;
                                 if (l.IncrementLap)
                                 {
-                                    if (locationType.HasFlag(LoopType.PitIn) || locationType.HasFlag(LoopType.PitOut))
+                                    if (locationType.HasFlag(LoopType.PitEntry) || locationType.HasFlag(LoopType.PitExit))
                                     {
-                                        // For example, PitOut with IncrementLap ticked is sent as
-                                        // PitOut|Finish. A non-pit location ignores IncrementLap.
-                                        locationType |= LoopType.Finish;
+                                        // For example, PitExit with IncrementLap ticked is sent as
+                                        // PitExit|FinishLine. A non-pit location ignores IncrementLap.
+                                        locationType |= LoopType.FinishLine;
                                     }
                                 }
                                 

@@ -255,7 +255,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 this.SelectedModel = this.Models.FirstOrDefault();
                 this.ConnectionDetails = "127.0.0.1";
                 this.SelectedNumberColourOption =
-                    this.NumberColourOptions.FirstOrDefault(c => c.Item == EflagNumberColourOption.Orange);
+                    this.NumberColourOptions.FirstOrDefault(c => c.Item == EflagNumberColourOption.DoNotShow);
             }
             else
             {
@@ -285,7 +285,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 // None, which is filtered out of the list.
                 this.SelectedNumberColourOption =
                     this.NumberColourOptions.FirstOrDefault(c => c.Item == dsp.NumberColourOption)
-                    ?? this.NumberColourOptions.FirstOrDefault(c => c.Item == EflagNumberColourOption.Orange);
+                    ?? this.NumberColourOptions.FirstOrDefault(c => c.Item == EflagNumberColourOption.DoNotShow);
 
                 foreach (var option in this.DisplayOptions)
                 {
@@ -321,7 +321,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                     var baudRate = this.SelectedModel == "CP5200" ? 9600 : 0;
                     var controllerId = this.SelectedModel == "CP5200" ? 1 : 0;
                     var filter = this.DisplayOptions.Where(x => x.Selected).Select(x => x.Id).ToArray();
-                    var numberColour = this.SelectedNumberColourOption?.Item ?? EflagNumberColourOption.Orange;
+                    var numberColour = this.SelectedNumberColourOption?.Item ?? EflagNumberColourOption.DoNotShow;
 
                     // The SaveFunc slot a value is passed in picks the display kind, so the eflag
                     // settings must stay in the fourth argument.

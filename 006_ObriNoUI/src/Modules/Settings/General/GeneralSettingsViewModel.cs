@@ -137,7 +137,7 @@ namespace ObriNo.UI.Modules.Settings.General
                                                                                                       Id   = 0,
                                                                                                       Name = "First passing",
                                                                                                       Item = ClockStartMode
-                                                                                                         .Decoder
+                                                                                                         .FirstPassingReceived
                                                                                                 }
                                                                                                 ,
                                                                                                 new
@@ -160,7 +160,7 @@ namespace ObriNo.UI.Modules.Settings.General
                                                                                                       Id   = 2,
                                                                                                       Name = "Manual",
                                                                                                       Item = ClockStartMode
-                                                                                                         .Manual
+                                                                                                         .StartRaceClockClicked
                                                                                                 }
                                                                                           } );
 

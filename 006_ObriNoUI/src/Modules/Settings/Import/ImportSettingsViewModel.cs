@@ -448,7 +448,7 @@ namespace ObriNo.UI.Modules.Settings.Import
                 new BindableCollection<EnumItemViewModel<MergeTiebreakApplication>>(
                     Enum.GetValues(typeof(MergeTiebreakApplication))
                         .Cast<MergeTiebreakApplication>()
-                        .Where(x => x != MergeTiebreakApplication.BeforeChampFinal)
+                        .Where(x => x != MergeTiebreakApplication.None)
                         .Select(x => new EnumItemViewModel<MergeTiebreakApplication>(x)));
             MergeOptions =
                 new BindableCollection<EnumItemViewModel<MergeOptions>>(
@@ -701,13 +701,13 @@ namespace ObriNo.UI.Modules.Settings.Import
                 SelectedMergeTiebreak3 = MergeTiebreaks.FirstOrDefault(x => mergeSettings.MergeTiebreak3 != null && x.MergeTiebreakId == mergeSettings.MergeTiebreak3.TiebreakId) ?? MergeTiebreaks.FirstOrDefault();
 
                 // Each application uses the stored ApplyTo only if that tiebreak exists; otherwise
-                // it defaults to AbortToNextMergeCriteria.
+                // it defaults to Both.
                 SelectedTiebreakApplication = TiebreakApplications.FirstOrDefault(x => mergeSettings.MergeTiebreak != null && x.Item == mergeSettings.MergeTiebreak.ApplyTo) ??
-                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.AbortToNextMergeCriteria);
+                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.Both);
                 SelectedTiebreak2Application = TiebreakApplications.FirstOrDefault(x => mergeSettings.MergeTiebreak2 != null && x.Item == mergeSettings.MergeTiebreak2.ApplyTo) ??
-                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.AbortToNextMergeCriteria);
+                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.Both);
                 SelectedTiebreak3Application = TiebreakApplications.FirstOrDefault(x => mergeSettings.MergeTiebreak3 != null && x.Item == mergeSettings.MergeTiebreak3.ApplyTo) ??
-                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.AbortToNextMergeCriteria);
+                                              TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.Both);
                 
                 MergeChampPoints.Clear();
                 MergeChampPoints.AddRange(response.Points);
@@ -824,7 +824,7 @@ namespace ObriNo.UI.Modules.Settings.Import
                                 ApplyTo = SelectedTiebreak3Application.Item
                             },
                             MergeOption = SelectedMergeOption.Item,
-                            MergeOn = MergeGrouping.Round,
+                            MergeOn = MergeGrouping.Driver,
                             SessionsToCount = MergeScoresToCount,
                             ChampPoints =
                                 SelectedMergeChampPoints.Where(x => x.PointSchemeId > 0).Select(x => x.PointSchemeId).ToArray(),

@@ -568,7 +568,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
 
             // Name, sequence and group are passed as separate arguments as well as inside the args
             // object.
-            var response = await _timingServiceClient.Templates.SaveEventTemplate(TemplateId, ge.TemplateName, Core.Enums.EventType.Template, ge.Sequence, ge.GroupName, template);
+            var response = await _timingServiceClient.Templates.SaveEventTemplate(TemplateId, ge.TemplateName, Core.Enums.EventType.General, ge.Sequence, ge.GroupName, template);
 
             if (response.Success)
             {

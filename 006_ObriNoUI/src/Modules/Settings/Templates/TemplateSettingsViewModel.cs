@@ -142,7 +142,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                 .ObserveOn(_dispatcherScheduler)
                 .Subscribe(x =>
                 {
-                    if (x.EventType != Core.Enums.EventType.Training)
+                    if (x.EventType != Core.Enums.EventType.General)
                     {
                         return;
                     }
@@ -201,7 +201,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
             {
                 Templates.Clear();
                 Templates.AddRange(result.Templates
-                    .Where(t => t.EventType == Core.Enums.EventType.Training)
+                    .Where(t => t.EventType == Core.Enums.EventType.General)
                     .OrderBy(x => x.GroupName)
                     .ThenBy(x => x.Sequence)
                     .ThenBy(x => x.Name)

@@ -273,7 +273,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
             int nextSequence = TrackFlagPoints.OrderByDescending(x => x.Sequence).Select(x => x.Sequence)
                 .FirstOrDefault() + 1;
             // Id 0 and no chosen flag point mark an unsaved row.
-            TrackFlagPoints.Add(new TrackFlagPointViewModel(0, nextSequence, null, FlagPointType.Standard, 0,
+            TrackFlagPoints.Add(new TrackFlagPointViewModel(0, nextSequence, null, FlagPointType.Light, 0,
                 FlagPointChanged,
                 DeleteFlagPoint));
         }

@@ -29,7 +29,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists
             return Enum
                 .GetValues(typeof(TvPlaylistItemActivationType))
                 .Cast<TvPlaylistItemActivationType>()
-                .Where(e => e != TvPlaylistItemActivationType.Forever)
+                .Where(e => e != TvPlaylistItemActivationType.All)
                 .Select(e => new SelectionItem<TvPlaylistItemActivationType>
                 {
                     Id = (int) e, Item = e, Name = e.Description()

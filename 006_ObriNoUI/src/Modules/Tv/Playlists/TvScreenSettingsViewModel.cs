@@ -60,7 +60,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists {
         }
 
         public TvPlaylistItemType ItemType {
-            get { return TvPlaylistItemType.Browser; }
+            get { return TvPlaylistItemType.Screen; }
         }
 
         public string Address {

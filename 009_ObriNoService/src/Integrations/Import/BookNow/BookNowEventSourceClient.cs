@@ -241,7 +241,7 @@ namespace ObriNoService.Integrations.Import.BookNow
                 Time = evt.StartTime.ToLocalTime().TimeOfDay,
                 Name = evt.EventName,
                 Circuit = evt.Circuit,
-                EventType = EventType.Race,
+                EventType = EventType.General,
             };
         }
 

@@ -202,7 +202,7 @@ namespace ObriNoService.Integrations.Import.Valbeto
                 Name = evt.Name,
                 Circuit = evt.Circuit,
                 TemplateName = evt.TemplateName,
-                EventType = EventType.Motorsport
+                EventType = EventType.Club
             };
         }
 

@@ -1152,7 +1152,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
 
             try
             {
-                var layout = _event?.DefaultGridReportFormat ?? GridReportFormat.Cards;
+                var layout = _event?.DefaultGridReportFormat ?? GridReportFormat.GridFull;
                 await _timingServiceClient.Reports.PrintGrid(new[] { _nextSession.SessionId }, layout, ReportOutput.Printer,
                     new[] { new Tuple<string, int>(string.Empty, 1) });
             }
@@ -1240,7 +1240,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // Only karts that are not allocated in the live result are offered as replacements.
             var availableKartIds = _karts.Where(x => !x.Allocated).Select(x => x.KartId).ToList();
 
-            await _editLiveCompetitorFlyoutViewModel.Show(_eventId, _currentSession.SessionId, vm.EventCompetitorId, vm.RaceCompetitorId, kartNumber, currentKartId, false, TyreTypeInfo.Unset, false, new List<Tuple<string, bool>>(), availableKartIds, _currentSession.TimeStampPrecision, EventCompetitorType.Loose, _event.IsImported);
+            await _editLiveCompetitorFlyoutViewModel.Show(_eventId, _currentSession.SessionId, vm.EventCompetitorId, vm.RaceCompetitorId, kartNumber, currentKartId, false, TyreTypeInfo.Unset, false, new List<Tuple<string, bool>>(), availableKartIds, _currentSession.TimeStampPrecision, EventCompetitorType.Individual, _event.IsImported);
         }
 
         public void EditNextSessionCompetitor(object val)

@@ -103,7 +103,7 @@ namespace ObriNo.UI.Modules.Events.Templates.Standard
       var result = await _timingServiceClient.CreateEmptyEvent(_step1ViewModel.SelectedTrack.TrackId,
         _step1ViewModel.SelectedPromoter.PromoterId,
         _step1ViewModel.EventName,
-        ObriNo.Core.Enums.KartAssignmentType.Tag,
+        ObriNo.Core.Enums.KartAssignmentType.FirstLoopPassing,
         true,
         _step1ViewModel.EventStartDateTime,
         sessions,

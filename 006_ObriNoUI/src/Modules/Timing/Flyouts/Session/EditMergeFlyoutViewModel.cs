@@ -598,21 +598,21 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
                     // placeholder with id -1 once tiebreaks have loaded.
                     SelectedMergeTiebreak = MergeTiebreaks.FirstOrDefault(x=>result.Merge.MergeTiebreak!=null && x.MergeTiebreakId == result.Merge.MergeTiebreak.TiebreakId) ?? MergeTiebreaks.FirstOrDefault();
 
-                    // A missing stored tiebreak or unknown ApplyTo falls back to RowsToMerge.
+                    // A missing stored tiebreak or unknown ApplyTo falls back to NotDropped.
                     SelectedTiebreakApplication = TiebreakApplications.FirstOrDefault(x=>result.Merge.MergeTiebreak != null && x.Item ==
-                                                                                         result.Merge.MergeTiebreak.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.RowsToMerge);
+                                                                                         result.Merge.MergeTiebreak.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.NotDropped);
                     SelectedMerge2Tiebreak = MergeTiebreaks.FirstOrDefault(x=>result.Merge.MergeTiebreak2 != null && x.MergeTiebreakId == result.Merge.MergeTiebreak2.TiebreakId) ?? MergeTiebreaks.FirstOrDefault();
 
                     SelectedTiebreak2Application = TiebreakApplications.FirstOrDefault(x=>result.Merge.MergeTiebreak2 != null && x.Item ==
-                                                                                          result.Merge.MergeTiebreak2.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.RowsToMerge);
+                                                                                          result.Merge.MergeTiebreak2.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.NotDropped);
                     SelectedMerge3Tiebreak = MergeTiebreaks.FirstOrDefault(x=>result.Merge.MergeTiebreak3 != null && x.MergeTiebreakId == result.Merge.MergeTiebreak3.TiebreakId ) ?? MergeTiebreaks.FirstOrDefault();
 
                     SelectedTiebreak3Application = TiebreakApplications.FirstOrDefault(x=>result.Merge.MergeTiebreak3 != null && x.Item ==
-                                                                                          result.Merge.MergeTiebreak3.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.RowsToMerge);
+                                                                                          result.Merge.MergeTiebreak3.ApplyTo) ?? TiebreakApplications.FirstOrDefault(x=>x.Item==MergeTiebreakApplication.NotDropped);
                     ResultsBySubClass = result.Merge.ResultsBySubClass;
                     ResultsByClass = result.Merge.ResultsByClass;
 
-                    SelectedMergeGroup = MergeGroups.FirstOrDefault(x => x.Item == result.Merge.MergeOn) ?? MergeGroups.FirstOrDefault(x=>x.Item == MergeGrouping.Modal);
+                    SelectedMergeGroup = MergeGroups.FirstOrDefault(x => x.Item == result.Merge.MergeOn) ?? MergeGroups.FirstOrDefault(x=>x.Item == MergeGrouping.Driver);
                     ShowMergeOnPanel = _merge.IsTeamEvent;
 
                     // With groups switched on, a stored count outside 2 to 10 leaves no selection,
@@ -786,15 +786,15 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
                 SelectedMergeOption = MergeOptions.First();
                 SelectedMergeType = MergeTypes.FirstOrDefault();
                 SelectedMergeTiebreak = MergeTiebreaks.FirstOrDefault();
-                SelectedTiebreakApplication = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.RowsToMerge);
+                SelectedTiebreakApplication = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.NotDropped);
                 SelectedMerge2Tiebreak = MergeTiebreaks.FirstOrDefault();
-                SelectedTiebreak2Application = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.RowsToMerge);
+                SelectedTiebreak2Application = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.NotDropped);
                 SelectedMerge3Tiebreak = MergeTiebreaks.FirstOrDefault();
-                SelectedTiebreak3Application = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.RowsToMerge);
+                SelectedTiebreak3Application = TiebreakApplications.FirstOrDefault(x => x.Item == MergeTiebreakApplication.NotDropped);
                 ResultsBySubClass = false;
                 ResultsByClass = false;
 
-                SelectedMergeGroup = MergeGroups.FirstOrDefault(x=>x.Item == MergeGrouping.Modal);
+                SelectedMergeGroup = MergeGroups.FirstOrDefault(x=>x.Item == MergeGrouping.Driver);
 
                 SelectedQualifingGroup = QualifingGroups.First();
 

@@ -29,7 +29,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
         }
 
 
-        public EventSource EventSource => EventSource.PrivenexAms;
+        public EventSource EventSource => EventSource.AMS;
 
         public Task<IEnumerable<ImportEvent>> FindEvents(string baseUri, string key, string token, DateTime from, DateTime to, IEnumerable<string> resourceIds)
         {
@@ -58,7 +58,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
                         // The detail URL, including the res filters, is kept so the event can be
                         // loaded again from the same address.
                         mapped.ImportUri = url;
-                        mapped.EventSource = EventSource.PrivenexAms;
+                        mapped.EventSource = EventSource.AMS;
                     }
                     return mapped;
                 });
@@ -237,7 +237,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
                 Name = ce.EventName,
                 Circuit = ce.Circuit,
                 TemplateName = ce.TemplateName,
-                EventType = EventType.QUALIFYING,
+                EventType = EventType.Club,
             };
         }
 

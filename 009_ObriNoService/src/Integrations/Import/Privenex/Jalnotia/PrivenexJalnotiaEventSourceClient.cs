@@ -52,7 +52,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Jalnotia
 
         public EventSource EventSource
         {
-            get { return EventSource.OnlineManager; }
+            get { return EventSource.JALNOTIA; }
         }
 
         public Task<IEnumerable<ImportEvent>> FindEvents(string baseUri, string key, string token, DateTime from, DateTime to, IEnumerable<string> resourceIds)
@@ -152,7 +152,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Jalnotia
                                 if (result != null)
                                 {
                                     result.ImportUri = uri;
-                                    result.EventSource = EventSource.OnlineManager;
+                                    result.EventSource = EventSource.JALNOTIA;
                                 }
                                 tcs.SetResult(result);
                             }

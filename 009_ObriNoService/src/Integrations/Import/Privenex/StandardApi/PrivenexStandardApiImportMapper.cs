@@ -219,15 +219,15 @@ namespace ObriNoService.Integrations.Import.Privenex.StandardApi
         {
             if (type == "RACE")
             {
-                return ImportEventType.TimedSession;
+                return ImportEventType.Race;
             }
 
             if (type == "TEST")
             {
-                return ImportEventType.TestSession;
+                return ImportEventType.Test;
             }
 
-            return ImportEventType.Unknown;
+            return ImportEventType.Practice;
         }
 
         private static int? ParseIntValue(string val)

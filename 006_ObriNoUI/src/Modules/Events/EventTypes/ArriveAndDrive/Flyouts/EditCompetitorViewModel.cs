@@ -275,7 +275,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 
 		public void PrintLaptimes()
 		{
-			_timingServiceClient.Reports.PrintCompetitorResult(_eventId, _sessionId, new int[] { _raceCompetitorId }, false, CompetitorResultSort.LapNumber, ReportOutput.Printer, new[] { Tuple.Create(string.Empty, 1) });
+			_timingServiceClient.Reports.PrintCompetitorResult(_eventId, _sessionId, new int[] { _raceCompetitorId }, false, CompetitorResultSort.Number, ReportOutput.Printer, new[] { Tuple.Create(string.Empty, 1) });
 		}
 
 		/// <summary>

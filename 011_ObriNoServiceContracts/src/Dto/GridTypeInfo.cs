@@ -1,0 +1,9 @@
+namespace ObriNoService.Contracts.Dto
+{
+    public class GridTypeInfo
+    {
+        public int GridTypeId { get; set; }
+        public string Name { get; set; }
+        public TiebreakCategoryInfo TiebreakCategory { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace ObriNoService.Contracts.Dto.Import
+{
+    /// <summary>
+    /// Defaults applied to imported events; ClassFormats overrides DefaultClassFormat per class
+    /// code.
+    /// </summary>
+    public class ImportDefaultInfo
+    {
+        public Heatsettings HeatSettings { get; set; }
+        public ImportFormatInfo DefaultClassFormat { get; set; }
+        public Dictionary<string, ImportFormatInfo> ClassFormats { get; set; }
+        public ImportTrackDefaults TrackDefaults { get; set; }
+    }
+}

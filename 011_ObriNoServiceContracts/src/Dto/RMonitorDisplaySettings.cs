@@ -1,0 +1,7 @@
+namespace ObriNoService.Contracts.Dto
+{
+    public class RMonitorDisplaySettings : DisplayBase
+    {
+        public int Port { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RaceManagement.Core.Model
+{
+    public class CompetitorInfo
+    {
+    }
+}

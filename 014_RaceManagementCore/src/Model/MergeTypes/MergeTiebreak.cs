@@ -1,0 +1,16 @@
+using ObriNo.Core.Enums;
+using RaceManagement.Core.Model.MergeTiebreaks;
+
+namespace RaceManagement.Core.Model.MergeTypes
+{
+    /// <summary>
+    /// One tie-break step of a merge: the rule, and which session results (dropped, counted or
+    /// both) it looks at.
+    /// </summary>
+    public class MergeTiebreak
+    {
+        public MergeTiebreakBase Tiebreak { get; set; }
+
+        public MergeTiebreakApplication ApplyTo { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RaceManagement.Core.Model.SessionTypes
+{
+    public class CompetitorLaps
+    {
+    }
+}

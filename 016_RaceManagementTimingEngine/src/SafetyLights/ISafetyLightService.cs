@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace RaceManagement.Timing.Engine.SafetyLights
+{
+    /// <summary>
+    /// Safety lights (flag points) of the current track and their requested states.
+    /// </summary>
+    public interface ISafetyLightService
+    {
+        IObservable<SafetyLight[]> FlagPointsChanged { get; }
+        IObservable<SafetyLightStatus> SafetyLightStateChanged { get; }
+        IEnumerable<SafetyLight> FlagPointStates { get; }
+    }
+}
