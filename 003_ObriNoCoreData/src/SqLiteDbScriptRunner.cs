@@ -585,7 +585,7 @@ namespace ObriNo.Core.Data
             using (var rdr = currentColumn.ExecuteReader(CommandBehavior.SchemaOnly))
             {
               var tbl = rdr.GetSchemaTable();
-              columns = tbl.AsEnumerable().Select(r => new Tuple<string, DbType>(r[0].ToString(), DbType.Object)).ToList();
+              columns = Extensions.DataTableExtensions.AsEnumerable(tbl).Select(r => new Tuple<string, DbType>(r[0].ToString(), DbType.Object)).ToList();
 
               var quotedColumnNames = string.Join(",", columns.Select(x => $"\"{x.Item1}\""));
               var paramNames = string.Join(",", Enumerable.Range(0, tbl.Rows.Count).Select(x => "?"));

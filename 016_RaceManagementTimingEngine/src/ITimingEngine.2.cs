@@ -1,7 +1,6 @@
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNo.Reports.Model;
-using RaceManagement.Core.DAL;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
 using RaceManagement.Core.Model.SessionTypes;
@@ -203,7 +202,7 @@ namespace RaceManagement.Timing.Engine
         /// Returns a success flag and the id of the new passing; a null competitor adds a passing
         /// not yet assigned.
         /// </summary>
-        Task<(bool, long)> AddManualPassing(int sessionId, int? raceCompetitorId, RawTimeStamp? timestamp = null);
+        Task<(bool success, long passingId)> AddManualPassing(int sessionId, int? raceCompetitorId, RawTimeStamp? timestamp = null);
 
         void AssignLap(int sessionId, long lapPassingId, int raceCompetitorId);
         void DeletePassing(int sessionId, long passingId);

@@ -15,12 +15,7 @@ using Maintenance = RaceManagement.Core.Model.Maintenance;
 using SafetyLights = RaceManagement.Timing.Engine.SafetyLights;
 using System.Reactive.Concurrency;
 using NHibernate.Linq;
-using ObriNo.Core.Model.Timing;
-using SDKWrapper;
 using System.Runtime.Serialization.Formatters.Binary;
-using RaceManagement.Timing.Engine.ChequeredFlags;
-using RaceManagement.Timing.Engine.Grids;
-using RaceManagement.Timing.Engine.Candidates;
 
 namespace RaceManagement.Timing.Engine
 {

@@ -17,8 +17,6 @@ using Newtonsoft.Json;
 
 using RaceManagement.Timing.Engine.LedSynergy;
 using RaceManagement.Timing.Engine.Notification;
-using RaceManagement.Timing.Engine.Notification.Infrastructure;
-using SDKWrapper.Wrappers;
 
 namespace RaceManagement.Timing.Engine
 {

@@ -1,5 +1,4 @@
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Utils;
 using System;
 
 namespace RaceManagement.Timing.Engine

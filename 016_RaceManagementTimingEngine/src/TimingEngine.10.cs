@@ -5,7 +5,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using ObriNo.Core;
-using ObriNo.Core.ImportExport;
 using ObriNo.Core.Infrastructure.Logging;
 using NHibernate;
 using NHibernate.Linq;
@@ -13,30 +12,20 @@ using RaceManagement.Core;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Slots;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
 using NullableBoolExtensions = ObriNo.Core.Extensions.NullableBoolExtensions;
 using IDisposableExtensions = ObriNo.Core.Extensions.IDisposableExtensions;
-using Ticker = RaceManagement.Core.Ticker;
 using System.Reactive.Concurrency;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using ObriNo.Core.Compression;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.ImportExport.Model;
-using ObriNo.Core.Interface;
 using ObriNo.Core.Model;
-using ObriNo.Core.Thrift;
 using ObriNo.Reports;
-using ObriNo.SdkWrapper;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RaceManagement.Core.Infrastructure.Serialisation;
-using RaceManagement.Core.Model.Extensions;
-using RaceManagement.Core.Model.Slots.Queries;
 
 namespace RaceManagement.Timing.Engine
 {

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Criterion;
-using SDKWrapper;
 
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
@@ -23,11 +22,8 @@ using ObriNo.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Messaging;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Extensions;
-using RaceManagement.Core.Security;
-using RaceManagement.Reports;
 
 namespace RaceManagement.Timing.Engine
 {

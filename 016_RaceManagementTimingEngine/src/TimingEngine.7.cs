@@ -10,7 +10,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Messages;
 using ObriNo.Core.Model;
 using Newtonsoft.Json;
 using RaceManagement.Core.Data.NHibernate;
@@ -18,13 +17,9 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Learning;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Model.Timing;
-using RaceManagement.Timing.Engine.Data;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
-using SDKWrapper.Model;
 using NHibernate;
 
 namespace RaceManagement.Timing.Engine

@@ -7,16 +7,10 @@ using System.Reactive.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Timers;
-using ObriNo.Core.CommandLine;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Feeds;
-using ObriNo.Core.Importer;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
-using ObriNo.Core.Results;
-using ObriNo.Core.Utilities;
-using ObriNo.Core.Utilities.Maths;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using NHibernate.Linq;
@@ -25,20 +19,10 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
-using RaceManagement.Core.Model.Channels;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Model.Results;
 using RaceManagement.Core.Model.SessionTypes;
-using RaceManagement.Core.Results;
-using RaceManagement.Timing.Engine.Events;
-using RaceManagement.Timing.Engine.Grid;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
-using RaceManagement.Timing.Engine.SDK.Model;
-using RaceManagement.Timing.Engine.Scoreboard;
-using RaceManagement.Timing.Engine.Utility;
-using SDKWrapper;
-using SDKWrapper.Events;
 
 namespace RaceManagement.Timing.Engine
 {

@@ -9,13 +9,10 @@ using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
 using ObriNo.Core;
-using ObriNo.Core.DatabaseMigrations;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Infrastructure.Resources;
-using ObriNo.Core.Messages;
 using ObriNo.Core.Model;
 using ObriNo.Reports;
 using NHibernate;
@@ -27,10 +24,8 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Utility;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
-using RaceManagement.Timing.Engine.Properties;
 using Transponder = RaceManagement.Core.Model.Transponder;
 
 namespace RaceManagement.Timing.Engine;
@@ -302,6 +297,23 @@ public partial class TimingEngine : ITimingEngine, IDisposable
         {
             _logger.Error("Error initializing timing", e);
         }
+    }
+
+    /// <summary>
+    /// Starting runs the first initialization, which connects the timing devices.
+    /// </summary>
+    public void Start()
+    {
+        Initialize(false);
+    }
+
+    /// <summary>
+    /// Ends timing for the current event, which stops the decoders; with no event loaded the
+    /// decoders are stopped directly.
+    /// </summary>
+    public void Stop()
+    {
+        EndTimingForEvent(Event?.Id ?? 0, true);
     }
 
     public void ConnectSimulator()

@@ -41,31 +41,30 @@ namespace ReleaseServer
                 }
 
                 var path = context.Request.Url.AbsolutePath;
-                string file = null;
+                var status = 200;
                 var contentType = "application/octet-stream";
+                byte[] body;
                 if (path.TrimEnd('/').Equals("/api/v1/releases", StringComparison.OrdinalIgnoreCase))
                 {
-                    file = Path.Combine(_folder, "releases.json");
+                    var list = Path.Combine(_folder, "releases.json");
                     contentType = "application/json";
-                }
-                else if (path.StartsWith(DownloadPath, StringComparison.OrdinalIgnoreCase))
-                {
-                    file = Path.Combine(_folder, Path.GetFileName(Uri.UnescapeDataString(path.Substring(DownloadPath.Length))));
-                }
-
-                byte[] body;
-                if (file != null && File.Exists(file))
-                {
-                    body = await File.ReadAllBytesAsync(file);
-                    context.Response.StatusCode = 200;
+                    body = File.Exists(list) ? await File.ReadAllBytesAsync(list) : "[]"u8.ToArray();
                 }
                 else
                 {
-                    body = contentType == "application/json" ? "[]"u8.ToArray() : Array.Empty<byte>();
-                    context.Response.StatusCode = contentType == "application/json" ? 200 : 404;
+                    var file = path.StartsWith(DownloadPath, StringComparison.OrdinalIgnoreCase)
+                        ? Path.Combine(_folder, Path.GetFileName(Uri.UnescapeDataString(path.Substring(DownloadPath.Length))))
+                        : null;
+                    body = file != null && File.Exists(file) ? await File.ReadAllBytesAsync(file) : null;
+                    if (body == null)
+                    {
+                        status = 404;
+                        body = Array.Empty<byte>();
+                    }
                 }
 
-                Console.WriteLine($"GET {path} -> {context.Response.StatusCode}");
+                context.Response.StatusCode = status;
+                Console.WriteLine($"GET {path} -> {status}");
                 context.Response.ContentType = contentType;
                 context.Response.ContentLength64 = body.Length;
                 await context.Response.OutputStream.WriteAsync(body, 0, body.Length);

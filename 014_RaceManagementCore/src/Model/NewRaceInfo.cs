@@ -34,7 +34,7 @@ namespace RaceManagement.Core.Model
             GridTiebreak = existingSession.GridTiebreak?.Name;
         }
 
-        public NewRaceInfo(string raceName, string trackName, int maxInRace, int numberOfQualifiers, SessionTypeBase sessionType, IEnumerable<PointsSchemeBase> heatPoints, IEnumerable<PointsSchemeBase> champPoints, GridTypeBase gridType)
+        public NewRaceInfo(string raceName, string trackName, int maxInRace, int numberOfQualifiers, SessionTypeBase sessionType, IEnumerable<PointsSchemeBase> heatPoints, IEnumerable<PointsSchemeBase> champPoints = null, GridTypeBase grid = null)
         {
             RaceName = raceName.Trim();
             TrackName = trackName;
@@ -44,7 +44,7 @@ namespace RaceManagement.Core.Model
             GridTiebreak = null;
             HeatPointsScheme = heatPoints;
             ChampPointsScheme = champPoints;
-            _gridType = gridType;
+            _gridType = grid;
         }
 
         public Session ExistingSession { get; set; }

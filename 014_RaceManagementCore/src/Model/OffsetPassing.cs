@@ -24,6 +24,10 @@ namespace RaceManagement.Core.Model
 
         public Passing Passing { get; }
 
+        public long Id => Passing?.Id ?? 0;
+
+        public PassingStatus Status => Passing?.Status ?? PassingStatus.Valid;
+
         public (RawTimeStamp, TimingSource) PrimaryRawTimestamp { get; }
 
         public (TimeStamp, TimingSource) PrimaryTimestamp => (PrimaryRawTimestamp.Item1.ToTimeStamp(), PrimaryRawTimestamp.Item2);

@@ -19,7 +19,7 @@ namespace RaceManagement.Core.Model
             IEnumerable<string> drivers,
             bool dnf,
             bool dns,
-            bool dsq)
+            bool disqualified)
         {
             Competitor = competitor;
             Position = position;
@@ -28,7 +28,7 @@ namespace RaceManagement.Core.Model
             _drivers = (drivers ?? Enumerable.Empty<string>()).ToList();
             Dnf = dnf;
             Dns = dns;
-            Dsq = dsq;
+            Dsq = disqualified;
         }
 
         /// <summary>

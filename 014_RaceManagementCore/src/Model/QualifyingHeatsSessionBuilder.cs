@@ -17,7 +17,7 @@ namespace RaceManagement.Core.Model {
         /// </summary>
         public ICompetitorHeatResultComparer Comparer { get; set; }
 
-        protected override (List<Qualification> qualifications, string qualifyingBreakdown, double threshold) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges) {
+        protected override (List<Qualification> qualifications, string qualificationText, double percentage) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges) {
             var qualifications = new List<Qualification>();
             var result = evt.CalculateHeatResults(
                 qualifyingSessions,

@@ -11,7 +11,7 @@ namespace RaceManagement.Core.Model;
 /// Base for grid builders: subclasses produce the ordered qualification list, and this class
 /// applies grid penalties, reverses the top places and fills the new races.
 /// </summary>
-public abstract class SessionBuilder
+public partial class SessionBuilder
 {
     private readonly IReadOnlyCollection<Session> _qualifyingSessions;
     private readonly IReadOnlyCollection<Merge> _qualifyingMerges;
@@ -146,9 +146,11 @@ public abstract class SessionBuilder
         }
     }
 
-    protected abstract (List<Qualification> qualifications, string logText, double logMultiplyer) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges);
+    protected virtual (List<Qualification> qualifications, string qualificationText, double percentage) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges)
+        => (new List<Qualification>(), string.Empty, 0);
 
-    public abstract Session CreateSession(List<Qualification> qualification);
+    public virtual Session CreateSession(List<Qualification> qualification)
+        => throw new NotImplementedException();
 
     protected void ApplyGridPenalties(List<Qualification> qualifications, IEnumerable<GridPenalty> gridPenalties)
     {

@@ -16,8 +16,8 @@ namespace RaceManagement.Timing.Engine.Interface
         /// <summary>
         /// Each record arrives with the device that produced it, so its loop can be told apart.
         /// </summary>
-        IObservable<(ITimingDevice device, PassingRecord record)> PassingReceived { get; }
-        IObservable<(ITimingDevice device, AuxMessage record)> AuxMessageReceived { get; }
+        IObservable<(ITimingDevice device, PassingRecord passing)> PassingReceived { get; }
+        IObservable<(ITimingDevice device, AuxMessage message)> AuxMessageReceived { get; }
         IObservable<ConnectionError> ConnectionError { get; }
         IObservable<FirstContact> FirstContactReceived { get; }
         IObservable<RawTimeStamp?> StartTrigger { get; }

@@ -6,7 +6,6 @@ using ObriNo.Core.Model;
 using NHibernate;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Timing.Engine.Interface.Chronelec;
-using RaceManagement.Timing.Engine.Interface.Internal;
 using RaceManagement.Timing.Engine.Interface.LapSnapper;
 using RaceManagement.Timing.Engine.Interface.Microgate;
 using RaceManagement.Timing.Engine.Interface.MyLaps.Tranx2;

@@ -5,7 +5,6 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Timing.Engine.Configuration;
 using RaceManagement.Timing.Engine.Model;
 using RaceManagement.Timing.Engine.Notification;
 using System;

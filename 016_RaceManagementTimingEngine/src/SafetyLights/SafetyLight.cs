@@ -1,6 +1,5 @@
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
-using ObriNo.Core.Model.Timing;
 
 namespace RaceManagement.Timing.Engine.SafetyLights
 {

@@ -8,12 +8,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Exceptions;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Infrastructure.Serial;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Model;
-using RaceManagement.Timing.Engine.Builder.TimeStamp;
 
 namespace RaceManagement.Timing.Engine.Interface.Microgate
 {

@@ -1,6 +1,7 @@
 using System;
 using MylapsSDK;
 using MylapsSDK.Objects;
+using MylapsSDKLibrary = MylapsSDK.MylapsSDKLibrary;
 using Newtonsoft.Json;
 
 namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2

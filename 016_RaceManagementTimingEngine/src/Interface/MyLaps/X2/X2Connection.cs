@@ -18,6 +18,8 @@ using MylapsSDK.Containers;
 using MylapsSDK.MylapsSDKLibrary;
 using MylapsSDK.NotifyHandlers;
 using MylapsSDK.Objects;
+using Loop = MylapsSDK.Objects.Loop;
+using Passing = MylapsSDK.Objects.Passing;
 using log4net;
 using ObriNo.Core.Enums;
 

@@ -1,0 +1,116 @@
+// Stand-in for Caliburn.Micro actions (WPF) - ActionMessage, ActionExecutionContext, Parser and
+// MessageBinder - which are not served here: an action message runs the method of its element's
+// data context named MethodName; a method returning a Task runs as a coroutine, so its failure is
+// reported through Coroutine.Completed.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Interactivity;
+
+namespace Caliburn.Micro
+{
+    public class ActionExecutionContext
+    {
+        public ActionMessage Message { get; set; }
+
+        public FrameworkElement Source { get; set; }
+
+        public object EventArgs { get; set; }
+
+        public object Target { get; set; }
+
+        public DependencyObject View { get; set; }
+
+        public MethodInfo Method { get; set; }
+    }
+
+    public class ActionMessage : TriggerAction<FrameworkElement>
+    {
+        public string MethodName { get; set; }
+
+        protected override void Invoke(object eventArgs)
+        {
+            var target = AssociatedObject?.DataContext;
+            var method = target?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => string.Equals(m.Name, MethodName, StringComparison.OrdinalIgnoreCase));
+            if (method == null)
+            {
+                return;
+            }
+
+            var context = new ActionExecutionContext
+            {
+                Message = this,
+                Source = AssociatedObject,
+                EventArgs = eventArgs,
+                Target = target,
+                View = AssociatedObject,
+                Method = method
+            };
+
+            var parameters = method.GetParameters().Select(p => MessageBinder.Bind(context, p)).ToArray();
+            var result = method.Invoke(target, parameters);
+
+            if (result is Task task)
+            {
+                IEnumerable<IResult> results = new IResult[] { new TaskResult(task) };
+                Coroutine.BeginExecute(results.GetEnumerator(), new CoroutineExecutionContext { Source = AssociatedObject, View = AssociatedObject, Target = target });
+            }
+        }
+    }
+
+    public static class Parser
+    {
+        /// <summary>
+        /// Makes the action for a message text; by default the text, less a leading "Action",
+        /// names the method.
+        /// </summary>
+        public static Func<DependencyObject, string, System.Windows.Interactivity.TriggerAction> InterpretMessageText = (target, text) =>
+            new ActionMessage { MethodName = Regex.Replace(text, "^Action", string.Empty).Trim() };
+    }
+
+    public static class MessageBinder
+    {
+        /// <summary>
+        /// Values a parameter gets by its name with a leading $ (case ignored).
+        /// </summary>
+        public static readonly Dictionary<string, Func<ActionExecutionContext, object>> SpecialValues =
+            new Dictionary<string, Func<ActionExecutionContext, object>>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "$eventArgs", c => c.EventArgs },
+                { "$dataContext", c => c.Source?.DataContext },
+                { "$source", c => c.Source },
+                { "$executionContext", c => c },
+                { "$view", c => c.View }
+            };
+
+        internal static object Bind(ActionExecutionContext context, ParameterInfo parameter)
+        {
+            if (parameter.ParameterType == typeof(ActionExecutionContext))
+            {
+                return context;
+            }
+
+            if (context.EventArgs != null && parameter.ParameterType.IsInstanceOfType(context.EventArgs))
+            {
+                return context.EventArgs;
+            }
+
+            if (SpecialValues.TryGetValue("$" + parameter.Name, out var special))
+            {
+                return special(context);
+            }
+
+            if (parameter.HasDefaultValue)
+            {
+                return parameter.DefaultValue;
+            }
+
+            return parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null;
+        }
+    }
+}

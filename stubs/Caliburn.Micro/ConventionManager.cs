@@ -1,0 +1,144 @@
+// Stand-in for Caliburn.Micro.ConventionManager (WPF), which is not served here: the element
+// conventions by element type and the helpers that bind an element to a view model property.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Interactivity;
+
+namespace Caliburn.Micro
+{
+    public static class ConventionManager
+    {
+        private static readonly Dictionary<Type, ElementConvention> ElementConventions = new Dictionary<Type, ElementConvention>();
+
+        public static IValueConverter BooleanToVisibilityConverter = new BooleanToVisibilityConverter();
+
+        /// <summary>
+        /// Adds a converter to a new binding; by default a bool bound to Visibility gets the
+        /// boolean-to-visibility converter.
+        /// </summary>
+        public static Action<Binding, DependencyProperty, PropertyInfo> ApplyValueConverter = (binding, bindableProperty, property) =>
+        {
+            if (bindableProperty == UIElement.VisibilityProperty && typeof(bool).IsAssignableFrom(property.PropertyType))
+            {
+                binding.Converter = BooleanToVisibilityConverter;
+            }
+        };
+
+        static ConventionManager()
+        {
+            AddElementConvention<FrameworkElement>(FrameworkElement.DataContextProperty, "DataContext", "Loaded");
+            AddElementConvention<UserControl>(UserControl.VisibilityProperty, "DataContext", "Loaded");
+            AddElementConvention<PasswordBox>(null, "Password", "PasswordChanged");
+            AddElementConvention<ButtonBase>(ContentControl.ContentProperty, "DataContext", "Click");
+            AddElementConvention<ToggleButton>(ToggleButton.IsCheckedProperty, "IsChecked", "Click");
+            AddElementConvention<TextBox>(TextBox.TextProperty, "Text", "TextChanged");
+            AddElementConvention<TextBlock>(TextBlock.TextProperty, "Text", "DataContextChanged");
+            AddElementConvention<Image>(Image.SourceProperty, "Source", "Loaded");
+            AddElementConvention<ContentControl>(View.ModelProperty, "DataContext", "Loaded");
+            AddElementConvention<ItemsControl>(ItemsControl.ItemsSourceProperty, "DataContext", "Loaded");
+            AddElementConvention<Selector>(ItemsControl.ItemsSourceProperty, "SelectedItem", "SelectionChanged")
+                .ApplyBinding = (viewModelType, path, property, element, convention) =>
+                {
+                    if (!SetBindingWithoutBindingOverwrite(viewModelType, path, property, element, convention, ItemsControl.ItemsSourceProperty))
+                    {
+                        return false;
+                    }
+
+                    var selectedPath = GetPropertyCaseInsensitive(viewModelType, "Selected" + Singular(path)) ?? GetPropertyCaseInsensitive(viewModelType, "Active" + Singular(path));
+                    if (selectedPath != null)
+                    {
+                        SetBindingWithoutBindingOverwrite(viewModelType, selectedPath.Name, selectedPath, element, convention, Selector.SelectedItemProperty);
+                    }
+
+                    return true;
+                };
+        }
+
+        public static ElementConvention AddElementConvention<T>(DependencyProperty bindableProperty, string parameterProperty, string eventName)
+        {
+            var convention = new ElementConvention
+            {
+                ElementType = typeof(T),
+                GetBindableProperty = element => bindableProperty,
+                ParameterProperty = parameterProperty,
+                CreateTrigger = () => new System.Windows.Interactivity.EventTrigger { EventName = eventName }
+            };
+
+            ElementConventions[typeof(T)] = convention;
+            return convention;
+        }
+
+        public static ElementConvention GetElementConvention(Type elementType)
+        {
+            for (var type = elementType; type != null; type = type.BaseType)
+            {
+                if (ElementConventions.TryGetValue(type, out var convention))
+                {
+                    return convention;
+                }
+            }
+
+            return null;
+        }
+
+        public static PropertyInfo GetPropertyCaseInsensitive(Type type, string propertyName)
+        {
+            if (type == null || string.IsNullOrEmpty(propertyName))
+            {
+                return null;
+            }
+
+            return type.GetProperty(propertyName) ??
+                   type.GetProperty(propertyName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance);
+        }
+
+        public static bool HasBinding(FrameworkElement element, DependencyProperty property)
+        {
+            return BindingOperations.GetBindingBase(element, property) != null;
+        }
+
+        /// <summary>
+        /// Binds only when the element has no binding on the property yet.
+        /// </summary>
+        public static bool SetBindingWithoutBindingOverwrite(Type viewModelType, string path, PropertyInfo property, FrameworkElement element, ElementConvention convention, DependencyProperty bindableProperty)
+        {
+            if (bindableProperty == null || HasBinding(element, bindableProperty))
+            {
+                return false;
+            }
+
+            SetBinding(viewModelType, path, property, element, convention, bindableProperty);
+            return true;
+        }
+
+        public static void SetBinding(Type viewModelType, string path, PropertyInfo property, FrameworkElement element, ElementConvention convention, DependencyProperty bindableProperty)
+        {
+            var binding = new Binding(path);
+            var canWrite = property == null || property.CanWrite && property.GetSetMethod() != null;
+            binding.Mode = canWrite ? BindingMode.Default : BindingMode.OneWay;
+
+            if (property != null)
+            {
+                ApplyValueConverter(binding, bindableProperty, property);
+            }
+
+            BindingOperations.SetBinding(element, bindableProperty, binding);
+        }
+
+        private static string Singular(string name)
+        {
+            if (name.EndsWith("ies"))
+            {
+                return name.Substring(0, name.Length - 3) + "y";
+            }
+
+            return name.EndsWith("s") ? name.Substring(0, name.Length - 1) : name;
+        }
+    }
+}
