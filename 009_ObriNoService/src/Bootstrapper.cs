@@ -1,12 +1,42 @@
+using ObriNo.Core;
+using ObriNo.Core.Data;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Reports;
+using ObriNo.Reports.PrintProcessing;
+using ObriNoService.Command;
+using ObriNoService.Command.Decoder;
+using ObriNoService.Displays;
+using ObriNoService.Displays.RMonitor;
+using ObriNoService.Integrations.Import;
+using ObriNoService.Integrations.Import.BookNow;
+using ObriNoService.Integrations.Import.Privenex.Ams;
+using ObriNoService.Integrations.Import.Privenex.Jalnotia;
+using ObriNoService.Integrations.Import.Privenex.StandardApi;
+using ObriNoService.Integrations.Import.Valbeto;
+using ObriNoService.Integrations.IncidentManagement;
 using Castle.Core;
 using Castle.MicroKernel;
 using Castle.MicroKernel.Context;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
+using Castle.MicroKernel.Resolvers.SpecializedResolvers;
 using log4net;
+using NHibernate;
+using Log4NetLogger = ObriNo.Core.Infrastructure.Logging.Log4NetLogger;
+using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Exports;
+using RaceManagement.Timing.Engine;
+using RaceManagement.Core.Infrastructure;
+using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Interface.Chronelec;
+using RaceManagement.Timing.Engine.Interface.LapSnapper;
+using RaceManagement.Timing.Engine.Interface.Microgate;
+using RaceManagement.Timing.Engine.Interface.MyLaps.X2;
+using RaceManagement.Timing.Engine.LedSynergy;
+using RaceManagement.Timing.Engine.Model;
+using RaceManagement.Timing.Engine.Notification;
+using RaceManagement.Timing.Engine.SafetyLights;
 using System;
 using System.Configuration;
 using System.IO;
@@ -23,6 +53,138 @@ namespace ObriNoService
             {
                 return "Timing Service";
             }
+        }
+
+        /// <summary>
+        /// Builds the container over the database the settings name (see GetDatabaseFilePath).
+        /// </summary>
+        public IWindsorContainer CreateContainer()
+        {
+            return CreateContainer(GetDatabaseFilePath(LogManager.GetLogger(GetType())));
+        }
+
+        /// <summary>
+        /// Builds the container the service runs from, over the given SQLite database file, which
+        /// is created (with its schema) when it does not exist. The container also becomes the
+        /// current service locator, which the commands resolve their work from.
+        /// </summary>
+        public IWindsorContainer CreateContainer(string databaseFilePath)
+        {
+            LogInfo(ApplicationName + " starting, database " + databaseFilePath);
+
+            var container = new WindsorContainer();
+            container.Kernel.Resolver.AddSubResolver(new LoggerResolver());
+            container.Kernel.Resolver.AddSubResolver(new CollectionResolver(container.Kernel));
+
+            var serviceLocator = new WindsorServiceLocator(container);
+            ServiceLocator.SetCurrentServiceLocator(() => serviceLocator);
+
+            container.Register(
+                Component.For<IWindsorContainer>().Instance(container),
+                Component.For<IServiceLocator>().Instance(serviceLocator),
+                // A logger resolved on its own is named by the "loggerName" argument when one is given.
+                Component.For<ILogger>()
+                    .UsingFactoryMethod((kernel, model, context) => Log4NetLogger.LoggerFor(
+                        context.HasAdditionalArguments && context.AdditionalArguments.Contains("loggerName")
+                            ? (string)context.AdditionalArguments["loggerName"]
+                            : ApplicationName))
+                    .LifestyleTransient(),
+
+                // Database: one session factory; sessions are opened per resolve and closed when released.
+                Component.For<ISessionFactory>().Instance(SessionFactoryBuilder.Build(databaseFilePath)),
+                Component.For<ISession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenSession()).LifestyleTransient(),
+                Component.For<IStatelessSession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenStatelessSession()).LifestyleTransient(),
+                Component.For<IReadOnlySession>().ImplementedBy<ReadOnlySession>().LifestyleTransient(),
+                Component.For<IDbScriptRunner>().ImplementedBy<SqLiteDbScriptRunner>()
+                    .DependsOn(
+                        Dependency.OnValue("dbFileName", databaseFilePath),
+                        Dependency.OnValue("dbScriptsRoot", Path.Combine(AppContext.BaseDirectory, "DbScripts")),
+                        Dependency.OnValue("utcDates", false))
+                    .LifestyleSingleton(),
+
+                Component.For<IMessenger>().ImplementedBy<ReactiveMessenger>().LifestyleSingleton(),
+                Component.For<IInstrumentation>().ImplementedBy<Instrumentation>().LifestyleSingleton(),
+                Component.For<ISystemTime>().ImplementedBy<SystemTime>().LifestyleSingleton(),
+                Component.For<ICurrentTime>().ImplementedBy<CurrentTime>().LifestyleSingleton(),
+                Component.For<IPrintProcessor>().ImplementedBy<PdfPrintProcessor>().LifestyleSingleton(),
+
+                // Timing engine and its devices.
+                Component.For<ITimingSettings>().ImplementedBy<TimingSettings>().LifestyleSingleton(),
+                Component.For<ITimingDevices>().ImplementedBy<TimingDevices>().LifestyleSingleton(),
+                Component.For<ISessionTimer>().ImplementedBy<SessionTimer>().LifestyleSingleton(),
+                Component.For<ITimingEngine>().ImplementedBy<TimingEngine>().LifestyleSingleton(),
+                Component.For<RaceManagement.Timing.Engine.Interface.ISerialPort>()
+                    .ImplementedBy<RaceManagement.Timing.Engine.Interface.SerialPortWrapper>().LifestyleTransient(),
+                Component.For<X2DecoderProxy>().LifestyleTransient(),
+                Component.For<LapSnapperDecoder>().LifestyleTransient(),
+                Component.For<Rei2Photocell>().LifestyleTransient(),
+                Component.For<ISafetyLightService>().ImplementedBy<SafetyLightService>().LifestyleSingleton(),
+                Component.For<ISimulatorHandler>().ImplementedBy<SimulatorHandler>().LifestyleSingleton(),
+
+                // Driver notifications go to the e-flag panel, or to the older CP5200 panel when the
+                // useCP5250eFlag file is present.
+                UseLegacyeFlag()
+                    ? Component.For<IDriverNotificationDisplay>().ImplementedBy<LedSynergyCp5200NotificationDisplay>().LifestyleSingleton()
+                    : Component.For<IDriverNotificationDisplay>().ImplementedBy<PrivenexEFlagNotificationDisplay>().LifestyleSingleton(),
+                Component.For<INotificationService>().ImplementedBy<NotificationService>().LifestyleSingleton(),
+
+                // Displays.
+                Component.For<IDisplayManager>().ImplementedBy<DisplayManager>()
+                    .DependsOn(Dependency.OnValue("useLegacyEflag", UseLegacyeFlag()))
+                    .LifestyleSingleton(),
+                Component.For<Displays.ISerialPort>().ImplementedBy<Displays.SerialPortWrapper>().LifestyleTransient(),
+                Component.For<ISingleLineLedDisplay>().ImplementedBy<SingleLineLedDisplay>().LifestyleTransient(),
+                Component.For<IMultiLineLedDisplay>().ImplementedBy<MultilineLedDisplay>().LifestyleTransient(),
+                Component.For<RmonitorServer>().LifestyleTransient(),
+
+                // Exports and publishing.
+                Component.For<IResultPublisher>().ImplementedBy<ResultPublisher>().LifestyleSingleton(),
+                Component.For<IClientAdminClient>().ImplementedBy<ClientAdminClient>().LifestyleSingleton(),
+                Component.For<IResultApiClient>().ImplementedBy<ResultApiClient>().LifestyleSingleton(),
+
+                // Imports from booking systems and incident management.
+                Component.For<IEventSourceClient>().ImplementedBy<PrivenexJalnotiaEventSourceClient>().LifestyleSingleton(),
+                Component.For<IEventSourceClient>().ImplementedBy<PrivenexAmsEventSourceClient>().LifestyleSingleton(),
+                Component.For<IEventSourceClient>().ImplementedBy<PrivenexStandardApiEventSourceClient>().LifestyleSingleton(),
+                Component.For<IEventSourceClient>().ImplementedBy<BookNowEventSourceClient>().LifestyleSingleton(),
+                Component.For<IEventSourceClient>().ImplementedBy<ValbetoParkEventSourceClient>().LifestyleSingleton(),
+                Component.For<IImportClient>().ImplementedBy<ImportClient>().LifestyleSingleton(),
+                Component.For<IImportClientListener>().ImplementedBy<ImportClientListener>().LifestyleSingleton(),
+                Component.For<IIncidentManagementClient>().ImplementedBy<IncidentManagementClient>().LifestyleSingleton(),
+
+                // The service's own background work.
+                Component.For<ITimingEngineSubscriptions>().ImplementedBy<TimingEngineSubscriptions>().LifestyleSingleton(),
+                Component.For<IGridProcessor>().ImplementedBy<GridProcessor>().LifestyleSingleton(),
+                Component.For<IChampTableProcessor>().ImplementedBy<ChampTableProcessor>().LifestyleSingleton(),
+                Component.For<KartAssignmentHandler>().LifestyleSingleton(),
+                Component.For<MasterComputerMonitor>().LifestyleSingleton(),
+
+                // The work behind each command, one per request.
+                Classes.FromAssemblyContaining<Bootstrapper>()
+                    .BasedOn(typeof(ICommandImpl<,>))
+                    .WithServiceSelf()
+                    .LifestyleTransient());
+
+            SetupChronelecConnection(container);
+
+            return container;
+        }
+
+        /// <summary>
+        /// Sets up the timing server on the given address and port and starts it; the commands are
+        /// those of this assembly. Returns null when it could not start.
+        /// </summary>
+        public TimingServer StartServer(IWindsorContainer container, string ip, int port)
+        {
+            var server = new TimingServer(container.Resolve<IServiceLocator>());
+            if (!server.Setup(ip, port) || !server.Start())
+            {
+                LogError("Unable to start the timing server on " + ip + ":" + port, null);
+                return null;
+            }
+
+            LogInfo(ApplicationName + " listening on ws://" + ip + ":" + port + "/");
+            return server;
         }
 
         private static string GetDatabaseFilePath(ILog logger)

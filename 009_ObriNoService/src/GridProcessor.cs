@@ -24,6 +24,7 @@ using RaceManagement.Core.Model;
 using RaceManagement.Core.Messages;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using PrinterInfo = RaceManagement.Core.PrinterInfo;
 
 namespace ObriNoService
 {
@@ -49,7 +50,7 @@ namespace ObriNoService
             _scheduler = ThreadPoolScheduler.Instance;
             _disposables = new List<IDisposable>
             {
-                _messenger.Register<SessionStateChanged>()
+                _messenger.Register<Messages.SessionStateChanged>()
                     .ObserveOn(_scheduler)
                     .Subscribe(m => OnSessionStateChanged(m.SessionId, m.Status)),
                 _messenger.Register<ConfirmedResultChanged>()

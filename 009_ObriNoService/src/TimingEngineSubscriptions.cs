@@ -225,9 +225,9 @@ namespace ObriNoService
                         m.SessionId.Value,
                         m.EventCompetitorId,
                         m.TransponderNumber,
-                        isVirtual: false,
+                        useForRestOfevent: false,
                         kartId: m.KartId,
-                        persistentKartIdAssignment: null);
+                        bookedSessionId: null);
             }));
 
             _timingEngineSubscriptions.Add(_messenger.Register<DatabaseRestored>()
@@ -254,7 +254,7 @@ namespace ObriNoService
                                                          ConnectionInfo = di.TimingDevice.ConnectionDetails,
                                                          DecoderInfo = di.TimingDevice.DeviceInfo,
                                                          Noise = di.Noise,
-                                                         Quality = di.Quality,
+                                                         Quality = (LoopQualityInfo)di.Quality,
                                                          GpsConnected = di.GpsLocked,
                                                          GpsSynchronised = di.GpsSynced,
                                                          Running = di.Running,
@@ -291,7 +291,7 @@ namespace ObriNoService
                 {
                     SessionEventId = se.Id,
                     SessionId = se.Session.Id,
-                    Type = se.Type,
+                    Type = (SessionEventTypeInfo)se.Type,
                     EventDateTime = se.EventDateTime,
                     Timestamp = se.Timestamp,
                     Text = se.Text
@@ -310,7 +310,7 @@ namespace ObriNoService
                 {
                     SessionEventId = se.Id,
                     SessionId = se.Session.Id,
-                    Type = se.Type,
+                    Type = (SessionEventTypeInfo)se.Type,
                     EventDateTime = se.EventDateTime,
                     Timestamp = se.Timestamp,
                     Text = se.Text
@@ -637,7 +637,7 @@ namespace ObriNoService
                 _currentTimingStateSatate = new TimingStateChanged
                 {
                     SessionId = sessionId,
-                    TimingState = raceState,
+                    TimingState = (TimingState)raceState,
                     UnderYellow = underYellow
                 };
 
@@ -658,7 +658,7 @@ namespace ObriNoService
                     SessionId = sessionId,
                     EventId = eventId,
                     EventDate = eventDate,
-                    NewStatus = status,
+                    NewStatus = (SessionState)status,
                     NewState = state,
                     StartTime = startTime,
                 });
@@ -718,7 +718,7 @@ namespace ObriNoService
                                                              session.SessionType.GetType().Name,
                                                              session.SessionType.IsRace,
                                                              session.WeatherStatus.ToWeatherStatusInfo(),
-                                                             state,
+                                                             (TimingState)state,
                                                              competitors,
                                                              session.ActiveRaceCompetitors.GroupBy(rc => rc.RaceClassCode).Count(),
                                                              session.Duration,
@@ -830,8 +830,8 @@ namespace ObriNoService
                             // odd-position car of this class has yet been given a cell.
                             gridStatus = SessionCurrentResult.CalculateGridStatus((int)Math.Ceiling(gridPosition / 2d),
                                                                                   classGridCell,
-                                                                                  on2Side: gridCellLookup == gridCellLookup2,
-                                                                                  hasPosition: !gridCellLookup1.ContainsKey(classId));
+                                                                                  isEven: gridCellLookup == gridCellLookup2,
+                                                                                  isBeforeFirstOdd: !gridCellLookup1.ContainsKey(classId));
                         }
                     }
 
@@ -1014,7 +1014,7 @@ namespace ObriNoService
                 _currentRemainingDuration = new RemainingDurationChanged
                 {
                     Duration = duration.FormattedValue,
-                    Direction = duration.DurationDirection,
+                    Direction = (DurationDirectionInfo)duration.DurationDirection,
                     SessionDuration = duration.FormattedSessionDuration,
                     IsTimed = duration.IsTimed,
                     RawTimeInSeconds = (int?)duration.RawTime?.TotalSeconds,

@@ -1,8 +1,11 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Serialization.Newtonsoft;
 using Newtonsoft.Json;
+using SuperSocket.ClientEngine;
 using SuperSocket.ClientEngine.Proxy;
 using WebSocket4Net;
 
@@ -42,6 +45,7 @@ namespace ObriNoService.Client
         {
             _webSocket = webSocket;
             _logger = logger;
+            _webSocket.Proxy = new DirectConnector();
         }
 
         /// <summary>
@@ -71,6 +75,35 @@ namespace ObriNoService.Client
             {
                 _logger.Error($"Unable to read a {type.Name} message", ex);
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Opens the TCP connection without a proxy and hands the connected socket to the
+        /// WebSocket. SuperSocket.ClientEngine 0.9.0 starts its own connect with
+        /// Socket.ConnectAsync and never handles a connect that completes at once, which on .NET
+        /// here happens for a few connects in a hundred: the open then hangs with neither Opened
+        /// nor Error. A failed connect reaches Error as a "proxy error" holding the socket error.
+        /// </summary>
+        private sealed class DirectConnector : IProxyConnector
+        {
+            public event EventHandler<ProxyEventArgs> Completed;
+
+            public void Connect(EndPoint remoteEndPoint)
+            {
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                socket.ConnectAsync(remoteEndPoint).ContinueWith(connect =>
+                {
+                    if (connect.IsFaulted)
+                    {
+                        socket.Dispose();
+                        Completed?.Invoke(this, new ProxyEventArgs(connect.Exception.GetBaseException()));
+                    }
+                    else
+                    {
+                        Completed?.Invoke(this, new ProxyEventArgs(socket));
+                    }
+                }, TaskScheduler.Default);
             }
         }
     }

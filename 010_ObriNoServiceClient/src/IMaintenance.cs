@@ -49,7 +49,7 @@ namespace ObriNoService.Client
         Task<AddKartReportArgs.Response> AddKartReport(int kartId, string notes);
 
         [WebSocketClientMethod]
-        Task<GetKartReportsArgs.Response> GetKartReports(bool showAcknowledged);
+        Task<GetKartReportsArgs.Response> GetKartReports(bool showAcknowledged = false);
 
         /// <summary>
         /// Takes both the kart id and the report id.

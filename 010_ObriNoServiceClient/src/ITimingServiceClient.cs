@@ -288,7 +288,7 @@ namespace ObriNoService.Client
         Task<UnassignKartArgs.Response> UnassignKart(int sessionId, int raceCompetitorId, bool unassignLaps);
         Task<IgnoreTransponderArgs.Response> IgnoreTransponder(int sessionId, int tx);
         Task<IgnoreKartArgs.Response> IgnoreKart(int sessionId, int kartId);
-        Task<GetKartsArgs.Response> GetKarts(bool showArchived, bool showUnavailable);
+        Task<GetKartsArgs.Response> GetKarts(bool showArchived = false, bool showUnavailable = false);
         Task<GetKartArgs.Response> GetKart(int kartId);
         Task<ResynchronizeLoopsArgs.Response> ResynchronizeLoops();
         Task<ResynchronizeDisplaysArgs.Response> ResynchronizeDisplays();
@@ -471,7 +471,7 @@ namespace ObriNoService.Client
         Task<SaveUploadResultFileArgs.Response> SaveUploadResultFile(int eventId, DateTime eventDate, string eventName, string eventCode, int[] sessionIds, int[] mergeIds, bool showInWebsiteEventList);
         Task<SaveTkzExportFileArgs.Response> SaveTkzExportFile(int eventId);
         Task<UploadChampionshipTableArgs.Response> UploadChamptionshipTable(int championshipId);
-        Task<GetTranspondersArgs.Response> GetTransponders(bool forceRefresh);
+        Task<GetTranspondersArgs.Response> GetTransponders(bool forceRefresh = false);
         Task<SaveTransponderArgs.Response> SaveTransponder(int transponderId, int longNumber);
         Task<SaveTranspondersArgs.Response> SaveTransponders(TransponderInfo[] transponders);
         Task<ExportTranspondersArgs.Response> ExportTransponders();

@@ -21,7 +21,6 @@ using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Results;
 
 namespace RaceManagement.Exports
 {
@@ -421,7 +420,7 @@ namespace RaceManagement.Exports
                 // Licence validation runs before every post. An exception here goes through the
                 // same retry path as a network failure.
                 _licence.Validate();
-                var uri = "https://clients.example/api/v1/timingStats";
+                var uri = TimingStatsUrl;
                 var requestMessage = new HttpRequestMessage(HttpMethod.Post, uri);
                 requestMessage.Headers.Add("Accept", "application/json");
                 requestMessage.Headers.Add("SoftwareType", "Timing");
@@ -448,6 +447,13 @@ namespace RaceManagement.Exports
                 throw;
             }
         }
+
+        /// <summary>
+        /// Address the statistics are posted to: the ClientAdminStatsUrl app setting, else the
+        /// public client service.
+        /// </summary>
+        private static string TimingStatsUrl =>
+            System.Configuration.ConfigurationManager.AppSettings["ClientAdminStatsUrl"] ?? "https://clients.example/api/v1/timingStats";
 
         private void UpdateSyncStats(IResolutionContext rc, int eventId, int hash)
         {

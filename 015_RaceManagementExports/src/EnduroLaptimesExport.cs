@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using ObriNo.Core.Comparers;
 using NHibernate.Linq;
-using RaceManagement.Core.Data.Linq;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
 

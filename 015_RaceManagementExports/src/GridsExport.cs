@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using RaceManagement.Core.Data.Linq;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
 

@@ -38,6 +38,7 @@ namespace RaceManagement.Exports
                 EventDate = evt.Date,
                 EventYear = evt.Date.Year,
                 EventCode = eventCode ?? evt.ResultsEventCode,
+                EventComplete = publishEvent,
                 TrackName = evt.Track.Name,
                 TrackLength = evt.Track.Length,
                 BookingEventId = evt.BookingEventId,

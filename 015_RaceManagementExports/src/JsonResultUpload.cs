@@ -20,14 +20,14 @@ namespace RaceManagement.Exports
         public UploadResult Upload(ISession nhSession, Stream stream, Event evt, string eventCode, string eventName, bool provisional, bool hide)
         {
             var sessions = nhSession.QueryOver<Session>()
-                .Where(s => s.Event == evt && s.Status != SessionStatus.Deleted)
+                .Where(s => s.Event == evt && s.Status != RaceStatus.Deleted)
                 .List();
 
             Event mergeEvent = null;
             var merges = nhSession.QueryOver<Merge>()
                 .JoinAlias(m => m.Events, () => mergeEvent)
                 .Where(() => mergeEvent.Id == evt.Id)
-                .And(m => m.Status == MergeStatus.Complete)
+                .And(m => m.Status == ObriNo.Core.Enums.MergeStatus.Complete)
                 .List();
 
             // Keyed by session id; only valid laps with a non-negative lap number are kept,

@@ -13,6 +13,7 @@ using ObriNo.Core.Serialization.Newtonsoft;
 using Newtonsoft.Json;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Infrastructure;
+using RaceManagement.Core.Model;
 using RaceManagement.Core.Queries;
 using RaceManagement.Core.ResultsIntegration;
 using RaceManagement.Exports.Excel.ChampTable;

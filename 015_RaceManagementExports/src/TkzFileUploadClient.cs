@@ -102,6 +102,13 @@ namespace RaceManagement.Exports
 				var config = new AmazonS3Config {
 					RegionEndpoint = RegionEndpoint.EUWest2
 				};
+				// The TkzS3ServiceUrl app setting points the upload at another S3 service (path-style
+				// addressing); without it the bucket's AWS region is used.
+				var serviceUrl = System.Configuration.ConfigurationManager.AppSettings ["TkzS3ServiceUrl"];
+				if (!string.IsNullOrWhiteSpace (serviceUrl)) {
+					config.ServiceURL = serviceUrl;
+					config.ForcePathStyle = true;
+				}
 
 				using (var s3Client = new AmazonS3Client (new BasicAWSCredentials (accessKey, secretKey), config)) {
 					using (var ms = new MemoryStream (data)) {

@@ -28,7 +28,7 @@ namespace RaceManagement.Exports
         {
             // Only export sessions that have started
             var sessions = nhSession.QueryOver<Session>()
-                                    .Where(s => s.Event == _event && s.Status != SessionStatus.NotStarted)
+                                    .Where(s => s.Event == _event && s.Status != RaceStatus.NotStarted)
                                     .List()
                                     .Select(s => new { Session = s, Laps = s.GetAllLaps().Where(lap => lap.LapNumber >= 0 && lap.Status == LapStatus.Valid && lap.RaceCompetitor != null) });
 

@@ -105,7 +105,7 @@ namespace RaceManagement.Timing.Engine
         /// A null timestamp lets the engine choose the start time; a supplied one pins the clock to
         /// that decoder time.
         /// </summary>
-        bool StartRaceClock(int sessionId, RawTimeStamp? timeStamp);
+        bool StartRaceClock(int sessionId, RawTimeStamp? timeStamp = null);
         bool ResetRaceClock(int sessionId);
         bool EndRace(int sessionId);
         bool RedFlag(int sessionId);

@@ -124,7 +124,7 @@ namespace RaceManagement.Timing.Engine
 
                 Race.ChangeStatus(RaceStatus.Started);
                 SetStartTrackTemp(Race);
-                UpdateSession(Race, persistToDb: true);
+                UpdateSession(Race, statusChanged: true);
 
                 // A restart does not log a second Started event.
                 if (!isRestart)
@@ -148,7 +148,7 @@ namespace RaceManagement.Timing.Engine
                 // A paused race stays paused when the first finisher crosses; otherwise it becomes
                 // finished.
                 Race.ChangeStatus(Race.Status == RaceStatus.Paused ? RaceStatus.Paused : RaceStatus.Finished);
-                UpdateSession(Race, persistToDb: true);
+                UpdateSession(Race, statusChanged: true);
                 LogEvent(SessionEventType.Finished, passing.PrimaryTimestamp.Item1, passing.Time);
 
                 return result;
@@ -281,7 +281,7 @@ namespace RaceManagement.Timing.Engine
 
                     // Sessions run as separate sessions always finish immediately; otherwise the
                     // session waits for the last lap until everyone has finished.
-                    var state = (allFinished || (NullableBoolExtensions.IsTrue(this.Event?.RunSeparateSessions))) ? RaceState.Finished : RaceState.AwaitingLastLap;
+                    var state = (allFinished || (NullableBoolExtensions.IsTrue(this.Event?.RunSeparateSessions))) ? RaceState.Ended : RaceState.ChequeredFlag;
                     SetSessionState(state);
 
                     // When a session is reopened, the state is recalculated but no Finished event

@@ -28,7 +28,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
     /// commits and disposes its own. Errors are logged and swallowed, so callers get no failure
     /// signal.
     /// </summary>
-    private void UpdateSession(Session session, bool statusChanged)
+    private void UpdateSession(Session session, bool statusChanged = false)
     {
         using (_instrumentation.Instrument("UpdateSession"))
         {

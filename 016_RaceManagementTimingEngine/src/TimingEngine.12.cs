@@ -99,7 +99,7 @@ namespace RaceManagement.Timing.Engine
                     bool useTempTxp = false;
                     bool assignKart = false;
                     using (ITransaction locationInTransaction =
-                           MainSession.BeginTransactionEx(MethodBase.GetCurrentMethod()))
+                           MainSession.BeginTransactionEx(MethodBase.GetCurrentMethod().Name))
                     {
                         int otherCompetitorId =
                             _competitorTransponderMap.Where(x => x.Value == raceCompetitor)
@@ -521,7 +521,7 @@ namespace RaceManagement.Timing.Engine
             // While running with no running competitors, the previous state is reported instead,
             // as long as one was loaded.
             RaceState previous = CurrentRaceState == RaceState.Running &&
-                                 _previousState != RaceState.NotLoaded &&
+                                 _previousState != RaceState.NotSet &&
                                  _runningCompetitors.Count == 0
                                      ? _previousState
                                      : CurrentRaceState;
@@ -546,7 +546,7 @@ namespace RaceManagement.Timing.Engine
                     locationInTransaction =
                         MainSession.Transaction is not null && MainSession.Transaction.IsActive
                             ? null
-                            : MainSession.BeginTransactionEx(MethodBase.GetCurrentMethod());
+                            : MainSession.BeginTransactionEx(MethodBase.GetCurrentMethod().Name);
 
                     // A failed save is only logged; printing still goes ahead.
                     raceCompetitor.RunComplete = true;

@@ -221,7 +221,7 @@ namespace RaceManagement.Timing.Engine
                             // printed.
                             if (raceCompetitorIds.Length == 0)
                                 raceCompetitorIds = s.ActiveRaceCompetitors.Select(rc => rc.Id).ToArray();
-                            var report = new CompetitorResultReport(_printProcessor, s.Event, new List<Session> { s }, false, CompetitorResultSort.Position, customFilter: raceCompetitorIds);
+                            var report = new CompetitorResultReport(_printProcessor, s.Event, new List<Session> { s }, false, CompetitorResultSort.Position, raceCompetitorIds: raceCompetitorIds);
                             var result = report.PrepareDocument();
                             // Only printers flagged as default receive the report, each with the
                             // requested number of copies. With none flagged, nothing is printed.
@@ -232,11 +232,11 @@ namespace RaceManagement.Timing.Engine
                             {
                                 report.Print(printers);
 
-                                _logger.Info($"Auto printer competitor results for session {sessionId} to printers [{string.Join(", ", printers.Select(p => p.FriendlyName))}]");
+                                _logger.Info($"Auto printer competitor results for session {sessionId} to printers [{string.Join(", ", printers.Select(p => p.Printer.FriendlyName))}]");
                             }
                             else
                             {
-                                _logger.Error($"PrepareDocument returned false when auto printing competitor result for session {sessionId}, printers [{string.Join(",", printers.Select(p => p.FriendlyName))}]");
+                                _logger.Error($"PrepareDocument returned false when auto printing competitor result for session {sessionId}, printers [{string.Join(",", printers.Select(p => p.Printer.FriendlyName))}]");
                             }
                         }
                     }
@@ -259,7 +259,7 @@ namespace RaceManagement.Timing.Engine
                     using (var context = _serviceLocator.CreateResolutionContext())
                     using (var session = context.Resolve<IReadOnlySession>())
                     {
-                        var s = session.LoadSessionsWithResults(sessionId).FirstOrDefault();
+                        var s = session.LoadSessionsWithResults(new[] { sessionId }).FirstOrDefault();
                         var sNds = session.Query<SpecificDriverNotification>().Where(n => n.Session.Id == sessionId).ToList().AsEnumerable();
                         // Sessions without confirmed results are printed from a temporary result
                         // built from current passings.
@@ -270,7 +270,7 @@ namespace RaceManagement.Timing.Engine
                         {
                             { s, new Tuple<IEnumerable<ConfirmedResult>, IEnumerable<SpecificDriverNotification>>(sRes, sNds) }
                         };
-                        var report = new ResultReport(_printProcessor, cfRes, false, false, logger: _logger);
+                        var report = new ResultReport(_printProcessor, cfRes, false, false, null, logger: _logger);
                         report.PrepareDocument();
                         var printers = session.QueryOver<Printer>().Where(x => x.IsDefault).List().Select(p => new PrinterInfo { Printer = p, NumberOfCopies = nubmerOfCopies });
                         report.Print(printers);
@@ -406,7 +406,7 @@ namespace RaceManagement.Timing.Engine
                                     _competitorTransponderMap[a] = rc;
 
                                     // A competitor already in the latest result keeps its lap data and only has its mapping updated.
-                                    if (!(LatestResult?.Result?.Any((CompetitorInfo result) => result.RaceCompetitorId == rc.Id) ?? false)) AddCompetitorMapping(rc, a);
+                                    if (!(LatestResult?.Result?.Any((CompetitorInfo result) => result.RaceCompetitorId == rc.Id) ?? false)) AddCompetitorMapping(rc, a, false);
                                     else
                                     {
                                         // Existing mappings are updated by the transponder's long
@@ -458,7 +458,7 @@ namespace RaceManagement.Timing.Engine
             if (Race == null || Race.Id != msg.SessionId)
                 return;
 
-            AddCompetitorKartMapping(msg.RaceCompetitorId, msg.AssignedKarts.Select(x => x.KartNumber).ToArray());
+            AddCompetitorKartMapping(msg.RaceCompetitorId, msg.AssignedKarts.Select(x => x.KartId).ToArray());
 
         }
 

@@ -120,7 +120,7 @@ namespace RaceManagement.Timing.Engine
                 lock (_lock)
                 {
                     var (passing, passings, laps) = Race.DeletePassing(passingId);
-                    UpdatePassings(passings, deleted: new[] { passing });
+                    UpdatePassings(passings, deletedPassings: new[] { passing });
                     NotifyLapsChanged(laps);
                     OnResultsChanged();
                 }
@@ -183,7 +183,7 @@ namespace RaceManagement.Timing.Engine
                 {
                     // A timer in Auto mode is left in Auto; any other mode is switched to manual
                     // before the rest of the false start is applied.
-                    if (_sessionTimer.Mode != SessionTimer.SessionTimerMode.Auto)
+                    if (_sessionTimer.Mode != SessionTimer.TimerMode.RaceTime)
                     {
                         _sessionTimer.SetToManual();
                     }
@@ -284,7 +284,7 @@ namespace RaceManagement.Timing.Engine
                         UpdatePassings(passings);
                     }
 
-                    UpdateSession(Race, forceUpdate:true);
+                    UpdateSession(Race, statusChanged:true);
                     LogEvent(SessionEventType.FalseStart);
 
                     if (laps != null)
@@ -299,6 +299,14 @@ namespace RaceManagement.Timing.Engine
             _runningCompetitors.Clear();
             OnResultsChanged();
             return true;
+        }
+
+        /// <summary>
+        /// The red flag events of the current session and the green flags that restarted it.
+        /// </summary>
+        private IEnumerable<SessionEvent> GetRedFlagEvents()
+        {
+            return GetSessionEventsForCurrentSession(SessionEventType.RedFlag, SessionEventType.GreenFlag);
         }
 
         public bool SetFirstFinisher(int sessionId, long passingId)
@@ -582,7 +590,7 @@ namespace RaceManagement.Timing.Engine
 
                     if (changed)
                     {
-                        UpdateSession(Race, forceUpdate: true);
+                        UpdateSession(Race, statusChanged: true);
                     }
                 }
             }
@@ -664,7 +672,7 @@ namespace RaceManagement.Timing.Engine
                     }
                     else
                     {
-                        UpdateSession(Race, forceUpdate: true);
+                        UpdateSession(Race, statusChanged: true);
                     }
 
                     _logger.Info($"End:{nameof(StartRaceClock)}({sessionId}, {rawTimeStamp})");
@@ -703,7 +711,7 @@ namespace RaceManagement.Timing.Engine
             _logger.Info($"Ending race for session {sessionId}");
             using (_instrumentation.Instrument(nameof(EndRace)))
             {
-                return EndRace(sessionId, force: false);
+                return EndRace(sessionId, isReopening: false);
             }
         }
     }

@@ -296,7 +296,7 @@ namespace RaceManagement.Timing.Engine
                     return;
                 }
 
-                _sessionTimer.Resume();
+                _sessionTimer.Resume(true);
             }
         }
 
@@ -454,7 +454,7 @@ namespace RaceManagement.Timing.Engine
 
                 // Missed passings are requested from the last loaded passing onwards, using its
                 // transponder, raw timestamp and passing number as the starting point.
-                await _timingDevices.GetMissedPassings(_lastLoadedPassing.Transponder, _lastLoadedPassing.PrimaryRawTimestamp.Item1, _lastLoadedPassing.PassingNumber);
+                await _timingDevices.GetMissedPassings(_lastLoadedPassing.Transponder, _lastLoadedPassing.PrimaryRawTimestamp.Item1, _lastLoadedPassing.PassingNumber, null, null);
             }
         }
 

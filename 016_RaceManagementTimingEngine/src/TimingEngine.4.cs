@@ -317,7 +317,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
                 //There was a kart assigned so we may have some laps recorded for this competitor, these need to be removed.
                 if (raceCompetitor.Karts.Any())
                 {
-                    _logger.Info($"Unassigning kart {string.Join(",", raceCompetitor.Karts.Select(k => k.KartNumber))} for competitor {raceCompetitor.Id} [{raceCompetitor.CompetitorName}], session {sessionId} [{Race.Name}]");
+                    _logger.Info($"Unassigning kart {string.Join(",", raceCompetitor.Karts.Select(k => k.Number))} for competitor {raceCompetitor.Id} [{raceCompetitor.CompetitorName}], session {sessionId} [{Race.Name}]");
 
                     (passings, laps) = Race.UnassignKart(raceCompetitor, unassignLaps);
 

@@ -467,7 +467,7 @@ namespace RaceManagement.Timing.Engine
 
 					if (competitor != null)
 					{
-						EndRun(competitor, printCompetitorResult);
+						EndRun(competitor, printCompetitorResult, 1);
 					}
 
 					return true;
@@ -479,58 +479,58 @@ namespace RaceManagement.Timing.Engine
 		{
 			_disposables.Add(
 				_sessionTimer.RemainingDuration
-					.Where(d => d != null)
+					.Where(CanHandleDuration)
 					.ObserveOn(_scheduler)
-					.Subscribe(d => OnSessionDurationChanged(d.Value)));
+					.Subscribe(HandleDuration));
 
 			_disposables.Add(
 				_sessionTimer.SessionTime
-					.Where(t => t != null)
+					.Where(CanHandleRaceTime)
 					.ObserveOn(_scheduler)
-					.Subscribe(t => OnSessionTimeChanged(t.SessionTime, t.RunTime)));
+					.Subscribe(HandleRaceTime));
 
 			// The session timer ending closes the session automatically only for races.
 			_disposables.Add(
 				_sessionTimer.SessionEnded
-					.Where(x => Race != null && Race.IsRace)
+					.Where(x => Race != null && Race.SessionType.IsRace)
 					.ObserveOn(_scheduler)
 					.Subscribe(x => EndRace(Race.Id)));
 
 			_disposables.Add(
 				_messenger.Register<CompetitorDetailsChanged>()
-					.Where(x => x.EventCompetitorId > 0 && x.RaceCompetitorIds.Any())
+					.Where(CanHandleCompetitorDetailsChanged)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => OnCompetitorDetailsChanged(x.EventCompetitorId, x.RaceCompetitorIds)));
+					.Subscribe(HandleCompetitorDetailsChanged));
 
 			_disposables.Add(
 				_messenger.Register<RaceCompetitorLapAdjustmentChanged>()
-					.Where(x => Race != null && x.SessionId == Race.Id)
+					.Where(CanHandleLapAdjustmentChanged)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => OnRaceCompetitorLapAdjustmentChanged(x.RaceCompetitorId)));
+					.Subscribe(HandleLapAdjustmentChanged));
 
 			_disposables.Add(
 				_messenger.Register<KartAssignmentMessage>()
 					.Where(x => Race != null && x.SessionId == Race.Id)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => AddCompetitorKartMapping(x.RaceCompetitorId, x.KartIds, x.Update)));
+					.Subscribe(HandleKartAssignment));
 
 			_disposables.Add(
 				_messenger.Register<TransponderMapChanged>()
-					.Where(x => Race != null && x.EventId == Event.Id)
+					.Where(CanHandleTransponderMapChanged)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => OnTransponderMapChanged(x.TransponderTimes)));
+					.Subscribe(HandleTransponderMapChanged));
 
 			_disposables.Add(
 				_messenger.Register<RaceGridChanged>()
 					.Where(x => Event != null && x.EventId == Event.Id)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => OnGridChanged(x.EventId, x.Entries)));
+					.Subscribe(HandleRaceGridChanged));
 
 			_disposables.Add(
 				_messenger.Register<SessionChanged>()
 					.Where(x => Race != null && x.SessionId == Race.Id)
 					.ObserveOn(_scheduler)
-					.Subscribe(x => OnRunSettingsChanged(x.SessionId)));
+					.Subscribe(HandleSessionChanged));
 
 			_disposables.Add(
 				_messenger.Register<KartTransponderChanged>()
@@ -542,16 +542,16 @@ namespace RaceManagement.Timing.Engine
 				_messenger.Register<TransponderChanged>()
 					.Where(msg => Race != null)
 					.ObserveOn(_scheduler)
-					.Subscribe(msg => OnTransponderChanged(msg.EventCompetitorId)));
+					.Subscribe(HandleTransponderChanged));
 
 			_disposables.Add(_messenger.Register<EventChanged>()
-				.Where(x => Event != null && Event.Id == x.EventId)
+				.Where(CanHandleEventChanged)
 				.ObserveOn(_scheduler)
-				.Subscribe(x => OnEventChanged()));
+				.Subscribe(HandleEventChanged));
 
 			_disposables.Add(_messenger.Register<WebPublisherUrlChanged>()
 				.ObserveOn(_scheduler)
-				.Subscribe(x => OnWebPublisherUrlChanged()));
+				.Subscribe(HandleWebPublisherUrlChanged));
 		}
 
 		private void OnSessionTimeChanged(TimeSpan sessionTime, TimeSpan runTime)

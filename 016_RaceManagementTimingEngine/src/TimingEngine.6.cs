@@ -93,7 +93,7 @@ namespace RaceManagement.Timing.Engine
                     // A new competitor is created only when the transponder has laps no running
                     // competitor has claimed; without such laps the map entry is stored but nobody
                     // is linked.
-                    if (Race.GetUnmatchedLapsForTransponder(txLongNumber, exceptRunningCompetitors: true).Any())
+                    if (Race.GetUnmatchedLapsForTransponder(txLongNumber, includeKartPassings: true).Any())
                         eventCompetitor = CreateCompetitorForTxMapKart(kartNumber);
                 }
                 else
@@ -368,7 +368,7 @@ namespace RaceManagement.Timing.Engine
                 // Kart unassign and assign calls run after the lock and the transaction are
                 // released, so they do their own locking and saving.
                 foreach (var rc in insertedRemovedRaceCompetitors)
-                    UnassignKart(Race.Id, rc.Id, autoAssigned: true);
+                    UnassignKart(Race.Id, rc.Id, unassignLaps: true);
 
                 foreach (var rc in competitorsFromTxMap)
                     AssignKartFromTxMap(Race.Id, rc.Id, rc.CompetitorNumber);

@@ -180,7 +180,7 @@ namespace RaceManagement.Timing.Engine
                         {
                             foreach (var raceCompetitor in theRaceCompetitors)
                             {
-                                race.ClearKartNumber(raceCompetitor);
+                                race.ClearKartNumber(raceCompetitor, false);
                             }
                         }
 

@@ -500,7 +500,7 @@ namespace RaceManagement.Timing.Engine
                         {
                             Race.ChequeredFlagTimestamp = timestamp;
                             SetEndTrackTemp(Race);
-                            UpdateSession(Race, logQuali: false);
+                            UpdateSession(Race, statusChanged: false);
                         }
 
                         if (passing.Source != PassingSource.CompetitorFile && passing.Source != PassingSource.Unknown &&

@@ -97,7 +97,7 @@ namespace RaceManagement.Timing.Engine
             {
                 var e = q.Dequeue();
                 _logger.Info($"Auto allocating event competitor {e.EventCompetitorId} to tx {transponderId}, kart {kart?.Class} {kart?.Number}");
-                competitor = AddCompetitorMapping(e.EventCompetitorId, transponderId, isTempTranspondederSave: false, kart: kart, bookedSessionId: e.BookedSessionId);
+                competitor = AddCompetitorMapping(e.EventCompetitorId, transponderId, useForRestOfevent: false, kart: kart, bookedSessionId: e.BookedSessionId);
                 _competitorQueueChanged.OnNext(Event.Id);
                 allocated = true;
             }
@@ -115,7 +115,7 @@ namespace RaceManagement.Timing.Engine
                         ses?.UnassignKart(competitor, false);
                         _logger.Info($"Auto allocating event competitor {raceCompetitor.EventCompetitorId} to tx {transponderId}, kart {kart?.Class} {kart?.Number}");
                         
-                        AddCompetitorMapping(competitor, transponderId, kart: kart);
+                        AddCompetitorMapping(competitor, transponderId, false, kart: kart);
                         allocated = true;
                         break;
                     }
@@ -165,7 +165,7 @@ namespace RaceManagement.Timing.Engine
                 var competitor = Event.EventCompetitors.FirstOrDefault(x => x.TransponderNumber == kart.TransponderNumber && x.Name == kart.Name);
                 if (competitor != null)
                 {
-                    return AddCompetitorMapping(competitor.Id, transponderId, isTempTranspondederSave: false, kart: kart);
+                    return AddCompetitorMapping(competitor.Id, transponderId, useForRestOfevent: false, kart: kart);
                 }
 
                 return null;
@@ -223,7 +223,7 @@ namespace RaceManagement.Timing.Engine
                 if (matchingEventCompetitors.Count == 1)
                 {
                     return AddCompetitorMapping(matchingEventCompetitors.First().Id, transponderId,
-                        isTempTranspondederSave: false);
+                        useForRestOfevent: false);
                 }
             }
 
@@ -247,7 +247,7 @@ namespace RaceManagement.Timing.Engine
                 if (matchingEventCompetitors.Count == 1)
                 {
                     return AddCompetitorMapping(matchingEventCompetitors.First().Id, transponderId,
-                        isTempTranspondederSave: false);
+                        useForRestOfevent: false);
                 }
             }
 
@@ -644,7 +644,7 @@ namespace RaceManagement.Timing.Engine
                 }
 
                 // and persist (except our current passing - this happens after)
-                UpdatePassings(newPassings: passings.Where(p => !Equals(p, passing)), updatedPassings: new[] {passing}, null);
+                UpdatePassings(modifiedPassings: passings.Where(p => !Equals(p, passing)), newPassings: new[] {passing}, null);
 
                 // Aux-input and lap notices are only published inside an event.
                 if (Event != null)

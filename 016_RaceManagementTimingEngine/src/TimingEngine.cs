@@ -380,7 +380,8 @@ public partial class TimingEngine : ITimingEngine, IDisposable
             false,
             timeStamp.DoubleValue,
             false,
-            PassingSource.Simulator));
+            PassingSource.Simulator,
+            0));
     }
 
     public void CheckForCurrentSession()

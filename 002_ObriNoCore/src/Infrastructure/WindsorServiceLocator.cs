@@ -55,6 +55,13 @@ namespace ObriNo.Core.Infrastructure
 
             public TService Resolve<TService>(object args)
             {
+                if (args is ResolutionParameter parameter)
+                {
+                    var resolved = _container.Resolve<TService>(parameter.ToArguments());
+
+                    _resolvedObjects.Add(resolved);
+                    return resolved;
+                }
 
                 // The public instance properties of args become named arguments. For example, new
                 // { loggerName = "X" } passes loggerName="X", which the logger sub-resolver reads.

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 
 namespace ObriNo.UI.Infrastructure
@@ -59,11 +61,11 @@ namespace ObriNo.UI.Infrastructure
         /// Repeated activation is a no-op while active. OnInitialize runs once, before the first
         /// OnActivate, and only that activation reports WasInitialized true.
         /// </summary>
-        void IActivate.Activate()
+        Task IActivate.ActivateAsync(CancellationToken cancellationToken)
         {
             if (IsActive)
             {
-                return;
+                return Task.CompletedTask;
             }
 
             var initialized = false;
@@ -78,7 +80,7 @@ namespace ObriNo.UI.Infrastructure
             Log.Info("Activating {0}.", this);
             OnActivate();
 
-            Activated(this, new ActivationEventArgs
+            return Activated(this, new ActivationEventArgs
             {
                 WasInitialized = initialized
             });
@@ -88,7 +90,7 @@ namespace ObriNo.UI.Infrastructure
 
         protected virtual void OnActivate() { }
 
-        void IDeactivate.Deactivate(bool close)
+        async Task IDeactivate.DeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             // Also runs when closing an initialized but inactive screen, so closing still raises
             // the events and clears the views. Deactivating an inactive screen without closing
@@ -105,7 +107,7 @@ namespace ObriNo.UI.Infrastructure
                 Log.Info("Deactivating {0}.", this);
                 OnDeactivate(close);
 
-                Deactivated(this, new DeactivationEventArgs {
+                await Deactivated(this, new DeactivationEventArgs {
                     WasClosed = close
                 });
 
@@ -121,9 +123,9 @@ namespace ObriNo.UI.Infrastructure
             }
         }
 
-        public event EventHandler<ActivationEventArgs> Activated = (s, e) => { };
+        public event AsyncEventHandler<ActivationEventArgs> Activated = (s, e) => Task.CompletedTask;
         public event EventHandler<DeactivationEventArgs> AttemptingDeactivation = (s, e) => { };
-        public event EventHandler<DeactivationEventArgs> Deactivated = (s, e) => { };
+        public event AsyncEventHandler<DeactivationEventArgs> Deactivated = (s, e) => Task.CompletedTask;
 
         protected virtual void OnDeactivate(bool close) { }
 
@@ -139,7 +141,20 @@ namespace ObriNo.UI.Infrastructure
         {
             var viewCloseAction = PlatformProvider.Current.GetViewCloseAction(this, Views.Values, dialogResult);
             // The close action touches WPF windows, so it runs on the UI thread.
-            Execute.OnUIThread(viewCloseAction);
+            Execute.OnUIThread(() => viewCloseAction(CancellationToken.None));
+        }
+
+        Task<bool> IGuardClose.CanCloseAsync(CancellationToken cancellationToken)
+        {
+            var canClose = new TaskCompletionSource<bool>();
+            CanClose(canClose.SetResult);
+            return canClose.Task;
+        }
+
+        Task IClose.TryCloseAsync(bool? dialogResult)
+        {
+            TryClose(dialogResult);
+            return Task.CompletedTask;
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 namespace ObriNo.UI.Shell
 {
     using System;
+    using System.Threading;
+    using System.Threading.Tasks;
     using System.Collections.Generic;
     using System.Linq;
     using Caliburn.Micro;
@@ -45,12 +47,12 @@ namespace ObriNo.UI.Shell
             get { return DateTime.Now; }
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
 
             LoadModules();
-            ServerStatus.Activate();
+            ServerStatus.ActivateAsync();
 
             // CurrentTime is read fresh on each notification, so this tick is what updates the
             // clock display. Each activation creates a new subscription, which OnDeactivate
@@ -61,9 +63,9 @@ namespace ObriNo.UI.Shell
                     });
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
 
             _timerSubscription.SafeDispose();
         }
@@ -83,7 +85,7 @@ namespace ObriNo.UI.Shell
             }
 
             // At least one module must be loaded, because First throws on an empty list.
-            ActivateItem(Items.First());
+            ActivateItemAsync(Items.First());
         }
     }
 }

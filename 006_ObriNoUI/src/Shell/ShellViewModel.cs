@@ -1,6 +1,7 @@
 namespace ObriNo.UI.Shell
 {
     using System;
+    using System.Threading;
     using System.Collections.Generic;
     using System.Linq;
     using System.Reactive.Disposables;
@@ -93,9 +94,9 @@ namespace ObriNo.UI.Shell
                 OnLicenseStatusChanged());
         }
 
-        protected override void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             DisplayName = "ObriNo";
             // Messenger events are moved to the dispatcher because they change bound properties
@@ -114,7 +115,7 @@ namespace ObriNo.UI.Shell
 
             // Activated last. ActivateItem sets FlyoutViewModels, and ShowHideFlyout dereferences
             // it, so it stays null until this runs.
-            ActivateItem(_startupViewModel);
+            ActivateItemAsync(_startupViewModel);
         }
 
         private void SetupTimingSubscriptions()
@@ -273,9 +274,9 @@ namespace ObriNo.UI.Shell
             }
         }
 
-        public override void ActivateItem(object item)
+        public override async Task ActivateItemAsync(object item, CancellationToken cancellationToken = default)
         {
-            base.ActivateItem(item);
+            await base.ActivateItemAsync(item, cancellationToken);
 
             // A screen that has flyouts brings its own collection, so ShowHideFlyout then changes
             // that screen's list. Any other screen gets a fresh empty list, which drops flyouts
@@ -290,12 +291,12 @@ namespace ObriNo.UI.Shell
         public void ActivateItem<T>()
         {
             var service = _serviceLocator.RootResolutionContext.Resolve<T>();
-            ActivateItem(service);
+            ActivateItemAsync(service);
         }
 
         public void DoClose()
         {
-            TryClose();
+            TryCloseAsync();
         }
 
         protected override void OnViewAttached(object view, object context)
@@ -306,14 +307,12 @@ namespace ObriNo.UI.Shell
             base.OnViewAttached(view, context);
         }
 
-        public override void CanClose(Action<bool> callback)
+        public override async Task<bool> CanCloseAsync(CancellationToken cancellationToken = default)
         {
-            base.CanClose(async canClose =>
-            {
-                // && short-circuits, so no dialog is shown when base refuses to close.
-                bool result = canClose && await ConfirmClose();
-                callback(result);
-            });
+            var canClose = await base.CanCloseAsync(cancellationToken);
+            // && short-circuits, so no dialog is shown when base refuses to close.
+            bool result = canClose && await ConfirmClose();
+            return result;
         }
 
         private async Task<bool> ConfirmClose()

@@ -184,7 +184,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
             }
 
             try {
-                _authService.AuthorizeClient(args.ClientId, args.AuthCode, args.FriendlyName, args.Claims ?? new string[0]);
+                _authService.AuthorizeClient(clientId, args.AuthCode, args.FriendlyName, args.Claims ?? new string[0]);
 
                 return Ok();
             } catch (ArgumentException ex) {
@@ -204,7 +204,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
             }
 
             try {
-                _authService.BlockClient(args.ClientId, args.AuthCode);
+                _authService.BlockClient(clientId, args.AuthCode);
 
                 return Ok();
             } catch (ArgumentException ex) {
@@ -225,7 +225,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
             }
 
             try {
-                _authService.UpdateClient(args.ClientId, args.FriendlyName, args.Claims ?? new string[0]);
+                _authService.UpdateClient(clientId, args.FriendlyName, args.Claims ?? new string[0]);
 
                 return Ok();
             } catch (ArgumentException ex) {

@@ -1,7 +1,6 @@
 using ObriNo.Core.Data;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
-using ObriNo.Core.Services;
 using ObriNo.Web.Private.Core.Infrastructure;
 using ObriNo.Web.Private.Core.Model.Domain;
 using ObriNo.Web.Private.Core.Services;

@@ -63,7 +63,7 @@ namespace ObriNo.Web.Private.Core.Hubs
         }
 
         /// <summary>
-        /// Loops until ConnectToLocal reports true. Each attempt that throws waits 2500 ms. After
+        /// Loops until ConnectToLocal reports true. Each attempt that fails or throws waits 2500 ms. After
         /// three failures, for example, the fourth attempt starts about 7.5 s after the first one
         /// failed, plus the time the attempts themselves took.
         /// </summary>
@@ -77,6 +77,10 @@ namespace ObriNo.Web.Private.Core.Hubs
                 try
                 {
                     connected = await this._timingServiceClient.ConnectToLocal();
+                    if (!connected)
+                    {
+                        throw new Exception("The timing service did not accept the connection");
+                    }
 
                     _logger.LogInformation($"Conntected to timing service at attempt {attempt}");
                     // This resubscribes to ConnectionStateChanged as well, so the next drop leads

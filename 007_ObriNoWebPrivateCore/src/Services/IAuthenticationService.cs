@@ -1,8 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using ObriNo.Core.Infrastructure;
-using ObriNo.Core.Model.Domain;
-using ObriNo.Core.Services;
 using Jose;
 using Newtonsoft.Json;
 using ObriNo.Web.Private.Core.Data;
@@ -10,9 +8,7 @@ using System.Security.Authentication.ExtendedProtection;
 using ObriNo.Web.Private.Core.Infrastructure;
 using ObriNo.Web.Private.Core.Integration;
 using ObriNo.Web.Private.Core.Model;
-using Log = ObriNo.Core.Log;
 using ObriNo.Web.Private.Core.Model.Domain;
-using IThreadSynchronization = ObriNo.Web.Private.Core.Infrastructure.IThreadSynchronization;
 
 namespace ObriNo.Web.Private.Core.Services
 {

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -40,10 +41,16 @@ namespace ObriNo.Web.Public.Core.Hubs
         private readonly IHubContext<EflagHub> _hubContext;
         private readonly ILogger<EflagHubPublisher> _logger;
 
-        public EflagHubPublisher(IHubContext<EflagHub> hubContext, ILogger<EflagHubPublisher> logger)
+        /// <summary>
+        /// From the EflagListener settings; every interface, port 6854 when unset.
+        /// </summary>
+        private readonly IPEndPoint _listenEndPoint;
+
+        public EflagHubPublisher(IHubContext<EflagHub> hubContext, ILogger<EflagHubPublisher> logger, IConfiguration configuration)
         {
             _hubContext = hubContext;
             _logger = logger;
+            _listenEndPoint = new IPEndPoint(IPAddress.Parse(configuration["EflagListener:Address"] ?? IPAddress.Any.ToString()), configuration.GetValue("EflagListener:Port", 6854));
 
             _commandActions = BuildCommandActions();
         }
@@ -70,8 +77,8 @@ namespace ObriNo.Web.Public.Core.Hubs
             {
                 try
                 {
-                    _logger.LogInformation("Starting Tcp Listener on port 6854");
-                    var listener = new TcpListener(new IPEndPoint(IPAddress.Any, 6854));
+                    _logger.LogInformation($"Starting Tcp Listener on {_listenEndPoint}");
+                    var listener = new TcpListener(_listenEndPoint);
                     listener.Start();
                     _logger.LogInformation("Tcp Listener started");
                     using (_shutdownTrigger.Subscribe(x => listener.Stop()))

@@ -74,13 +74,17 @@ namespace ObriNo.Web.Public.Core.Hubs
             {
                 try
                 {
-                    // If ConnectToLocal returns false without throwing, the loop repeats at once
-                    // with no delay and attempt stays unchanged.
+                    // A refused connection counts as a failed attempt: subscribing while
+                    // disconnected would replay false into OnConnectionStateChanged and start a
+                    // second loop.
                     connected = await _timingServiceClient.ConnectToLocal();
+                    if (!connected)
+                    {
+                        throw new Exception("The timing service did not accept the connection");
+                    }
+
                     _logger.LogInformation($"Conntected to timing service at attempt {attempt}");
 
-                    // Called after every non-throwing attempt, so subscriptions are rebuilt even
-                    // when the returned value was false.
                     OnConnected();
                 }
                 catch (Exception e)

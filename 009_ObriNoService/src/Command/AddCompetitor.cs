@@ -3,7 +3,6 @@ using RaceManagement.Core.Contracts.Session;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using ObriNo.Core;
-using ObriNo.Core.CardManagement;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using NHibernate;

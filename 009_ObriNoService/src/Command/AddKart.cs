@@ -89,7 +89,7 @@ namespace ObriNoService.Command
                     Kart = kart,
                     UsageDate = DateTime.UtcNow.Date,
                     Laps = 0,
-                    RunTime = Timing.Core.Model.TimeStamp.Zero
+                    RunTime = ObriNo.Core.Model.TimeStamp.Zero
                 });
 
                 tx.Commit();

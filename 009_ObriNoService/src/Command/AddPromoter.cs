@@ -85,7 +85,7 @@ namespace ObriNoService.Command
                     PenaltyApplicationOrder = args.PenaltyApplicationOrder,
                     DefaultGridReportFormat = args.DefaultGridReportFormat,
                     NumberOfRecordsToPrint = args.NumberOfRecordsToPrint,
-                    PlacePenaltyMode = args.PlacePenaltyMode,
+                    PlacePenaltyMode = (PlacePenaltyMode)args.PlacePenaltyMode,
                     DisableReportScaling = args.DisableReportScaling,
                     AutoHoldResult = args.AutoHoldResult,
                     ShowNationality = args.ShowNationality,

@@ -8,7 +8,6 @@ using ObriNoService.Contracts.Notification;
 using ObriNoService.Extensions;
 using RaceManagement.Core.Extensions;
 using NHibernate;
-using ObriNoService.Contracts.Core;
 
 namespace ObriNoService.Command
 {

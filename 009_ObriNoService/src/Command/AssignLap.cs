@@ -3,7 +3,6 @@ using ObriNo.Core.Model;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Extensions;
-using ObriNoService.State;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;

@@ -6,8 +6,6 @@ using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Extensions;
-using ObriNoService.Feeds;
-using ObriNoService.Feeds.Message;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;

@@ -1,7 +1,6 @@
 using NHibernate;
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.IoC;
 using ObriNo.Core.Serialization;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;

@@ -28,7 +28,7 @@ namespace ObriNoService.Command
             string error = null;
 
             // Refuses to switch while a race is running, so the live race is not swapped out.
-            if (_timingEngine.CurrentRaceState == RaceState.Racing)
+            if (_timingEngine.CurrentRaceState == RaceState.Running)
             {
                 throw new Exception("Please end currrent race before starting timing for new session");
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Contracts.ResultServices;
 using ObriNo.Core;
 using ObriNo.Core.Infrastructure.Logging;
 using NHibernate;

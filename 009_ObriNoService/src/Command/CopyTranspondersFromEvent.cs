@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Infrastructure;
 using ObriNoService.Contracts.Notification;
 using ObriNo.Core;
 using ObriNo.Core.Data;

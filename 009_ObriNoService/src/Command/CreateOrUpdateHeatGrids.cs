@@ -1,5 +1,4 @@
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Entity;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Extensions;
 using NHibernate;

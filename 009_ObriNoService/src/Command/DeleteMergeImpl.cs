@@ -1,6 +1,5 @@
 using ObriNo.Core;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Command.Exceptions;
 using ObriNoService.Contracts.Notification;
 using NHibernate;
 using RaceManagement.Core.Extensions;

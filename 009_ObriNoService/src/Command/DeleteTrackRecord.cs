@@ -1,9 +1,6 @@
 using System;
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Helpers;
-using ObriNo.Core.TimingService;
-using ObriNo.Core.TimingService.Notification;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;

@@ -1,6 +1,4 @@
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Model;
-using ObriNoService.Contracts.Service;
 
 namespace ObriNoService.Command
 {

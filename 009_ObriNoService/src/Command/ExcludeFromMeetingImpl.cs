@@ -5,7 +5,6 @@ using ObriNo.Core;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Notification;
 using ObriNo.Reports;
 using ObriNo.Reports.Result;
 using ObriNoService.Contracts.Command;

@@ -18,7 +18,6 @@ using RaceManagement.Exports;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Export;
-using ObriNoService.Contracts.Dto.SignCustomisation;
 
 namespace ObriNoService.Command
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core.Infrastructure;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Command.Championship;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Extensions;
 using NHibernate.Criterion;

@@ -6,7 +6,7 @@ namespace ObriNoService.Command
 {
     using System;
 
-    using Timing.Core.Enums;
+    using ObriNo.Core.Enums;
     using Contracts.Command;
     using Extensions;
 

@@ -8,6 +8,7 @@ using NHibernate.Linq;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Timing.Engine;
+using LapInfo = ObriNoService.Contracts.Dto.LapInfo;
 
 namespace ObriNoService.Command
 {

@@ -12,7 +12,6 @@ using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using System.Linq;
 using System.Collections.Generic;
-using ObriNoService.Contracts.Connection;
 using NHibernate.Linq;
 using ObriNoService.Extensions;
 using ObriNoService.Contracts.Notification;

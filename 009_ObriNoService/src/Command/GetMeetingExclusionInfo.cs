@@ -1,6 +1,5 @@
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Exceptions;
 using RaceManagement.Core.Extensions;
 
 namespace ObriNoService.Command 

@@ -42,9 +42,9 @@ namespace ObriNoService.Command
             var exclusionType = competitor.ExclusionType?.Id
                 switch
                 {
-                    6 => Timing.Core.Enums.ExcludeFromMeetingType.Exclude,
-                    9 => Timing.Core.Enums.ExcludeFromMeetingType.Disqualify,
-                    _ => Timing.Core.Enums.ExcludeFromMeetingType.None
+                    6 => ObriNo.Core.Enums.ExcludeFromMeetingType.Exclude,
+                    9 => ObriNo.Core.Enums.ExcludeFromMeetingType.Disqualify,
+                    _ => ObriNo.Core.Enums.ExcludeFromMeetingType.None
                 };
 
             // Any session where the competitor raced successfully

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ObriNoService.Client.Command;
 using ObriNoService.Command;
 using ObriNoService.Contracts.Command;
 using RaceManagement.Core.Data.NHibernate;
@@ -33,7 +32,7 @@ namespace ObriNoService.Command
         {
             var today = DateTime.Today;
             // Note split/grouping type is same
-            var mergeGrouping = args.Team ? Timing.Core.Enums.MergeGrouping.Team :  Timing.Core.Enums.MergeGrouping.Driver;
+            var mergeGrouping = args.Team ? ObriNo.Core.Enums.MergeGrouping.Team :  ObriNo.Core.Enums.MergeGrouping.Driver;
 
             // Picks one published merge, grouped the same way as requested, with an undeleted
             // event running today.
@@ -43,7 +42,7 @@ namespace ObriNoService.Command
                 {
                     Merge = mg,
                     // Need to check session actually has a race start/scheduled start time and does not pick session with dummy somewhere in them 
-                    LatestRaceStartTime = mg.QualifyingSessions.Where(s => s.Status == Timing.Core.Enums.SessionStatus.Session_Completed).OrderByDescending(x => x.RaceStartTime).Select(x => x.RaceStartTime).FirstOrDefault(),
+                    LatestRaceStartTime = mg.QualifyingSessions.Where(s => s.Status == ObriNo.Core.Enums.SessionStatus.Session_Completed).OrderByDescending(x => x.RaceStartTime).Select(x => x.RaceStartTime).FirstOrDefault(),
                     LatestScheduledStartTime = mg.QualifyingSessions.OrderByDescending(x => x.ScheduledStartTime).Select(x => x.ScheduledStartTime).FirstOrDefault()
                 })
                 .OrderByDescending(x => x.LatestRaceStartTime) // first use timestamp to order, ignores time of day and is more accurate than date
@@ -53,7 +52,7 @@ namespace ObriNoService.Command
 
             // Results are recalculated only when the merge has sessions; otherwise the stored
             // results are sent as they are.
-            if (mergeInfo != null && mergeInfo.Status != Timing.Core.Enums.MergeStatus.NoResult)
+            if (mergeInfo != null && mergeInfo.Status != ObriNo.Core.Enums.MergeStatus.NoResult)
             {
                 mergeInfo.RecalculateResult();
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using ObriNo.Core.Model;
-using ObriNoService.Client.Command;
 using ObriNoService.Command;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;

@@ -2,7 +2,6 @@ using ObriNoService.Contracts.Command;
 using Castle.Windsor;
 using NHibernate.Linq;
 using RaceManagement.Core.Model;
-using ObriNoService.Contracts.Model;
 using ObriNoService.Extensions;
 using System.Collections.Concurrent;
 using NHibernate.Impl;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ObriNo.Core;
-using ObriNo.Core.Constants;
 using ObriNo.Core.Extensions;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Extensions;
@@ -15,7 +14,7 @@ using RaceManagement.Timing.Engine;
 
 namespace ObriNoService.Command
 {
-  public class LookupEventCompetitorImpl : CommandImplBase<LookupEventCompetitorArgs, LookupEventCompetitorArgs.Response>
+  public partial class LookupEventCompetitorImpl : CommandImplBase<LookupEventCompetitorArgs, LookupEventCompetitorArgs.Response>
   {
     private readonly IReadOnlySession _nhSession;
 

@@ -1,8 +1,5 @@
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Helpers;
-using ObriNo.Core.TimingService;
-using ObriNo.Core.TimingService.Notification;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;
 using NHibernate;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using RaceManagement.Core.Extensions;
-using RaceManagement.Core.IServices;
+using ObriNoService.Contracts.Dto;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
 using ObriNo.Core;

@@ -1,6 +1,5 @@
 using System.Linq;
 using ObriNo.Core;
-using ObriNo.Core.Data.Ef;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Contracts.Notification.Incidents;

@@ -1,5 +1,4 @@
 using ObriNo.Core;
-using ObriNo.Core.Data.Ef;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNoService.Contracts.Command;

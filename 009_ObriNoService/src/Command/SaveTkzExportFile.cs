@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using NHibernate.Linq;
-using ObriNo.Core.Data.Entities;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;

@@ -1,5 +1,4 @@
 using ObriNoService.Contracts.Command;
-using ObriNo.Core.Infrastructure.MsgBus;
 using RaceManagement.Timing.Engine;
 
 namespace ObriNoService.Command

@@ -1,7 +1,6 @@
 using System;
 using System.Reactive.Linq;
 using ObriNo.Core;
-using ObriNo.Core.Advanced.Extensions;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;

@@ -34,7 +34,7 @@ namespace ObriNoService.Command
         public override StartArriveAndDriveArgs.Response Execute(StartArriveAndDriveArgs args)
         {
             // Refuses to start while another race is running, before asking the engine.
-            if (_timingEngine.CurrentRaceState == RaceState.Started)
+            if (_timingEngine.CurrentRaceState == RaceState.Running)
             {
                 throw new Exception("Cannot start arrive and drive - another session is active");
             }

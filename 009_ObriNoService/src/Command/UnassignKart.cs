@@ -1,4 +1,3 @@
-using ObriNoService.Client.Command;
 using ObriNoService.Command;
 using ObriNoService.Contracts.Command;
 

@@ -59,7 +59,7 @@ namespace ObriNoService.Command
 
                 // BeforeTarget takes the target's slot; AfterTarget takes the slot after it.
                 // Target at 5 gives 5 or 6.
-                var newGridPosition = (short)(target.GridPosition + ((args.InsertPosition == InsertPosition.AfterTarget) ? 1 : 0));
+                var newGridPosition = (short)(target.GridPosition + ((args.InsertPosition == InsertPositionInfo.After) ? 1 : 0));
 
                 //Handle other race competitors affected by this change
                 List<RaceCompetitor> gridShuffled = session.ActiveRaceCompetitors.Where(x => x.GridPosition > rc.GridPosition && x.GridPosition <= newGridPosition && x != rc).OrderBy(x => x.GridPosition).ToList();

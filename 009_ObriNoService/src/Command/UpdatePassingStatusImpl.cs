@@ -11,6 +11,7 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Timing.Engine;
 using NHibernate;
+using LapInfo = ObriNoService.Contracts.Dto.LapInfo;
 
 namespace ObriNoService.Command;
 
@@ -34,7 +35,7 @@ public class UpdatePassingStatusImpl :
 
   public override UpdatePassingStatusArgs.Response Execute(UpdatePassingStatusArgs args)
   {
-    PassingStatus newStatus = args.NewStatus;
+    PassingStatus newStatus = (PassingStatus)args.NewStatus;
     List<Passing> source = [];
     // When the session is the live race, the engine owns the passing state, so no database write
     // or notification happens here.

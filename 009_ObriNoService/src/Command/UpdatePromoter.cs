@@ -116,7 +116,7 @@ public class UpdatePromoterImpl : CommandImplBase<UpdatePromoterArgs, UpdateProm
       promoter.DefaultGridReportFormat = args.DefaultGridReportFormat;
       promoter.NumberOfRecordsToPrint = args.NumberOfRecordsToPrint;
 
-      promoter.PlacePenaltyMode = args.PlacePenaltyMode;
+      promoter.PlacePenaltyMode = (PlacePenaltyMode)args.PlacePenaltyMode;
       promoter.DisableReportScaling = args.DisableReportScaling;
       promoter.AutoHoldResult = args.AutoHoldResult;
       promoter.ShowNationality = args.ShowNationality;

@@ -5,7 +5,7 @@ namespace ObriNoService.Command
     using Extensions;
     using Castle.Core;
     using NHibernate;
-    using Timing.Core;
+    using ObriNo.Core;
     using Model = RaceManagement.Core.Model;
     using RaceManagement.Core.Extensions;
 

@@ -5,8 +5,8 @@ namespace ObriNoService.Command
     using Extensions;
     using Castle.Core;
     using NHibernate;
-    using Timing.Core;
-    using Timing.Core.Extensions;
+    using ObriNo.Core;
+    using ObriNo.Core.Extensions;
     using RaceManagement.Core.Extensions;
     using RaceManagement.Timing.Engine.Model;
 

@@ -1,7 +1,5 @@
 using System;
-using ObriNo.Core.Data.Race;
 using ObriNo.Core.Model;
-using ObriNo.Core.Results;
 using RaceManagement.Exports.Sessions.Administration.Responses;
 using RaceManagement.Exports.Sessions.Model;
 

@@ -165,7 +165,7 @@ namespace ObriNoService.Displays
 					return;
 				}
 						
-				if (!_currentResult.HasValue || _currentResult.Value.Result == null || _currentTimingState != RaceState.Chequered && _currentTimingState != RaceState.Practice && _currentTimingState != RaceState.Finished)
+				if (!_currentResult.HasValue || _currentResult.Value.Result == null || _currentTimingState != RaceState.ChequeredFlag && _currentTimingState != RaceState.Running && _currentTimingState != RaceState.Ended)
 				{
 					return;
 				}

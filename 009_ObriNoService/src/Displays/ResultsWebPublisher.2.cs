@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reactive.Linq;
+using CompetitorInfo = RaceManagement.Core.Model.CompetitorInfo;
 
 namespace ObriNoService.Displays
 {
@@ -90,7 +91,7 @@ namespace ObriNoService.Displays
 
                 // During cool-down, if no competitor has been seen, the method returns before
                 // storing anything. The previously published result stays on display.
-                if (state == RaceState.CoolingDown || state == RaceState.FirstCoolingDown)
+                if (state == RaceState.ChequeredFlag || state == RaceState.Ended)
                 {
                     if (!result.Result.Any(x => x.Seen))
                     {

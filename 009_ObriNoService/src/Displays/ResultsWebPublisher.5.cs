@@ -1,11 +1,8 @@
 using System.Reactive.Disposables;
 using ObriNo.Core.Data;
-using ObriNo.Core.Data.Race;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
-using ObriNo.Core.Results;
-using ObriNo.Core.Template;
 using NHibernate;
 using NHibernate.Transform;
 using RaceManagement.Exports.Sessions.Administration.Admin;

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using NHibernate;
 using NHibernate.Linq;
 using Newtonsoft.Json;
-using ObriNo.Core.Collections;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
@@ -22,7 +21,6 @@ using ObriNo.Core.Serialization.Newtonsoft;
 using RaceManagement.Core;
 using ObriNo.Core.Data;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Contracts.Facilities;
 
 namespace ObriNoService.Displays
 {
@@ -172,7 +170,7 @@ using ObriNo.Core;
 				// StartWith seeds a default race state so that CombineLatest emits results before
 				// the engine has reported any race state. Only the third item of that state,
 				// passed as yf, is used.
-				_subscriptions.Add(_timingEngine.ResultsChanged.CombineLatest(_timingEngine.RaceStateChanged.StartWith(new Tuple<int, RaceState, bool>(0, RaceState.Inactive, false)), (r, s) => new {res = r.Result, sts = r.State, yf = s.Item3}).ObserveOn(_scheduler).Subscribe(m => OnResultChanged(m.res, m.sts, m.yf)));
+				_subscriptions.Add(_timingEngine.ResultsChanged.CombineLatest(_timingEngine.RaceStateChanged.StartWith(new Tuple<int, RaceState, bool>(0, RaceState.NotSet, false)), (r, s) => new {res = r.Result, sts = r.State, yf = s.Item3}).ObserveOn(_scheduler).Subscribe(m => OnResultChanged(m.res, m.sts, m.yf)));
 				_subscriptions.Add(_timingEngine.SessionChanged.ObserveOn(_scheduler).Subscribe(x=>OnSessionChanged(x.Item2)));
 				_subscriptions.Add(_timingEngine.SessionDurationChanged.ObserveOn(_scheduler).Subscribe(OnDurationChanged));
 				_subscriptions.Add(_timingEngine.RaceTime.ObserveOn(_scheduler).Subscribe(t =>

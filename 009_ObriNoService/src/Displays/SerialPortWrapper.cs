@@ -7,7 +7,6 @@ using System.Reactive.Subjects;
 using System.Text;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Utils;
 
 namespace ObriNoService.Displays
 {

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
-using RaceManagement.Core.Model.Display.SingleLineDisplay;
+using static RaceManagement.Core.Model.Display.SingleLineDisplay;
 using RaceManagement.Timing.Engine;
 using RaceManagement.Timing.Engine.Model;
 

@@ -10,6 +10,7 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Enums;
 using RaceManagement.Core.Model.Maintenance;
+using CompetitorInfo = ObriNoService.Contracts.Dto.CompetitorInfo;
 
 namespace ObriNoService.Extensions
 {

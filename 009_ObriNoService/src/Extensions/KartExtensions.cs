@@ -57,7 +57,7 @@ namespace ObriNoService.Extensions
                 ServiceItemId = serviceItem.Id,
                 Code = serviceItem.Code,
                 Description = serviceItem.Description,
-                IntervalType = serviceItem.ServiceIntervalType,
+                IntervalType = (ServiceIntervalTypeInfo)serviceItem.ServiceIntervalType,
                 Interval = serviceItem.ServiceInterval
             };
         }

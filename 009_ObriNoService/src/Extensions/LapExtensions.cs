@@ -4,6 +4,7 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNoService.Contracts.Dto;
 using RaceManagement.Core.Model;
+using LapInfo = ObriNoService.Contracts.Dto.LapInfo;
 
 namespace ObriNoService.Extensions
 {

@@ -12,7 +12,7 @@ namespace ObriNoService.Extensions
 		/// <summary>
 		/// Loop must be non-null, or this throws.
 		/// </summary>
-		public static PassingInfo ToPassingInfo(this Passing passing, bool isLive)
+		public static PassingInfo ToPassingInfo(this Passing passing, bool isLiveMessage = false)
 		{
 			return new()
 			{
@@ -34,7 +34,7 @@ namespace ObriNoService.Extensions
 				IsStart = passing.Loop.IsStart,
 				IsFinish = passing.Loop.IsFinish,
 				LowBattery = passing.LowBattery,
-				IsLive = isLive && !passing.IsResend,
+				IsLive = isLiveMessage && !passing.IsResend,
 				IsYellowFlag = passing.IsYellowFlag,
 				LapTimeDisallowed = passing.LapTimeDisallowed,
 			};

@@ -70,7 +70,7 @@ namespace ObriNoService.Extensions
                 DriverNumberDisplayMode = p.DriverNumberDisplayMode,
                 DefaultKartAssignmentType = p.DefaultKartAssignmentType,
                 PenaltyApplicationOrder = p.PenaltyApplicationOrder,
-                PlacePenaltyMode = p.PlacePenaltyMode,
+                PlacePenaltyMode = (PlacePenaltyModeInfo)p.PlacePenaltyMode,
                 DefaultGridReportFormat = p.DefaultGridReportFormat,
                 OfficialRoles = p.OfficialRoles.Select(r => r.ToOfficialRoleInfo()).ToArray(),
                 Officials = p.Officials.Select(o => o.ToOfficialInfo()).ToArray(),
@@ -113,7 +113,7 @@ namespace ObriNoService.Extensions
             // laps and zero percentage, rather than failing.
             if (co == null)
             {
-                pi.ClassificationOption = default(Timing.Core.Enums.ClassificationOption);
+                pi.ClassificationOption = default(ClassificationOption);
                 pi.ClassifiationLaps = 0;
                 pi.ClassificationPercentage = 0;
                 return;
@@ -123,30 +123,30 @@ namespace ObriNoService.Extensions
             // zero. For example, MinimumLaps with MinLaps 5 gives laps 5 and percentage 0.
             switch (co.Type)
             {
-                case Timing.Core.Enums.ClassificationOption.AllCarsWithNoMinimum:
-                    pi.ClassificationOption = Timing.Core.Enums.ClassificationOption.AllCarsWithNoMinimum;
+                case ObriNo.Core.Enums.ClassificationOption.AllCarsWithNoMinimum:
+                    pi.ClassificationOption = ObriNo.Core.Enums.ClassificationOption.AllCarsWithNoMinimum;
                     pi.ClassifiationLaps = 0;
                     pi.ClassificationPercentage = 0;
                     break;
 
-                case Timing.Core.Enums.ClassificationOption.MinimumLaps:
-                    pi.ClassificationOption = Timing.Core.Enums.ClassificationOption.MinimumLaps;
+                case ObriNo.Core.Enums.ClassificationOption.MinimumLaps:
+                    pi.ClassificationOption = ObriNo.Core.Enums.ClassificationOption.MinimumLaps;
                     // The cast relies on Type matching the concrete subclass; a MinimumLaps type
                     // on any other subclass throws InvalidCastException here.
                     pi.ClassifiationLaps = ((MinimumLapsClassification)co).MinLaps;
                     pi.ClassificationPercentage = 0;
                     break;
 
-                case Timing.Core.Enums.ClassificationOption.PercentageLapDown:
-                    pi.ClassificationOption = Timing.Core.Enums.ClassificationOption.PercentageLapDown;
+                case ObriNo.Core.Enums.ClassificationOption.PercentageLapDown:
+                    pi.ClassificationOption = ObriNo.Core.Enums.ClassificationOption.PercentageLapDown;
                     pi.ClassifiationLaps = 0;
                     // Lap-down and time percentages share one DTO field, so ClassificationOption
                     // is what tells a reader how to interpret it.
                     pi.ClassificationPercentage = ((PercentageLapsClassification)co).MinPercentage;
                     break;
 
-                case Timing.Core.Enums.ClassificationOption.PercentageTime:
-                    pi.ClassificationOption = Timing.Core.Enums.ClassificationOption.PercentageTime;
+                case ObriNo.Core.Enums.ClassificationOption.PercentageTime:
+                    pi.ClassificationOption = ObriNo.Core.Enums.ClassificationOption.PercentageTime;
                     pi.ClassifiationLaps = 0;
                     pi.ClassificationPercentage = ((PercentageTimeClassification) co).MinPercentage;
                     break;

@@ -71,7 +71,7 @@ namespace ObriNoService.Extensions
                 SessionType = s.SessionType.Name,
                 TrackId = s.Track.Id,
                 TrackName = s.Track.Name,
-                Status = s.Status,
+                Status = (SessionState)s.Status,
                 NumberOfLapsToCountForAverageLapTime = s.NumberOfLapsToCountForAverageLapTime,
                 CurrentResultVersion = s.ResultVersion,
                 HasUnIssuedResultChanges = s.HasUnissuedResultChanges(),
@@ -106,7 +106,7 @@ namespace ObriNoService.Extensions
                 RetainKartAcrossSessions = s.Event.RetainKartAcrossSessions,
                 CanGenerateGrids = CanGenerateHeatGrids(s),
                 CanRegenerateGrids = CanRegenerateHeatGrids(s),
-                TimeStampPrecision = s.MaxPrecision,
+                TimeStampPrecision = (TimeStampPrecisionInfo)s.MaxPrecision,
                 UseTransponderMap = s.UseTransponderMap(),
                 UserKarts = s.UseKarts(kartClasses),
                 TechnicalState = s.TechnicalState,
@@ -204,7 +204,7 @@ namespace ObriNoService.Extensions
             return new SessionEventInfo()
             {
                 SessionEventId = se.Id,
-                EventType = se.Type,
+                EventType = (SessionEventTypeInfo)se.Type,
                 EventDate = se.EventDateTime,
                 Text = se.Text
             };

@@ -1,5 +1,4 @@
 using RaceManagement.Core.Infrastructure.PubSub;
-using RaceManagement.Core.Model.Publishing;
 using System;
 using System.Runtime.Serialization;
 

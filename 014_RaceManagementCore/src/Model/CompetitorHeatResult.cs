@@ -4,7 +4,6 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using ObriNo.Core.Reporting.Models;
 
 namespace RaceManagement.Core.Model
 {

@@ -20,6 +20,11 @@ namespace RaceManagement.Core.Model
 
         private readonly IReadOnlyList<Passing> _passings;
 
+        /// <summary>
+        /// Where the lap started when no crossing began it, such as the race start for lap 1.
+        /// </summary>
+        private readonly TimeStamp? _startTimestamp;
+
         public CompetitorLap(
             Session session,
             RaceCompetitor raceCompetitor,
@@ -29,8 +34,10 @@ namespace RaceManagement.Core.Model
             LapStatus status,
             Passing startPassing,
             Passing endPassing,
-            IReadOnlyList<Passing> passings)
+            IReadOnlyList<Passing> passings,
+            TimeStamp? startTimestamp = null)
         {
+            _startTimestamp = startTimestamp;
             Session = session;
             RaceCompetitor = raceCompetitor;
             Transponder = transponder;
@@ -87,7 +94,7 @@ namespace RaceManagement.Core.Model
         private Passing LastPassing => EndPassing?.Passing ?? _passings.LastOrDefault() ?? StartPassing?.Passing;
 
         public RawTimeStamp StartRawTimestamp => StartPassing?.PrimaryRawTimestamp.Item1 ?? RawTimeStamp.Zero;
-        public TimeStamp StartTimestamp => StartRawTimestamp.ToTimeStamp();
+        public TimeStamp StartTimestamp => StartPassing == null && _startTimestamp.HasValue ? _startTimestamp.Value : StartRawTimestamp.ToTimeStamp();
 
         public RawTimeStamp EarliestRawTimestamp =>
             AllPassings().Select(p => p.PrimaryRawTimestamp.Item1).DefaultIfEmpty(RawTimeStamp.Zero).Min();
@@ -129,6 +136,12 @@ namespace RaceManagement.Core.Model
         {
             get
             {
+                if (IsComplete && StartPassing == null && _startTimestamp.HasValue)
+                {
+                    var end1 = EndPassing.Passing;
+                    return new LapTime(end1.PrimaryTimestamp.Item2, end1.PrimaryTimestamp.Item1 - _startTimestamp.Value, end1.PrimaryTimestamp.Item1, null, null);
+                }
+
                 if (!IsComplete || StartPassing == null)
                 {
                     return new LapTime(TimingSource.Passing, null, IsComplete ? LatestSfTimestamp : (TimeStamp?)null, null, null);

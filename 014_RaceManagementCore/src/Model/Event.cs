@@ -5,8 +5,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Extensions;
-using RaceManagement.Core.Formatters;
-using RaceManagement.Core.Helpers;
 using RaceManagement.Core.Model.Championships;
 using RaceManagement.Core.Model.Maintenance;
 using RaceManagement.Core.Model.Penalties;
@@ -652,7 +650,7 @@ namespace RaceManagement.Core.Model
             var precision = sessions.Select(s => s.MaxPrecision).OrderBy(x => x).FirstOrDefault();
             if (!Enum.IsDefined(typeof(ObriNo.Core.Model.TimeStamp.Precision), precision))
             {
-                return ObriNo.Core.Model.TimeStamp.Precision.ThreeDigit;
+                return ObriNo.Core.Model.TimeStamp.Precision.Thousandths;
             }
 
             return precision;

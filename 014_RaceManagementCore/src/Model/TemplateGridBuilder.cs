@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core.Comparers;
-using ObriNo.Core.DecayCalculators;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 

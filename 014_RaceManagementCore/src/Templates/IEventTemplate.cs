@@ -1,9 +1,7 @@
 using NHibernate;
 using RaceManagement.Core.Builders;
 using RaceManagement.Core.BookingIntegration;
-using RaceManagement.Core.Client.WizardSteps;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.ReferenceData;
 using System.Windows;
 
 namespace RaceManagement.Core.Templates

@@ -9,5 +9,6 @@ namespace RaceManagement.Timing.Engine.Interface
         Good,
         Medium,
         Poor,
+        Bad,
     }
 }

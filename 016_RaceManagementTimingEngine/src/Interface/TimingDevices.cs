@@ -21,6 +21,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
+using DecoderType = ObriNo.Core.Enums.DecoderType;
 
 namespace RaceManagement.Timing.Engine.Interface
 {

@@ -8,7 +8,7 @@ namespace RaceManagement.Timing.Engine.Messages {
     public int EventCompetitorId { get; set; }
     public int RaceCompetitorId { get; set; }
     
-    public (int KartId, string CompetitorNumber, string TextColour, string BorderColour, string BackgroundColour, int CameraPosition)[] AssignedKarts { get; set; }
+    public (int KartId, string Number, string Name, string NumberFgColour, string NumberBgColour, int TransponderNumber)[] AssignedKarts { get; set; }
     public bool PersistentAssignment { get; set; }
   }
 }

@@ -15,6 +15,7 @@ using RaceManagement.Timing.Engine.Interface.LapSnapper;
 using RaceManagement.Timing.Engine.Interface.MyLaps.Tranx2;
 using RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3;
 using RaceManagement.Timing.Engine.Interface.MyLaps.X2;
+using DecoderType = ObriNo.Core.Enums.DecoderType;
 
 namespace RaceManagement.Timing.Engine.Model
 {
@@ -59,13 +60,13 @@ namespace RaceManagement.Timing.Engine.Model
 						_logger.Info("Using path " + path);
 					}
                     
-					return loops.Select(l =>
+					return loops.Select<Loop, IDecoderProxy>(l =>
 					{
 						var d = l.Decoder;
 						switch (d.DecoderType)
 						{
 							case DecoderType.Tranx2:
-								var tranX2DecoderProxy = _serviceLocator.RootResolutionContext.Resolve<Tranx2SerialDecoderProxy>(new { comPortName = d.ConnectionDetails });
+								var tranX2DecoderProxy = _serviceLocator.RootResolutionContext.Resolve<Tranx2SerialDecoderProxy>(new { connectionDetails = d.ConnectionDetails });
 								tranX2DecoderProxy.Loop = l;
 								return tranX2DecoderProxy;
 							case DecoderType.Tranx2Tcp:

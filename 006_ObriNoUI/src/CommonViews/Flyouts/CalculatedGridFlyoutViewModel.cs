@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using ObriNo.Core.Enums;
-using ObriNo.Core.UI;
+using ObriNo.UI.CommonViewModels;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.Core.ViewModels;
 using ObriNo.UI.Infrastructure;

@@ -193,7 +193,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             // string.
             var classes = classesResponse.Success
                 ? classesResponse.Classes
-                : new TimingService.Contracts.Dto.RaceClassInfo[0];
+                : new ObriNoService.Contracts.Dto.RaceClassInfo[0];
 
             TeamDrivers.Clear();
             ShowTeamDrivers = eventCompetitorType == EventCompetitorType.Team;
@@ -296,7 +296,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
         }
 
-        private string FormatClass(TimingService.Contracts.Dto.RaceClassInfo classInfo, string subClass)
+        private string FormatClass(ObriNoService.Contracts.Dto.RaceClassInfo classInfo, string subClass)
         {
             if (classInfo == null)
             {

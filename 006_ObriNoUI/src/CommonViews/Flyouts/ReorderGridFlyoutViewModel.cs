@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.UI;
+using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Infrastructure;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command.SessionGrids;

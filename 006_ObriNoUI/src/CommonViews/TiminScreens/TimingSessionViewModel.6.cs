@@ -14,7 +14,6 @@ using ObriNo.UI.CommonViews.Flyouts;
 using ObriNo.UI.CommonViews.Flyouts.EditResult;
 using ObriNo.Core.Model;
 using ObriNo.Core.Enums;
-using ObriNoService.Contracts.Command.RecalculateResultArgs;
 using ObriNo.UI.CommonViews.RaceResultDataProviders;
 using ObriNo.UI.CommonViews.PrintResults;
 using ObriNo.UI.Events;

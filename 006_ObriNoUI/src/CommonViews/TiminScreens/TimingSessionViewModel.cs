@@ -113,12 +113,10 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         private bool _isCurrentlyLoadedSession;
         private bool _showPitStops;
         private WeatherStatusInfo _currentWeather;
-        private bool _showTimeSession;
         private bool _showNovice;
         private bool _showSubClass;
         private EventSettingsInfo _eventSettings;
         private bool _showFilter;
-        private bool _hasResultChanges;
         private readonly MenuItemViewModel _clearGridTask;
         private readonly MenuItemViewModel _regenerateGridsTask;
         private readonly MenuItemViewModel _clearKartAllocationsTask;
@@ -138,26 +136,6 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         /// </summary>
         private (int controlNumber, DateTime controlTime) _lastMouseClick;
 
-        private TimingGridViewModel SessionGrid { get; }
-        private TimingLiveViewModel SessionLiveResult { get; }
-        private TimingDetailViewModel TimingDetailView { get; }
-        private TimingResultViewModel SessionResult { get; }
-        private SessionLapsViewModel LapsViewModel { get; }
-        public PenaltiesPanelViewModel PenaltiesPanel { get; }
-        private IObservableCollection<KartViewModel> Karts { get; }
-        private IObservableCollection<MappedTransponderViewModel> MappedTransponders { get; }
-        public IObservableCollection<KartAssignmentHistoryViewModel> KartAssignmentHistory { get; }
-        public IObservableCollection<SessionMessageViewModel> SessionMessages { set; get; }
-        public AutoIgnoredLapsViewModel IgnoredLaps { get; }
-        public RecordLapsViewModel RecordLaps { get; }
-        
-        public ListCollectionView KartsView { get; }
-        public ListCollectionView MappedTranspondersView { get; }
-        public IObservableCollection<ReportViewModel> Reports { get; }
-        public IObservableCollection<MenuItemViewModel> Tasks { get; }
-        public IObservableCollection<SessionEventViewModel> SessionEvents { get; }
-        public IObservableCollection<ActionButtonViewModel> SessionActions { get; }
-        public IObservableCollection<MenuItemViewModel<RaceClassInfo>> FilterContextItems { get; }
 
         /// <summary>
         /// The constructor only wires up dependencies, child view models, collection views, reports

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -92,7 +93,7 @@ namespace ObriNo.UI.Modules.Championships
                         // re-initialises the same table.
                         _champTableViewModel = _serviceLocator.RootResolutionContext.Resolve<ChampionshipTableViewModel>();
                     }
-                    ActivateItem(_champTableViewModel);
+                    ActivateItemAsync(_champTableViewModel);
                     // Not awaited, so rapid selection changes can overlap Initialize calls on the
                     // shared table.
                     _champTableViewModel.Initialize(value.ChampionshipId, value.Name).NotAwaited(_logger);
@@ -103,7 +104,7 @@ namespace ObriNo.UI.Modules.Championships
                     if (_champTableViewModel != null)
                     {
                         // Passing true closes the table rather than only deactivating it.
-                        DeactivateItem(_champTableViewModel, true);
+                        DeactivateItemAsync(_champTableViewModel, true);
                     }
                 }
 
@@ -117,9 +118,9 @@ namespace ObriNo.UI.Modules.Championships
         /// async void because it overrides a void lifecycle hook; exceptions after the await are
         /// not observed by the caller.
         /// </summary>
-        protected override async void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
 
             _flyouts.ForEach(vm => _messenger.Send(new RegisterFlyout { FlyoutViewModel = vm }));
             // ObserveOn marshals notifications to the dispatcher so the bound collection is only
@@ -135,9 +136,9 @@ namespace ObriNo.UI.Modules.Championships
             await LoadChampionships();
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
             // Subscriptions are recreated on every activation, so they must be disposed here to
             // avoid duplicate handlers.
             _champAddedSubscription.SafeDispose();

@@ -59,16 +59,16 @@ namespace ObriNo.UI.Modules.Championships
     /// </summary>
     public class CompetitorChampScoresViewModel : System.ComponentModel.ICustomTypeDescriptor, System.ComponentModel.INotifyPropertyChanged
     {
-        private readonly TimingService.Contracts.Dto.CompetitorChampScoresInfo _scores;
-        private readonly Action<TimingService.Contracts.Dto.ChampionshipScoreInfo> _onScoreChanged;
+        private readonly ObriNoService.Contracts.Dto.CompetitorChampScoresInfo _scores;
+        private readonly Action<ObriNoService.Contracts.Dto.ChampionshipScoreInfo> _onScoreChanged;
         private readonly Dictionary<string, System.ComponentModel.PropertyDescriptor> _columnMap;
-        private readonly Action<Tuple<TimingService.Contracts.Dto.ChampionshipScoreInfo, bool>> _onMustCountChanged;
+        private readonly Action<Tuple<ObriNoService.Contracts.Dto.ChampionshipScoreInfo, bool>> _onMustCountChanged;
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        public CompetitorChampScoresViewModel(TimingService.Contracts.Dto.CompetitorChampScoresInfo scores,
+        public CompetitorChampScoresViewModel(ObriNoService.Contracts.Dto.CompetitorChampScoresInfo scores,
             IEnumerable<System.ComponentModel.PropertyDescriptor> columnMap,
-            Action<TimingService.Contracts.Dto.ChampionshipScoreInfo> onScoreChanged)
+            Action<ObriNoService.Contracts.Dto.ChampionshipScoreInfo> onScoreChanged)
         {
             _scores = scores;
             _onScoreChanged = onScoreChanged;
@@ -247,7 +247,7 @@ namespace ObriNo.UI.Modules.Championships
             return _scores.BonusPoints.Where(x => x.RoundNumber == roundNumber).Select(x => (int?)x.Points).FirstOrDefault();
         }
 
-        public TimingService.Contracts.Dto.ChampionshipScoreInfo SetRoundScore(short roundNumber, double? score)
+        public ObriNoService.Contracts.Dto.ChampionshipScoreInfo SetRoundScore(short roundNumber, double? score)
         {
             var result = _scores.SetRoundScore(roundNumber, score);
 
@@ -261,7 +261,7 @@ namespace ObriNo.UI.Modules.Championships
             return new ScoreInfoViewModel(_scores.GetRoundScore(roundNumber)) { MustCountChanged = _onMustCountChanged };
         }
 
-        public TimingService.Contracts.Dto.ChampionshipScoreInfo SetScore(string typeCode, short roundNumber, short scoreNumber, double? score)
+        public ObriNoService.Contracts.Dto.ChampionshipScoreInfo SetScore(string typeCode, short roundNumber, short scoreNumber, double? score)
         {
             var result = _scores.SetScore(typeCode, roundNumber, scoreNumber, score);
 
@@ -270,7 +270,7 @@ namespace ObriNo.UI.Modules.Championships
             return result;
         }
 
-        public TimingService.Contracts.Dto.CompetitorChampScoresInfo SetTiebreak(short? value)
+        public ObriNoService.Contracts.Dto.CompetitorChampScoresInfo SetTiebreak(short? value)
         {
             // Null is stored as 0, which reads back as no tiebreak. No change notification is
             // raised here.
@@ -278,13 +278,13 @@ namespace ObriNo.UI.Modules.Championships
             return _scores;
         }
 
-        public TimingService.Contracts.Dto.CompetitorChampScoresInfo SetPenalty(short? value)
+        public ObriNoService.Contracts.Dto.CompetitorChampScoresInfo SetPenalty(short? value)
         {
             _scores.Penalty = value ?? 0;
             return _scores;
         }
 
-        public void OnMustCountChanged(TimingService.Contracts.Dto.ChampionshipScoreInfo score, bool mustCount)
+        public void OnMustCountChanged(ObriNoService.Contracts.Dto.ChampionshipScoreInfo score, bool mustCount)
         {
             // The callback fires only when a changed score comes back, but the cell is refreshed
             // either way.

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;
 using ObriNoService.Client;
@@ -35,9 +36,9 @@ namespace ObriNo.UI.Modules.Events
             Task.Run(RefreshData);
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             // Tracks and promoters load one after the other; each list is appended to only on a
             // successful, non-empty result.
@@ -80,9 +81,9 @@ namespace ObriNo.UI.Modules.Events
             }
         }
 
-        protected override async void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
 
             // Reloads on every activation, so returning to this tab shows server changes and
             // matches the selections against the lists loaded by then.

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using ObriNoService.Client;
@@ -25,9 +26,9 @@ namespace ObriNo.UI.Modules.Events
             Sessions = new BindableCollection<SessionDetailViewModel>();
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             await LoadData();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -33,9 +34,9 @@ namespace ObriNo.UI.Modules.Events
 
         public EventDetailViewModel EventDetails { get; private set; }
 
-        protected override void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             // Id must be set before initialization, as the details and sessions tabs capture it
             // here.
@@ -82,9 +83,9 @@ namespace ObriNo.UI.Modules.Events
 
         public int Order => 10;
 
-        protected override void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             // The home tab is added only once, even if initialization runs again.
             if (Items.Count == 0)
@@ -138,7 +139,7 @@ namespace ObriNo.UI.Modules.Events
             var existingEventVm = Items.FirstOrDefault(e => e.EventId == eventId);
             if (existingEventVm != null)
             {
-                ActivateItem(existingEventVm);
+                ActivateItemAsync(existingEventVm);
                 return;
             }
 
@@ -187,7 +188,7 @@ namespace ObriNo.UI.Modules.Events
                     }
 
                     Items.Add(eventVm);
-                    ActivateItem(eventVm);
+                    ActivateItemAsync(eventVm);
                 }
 
                 // Sent whenever settings loaded successfully, even when the settings were null and

@@ -16,9 +16,8 @@ using MahApps.Metro.Controls;
 
 namespace ObriNo.UI.Modules.Events
 {
-    public interface IExportFiaIrkResultFlyoutViewModel : IFlyoutBaseViewModel
+    public partial interface IExportFiaIrkResultFlyoutViewModel : IFlyoutBaseViewModel
     {
-        Task Show(int eventId);
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace ObriNo.UI.Modules.Events
     /// <summary>
     /// Flyout for exporting an event's results.
     /// </summary>
-    public interface IExportFiaIrkResultFlyoutViewModel : Infrastructure.IFlyoutBaseViewModel
+    public partial interface IExportFiaIrkResultFlyoutViewModel : Infrastructure.IFlyoutBaseViewModel
     {
         Task Show(int eventId);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
@@ -72,9 +73,9 @@ namespace ObriNo.UI.Modules.Maintenance
             }
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
             // Service notifications arrive off the UI thread, and ObserveOn moves them onto the
             // dispatcher before they touch the bound collection.
             _timingServiceClient.KartUpdated.ObserveOn(_dispatcherScheduler).Subscribe(OnKartChanged);
@@ -88,18 +89,18 @@ namespace ObriNo.UI.Modules.Maintenance
             await LoadKarts();
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             // The print flyout is registered only while this screen is active and is removed again
             // in OnDeactivate.
             _messenger.Send(new RegisterFlyout {FlyoutViewModel = _printOptionsFlyout});
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             _messenger.Send(new UnregisterFlyout {FlyoutViewModel = _printOptionsFlyout});
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         private KartViewModel _selectedKart;
@@ -126,7 +127,7 @@ namespace ObriNo.UI.Modules.Maintenance
                 }
                 // The detail view receives the shared Karts collection along with the id.
                 var vm = _resolutionContext.Resolve<KartDetailViewModel>(new {kartId = vmKartId, karts = Karts});
-                ActivateItem(vm);
+                ActivateItemAsync(vm);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Concurrency;
@@ -103,7 +104,7 @@ namespace ObriNo.UI.Modules.Maintenance
 
                     if (viewModel != null)
                     {
-                        ActivateItem(viewModel);
+                        ActivateItemAsync(viewModel);
                         ShowLogo = false;
                     }
                 }
@@ -133,9 +134,9 @@ namespace ObriNo.UI.Modules.Maintenance
             }
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             // Cleared first so the three options are not duplicated if initialisation runs again.
             Options.Clear();
@@ -149,9 +150,9 @@ namespace ObriNo.UI.Modules.Maintenance
             await LoadMechanics();
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
 
             // Reload the mechanics on the dispatcher whenever one is added or updated. These
             // subscriptions are disposed in OnDeactivate, so they only run while the module is
@@ -167,9 +168,9 @@ namespace ObriNo.UI.Modules.Maintenance
             });
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
 
             // Disposes from the end so RemoveAt never has to shift the list.
             while (_subscriptions.Count > 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -86,11 +87,11 @@ namespace ObriNo.UI.Modules.Notification
                 // showing.
                 if (value != null)
                 {
-                    ActivateItem(value.DetailViewModel);
+                    ActivateItemAsync(value.DetailViewModel);
                 }
                 else if (ActiveItem != null)
                 {
-                    DeactivateItem(ActiveItem, true);
+                    DeactivateItemAsync(ActiveItem, true);
                 }
             }
         }

@@ -1,6 +1,7 @@
 namespace ObriNo.UI.Modules.Records
 {
     using System;
+    using System.Threading;
     using System.Linq;
     using System.Reactive.Linq;
     using System.Threading.Tasks;
@@ -110,22 +111,22 @@ namespace ObriNo.UI.Modules.Records
                     // SelectedTrack is dereferenced here, so a class can only be selected while a
                     // track is set; LoadClasses clears the selection before it touches the list.
                     _classRecordsViewModel.Initialize(value.Key, SelectedTrack.TrackId, value.Class.RaceClassId, value.SubClass, value.ClassName, value.Class.AllowPersonalTransponders, value.Records).NotAwaited(_logger);
-                    ActivateItem(_classRecordsViewModel);
+                    ActivateItemAsync(_classRecordsViewModel);
 
                     _selectedClasse.ItemSelected = true;
                 }
                 else
                 {
-                    ActivateItem(null);
+                    ActivateItemAsync(null);
                 }
 
                 NotifyOfPropertyChange("SelectedClasse");
             }
         }
 
-        protected override void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             LoadTracks().NotAwaited(_logger);
 
@@ -136,20 +137,20 @@ namespace ObriNo.UI.Modules.Records
             _timingServiceClient.TrackRecordDeleted.ObserveOn(_dispatcherScheduler).Subscribe(x => OnTrackRecordDeleted(x.TrackRecordId));
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             // The print flyout is registered only while this module is active and unregistered on
             // deactivate, so it appears only on this screen.
             _messenger.Send(new RegisterFlyout { FlyoutViewModel = _printOptionsFlyout });
 
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _printOptionsFlyout });
 
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         private void OnTrackRecordAdded(TrackRecordInfo trackRecordInfo)

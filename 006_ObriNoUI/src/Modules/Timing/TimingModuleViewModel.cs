@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -251,7 +252,7 @@ namespace ObriNo.UI.Modules.Timing
                             sessionId = value.SessionId,
                             eventCode = value.EventCode
                         });
-                        ActivateItem(vm);
+                        ActivateItemAsync(vm);
 
                         ShowLogo = false;
                     }
@@ -273,9 +274,9 @@ namespace ObriNo.UI.Modules.Timing
 
         public IObservableCollection<ITemplateViewModel> Templates { get; private set; }
 
-        protected override void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             Flyouts.Add(_openSessionsFlyoutViewModel);
             Flyouts.Add(_createEventFlyoutViewModel);

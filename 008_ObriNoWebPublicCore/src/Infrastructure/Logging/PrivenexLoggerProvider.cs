@@ -1,6 +1,7 @@
 using ObriNo.Core.Infrastructure.Logging;
 
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 
 namespace ObriNo.Web.Public.Core.Infrastructure.Logging;

@@ -1,4 +1,3 @@
-using ObriNoService.Command.Exceptions;
 using ObriNoService.Contracts.Command.Displays;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Displays;
@@ -54,9 +53,9 @@ namespace ObriNoService.Command.Displays
 						{
 							DisplayId = sld.Id,
 							Name = sld.Name,
-							Mode = sld.StartupMode,
+							Mode = (StartupModeInfo)sld.StartupMode,
 							ComPort = sld.ComPort,
-							Model = sld.Model,
+							Model = (SingleLineDisplayModelInfo)sld.Model,
 							Number = sld.DisplayId,
 							Enabled = sld.Enabled,
 							Font = sld.AdditionalSettings.ContainsKey("Font") ? sld.AdditionalSettings["Font"] : "1"
@@ -69,9 +68,9 @@ namespace ObriNoService.Command.Displays
 						{
 							DisplayId = mld.Id,
 							Name = mld.Name,
-							Mode = mld.StartupMode,
+							Mode = (StartupModeInfo)mld.StartupMode,
 							ComPort = mld.ComPort,
-							Model = mld.Model,
+							Model = (MultilineDisplayModelInfo)mld.Model,
 							Number = mld.DisplayId,
 							Enabled = mld.Enabled,
 						}).ToArray();
@@ -89,7 +88,7 @@ namespace ObriNoService.Command.Displays
 						{
 							DisplayId = aens.Id,
 							Name = aens.Name,
-							Mode = aens.StartupMode,
+							Mode = (StartupModeInfo)aens.StartupMode,
 							Enabled = aens.Enabled,
 							Model = aens.Model,
 							ConnectionDetails = aens.ComPort,
@@ -122,7 +121,7 @@ namespace ObriNoService.Command.Displays
 							DisplayId = webSettings.Id,
 							Name = webSettings.Name,
 							Enabled = webSettings.Enabled,
-							Mode = webSettings.StartupMode
+							Mode = (StartupModeInfo)webSettings.StartupMode
 						};
 
 						break;
@@ -139,7 +138,7 @@ namespace ObriNoService.Command.Displays
 							DisplayId = safetyLights.Id,
 							Name = safetyLights.Name,
 							Enabled = safetyLights.Enabled,
-							Mode = safetyLights.StartupMode,
+							Mode = (StartupModeInfo)safetyLights.StartupMode,
 							DisplayType = safetyLights.DisplayType,
 							ConnectionString = safetyLights.ConnectionString,
 						};
@@ -157,7 +156,7 @@ namespace ObriNoService.Command.Displays
 								DisplayId = rMonitor.Id,
 								Name = rMonitor.Name,
 								Enabled = rMonitor.Enabled,
-								Mode = rMonitor.StartupMode,
+								Mode = (StartupModeInfo)rMonitor.StartupMode,
 								Port = rMonitor.Port,
 							};
 						}

@@ -1,4 +1,3 @@
-using ObriNoService.Command.Exceptions;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Displays.RMonitor;

@@ -1,4 +1,3 @@
-using ObriNoService.Command.Exceptions;
 using ObriNoService.Contracts.Command.Displays;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Displays;

@@ -42,10 +42,10 @@ namespace ObriNoService.Command.Displays
                     var display = firstOrDefault.Item1 as SingleLineDisplay;
                     if (display != null)
                     {
-                        display.Model = args.SingleLineDisplaySettings.Model;
+                        display.Model = (SingleLineDisplayModel)args.SingleLineDisplaySettings.Model;
                         display.ComPort = args.SingleLineDisplaySettings.ComPort;
                         display.DisplayId = args.SingleLineDisplaySettings.Number;
-                        display.StartupMode = args.SingleLineDisplaySettings.Mode;
+                        display.StartupMode = (StartupMode)args.SingleLineDisplaySettings.Mode;
                         display.Enabled = args.SingleLineDisplaySettings.Enabled;
                         display.Luminicity = 2;
                         // A blank or whitespace Font replaces any earlier additional settings with
@@ -75,8 +75,8 @@ namespace ObriNoService.Command.Displays
                         if (display != null)
                         {
                             display.ComPort = d.ComPort;
-                            display.Model = d.Model;
-                            display.StartupMode = d.Mode;
+                            display.Model = (MultilineDisplayModel)d.Model;
+                            display.StartupMode = (StartupMode)d.Mode;
                             display.Enabled = d.Enabled;
                             display.DisplayId = d.Number;
                             _displayManager.Save(display);
@@ -93,7 +93,7 @@ namespace ObriNoService.Command.Displays
                     var display = firstOrDefault.Item1 as WebPublisherDisplay;
                     if (display != null)
                     {
-                        display.StartupMode = args.LiveTimingSettings.Mode;
+                        display.StartupMode = (StartupMode)args.LiveTimingSettings.Mode;
                         display.Enabled = args.LiveTimingSettings.Enabled;
                         _displayManager.Save(display);
                     }
@@ -108,7 +108,7 @@ namespace ObriNoService.Command.Displays
                     var display = firstOrDefault.Item1 as DriverNotificationDisplay;
                     if (display != null)
                     {
-                        display.StartupMode = args.EflagDisplaySettings.Mode;
+                        display.StartupMode = (StartupMode)args.EflagDisplaySettings.Mode;
                         display.Enabled = args.EflagDisplaySettings.Enabled;
                         display.Model = args.EflagDisplaySettings.Model;
                         display.ComPort = args.EflagDisplaySettings.ConnectionDetails;
@@ -152,7 +152,7 @@ namespace ObriNoService.Command.Displays
                     var display = firstOrDefault.Item1 as SafetyLightsDisplay;
                     if (display != null)
                     {
-                        display.StartupMode = args.SafetyLightSettings.Mode;
+                        display.StartupMode = (StartupMode)args.SafetyLightSettings.Mode;
                         display.Enabled = args.SafetyLightSettings.Enabled;
                         display.DisplayType = args.SafetyLightSettings.DisplayType;
                         display.ConnectionString = args.SafetyLightSettings.ConnectionString;
@@ -170,7 +170,7 @@ namespace ObriNoService.Command.Displays
                     var display = firstOrDefault.Item1 as RMonitorDisplay;
                     if (display != null)
                     {
-                        display.StartupMode = args.RMonitorSettings.Mode;
+                        display.StartupMode = (StartupMode)args.RMonitorSettings.Mode;
                         display.Enabled = args.RMonitorSettings.Enabled;
                         display.Port = args.RMonitorSettings.Port;
                         _displayManager.Save(display);

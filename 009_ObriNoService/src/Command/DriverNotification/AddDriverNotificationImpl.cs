@@ -28,113 +28,113 @@ namespace ObriNoService.Command.DriverNotification
             System.Threading.Tasks.Task result = null;
             switch (args.DriverNotificationType)
             {
-                case Timing.Core.Enums.DriverNotificationType.Contact:
+                case ObriNo.Core.Enums.DriverNotificationType.Contact:
                     result = _notificationService.AddContactWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Kerbs:
+                case ObriNo.Core.Enums.DriverNotificationType.Kerbs:
                     result = _notificationService.AddKerbWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Flags:
+                case ObriNo.Core.Enums.DriverNotificationType.Flags:
                     result = _notificationService.AddFlagsWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.TrackLimits:
+                case ObriNo.Core.Enums.DriverNotificationType.TrackLimits:
                     result = _notificationService.AddTrackLimitsWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Knob:
+                case ObriNo.Core.Enums.DriverNotificationType.Knob:
                     result = _notificationService.AddKnob(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Mechanical:
+                case ObriNo.Core.Enums.DriverNotificationType.Mechanical:
                     result = _notificationService.AddMechanical(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.ConePenalty:
+                case ObriNo.Core.Enums.DriverNotificationType.ConePenalty:
                     result = _notificationService.AddConePenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Penalty:
+                case ObriNo.Core.Enums.DriverNotificationType.Penalty:
                     result = _notificationService.AddGeneralPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.BlackFlag:
+                case ObriNo.Core.Enums.DriverNotificationType.BlackFlag:
                     result = _notificationService.AddBlackFlag(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Warning:
+                case ObriNo.Core.Enums.DriverNotificationType.Warning:
                     result = _notificationService.AddGeneralWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Cones:
+                case ObriNo.Core.Enums.DriverNotificationType.Cones:
                     result = _notificationService.AddConeWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.OTY:
+                case ObriNo.Core.Enums.DriverNotificationType.OTY:
                     result = _notificationService.AddOtyWarning(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.DriveThrough:
+                case ObriNo.Core.Enums.DriverNotificationType.DriveThrough:
                     result = _notificationService.AddDriveThrough(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.UnderInvestigation:
+                case ObriNo.Core.Enums.DriverNotificationType.UnderInvestigation:
                     result = _notificationService.AddUnderInvestigation(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Blocking:
+                case ObriNo.Core.Enums.DriverNotificationType.Blocking:
                     result = _notificationService.AddBlocking(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.CalmDown:
+                case ObriNo.Core.Enums.DriverNotificationType.CalmDown:
                     result = _notificationService.AddCalmDown(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.NoFurtherAction:
+                case ObriNo.Core.Enums.DriverNotificationType.NoFurtherAction:
                     result = _notificationService.AddNoFurtherAction(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Pedals:
+                case ObriNo.Core.Enums.DriverNotificationType.Pedals:
                     result = _notificationService.AddPedals(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Weaving:
+                case ObriNo.Core.Enums.DriverNotificationType.Weaving:
                     result = _notificationService.AddWeaving(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Abc:
+                case ObriNo.Core.Enums.DriverNotificationType.Abc:
                     result = _notificationService.AddAbc(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.ComeIn:
+                case ObriNo.Core.Enums.DriverNotificationType.ComeIn:
                     result = _notificationService.AddComeIn(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.Visor:
+                case ObriNo.Core.Enums.DriverNotificationType.Visor:
                     result = _notificationService.AddVisor(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
                 // This type maps to Service rather than an Add-prefixed method. The arguments are
                 // the same as in the other branches.
-                case Timing.Core.Enums.DriverNotificationType.Service:
+                case ObriNo.Core.Enums.DriverNotificationType.Service:
                     result = _notificationService.Service(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.NoBumping:
+                case ObriNo.Core.Enums.DriverNotificationType.NoBumping:
                     result = _notificationService.AddNoBumping(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.TxFail:
+                case ObriNo.Core.Enums.DriverNotificationType.TxFail:
                     result = _notificationService.AddTxFail(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.PenaltyThreeSeconds:
+                case ObriNo.Core.Enums.DriverNotificationType.PenaltyThreeSeconds:
                     result = _notificationService.AddThreeSecPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 
-                case Timing.Core.Enums.DriverNotificationType.PenaltyFiveSeconds:
+                case ObriNo.Core.Enums.DriverNotificationType.PenaltyFiveSeconds:
                     result = _notificationService.AddFiveSecPenalty(args.SessionId, args.RaceCompetitorId, args.CompetitorNumber, args.Comment);
                     break;
 

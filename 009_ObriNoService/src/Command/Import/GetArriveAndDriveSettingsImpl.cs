@@ -5,7 +5,6 @@ using ObriNo.Core;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using ObriNoService.Command.Impl;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto.Import;
 using ObriNoService.Extensions;
@@ -16,6 +15,7 @@ using NHibernate.Linq;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Timing.Engine.Model;
+using ArriveAndDriveSettings = ObriNoService.Contracts.Dto.Import.ArriveAndDriveSettings;
 
 namespace ObriNoService.Command.Import
 {

@@ -1,4 +1,3 @@
-using ObriNoService.Command.Exceptions;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto;
 using NHibernate;
@@ -49,7 +48,7 @@ namespace ObriNoService.Command.Import
 			{
 				Settings = new()
 				{
-					IsImportEnbled = promoters.Any(p => p.EventSource != Timing.Core.Enums.EventSource.None && !string.IsNullOrWhiteSpace(p.ImportUrl)),
+					IsImportEnbled = promoters.Any(p => p.EventSource != ObriNo.Core.Enums.EventSource.None && !string.IsNullOrWhiteSpace(p.ImportUrl)),
 					PromoterId = defaultPromoter.Id,
 					SearchStartDateOffset = defaultPromoter.SearchStartOffset,
 					SearchEndDateOffset = defaultPromoter.SearchEndOffset

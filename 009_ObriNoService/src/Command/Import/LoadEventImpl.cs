@@ -44,7 +44,7 @@ namespace ObriNoService.Command.Import
                 tx.Commit();
             }
 
-            if (owner.EventSource == Timing.Core.Enums.EventSource.None)
+            if (owner.EventSource == ObriNo.Core.Enums.EventSource.None)
             {
                 throw new Exception($"EventSource not set on promoter {owner.Id}");
             }
@@ -66,7 +66,7 @@ namespace ObriNoService.Command.Import
             var track = TryLoadTrack(eventDetails.TrackCode, eventDetails.TrackName);
 
             // Stored defaults are only applied to MotorsportEvot events; every other source gets null.
-            var defaultInfo = owner.EventSource == Timing.Core.Enums.EventSource.MotorsportEvot 
+            var defaultInfo = owner.EventSource == ObriNo.Core.Enums.EventSource.MotorsportEvot 
                               ? ImportDefaultsQueries.LoadImportDefaults(_nhSession) 
                               : default(ImportDefaultInfo);
 

@@ -36,7 +36,7 @@ namespace ObriNoService.Command.Maintenance
                 {
                     Code = args.Code,
                     Description = args.Description,
-                    ServiceIntervalType = args.IntervalType,
+                    ServiceIntervalType = (ServiceIntervalType)args.IntervalType,
                     ServiceInterval = args.Interval,
                 };
 

@@ -64,7 +64,7 @@ namespace ObriNoService.Command.Maintenance
                         ServiceTime = l.LastChanged,
                         ChangeBy = l.ChangedBy,
                         Type = KartMaintenanceHistoryType.KartMaintenanceHistoryService,
-                        ServiceIntervalType = l.ServiceItem.ServiceIntervalType,
+                        ServiceIntervalType = (ServiceIntervalTypeInfo?)l.ServiceItem.ServiceIntervalType,
                         LapsAtLastChange = l.LapsAtLastChange,
                         HoursRunAtLastChange = (int)l.RunTimeAtLastChange.TotalHours
                     })

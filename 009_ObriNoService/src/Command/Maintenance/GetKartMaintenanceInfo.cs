@@ -74,7 +74,7 @@ namespace ObriNoService.Command.Maintenance
                         var log = new KartServiceItemLogInfo
                         {
                             ServiceItemId = x.si.Id,
-                            ServiceIntervalType = x.si.ServiceIntervalType,
+                            ServiceIntervalType = (ServiceIntervalTypeInfo)x.si.ServiceIntervalType,
                             Description = x.si.Description,
                             LastWork = x.Log?.LastChanged
                         };

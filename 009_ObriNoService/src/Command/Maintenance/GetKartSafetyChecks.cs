@@ -1,12 +1,7 @@
 using System.Linq;
 using ObriNoService.Contracts.Command.Maintenance;
-using ObriNoService.Contracts.Command.Event;
-using ObriNoService.Contracts.Dto.TimingProcessor;
 using ObriNoService.Contracts.Dto.Maintenance;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Contracts.Types;
-using ObriNoService.Dto;
-using ObriNoService.TypeConversion;
 using ObriNoService.Queries;
 using Castle.Core;
 using Castle.Core.Logging;

@@ -40,7 +40,7 @@ namespace ObriNoService.Command.Maintenance
 
                 item.Code = args.Code;
                 item.Description = args.Description;
-                item.ServiceIntervalType = args.IntervalType;
+                item.ServiceIntervalType = (ServiceIntervalType)args.IntervalType;
                 item.ServiceInterval = args.Interval;
 
                 tx.Commit();

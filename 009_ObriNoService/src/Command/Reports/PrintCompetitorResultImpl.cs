@@ -1,7 +1,6 @@
 using System.Linq;
 
 using ObriNo.Core;
-using ObriNo.Core.DtoMapping;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Reports;

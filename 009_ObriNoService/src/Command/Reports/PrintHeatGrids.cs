@@ -1,6 +1,5 @@
 using ObriNo.Core.Infrastructure;
 using ObriNo.Reports;
-using ObriNo.Reports.HeatGrid;
 using ObriNoService.Contracts.Command.Reports;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;

@@ -1,4 +1,3 @@
-using ObriNoService.Command.Base;
 using ObriNoService.Contracts.Command;
 
 namespace ObriNoService.Command.Templates

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core;
-using ObriNo.Core.Data.Support;
-using ObriNo.Core.DataModel;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;

@@ -9,7 +9,6 @@ using ObriNo.Core;
 using ObriNo.Core.Data;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Log;
 using ObriNo.Core.Model;
 using ObriNo.Core.Infrastructure.Logging;
 using RaceManagement.Core.Builders;
@@ -21,13 +20,10 @@ using RaceManagement.Core.Queries.Raceclasses;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Timing.Engine.Model;
 
-using ObriNoService.Builders.TemplatedSessionBuilder;
-using ObriNoService.Command.Exceptions;
+using static ObriNoService.Builders.TemplatedSessionBuilder;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Model;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Command.Collections;
 using ObriNoService.Queries;
 
 using RaceManagement.Core.Extensions;

@@ -1,11 +1,9 @@
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Exceptions;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Queries;
 using RaceManagement.Core;
 using ObriNo.Core;
 using ObriNoService.Contracts.Dto.Import;
-using ObriNoService.Integrations.Http;
 using NHibernate;
 using NHibernate.Linq;
 using RaceManagement.Core.Builders;

@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 
 using ObriNo.Core;
 using ObriNo.Core.Data;
-using ObriNo.Core.Infrastructure.Log;
 using ObriNo.Core.Infrastructure.Logging;
 using RaceManagement.Core.Builders;
 using ObriNo.Core.Model;
@@ -15,13 +14,10 @@ using RaceManagement.Core.Model.Tiebreaks;
 using RaceManagement.Timing.Engine.Model;
 using RaceManagement.Timing.Engine.Policy;
 
-using ObriNoService.Builders.TemplatedSessionBuilder;
-using ObriNoService.Command.Exceptions;
-using ObriNoService.Command.Collections;
+using static ObriNoService.Builders.TemplatedSessionBuilder;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Contracts.Model;
 using ObriNoService.Queries;
 
 using RaceManagement.Core.Extensions;

@@ -21,7 +21,6 @@ using RaceManagement.Timing.Engine.Device;
 using RaceManagement.Timing.Engine.Model;
 using ObriNoService.Command.Templates;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Exceptions;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Integrations.Import;
 using NHibernate;

@@ -2,7 +2,6 @@ using ObriNo.Core;
 using ObriNo.Core.Extensions;
 using ObriNoService.Contracts.Command.Templates;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Data;
 using ObriNoService.Extensions;
 using NHibernate;
 using RaceManagement.Core.Extensions;

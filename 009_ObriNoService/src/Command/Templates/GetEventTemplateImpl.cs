@@ -9,6 +9,7 @@ using ObriNoService.Contracts.Dto.Template;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Timing.Engine.Model;
+using EventTemplateArgs = ObriNoService.Contracts.Dto.Template.EventTemplateArgs;
 
 namespace ObriNoService.Command.Templates
 {

@@ -6,7 +6,6 @@ using ObriNo.Core.Infrastructure.Logging;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command.Templates;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Integrations.Http;
 using ObriNoService.Queries;
 
 using NHibernate.Linq;

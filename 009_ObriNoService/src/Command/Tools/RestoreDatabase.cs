@@ -3,7 +3,6 @@ using ObriNo.Core.Data;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNoService.Contracts.Command.Tools;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Data;
 using RaceManagement.Timing.Engine;
 using System;
 

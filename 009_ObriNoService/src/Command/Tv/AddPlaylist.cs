@@ -3,8 +3,6 @@ using ObriNo.Core.Extensions;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Command.Tv;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Creators.Dto;
-using ObriNoService.Data;
 using ObriNoService.Extensions;
 using NHibernate;
 using RaceManagement.Core.Model.Tv;

@@ -1,8 +1,6 @@
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
 using ObriNoService.Contracts.Command.Tv;
-using ObriNoService.Creators.Dto;
-using ObriNoService.Data;
 using ObriNoService.Extensions;
 using NHibernate;
 using NHibernate.Linq;

@@ -30,7 +30,7 @@ namespace ObriNoService.Displays.RMonitor
             RemainingLaps = newSession.Duration.Units == SessionDuration.Unit.Laps ? newSession.Duration.Laps : 9999;
             RemainingTime = newSession.Duration.Units != SessionDuration.Unit.Laps ? newSession.Duration.Time : TimeSpan.Zero;
 
-            CurrentRaceState = RaceState.Initial;
+            CurrentRaceState = RaceState.NotSet;
             IsYellowFlagState = false;
             // Builds one entry per class id in ascending id order, each numbered by its own id
             // rather than by a sequence.

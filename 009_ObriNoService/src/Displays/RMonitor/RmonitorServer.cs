@@ -270,10 +270,10 @@ namespace ObriNoService.Displays.RMonitor
                 flagStatus = _currentSessionState.CurrentRaceState switch
                 {
                     RaceState.Running => (_currentSessionState.IsYellowFlagState ? RmonitorFlagStatus.Yellow : RmonitorFlagStatus.Green),
-                    RaceState.Finishing => RmonitorFlagStatus.Finish,
-                    RaceState.Finished => RmonitorFlagStatus.Finish,
-                    RaceState.Red => RmonitorFlagStatus.Red,
-                    RaceState.NotStarted => RmonitorFlagStatus.Red,
+                    RaceState.ChequeredFlag => RmonitorFlagStatus.Finish,
+                    RaceState.Ended => RmonitorFlagStatus.Finish,
+                    RaceState.RedFlag => RmonitorFlagStatus.Red,
+                    RaceState.NotSet => RmonitorFlagStatus.Red,
                     _ => RmonitorFlagStatus.None
                 };
             }

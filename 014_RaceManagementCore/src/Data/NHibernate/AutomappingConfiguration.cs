@@ -69,7 +69,7 @@ namespace RaceManagement.Core.Data.NHibernate
                 }
             }
 
-            if (typeof(Model.Tiebreaks.GridTiebreakBase).IsAssignableFrom(member.DeclaringType) && member.Name == nameof(Model.Tiebreaks.GridTiebreakBase.LapTimeSelector))
+            if (typeof(Model.Tiebreaks.GridTiebreakBase).IsAssignableFrom(member.DeclaringType) && member.Name == nameof(Model.Tiebreaks.WhenSetLaptimeTiebreak.LapTimeSelector))
             {
                 return false;
             }

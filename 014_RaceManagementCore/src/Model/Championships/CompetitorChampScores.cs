@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Extensions.Collections;
-using RaceManagement.Core.Model.Persistence;
-using RaceManagement.Core.Utility;
 using System;
 
 namespace RaceManagement.Core.Model.Championships

@@ -1,3 +1,5 @@
+using ObriNo.Core.Enums;
+
 namespace RaceManagement.Core.Model.Display
 {
     /// <summary>
@@ -11,9 +13,9 @@ namespace RaceManagement.Core.Model.Display
             set => SetSetting(nameof(Model), value);
         }
 
-        public virtual string DisplayType
+        public virtual SafetyLightDisplayType DisplayType
         {
-            get => GetSetting<string>(nameof(DisplayType), null);
+            get => GetSetting(nameof(DisplayType), default(SafetyLightDisplayType));
             set => SetSetting(nameof(DisplayType), value);
         }
 

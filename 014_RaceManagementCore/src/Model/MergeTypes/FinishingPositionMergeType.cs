@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Model.TimeStamp;
+using static ObriNo.Core.Model.TimeStamp;
 using RaceManagement.Core.Model.MergeTiebreaks;
 
 namespace RaceManagement.Core.Model.MergeTypes

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using RaceManagement.Core.Competitors;
-using RaceManagement.Core.Interfaces.Penalties;
-using RaceManagement.Core.Interfaces.Results;
 
 namespace RaceManagement.Core.Model.Penalties
 {

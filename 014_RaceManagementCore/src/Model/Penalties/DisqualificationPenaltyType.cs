@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using ObriNo.Core.Transponders;
-using RaceManagement.Core.Interfaces.Penalties;
 
 namespace RaceManagement.Core.Model.Penalties
 {

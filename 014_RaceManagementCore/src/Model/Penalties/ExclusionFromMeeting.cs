@@ -1,6 +1,3 @@
-using RaceManagement.Core.Competitors;
-using RaceManagement.Core.Interfaces.Penalties;
-using RaceManagement.Core.Interfaces.Results;
 
 namespace RaceManagement.Core.Model.Penalties
 {

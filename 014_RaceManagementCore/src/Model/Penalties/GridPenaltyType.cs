@@ -1,4 +1,3 @@
-using RaceManagement.Core.Interfaces.Penalties;
 
 namespace RaceManagement.Core.Model.Penalties
 {

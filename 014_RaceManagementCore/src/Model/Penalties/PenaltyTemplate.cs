@@ -1,5 +1,4 @@
 using ObriNo.Core.Enums;
-using RaceManagement.Core.Penalties;
 
 namespace RaceManagement.Core.Model.Penalties
 {

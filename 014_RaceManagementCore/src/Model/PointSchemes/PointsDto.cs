@@ -1,4 +1,3 @@
-using RaceManagement.Core.Penalties;
 using ObriNo.Core.Model;
 using Formatting = Newtonsoft.Json.Formatting;
 

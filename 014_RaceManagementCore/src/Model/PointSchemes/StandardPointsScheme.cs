@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using RaceManagement.Core.Penalties;
 using ObriNo.Core.Model;
 using Newtonsoft.Json;
 using NCalc;

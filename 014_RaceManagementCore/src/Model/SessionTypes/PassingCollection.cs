@@ -1,6 +1,106 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using ObriNo.Core.Model;
+
 namespace RaceManagement.Core.Model.SessionTypes
 {
-    public class PassingCollection
+    /// <summary>
+    /// The passings of one session, loaded with it or added while it is timed.
+    /// </summary>
+    public class PassingCollection : IEnumerable<Passing>
     {
+        private List<Passing> _passings = new List<Passing>();
+
+        public IList<Passing> Passings
+        {
+            get => _passings;
+            set => _passings = value?.ToList() ?? new List<Passing>();
+        }
+
+        public void Add(Passing passing)
+        {
+            _passings.Add(passing);
+        }
+
+        public bool Remove(Passing passing)
+        {
+            return _passings.Remove(passing);
+        }
+
+        /// <summary>
+        /// The latest passing of a transponder so far.
+        /// </summary>
+        public Passing GetPreviousPassingForTransponder(int transponderId)
+        {
+            return _passings.Where(p => p.Transponder == transponderId)
+                .OrderByDescending(p => p.PrimaryRawTimestamp.Item1)
+                .FirstOrDefault();
+        }
+
+        public IReadOnlyCollection<SessionSector> GetSectorBySector()
+        {
+            return GetSectorBySector(p => true);
+        }
+
+        /// <summary>
+        /// Every competitor's time between consecutive timing loops, grouped by the loop the
+        /// sector ends at, in the order the loops come round the lap. The gap is to the first
+        /// competitor through that sector on the same lap.
+        /// </summary>
+        public IReadOnlyCollection<SessionSector> GetSectorBySector(Func<Passing, bool> passingSelector)
+        {
+            var sectors = new List<CompetitorSector>();
+            foreach (var byCompetitor in _passings.Where(p => p.Loop != null && passingSelector(p))
+                         .GroupBy(p => p.RaceCompetitor != null ? p.RaceCompetitor.Id : -p.DisplayTransponder))
+            {
+                Passing previous = null;
+                short lapNumber = 0;
+                foreach (var passing in byCompetitor.OrderBy(p => p.PrimaryRawTimestamp.Item1))
+                {
+                    if (previous != null)
+                    {
+                        sectors.Add(new CompetitorSector(passing.RaceCompetitor, passing.Transponder, passing.DisplayTransponder, lapNumber,
+                            previous, passing, previous.Loop.IsPit || passing.Loop.IsPit, passing.IsYellowFlag, TimeStamp.Zero));
+                    }
+
+                    if (passing.Loop.IsFinish)
+                    {
+                        lapNumber++;
+                    }
+
+                    previous = passing;
+                }
+            }
+
+            return sectors.GroupBy(s => s.EndPassing.Loop)
+                .OrderBy(g => g.Key.IsFinish ? int.MaxValue : g.Key.Sequence)
+                .Select(g =>
+                {
+                    var withGaps = g.GroupBy(s => s.LapNumber)
+                        .SelectMany(lap =>
+                        {
+                            var first = lap.Min(s => s.EndPassing.PrimaryTimestamp.Item1);
+                            return lap.Select(s => new CompetitorSector(s.RaceCompetitor, s.Transponder, s.DisplayTransponder, s.LapNumber,
+                                s.StartPassing, s.EndPassing, s.ViaPit, s.IsYellowFlag, s.EndPassing.PrimaryTimestamp.Item1 - first));
+                        })
+                        .OrderBy(s => s.LapNumber)
+                        .ThenBy(s => s.EndPassing.PrimaryTimestamp.Item1)
+                        .ToList();
+                    return new SessionSector(g.Key, withGaps);
+                })
+                .ToList();
+        }
+
+        public IEnumerator<Passing> GetEnumerator()
+        {
+            return _passings.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core;
-using ObriNo.Core.Constants;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
-using RaceManagement.Core.Interfaces;
-using RaceManagement.Core.Model.Transponders;
 
 namespace RaceManagement.Core.Model.SessionTypes
 {
@@ -227,7 +224,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                     // booked duration from its run start, which keeps it visible until then.
                     if (cr.Competitor != null && cr.Competitor.BookedDuration != null && cr.RunComplete == false)
                     {
-                        if (cr.Competitor.BookedDuration.Units == SessionDuration.Unit.Seconds || cr.Competitor.BookedDuration.Units == SessionDuration.Unit.Laps)
+                        if (cr.Competitor.BookedDuration.Units == SessionDuration.Unit.Time || cr.Competitor.BookedDuration.Units == SessionDuration.Unit.Laps)
                         {
                             if (lastLapTimestamp < cr.RunStartTimestamp.Add(cr.Competitor.BookedDuration.ToTimeStamp()))
                             {
@@ -305,7 +302,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                 var lastLapTimestamp = info.LastLapTimestamp;
                 if (info.Competitor != null && info.Competitor.BookedDuration != null && info.RunComplete == false)
                 {
-                    if (info.Competitor.BookedDuration.Units == SessionDuration.Unit.Seconds || info.Competitor.BookedDuration.Units == SessionDuration.Unit.Laps)
+                    if (info.Competitor.BookedDuration.Units == SessionDuration.Unit.Time || info.Competitor.BookedDuration.Units == SessionDuration.Unit.Laps)
                     {
                         if (lastLapTimestamp < info.RunStartTimestamp.Add(info.Competitor.BookedDuration.ToTimeStamp()))
                         {

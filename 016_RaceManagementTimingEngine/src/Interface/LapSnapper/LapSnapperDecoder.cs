@@ -262,19 +262,19 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
             this._passingReceived.OnNext(new PassingRecord(
                 loop: this.Loop,
-                passingNo: passingNumber,
+                passingNumber: passingNumber,
                 transponderNumber: transponder,
                 timestamp: localTimeStamp,
-                received: localReceiveTime,
-                combinedGroup: 0,
-                combinedSignalStrength: 0.0,
-                isInterim: false,
-                isContact: false,
+                time: localReceiveTime,
+                hits: 0,
+                signal: 0.0,
+                lowBattery: false,
+                utc: false,
+                gps: false,
+                rawTimestamp: utcTimeStamp.DoubleValue,
                 isResend: false,
-                utcTimeStamp: utcTimeStamp.DoubleValue,
-                isPredicted: false,
                 source: PassingSource.ScreenCapture,
-                combinedFrequency: 0.0));
+                noise: 0.0));
         }
 
         protected void OnConnected()
@@ -303,9 +303,9 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
         private void UpdateStatus()
         {
-            _statusChanged.OnNext(new TimingDeviceStatus(gain: 0.0, signal: LoopQuality.Good, noise: false, highNoise: false, battery: null,
-                temperature: null, humidity: null, externalVoltage: null, isScanserverConnected: true, isLmrsLinkActive: false,
-                isScanning: false, bandwidthUsage: ""));
+            _statusChanged.OnNext(new TimingDeviceStatus(noise: 0.0, quality: LoopQuality.Good, gpsLocked: false, gpsSynced: false, satsInUse: null,
+                temp: null, voltage: null, trackTemp: null, running: true, requiresStopStart: false,
+                hasLoopWarning: false, loopWarning: ""));
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.UI.CommonViewModels;
 using ObriNoService.Client;
-using ObriNoService.Contracts.Command.CreateArriveAndDriveArgs;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto;
 using Caliburn.Micro;

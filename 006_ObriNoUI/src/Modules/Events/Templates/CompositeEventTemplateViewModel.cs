@@ -15,6 +15,7 @@ using ObriNo.Core.Enums;
 using ObriNoService.Client;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Dto.Template;
+using EventTemplateArgs = ObriNoService.Contracts.Dto.Template.EventTemplateArgs;
 
 namespace ObriNo.UI.Modules.Events.Templates
 {

@@ -7,7 +7,7 @@ using ObriNo.Core;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Events;
 using ObriNo.Core.Logging;
-using ObriNo.Core.Model.TimeStamp;
+using static ObriNo.Core.Model.TimeStamp;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Extensions;
 using ObriNo.UI.Infrastructure;

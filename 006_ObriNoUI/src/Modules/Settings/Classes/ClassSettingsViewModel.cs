@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
@@ -70,7 +71,7 @@ namespace ObriNo.UI.Modules.Settings.Classes
                         allClasses = Classes
                     });
 
-                    ActivateItem(classDetailsViewModel);
+                    ActivateItemAsync(classDetailsViewModel);
 
                     _selectedClass.ItemSelected = true;
                 }
@@ -94,9 +95,9 @@ namespace ObriNo.UI.Modules.Settings.Classes
         /// Subscriptions start only after the first load, so pushes arriving during that load are
         /// not applied.
         /// </summary>
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             await LoadClasses();
 

@@ -9,6 +9,7 @@ namespace ObriNo.UI.Modules.Settings.Devices
     using System.Runtime.Serialization;
     using System.Text;
     using System.Threading;
+    using System.Threading.Tasks;
     using ObriNoService.Client;
     using Caliburn.Micro;
     using Core.Infrastructure;
@@ -102,7 +103,7 @@ namespace ObriNo.UI.Modules.Settings.Devices
                         .Resolve<AuthorizedDeviceDetailsViewModel>(new { claims = _claims ?? new PrivenexClaim[0], authorizeDevice, block, update, remove });
 
                     authorizedDeviceDetails.Initialize(value);
-                    this.ActivateItem(authorizedDeviceDetails);
+                    this.ActivateItemAsync(authorizedDeviceDetails);
                     // Set through the field because the property setter has already run and would
                     // resolve a second details view.
                     _selectedDevice.ItemSelected = true;
@@ -111,7 +112,7 @@ namespace ObriNo.UI.Modules.Settings.Devices
                 {
                     // With no selection the details pane is emptied rather than left showing the
                     // previous device.
-                    this.ActivateItem(null);
+                    this.ActivateItemAsync(null);
                 }
             }
         }
@@ -121,11 +122,11 @@ namespace ObriNo.UI.Modules.Settings.Devices
         /// dispatcher; claims load before devices so a details view opened from the list already
         /// has the claim list.
         /// </summary>
-        protected override async void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             try
             {
-                base.OnActivate();
+                await base.OnActivateAsync(cancellationToken);
 
                 await LoadClaims();
                 await LoadDevices();

@@ -7,7 +7,7 @@ using System.Net.Sockets;
 
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.UI;
+using ObriNo.UI.CommonViewModels;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.UI.Infrastructure;
 
@@ -305,14 +305,14 @@ namespace ObriNo.UI.Modules.Settings.General
         {
             // DetailViewState is a flags value. Each of the three detail view options sets or
             // clears its own bit and leaves the other bits unchanged.
-            get => _timingSettings.DetailViewState.HasFlag( TimingService.Contracts.Dto.DetailViewStateInfo.ShowDetailView );
+            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView );
             set
             {
                 if( value )
-                    _timingSettings.DetailViewState |= TimingService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
+                    _timingSettings.DetailViewState |= ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
                 else
                     _timingSettings.DetailViewState &=
-                          ~TimingService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
+                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
 
                 NotifyOfPropertyChange( nameof( ShowDetailView ) );
 
@@ -326,15 +326,15 @@ namespace ObriNo.UI.Modules.Settings.General
 
         public bool SetDetailViewAsDefaultTimingView
         {
-            get => _timingSettings.DetailViewState.HasFlag( TimingService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView );
+            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView );
             set
             {
                 if( value )
                     _timingSettings.DetailViewState
-                          |= TimingService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
+                          |= ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
                 else
                     _timingSettings.DetailViewState &=
-                          ~TimingService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
+                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
 
                 NotifyOfPropertyChange( nameof( SetDetailViewAsDefaultTimingView ) );
             }
@@ -347,15 +347,15 @@ namespace ObriNo.UI.Modules.Settings.General
 
         public bool UpdateOnSectorPassings
         {
-            get => _timingSettings.DetailViewState.HasFlag( TimingService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings );
+            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings );
             set
             {
                 if( value )
                     _timingSettings.DetailViewState
-                          |= TimingService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings;
+                          |= ObriNoService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings;
                 else
                     _timingSettings.DetailViewState
-                          &= ~TimingService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings;
+                          &= ~ObriNoService.Contracts.Dto.DetailViewStateInfo.UpdateOnSectorPassings;
 
                 NotifyOfPropertyChange( nameof( UpdateOnSectorPassings ) );
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
@@ -69,16 +70,16 @@ namespace ObriNo.UI.Modules.Settings.Penalties
                     // A new editor is resolved on every selection, keyed by the item's id. An item
                     // made by AddPenaltyScheme has the default id 0.
                     var psvm = _resolutionContext.Resolve<PenaltySchemeViewModel>(new ExplicitConstructorArgument<int>(value.PenaltySchemeId));
-                    ActivateItem(psvm);
+                    ActivateItemAsync(psvm);
 
                     _selectedPelantyScheme.ItemSelected = true;
                 }
             }
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             await LoadPenaltySchemes();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -47,9 +48,9 @@ namespace ObriNo.UI.Modules.Settings.Points
         /// </summary>
         public int Order => 50;
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             // Setting this property also starts a load without awaiting it, so two loads overlap
             // here. The list ends up with whichever finishes last, and both use the same filter.
@@ -130,7 +131,7 @@ namespace ObriNo.UI.Modules.Settings.Points
                 {
                     var details = _resolutionContext.Resolve<PointDetailsViewModel>(
                         new { pointSchemeId = value.PointSchemeId });
-                    ActivateItem(details);
+                    ActivateItemAsync(details);
 
                     _selectedPoints.ItemSelected = true;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -78,12 +79,12 @@ namespace ObriNo.UI.Modules.Settings.Printers
                     // gives an empty pane for a new printer.
                     PrinterDetailsViewModel printerDetails = _resolutionContext.Resolve<PrinterDetailsViewModel>(new
                         TypedParameter<int>(value.PrinterId));
-                    ActivateItem(printerDetails);
+                    ActivateItemAsync(printerDetails);
                     _selectedPrinter.ItemSelected = true;
                 }
                 else
                 {
-                    ActivateItem(null);
+                    ActivateItemAsync(null);
                 }
             }
         }
@@ -92,7 +93,7 @@ namespace ObriNo.UI.Modules.Settings.Printers
 
         #region Methods
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
             // The list is loaded before subscribing, so events that arrive during the load are not
             // applied to it.
@@ -151,14 +152,14 @@ namespace ObriNo.UI.Modules.Settings.Printers
                     }
                 });
 
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
         }
 
-        protected override async void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             await LoadPrinters();
 
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
         private async Task LoadPrinters()

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Reactive.Linq;
@@ -63,7 +64,7 @@ namespace ObriNo.UI.Modules.Settings.Promoters
                     // AddPromoter has the default id 0.
                     var detailsViewModel = _resolutionContext.Resolve<PromoterDetailsViewModel>(
                         new { PromoterId = value.PromoterId });
-                    ActivateItem(detailsViewModel);
+                    ActivateItemAsync(detailsViewModel);
                     // Highlights the row only after its editor is active. Setting null deactivates
                     // nothing and leaves the current editor open.
                     _selectedPromoter.ItemSelected = true;
@@ -72,9 +73,9 @@ namespace ObriNo.UI.Modules.Settings.Promoters
         }
 
         [SuppressMessage("ReSharper", "AsyncConverter.AsyncVoidMethod")]
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
             await LoadPromoters();
             _promoterChangedSubscription = _timingServiceClient.PromoterUpdated
                 .ObserveOn(_dispatcherScheduler)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -79,18 +80,18 @@ namespace ObriNo.UI.Modules.Settings.Templates
         /// Reference lists and the template are reloaded here and again on every activation, so
         /// returning to the screen shows server state.
         /// </summary>
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
             ErrorMessage = null;
             await LoadTemplate(TemplateId);
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
         }
 
-        protected override async void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             ErrorMessage = null;
             await LoadTemplate(TemplateId);
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
         private string _errorMessage;
@@ -139,7 +140,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
             }
 
             item.PreActivate(OtherTemplateItemNames(item), CompetitorGroups, OtherSessionGroups(item), OtherMergeNames(item));
-            ActivateItem(item);
+            ActivateItemAsync(item);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -78,7 +79,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                 if (value != null)
                 {
                     var item = _resolutionContext.Resolve<TemplateDetailsViewModel>(With.Item(value.TemplateId));
-                    ActivateItem(item);
+                    ActivateItemAsync(item);
                     _selectedTemplates.ItemSelected = true;
                 }
             }
@@ -111,9 +112,9 @@ namespace ObriNo.UI.Modules.Settings.Templates
             }            
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
             _showArchived = false;
             NotifyOfPropertyChange(nameof(ShowArchived));
 
@@ -133,7 +134,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                         vm.Sequence = x.Sequence;
                         if (vm.ItemSelected)
                         {
-                            ActivateItem(ActiveItem);
+                            ActivateItemAsync(ActiveItem);
                         }
                     }
                 });
@@ -173,7 +174,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                     {
                         if (ActiveItem?.TemplateId == x.EventTemplateId)
                         {
-                            DeactivateItem(ActiveItem, true);
+                            DeactivateItemAsync(ActiveItem, true);
                         }
 
                         Templates.Remove(vm);
@@ -186,12 +187,12 @@ namespace ObriNo.UI.Modules.Settings.Templates
                 });
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             LoggedIn = false;
             Pin = "";
             LoginError = null;
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         private async Task LoadTemplates()

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
@@ -57,7 +58,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
                 if (value != null)
                 {
                     var trackDetailsView = _resolutionContext.Resolve<TrackDetailsViewModel>(new { trackId = value.TrackId });
-                    ActivateItem(trackDetailsView);
+                    ActivateItemAsync(trackDetailsView);
                     _selectedTrack.ItemSelected = true;
                 }
             }
@@ -67,9 +68,9 @@ namespace ObriNo.UI.Modules.Settings.Tracks
         /// The list is loaded before subscribing, so a notification that arrives during the load
         /// can be missed.
         /// </summary>
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             await LoadTracks();
 
@@ -118,7 +119,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
         /// <summary>
         /// Subscriptions are kept while only deactivated and disposed on close.
         /// </summary>
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             if (close)
             {
@@ -126,7 +127,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
                 _trackAddedSubscription?.Dispose();
             }
 
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         private async Task LoadTracks()

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -103,16 +104,16 @@ namespace ObriNo.UI.Modules.Settings.Transponders
                         getDuplicatedTransponders
                     });
 
-                    this.ActivateItem(model);
+                    this.ActivateItemAsync(model);
 
                     _selectedTransponder.ItemSelected = true;
                 }
             }
         }
 
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             await this.LoadTransponders();
 
@@ -130,22 +131,22 @@ namespace ObriNo.UI.Modules.Settings.Transponders
                 });
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             // The flyouts are registered only while this page is active and unregistered on
             // deactivate, so they can be shown only from this page.
             _messenger.Send(new RegisterFlyout { FlyoutViewModel = _printOptionsFlyout });
             _messenger.Send(new RegisterFlyout { FlyoutViewModel = _clearTranspondersFlyout });
 
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _printOptionsFlyout });
             _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _clearTranspondersFlyout });
 
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         private async Task LoadTransponders()
@@ -191,7 +192,7 @@ namespace ObriNo.UI.Modules.Settings.Transponders
 
         public void Import()
         {
-            this.ActivateItem(new TransponderImportViewModel(_timingServiceClient, this.Transponders));
+            this.ActivateItemAsync(new TransponderImportViewModel(_timingServiceClient, this.Transponders));
         }
 
         public async Task Export()

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -55,11 +56,11 @@ namespace ObriNo.UI.Modules.Tv.Playlists
                 // initialised for the chosen playlist.
                 if (value == null)
                 {
-                    ActivateItem(null);
+                    ActivateItemAsync(null);
                 }
                 else
                 {
-                    ActivateItem(_detailViewModel);
+                    ActivateItemAsync(_detailViewModel);
                     _detailViewModel.InitializeForPlaylist(value);
                 }
 
@@ -70,9 +71,9 @@ namespace ObriNo.UI.Modules.Tv.Playlists
             }
         }
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
             // Loading runs in the background while subscriptions start at once, so a notification
             // can trigger a second load during the first.
             AsyncEx.InvokeAsync(LoadPlaylists);
@@ -83,10 +84,10 @@ namespace ObriNo.UI.Modules.Tv.Playlists
         /// Subscriptions are dropped on deactivation and recreated on the next activation, so the
         /// list never holds duplicates.
         /// </summary>
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             DisposeSubscriptions();
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         public void AddPlayList()

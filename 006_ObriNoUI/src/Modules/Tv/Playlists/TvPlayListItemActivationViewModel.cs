@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Input;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.UI;
+using ObriNo.UI.CommonViewModels;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNoService.Contracts.Dto.Tv;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Subjects;
@@ -56,11 +57,11 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
                 if (value == null)
                 {
                     // Null selection clears the active detail item.
-                    ActivateItem(default(ScreenEx));
+                    ActivateItemAsync(default(ScreenEx));
                 }
                 else
                 {
-                    ActivateItem(_detailViewModel);
+                    ActivateItemAsync(_detailViewModel);
                     // Detail loading runs in the background so the setter returns without waiting
                     // on the service.
                     AsyncEx.InvokeAsync(() => _detailViewModel.InitializeForTv(value));
@@ -76,9 +77,9 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
 
         #region Command Handling
 
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
             // Loading is started but not awaited, so subscriptions are in place before the first
             // load ends.
             AsyncEx.InvokeAsync(LoadTvs);
@@ -140,12 +141,12 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
             }
         }
         
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
             // Disposed on every deactivation because OnActivate subscribes again each time it
             // runs.
             DisposeSubscriptions();
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         #endregion

@@ -108,7 +108,7 @@ namespace ObriNoService.Integrations.Import.BookNow
             return Task.FromResult(Enumerable.Empty<ImportResource>());
         }
 
-        public IObservable<(string competitorId, string[] resourceIds)> RegisterForEventChanges(string baseUri, string token)
+        public IObservable<(string, string[])> RegisterForEventChanges(string baseUri, string token)
         {
             return Observable.Empty<(string competitorId, string[] resourceIds)>();
         }

@@ -290,7 +290,7 @@ namespace ObriNoService.Integrations.Import.Valbeto
             }
         }
 
-        public IObservable<(string eventId, string[] resourceIds)> RegisterForEventChanges(string baseUri, string token)
+        public IObservable<(string, string[])> RegisterForEventChanges(string baseUri, string token)
         {
             // This never emits, so no event-change pushes arrive from this source.
             return Observable.Empty<(string, string[])>();

@@ -496,7 +496,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 		private void NotifyStatus()
 		{
 			// Noise below 25 is Good, 25 to 50 inclusive is Poor, and above 50 is Bad.
-			_statusChanged.OnNext(new TimingDeviceStatus(_noise, (_noise < 25.0) ? LoopQuality.Good : ((double)_noise <= 50.0) ? LoopQuality.Poor : LoopQuality.Bad, _gpsConnected, _gpsSynchronised, _numberOfSatellites, _temp, _voltage));
+			_statusChanged.OnNext(new TimingDeviceStatus(_noise, (_noise < 25.0) ? LoopQuality.Good : ((double)_noise <= 50.0) ? LoopQuality.Poor : LoopQuality.Bad, _gpsConnected, _gpsSynchronised, _numberOfSatellites, _temp, _voltage, null, true, false, false, ""));
 		}
 
 		private void UpdatePassing(PassingRecord passing, ulong? requestId)
@@ -563,7 +563,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		private void OnAuxMessage(PassingRecord passing, AuxChannel channel)
 		{
-			_auxMessageReceived.OnNext(new AuxMessage(passing.Loop, passing.PassingNumber, channel, passing.Timestamp, passing.Time, passing.Utc, passing.GpsSyncOk, passing.RawTimestamp, passing.IsResend));
+			_auxMessageReceived.OnNext(new AuxMessage(passing.Loop, passing.PassingNumber, channel, passing.Timestamp, passing.Time, passing.Utc, passing.GpsSyncOk, passing.RawTimestamp, passing.IsResend, AuxInputFlag.None, 0));
 		}
 
 		protected void TryToReconnect()
@@ -712,7 +712,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		private Task ResendPassings(uint fromPassingNumber, uint toPassingNumber)
 		{
-			return SendCommand<P3ResendMessage>(new P3ResendCommand(fromPassingNumber, toPassingNumber));
+			return SendCommand<P3ResendMessage>(new P3ResendCommand(fromPassingNumber, toPassingNumber, null));
 		}
 
 		private async Task<Tuple<uint, uint>> GetPassingRange()
@@ -725,7 +725,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		public async Task GetMissedPassings(uint fromPassingNumber, uint toPassingNumber)
 		{
-			await SendCommand<P3ResendMessage>(new P3ResendCommand(fromPassingNumber, toPassingNumber));
+			await SendCommand<P3ResendMessage>(new P3ResendCommand(fromPassingNumber, toPassingNumber, null));
 		}
 
 		public IObservable<ConnectionError> ConnectionError => _connectionError;

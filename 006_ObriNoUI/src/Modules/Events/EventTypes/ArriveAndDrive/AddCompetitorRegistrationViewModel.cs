@@ -88,7 +88,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
       // 10:19 and 10:33. Only TimeOfDay is sent, so the date part is dropped.
       var sessions =
         Enumerable.Range(1, NumberOfRuns)
-          .Select(x => new TimingService.Contracts.Command.RegisterArriveAndDriveArgs.SessionBookingInfo
+          .Select(x => new ObriNoService.Contracts.Command.RegisterArriveAndDriveArgs.SessionBookingInfo
             {
               StartTime = firstSessionStartTime.AddMinutes((int) ((x - 1) * 2 * runDuration.TotalMinutes)).TimeOfDay,
               SessionDuration = RunDuration.EditValue
@@ -130,13 +130,11 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
     }
   }
 
-  public interface IAddCompetitorRegistrationViewModel : IFlyoutBaseViewModel
+  public partial interface IAddCompetitorRegistrationViewModel : IFlyoutBaseViewModel
   {
     string CompetitorName { get; set; }
     SessionDuration RunDuration { get; set; }
     int NumberOfRuns { get; set; }
     bool CanApply { get; }
-
-    void Show(int eventId, SessionDuration defaultRunDuration, DateTime startTime);
   }
 }

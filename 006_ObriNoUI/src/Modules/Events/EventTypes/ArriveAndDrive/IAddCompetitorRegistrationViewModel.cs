@@ -7,7 +7,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
     /// <summary>
     /// Flyout for registering a competitor to an arrive-and-drive event.
     /// </summary>
-    public interface IAddCompetitorRegistrationViewModel : IFlyoutBaseViewModel
+    public partial interface IAddCompetitorRegistrationViewModel : IFlyoutBaseViewModel
     {
         /// <summary>
         /// Receives a default run duration and start time used to prefill the new registration.

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq; 
 using System.Reactive.Concurrency;
@@ -295,11 +296,11 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
             {
                 if (CurrentSession != null)
                 {
-                    DeactivateItem(CurrentSession, false);
+                    DeactivateItemAsync(CurrentSession, false);
                 }
 
                 CurrentSession = null;
-                ActivateItem(null);
+                ActivateItemAsync(null);
             }
             else
             {
@@ -323,7 +324,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
                         {
                             if (CurrentSession != null)
                             {
-                                DeactivateItem(CurrentSession, false);
+                                DeactivateItemAsync(CurrentSession, false);
                             }
 
                             CurrentSession = _timingSessionViewModel;
@@ -349,7 +350,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
 
                             if (CurrentSession != null)
                             {
-                                DeactivateItem(CurrentSession, false);
+                                DeactivateItemAsync(CurrentSession, false);
                             }
 
                             CurrentSession = mvm;
@@ -389,15 +390,15 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
             ShowEventInfoView = viewToShow == ActiveView.EventInfo;
             ShowGridWizardView = viewToShow == ActiveView.GridWizard;
             ShowCurrentSession = viewToShow == ActiveView.Session;
-            ActivateItem(screen);
+            ActivateItemAsync(screen);
         }
         /// <summary>
         /// async void, because the override returns void. Subscriptions are registered before the
         /// first reload, so changes that arrive during the load still trigger another reload.
         /// </summary>
-        protected override async void OnInitialize()
+        protected override async Task OnInitializeAsync(CancellationToken cancellationToken)
         {
-            base.OnInitialize();
+            await base.OnInitializeAsync(cancellationToken);
 
             _subscriptions.AddRange(new IDisposable[]{
                 _timingServiceClient
@@ -939,7 +940,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
         /// Registers the add and edit break flyouts while this screen is active, and unregisters
         /// them on deactivation, so only the active event's flyouts respond.
         /// </summary>
-        protected override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken)
         {
             _flyoutViewModels.ForEach(vm =>
                                           {
@@ -950,12 +951,12 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
                                                                   });
                                           });
 
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
 
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken cancellationToken)
         {
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
             _flyoutViewModels.ForEach(vm =>
                                           {
                                               _messenger.Send(new UnregisterFlyout

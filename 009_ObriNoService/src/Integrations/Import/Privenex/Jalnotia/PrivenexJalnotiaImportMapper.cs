@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
-using ObriNo.Core.Infrastructure.Ranking;
-using ObriNo.Core.ManagedSession;
 using Castle.Core.Internal;
 
 namespace ObriNoService.Integrations.Import.Privenex.Jalnotia

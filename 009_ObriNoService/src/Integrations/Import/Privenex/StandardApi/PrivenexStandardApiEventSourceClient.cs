@@ -229,7 +229,7 @@ namespace ObriNoService.Integrations.Import.Privenex.StandardApi
             return Task.FromResult(true);
         }
 
-        public IObservable<(string competitorId, string[] resourceIds)> RegisterForEventChanges(string baseUri, string token)
+        public IObservable<(string, string[])> RegisterForEventChanges(string baseUri, string token)
         {
             return Observable.Empty<(string competitorId, string[] resourceIds)>();
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ObriNo.Core.Enums;
-using ObriNoService.Contracts.ImportExport;
 
 namespace ObriNoService.Integrations.Import.Privenex.StandardApi
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using ObriNoService.Contracts.ImportExport;
 
 namespace ObriNoService.Integrations.Import.Privenex.StandardApi
 {

@@ -1,0 +1,8 @@
+namespace ObriNo.Web.Private.Core.Model.Domain
+{
+    public enum DateFormat
+    {
+        UsFormat,
+        EuFormat
+    }
+}

@@ -1,0 +1,81 @@
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using FluentNHibernate.Automapping;
+using FluentNHibernate.Cfg;
+using FluentNHibernate.Cfg.Db;
+using FluentNHibernate.Conventions.Helpers;
+using NHibernate;
+using NHibernate.Tool.hbm2ddl;
+using RaceManagement.Core.Data.NHibernate.Conventions;
+using RaceManagement.Core.Model;
+
+namespace RaceManagement.Core.Data.NHibernate
+{
+    /// <summary>
+    /// Builds the NHibernate session factory for the race model over a SQLite database file: the
+    /// model is automapped with AutomappingConfiguration, the conventions in Conventions and the
+    /// overrides in MappingOverrides, and the database schema is brought up to the mapping (tables
+    /// and columns that are missing are added; nothing is dropped).
+    /// </summary>
+    public static class SessionFactoryBuilder
+    {
+        /// <summary>
+        /// The mapping and database settings, for callers that need the NHibernate configuration
+        /// itself (schema scripts, tests).
+        /// </summary>
+        public static FluentConfiguration Configure(string databaseFile)
+        {
+            var connectionString = new SQLiteConnectionStringBuilder
+            {
+                DataSource = databaseFile,
+                Version = 3,
+                FailIfMissing = false
+            }.ToString();
+
+            return Fluently.Configure()
+                .Database(SQLiteConfiguration.Standard.ConnectionString(connectionString))
+                .Mappings(m => m.AutoMappings.Add(CreateModel()))
+                // Columns such as Group are SQL keywords, so keywords are quoted.
+                .ExposeConfiguration(cfg => cfg.SetProperty(global::NHibernate.Cfg.Environment.Hbm2ddlKeyWords, "auto-quote"));
+        }
+
+        /// <summary>
+        /// The automapping of the model. Abstract entity classes (penalties, session types, points
+        /// schemes and the like) are mapped as the roots of their class hierarchies, so that
+        /// references to them can hold any subclass.
+        /// </summary>
+        private static AutoPersistenceModel CreateModel()
+        {
+            var model = AutoMap.AssemblyOf<IEntity>(new AutomappingConfiguration())
+                .Conventions.AddFromAssemblyOf<GuidUserTypeConvention>()
+                .Conventions.Add(ForeignKey.EndsWith("Id"))
+                .UseOverridesFromAssemblyOf<AutomappingConfiguration>();
+
+            foreach (var baseType in typeof(IEntity).Assembly.GetTypes()
+                         .Where(t => t.IsClass && t.IsAbstract && typeof(IEntity).IsAssignableFrom(t)))
+            {
+                model.IncludeBase(baseType);
+            }
+
+            return model;
+        }
+
+        /// <summary>
+        /// Opens (creating it when missing) the database file, updates its schema to the mapping and
+        /// returns the session factory.
+        /// </summary>
+        public static ISessionFactory Build(string databaseFile)
+        {
+            var directory = Path.GetDirectoryName(Path.GetFullPath(databaseFile));
+            if (!string.IsNullOrEmpty(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
+
+            return Configure(databaseFile)
+                .ExposeConfiguration(cfg => new SchemaUpdate(cfg).Execute(false, true))
+                .BuildSessionFactory();
+        }
+    }
+}
