@@ -32,6 +32,7 @@ using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Interface.Chronelec;
 using RaceManagement.Timing.Engine.Interface.LapSnapper;
 using RaceManagement.Timing.Engine.Interface.Microgate;
+using RaceManagement.Timing.Engine.Interface.MyLaps.Tranx2;
 using RaceManagement.Timing.Engine.Interface.MyLaps.X2;
 using RaceManagement.Timing.Engine.LedSynergy;
 using RaceManagement.Timing.Engine.Model;
@@ -115,7 +116,9 @@ namespace ObriNoService
                 Component.For<ITimingEngine>().ImplementedBy<TimingEngine>().LifestyleSingleton(),
                 Component.For<RaceManagement.Timing.Engine.Interface.ISerialPort>()
                     .ImplementedBy<RaceManagement.Timing.Engine.Interface.SerialPortWrapper>().LifestyleTransient(),
+                Component.For<IX2Connection>().ImplementedBy<X2Connection>().LifestyleSingleton(),
                 Component.For<X2DecoderProxy>().LifestyleTransient(),
+                Component.For<Tranx2SerialDecoderProxy>().LifestyleTransient(),
                 Component.For<LapSnapperDecoder>().LifestyleTransient(),
                 Component.For<Rei2Photocell>().LifestyleTransient(),
                 Component.For<ISafetyLightService>().ImplementedBy<SafetyLightService>().LifestyleSingleton(),

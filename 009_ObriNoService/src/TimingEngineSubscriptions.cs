@@ -19,7 +19,6 @@ using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Display;
 using RaceManagement.Core.Model.Maintenance;
 using RaceManagement.Exports;
-using RaceManagement.Reports.Common;
 using RaceManagement.Timing.Engine;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;

@@ -6,7 +6,6 @@ using ObriNoService.Contracts.Notification;
 using NHibernate;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.SessionRules;
 
 namespace ObriNoService.Command;
 

@@ -1,5 +1,3 @@
-using RaceManagement.Core.Contracts.Command;
-using RaceManagement.Core.Contracts.Session;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using ObriNo.Core;

@@ -13,7 +13,6 @@ using RaceManagement.Timing.Engine.Model;
 using ObriNoService.Contracts.Notification;
 using PassingInfo = ObriNoService.Contracts.Dto.PassingInfo;
 using RaceManagement.Core.Model;
-using RaceManagement.Timing.Engine.InputData;
 using Newtonsoft.Json;
 using ObriNo.Core.Model;
 

@@ -2,8 +2,6 @@ using NHibernate;
 using NHibernate.Transform;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Notification;
-using RaceManagement.Timing.Engine.Commands;
 using RaceManagement.Timing.Engine.Model;
 using RaceManagement.Timing.Engine.Notification;
 using ObriNoService.Contracts.Command;

@@ -1,5 +1,4 @@
 using System;
-using RaceManagement.Core.Service;
 using ObriNoService.Contracts.Command;
 
 namespace ObriNoService.Command

@@ -4,7 +4,6 @@ using ObriNoService.Contracts.Notification;
 using ObriNo.Core;
 using NHibernate;
 using RaceManagement.Core.Extensions;
-using RaceManagement.Core.Model.Device;
 
 namespace ObriNoService.Command
 {

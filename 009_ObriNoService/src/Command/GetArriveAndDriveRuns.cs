@@ -12,9 +12,6 @@ using RaceManagement.Core.Data;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
-using RaceManagement.Core.Secondary;
-using RaceManagement.Core.ViewModel.Penalties;
-using RaceManagement.Exports.Excel.PenaltyImportExport;
 
 namespace ObriNoService.Command
 {

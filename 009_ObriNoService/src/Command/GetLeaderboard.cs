@@ -6,7 +6,6 @@ using ObriNo.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Service;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
@@ -16,7 +15,6 @@ using NHibernate.Linq;
 using ObriNoService.Extensions;
 using ObriNoService.Contracts.Notification;
 using Newtonsoft.Json.Linq;
-using RaceManagement.I18N;
 
 namespace ObriNoService.Command
 {

@@ -8,9 +8,6 @@ using NHibernate.Criterion;
 using RaceManagement.Core.Data;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model.Penalties;
-using RaceManagement.Core.Secondary;
-using RaceManagement.Core.ViewModel.Penalties;
-using RaceManagement.Exports.Excel.PenaltyImportExport;
 
 namespace ObriNoService.Command
 {

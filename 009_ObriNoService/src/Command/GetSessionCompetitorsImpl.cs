@@ -9,7 +9,6 @@ using NHibernate.Proxy;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Competition;
 using RaceManagement.Core.Model.Maintenance;
 
 namespace ObriNoService.Command {

@@ -9,9 +9,6 @@ using ObriNoService.Extensions;
 using NHibernate.Criterion;
 using RaceManagement.Core.Data;
 using RaceManagement.Core.Model.Penalties;
-using RaceManagement.Core.Secondary;
-using RaceManagement.Core.ViewModel.Penalties;
-using RaceManagement.Exports.Excel.PenaltyImportExport;
 
 namespace ObriNoService.Command
 {

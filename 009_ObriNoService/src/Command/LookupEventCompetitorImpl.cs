@@ -8,8 +8,6 @@ using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Model.Reports;
-using RaceManagement.Core.Service;
 using RaceManagement.Timing.Engine;
 
 namespace ObriNoService.Command

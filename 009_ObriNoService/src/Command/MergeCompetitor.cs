@@ -8,7 +8,6 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using Renci.SshNet.Security;
 using RaceManagement.Exports;
-using RaceManagement.Exports.Snapshot;
 
 namespace ObriNoService.Command
 {

@@ -49,7 +49,7 @@ namespace ObriNoService.Command
                     throw new Exception($"No race competitor found for Session {args.SessionId}, EventCompetitor {args.EventCompetitorId} not found");
                 }
 
-                rc.TyreType = (TyreType)args.TyreType;
+                rc.TyreType = (ObriNo.Core.Enums.TyreType)args.TyreType;
 
                 // The race competitor's engine is always overwritten, even with blank; the event
                 // competitor keeps its engine when the new value is blank.

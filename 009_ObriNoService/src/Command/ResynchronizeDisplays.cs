@@ -9,7 +9,6 @@ using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
 using RaceManagement.Timing.Engine;
-using RaceManagement.Timing.Engine.Models;
 using SuperSocket.WebSocket;
 
 namespace ObriNoService.Command

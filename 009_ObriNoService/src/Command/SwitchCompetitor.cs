@@ -9,7 +9,6 @@ using NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Timing.Engine;
-using RaceManagement.Timing.Engine.Data;
 
 namespace ObriNoService.Command {
 public class SwitchCompetitor : CommandBase<SwitchCompetitorArgs,

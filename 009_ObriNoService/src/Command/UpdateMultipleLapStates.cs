@@ -7,7 +7,6 @@ using NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Timing.Engine;
-using RaceManagement.Timing.Engine.Data;
 
 namespace ObriNoService.Command {
     /// <summary>

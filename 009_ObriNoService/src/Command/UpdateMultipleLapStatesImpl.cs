@@ -13,7 +13,6 @@ using NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;
-using Competitor = ObriNo.Core.Model.Competitor;
 
 namespace ObriNoService.Command
 {
@@ -36,7 +35,7 @@ namespace ObriNoService.Command
 
         public override UpdateMultipleLapStatesArgs.Response Execute(UpdateMultipleLapStatesArgs args)
         {
-            var newStatus = args.NewStatus;
+            var newStatus = args.NewStatus.ToPassingStatus();
             List<Passing> passings = new List<Passing>();
 
             // The running race is owned by the timing engine, so its passings are changed there

@@ -35,7 +35,7 @@ public class UpdatePassingStatusImpl :
 
   public override UpdatePassingStatusArgs.Response Execute(UpdatePassingStatusArgs args)
   {
-    PassingStatus newStatus = (PassingStatus)args.NewStatus;
+    PassingStatus newStatus = args.NewStatus.ToPassingStatus();
     List<Passing> source = [];
     // When the session is the live race, the engine owns the passing state, so no database write
     // or notification happens here.
@@ -96,7 +96,7 @@ public class UpdatePassingStatusImpl :
           });
       }
     }
-    return this.Success<UpdatePassingStatusArgs.Response>(new UpdatePassingStatusArgs.Response());
+    return this.Success(new UpdatePassingStatusArgs.Response());
   }
 
   public override void Dispose()

@@ -1,7 +1,5 @@
 using System;
 using ObriNo.Core.Model;
-using RaceManagement.Exports.Sessions.Administration.Responses;
-using RaceManagement.Exports.Sessions.Model;
 
 namespace ObriNoService.Displays
 {

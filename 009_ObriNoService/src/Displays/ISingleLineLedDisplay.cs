@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RaceManagement.Core.Model.Display;
-using static RaceManagement.Core.Model.Display.SingleLineDisplay;
 using RaceManagement.Timing.Engine;
 
 namespace ObriNoService.Displays

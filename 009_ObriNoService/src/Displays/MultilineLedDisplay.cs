@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
-using RaceManagement.Core.Enums;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Display;

@@ -5,8 +5,6 @@ using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
 using NHibernate;
 using NHibernate.Transform;
-using RaceManagement.Exports.Sessions.Administration.Admin;
-using RaceManagement.Exports.Sessions.Administration.Responses;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace ObriNoService.Displays

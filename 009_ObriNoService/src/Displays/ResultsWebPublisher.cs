@@ -33,7 +33,6 @@ using ObriNo.Core;
     using RaceManagement.Core.Model.Display;
     using RaceManagement.Timing.Engine;
     using RaceManagement.Timing.Engine.Model;
-    using RaceManagement.Core.Xml;
 
     public partial class ResultsWebPublisher : IResultsWebPublisher, IDisposable
 	{

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
-using static RaceManagement.Core.Model.Display.SingleLineDisplay;
+using RaceManagement.Core.Model.Display;
 using RaceManagement.Timing.Engine;
 using RaceManagement.Timing.Engine.Model;
 

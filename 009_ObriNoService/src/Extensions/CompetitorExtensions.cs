@@ -8,7 +8,6 @@ using ObriNoService.Contracts.Dto;
 
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Enums;
 using RaceManagement.Core.Model.Maintenance;
 using CompetitorInfo = ObriNoService.Contracts.Dto.CompetitorInfo;
 

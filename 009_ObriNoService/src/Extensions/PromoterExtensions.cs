@@ -113,7 +113,7 @@ namespace ObriNoService.Extensions
             // laps and zero percentage, rather than failing.
             if (co == null)
             {
-                pi.ClassificationOption = default(ClassificationOption);
+                pi.ClassificationOption = default(ObriNo.Core.Enums.ClassificationOption);
                 pi.ClassifiationLaps = 0;
                 pi.ClassificationPercentage = 0;
                 return;

@@ -4,7 +4,6 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNoService.Contracts.Dto;
-using RaceManagement.Core.Business;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
 using RaceManagement.Core.Model.Maintenance;

@@ -8,10 +8,8 @@ using NHibernate;
 using NHibernate.Linq;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Model.Dto;
 using RaceManagement.Core.Model.Maintenance;
 using RaceManagement.Core.Queries;
-using RaceManagement.Core.Scoring;
 
 namespace ObriNoService.Queries
 {

@@ -9,7 +9,6 @@ using RaceManagement.Core.Model;
 using System;
 using System.Collections.Generic;
 using ObriNo.Core.Enums;
-using RaceManagement.Core.Model.Dto;
 
 namespace ObriNoService.Queries
 {

@@ -5,7 +5,6 @@ using RaceManagement.Core.Model;
 using RaceManagement.Core;
 using NHibernate;
 using NHibernate.Criterion;
-using RaceManagement.Timing.Engine.Exports;
 using RaceManagement.Exports;
 using ObriNo.Core;
 using RaceManagement.Timing.Engine.Model;

@@ -46,7 +46,7 @@ namespace Privenex.Updater.UI {
         }
 
         private void ShowAppReleaseNotes() {
-            System.Diagnostics.Process.Start(ReleaseNotePath);
+            System.Diagnostics.Process.Start(new ProcessStartInfo(ReleaseNotePath) {UseShellExecute = true});
         }
 
         private void LaunchApp() {

@@ -26,6 +26,8 @@ namespace RaceManagement.Core.Model
         public virtual string EventTemplateName { get; set; }
         public virtual string NumberBgColourOverride { get; set; }
         public virtual string NumberFgColourOverride { get; set; }
+        public virtual string NoviceNumberBgColourOverride { get; set; }
+        public virtual string NoviceNumberFgColourOverride { get; set; }
 
         /// <summary>
         /// Read and written through _subClassOverrides; a blank column gives no overrides.
@@ -62,13 +64,14 @@ namespace RaceManagement.Core.Model
         }
 
         /// <summary>
-        /// Plate background: a sub-class override of this group, then the group override, then the
+        /// Plate background: a sub-class override of this group, then the group (novice) override, then the
         /// class's sub-class colour, then the class (or novice) colour.
         /// </summary>
         public virtual string GetNumberPlateColour(string subClass, bool isNovice = false)
         {
             var subClassOverride = FindSubClass(SubClassOverrides, subClass)?.NumberBgColour;
             if (!string.IsNullOrWhiteSpace(subClassOverride)) return subClassOverride;
+            if (isNovice && !string.IsNullOrWhiteSpace(NoviceNumberBgColourOverride)) return NoviceNumberBgColourOverride;
             if (!string.IsNullOrWhiteSpace(NumberBgColourOverride)) return NumberBgColourOverride;
             var classSubClass = FindSubClass(RaceClass?.SubClasses, subClass)?.NumberBgColour;
             if (!string.IsNullOrWhiteSpace(classSubClass)) return classSubClass;
@@ -82,6 +85,7 @@ namespace RaceManagement.Core.Model
         {
             var subClassOverride = FindSubClass(SubClassOverrides, subClass)?.NumberFgColour;
             if (!string.IsNullOrWhiteSpace(subClassOverride)) return subClassOverride;
+            if (isNovice && !string.IsNullOrWhiteSpace(NoviceNumberFgColourOverride)) return NoviceNumberFgColourOverride;
             if (!string.IsNullOrWhiteSpace(NumberFgColourOverride)) return NumberFgColourOverride;
             var classSubClass = FindSubClass(RaceClass?.SubClasses, subClass)?.NumberFgColour;
             if (!string.IsNullOrWhiteSpace(classSubClass)) return classSubClass;

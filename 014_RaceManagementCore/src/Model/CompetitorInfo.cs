@@ -106,6 +106,60 @@ namespace RaceManagement.Core.Model
         /// </summary>
         public TimeStamp SessionElapsedTime { get; set; }
 
+        /// <summary>
+        /// Sector times of the lap being run (or just completed), and whether each is the
+        /// competitor's best.
+        /// </summary>
+        public TimeStamp? Sector1Time { get; set; }
+        public TimeStamp? Sector2Time { get; set; }
+        public TimeStamp? Sector3Time { get; set; }
+        public bool IsPBestSector1 { get; set; }
+        public bool IsPBestSector2 { get; set; }
+        public bool IsPBestSector3 { get; set; }
+
+        /// <summary>
+        /// The sectors of the lap being run that are done so far.
+        /// </summary>
+        public int CurrentSector { get; set; }
+
+        /// <summary>
+        /// The expected time of each sector: the competitor's best so far.
+        /// </summary>
+        public TimeStamp?[] EstimatedSectorTimes { get; set; } = new TimeStamp?[0];
+
+        public bool InPit { get; set; }
+        public bool LowBattery { get; set; }
+        public bool LowTxSignal { get; set; }
+        public bool HasRetired { get; set; }
+
+        /// <summary>
+        /// The last stop in the pit lane: race times in and out, how long it took and on which lap.
+        /// </summary>
+        public TimeStamp LastPitEntryTime { get; set; }
+        public TimeStamp LastPitExitTime { get; set; }
+        public TimeStamp LastStopDuration { get; set; }
+        public short LastPitLapNumber { get; set; }
+
+        public int Id => RaceCompetitorId;
+        public int CompetitorId => RaceCompetitorId;
+        public TyreType TyreType => Competitor?.TyreType ?? default(TyreType);
+        public SessionDuration Duration => Competitor?.BookedDuration;
+        public short LapAdjustment => Competitor?.LapAdjustment ?? 0;
+        public string FormattedSubClass => Competitor?.SubClass;
+        public string ResultsName => string.IsNullOrWhiteSpace(Competitor?.ResultsNickname) ? CompetitorName : Competitor.ResultsNickname;
+        public string NumberBgColour => Competitor?.GetNumberPlateColour();
+        public string NumberFgColour => Competitor?.GetNumberPlateTextColour();
+        public bool IsMember => Competitor != null && Competitor.IsMember;
+        public bool IsNovice => Competitor != null && Competitor.IsNovice;
+        public bool IsOwnerDriver => Competitor != null && Competitor.IsOwnerDriver;
+        public string GroupName => Competitor?.GroupName;
+        public Maintenance.Kart CompetitorKart => Competitor?.Karts?.FirstOrDefault();
+
+        /// <summary>
+        /// How the event assigns karts, as its number.
+        /// </summary>
+        public int OriginalKartAssignmentType => (int)(Competitor?.Session?.Event?.KartAssignmentType ?? default(KartAssignmentType));
+
         public int RaceCompetitorId => Competitor?.Id ?? -DisplayTransponder;
         public int EventCompetitorId => Competitor?.EventCompetitorId ?? 0;
         public bool IsUnmatchedTx => Competitor == null;

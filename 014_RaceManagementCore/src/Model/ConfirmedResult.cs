@@ -44,6 +44,7 @@ namespace RaceManagement.Core.Model
         /// Stored in the SecondBestLapTime column.
         /// </summary>
         public virtual TimeStamp? TrueSecondBestLapTime { get; set; }
+        public virtual TimeStamp? AdjustedSecondBestLapTime { get; set; }
         public virtual TimeStamp? SecondBestLapTimestamp { get; set; }
         public virtual int? SecondBestLapNumber { get; set; }
         public virtual TimeStamp? ThirdBestLapTime { get; set; }
@@ -110,13 +111,13 @@ namespace RaceManagement.Core.Model
                 ? TimeStamp.Zero
                 : (AdjustedBestLapTime ?? TrueBestLapTime) + BestLaptimePenalty;
 
-        public virtual TimeStamp? SecondBestLapTime => TrueSecondBestLapTime;
+        public virtual TimeStamp? SecondBestLapTime => AdjustedSecondBestLapTime ?? TrueSecondBestLapTime;
 
         public virtual double HeatPoints => AdjustedHeatPoints ?? TrueHeatPoints;
         public virtual double ChampPoints => AdjustedChampPoints ?? TrueChampPoints;
 
-        public virtual bool MustCountHeatPoints => RaceCompetitor == null || !RaceCompetitor.IneligibleForHeatPoints;
-        public virtual bool MustCountChampPoints => RaceCompetitor == null || !RaceCompetitor.IneligibleForChampPoints;
+        public virtual bool MustCountHeatPoints => RaceCompetitor?.MustCountHeatPoints ?? false;
+        public virtual bool MustCountChampPoints => RaceCompetitor?.MustCountChampPoints ?? false;
 
         public virtual bool IsAdjusted =>
             AdjustedLaps != null || AdjustedRaceTime != null || AdjustedBestLapTime != null || AdjustedPosition != null
@@ -187,6 +188,20 @@ namespace RaceManagement.Core.Model
             }
 
             return string.Join(", ", Session.Penalties.Where(p => p.Competitor == RaceCompetitor).Select(p => p.ShortCode()));
+        }
+
+        /// <summary>
+        /// The codes of this competitor's penalty types in the session, comma separated; empty
+        /// when adjustments are excluded.
+        /// </summary>
+        public virtual string FormattedShortPenaltyCode(bool excludeAdjustments)
+        {
+            if (excludeAdjustments || RaceCompetitor == null || Session == null)
+            {
+                return string.Empty;
+            }
+
+            return string.Join(", ", Session.Penalties.Where(p => p.Competitor == RaceCompetitor).Select(p => p.Type?.Code ?? "*pen"));
         }
 
         /// <summary>

@@ -15,4 +15,5 @@ public class Country : IEntity
     public virtual string Name { get; set; }
     public virtual string Privenex2 { get; set; }
     public virtual string Privenex3 { get; set; }
+    public virtual string IocCountryCode { get; set; }
 }

@@ -84,6 +84,11 @@ namespace RaceManagement.Core.Model
         public SessionDuration Duration { get; set; }
 
         /// <summary>
+        /// The order classes are put on a split grid, by class code.
+        /// </summary>
+        public List<string> GridClassOrder { get; set; } = new List<string>();
+
+        /// <summary>
         /// Changes are written through to the existing session so it stays in step with this
         /// object.
         /// </summary>

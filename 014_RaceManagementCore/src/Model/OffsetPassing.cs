@@ -28,6 +28,12 @@ namespace RaceManagement.Core.Model
 
         public PassingStatus Status => Passing?.Status ?? PassingStatus.Valid;
 
+        public Loop Loop => Passing?.Loop;
+
+        public short Hits => Passing?.Hits ?? 0;
+
+        public double Signal => Passing?.Signal ?? 0;
+
         public (RawTimeStamp, TimingSource) PrimaryRawTimestamp { get; }
 
         public (TimeStamp, TimingSource) PrimaryTimestamp => (PrimaryRawTimestamp.Item1.ToTimeStamp(), PrimaryRawTimestamp.Item2);

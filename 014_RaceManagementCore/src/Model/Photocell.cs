@@ -7,6 +7,11 @@ namespace RaceManagement.Core.Model
 	/// </summary>
 	public class Photocell : IEntity
 	{
+		/// <summary>
+		/// The id of the one external photocell setting.
+		/// </summary>
+		public const int ID = 1;
+
 		public virtual int Id { get; set; }
 		public virtual ExternalPhotocellType Type { get; set; }
 		public virtual PhotocellConnectionType ConnectionType { get; set; }

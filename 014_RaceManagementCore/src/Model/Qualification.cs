@@ -64,6 +64,10 @@ namespace RaceManagement.Core.Model
         /// </summary>
         public double Percentage { get; set; }
 
+        public IEnumerable<string> TeamDrivers => _drivers;
+        public bool IsOwnerDriver => Competitor?.RaceClass?.IsOwnerDriver ?? false;
+        public string ClassName => Competitor?.RaceClass?.Name;
+        public string GroupName => Competitor?.CompetitorGroupName;
         public int EventCompetitorId => Competitor?.Id ?? 0;
         public CompetitorGroup Group => Competitor?.Group;
         public string ClassCode => Competitor?.RaceClassCode;

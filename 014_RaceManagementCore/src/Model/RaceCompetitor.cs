@@ -29,6 +29,17 @@ namespace RaceManagement.Core.Model
         public virtual short? LapAdjustment { get; set; }
         public virtual bool? NoChampPoints { get; set; }
         public virtual bool? NoHeatPoints { get; set; }
+
+        /// <summary>
+        /// Set when this entry's heat (championship) points may never be dropped from a merge.
+        /// </summary>
+        public virtual bool? MustCountHeatPoints { get; set; }
+        public virtual bool? MustCountChampPoints { get; set; }
+
+        /// <summary>
+        /// The kart number this entry started the session in.
+        /// </summary>
+        public virtual string InitialKartNumber { get; set; }
         public virtual TyreType TyreType { get; set; }
         public virtual string Engine { get; set; }
         public virtual RaceCompetitorStatus CompetitorStatus { get; set; }
@@ -98,6 +109,12 @@ namespace RaceManagement.Core.Model
         public virtual CompetitorGroup Group => EventCompetitor?.Group;
         public virtual string GroupName => Group?.Name;
         public virtual bool IsOwnerDriver => RaceClass?.IsOwnerDriver ?? false;
+
+        /// <summary>
+        /// Where this entry goes in the list of competitors waiting for a kart: grid order.
+        /// </summary>
+        public virtual int SortOrder => GridPosition;
+        public virtual int Bounty => GridPosition;
         public virtual bool ExcludedFromMeeting => EventCompetitor?.ExcludedFromMeeting ?? false;
         public virtual string ExclusionMessage => EventCompetitor?.ExclusionMessage;
         public virtual DateTime? WhenExcluded => EventCompetitor?.WhenExcluded;
@@ -188,16 +205,13 @@ namespace RaceManagement.Core.Model
         }
 
         /// <summary>
-        /// Records the number of the kart now on this entry, so it stays known after the kart is
-        /// moved on.
+        /// Records the number of the kart now on this entry as the one it started in, so it stays
+        /// known after the kart is moved on.
         /// </summary>
         public virtual void StoreKartNumber()
         {
             var kart = KartUnassigned ? null : _karts.FirstOrDefault();
-            if (kart != null)
-            {
-                _kartNumber = kart.Number;
-            }
+            InitialKartNumber = kart?.Number ?? _kartNumber;
         }
 
         public virtual void SetRunStartTime(DateTime time, string kartNumber)

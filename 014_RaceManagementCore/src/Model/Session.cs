@@ -135,6 +135,18 @@ namespace RaceManagement.Core.Model
 
         public virtual GridTiebreakBase GridTiebreak { get; set; }
 
+        /// <summary>
+        /// Tiebreaks for equal results in this session, applied in order.
+        /// </summary>
+        public virtual GridTiebreakBase ResultTiebreak1 { get; set; }
+        public virtual GridTiebreakBase ResultTiebreak2 { get; set; }
+        public virtual GridTiebreakBase ResultTiebreak3 { get; set; }
+
+        /// <summary>
+        /// The order classes are put on a split grid, by class code; empty keeps the default order.
+        /// </summary>
+        public virtual List<string> GridClassOrder { get; set; } = new List<string>();
+
         public virtual GridOption GridOption { get; set; }
 
         public virtual IList<SessionPointScheme> PointSchemes { get; protected set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Model.Grids;
 using RaceManagement.Core.Model.SessionTypes;
@@ -40,6 +41,20 @@ namespace RaceManagement.Core.Model
         private GridTypeBase _gridType;
         private Session _repechage;
         private short _numberToPromote;
+        private Track _track;
+        private DateTime? _startTime;
+        private readonly GridTiebreakBase[] _resultTiebreaks = new GridTiebreakBase[3];
+        private ChampionshipSessionType? _champSessionType;
+        private bool _hideUnknownTxp;
+        private bool _separateResultsByClass;
+        private int? _numberOfLapsToCountForAverageLapTime;
+        private bool _autoAssignTx;
+        private (bool Dnf, bool Dns, bool Dsq)? _reverseSettings;
+        private int? _reverseTopSetting;
+        private (int Nth, int Offset)? _competitorFilter;
+        private GridOption? _gridOption;
+        private short? _skipFirst;
+        private IEnumerable<string> _qualifyingGroups;
 
         public SessionBuilder()
         {
@@ -49,6 +64,11 @@ namespace RaceManagement.Core.Model
         /// The key the built session is found by when grids are built again.
         /// </summary>
         public string GridKey { get; private set; }
+
+        /// <summary>
+        /// The order classes are put on a split grid, by class code.
+        /// </summary>
+        public List<string> GridClassOrder { get; set; } = new List<string>();
 
         public SessionBuilder WithNumber(int number)
         {
@@ -74,6 +94,145 @@ namespace RaceManagement.Core.Model
         public SessionBuilder WithGridKey(string prefix, int number, IEnumerable<string> suffixes)
         {
             return WithGridKey(prefix, number, string.Join("_", suffixes.OrderBy(x => x)));
+        }
+
+        /// <summary>
+        /// A key given in full ("h1"), followed by the group part.
+        /// </summary>
+        public SessionBuilder WithGridKey(string key, IEnumerable<string> suffixes)
+        {
+            var suffix = string.Join("_", suffixes.OrderBy(x => x));
+            GridKey = string.IsNullOrWhiteSpace(suffix) ? key : $"{key}_{suffix}";
+            return this;
+        }
+
+        public SessionBuilder WithTrack(Track track)
+        {
+            _track = track;
+            return this;
+        }
+
+        public SessionBuilder WithStartTime(DateTime? startTime)
+        {
+            _startTime = startTime;
+            return this;
+        }
+
+        public SessionBuilder WithResultTiebreak1(GridTiebreakBase tiebreak)
+        {
+            _resultTiebreaks[0] = tiebreak;
+            return this;
+        }
+
+        public SessionBuilder WithResultTiebreak2(GridTiebreakBase tiebreak)
+        {
+            _resultTiebreaks[1] = tiebreak;
+            return this;
+        }
+
+        public SessionBuilder WithResultTiebreak3(GridTiebreakBase tiebreak)
+        {
+            _resultTiebreaks[2] = tiebreak;
+            return this;
+        }
+
+        public SessionBuilder WithChampSessionTypeId(int champSessionTypeId)
+        {
+            _champSessionType = (ChampionshipSessionType)champSessionTypeId;
+            return this;
+        }
+
+        public SessionBuilder WithHideUnknownTxp()
+        {
+            _hideUnknownTxp = true;
+            return this;
+        }
+
+        public SessionBuilder WithSeparateResultsByClass()
+        {
+            _separateResultsByClass = true;
+            return this;
+        }
+
+        public SessionBuilder WithNumberOfLapsToCountForAverageLapTime(int numberOfLaps)
+        {
+            _numberOfLapsToCountForAverageLapTime = numberOfLaps;
+            return this;
+        }
+
+        public SessionBuilder AutoAssignTx()
+        {
+            _autoAssignTx = true;
+            return this;
+        }
+
+        /// <summary>
+        /// Whether non-finishers, non-starters and disqualified drivers are included when the top
+        /// of the grid is reversed.
+        /// </summary>
+        public SessionBuilder WithReverseSettings(bool reverseDnf, bool reverseDns, bool reverseDsq)
+        {
+            _reverseSettings = (reverseDnf, reverseDns, reverseDsq);
+            return this;
+        }
+
+        public SessionBuilder WithReverseTop(int reverseTop)
+        {
+            _reverseTopSetting = reverseTop;
+            return this;
+        }
+
+        /// <summary>
+        /// Takes every nth qualifier, starting after the offset.
+        /// </summary>
+        public SessionBuilder WithCompetitorFilter(int everyNthDriver, int offset)
+        {
+            _competitorFilter = (everyNthDriver, offset);
+            return this;
+        }
+
+        public SessionBuilder withGridOption(GridOption gridOption)
+        {
+            _gridOption = gridOption;
+            return this;
+        }
+
+        public SessionBuilder WithHeats(IEnumerable<Session> heats)
+        {
+            _heats.AddRange(heats);
+            return this;
+        }
+
+        public SessionBuilder WithSkipFirst(short numberToSkip)
+        {
+            _skipFirst = numberToSkip;
+            return this;
+        }
+
+        /// <summary>
+        /// Only these groups of the qualifying merges count for the grid.
+        /// </summary>
+        public SessionBuilder WithQualifyingGroups(IEnumerable<string> groups)
+        {
+            _qualifyingGroups = groups;
+            return this;
+        }
+
+        public SessionBuilder WithGroup(CompetitorGroup group)
+        {
+            _groups ??= new List<CompetitorGroup>();
+            _groups.Add(group);
+            return this;
+        }
+
+        public SessionBuilder WithHeatPoints(PointsSchemeBase pointsScheme, bool splitByClass)
+        {
+            return WithHeatPoints(new[] { pointsScheme }, splitByClass);
+        }
+
+        public SessionBuilder WithChampPoints(PointsSchemeBase pointsScheme, bool splitByClass)
+        {
+            return WithChampPoints(new[] { pointsScheme }, splitByClass);
         }
 
         public SessionBuilder WithType(SessionTypeBase sessionType)
@@ -248,6 +407,35 @@ namespace RaceManagement.Core.Model
             if (_numberOfQualifiers.HasValue) session.AutomaticQualifiers = _numberOfQualifiers;
             if (_tiebreak != null) session.GridTiebreak = _tiebreak;
             if (_gridType != null) session.GridType = _gridType;
+
+            if (_track != null) session.Track = _track;
+            if (_startTime.HasValue) session.ScheduledStartTime = _startTime;
+            if (_resultTiebreaks[0] != null) session.ResultTiebreak1 = _resultTiebreaks[0];
+            if (_resultTiebreaks[1] != null) session.ResultTiebreak2 = _resultTiebreaks[1];
+            if (_resultTiebreaks[2] != null) session.ResultTiebreak3 = _resultTiebreaks[2];
+            if (_champSessionType.HasValue) session.ChampionshipSessionType = _champSessionType.Value;
+            if (_hideUnknownTxp) session.HideUnknownTxpOnResult = true;
+            if (_separateResultsByClass) session.SeparateResultByClass = true;
+            if (_numberOfLapsToCountForAverageLapTime.HasValue) session.NumberOfLapsToCountForAverageLapTime = _numberOfLapsToCountForAverageLapTime;
+            if (_autoAssignTx) session.AutoAssignTx = true;
+            if (_reverseTopSetting.HasValue) session.ReverseTop = _reverseTopSetting.Value;
+            if (_gridOption.HasValue) session.GridOption = _gridOption.Value;
+            if (_skipFirst.HasValue) session.NumberToSkip = _skipFirst.Value;
+            if (_qualifyingGroups != null) session.MergeQualifyingGroups = _qualifyingGroups;
+            if (GridClassOrder.Count > 0) session.GridClassOrder = GridClassOrder.ToList();
+
+            if (_reverseSettings.HasValue)
+            {
+                session.IncludeDnfInReverseGrids = _reverseSettings.Value.Dnf;
+                session.IncludeDnsInReverseGrids = _reverseSettings.Value.Dns;
+                session.IncludeDsqInReverseGrids = _reverseSettings.Value.Dsq;
+            }
+
+            if (_competitorFilter.HasValue)
+            {
+                session.SelectEveryNthDriver = _competitorFilter.Value.Nth;
+                session.SelectOffset = _competitorFilter.Value.Offset;
+            }
 
             if (_repechage != null)
             {

@@ -135,7 +135,7 @@ public class SaveDecoderSettingsImpl : CommandImplBase<SaveDecoderSettingsArgs, 
                 break;
             case DecoderType.X2:
                 // This decoder type always forces time sync off, ignoring the requested mode.
-                _timingSettings.UpdateSetting(TimingSettingKey.DecoderTimeSyncMode, TimeSyncMode.Off.ToString());
+                _timingSettings.UpdateSetting(TimingSettingKey.DecoderTimeSyncMode, TimeSyncMode.None.ToString());
                 break;
             case DecoderType.ChronelecSerial2:
                 ChronelecSettings.Save(

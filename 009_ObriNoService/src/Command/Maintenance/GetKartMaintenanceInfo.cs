@@ -85,7 +85,7 @@ namespace ObriNoService.Command.Maintenance
                         // a non-zero lap count; otherwise 0. E.g. interval 500, laps 1200, last
                         // change at 900 gives 200; overruns clamp to 0.
                         log.LapsRemaining = Math.Max(0,(x.Log != null
-                                                        && x.si.ServiceIntervalType == ServiceIntervalType.LAPS
+                                                        && x.si.ServiceIntervalType == ServiceIntervalType.Laps
                                                         && x.Log.LapsAtLastChange != 0)
                                                         
                             ? (x.si.ServiceInterval - (kartUsage.Item1 - x.Log.LapsAtLastChange))
@@ -158,7 +158,7 @@ namespace ObriNoService.Command.Maintenance
         /// </summary>
         private static double CalclateServiceRemainingHours(ServiceItem si, KartServiceLog log, Tuple<int, TimeStamp> kartUsage)
         {
-            if (si.ServiceIntervalType != ServiceIntervalType.HOURS)
+            if (si.ServiceIntervalType != ServiceIntervalType.Hours)
             {
                 return 0;
             }

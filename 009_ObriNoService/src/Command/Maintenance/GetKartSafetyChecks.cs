@@ -11,7 +11,6 @@ using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Maintenance;
-using RaceManagement.Core.Model.TimingProcessor;
 using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Type;

@@ -15,7 +15,6 @@ using RaceManagement.Core;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
-using RaceManagement.Core.Scoring;
 
 namespace ObriNoService.Command.Reports
 {

@@ -3,7 +3,6 @@ using NHibernate.Linq;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;
-using RaceManagement.Timing.Processing;
 using ObriNoService.Contracts.Command.SessionGrids;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;

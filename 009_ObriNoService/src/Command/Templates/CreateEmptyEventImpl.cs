@@ -16,7 +16,6 @@ using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Tiebreaks;
 using RaceManagement.Core.Model.Championships;
 using RaceManagement.Core.Model.Grids;
-using RaceManagement.Core.Queries.Raceclasses;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Timing.Engine.Model;
 

@@ -10,7 +10,6 @@ using NHibernate.Criterion.Lambda;
 using RaceManagement.Timing.Engine.Model;
 using RaceManagement.Core.Builders;
 using RaceManagement.Core.Extensions;
-using RaceManagement.Core.Misc;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
 using RaceManagement.Core.Model.Grids;

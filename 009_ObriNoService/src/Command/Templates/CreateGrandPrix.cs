@@ -12,7 +12,6 @@ using RaceManagement.Core.Model.Grids;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Core.Model.Tiebreaks;
 using RaceManagement.Timing.Engine.Model;
-using RaceManagement.Timing.Engine.Policy;
 
 using static ObriNoService.Builders.TemplatedSessionBuilder;
 using ObriNoService.Contracts;
@@ -22,7 +21,6 @@ using ObriNoService.Queries;
 
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core;
-using RaceManagement.Core.Messaging;
 
 using static RaceManagement.Core.Extensions.NHibernateExtensions;
 using ObriNoService.Contracts.Dto.Import;

@@ -17,7 +17,6 @@ using RaceManagement.Core.Model.Grids;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Core.Model.Tiebreaks;
 using RaceManagement.Timing.Engine;
-using RaceManagement.Timing.Engine.Device;
 using RaceManagement.Timing.Engine.Model;
 using ObriNoService.Command.Templates;
 using ObriNoService.Contracts.Command;

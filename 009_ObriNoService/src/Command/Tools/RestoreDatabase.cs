@@ -51,7 +51,7 @@ namespace ObriNoService.Command.Tools
             _scriptRunner.RestoreDb(args.PathOfFileToRestore, args.RetainLocalSettings);
 
             _logger.Info("Resetting timing engine");
-            _timingEngine.Initialize(resetEngine: true);
+            _timingEngine.Initialize(reinitialize: true);
 
             // Clients are notified only after both the restore and the engine reset have finished.
             _messenger.Send(new DatabaseRestored { }); 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
-using RaceManagement.Core.Value;
 
 namespace ObriNoService.Displays.RMonitor
 {

@@ -9,7 +9,6 @@ using RaceManagement.Core.Extensions;
 using ObriNoService.Queries;
 using ObriNoService.Utils;
 using RaceManagement.Core.Data.NHibernate;
-using RaceManagement.Core.Domain.UseCases.Queries;
 using RaceManagement.Core.Messages;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;

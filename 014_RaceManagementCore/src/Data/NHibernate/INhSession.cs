@@ -26,5 +26,7 @@ namespace RaceManagement.Core.Data.NHibernate
         ISQLQuery CreateSQLQuery(string queryString);
 
         ISessionImplementor GetSessionImplementation();
+
+        ITransaction BeginTransaction();
     }
 }

@@ -33,5 +33,7 @@ namespace RaceManagement.Core.Data.NHibernate
         public ISQLQuery CreateSQLQuery(string queryString) => _session.CreateSQLQuery(queryString);
 
         public ISessionImplementor GetSessionImplementation() => _session.GetSessionImplementation();
+
+        public ITransaction BeginTransaction() => _session.BeginTransaction();
     }
 }

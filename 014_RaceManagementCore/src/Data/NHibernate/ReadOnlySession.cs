@@ -36,6 +36,8 @@ namespace RaceManagement.Core.Data.NHibernate
 
         public ISessionImplementor GetSessionImplementation() => _session.GetSessionImplementation();
 
+        public ITransaction BeginTransaction() => _session.BeginTransaction();
+
         public void Dispose()
         {
             _session.Dispose();

@@ -61,6 +61,7 @@ namespace RaceManagement.Core.Model.Championships
         public virtual short FinalsToDrop { get; set; }
 
         public virtual short DropScoresFromRound { get; set; }
+        public virtual ChampionshipDropScoreOption DropScoreOption { get; set; }
 
         public virtual int[] MustCountRounds { get; set; }
         public virtual bool? MustCountNonMemberRounds { get; set; }

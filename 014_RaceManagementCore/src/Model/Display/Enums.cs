@@ -18,6 +18,7 @@ namespace RaceManagement.Core.Model.Display
         Manual = 2,
         Disabled = 3,
         AlwaysOn = Automatic,
-        Optional = Manual
+        Optional = Manual,
+        Off = Disabled
     }
 }

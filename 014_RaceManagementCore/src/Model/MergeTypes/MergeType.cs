@@ -18,6 +18,6 @@ namespace RaceManagement.Core.Model.MergeTypes
         /// <summary>
         /// Only the best, second-best and third-best laptime types count as laptime based.
         /// </summary>
-        public static bool IsLaptimeBased(MergeTypeBase mergeType) => mergeType.Id == BestLaptime || mergeType.Id == SecondBestLaptime || mergeType.Id == ThirdBestLaptime;
+        public static bool IsLaptimeBased(this MergeTypeBase mergeType) => mergeType.Id == BestLaptime || mergeType.Id == SecondBestLaptime || mergeType.Id == ThirdBestLaptime;
     }
 }

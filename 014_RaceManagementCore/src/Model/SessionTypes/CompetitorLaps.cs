@@ -128,6 +128,28 @@ namespace RaceManagement.Core.Model.SessionTypes
                 info.ThirdBestLapNumber = bestLaps[2].LapNumber;
             }
 
+            var latest = Laps.LastOrDefault();
+            if (latest != null)
+            {
+                info.InPit = latest.InPit;
+                info.LowBattery = latest.LowBattery;
+                info.LowTxSignal = latest.TxSignalLow();
+                info.CurrentSector = latest.IsComplete ? 0 : latest.SectorTimes.Count;
+                info.Sector1Time = latest.SectorTimes.Count > 0 ? latest.SectorTimes[0].SectorTime : null;
+                info.Sector2Time = latest.SectorTimes.Count > 1 ? latest.SectorTimes[1].SectorTime : null;
+                info.Sector3Time = latest.SectorTimes.Count > 2 ? latest.SectorTimes[2].SectorTime : null;
+            }
+
+            var lastStop = counted.LastOrDefault(l => l.InPit || l.LeftPits);
+            if (lastStop != null && raceStart.HasValue)
+            {
+                var (pitIn, pitOut) = lastStop.StopTimeOfDays;
+                info.LastPitLapNumber = (short)lastStop.LapNumber;
+                info.LastPitEntryTime = pitIn == null ? TimeStamp.Zero : pitIn.PrimaryTimestamp.Item1 - raceStart.Value;
+                info.LastPitExitTime = pitOut == null ? TimeStamp.Zero : pitOut.PrimaryTimestamp.Item1 - raceStart.Value;
+                info.LastStopDuration = pitIn != null && pitOut != null ? pitOut.PrimaryTimestamp.Item1 - pitIn.PrimaryTimestamp.Item1 : TimeStamp.Zero;
+            }
+
             for (var sector = 1; sector <= 3; sector++)
             {
                 var best = counted
@@ -153,6 +175,13 @@ namespace RaceManagement.Core.Model.SessionTypes
                         break;
                 }
             }
+
+            info.IsPBestSector1 = info.Sector1Time.HasValue && info.Sector1Time == info.BestSector1Time;
+            info.IsPBestSector2 = info.Sector2Time.HasValue && info.Sector2Time == info.BestSector2Time;
+            info.IsPBestSector3 = info.Sector3Time.HasValue && info.Sector3Time == info.BestSector3Time;
+            info.EstimatedSectorTimes = new[] { info.BestSector1Time, info.BestSector2Time, info.BestSector3Time }
+                .TakeWhile(t => t.HasValue)
+                .ToArray();
 
             return info;
         }

@@ -45,9 +45,9 @@ namespace RaceManagement.Core.Model.SessionTypes
         }
 
         /// <summary>
-        /// Every competitor's time between consecutive timing loops, grouped by the loop the
-        /// sector ends at, in the order the loops come round the lap. The gap is to the first
-        /// competitor through that sector on the same lap.
+        /// Every competitor's time between consecutive timing loops, one entry per session lap and
+        /// loop the sector ends at, in the order they come round. The gap is to the first
+        /// competitor through that sector on that lap.
         /// </summary>
         public IReadOnlyCollection<SessionSector> GetSectorBySector(Func<Passing, bool> passingSelector)
         {
@@ -74,22 +74,18 @@ namespace RaceManagement.Core.Model.SessionTypes
                 }
             }
 
-            return sectors.GroupBy(s => s.EndPassing.Loop)
-                .OrderBy(g => g.Key.IsFinish ? int.MaxValue : g.Key.Sequence)
+            return sectors.GroupBy(s => new { s.LapNumber, s.EndPassing.Loop })
                 .Select(g =>
                 {
-                    var withGaps = g.GroupBy(s => s.LapNumber)
-                        .SelectMany(lap =>
-                        {
-                            var first = lap.Min(s => s.EndPassing.PrimaryTimestamp.Item1);
-                            return lap.Select(s => new CompetitorSector(s.RaceCompetitor, s.Transponder, s.DisplayTransponder, s.LapNumber,
-                                s.StartPassing, s.EndPassing, s.ViaPit, s.IsYellowFlag, s.EndPassing.PrimaryTimestamp.Item1 - first));
-                        })
-                        .OrderBy(s => s.LapNumber)
-                        .ThenBy(s => s.EndPassing.PrimaryTimestamp.Item1)
+                    var first = g.Min(s => s.EndPassing.PrimaryTimestamp.Item1);
+                    var withGaps = g.Select(s => new CompetitorSector(s.RaceCompetitor, s.Transponder, s.DisplayTransponder, s.LapNumber,
+                            s.StartPassing, s.EndPassing, s.ViaPit, s.IsYellowFlag, s.EndPassing.PrimaryTimestamp.Item1 - first))
+                        .OrderBy(s => s.EndPassing.PrimaryTimestamp.Item1)
                         .ToList();
-                    return new SessionSector(g.Key, withGaps);
+                    return new SessionSector(g.Key.LapNumber, g.Key.Loop, withGaps);
                 })
+                .OrderBy(s => s.SessionLapNumber)
+                .ThenBy(s => s.Loop.IsFinish ? int.MaxValue : s.Loop.Sequence)
                 .ToList();
         }
 

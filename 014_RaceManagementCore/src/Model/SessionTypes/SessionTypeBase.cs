@@ -15,6 +15,13 @@ namespace RaceManagement.Core.Model.SessionTypes
             FirstPassingTime
         }
 
+        /// <summary>
+        /// Ids of the stored session types: practice, heats (racing) and finals.
+        /// </summary>
+        public const int PRACTICE = 1;
+        public const int RACING = 4;
+        public const int FINAL = 7;
+
         public virtual int Id { get; set; }
         public virtual string Name { get; set; }
         public virtual short Order { get; set; }

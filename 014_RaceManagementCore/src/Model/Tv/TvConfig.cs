@@ -16,6 +16,7 @@ public class TvConfig : IEntity
     public virtual TvPlaylist Playlist { get; set; }
     public virtual int? ScreenWidth { get; set; }
     public virtual int? ScreenHeight { get; set; }
+    public virtual bool ShowBorder { get; set; }
     /// <summary>
     /// Not nullable, so a screen never seen holds the DateTime default.
     /// </summary>

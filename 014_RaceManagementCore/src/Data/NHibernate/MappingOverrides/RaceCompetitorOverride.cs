@@ -46,6 +46,8 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides {
             mapping.IgnoreProperty( x => x.IneligibleForChampPoints );
             mapping.IgnoreProperty( x => x.IneligibleForHeatPoints );
             mapping.IgnoreProperty( x => x.ResultsNickname );
+            mapping.IgnoreProperty( x => x.SortOrder );
+            mapping.IgnoreProperty( x => x.Bounty );
 
             // Fetch.Join loads the event competitor in the same query as the race competitor.
             // Cascade.None means saving a race competitor never saves the event competitor.

@@ -20,6 +20,8 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
             mapping.Map(x => x.MergeQualifyingGroups)
                 .Access.CamelCaseField(Prefix.Underscore)
                 .CustomType(typeof(string));
+            mapping.Map(x => x.GridClassOrder)
+                .CustomType<ListToColumnUserType<string>>();
             mapping.Map(x => x.SportingComment)
                 .CustomType<ListToColumnUserType<InvestigatoryComment>>();
             mapping.Map(x => x.TechnicalComment)

@@ -2,7 +2,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure.Logging;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
-using RaceManagement.Core.Abstractions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ObriNo.Core.Model;
+using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Notification;
+using Xunit;
+
+namespace ObriNoService.Tests
+{
+    /// <summary>
+    /// The service's job as a client sees it: it answers, stores tracks and classes in its
+    /// database and gives them back, and tells every client what changed.
+    /// </summary>
+    public class ServiceJobTests : IClassFixture<ServiceFixture>
+    {
+        private readonly ServiceFixture _service;
+
+        public ServiceJobTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public async Task AddedTrackAndClass_AreReadBack()
+        {
+            using var client = _service.Connect();
+
+            var version = await client.GetServerVersion();
+            Assert.True(version.Success, version.Error);
+            Assert.False(string.IsNullOrEmpty(version.Version));
+
+            var addTrack = await client.AddTrack("SVT", "Service Test Circuit", 1200, "Standard", false, false, null, null, new TrackFlagPointInfo[0]);
+            Assert.True(addTrack.Success, addTrack.Error);
+            var addClass = await client.AddRaceClass("SVC", "Service Test Class", new SubClassInfo[0], false, false, true, false,
+                TimeStamp.Precision.Thousandths, false, 0, "#000000", "#FFFFFF", "#FFFF00", "#000000");
+            Assert.True(addClass.Success, addClass.Error);
+
+            var tracks = await client.GetTracks(forceReload: true);
+            var track = Assert.Single(tracks.Tracks, t => t.TrackId == addTrack.TrackId);
+            Assert.Equal("Service Test Circuit", track.Name);
+            Assert.Equal(1200, track.Length);
+
+            var classes = await client.GetRaceClasses();
+            var raceClass = Assert.Single(classes.Classes, c => c.RaceClassId == addClass.RaceClassId);
+            Assert.Equal("SVC", raceClass.Code);
+            Assert.True(File.Exists(_service.DatabaseFile));
+        }
+
+        [Fact]
+        public async Task AddedTrack_IsBroadcastToEveryClient()
+        {
+            using var client = _service.Connect();
+            using var watcher = _service.Connect();
+            var added = new TaskCompletionSource<TrackAdded>();
+            using var subscription = watcher.TrackAdded.Subscribe(n => added.TrySetResult(n));
+
+            var addTrack = await client.AddTrack("BRD", "Broadcast Circuit", 900, "Standard", false, false, null, null, new TrackFlagPointInfo[0]);
+
+            var notification = await added.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(addTrack.TrackId, notification.TrackId);
+            Assert.Equal("Broadcast Circuit", notification.NewTrackInfo.Name);
+        }
+
+        [Fact]
+        public async Task FailingCommand_RepliesWithItsErrorAndTheConnectionStays()
+        {
+            using var client = _service.Connect();
+
+            var previous = await client.GetPreviousResult();
+
+            Assert.False(previous.Success);
+            Assert.Equal("No sessions found", previous.Error);
+            var version = await client.GetServerVersion();
+            Assert.True(version.Success, version.Error);
+        }
+    }
+}
