@@ -1,5 +1,4 @@
 using System.Reactive.Concurrency;
-using Privenex.Updater.UI;
 using Xunit;
 
 namespace Privenex.Updater.UI.Tests {

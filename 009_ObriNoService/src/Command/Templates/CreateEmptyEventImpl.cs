@@ -19,6 +19,7 @@ using RaceManagement.Core.Model.Grids;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Timing.Engine.Model;
 
+using ObriNoService.Builders;
 using static ObriNoService.Builders.TemplatedSessionBuilder;
 using ObriNoService.Contracts;
 using ObriNoService.Contracts.Command;

@@ -84,7 +84,7 @@ namespace ObriNoService.Displays.RMonitor
         /// competitor id. For an existing competitor the tuple holds whatever
         /// SessionCompetitor.Update returned, in the order it returned it.
         /// </summary>
-        public Dictionary<int, (bool statusChanged, bool orderChanged, bool competitorChanged)> UpdateCompetitors(CurrentResult result)
+        public Dictionary<int, (bool lapIncreased, bool runningInfoChanged, bool compChange)> UpdateCompetitors(CurrentResult result)
         {
             var updated = new Dictionary<int, (bool, bool, bool)>();
             // Null rows and rows whose kart is unassigned are dropped before ranking, so they get
@@ -161,7 +161,7 @@ namespace ObriNoService.Displays.RMonitor
             return newClass.Number;
         }
 
-        internal void UpdateRaceState(RaceState state, bool? isYellowFlag)
+        internal void UpdateRaceState(RaceState state, bool? isYellowFlag = null)
         {
             CurrentRaceState = state;
             if (isYellowFlag.HasValue)

@@ -109,7 +109,7 @@ namespace ObriNoService.Displays.RMonitor
             _currentSessionState?.UpdateRunningTime(runningTime, timeOfDay);
         }
 
-        private void HandleRemainingDurationChanged(Duration? duration)
+        private void HandleRemainingDurationChanged(Duration duration)
         {
             _currentSessionState?.UpdateRemainingDuration(duration);
         }
