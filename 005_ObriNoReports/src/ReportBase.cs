@@ -231,7 +231,7 @@ namespace ObriNo.Reports
             return sb.ToString().Trim();
         }
 
-        protected static Row AddStripedRow(Table tbl, int offset)
+        protected static Row AddStripedRow(Table tbl, int offset = 0)
         {
             var row = tbl.AddRow();
             // Rows whose index is an odd distance from the offset are shaded. With offset 0, rows
@@ -254,7 +254,16 @@ namespace ObriNo.Reports
             return row;
         }
 
-        protected static Column AddColumn(Table tbl, double width, ParagraphAlignment alignment)
+        /// <summary>
+        /// A whole number of centimetres. MigraDocCore converts Unit and double both ways, so
+        /// without this overload a whole-number width would fit both overloads below.
+        /// </summary>
+        protected static Column AddColumn(Table tbl, int width, ParagraphAlignment alignment = ParagraphAlignment.Left)
+        {
+            return AddColumn(tbl, (double)width, alignment);
+        }
+
+        protected static Column AddColumn(Table tbl, double width, ParagraphAlignment alignment = ParagraphAlignment.Left)
         {
             return AddColumn(tbl, Unit.FromCentimeter(width), alignment);
         }

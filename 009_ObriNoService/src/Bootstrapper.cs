@@ -139,6 +139,8 @@ namespace ObriNoService
                 Component.For<ISingleLineLedDisplay>().ImplementedBy<SingleLineLedDisplay>().LifestyleTransient(),
                 Component.For<IMultiLineLedDisplay>().ImplementedBy<MultilineLedDisplay>().LifestyleTransient(),
                 Component.For<RmonitorServer>().LifestyleTransient(),
+                Component.For<IResultsWebPublisher>().ImplementedBy<ResultsWebPublisher>().LifestyleTransient(),
+                Component.For<IWebPublisherDisplay>().ImplementedBy<ResultsWebPublisherDisplay>().LifestyleTransient(),
 
                 // Exports and publishing.
                 Component.For<IResultPublisher>().ImplementedBy<ResultPublisher>().LifestyleSingleton(),

@@ -25,6 +25,7 @@ using System.Reactive.Linq;
 using System.Reflection;
 using ObriNoService.Contracts.Notification.Incidents;
 using ObriNoService.Contracts.Notification.Maintenance;
+using EventDeleted = ObriNoService.Contracts.Notification.EventDeleted;
 
 namespace ObriNoService
 {

@@ -6,7 +6,6 @@ using MigraDocCore.DocumentObjectModel.Shapes;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
 using RaceManagement.Core.Model;
-using Qualifying = RaceManagement.Core.Model.Qualifying;
 using MigraDocCore.DocumentObjectModel.Fields;
 using ShapePosition = MigraDocCore.DocumentObjectModel.Shapes.ShapePosition;
 

@@ -216,7 +216,7 @@ namespace ObriNo.Reports.ChampTable
                         
                         if (extraScores.TryGetValue(round, out var otherScores) == true)
                             foreach (var otherScore in otherScores)
-                                FormatCell(row.Cells[cellPtr++], driver.GetScore(otherScore, round));
+                                FormatCell(row.Cells[cellPtr++], driver.GetScore(otherScore, round, 1));
 
                         SetRightBorder(row.Cells.Cast<Cell>().Last());
                     }

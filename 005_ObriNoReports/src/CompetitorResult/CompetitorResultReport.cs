@@ -462,7 +462,7 @@ namespace ObriNo.Reports.CompetitorResult
 
 					// In a two-sector layout, sector 2 is the finish timing; in a three-sector
 					// layout, sector 3 is. The last matching split wins.
-					Func<SectorInfo, bool> predicate2 = x => x.Loop != null && (numberOfSectors == 2 ? x.Loop?.IsFinish == true : x.Loop.IsSector && x.Loop.Sequence == 2);
+					Func<LapSectorTime, bool> predicate2 = x => x.Loop != null && (numberOfSectors == 2 ? x.Loop?.IsFinish == true : x.Loop.IsSector && x.Loop.Sequence == 2);
 					
 					
 					var sector2 = lap.SectorTimes.LastOrDefault(predicate2);
@@ -476,7 +476,7 @@ namespace ObriNo.Reports.CompetitorResult
 
 					if (numberOfSectors > 2)
 					{
-						Func<SectorInfo, bool> predicate3 = x => x.Loop != null && (numberOfSectors == 3 ? x.Loop?.IsFinish == true : x.Loop.IsSector && x.Loop.Sequence == 3);
+						Func<LapSectorTime, bool> predicate3 = x => x.Loop != null && (numberOfSectors == 3 ? x.Loop?.IsFinish == true : x.Loop.IsSector && x.Loop.Sequence == 3);
 						var sector3 = lap.SectorTimes.LastOrDefault(predicate3);
 						Paragraph para3 = itemRow3.Cells[position].AddParagraph(sector3?.SectorTime?.ToString(precision) ?? "-");
 						para3.Format.Font.Size = 8;

@@ -7,7 +7,6 @@ using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
-using Qualifying = RaceManagement.Core.Model.Qualifying;
 using ObriNo.Reports.Extensions;
 using MigraDocCore.DocumentObjectModel.Fields;
 using ShapePosition = MigraDocCore.DocumentObjectModel.Shapes.ShapePosition;

@@ -208,17 +208,6 @@ namespace ObriNo.Reports.Formation
             chart.YAxis.MajorGridlines.LineFormat.Color     = GridlineColour;
             chart.YAxis.MajorGridlines.LineFormat.Width     = Unit.FromMillimeter(0.1);
             chart.YAxis.TickLabels.Font.Size        = 6;
-            chart.YAxis.TickLabels.ValueProvider    = gridPosition =>
-            {
-                if (gridPosition <= 0)
-                    return "";
-
-                var competitor = competitors.FindByGridPosition((int)gridPosition - 1);
-                if (competitor == null)
-                    return "";
-
-                return $"{competitor.Number} {competitor.Name} ({FormatGainLoss(GetStartGainLoss(competitor, competitors, filteredLaps.Count, nonStarters))})";
-            };
             
 
             chart.PlotArea.LineFormat.Color          = ChartBorderColour;
@@ -461,8 +450,8 @@ namespace ObriNo.Reports.Formation
                     {
                         // Row n of a lap column is the car in nth place at that line, while the
                         // grid column shows the nth car on the grid.
-                        var competitor = lap.Item3.Count > iRow ? lap.Item3[iRow] : null;
-                        if (competitor != null)
+                        var competitor = lap.Item3.Count > iRow ? lap.Item3[iRow] : default;
+                        if (lap.Item3.Count > iRow)
                         {
                             row.Cells[iCol].AddParagraph(competitor.CompetitorNumber);
                             

@@ -194,7 +194,7 @@ namespace ObriNo.Reports.KartDetail
                 {
                     hours = $"{log.LapsAtLastChange}L";
                 }
-                else if (log.ServiceIntervalType == ServiceIntervalType.Time && log.RunTimeAtLastChange > TimeStamp.Zero)
+                else if (log.ServiceIntervalType == ServiceIntervalType.Hours && log.RunTimeAtLastChange > TimeStamp.Zero)
                 {
                     hours = $"{(int)log.RunTimeAtLastChange.TotalHours}H";
                 }
@@ -215,7 +215,7 @@ namespace ObriNo.Reports.KartDetail
                         var r = Math.Max(0, log.LapsAtLastChange - last.LapsAtLastChange);
                         runTime = $"{r}L";
                     }
-                    else if (log.ServiceIntervalType == ServiceIntervalType.Time && log.RunTimeAtLastChange > TimeStamp.Zero)
+                    else if (log.ServiceIntervalType == ServiceIntervalType.Hours && log.RunTimeAtLastChange > TimeStamp.Zero)
                     {
                         var r = log.RunTimeAtLastChange - last.RunTimeAtLastChange;
                         // Whole hours, truncated. A non-positive difference shows blank rather

@@ -69,7 +69,7 @@ namespace ObriNo.Reports.Result
         };
 
         /// <param name="separateResultByClass">When provided overwrites the setting on the session</param>
-        public ResultReport(IPrintProcessor printProcessor, Dictionary<Session, Tuple<IEnumerable<ConfirmedResult>, IEnumerable<SpecificDriverNotification>>> sessions, bool excludeAdjustments, bool showLaptimes, bool? separateResultByClass, ILogger logger) : base(printProcessor)
+        public ResultReport(IPrintProcessor printProcessor, Dictionary<Session, Tuple<IEnumerable<ConfirmedResult>, IEnumerable<SpecificDriverNotification>>> sessions, bool excludeAdjustments, bool showLaptimes, bool? separateResultByClass = null, ILogger logger = null) : base(printProcessor)
         {
             _sessions = sessions;
             _excludeAdjustments = excludeAdjustments;
@@ -430,7 +430,7 @@ namespace ObriNo.Reports.Result
             }
 
 
-            var laps = session.GetSessionLaps();
+            var laps = session.GetSessionLaps(false);
             var notifRow = footer.AddRow();
             notifRow.Height = Unit.FromCentimeter(notificationRowHeight);
             var cell = notifRow.Cells[0];

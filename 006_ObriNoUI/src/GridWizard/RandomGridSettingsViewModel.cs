@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Infrastructure.Resources;
 using ObriNo.Core.Model;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.UI.CommonViewModels;

@@ -30,7 +30,7 @@ namespace ObriNoService.Builders
             return this;
         }
 
-        public Tuple<IEnumerable<TemplatedSession>, IEnumerable<Merge>> Build(EventTemplateArgs ta, Promoter promoter, Event evt, IReadOnlyCollection<CompetitorGroup> groups, IReadOnlyCollection<EventCompetitor> competitors, string namePrefix, short? champRound, ISession nhSession, int groupNumber, Track trackOverride, Func<int, IReadOnlyCollection<(short str, EventCompetitor evtCom, string[] groups)>> findGridCompetitors = null)
+        public Tuple<IEnumerable<TemplatedSession>, IEnumerable<Merge>> Build(EventTemplateArgs ta, Promoter promoter, Event evt, IReadOnlyCollection<CompetitorGroup> groups, IReadOnlyCollection<EventCompetitor> competitors, string namePrefix, short? champRound = null, ISession nhSession = null, int groupNumber = 0, Track trackOverride = null, Func<int, IReadOnlyCollection<(short str, EventCompetitor evtCom, string[] groups)>> findGridCompetitors = null)
         {
             var sessions = new List<TemplatedSession>();
             var merges = new List<Merge>();
@@ -720,7 +720,7 @@ namespace ObriNoService.Builders
                 StartDayOffset = startDayOffset ?? 0;
             }
 
-            public TemplatedSession(int round, double sequence, Session session, int groupNumber, TimeSpan? startTimeOffset, int? startDayOffset)
+            public TemplatedSession(int round, double sequence, Session session, int groupNumber, TimeSpan? startTimeOffset = null, int? startDayOffset = null)
             {
                 Round = round;
                 Sequence = sequence;

@@ -121,7 +121,7 @@ namespace ObriNoService.Command
                 DependantSessions = Array.Empty<int>(),
                 SessionCompetitors = ses.GridCompetitors.ToCompetitorInfos(
                         evnt.NumberDisplayMode,
-                        includeKart: true,
+                        hasKarts: true,
                         evnt.CompetitorType)
                     .ToArray()
             });

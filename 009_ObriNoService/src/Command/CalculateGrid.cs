@@ -167,7 +167,7 @@ namespace ObriNoService.Command
 
                     // Races are passed in reverse order to CreateSessions.
                     sessions = builder.CreateSessions(existing.Event,
-                        newRaces.Reverse().ToList());
+                        Enumerable.Reverse(newRaces).ToList());
                     // The generation time is stamped only when at least one session has
                     // competitors.
                     if (sessions.Any(s => s.ActiveRaceCompetitors.Any()))

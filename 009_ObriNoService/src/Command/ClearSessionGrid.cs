@@ -78,8 +78,8 @@ namespace ObriNoService.Command
                         DependantSessions = session.QualifyingSessions.Select(x => x.Id).ToArray(),
                         SessionCompetitors = session.GridCompetitors.ToCompetitorInfos(
                             session.Event.NumberDisplayMode,
-                            showGroup: true,
-                            competitorType: session.Event.CompetitorType)
+                            hasKarts: true,
+                            eventCompetitorType: session.Event.CompetitorType)
                             .ToArray()
                     });
 

@@ -89,7 +89,7 @@ namespace ObriNoService.Command
 							// A round with no scored entries yields null rather than 0; otherwise
 							// entries sharing a round number are summed, e.g. 12 and 8 give 20.
 							if (x.Any(v => v.Score(champ.MembersOnly).HasValue) == false) return null;
-							return x.Where(v => v.Score(champ.MembersOnly).HasValue).Sum(v => v.Score(champ.MembersOnly).Value);
+							return (double?)x.Where(v => v.Score(champ.MembersOnly).HasValue).Sum(v => v.Score(champ.MembersOnly).Value);
 
 						}).ToArray()
 				})

@@ -1,3 +1,4 @@
+using System.Linq;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Extensions;
@@ -21,6 +22,26 @@ namespace ObriNoService.Command {
 
         public GetSessionCompetitorsImpl(IReadOnlySession nhSession) {
             _nhSession = nhSession;
+        }
+
+        /// <summary>
+        /// The session's grid as the clients show it, numbered the event's way; an unknown session
+        /// id fails the command.
+        /// </summary>
+        public override GetSessionCompetitorsArgs.Response Execute(GetSessionCompetitorsArgs args) {
+            var session = _nhSession.Get<Session>(args.SessionId);
+            if (session == null) {
+                throw new System.ArgumentException($"Session {args.SessionId} not found");
+            }
+
+            return Success(new GetSessionCompetitorsArgs.Response {
+                SessionName = session.Name,
+                GridType = session.Track?.GridType,
+                SplitGridByClass = session.SplitGridByClass,
+                NumberDisplayMode = session.Event.NumberDisplayMode,
+                SessionCompetitors = session.GridCompetitors
+                    .ToCompetitorInfos(session.Event.NumberDisplayMode, true, session.Event.CompetitorType).ToArray()
+            });
         }
 
         /// <summary>

@@ -91,8 +91,8 @@ namespace ObriNoService.Command
            session.Penalties.ToLookup(p => p.Competitor.Id).ToDictionary(x => x.Key, x => x.AsEnumerable()),
            transpondersToCompetitorNumbers,
            transponderMap,
-           competitionWeekendSession: false,
-           splitGridByClass: session.SplitGridByClass,
+           filterResults: false,
+           splitByClass: session.SplitGridByClass,
            gridType: session.Track.GridType, numberDisplayMode: session.Event.NumberDisplayMode);
 
       // The amended flag can only be set here, never cleared; once a result is amended it stays

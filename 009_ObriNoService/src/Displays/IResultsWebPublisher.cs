@@ -1,5 +1,5 @@
 using System;
-using ObriNo.Core.Model;
+using ObriNoService.Contracts.Dto;
 
 namespace ObriNoService.Displays
 {
@@ -7,29 +7,26 @@ namespace ObriNoService.Displays
     /// Defines the contract for publishing race result data to web-based displays and timing screens.
     /// </summary>
     /// <remarks>
-    /// This interface provides methods for:
-    ///     - Broadcasting finishing kiosk updates.
-    ///     - Broadcasting leaderboard updates
-    ///     - Broadcasting race status updates.
+    /// While started, each change of the live result is posted to ServerUrl (the promoter's web
+    /// publisher address unless UrlOverride is set); State and LastError report how the posts go.
     /// </remarks>
     public interface IResultsWebPublisher : IDisposable
     {
-        /// <summary>
-        /// Publishes finishing kiosk records to the display endpoints.
-        /// Broadcasts the most recent finishing kiosk entries to all connected display clients.
-        /// </summary>
-        void PublishFinishingKiosk();
+        IObservable<DisplayState> State { get; }
+
+        IObservable<string> LastError { get; }
+
+        IObservable<string> LastWarning { get; }
+
+        string ServerUrl { get; }
+
+        string UrlOverride { get; set; }
 
         /// <summary>
-        /// Publishes leaderboard data to the display endpoints.
-        /// Broadcasts ranked race results or standings to all connected display clients for real-time event leaderboard display.
+        /// Starts publishing; each message sent is also written to logDirectory when one is given.
         /// </summary>
-        void PublishLeaderboard();
+        void Start(string logDirectory);
 
-        /// <summary>
-        /// Publishes current race status to the display endpoints.
-        /// Broadcasts status for all boats in a race.
-        /// </summary>
-        void PublishRaceStatus();
+        void Stop();
     }
 }

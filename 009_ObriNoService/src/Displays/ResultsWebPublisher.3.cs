@@ -14,6 +14,7 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNoService.Contracts.Dto;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ObriNoService.Displays
 {
@@ -155,6 +156,31 @@ namespace ObriNoService.Displays
                     _logger.Warn("Unable to publish message " + Serialize(_lastReceivedResult), ex);
                 }
             }
+        }
+
+        /// <summary>
+        /// What to post for current: null when it holds nothing new since last (the two compared
+        /// as published JSON, leaving out the sequence number), otherwise the whole of current.
+        /// forceSend sends current even when nothing changed; with no last result everything is
+        /// new.
+        /// </summary>
+        private LiveResult CalculateDelta(LiveResult last, LiveResult current, bool forceSend)
+        {
+            if (current == null)
+            {
+                return null;
+            }
+
+            if (forceSend || last == null)
+            {
+                return current;
+            }
+
+            var lastJson = JObject.FromObject(last, _serializer);
+            var currentJson = JObject.FromObject(current, _serializer);
+            lastJson.Remove(nameof(LiveResult.Sequence));
+            currentJson.Remove(nameof(LiveResult.Sequence));
+            return JToken.DeepEquals(lastJson, currentJson) ? null : current;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -89,7 +90,7 @@ using ObriNo.Core;
 		    _displayManager = displayManager;
 		    _timingSettings = timingSettings;
 		    _serviceLocator = serviceLocator;
-			_sntpClient = new SntpClient(TimeServers);
+			_sntpClient = new SntpClient(string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["TimeServers"]) ? TimeServers : ConfigurationManager.AppSettings["TimeServers"].Split(','));
 		    // All engine notifications are marshalled onto this single background thread, so their
 		    // handlers run one at a time.
 		    _scheduler = new EventLoopScheduler(a => new Thread(a) {Name = "WebPublisher Loop", IsBackground = true});

@@ -5,7 +5,6 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
-using RaceManagement.Core.Model.Maintenance;
 
 namespace RaceManagement.Core.Builders
 {
@@ -200,7 +199,8 @@ namespace RaceManagement.Core.Builders
 
         /// <summary>
         /// Adds a new competitor with the given number and name; the external id, when given,
-        /// is the key the per-competitor settings use.
+        /// is the key the per-competitor settings use, and karts is the hire transponder the
+        /// competitor runs with.
         /// </summary>
         public EventBuilder WithCompetitor(
             string externalId,
@@ -208,7 +208,7 @@ namespace RaceManagement.Core.Builders
             RaceClass rc,
             bool timed,
             string teamName = null,
-            IEnumerable<Kart> karts = null,
+            int? karts = null,
             string extId = null,
             CompetitorGroup cg = null,
             string resultsNickname = null,
@@ -231,9 +231,9 @@ namespace RaceManagement.Core.Builders
             WithCompetitor(competitor, cg);
             var eventCompetitor = _competitors[_competitors.Count - 1];
             eventCompetitor.TeamName = teamName;
-            foreach (var kart in karts ?? Enumerable.Empty<Kart>())
+            if (karts.HasValue && karts.Value > 0)
             {
-                eventCompetitor.Karts.Add(kart);
+                eventCompetitor.HireTransponder = karts.Value;
             }
 
             return this;

@@ -66,6 +66,18 @@ namespace RaceManagement.Core.Model
 
         public IReadOnlyList<LapSectorTime> SectorTimes { get; }
 
+        public int NumberOfSectors => SectorTimes.Count;
+
+        /// <summary>
+        /// The lap's sector times, looked up by sector number.
+        /// </summary>
+        public CompetitorLapTimes LapTimes => new CompetitorLapTimes(SectorTimes);
+
+        /// <summary>
+        /// The time of the given sector (1 for the first), or null when it was not timed.
+        /// </summary>
+        public TimeStamp? GetSectorTime(int sectorNumber) => LapTimes.GetSectorTime(sectorNumber).Item1;
+
         /// <summary>
         /// The lap time before this one, as the guess for how long this one takes.
         /// </summary>
@@ -166,6 +178,7 @@ namespace RaceManagement.Core.Model
         public bool LapTimeDisallowed => EndPassing?.Passing?.LapTimeDisallowed ?? false;
         public PassingSource Source => LastPassing?.Source ?? PassingSource.Transponder;
         public bool LowBattery => LastPassing?.LowBattery ?? false;
+        public TyreType TyreType => LastPassing?.TyreType ?? default(TyreType);
         public bool IsYellowFlag => LastPassing?.IsYellowFlag ?? false;
         public short LatestHits => LastPassing?.Hits ?? 0;
         public decimal LatestFormattedSignal => (decimal)Math.Round(LastPassing?.Signal ?? 0, 1);

@@ -44,4 +44,52 @@ namespace RaceManagement.Core.Model
 
         public double Signal { get; }
     }
+
+    /// <summary>
+    /// A lap's sector times by sector number (1 for the first).
+    /// </summary>
+    public class CompetitorLapTimes
+    {
+        private readonly IReadOnlyList<LapSectorTime> _sectorTimes;
+
+        public CompetitorLapTimes(IReadOnlyList<LapSectorTime> sectorTimes)
+        {
+            _sectorTimes = sectorTimes;
+        }
+
+        /// <summary>
+        /// The sector's time and the loop it ends at; nulls when the lap has no such sector.
+        /// </summary>
+        public (TimeStamp?, Loop) GetSectorTime(int sectorNumber)
+        {
+            return sectorNumber >= 1 && sectorNumber <= _sectorTimes.Count
+                ? (_sectorTimes[sectorNumber - 1].SectorTime, _sectorTimes[sectorNumber - 1].Loop)
+                : ((TimeStamp?)null, (Loop)null);
+        }
+
+        /// <summary>
+        /// The time from the start of the lap to the end of the given sector; null when a sector
+        /// up to it was not timed.
+        /// </summary>
+        public TimeStamp? GetCumulativeSectorTime(int sectorNumber)
+        {
+            if (sectorNumber < 1 || sectorNumber > _sectorTimes.Count)
+            {
+                return null;
+            }
+
+            var total = TimeStamp.Zero;
+            for (var i = 0; i < sectorNumber; i++)
+            {
+                if (!_sectorTimes[i].SectorTime.HasValue)
+                {
+                    return null;
+                }
+
+                total += _sectorTimes[i].SectorTime.Value;
+            }
+
+            return total;
+        }
+    }
 }

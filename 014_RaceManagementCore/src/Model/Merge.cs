@@ -4,6 +4,7 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
+using RaceManagement.Core.Model.MergeTiebreaks;
 using RaceManagement.Core.Model.MergeTypes;
 
 namespace RaceManagement.Core.Model
@@ -63,7 +64,7 @@ namespace RaceManagement.Core.Model
         /// </summary>
         public virtual IList<int> ClassFilter { get; set; }
 
-        public virtual ICollection<Event> Events { get; set; }
+        public virtual ISet<Event> Events { get; set; }
         public virtual IList<MergeResult> Results { get; set; }
         public virtual IList<SessionPointScheme> PointSchemes { get; protected set; }
 

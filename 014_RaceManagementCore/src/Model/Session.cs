@@ -1104,8 +1104,8 @@ namespace RaceManagement.Core.Model
             IList<CompetitorInfo> currentResult = SessionType.CalculateCurrentResult(
                 this,
                 excludeAdjustments: false,
-                start: startTime.Add(-60),
-                finish: finishTime.Add(60),
+                start: startTime.Add(-60d),
+                finish: finishTime.Add(60d),
                 recordsByClass: this.Track.GetRecordsByClass(),
                 lockResultAfterTime: TimeSpan.MaxValue,
                 isLive: false);

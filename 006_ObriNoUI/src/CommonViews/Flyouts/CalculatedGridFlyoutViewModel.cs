@@ -8,7 +8,6 @@ using System.Windows.Data;
 using ObriNo.Core.Enums;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.ViewModels;
 using ObriNo.UI.Infrastructure;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;

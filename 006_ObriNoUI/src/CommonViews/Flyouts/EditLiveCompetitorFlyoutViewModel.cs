@@ -1,5 +1,4 @@
 using ObriNo.Core.Enums;
-using ObriNo.Core.Infrastructure.Exceptions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Infrastructure;
@@ -7,7 +6,6 @@ using ObriNo.UI.Modules.Timing;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
-using ObriNoService.Contracts.Enum;
 using Caliburn.Micro;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using ObriNo.Core.Enums;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.UI.Infrastructure.FlyoutService;
 using ObriNo.UI.CommonViewModels;
 using Caliburn.Micro;
 using System.Collections.Generic;

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ObriNo.Core.Model;
-using ObriNo.UI.Dialogs;
 using ObriNo.UI.Infrastructure;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Command.Records;
 using ObriNoService.Contracts.Dto;
 using Caliburn.Micro;
 

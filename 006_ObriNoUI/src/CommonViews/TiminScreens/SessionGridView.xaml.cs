@@ -1,10 +1,7 @@
 using ObriNo.UI.CommonViews.Flyouts;
-using ObriNo.UI.CommonViews.Screens;
-using ObriNo.UI.Gamepad;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Modules.Settings;
 using ObriNo.UI.Modules.Timing;
-using ObriNo.UI.Pit;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
@@ -20,7 +17,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using GongSolutions.Wpf.DragDrop.Utilities;
 
 
 namespace ObriNo.UI.CommonViews.TiminScreens;

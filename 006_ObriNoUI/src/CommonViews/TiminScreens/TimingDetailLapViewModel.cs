@@ -1,7 +1,6 @@
 using ObriNo.Core.Enums;
 using ObriNo.Core.UI.Infrastructure;
 using Caliburn.Micro;
-using GongSolutions.Wpf.DragDrop.Utilities;
 using System.Windows;
 
 namespace ObriNo.UI.CommonViews.TiminScreens

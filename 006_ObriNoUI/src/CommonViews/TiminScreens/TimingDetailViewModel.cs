@@ -20,7 +20,6 @@ using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Contracts.Notification.Model;
 using Caliburn.Micro;
 using Castle.Core.Internal;
 using GongSolutions.Wpf.DragDrop;

@@ -3,39 +3,21 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privenex.Licencing;
-using ObriNo.Core.CommunicationAgent.Notification;
-using ObriNo.Core.Dto.Notification.Argument;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
-using ObriNo.Core.Utility.Command;
-using ObriNo.Core.Utility.Query;
-using ObriNo.Core.Validation;
-using ObriNo.UI.CommonHelpers;
 using ObriNo.UI.CommonViews.Flyouts;
-using ObriNo.UI.CommonViews.Grids;
-using ObriNo.UI.CommonViews.RaceConfigurationFlyouts;
 using ObriNo.UI.CommonViewModels;
-using ObriNo.UI.CommonViews.FlyoutViews;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Modules.Events;
 using ObriNo.UI.Modules.Timing;
 using ObriNoService.Client;
-using ObriNoService.Contracts.Base.Response;
 using ObriNoService.Contracts.Command;
-using ObriNoService.Contracts.Command.Configuration;
-using ObriNoService.Contracts.Command.Configuration.Args;
 using ObriNoService.Contracts.Command.Reports;
-using ObriNoService.Contracts.Command.Results;
-using ObriNoService.Contracts.Command.Sessions;
-using ObriNoService.Contracts.Command.Timing;
-using ObriNoService.Contracts.Command.Timing.Args;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;
-using ObriNoService.Contracts.Notification.Args;
 using Caliburn.Micro;
 using GongSolutions.Wpf.DragDrop;
-using OperationResult = ObriNoService.Contracts.Command.Results.OperationResult;
 
 #pragma warning disable 1998
 
@@ -110,13 +92,13 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                         // The flyout gets an error result instead of a request without a session.
                         if (options.SelectedSession == null)
                         {
-                            return OperationResult<PrintCommandResponse>.Error("Please select a session");
+                            return new PrintGridArgs.Response { Success = false, Error = "Please select a session" };
                         }
 
                         // This always prints in the GridFull format. The
                         // DefaultGridReportFormat given to the options view model plays no part in
                         // this call.
-                        return await _timingServiceClient.Reports.PrintGrid(new[] { options.SelectedSession.SessionId }, Core.Common.Utility.Enums.GridReportFormat.GridFull, pdf, copies);
+                        return await _timingServiceClient.Reports.PrintGrid(new[] { options.SelectedSession.SessionId }, Core.Enums.GridReportFormat.GridFull, pdf, copies);
                     });
             }
             catch (Exception)

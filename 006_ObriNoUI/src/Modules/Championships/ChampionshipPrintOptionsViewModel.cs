@@ -1,4 +1,3 @@
-using ObriNo.Core.UI.Attributes;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.UI.CommonViews.Flyouts;
 using ObriNo.UI.Infrastructure;

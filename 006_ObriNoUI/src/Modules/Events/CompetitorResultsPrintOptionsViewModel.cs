@@ -8,7 +8,6 @@ using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using Caliburn.Micro;
-using RaceManagement.Core.ChampionshipReports;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Data;
 using ObriNo.Core;
 using ObriNo.Core.Enums;
-using ObriNo.Core.Extensions.Caliburn.Micro;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.CommonViewModels;

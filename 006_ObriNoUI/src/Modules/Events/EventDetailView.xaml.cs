@@ -1,4 +1,3 @@
-using ObriNo.Model;
 using System.Windows;
 using System.Windows.Controls;
 

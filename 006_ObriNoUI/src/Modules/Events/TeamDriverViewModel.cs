@@ -1,8 +1,6 @@
 using System;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.UI.Framework;
 using Caliburn.Micro;
-using RaceManagement.Core.Domain.Models;
 
 namespace ObriNo.UI.Modules.Events
 {

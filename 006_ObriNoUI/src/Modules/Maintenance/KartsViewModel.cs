@@ -131,7 +131,7 @@ namespace ObriNo.UI.Modules.Maintenance
             }
         }
 
-        private void OnKartChanged(Notification.KartUpdated kartUpdated)
+        private void OnKartChanged(ObriNoService.Contracts.Notification.KartUpdated kartUpdated)
         {
             // An update for a kart that is not in the list gets appended instead of dropped, so
             // its position ignores the sort order.
@@ -144,7 +144,7 @@ namespace ObriNo.UI.Modules.Maintenance
             UpdateKart(kart, kartUpdated.NewKartInfo);
         }
 
-        private void OnKartAdded(Notification.KartAdded kartAdded)
+        private void OnKartAdded(ObriNoService.Contracts.Notification.KartAdded kartAdded)
         {
             var idx = Karts.Count;
             // Walks back from the end to find the insertion point for the new kart.
@@ -189,7 +189,7 @@ namespace ObriNo.UI.Modules.Maintenance
             }
         }
 
-        private KartViewModel UpdateKart(KartViewModel model, Dto.KartInfo kart)
+        private KartViewModel UpdateKart(KartViewModel model, ObriNoService.Contracts.Dto.KartInfo kart)
         {
             model.KartId = kart.KartId;
             model.Archived = kart.Archived;
@@ -224,7 +224,7 @@ namespace ObriNo.UI.Modules.Maintenance
             {
                 // Prints the kart list using the ShowArchived value at the moment of printing.
                 await _printOptionsFlyout.Show("Karts",
-                                               default(Dto.ReportTypeInfo),
+                                               default(ObriNoService.Contracts.Dto.ReportTypeInfo),
                                                true,
                                                null,
                                                async (pdf, copies) => await _timingServiceClient.Reports.PrintKartList(ShowArchived,

@@ -47,9 +47,9 @@ namespace ObriNo.UI.Modules.Maintenance
         private readonly Dictionary<string, Timer> _timers = new Dictionary<string, Timer>();
         private bool _initialized = false;
         private readonly List<IFlyoutBaseViewModel> _flyoutViewModels;
-        private readonly Timing.UI.Modules.Maintenance.Flyouts.IMechanicDetailsFlyoutViewModel _mechanicDetailsFlyout;
-        private readonly Timing.UI.Modules.Maintenance.Flyouts.IEditServiceItemFlyoutViewModel _editServiceIntervalFlyout;
-        private readonly Timing.UI.Modules.Maintenance.Flyouts.IEditComponentFlyoutViewModel _editComponentFlyout;
+        private readonly ObriNo.UI.Modules.Maintenance.Flyouts.IMechanicDetailsFlyoutViewModel _mechanicDetailsFlyout;
+        private readonly ObriNo.UI.Modules.Maintenance.Flyouts.IEditServiceItemFlyoutViewModel _editServiceIntervalFlyout;
+        private readonly ObriNo.UI.Modules.Maintenance.Flyouts.IEditComponentFlyoutViewModel _editComponentFlyout;
         private readonly ITimingServiceClient _timingServiceClient;
         private readonly IDispatcherScheduler _dispatcherScheduler;
         private readonly IMessenger _messenger;
@@ -59,9 +59,9 @@ namespace ObriNo.UI.Modules.Maintenance
             ITimingServiceClient timingServiceClient,
             IDispatcherScheduler dispatcherScheduler,
             IMessenger messenger,
-            Timing.UI.Modules.Maintenance.Flyouts.IMechanicDetailsFlyoutViewModel mechanicDetailsFlyout,
-            Timing.UI.Modules.Maintenance.Flyouts.IEditServiceItemFlyoutViewModel editServiceIntervalFlyout,
-            Timing.UI.Modules.Maintenance.Flyouts.IEditComponentFlyoutViewModel editComponentFlyout)
+            ObriNo.UI.Modules.Maintenance.Flyouts.IMechanicDetailsFlyoutViewModel mechanicDetailsFlyout,
+            ObriNo.UI.Modules.Maintenance.Flyouts.IEditServiceItemFlyoutViewModel editServiceIntervalFlyout,
+            ObriNo.UI.Modules.Maintenance.Flyouts.IEditComponentFlyoutViewModel editComponentFlyout)
         {
             _timingServiceClient = timingServiceClient;
             _dispatcherScheduler = dispatcherScheduler;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.UI.Modules.Updater;
 
 namespace ObriNo.UI.Modules.Settings
 {

@@ -136,7 +136,7 @@ namespace ObriNoService.Command.Import
                     {
                         Tracks = allTracks.Select(t => t.ToTrackInfo()).ToArray(),
                         SelectedTrackId = selectedTrackId,
-                        Classes = allClasses.Select(c => c.ToRaceClassInfo(classIsKartClass: kartClasses.Contains(c.Id), allowMinTimeSetting: c.IsOwnerDriver.IsFalse() && _timingSettings.UseTransponderMap)).ToArray(),
+                        Classes = allClasses.Select(c => c.ToRaceClassInfo(null, isKartClass: kartClasses.Contains(c.Id), useTransponderMap: c.IsOwnerDriver.IsFalse() && _timingSettings.UseTransponderMap)).ToArray(),
                         SelectedRaceClassId = selectedClassId,
                         KartAssignmentTypes = Enum.GetValues(typeof(KartAssignmentType)).OfType<KartAssignmentType>().ToArray(),
                         SelectedKartAssignmentType = selectedKartAssignmentType,

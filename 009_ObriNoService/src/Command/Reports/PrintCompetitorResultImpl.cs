@@ -5,6 +5,7 @@ using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Reports;
 using ObriNo.Reports.Extensions;
+using ObriNo.Reports.CompetitorResult;
 using ObriNo.Reports.Result;
 using ObriNoService.Contracts.Command.Reports;
 
@@ -18,7 +19,7 @@ using RaceManagement.Core.Model;
 namespace ObriNoService.Command.Reports
 {
     /// <summary>
-    /// Only the transaction log arguments are overridden here.
+    /// Prints competitor results for the chosen sessions.
     /// </summary>
     public class PrintCompetitorResultImpl : PrintReportCommandImplBase<Contracts.Command.Reports.PrintCompetitorResultArgs, Contracts.Command.Reports.PrintCompetitorResultArgs.Response>
     {
@@ -31,6 +32,24 @@ namespace ObriNoService.Command.Reports
         }
 
         #region Overrides of PrintReportCommandImplBase<PrintCompetitorResultArgs,PrintCompetitorResultArgs.Response>
+
+        /// <summary>
+        /// The competitors' results in the event's sessions asked for, in the order the sessions
+        /// ran; the competitors are picked by event competitor or race competitor id.
+        /// </summary>
+        protected override IReport CreateReport(Contracts.Command.Reports.PrintCompetitorResultArgs args, IReadOnlySession nhReadonlySession)
+        {
+            var evt = nhReadonlySession.Get<Event>(args.EventId);
+            var sessions = nhReadonlySession.Query<Session>()
+                .Where(s => args.SessionIds.Contains(s.Id))
+                .ToList()
+                .OrderBy(s => s.ScheduledStartTime)
+                .ThenBy(s => s.Number)
+                .ToList();
+
+            return new CompetitorResultReport(_printProcessor, evt, sessions, args.HideSectorTimes, args.SortOrder,
+                args.EventCompetitorIds, args.RaceCompetitorIds);
+        }
 
         protected override string[] FormatTransactionLogArgs(Contracts.Command.Reports.PrintCompetitorResultArgs args)
         {

@@ -10,6 +10,7 @@ using RaceManagement.Core.Model.Maintenance;
 using NHibernate;
 using NHibernate.Linq;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 
 namespace ObriNoService.Command.Setup
@@ -202,6 +203,16 @@ namespace ObriNoService.Command.Setup
             nhSession.Save(newDriverOnlyTemplate);
         }
 
+        /// <summary>
+        /// A new promoter's address from the settings (the site name goes in at {0}), or the
+        /// default when the setting is not there.
+        /// </summary>
+        private static string AddressSetting(string key, string defaultAddress)
+        {
+            var address = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrWhiteSpace(address) ? defaultAddress : address;
+        }
+
         private void CreateCompetitionPromoter(ISession nhSession,
             bool isDefault,
             string name, string liveTimingSite, string resultsSite, short resultSiteId, string resultsToken,
@@ -219,7 +230,7 @@ namespace ObriNoService.Command.Setup
                 DefaultGridReportFormat = GridReportFormat.GridFull,
                 DefaultKartAssignmentType = KartAssignmentType.FirstLoopPassing,
                 EventSource = EventSource.JALNOTIA,
-                ImportUrl = $"https://{jalnotiaSite}.kartvendor.example/",
+                ImportUrl = string.Format(AddressSetting("JalnotiaImportUrl", "https://{0}.kartvendor.example/"), jalnotiaSite),
                 ImportToken = jalnotiaToken,
                 SearchStartOffset = 3,
                 SearchEndOffset = 7,
@@ -227,8 +238,8 @@ namespace ObriNoService.Command.Setup
                 IncludeUnmatchedTxOnGrid = false,
                 PlacePenaltyMode = PlacePenaltyMode.MinusPlaces,
                 RaceNumebrsForQual = false,
-                WebPublishUri = $"https://systems.kartvendor.example/data/{liveTimingSite}.json",
-                ResultApiUri = $"https://results.kartvendor.example/{resultsSite}/",
+                WebPublishUri = string.Format(AddressSetting("WebPublishUrl", "https://systems.kartvendor.example/data/{0}.json"), liveTimingSite),
+                ResultApiUri = string.Format(AddressSetting("ResultApiUrl", "https://results.kartvendor.example/{0}/"), resultsSite),
                 ResultsSiteId = resultSiteId,
                 ResultApiAuthToken = resultsToken
             };
@@ -251,7 +262,7 @@ namespace ObriNoService.Command.Setup
                 DefaultGridReportFormat = GridReportFormat.GridFull,
                 DefaultKartAssignmentType = kartAssignment,
                 EventSource = EventSource.AMS,
-                ImportUrl = $"https://ams.kartvendor.example",
+                ImportUrl = AddressSetting("AmsImportUrl", "https://ams.kartvendor.example"),
                 ImportToken = amsToken,
                 PenaltyApplicationOrder = ApplyPenaltiesIn.RaceFinish,
                 IncludeUnmatchedTxOnGrid = false,
@@ -260,8 +271,8 @@ namespace ObriNoService.Command.Setup
                 PlacePenaltyMode = PlacePenaltyMode.MinusPlaces,
                 DriverNumberDisplayMode = NumberDisplayMode.KartNumber,
                 RaceNumebrsForQual = false,
-                WebPublishUri = $"https://systems.kartvendor.example/data/{liveTimingSite}.json",
-                ResultApiUri = $"https://results.kartvendor.example/{resultsSite}/",
+                WebPublishUri = string.Format(AddressSetting("WebPublishUrl", "https://systems.kartvendor.example/data/{0}.json"), liveTimingSite),
+                ResultApiUri = string.Format(AddressSetting("ResultApiUrl", "https://results.kartvendor.example/{0}/"), resultsSite),
                 ResultsSiteId = resultSiteId,
                 ResultApiAuthToken = resultsToken
             };

@@ -60,7 +60,7 @@ namespace ObriNoService.Command.Templates
             var evtDetails = args.EventInfo;
                 
             //grab cached import
-            var doc = _importClient.GetCachedImport(evtDetails.ImportId);
+            var doc = _importClient.GetCachedImport(evtDetails.ImportId.GetValueOrDefault());
             if (doc == null)
             {
                 throw new Exception(string.Format("Import document {0} not found", evtDetails.ImportId));

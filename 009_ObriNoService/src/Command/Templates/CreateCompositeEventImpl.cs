@@ -196,7 +196,7 @@ namespace ObriNoService.Command.Templates
                         // groups and competitors.
                         var filteredGroups = evt.Groups.Where(g => g.Name == ta.GroupName).ToList();
                         var filteredCompetitors = evt.EventCompetitors.Where(c => filteredGroups.Contains(c.Group)).ToList();
-                        return new TemplatedSessionBuilder().Build(ta, promoter, evt, filteredGroups, filteredCompetitors, ta.GroupName, session: _nhSession, grpNo: grpNo);
+                        return new TemplatedSessionBuilder().Build(ta, promoter, evt, filteredGroups, filteredCompetitors, ta.GroupName, nhSession: _nhSession, groupNumber: grpNo);
                     })
                     .ToList()
                     .SelectMany(x => x.Item1)

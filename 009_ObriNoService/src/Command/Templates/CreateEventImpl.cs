@@ -131,7 +131,7 @@ namespace ObriNoService.Command.Templates
                 // template leaves it unset, the service setting decides.
                 var useTransponders = _timingSettings.UseTransponderMap && (ta.UseTransponderMap ?? true);
 
-                var eventCfg = args.BookedEvent != null ? _importClient.GetCachedImport(args.BookedEvent.ImportId) : null;
+                var eventCfg = args.BookedEvent != null ? _importClient.GetCachedImport(args.BookedEvent.ImportId.GetValueOrDefault()) : null;
 
                 // For the name, an explicit argument wins, then the cached import's name, then the
                 // template name, then an empty string.

@@ -49,7 +49,7 @@ namespace RaceManagement.Core.Data.NHibernate
         {
             var model = AutoMap.AssemblyOf<IEntity>(new AutomappingConfiguration())
                 .Conventions.AddFromAssemblyOf<GuidUserTypeConvention>()
-                .Conventions.Add(ForeignKey.EndsWith("Id"))
+                .Conventions.Add(ForeignKey.EndsWith("Id"), DefaultCascade.SaveUpdate())
                 .UseOverridesFromAssemblyOf<AutomappingConfiguration>();
 
             foreach (var baseType in typeof(IEntity).Assembly.GetTypes()

@@ -1,4 +1,3 @@
-using ObriNo.Contracts;
 using System.Windows.Controls;
 
 namespace ObriNo.UI.Modules.Events.EventTypes

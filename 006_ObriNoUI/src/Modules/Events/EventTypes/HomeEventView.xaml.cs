@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ObriNo.Contracts;
 using ObriNo.UI.Controls;
 
 namespace ObriNo.UI.Modules.Events.EventTypes

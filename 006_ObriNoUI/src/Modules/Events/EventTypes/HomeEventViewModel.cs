@@ -26,8 +26,6 @@ using ObriNoService.Contracts.Notification;
  using ObriNo.Core.Infrastructure.Logging;
  using Caliburn.Micro;
 using ObriNoService.Client;
-using ObriNoService.Contracts.Command.Events;
- using ObriNoService.Contracts.Command.TimingData;
 
 namespace ObriNo.UI.Modules.Events.EventTypes
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ObriNo.Core.UI.Extensions;
 
 namespace ObriNo.UI.Modules.Events.Flyouts
 {

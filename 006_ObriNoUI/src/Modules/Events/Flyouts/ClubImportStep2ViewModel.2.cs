@@ -7,7 +7,6 @@ using ObriNo.Core.UI.Infrastructure;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;
-using ObriNoService.Contracts.Query;
 using ObriNoService.Client;
 
 namespace ObriNo.UI.Modules.Events.Flyouts

@@ -11,7 +11,6 @@ using ObriNoService.Client;
 using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;
-using ObriNoService.Contracts.Query;
 
 namespace ObriNo.UI.Modules.Events.Flyouts
 {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNo.UI.Infrastructure;
-using ObriNo.UI.Infrastructure.ExtensionMethods;
 using ObriNoService.Client;
 using ObriNoService.Client.Services.Import;
 using ObriNoService.Contracts.Dto;

@@ -5,8 +5,6 @@ using System.Reactive.Linq;
 using System.Windows.Media;
 using ObriNo.Core;
 using ObriNo.Core.Extensions;
-using ObriNo.Core.Events;
-using ObriNo.Core.Logging;
 using static ObriNo.Core.Model.TimeStamp;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Extensions;

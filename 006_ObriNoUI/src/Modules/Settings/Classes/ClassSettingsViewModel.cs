@@ -9,7 +9,6 @@ using Caliburn.Micro;
 using ObriNo.Core.Infrastructure;
 using ObriNo.UI.Infrastructure;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.UI.Log;
 
 namespace ObriNo.UI.Modules.Settings.Classes
 {

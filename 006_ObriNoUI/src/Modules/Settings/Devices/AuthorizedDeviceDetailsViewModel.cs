@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using ObriNo.Core.Security;
 using ObriNo.UI.Infrastructure;
 using Caliburn.Micro;
 

@@ -1,9 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
-using ObriNo.UI.Common;
 using ObriNo.UI.Controls;
-using ObriNo.UI.Modules.Colors;
-using ObriNo.UI.Screens.Events.Statistics.Models;
 using Application = System.Windows.Application;
 using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;

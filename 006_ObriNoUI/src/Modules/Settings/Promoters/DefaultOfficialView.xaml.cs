@@ -1,8 +1,5 @@
-using ObriNo.Client.ServiceClient;
 using ObriNo.Core;
-using ObriNoService.Contracts.DataContracts;
 using Caliburn.Micro;
-using RaceManagement.Core.Components;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,4 @@
 using ObriNo.Core;
-using ObriNoService.Contracts.DataContracts;
 using Caliburn.Micro;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.UI.Modules.Grid;
 
 namespace ObriNo.UI.Modules.Settings.Templates
 {

@@ -1,6 +1,5 @@
 using System;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.UI.Modules.Grid;
 
 namespace ObriNo.UI.Modules.Settings.Templates
 {

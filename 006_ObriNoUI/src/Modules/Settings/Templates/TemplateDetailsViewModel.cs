@@ -5,8 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Data;
-using ObriNo.UI.Core;
-using ObriNo.UI.Modules.Settings.Templates.GridSetup;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command.Templates;
 using ObriNoService.Contracts.Dto;

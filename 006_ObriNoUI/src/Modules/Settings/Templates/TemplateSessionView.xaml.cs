@@ -1,8 +1,6 @@
 using ObriNo.Core;
 using ObriNo.Core.UI.Controls;
-using ObriNoService.Contracts.DataContracts;
 using Caliburn.Micro;
-using RaceManagement.Core.Components;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

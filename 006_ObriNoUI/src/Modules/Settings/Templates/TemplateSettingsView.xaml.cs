@@ -1,7 +1,5 @@
-using ObriNo.Client.ServiceClient;
 using ObriNo.Core;
 using ObriNo.Core.UI.Controls;
-using ObriNoService.Contracts.DataContracts;
 using Caliburn.Micro;
 using System.Windows;
 using System.Windows.Controls;

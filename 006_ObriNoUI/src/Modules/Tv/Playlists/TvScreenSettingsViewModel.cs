@@ -3,7 +3,6 @@ using System.Windows;
 using ObriNo.Core.Enums;
 using ObriNo.Core.UI.Infrastructure;
 using ObriNoService.Client;
-using ObriNoService.Contracts.Dto.Sessions.Processing;
 using Caliburn.Micro;
 using ObriNo.UI.Modules.Tv.Playlists.ScreenSettings;
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
 using ObriNo.UI.Infrastructure;
-using ObriNo.UI.Modules.Events.Commands;
 using ObriNoService.Client;
 using MahApps.Metro.Controls;
 

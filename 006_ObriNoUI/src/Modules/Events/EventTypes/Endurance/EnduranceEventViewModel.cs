@@ -268,9 +268,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
         /// Subscriptions are disposed after the base close runs. The child screens that were
         /// conducted with this screen are disposed here too.
         /// </summary>
-        public override void TryClose(bool? dialogResult = null)
+        public override async Task TryCloseAsync(bool? dialogResult = null)
         {
-            base.TryClose(dialogResult);
+            await base.TryCloseAsync(dialogResult);
 
             _subscriptions.ForEach(d => d.SafeDispose());
             _subscriptions.Clear();

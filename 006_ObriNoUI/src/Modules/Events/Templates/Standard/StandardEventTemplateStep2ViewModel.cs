@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using ObriNo.Core.Enums;
 using ObriNo.Core.UI.Infrastructure;
-using ObriNo.Core.UI.ViewModels;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;

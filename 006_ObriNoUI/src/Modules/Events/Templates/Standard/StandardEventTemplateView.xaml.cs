@@ -1,6 +1,5 @@
 namespace ObriNo.UI.Modules.Events.Templates.Standard
 {
-    using GongSolutions.Wpf.DragDrop.Utilities;
 
     using System.Windows.Controls;
 

@@ -1,4 +1,3 @@
-using ObriNo.UI.Modules.Timing.ViewModel;
 using MahApps.Metro.Controls;
 using System.Windows.Controls;
 

@@ -2,9 +2,6 @@ using System;
 using System.Reactive.Linq;
 using ObriNo.Core.Extensions;
 using ObriNo.UI.Infrastructure;
-using ObriNo.UI.Infrastructure.Popups;
-using ObriNo.UI.Modules.EventList.Popups;
-using ObriNo.UI.Modules.Session.Items;
 using Caliburn.Micro;
 using MahApps.Metro.Controls;
 

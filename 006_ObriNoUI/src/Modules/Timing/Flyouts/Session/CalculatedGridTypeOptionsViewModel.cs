@@ -5,7 +5,6 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.UI.CommonViewModels;
-using ObriNo.UI.ViewModels;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
 using Caliburn.Micro;

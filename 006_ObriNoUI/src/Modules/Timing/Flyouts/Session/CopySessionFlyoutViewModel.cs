@@ -5,7 +5,6 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
 using ObriNo.UI.Infrastructure;
 using ObriNoService.Client;
-using ObriNoService.Contracts.Query;
 using Caliburn.Micro;
 using MahApps.Metro.Controls;
 

@@ -1,7 +1,6 @@
 using ObriNo.Core.Enums;
-using RaceManagement.Core.Model.MergeTiebreaks;
 
-namespace RaceManagement.Core.Model.MergeTypes
+namespace RaceManagement.Core.Model.MergeTiebreaks
 {
     /// <summary>
     /// One tie-break step of a merge: the rule, and which session results (dropped, counted or
