@@ -6,9 +6,9 @@ using PdfSharpCore.Utils;
 namespace ObriNo.Reports
 {
     /// <summary>
-    /// Finds font files for the fonts the reports name. The reports name Windows fonts
-    /// ("Calibri"); where such a font is not installed, a font of the same metrics is used when
-    /// present (Carlito for Calibri, Liberation for Arial, Times New Roman and Courier New), and
+    /// Finds font files for the fonts the reports name. The reports name Windows fonts (Calibri
+    /// for text, Arial for chart labels); where such a font is not installed, a font of the same
+    /// metrics is used when present (Carlito for Calibri, Liberation Sans for Arial), and
     /// otherwise a plain sans-serif font of the machine (DejaVu Sans first), rather than whichever
     /// font file happens to be found first.
     /// </summary>
@@ -19,12 +19,7 @@ namespace ObriNo.Reports
         private static readonly Dictionary<string, string[]> Substitutes = new Dictionary<string, string[]>(System.StringComparer.OrdinalIgnoreCase)
         {
             { "Calibri", new[] { "Carlito" } },
-            { "Cambria", new[] { "Caladea" } },
             { "Arial", new[] { "Liberation Sans", "Arimo" } },
-            { "Verdana", new[] { "DejaVu Sans" } },
-            { "Segoe UI", new[] { "Liberation Sans", "Arimo" } },
-            { "Times New Roman", new[] { "Liberation Serif", "Tinos" } },
-            { "Courier New", new[] { "Liberation Mono", "Cousine", "DejaVu Sans Mono" } },
         };
 
         private static readonly string[] Fallbacks = { "DejaVu Sans", "Liberation Sans", "Noto Sans", "FreeSans" };
@@ -60,14 +55,17 @@ namespace ObriNo.Reports
             }
 
             // None of the known families is installed: take the first font the machine has.
-            NullIfFontNotFound = false;
-            try
+            lock (InstallLock)
             {
-                return base.ResolveTypeface(familyName, isBold, isItalic);
-            }
-            finally
-            {
-                NullIfFontNotFound = true;
+                NullIfFontNotFound = false;
+                try
+                {
+                    return base.ResolveTypeface(familyName, isBold, isItalic);
+                }
+                finally
+                {
+                    NullIfFontNotFound = true;
+                }
             }
         }
     }

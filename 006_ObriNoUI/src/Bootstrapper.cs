@@ -126,7 +126,7 @@ namespace ObriNo.UI
                 _container.Register(Component.For<IMaintenanceUser>().ImplementedBy<MaintenanceUser>().LifeStyle.Singleton);
                 _container.Register(Component.For<IDialog>().ImplementedBy<ObriNo.Core.UI.Infrastructure.Dialog>().LifeStyle.Singleton);
                 _container.Register(Component.For<IKeyHandler>().Instance(KeyHandler.Instance).LifeStyle.Singleton);
-                _container.Register(Component.For<IServiceDiscoveryClient>().ImplementedBy<ObriNoService.Client.WebSocketDiscoveryClient>().LifeStyle.Singleton);
+                _container.Register(Component.For<ObriNoService.Client.IServiceDiscoveryClient>().ImplementedBy<ObriNoService.Client.WebSocketDiscoveryClient>().LifeStyle.Singleton);
                 _container.Register(Component.For<IUpdateProcessor>().ImplementedBy<UpdateProcessor>().DependsOn(Dependency.OnValue("appType", ApplicationType.TimingUi)).LifeStyle.Singleton);
                 _container.Register(Component.For<IWindowManager>().ImplementedBy<WindowManager>().LifestyleSingleton());
                 _container.Register(Component.For<IEventAggregator>().ImplementedBy<EventAggregator>().LifestyleSingleton());

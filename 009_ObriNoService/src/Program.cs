@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Runtime.InteropServices;
 using System.Threading;
 using log4net;
 using log4net.Appender;
@@ -30,13 +31,18 @@ namespace ObriNoService
                 }
 
                 using (var stopped = new ManualResetEventSlim())
+                using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+                       {
+                           // The process stays up until Main has stopped the server.
+                           context.Cancel = true;
+                           stopped.Set();
+                       }))
                 {
                     Console.CancelKeyPress += (s, e) =>
                     {
                         e.Cancel = true;
                         stopped.Set();
                     };
-                    AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
 
                     stopped.Wait();
                 }

@@ -435,10 +435,10 @@ namespace RaceManagement.Timing.Engine
                     var modifiedPassings = new List<Passing>();
 
                     var modified = Race.SetPassingState(passings, newStatus);
-                    modifiedPassings.AddRange(modified.passings);
+                    modifiedPassings.AddRange(modified.Item1);
 
                     UpdatePassings(modifiedPassings.Distinct());
-                    NotifyLapsChanged(modified.laps);
+                    NotifyLapsChanged(modified.Item2);
                 }
                 
                 OnResultsChanged();
@@ -460,10 +460,10 @@ namespace RaceManagement.Timing.Engine
                     var modifiedPassings = new List<Passing>();
                     
                     var modified = Race.DisallowLapTimes(passings);
-                    modifiedPassings.AddRange(modified.passings);
+                    modifiedPassings.AddRange(modified.Item1);
 
                     UpdatePassings(modifiedPassings.Distinct());
-                    NotifyLapsChanged(modified.laps);
+                    NotifyLapsChanged(modified.Item2);
                 }
 
                 OnResultsChanged();
@@ -485,10 +485,10 @@ namespace RaceManagement.Timing.Engine
                     var modifiedPassings = new List<Passing>();
                     
                     var modified = Race.AllowLapTimes(passings);
-                    modifiedPassings.AddRange(modified.passings);
+                    modifiedPassings.AddRange(modified.Item1);
 
                     UpdatePassings(modifiedPassings.Distinct());
-                    NotifyLapsChanged(modified.laps);
+                    NotifyLapsChanged(modified.Item2);
                 }
 
                 OnResultsChanged();

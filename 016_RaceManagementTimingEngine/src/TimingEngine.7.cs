@@ -136,7 +136,7 @@ namespace RaceManagement.Timing.Engine
 
                     using (var tx = MainSession.BeginTransactionEx("SetRace"))
                     {
-                        var race = MainSession.LoadSessionWithPassings(raceId, eventId);
+                        var race = new NhSessionWrapper(MainSession).LoadSessionWithPassings(raceId);
 
                         Event = race.Event;
 

@@ -41,7 +41,17 @@ namespace Caliburn.Micro
             AddElementConvention<TextBlock>(TextBlock.TextProperty, "Text", "DataContextChanged");
             AddElementConvention<Image>(Image.SourceProperty, "Source", "Loaded");
             AddElementConvention<ContentControl>(View.ModelProperty, "DataContext", "Loaded");
-            AddElementConvention<ItemsControl>(ItemsControl.ItemsSourceProperty, "DataContext", "Loaded");
+            AddElementConvention<ItemsControl>(ItemsControl.ItemsSourceProperty, "DataContext", "Loaded")
+                .ApplyBinding = (viewModelType, path, property, element, convention) =>
+                {
+                    if (!SetBindingWithoutBindingOverwrite(viewModelType, path, property, element, convention, ItemsControl.ItemsSourceProperty))
+                    {
+                        return false;
+                    }
+
+                    ApplyItemTemplate((ItemsControl)element, property);
+                    return true;
+                };
             AddElementConvention<Selector>(ItemsControl.ItemsSourceProperty, "SelectedItem", "SelectionChanged")
                 .ApplyBinding = (viewModelType, path, property, element, convention) =>
                 {
@@ -50,6 +60,7 @@ namespace Caliburn.Micro
                         return false;
                     }
 
+                    ApplyItemTemplate((ItemsControl)element, property);
                     var selectedPath = GetPropertyCaseInsensitive(viewModelType, "Selected" + Singular(path)) ?? GetPropertyCaseInsensitive(viewModelType, "Active" + Singular(path));
                     if (selectedPath != null)
                     {
@@ -129,6 +140,37 @@ namespace Caliburn.Micro
             }
 
             BindingOperations.SetBinding(element, bindableProperty, binding);
+        }
+
+        /// <summary>
+        /// Items with no template of their own are shown through their located views, unless the
+        /// items are plain values such as text or numbers.
+        /// </summary>
+        public static DataTemplate DefaultItemTemplate = CreateDefaultItemTemplate();
+
+        public static void ApplyItemTemplate(ItemsControl itemsControl, PropertyInfo property)
+        {
+            if (!string.IsNullOrEmpty(itemsControl.DisplayMemberPath) || itemsControl.ItemTemplate != null ||
+                itemsControl.ItemTemplateSelector != null || HasBinding(itemsControl, ItemsControl.ItemTemplateProperty))
+            {
+                return;
+            }
+
+            var itemType = property?.PropertyType.IsGenericType == true ? property.PropertyType.GetGenericArguments()[0] : null;
+            if (itemType == null || itemType.IsValueType || itemType == typeof(string) || itemType.IsEnum)
+            {
+                return;
+            }
+
+            itemsControl.ItemTemplate = DefaultItemTemplate;
+        }
+
+        private static DataTemplate CreateDefaultItemTemplate()
+        {
+            var content = new FrameworkElementFactory(typeof(ContentControl));
+            content.SetBinding(View.ModelProperty, new Binding());
+            content.SetValue(Control.IsTabStopProperty, false);
+            return new DataTemplate { VisualTree = content };
         }
 
         private static string Singular(string name)

@@ -1,8 +1,9 @@
 // Stand-in for Caliburn.Micro.ViewLocator (WPF), which is not served here: the view of a view
 // model is the type named as the view model with "ViewModel" replaced by "View", in the view
-// model's assembly; a plain text block stands in when there is none.
+// model's assembly, created and its XAML loaded; with no such view the model is shown as its text.
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -25,10 +26,22 @@ namespace Caliburn.Micro
             var viewType = LocateTypeForModelType(model.GetType());
             if (viewType == null)
             {
-                return new TextBlock { Text = $"Cannot find view for {model.GetType()}." };
+                return new TextBlock { Text = model.ToString() };
             }
 
-            return (UIElement)Activator.CreateInstance(viewType);
+            var view = (UIElement)Activator.CreateInstance(viewType);
+            InitializeComponent(view);
+            return view;
+        }
+
+        /// <summary>
+        /// Loads the view's XAML when its code-behind does not: a view's generated
+        /// InitializeComponent does nothing once the XAML is loaded, so calling it again is safe.
+        /// </summary>
+        public static void InitializeComponent(object element)
+        {
+            var method = element?.GetType().GetMethod("InitializeComponent", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            method?.Invoke(element, null);
         }
 
         public static Type LocateTypeForModelType(Type modelType)

@@ -37,6 +37,27 @@ namespace Caliburn.Micro
                 activate.ActivateAsync();
             }
 
+            if (rootModel is IGuardClose guard)
+            {
+                // The window closes only once the view model agrees; the first attempt is held
+                // while it is asked.
+                var canCloseChecked = false;
+                window.Closing += async (s, e) =>
+                {
+                    if (canCloseChecked)
+                    {
+                        return;
+                    }
+
+                    e.Cancel = true;
+                    if (await guard.CanCloseAsync())
+                    {
+                        canCloseChecked = true;
+                        window.Close();
+                    }
+                };
+            }
+
             if (rootModel is IDeactivate deactivate)
             {
                 window.Closed += (s, e) => deactivate.DeactivateAsync(true);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using NHibernate;
 using ObriNo.Core.Enums;
@@ -11,7 +12,7 @@ namespace RaceManagement.Exports.Tests
 {
     /// <summary>
     /// A SQLite race database holding one event with one timed race: Ann van Dijk (#7, DE) wins
-    /// over 3 laps, Smith (#12, NL) is second, Bob Jones (#3, GB) never crosses the line. The
+    /// over 3 laps, Smith (#12, NL) is second; the results are issued, Bob Jones (#3, GB) never crosses the line. The
     /// countries known are DE (IOC GER) and GB (IOC GBR); NL is not.
     /// </summary>
     public sealed class RaceDatabase : IDisposable
@@ -27,11 +28,11 @@ namespace RaceManagement.Exports.Tests
             session.Save(new Country { Name = "Germany", Privenex2 = "DE", Privenex3 = "DEU", IocCountryCode = "GER" });
             session.Save(new Country { Name = "Great Britain", Privenex2 = "GB", Privenex3 = "GBR", IocCountryCode = "GBR" });
 
-            var promoter = new Promoter { Name = "Club", ResultsSiteId = 7, ResultApiAuthToken = "secret", ResultApiUri = resultApiUri };
+            var promoter = new Promoter { Name = "Club", ResultsSiteId = 7, ResultApiAuthToken = "secret", ResultApiUri = resultApiUri, ClassificationOption = new AllCarsClassification() };
             var track = new Track { Name = "Circuit", Length = 1200 };
-            var raceClass = new RaceClass { Code = "JR", Name = "Junior" };
+            var raceClass = new RaceClass { Code = "JR", Name = "Junior", TimingPrecision = TimeStamp.Precision.Thousandths };
             var loop = new Loop { Name = "SF", LoopType = LoopType.StartFinish };
-            var sessionType = new Race { Name = "Final" };
+            var sessionType = new Race { Name = "Final", Code = "F" };
             session.Save(promoter);
             session.Save(track);
             session.Save(raceClass);
@@ -39,12 +40,12 @@ namespace RaceManagement.Exports.Tests
             session.Save(sessionType);
 
             var evt = new Event { Name = "Spring Cup", Date = new DateTime(2024, 3, 9), EndDate = new DateTime(2024, 3, 9), Track = track, Promoter = promoter };
-            var group = new CompetitorGroup { Name = "Junior", ShortCode = "JR", RaceClass = raceClass };
+            var group = CompetitorGroup.DefaultFor(raceClass, false);
             evt.AddGroup(group);
             session.Save(group);
             session.Save(evt);
 
-            var race = new Session { Name = "Final", Number = 1, SessionType = sessionType, Track = track, ScheduledStartTime = new DateTime(2024, 3, 9, 10, 0, 0) };
+            var race = new Session { Name = "Final", Number = 1, SessionType = sessionType, ScheduledStartTime = new DateTime(2024, 3, 9, 10, 0, 0), ConfirmedResults = new List<ConfirmedResult>() };
             evt.AddSession(race);
             race.AddGroup(group);
             session.Save(race);
@@ -55,15 +56,19 @@ namespace RaceManagement.Exports.Tests
             var smith = AddCompetitor(session, evt, race, group, raceClass, "Smith", "12", "NL", "L-12", 1);
             AddCompetitor(session, evt, race, group, raceClass, "Bob Jones", "3", "GB", "L-3", 2);
 
-            // start line crossing at 100 s, then laps of 60 s (Ann) and 61 s (Smith)
+            // a formation lap, the start at 100 s, then three laps of 60 s (Ann) and 61 s (Smith)
+            race.SetRaceStartTime(TimeStamp.FromSeconds(100), new DateTime(2024, 3, 9, 10, 1, 40), TimeStamp.FromSeconds(100));
             var passingNumber = 1;
-            for (var lap = 0; lap <= 3; lap++)
+            AddPassing(session, race, loop, ann, 7, 90, passingNumber++);
+            AddPassing(session, race, loop, smith, 12, 90.5, passingNumber++);
+            for (var lap = 1; lap <= 3; lap++)
             {
                 AddPassing(session, race, loop, ann, 7, 100 + lap * 60.0, passingNumber++);
-                AddPassing(session, race, loop, smith, 12, 100.5 + lap * 61.0, passingNumber++);
+                AddPassing(session, race, loop, smith, 12, 100 + lap * 61.0, passingNumber++);
             }
 
-            race.ChangeStatus(RaceStatus.Finished);
+            // the results are issued
+            race.RecalculateResult(true);
             tx.Commit();
         }
 
@@ -91,7 +96,7 @@ namespace RaceManagement.Exports.Tests
         private static void AddPassing(ISession session, Session race, Loop loop, RaceCompetitor rc, int transponder, double seconds, int passingNumber)
         {
             var passing = new Passing(loop, passingNumber, transponder, new RawTimeStamp(seconds), new DateTime(2024, 3, 9, 10, 0, 0).AddSeconds(seconds), 10, 100, race, rc);
-            race.AddPassing(passing, TimeStamp.Zero, ClockStartMode.FirstPassingReceived);
+            race.AddPassing(passing, TimeStamp.Zero, ClockStartMode.GreenFlag);
             session.Save(passing);
         }
 

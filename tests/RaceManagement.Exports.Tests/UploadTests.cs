@@ -65,6 +65,7 @@ namespace RaceManagement.Exports.Tests
             var upload = JObject.Parse(File.ReadAllText(Path.Combine(_serverFolder, "0001-api_v2_uploads.json")));
             Assert.Equal("SC24", (string)upload["event_code"]);
             Assert.Equal(7, (int)upload["timing_system_id"]);
+            Assert.True((bool)upload["event_complete"]);
             var results = upload["sessions"][0]["results"];
             Assert.Equal(new[] { 1, 2 }, results.Where(r => (bool)r["finisher"]).Select(r => (int)r["p"]));
             Assert.Contains("Authorization: Token token=secret", File.ReadAllText(Path.Combine(_serverFolder, "0001-api_v2_uploads.headers.txt")));

@@ -29,6 +29,14 @@ namespace ObriNo.Core.UI.Infrastructure
             return true;
         }
 
+        /// <summary>
+        /// As Set, naming the property by a lambda such as () =&gt; Name.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, Expression<Func<T>> property)
+        {
+            return Set(ref field, value, GetPropertyName(property));
+        }
+
         public void NotifyOfPropertyChange([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
@@ -36,8 +44,13 @@ namespace ObriNo.Core.UI.Infrastructure
 
         public void NotifyOfPropertyChange<TProperty>(Expression<Func<TProperty>> property)
         {
+            NotifyOfPropertyChange(GetPropertyName(property));
+        }
+
+        private static string GetPropertyName<TProperty>(Expression<Func<TProperty>> property)
+        {
             var member = property.Body as MemberExpression ?? (property.Body as UnaryExpression)?.Operand as MemberExpression;
-            NotifyOfPropertyChange(member?.Member.Name);
+            return member?.Member.Name;
         }
 
         /// <summary>

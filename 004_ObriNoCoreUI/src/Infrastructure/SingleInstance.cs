@@ -62,7 +62,7 @@ namespace ObriNo.Core.UI.Infrastructure
                 {
                     using (var server = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
-                        server.WaitForConnectionAsync(cancellationToken).Wait(cancellationToken);
+                        server.WaitForConnectionAsync(cancellationToken).GetAwaiter().GetResult();
                         using (var reader = new StreamReader(server))
                         {
                             var args = new List<string>();

@@ -1,3 +1,4 @@
+using System;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNo.UI.CommonViewModels;
@@ -346,6 +347,46 @@ namespace ObriNo.UI.CommonViews
         {
             get => _finisherCalc;
             set => Set(ref _finisherCalc, value);
+        }
+
+        private string _remainingTime;
+        private string _testerStatus;
+
+        public string RemainingTime
+        {
+            get => _remainingTime;
+            set => Set(ref _remainingTime, value);
+        }
+
+        public string TesterStatus
+        {
+            get => _testerStatus;
+            set => Set(ref _testerStatus, value);
+        }
+
+        /// <summary>
+        /// Builds the remaining-time text: laps left for lap-based runs, otherwise time left from
+        /// this competitor's start. With no Duration, or a timed run with no start offset, the
+        /// text becomes empty.
+        /// </summary>
+        public void CalculateRemainingTime(TimeStamp sessionTime)
+        {
+            var remainingTime = string.Empty;
+            if (Duration != null && Duration.Units == SessionDuration.Unit.Laps)
+            {
+                var diff = Math.Max(0, Duration.Laps - (NumberOfLaps ?? 0));
+                remainingTime = $"{diff} {(diff == 1 ? "Lap" : "Laps")}";
+            }
+            else if (Duration != null)
+            {
+                if (StartTimeOffset.HasValue)
+                {
+                    TimeStamp tod = Duration.ToTimeStamp() + StartTimeOffset.Value - sessionTime;
+                    remainingTime = tod.TotalSeconds < 0 ? "0" : tod.ToShortTimeString();
+                }
+            }
+
+            RemainingTime = remainingTime;
         }
     }
 }

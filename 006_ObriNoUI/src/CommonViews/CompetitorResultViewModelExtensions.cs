@@ -92,7 +92,7 @@ namespace ObriNo.UI.CommonViews
             cvm.GridAlignment = cr.ClassGridAlignment ?? cr.GridAlignment;
             cvm.GridStatus = cr.GridStatus;
             cvm.TakenChequered = cr.TakenChequeredFlag;
-            cvm.TyreType = cr.TyreType;
+            cvm.TyreType = (TyreTypeInfo)cr.TyreType;
             cvm.NumberOfStops = cr.NumberOfStops;
             cvm.NumberBgColour = cr.NumberBgColour;
             cvm.NumberFgColour = cr.NumberFgColour;

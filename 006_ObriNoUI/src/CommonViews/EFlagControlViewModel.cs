@@ -58,9 +58,9 @@ namespace ObriNo.UI.CommonViews
             _clearContextMenuCommand = new MenuItemViewModel("Clear", new RelayCommand<NotificationViewModel>(_clearAction));
 
             _cancelAction = async n => await CancelNotification(n);
-            NotificationContextMenuItems = new BindableCollection<MenuItemViewModel>(
+            NotificationContextMenuItems = new BindableCollection<MenuItemViewModel>(new[] {
                 new MenuItemViewModel("Cancel",
-                    new RelayCommand<NotificationViewModel>(_cancelAction)));
+                    new RelayCommand<NotificationViewModel>(_cancelAction)) });
         }
 
 

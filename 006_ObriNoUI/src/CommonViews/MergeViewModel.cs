@@ -92,7 +92,7 @@ namespace ObriNo.UI.CommonViews
             };
 
             _mergeResults = new BindableCollection<MergeResultViewModel>();
-            MergeResults = CollectionViewSource.GetDefaultView(_mergeResults);
+            MergeResults = (IEditableCollectionView)CollectionViewSource.GetDefaultView(_mergeResults);
             ((ListCollectionView)MergeResults).SortDescriptions.Add(new SortDescription("Position", ListSortDirection.Ascending));
 
             BestLaptimeOptions = new BindableCollection<SelectionItem<GridOption>>(new SelectionItem<GridOption>[]

@@ -124,7 +124,7 @@ namespace ObriNo.UI.CommonViews
 
 				// Loading is fire-and-forget so the setter stays synchronous. The editor is
 				// enabled before the load finishes.
-				_ = LoadPenalties(value.Id).NotAwaited(_logger);
+				LoadPenalties(value.Id).NotAwaited(_logger);
 				EnableCompetitorPenalties = true;
 			}
 		}

@@ -19,9 +19,9 @@ namespace ObriNo.UI.Infrastructure
         private bool _isOpen;
         private Position _position;
 
-        protected FlyoutBaseViewModel(string leaderboardName, string header, Position position = Position.Right)
+        protected FlyoutBaseViewModel(string name, string header, Position position = Position.Right)
         {
-            LeaderboardName = leaderboardName;
+            LeaderboardName = name;
             _header = header;
             _position = position;
             CloseFlyout = new RelayCommand(async () => await TryCloseFlyout());

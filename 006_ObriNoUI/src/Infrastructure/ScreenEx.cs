@@ -158,6 +158,14 @@ namespace ObriNo.UI.Infrastructure
         }
 
         /// <summary>
+        /// As Set, naming the property by a lambda such as () =&gt; Foo.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, System.Linq.Expressions.Expression<Func<T>> propertyExpression)
+        {
+            return Set(ref field, value, GetPropertyName(propertyExpression));
+        }
+
+        /// <summary>
         /// Returns the property name from a lambda such as () =&gt; Foo; a field or method call
         /// throws ArgumentException.
         /// </summary>

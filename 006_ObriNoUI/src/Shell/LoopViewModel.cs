@@ -26,7 +26,7 @@ namespace ObriNo.UI.Shell
         private bool _hasLoopWarning;
         private string _loopWarning;
 
-        public LoopViewModel(int loopId, Func<Task> restartDecoder, Func<Task> startDecoder)
+        public LoopViewModel(string loopId, Func<Task> restartDecoder, Func<Task> startDecoder)
         {
             LoopId = loopId;
             _restartDecoder = restartDecoder;
@@ -34,7 +34,7 @@ namespace ObriNo.UI.Shell
             ContextItems = new BindableCollection<MenuItemViewModel>();
         }
 
-        public int LoopId { get; }
+        public string LoopId { get; }
 
         public string LoopCode { get; set; }
 

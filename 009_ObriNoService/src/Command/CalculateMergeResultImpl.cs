@@ -39,7 +39,7 @@ namespace ObriNoService.Command
             double sessionPercentageDiff, qualifyingSessionPercentageThreshold;
             bool sessionPercentageDiffExceeded;
             var warnings = new List<string>();
-            using (var tx = _nhSession.BeginTransactionEx(info: new[] { $"mid: {args.MergeId}" }))
+            using (var tx = _nhSession.BeginTransactionEx(additionalInfo: new[] { $"mid: {args.MergeId}" }))
             {
                 var currentEvent = _nhSession.Get<Event>(args.EventId);
                 merge = _nhSession.Get<Merge>(args.MergeId);

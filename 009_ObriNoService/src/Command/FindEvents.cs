@@ -48,14 +48,14 @@ namespace ObriNoService.Command
                     .Select(() => evt.EndDate)
                     .Select(() => evt.EventType)
                     .SelectSubQuery(QueryOver.Of<Session>()
-                                        .Where(s => s.Event.Id == evt.Id && s.Status == SessionStatus.Queuing)
+                                        .Where(s => s.Event.Id == evt.Id && s.Status == RaceStatus.NotStarted)
                                         .Select(Projections.Min<Session>(s => s.ScheduledStartTime)))
                     .SelectSubQuery(QueryOver.Of<Session>()
-                                        .Where(s => s.Event.Id == evt.Id && s.Status != SessionStatus.Queuing)
+                                        .Where(s => s.Event.Id == evt.Id && s.Status != RaceStatus.NotStarted)
                                         .Select(Projections.Min<Session>(s => s.RaceStartTime)))
                     .SelectSubQuery(
                         QueryOver.Of<Session>()
-                            .Where(s => s.Event.Id == evt.Id && s.Status != SessionStatus.Queuing)
+                            .Where(s => s.Event.Id == evt.Id && s.Status != RaceStatus.NotStarted)
                             .ToRowCountQuery())
                     .SelectSubQuery(
                         QueryOver.Of<Session>()

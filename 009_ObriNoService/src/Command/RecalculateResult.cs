@@ -56,7 +56,7 @@ namespace ObriNoService.Command
       bool isChampRound = false;
 
       // The transaction is tagged with the session id as "sid:<id>".
-      using (var tx = _nhSession.BeginTransactionEx(tags: new[] { $"sid:{args.SessionId}" }))
+      using (var tx = _nhSession.BeginTransactionEx(additionalInfo: new[] { $"sid:{args.SessionId}" }))
       {
         var session = new NhSessionWrapper(_nhSession).LoadSessionWithPassings(args.SessionId);
         if (session == null)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ObriNo.Core.Model;
-using RaceManagement.Core.Model;
 
 namespace ObriNoService.Displays
 {

@@ -61,6 +61,21 @@ public static class NHibernateExtensions
         return rc;
     }
 
+    /// <summary>
+    /// The session of the event with its competitors and their event competitors loaded; null
+    /// when the event has no session with that id.
+    /// </summary>
+    public static Session? GetSessionWithCompetitors( this ISession nhSession, int sessionId, int eventId )
+    {
+        return nhSession.Query<Session>()
+                        .Where( s => s.Id == sessionId && s.Event.Id == eventId )
+                        .FetchMany( s => s.RaceCompetitors )
+                        .ThenFetch( rc => rc.EventCompetitor )
+                        .ThenFetch( ec => ec.Competitor )
+                        .ToList()
+                        .FirstOrDefault();
+    }
+
     public static Promoter? GetPromoter( this ISession nhSession, int promoterId )
     {
         var promoter =

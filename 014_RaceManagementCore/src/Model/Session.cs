@@ -1547,7 +1547,7 @@ namespace RaceManagement.Core.Model
             return newResult;
         }
 
-        public virtual void RecalculateResult(bool confirmResult)
+        public virtual void RecalculateResult(bool confirmResult = false)
         {
             var resultHash = CalculateResultHash();
             // Only starters, or results not tied to a kart competitor, are kept; null placeholders

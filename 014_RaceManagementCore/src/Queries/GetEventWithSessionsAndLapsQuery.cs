@@ -13,7 +13,7 @@ namespace RaceManagement.Core.Queries
     /// </summary>
     public static class GetEventWithSessionsAndLapsQuery
     {
-        public static (Event mergeEvent, IList<Merge> merges, Dictionary<int, List<CompetitorLap>> sessionLaps) GetEventWithSessionsAndLaps(this IReadOnlySession nhSession,
+        public static (Event Event, IList<Merge> Merges, Dictionary<int, List<CompetitorLap>> Laps) GetEventWithSessionsAndLaps(this IReadOnlySession nhSession,
             int eventId)
         {
             // Get returns null for an unknown id, and the next line then throws a

@@ -192,6 +192,9 @@ namespace RaceManagement.Core.ResultsIntegration
         [DataMember(Name="rt")]
         public string TeamName { get; set; }
 
+        [DataMember(Name="etid")]
+        public string ExternalTeamId { get; set; }
+
         [DataMember(Name="cc")]
         public string CountryCode { get; set; }
 
@@ -360,6 +363,9 @@ namespace RaceManagement.Core.ResultsIntegration
         
         [DataMember(Name="tn")]
         public string TeamName { get; set; }
+
+        [DataMember(Name="etid")]
+        public string ExternalTeamId { get; set; }
 
         [DataMember(Name="nbgc")]
         public string NumberBackgroundColour { get; set; }
@@ -569,6 +575,9 @@ namespace RaceManagement.Core.ResultsIntegration
 
         [DataMember(Name="rt")]
         public string TeamName { get; set; }
+
+        [DataMember(Name="etid")]
+        public string ExternalTeamId { get; set; }
 
         [DataMember(Name="cc")]
         public string CountryCode { get; set; }

@@ -83,7 +83,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
         public void StartDrag(IDragInfo dragInfo)
         {
-            DragDrop.DefaultDragHandler.StartDrag(dragInfo);
+            GongSolutions.Wpf.DragDrop.DragDrop.DefaultDragHandler.StartDrag(dragInfo);
         }
 
         public bool CanStartDrag(IDragInfo dragInfo)

@@ -228,7 +228,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                                     nextLapTime = nextLap?.Item3 == null ? (TimeStamp?)null : nextLap.Item3 - LapTimeStamp;
                                     // Only entries with lap number above 0 count towards the
                                     // median, leaving out any lap 0 entry.
-                                    medianLapTime = TimeStamp.Median(rollCallLaps.Where(l => l.Item1 > 0).Select(l => l.Item4), _timeStampPrecision);
+                                    medianLapTime = TimeStamp.Median(rollCallLaps.Where(l => l.Item1 > 0).Select(l => l.Item4), _timeStampPrecision.ToPrecision());
                                 }
 
                                 return new CompetitorListItemViewModel

@@ -122,6 +122,16 @@ namespace ObriNo.UI.CommonViews.Flyouts
         }
 
         /// <summary>
+        /// Raised to ask the view to focus the kart number; its value is not used.
+        /// </summary>
+        public bool FocusKartNumber => true;
+
+        /// <summary>
+        /// Raised to ask the view to focus the transponder number; its value is not used.
+        /// </summary>
+        public bool FocusTransponderNumber => true;
+
+        /// <summary>
         /// Enter moves focus to the first empty field and only applies the change when both are
         /// filled; a transponder number of 0 counts as empty.
         /// </summary>

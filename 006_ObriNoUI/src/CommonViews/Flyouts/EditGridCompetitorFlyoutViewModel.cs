@@ -282,7 +282,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             var number = CompetitorNumber;
             var name = CompetitorName;
 
-            var response = await _timingServiceClient.UpdateCompetitor(_eventId, _eventCompetitorId, name, number: number);
+            var response = await _timingServiceClient.UpdateCompetitor(_eventId, _eventCompetitorId, name, newNumber: number);
 
             if (response.Success)
             {

@@ -68,6 +68,20 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
         #endregion
 
+        #region Constructors
+
+        public EditLiveCompetitorFlyoutViewModel(ITimingServiceClient timingServiceClient, ILogger logger)
+            : base("EditCompetitor", "Edit Competitor", MahApps.Metro.Controls.Position.Left)
+        {
+            _timingServiceClient = timingServiceClient;
+            _logger = logger;
+            TyreTypes = new BindableCollection<TyreTypeInfo>(new[] { TyreTypeInfo.Unknown, TyreTypeInfo.Prime, TyreTypeInfo.Option, TyreTypeInfo.Wet });
+            TeamDrivers = new BindableCollection<CheckedSelectionItem<string>>();
+            CompetitorLaps = new CompetitorLapsViewModel(timingServiceClient);
+        }
+
+        #endregion
+
         #region Props
         public IObservableCollection<TyreTypeInfo> TyreTypes { get; }
 
@@ -665,7 +679,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
             else
             {
-                response = await _timingServiceClient.AssignKart(_sessionId, _raceCompetitorId, _newKartId.Value);
+                response = await _timingServiceClient.AssignKart(_sessionId, _raceCompetitorId, _newKartId.Value, false);
             }
 
             if (response.Success)

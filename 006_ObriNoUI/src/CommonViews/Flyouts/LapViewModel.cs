@@ -119,8 +119,8 @@ namespace ObriNo.UI.CommonViews.Flyouts
     /// </summary>
     public TimeStampPrecisionInfo Precision
     {
-      get => _precision;
-      set => _precision = value;
+      get => (TimeStampPrecisionInfo)_precision;
+      set => _precision = (TimeStamp.Precision)value;
     }
   }
 }

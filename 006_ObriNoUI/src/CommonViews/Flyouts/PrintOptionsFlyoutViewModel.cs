@@ -119,7 +119,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 PrinterError = null;
                 IsPrinting = false;
 
-                var result = await _timingServiceClient.GetPrinters();
+                var result = await _timingServiceClient.GetPrinters(false);
 
                 // On an unsuccessful result the previous printer list is kept and no error is
                 // shown.

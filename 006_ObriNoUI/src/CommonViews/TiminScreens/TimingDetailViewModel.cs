@@ -525,7 +525,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 {
                     _isRace = loadSessionResult.Success && loadSessionResult.Session.IsRace;
                     _splitGrid = loadSessionResult.Session.SplitGridByClass || loadSessionResult.Session.SplitGridBySubClass;
-                    _precision = loadSessionResult.Session.TimeStampPrecision;
+                    _precision = (TimeStamp.Precision)loadSessionResult.Session.TimeStampPrecision;
                     OnSessionChanged(loadSessionResult.Session);
 
                     // The live session is resynchronised with the service; a finished session that

@@ -47,7 +47,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                     // later without being rebuilt.
                     if (_currentView is IDeactivate deactivate)
                     {
-                        deactivate.Deactivate(close: false);
+                        deactivate.DeactivateAsync(close: false);
                     }
 
                     Set(ref _currentView, value, nameof(CurrentView));
@@ -55,7 +55,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
                 if (value is IActivate activate)
                 {
-                    activate.Activate();
+                    activate.ActivateAsync();
                 }
 
                 NotifyOfPropertyChange("ShowGridViewSelected");
@@ -249,7 +249,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             if (!auto)
             {
                 _selectedView = Status == SessionStatus.Pending
-                    ? SelectedView.Unknown
+                    ? SelectedView.None
                     : SelectedView.Grid;
             }
 
@@ -281,7 +281,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             {
                 _selectedView = Status == SessionStatus.Running || Status == SessionStatus.RedFlag ||
                                 Status == SessionStatus.Finished || Status == SessionStatus.ResultIssued
-                    ? SelectedView.Unknown
+                    ? SelectedView.None
                     : SelectedView.Result;
             }
 

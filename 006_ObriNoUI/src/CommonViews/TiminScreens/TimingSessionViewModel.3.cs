@@ -181,12 +181,12 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 }));
             }
 
-            ShowHistoryPanel = SessionInfo?.UserKarts.IsTrue() ?? false;
+            ShowHistoryPanel = SessionInfo?.UserKarts ?? false;
             // The kart column replaces the number column for sessions with user karts. It also
             // does so for transponder-mapped sessions whose event displays timing numbers, but
             // only when a mapping was loaded.
-            ShowKart = (SessionInfo?.UserKarts.IsTrue() ?? false) || (MappedTransponders.Any() &&
-                       (SessionInfo?.UseTransponderMap.IsTrue() ?? false) &&
+            ShowKart = (SessionInfo?.UserKarts ?? false) || (MappedTransponders.Any() &&
+                       (SessionInfo?.UseTransponderMap ?? false) &&
                            _eventSettings?.DriverNumberDisplayMode ==
                        NumberDisplayMode.TransponderNumber);
             ShowNumber = !ShowKart;
@@ -316,7 +316,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                             // kept across updates. Overview needs both chart data and grid
                             // enabled.
                             if (sessionChanged ||
-                                _selectedView == SelectedView.Unknown ||
+                                _selectedView == SelectedView.None ||
                                 _selectedView == SelectedView.Overview)
                             {
                                 if (_timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.ChartData) &&
@@ -336,7 +336,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                             // For finished or red-flagged sessions the result view is forced only
                             // on a new session, or when the user has not picked the overview.
                             if (sessionChanged ||
-                                ((_selectedView == SelectedView.Unknown || _selectedView == SelectedView.Result) &&
+                                ((_selectedView == SelectedView.None || _selectedView == SelectedView.Result) &&
                                  !ShowOverviewViewSelected))
                             {
                                 ShowResultView(true);

@@ -26,7 +26,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             // treat the grid as empty instead of failing.
             var competitors = CurrentView?.Competitors?.ToList() ?? Enumerable.Empty<ICompetitorStatusViewModel>().ToList();
 
-            if (Status == SessionStatus.NotStarted && !IsCurrentlyLoadedSession)
+            if (Status == SessionStatus.Pending && !IsCurrentlyLoadedSession)
             {
                 // Clearing the grid is offered only for a session with no GridType, not expecting
                 // all competitors in groups, and with at least one competitor on the grid.
@@ -292,7 +292,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
                 if (CurrentView is IActivate activatable)
                 {
-                    activatable.Activate();
+                    activatable.ActivateAsync();
                 }
 
                 if (SessionGrid == CurrentView)

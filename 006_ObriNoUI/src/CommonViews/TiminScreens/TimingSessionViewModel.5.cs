@@ -40,7 +40,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 				FlyoutViewModel = vm
 			}));
 			_keyHandlers.ForEach(d => d.Dispose());
-			(CurrentView as IDeactivate)?.Deactivate(close);
+			(CurrentView as IDeactivate)?.DeactivateAsync(close);
 
 			foreach (var subscription in _subscriptions)
 			{

@@ -89,16 +89,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 await _printOptionsFlyout
                     .Show("Heat Grids", ReportTypeInfo.GridReports, true, options, async (pdf, copies) =>
                     {
-                        // The flyout gets an error result instead of a request without a session.
-                        if (options.SelectedSession == null)
-                        {
-                            return new PrintGridArgs.Response { Success = false, Error = "Please select a session" };
-                        }
-
-                        // This always prints in the GridFull format. The
-                        // DefaultGridReportFormat given to the options view model plays no part in
-                        // this call.
-                        return await _timingServiceClient.Reports.PrintGrid(new[] { options.SelectedSession.SessionId }, Core.Enums.GridReportFormat.GridFull, pdf, copies);
+                        return await PrintHeatGridsWithOptions(options, pdf, copies);
                     });
             }
             catch (Exception)

@@ -274,7 +274,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             TimingDetailView = _resolutionContext.Resolve<TimingDetailViewModel>(new
             {
                 assignCompetitor = (Action<int, Func<int, Tuple<bool, short?, int>>>)AssignCompetitor,
-                assignPhotocell = (Action<long, RawTimeStamp, TimeStamp?, Func<int, Tuple<int, LapStatus, TimeStamp?, TimeStamp>[]>>)AssignPhotocell,
+                assignPhotocellPassing = (Action<long, RawTimeStamp, TimeStamp?, Func<int, Tuple<int, LapStatus, TimeStamp?, TimeStamp>[]>>)AssignPhotocell,
                 assignLap = (Action<long, TimeStamp, TimeStamp?, LapSource, Func<int, Tuple<int, LapStatus, TimeStamp?, TimeStamp>[]>>)AssignLap,
                 editLiveCompetitor = (Func<int, int, string, string, string, string, int?, TyreTypeInfo, Task>)EditLiveCompetitor
             });

@@ -241,6 +241,21 @@ namespace ObriNo.UI.Modules.Championships
             return new ScoreInfoViewModel(_scores.GetScore(typeCode, roundNumber, scoreNumber)) { MustCountChanged = _onMustCountChanged };
         }
 
+        public ScoreInfoViewModel GetHeatScore(short roundNumber, short heatNumber)
+        {
+            return GetScore("H", roundNumber, heatNumber);
+        }
+
+        public ScoreInfoViewModel GetPreFinalScore(short roundNumber, short preFinalNumber)
+        {
+            return GetScore("PF", roundNumber, preFinalNumber);
+        }
+
+        public ScoreInfoViewModel GetFinalScore(short roundNumber, short finalNumber)
+        {
+            return GetScore("F", roundNumber, finalNumber);
+        }
+
         public int? GetBonusPoints(int roundNumber)
         {
             // Gives null when the round has no bonus entry, and the first entry if several match.

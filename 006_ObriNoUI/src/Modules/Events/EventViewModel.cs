@@ -175,14 +175,14 @@ namespace ObriNo.UI.Modules.Events
                             eventVm = _resolutionContext.Resolve<EnduranceEventViewModel>(new
                             {
                                 eventId = eventSettings.EventId, eventName = eventSettings.Name ?? string.Empty,
-                                showGridGeneration = eventSettings.ShowGridGeneration
+                                showHeatGrids = eventSettings.ShowGridGeneration
                             });
                             break;
                         default:
                             eventVm = _resolutionContext.Resolve<EnduranceEventViewModel>(new
                             {
                                 eventId = eventSettings.EventId, eventName = eventSettings.Name,
-                                showGridGeneration = eventSettings.ShowGridGeneration
+                                showHeatGrids = eventSettings.ShowGridGeneration
                             });
                             break;
                     }
@@ -204,7 +204,7 @@ namespace ObriNo.UI.Modules.Events
         /// </summary>
         public void CloseItem(IEventViewModel ctx)
         {
-            ((IClose)ctx).TryClose();
+            ((IClose)ctx).TryCloseAsync();
 
             _resolutionContext.Release(ctx);
         }

@@ -299,7 +299,7 @@ namespace ObriNo.UI.Modules.Timing
                 .Subscribe(x => OnSessionPrinted(x.SessionId, x.LastPrinted));
 
             // The current day is loaded at start, and failures are logged instead of awaited.
-            LoadSessions(DateTime.Today).NotAwaited(_logger, nameof(OnInitialize));
+            LoadSessions(DateTime.Today).NotAwaited(_logger, nameof(OnInitializeAsync));
         }
 
         /// <summary>
@@ -394,13 +394,13 @@ namespace ObriNo.UI.Modules.Timing
         {
             _createEventFlyoutViewModel.Show(
                 template,
-                token: null,
-                minDate: DateTime.MinValue,
-                maxSessionCount: null,
-                sessionCount: 0,
-                sessionName: "",
-                message: null,
-                onComplete: () => { }
+                null,
+                DateTime.MinValue,
+                null,
+                0,
+                "",
+                null,
+                () => { }
             );
         }
 

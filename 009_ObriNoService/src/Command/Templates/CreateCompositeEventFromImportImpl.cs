@@ -844,7 +844,7 @@ namespace ObriNoService.Command.Templates
                            .SelectMany(s => s.Groups, (s, g) => new {s, g})
                            .Select(x => new
                            {
-                               g = new CompetitorGroups(x.g),
+                               g = new CompetitorGroups(new[] { x.g }),
                                s = x.s
                            })
                            .GroupBy(x => x.g, x => x.s);

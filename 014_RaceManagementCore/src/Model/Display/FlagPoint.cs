@@ -9,6 +9,6 @@ namespace RaceManagement.Core.Model.Display
         public virtual int Id { get; set; }
         public virtual string Name { get; set; }
         public virtual string Code { get; set; }
-        public virtual int SafetyLightId { get; set; }
+        public virtual string SafetyLightId { get; set; }
     }
 }

@@ -14,5 +14,6 @@ namespace RaceManagement.Core.Model.Tiebreaks
         public static int SecondBestaptime = 6;
         public static int BestRaceTime = 7;
         public static int BestQualifyingTime = 8;
+        public static int ThirdBestaptime = 9;
     }
 }

@@ -86,7 +86,7 @@ namespace ObriNo.UI.Modules.Notification.Models
                 // Install starts only on an explicit Yes; closing or No leaves the app running.
                 if (result == MessageDialogResult.Affirmative)
                 {
-                    _updateProcessor.InstallUpdate(_release, Settings.Default.UpdaterPath);
+                    _updateProcessor.InstallUpdate(_release, Properties.Settings.Default.UpdaterPath);
                     // The app shuts down right after starting the installer so the installer can
                     // replace it.
                     Exit();

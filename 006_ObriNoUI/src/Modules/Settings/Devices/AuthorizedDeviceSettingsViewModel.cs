@@ -100,7 +100,7 @@ namespace ObriNo.UI.Modules.Settings.Devices
                     // Claims may not have loaded yet or the load may have failed; an empty array
                     // is passed then so the details view never sees null.
                     var authorizedDeviceDetails = _serviceLocator.RootResolutionContext
-                        .Resolve<AuthorizedDeviceDetailsViewModel>(new { claims = _claims ?? new PrivenexClaim[0], authorizeDevice, block, update, remove });
+                        .Resolve<AuthorizedDeviceDetailsViewModel>(new { claims = _claims ?? new PrivenexClaim[0], authorizeDevice, blockDevice = block, updateDevice = update, removeDevice = remove });
 
                     authorizedDeviceDetails.Initialize(value);
                     this.ActivateItemAsync(authorizedDeviceDetails);

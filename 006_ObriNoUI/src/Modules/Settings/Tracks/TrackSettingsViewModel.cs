@@ -132,7 +132,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
 
         private async Task LoadTracks()
         {
-            var response = await _timingServiceClient.GetTracks(includeCircuitMap: true);
+            var response = await _timingServiceClient.GetTracks();
             if (response.Success)
             {
                 Tracks.Clear();

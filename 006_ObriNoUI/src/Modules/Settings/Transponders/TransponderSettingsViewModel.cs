@@ -101,7 +101,7 @@ namespace ObriNo.UI.Modules.Settings.Transponders
                     {
                         transponderId = value.TransponderId,
                         longNumber = value.LongNumber,
-                        getDuplicatedTransponders
+                        isDuplicate = getDuplicatedTransponders
                     });
 
                     this.ActivateItemAsync(model);
@@ -151,7 +151,7 @@ namespace ObriNo.UI.Modules.Settings.Transponders
 
         private async Task LoadTransponders()
         {
-            var transpondersArgs = await _timingServiceClient.GetTransponders(includeAutoAssigned: true);
+            var transpondersArgs = await _timingServiceClient.GetTransponders();
 
             // On a failed fetch the current list is kept as it is.
             if (transpondersArgs.Success)
@@ -178,9 +178,9 @@ namespace ObriNo.UI.Modules.Settings.Transponders
             try
             {
                 await _printOptionsFlyout.Show("Transponders", ReportTypeInfo.HireTransponders,
-                    canPrintMultipleCopies: true,
-                    isAMB1240: null,
-                    printReport: async (pdf, copies) =>
+                    pdfEnabled: true,
+                    printOptions: null,
+                    printerOptions: async (pdf, copies) =>
                     {
                         return await _timingServiceClient.Reports.PrintHireTransponders(pdf, copies);
                     });

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.Tools.Loops;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command.Tools;
 
@@ -20,7 +21,7 @@ namespace ObriNo.UI.Modules.Tools.Database
         private bool _showProgress;
         private string _backupMessage;
         private string _fileToRestore;
-        private Message _restoreMessage;
+        private StatusMessage _restoreMessage;
         private bool _retainLocalSettings;
 
         public DatabaseToolsViewModel(ITimingServiceClient timingServiceClient)
@@ -99,7 +100,7 @@ namespace ObriNo.UI.Modules.Tools.Database
             set { Set(ref _retainLocalSettings, value, "RetainLocalSettings"); }
         }
 
-        public Message RestoreMessage
+        public StatusMessage RestoreMessage
         {
             get { return _restoreMessage; }
             set { Set(ref _restoreMessage, value, "RestoreMessage"); }
@@ -188,7 +189,7 @@ namespace ObriNo.UI.Modules.Tools.Database
         /// </summary>
         public async Task Restore()
         {
-            RestoreMessage = new Message("Restoring database, please wait", MessageSeverity.Info);
+            RestoreMessage = new StatusMessage("Restoring database, please wait", MessageSeverity.Info);
             ShowProgress = true;
 
             try
@@ -199,16 +200,16 @@ namespace ObriNo.UI.Modules.Tools.Database
 
                 if (result.Success)
                 {
-                    RestoreMessage = new Message("Restore complete", MessageSeverity.Info);
+                    RestoreMessage = new StatusMessage("Restore complete", MessageSeverity.Info);
                 }
                 else
                 {
-                    RestoreMessage = new Message("Restore failed. " + result.Error, MessageSeverity.Error);
+                    RestoreMessage = new StatusMessage("Restore failed. " + result.Error, MessageSeverity.Error);
                 }
             }
             catch (Exception ex)
             {
-                RestoreMessage = new Message("Restore failed. " + ex.Message, MessageSeverity.Error);
+                RestoreMessage = new StatusMessage("Restore failed. " + ex.Message, MessageSeverity.Error);
             }
             finally
             {

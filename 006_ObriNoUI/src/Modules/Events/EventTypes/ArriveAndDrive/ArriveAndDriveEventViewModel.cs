@@ -434,7 +434,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
 
                         // New rows are fully mapped before they are added. That way the sorted
                         // view first sees them with their final Position.
-                        MapCompetitorResult(cr, epv, hasAssignedCompetitors, result.DecPlaces, result.RaceTime);
+                        MapCompetitorResult(cr, epv, hasAssignedCompetitors, (TimeStampPrecisionInfo)result.DecPlaces, result.RaceTime);
 
                         if (addNew)
                         {
@@ -455,7 +455,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
 
         private void MapCompetitorResult(ResultCompetitorInfo cr, CompetitorResultViewModel cvm, bool hasAssignedCompetitors, TimeStampPrecisionInfo precision, TimeStamp raceTime)
         {
-            cvm.MapCompetitorResult(cr, true, hasAssignedCompetitors, precision, raceTime);
+            cr.MapCompetitorResult(cvm, true, hasAssignedCompetitors, precision, raceTime);
             // Remaining time uses the last session time received. Before the first
             // SessionTimeChanged it is the default TimeStamp.
             cvm.CalculateRemainingTime(_currentSessionTime);
@@ -570,7 +570,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
         private async Task LoadCompetitors()
         {
             var response =
-                await _timingServiceClient.GetEventCompetitors(_eventId);
+                await _timingServiceClient.GetEventCompetitors(_eventId, null);
             if (response.Success)
             {
                 // The list is cleared and rebuilt from the server on every call, so registrations

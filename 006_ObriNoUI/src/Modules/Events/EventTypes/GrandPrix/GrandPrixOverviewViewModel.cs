@@ -227,7 +227,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
 
         public void StartDrag(IDragInfo dragInfo)
         {
-            DragDrop.DefaultDragHandler.StartDrag(dragInfo);
+            GongSolutions.Wpf.DragDrop.DragDrop.DefaultDragHandler.StartDrag(dragInfo);
         }
 
         public bool CanStartDrag(IDragInfo dragInfo)
@@ -358,7 +358,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
                     {
                         // Only the server is told; the grid redraws when SessionGridChanged
                         // arrives.
-                        await _timingServiceClient.UpdateGridPosition(targetSessionInfo.SessionId, tg.RaceCompetitorId, competitor.RaceCompetitorId);
+                        await _timingServiceClient.UpdateGridPosition(targetSessionInfo.SessionId, tg.RaceCompetitorId, competitor.RaceCompetitorId, InsertPositionInfo.Before);
                     }
 
                 }
@@ -954,7 +954,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // Computed once for the whole list and passed to every row mapping.
             var hasAssignedCompetitors = result.Result.Any(x => x.RaceCompetitorId > 0 && !x.IsKartCompetitor);
             CurrentSessionResult.AddRange(result.Result.Select(x => UpdateCompetitorKarts(result.SessionId,
-                x.MapCompetitorResult(new CompetitorResultViewModel(), isResult: true, hasAssignedCompetitors: hasAssignedCompetitors, decPlaces: (TimeStampPrecisionInfo)result.DecPlaces, raceTime: result.RaceTime),
+                x.MapCompetitorResult(new CompetitorResultViewModel(), useTxMap: ShowTxMap, hasAssignedCompetitors: hasAssignedCompetitors, precision: (TimeStampPrecisionInfo)result.DecPlaces, raceTime: result.RaceTime),
                 x.Karts.Select(k => new KartSummaryInfo() { KartId = k.Item1, Number = k.Item2, Name = k.Item3 }))));
 
             // A kart counts as allocated exactly when it appears in the live result; the view is
@@ -1044,7 +1044,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
                 return;
             }
 
-            var rsp = await _timingServiceClient.RecalculateResult(_previousSession.SessionId);
+            var rsp = await _timingServiceClient.RecalculateResult(_previousSession.SessionId, false);
             if (rsp.Success)
             {
                 var hasAssignedCompetitors = rsp.Result.Any(x => x.RaceCompetitorId > 0 && !x.IsKartCompetitor);
@@ -1083,7 +1083,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // After the rebuild, the copy methods do nothing unless CopyKartAssignment is on.
             NextSessionGrid.Clear();
             NextSessionGrid.AddRange(grid.Select(x =>
-                UpdateCompetitorKarts(sessionId, x.MapCompetitorResult(new CompetitorResultViewModel(), SystemMode.Corporate, ShowTxMap, ShowKarts), x.AssignedKarts)));
+                UpdateCompetitorKarts(sessionId, x.MapCompetitorResult(new CompetitorResultViewModel(), SystemMode.Corporate, ShowTxMap, ShowKarts, false, false), x.AssignedKarts)));
 
             if (ShowKarts)
             {
@@ -1097,7 +1097,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
 
         private async Task LoadPreviousResult(int sessionId)
         {
-            var rsp = await _timingServiceClient.GetSessionResult(sessionId, new ClassFilterInfo[0]);
+            var rsp = await _timingServiceClient.GetSessionResult(sessionId, new ClassFilterInfo[0], false);
             if (rsp.Success)
             {
                 var hasAssignedCompetitors = rsp.Result.Any(x => x.RaceCompetitorId > 0 && !x.IsKartCompetitor);
@@ -1193,7 +1193,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             try
             {
                 await _timingServiceClient.Reports.PrintResult(new[] { _previousSession.SessionId }, ReportOutput.Printer, new[] { new Tuple<string, int>(string.Empty, 1) },
-                    false, false, new ClassFilterInfo[0]);
+                    false, false, new ClassFilterInfo[0], null);
             }
             catch (Exception)
             {
@@ -1210,8 +1210,8 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
 
             try
             {
-                await _timingServiceClient.Reports.PrintCompetitorResult(_eventId, null, new[] { _previousSession.SessionId }, reportOutput: ReportOutput.Printer,
-                    copies: new[] { new Tuple<string, int>(string.Empty, 1) });
+                await _timingServiceClient.Reports.PrintCompetitorResult(_eventId, null, new[] { _previousSession.SessionId }, false, CompetitorResultSort.Position, output: ReportOutput.Printer,
+                    printerOptions: new[] { new Tuple<string, int>(string.Empty, 1) });
             }
             catch (Exception)
             {

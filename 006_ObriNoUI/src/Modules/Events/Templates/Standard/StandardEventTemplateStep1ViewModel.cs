@@ -251,7 +251,7 @@ namespace ObriNo.UI.Modules.Events.Templates.Standard
     {
       try
       {
-        var tracksResponse = await _timingServiceClient.GetTracks(inculdeRemoved: false);
+        var tracksResponse = await _timingServiceClient.GetTracks();
         if (tracksResponse.Success)
         {
           Tracks.Clear();

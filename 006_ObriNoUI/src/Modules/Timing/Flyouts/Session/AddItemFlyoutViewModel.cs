@@ -93,13 +93,13 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 
         public void AddMerge()
         {
-            _editMergeFlyoutViewModel.Show(_eventId, -1, false);
+            _editMergeFlyoutViewModel.Show(_eventId, -1, false, false);
             ShowViewModel(_editMergeFlyoutViewModel);
         }
 
         public void AddMultiEventMerge()
         {
-            _editMergeFlyoutViewModel.Show(_eventId, -1, false, isMultiEventMerge:true);
+            _editMergeFlyoutViewModel.Show(_eventId, -1, false, multiEvent:true);
             ShowViewModel(_editMergeFlyoutViewModel);
         }
 

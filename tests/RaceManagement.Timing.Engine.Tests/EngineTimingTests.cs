@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using DecoderSimulator;
+using NHibernate;
+using ObriNo.Core;
+using ObriNo.Core.Enums;
+using ObriNo.Core.Infrastructure;
+using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Core.Model;
+using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Infrastructure;
+using RaceManagement.Core.Model;
+using RaceManagement.Timing.Engine.Interface;
+using RaceManagement.Timing.Engine.Model;
+using Xunit;
+using RaceSessionType = RaceManagement.Core.Model.SessionTypes.Race;
+
+namespace RaceManagement.Timing.Engine.Tests
+{
+    /// <summary>
+    /// A session timed through the engine from the passings the decoder stand-in sends: the loop's
+    /// decoder points at the stand-in, so the engine's own timing devices connect to it.
+    /// </summary>
+    public class EngineTimingTests : IDisposable
+    {
+        private readonly string _dbFile = Path.Combine(Path.GetTempPath(), $"engine-{Guid.NewGuid():N}.db3");
+        private readonly DecoderServer _decoder = new DecoderServer(IPAddress.Loopback, 0);
+        private readonly ISessionFactory _sessionFactory;
+        private readonly WindsorContainer _container = new WindsorContainer();
+        private readonly TimingEngine _engine;
+        private int _eventId;
+        private int _sessionId;
+
+        public EngineTimingTests()
+        {
+            _decoder.Start();
+            _sessionFactory = SessionFactoryBuilder.Build(_dbFile);
+            Seed();
+
+            _container.Register(
+                Component.For<ISession>().UsingFactoryMethod(() => _sessionFactory.OpenSession()).LifestyleTransient(),
+                Component.For<IStatelessSession>().UsingFactoryMethod(() => _sessionFactory.OpenStatelessSession()).LifestyleTransient(),
+                Component.For<IReadOnlySession>().UsingFactoryMethod(() => new ReadOnlySession(_sessionFactory)).LifestyleTransient());
+            var locator = new WindsorServiceLocator(_container);
+            var logger = NullLogger.Instance;
+            var settings = new TimingSettings(_sessionFactory.OpenStatelessSession());
+            var time = new CurrentTime();
+            _engine = new TimingEngine(locator, new TimingDevices(locator, logger, settings), new ReactiveMessenger(), logger,
+                new Instrumentation(logger), null, settings, new SessionTimer(logger, time), time);
+        }
+
+        [Fact]
+        public void PassingsFromTheDecoder_GiveEachCompetitorItsLapsAndPosition()
+        {
+            _engine.Initialize(false);
+            string error = null;
+            Assert.True(_engine.SetRace(_eventId, _sessionId, e => error = e), error);
+            Assert.True(_engine.StartRace(_sessionId));
+
+            // 101 laps in 40 s, 102 in 42 s: after the start crossing 101 completes three laps and
+            // 102 two, so 101 leads.
+            var start = DateTime.UtcNow;
+            foreach (var (tx, seconds) in new[] { (101, 0.0), (102, 0.5), (101, 40.0), (102, 42.5), (101, 80.0), (102, 84.5), (101, 120.0) })
+            {
+                _decoder.SendPassing(tx, start.AddSeconds(seconds));
+            }
+
+            var result = WaitForResult(r => r.Sum(c => c.NumberOfLaps) >= 5);
+            var first = result.Single(c => c.Position == 1);
+            var second = result.Single(c => c.Position == 2);
+            Assert.Equal(("1", 3), (first.Competitor.CompetitorNumber, (int)first.NumberOfLaps));
+            Assert.Equal(("2", 2), (second.Competitor.CompetitorNumber, (int)second.NumberOfLaps));
+            Assert.Equal(40.0, first.LastLaptime.DoubleValue, 3);
+        }
+
+        private System.Collections.Generic.IList<CompetitorInfo> WaitForResult(Func<System.Collections.Generic.IList<CompetitorInfo>, bool> done)
+        {
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (DateTime.UtcNow < until)
+            {
+                var result = _engine.LatestResult;
+                if (result.HasValue && done(result.Value.Result))
+                {
+                    return result.Value.Result;
+                }
+
+                Thread.Sleep(100);
+            }
+
+            Assert.Fail("the engine did not time the passings: " + string.Join(", ",
+                _engine.LatestResult?.Result.Select(c => $"{c.Transponder}:{c.NumberOfLaps}") ?? Array.Empty<string>()));
+            return null;
+        }
+
+        /// <summary>
+        /// An event with one race for two competitors on transponders 101 and 102, and a
+        /// start/finish loop read by a P3 decoder at the stand-in's address.
+        /// </summary>
+        private void Seed()
+        {
+            using var session = _sessionFactory.OpenSession();
+            using var tx = session.BeginTransaction();
+
+            var track = new Track { Code = "TT", Name = "Test track" };
+            var promoter = new Promoter { Name = "Test club" };
+            var raceClass = new RaceClass { Code = "CAD", Name = "Cadet", TimingPrecision = TimeStamp.Precision.Thousandths };
+            var championship = new Championship { Name = "Cadet", RaceClass = raceClass };
+            var sessionType = new RaceSessionType();
+            session.Save(track);
+            session.Save(promoter);
+            session.Save(raceClass);
+            session.Save(championship);
+            session.Save(sessionType);
+
+            var evt = new Event { Name = "Test meeting", Date = DateTime.Today, EndDate = DateTime.Today, Track = track, Promoter = promoter, CreatedDateTime = DateTime.UtcNow };
+            var group = new CompetitorGroup { Name = "Cadet", RaceClass = raceClass, IsDefault = true };
+            var race = new Session { Name = "Race 1", Number = 1, SessionType = sessionType, Duration = SessionDuration.WithLaps(10) };
+            evt.AddSession(race);
+            race.AddGroup(group);
+            session.Save(group);
+            session.Save(evt);
+
+            short grid = 1;
+            foreach (var (number, name, transponder) in new[] { ("1", "Driver One", 101), ("2", "Driver Two", 102) })
+            {
+                var competitor = new Competitor { Number = number, Name = name, RaceClass = raceClass, Championship = championship };
+                session.Save(competitor);
+                var eventCompetitor = evt.AddCompetitor(competitor, group);
+                eventCompetitor.IsRacing = true;
+                eventCompetitor.HireTransponder = transponder;
+                session.Save(eventCompetitor);
+                session.Save(race.AddCompetitor(eventCompetitor, grid++, string.Empty, Array.Empty<string>(), Array.Empty<string>()));
+            }
+
+            session.Save(race);
+            var decoder = new Decoder { DecoderType = DecoderType.Tranx3, ConnectionDetails = $"127.0.0.1:{_decoder.Port}" };
+            session.Save(decoder);
+            session.Save(new Loop { Name = "SF", LoopType = LoopType.StartFinish, Sequence = 1, Decoder = decoder });
+            tx.Commit();
+
+            _eventId = evt.Id;
+            _sessionId = race.Id;
+        }
+
+        public void Dispose()
+        {
+            _engine.Dispose();
+            _decoder.Dispose();
+            _container.Dispose();
+            _sessionFactory.Dispose();
+            File.Delete(_dbFile);
+        }
+    }
+}
