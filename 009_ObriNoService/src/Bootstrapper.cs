@@ -16,6 +16,7 @@ using ObriNoService.Integrations.Import.Privenex.StandardApi;
 using ObriNoService.Integrations.Import.Valbeto;
 using ObriNoService.Integrations.IncidentManagement;
 using Castle.Core;
+using Privenex.Licencing;
 using Castle.MicroKernel;
 using Castle.MicroKernel.Context;
 using Castle.MicroKernel.Registration;
@@ -142,10 +143,20 @@ namespace ObriNoService
                 Component.For<IResultsWebPublisher>().ImplementedBy<ResultsWebPublisher>().LifestyleTransient(),
                 Component.For<IWebPublisherDisplay>().ImplementedBy<ResultsWebPublisherDisplay>().LifestyleTransient(),
 
+                // The timing licence, read from the same files as the timing client's.
+                Component.For<ILicense>().ImplementedBy<RhinoLicense>()
+                    .DependsOn(
+                        Dependency.OnValue("legacyFileName", "license.xml"),
+                        Dependency.OnValue("fileName", "timinglicence.dat"),
+                        Dependency.OnValue("licenceType", LicenceType.Timing))
+                    .LifestyleSingleton(),
+
                 // Exports and publishing.
                 Component.For<IResultPublisher>().ImplementedBy<ResultPublisher>().LifestyleSingleton(),
                 Component.For<IClientAdminClient>().ImplementedBy<ClientAdminClient>().LifestyleSingleton(),
                 Component.For<IResultApiClient>().ImplementedBy<ResultApiClient>().LifestyleSingleton(),
+                Component.For<UkartApiClient>().LifestyleTransient(),
+                Component.For<TkzFileUploadClient>().LifestyleTransient(),
 
                 // Imports from booking systems and incident management.
                 Component.For<IEventSourceClient>().ImplementedBy<PrivenexJalnotiaEventSourceClient>().LifestyleSingleton(),
