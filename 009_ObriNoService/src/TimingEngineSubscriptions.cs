@@ -860,7 +860,7 @@ namespace ObriNoService
                         LastLaptime = competitor.LastLaptime,
                         RaceTime = competitor.RaceTime,
                         BestLaptime = competitor.BestLaptime,
-                        BestLapNumber = competitor.BestLapNumber,
+                        BestLapNumber = (short)competitor.BestLapNumber,
                         BestLapTimestamp = competitor.BestLapTimestamp,
                         IsCurrentLapPBestLap = competitor.IsCurrentLapPBestLap,
                         IsBestLapInRace = false,

@@ -5,6 +5,7 @@ using System.Linq;
 using ObriNo.Core.Comparers;
 using NHibernate.Linq;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 
 namespace RaceManagement.Exports
@@ -39,6 +40,7 @@ namespace RaceManagement.Exports
             // complete before the next starts and can be flushed on change.
             var result = nhSession.QueryOver<Session>().JoinAlias(x => x.Event, () => e).Where(() => e.Id == _event.Id)
                 .Future()
+                .Select(x => { nhSession.LoadSessionPassings(x.Id, x); return x; })
                 .SelectMany(ses => ses.GetAllLaps(), (ses, l) => new {ses, l}) // all laps, tying session with them
                 .Where(t => t.l.LapNumber > 0
                             && t.l.Status == ObriNo.Core.Enums.LapStatus.Valid

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 
 namespace RaceManagement.Exports
@@ -33,7 +34,7 @@ namespace RaceManagement.Exports
 
         private List<ExportCompetitor> CreateResultFromSession(IReadOnlySession nhSession, int sessionId)
         {
-            var session = nhSession.Get<Session>(sessionId);
+            var session = nhSession.LoadSessionWithPassings(sessionId);
             // A missing session yields an empty file instead of an error.
             if (session == null) return new List<ExportCompetitor>();
 

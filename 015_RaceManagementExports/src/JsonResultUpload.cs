@@ -6,6 +6,8 @@ using ObriNo.Core.Serialization.Newtonsoft;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Linq;
+using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.ResultsIntegration;
 
@@ -22,6 +24,8 @@ namespace RaceManagement.Exports
             var sessions = nhSession.QueryOver<Session>()
                 .Where(s => s.Event == evt && s.Status != RaceStatus.Deleted)
                 .List();
+            var passingsReader = new NhSessionWrapper(nhSession);
+            foreach (var s in sessions) passingsReader.LoadSessionPassings(s.Id, s);
 
             Event mergeEvent = null;
             var merges = nhSession.QueryOver<Merge>()

@@ -4,6 +4,7 @@ using System.Linq;
 using ObriNo.Core.Extensions;
 using NHibernate.Linq;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Penalties;
 
@@ -54,6 +55,8 @@ public class ResultsExport : ExportBase
         foreach (var session in sessions)
 
         {
+
+            nhSession.LoadSessionPassings(session.Id, session);
 
             // Sessions not yet finalised are recalculated so the export reflects current timing
             // rather than stale stored results.

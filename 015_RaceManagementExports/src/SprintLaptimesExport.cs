@@ -4,6 +4,7 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
 
 namespace RaceManagement.Exports
@@ -45,6 +46,7 @@ namespace RaceManagement.Exports
             // adjacent.
             var rows = from ses in nhSession.QueryOver<Session>()
                 .JoinAlias(x => x.Event, () => e).Where(() => e.Id == _event.Id).Future()
+                .Select(x => { nhSession.LoadSessionPassings(x.Id, x); return x; })
                        from l in ses.GetAllLaps()
                        where l.LapNumber > 0 && l.Status == LapStatus.Valid && l.RaceCompetitor != null
                        orderby l.Session.Number, l.RaceCompetitor.EventCompetitor.Competitor.Number, l.LapNumber

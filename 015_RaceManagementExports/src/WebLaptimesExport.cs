@@ -8,6 +8,7 @@ using RaceManagement.Core;
 using RaceManagement.Core.Data;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 
 namespace RaceManagement.Exports
 {
@@ -30,6 +31,7 @@ namespace RaceManagement.Exports
             var sessions = nhSession.QueryOver<Session>()
                                     .Where(s => s.Event == _event && s.Status != RaceStatus.NotStarted)
                                     .List()
+                                    .Select(s => { nhSession.LoadSessionPassings(s.Id, s); return s; })
                                     .Select(s => new { Session = s, Laps = s.GetAllLaps().Where(lap => lap.LapNumber >= 0 && lap.Status == LapStatus.Valid && lap.RaceCompetitor != null) });
 
             foreach (var data in sessions)

@@ -32,7 +32,7 @@ namespace ObriNoService.Tests
 
         public string DatabaseFile { get; }
 
-        public TimingServiceClient Connect()
+        public ITimingServiceClient Connect()
         {
             var client = new TimingServiceClient(NullLogger.Instance, "ServiceTests");
             if (!client.ConnectTo(ServiceIp, 10000).GetAwaiter().GetResult())

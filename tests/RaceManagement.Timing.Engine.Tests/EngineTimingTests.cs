@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +17,7 @@ using ObriNo.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Infrastructure;
 using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.Championships;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
 using Xunit;
@@ -57,28 +60,68 @@ namespace RaceManagement.Timing.Engine.Tests
         [Fact]
         public void PassingsFromTheDecoder_GiveEachCompetitorItsLapsAndPosition()
         {
-            _engine.Initialize(false);
-            string error = null;
-            Assert.True(_engine.SetRace(_eventId, _sessionId, e => error = e), error);
-            Assert.True(_engine.StartRace(_sessionId));
+            var start = StartTiming(startRace: true, redFlag: false);
 
-            // 101 laps in 40 s, 102 in 42 s: after the start crossing 101 completes three laps and
-            // 102 two, so 101 leads.
-            var start = DateTime.UtcNow;
-            foreach (var (tx, seconds) in new[] { (101, 0.0), (102, 0.5), (101, 40.0), (102, 42.5), (101, 80.0), (102, 84.5), (101, 120.0) })
+            // From the start 101 crosses after 2 s and then every 40 s, 102 after 2.5 s and then
+            // every 42 s: the first crossing completes lap 1 from the start, so 101 has four laps
+            // and 102 three, and 101 leads.
+            foreach (var (tx, seconds) in new[] { (101, 2.0), (102, 2.5), (101, 42.0), (102, 44.5), (101, 82.0), (102, 86.5), (101, 122.0) })
             {
                 _decoder.SendPassing(tx, start.AddSeconds(seconds));
             }
 
-            var result = WaitForResult(r => r.Sum(c => c.NumberOfLaps) >= 5);
+            var result = WaitForResult(r => r.Any(c => c.RaceTime.DoubleValue >= 122));
             var first = result.Single(c => c.Position == 1);
             var second = result.Single(c => c.Position == 2);
-            Assert.Equal(("1", 3), (first.Competitor.CompetitorNumber, (int)first.NumberOfLaps));
-            Assert.Equal(("2", 2), (second.Competitor.CompetitorNumber, (int)second.NumberOfLaps));
-            Assert.Equal(40.0, first.LastLaptime.DoubleValue, 3);
+            Assert.Equal(("1", 4, 40.0), (first.Competitor.CompetitorNumber, (int)first.NumberOfLaps, first.LastLaptime.DoubleValue));
+            Assert.Equal(("2", 3, 42.0), (second.Competitor.CompetitorNumber, (int)second.NumberOfLaps, second.LastLaptime.DoubleValue));
         }
 
-        private System.Collections.Generic.IList<CompetitorInfo> WaitForResult(Func<System.Collections.Generic.IList<CompetitorInfo>, bool> done)
+        /// <summary>
+        /// A crossing counts only while the race runs: before the start it is not recorded, and
+        /// under a red flag a competitor not yet seen running is not recorded either.
+        /// </summary>
+        [Theory]
+        [InlineData(false, false, PassingStatus.NoRecordNotStarted)]
+        [InlineData(true, false, PassingStatus.Valid)]
+        [InlineData(true, true, PassingStatus.NoRecordRed)]
+        public void ACrossingIsRecorded_OnlyWhileTheRaceRuns(bool startRace, bool redFlag, PassingStatus expected)
+        {
+            var added = new BlockingCollection<Passing>();
+            using var subscription = _engine.PassingAdded.Subscribe(p => added.Add(p.Item1));
+            var start = StartTiming(startRace, redFlag);
+
+            _decoder.SendPassing(101, start.AddSeconds(2));
+
+            Assert.True(added.TryTake(out var passing, TimeSpan.FromSeconds(10)), "the engine stored no passing");
+            Assert.Equal((101, expected), (passing.Transponder, passing.Status));
+        }
+
+        /// <summary>
+        /// Loads the race into the engine and, when asked, starts it with the race clock at the
+        /// returned time and shows the red flag.
+        /// </summary>
+        private DateTime StartTiming(bool startRace, bool redFlag)
+        {
+            _engine.Initialize(false);
+            string error = null;
+            Assert.True(_engine.SetRace(_eventId, _sessionId, e => error = e), error);
+            var start = DateTime.UtcNow;
+            if (startRace)
+            {
+                Assert.True(_engine.StartRace(_sessionId));
+                Assert.True(_engine.StartRaceClock(_sessionId, new RawTimeStamp((long)(start - DateTime.UnixEpoch).TotalMilliseconds)));
+            }
+
+            if (redFlag)
+            {
+                _engine.RedFlag(_sessionId);
+            }
+
+            return start;
+        }
+
+        private IList<CompetitorInfo> WaitForResult(Func<IList<CompetitorInfo>, bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(20);
             while (DateTime.UtcNow < until)

@@ -164,7 +164,7 @@ namespace ObriNoService.Builders
 
                 if (si.ChampSessionTypeId != null)
                 {
-                    sb.WithChampSessionTypeId(si.ChampSessionTypeId.Value);
+                    sb.WithChampSessionTypeId((int)si.ChampSessionTypeId.Value);
                 }
 
                 if (si.HideUnknownTxpOnResult)
@@ -488,7 +488,7 @@ namespace ObriNoService.Builders
                                             counter = 0;
                                         }
 
-                                        sessionsGroupIsIn[counter].AddCompetitor(competitor: c, startOrder: (short)sessionsGroupIsIn[counter].ActiveRaceCompetitors.Count, groupClass: "", customCompetitorGroups: Enumerable.Empty<string>(), groups: Enumerable.Empty<string>());
+                                        sessionsGroupIsIn[counter].AddCompetitor(competitor: c, gridPosition: (short)sessionsGroupIsIn[counter].ActiveRaceCompetitors.Count, qualification: "", qualifyingBreakdown: Enumerable.Empty<string>(), teamDrivers: Enumerable.Empty<string>());
 
                                         counter++;
                                     }

@@ -46,7 +46,7 @@ namespace ObriNoService.Command
                     throw new System.Exception(string.Format("Event {0} not found", args.EventId));
                 }
 
-                var builder = new SessionBuilder();
+                var builder = new Model.SessionBuilder();
                 builder.WithName(args.SessionName)
                     .WithStartTime(args.StartTime)
                     .WithType(_nhSession.Get<Model.SessionTypes.SessionTypeBase>(args.SessionTypeId))

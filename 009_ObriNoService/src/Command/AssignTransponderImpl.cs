@@ -97,7 +97,7 @@ namespace ObriNoService.Command
 
                     // The new competitor's index is the count before the add, so with 5 active
                     // competitors it gets 5.
-                    raceCompetitor = session.AddCompetitor(eventCompetitor, (short) session.ActiveRaceCompetitors.Count);
+                    raceCompetitor = session.AddCompetitor(eventCompetitor, (short) session.ActiveRaceCompetitors.Count, string.Empty, Enumerable.Empty<string>(), Enumerable.Empty<string>());
                 }
                 else
                 {

@@ -213,7 +213,7 @@ namespace ObriNoService.Command
                         .JoinAlias(s1 => s1.PointSchemes, () => hps)
                         .Where(s1 => s1.Id == s.Id)
                         .And(() => hps.PointSchemeType ==
-                                   SessionPointSchemeType.Grid)
+                                   PointSchemeType.Heat)
                         .ToRowCountQuery()).WithAlias(() => slDto.GridPointsCount))
                 .TransformUsing(Transformers.AliasToBean<SessionListDto>())
                 .Future<SessionListDto>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
+using ObriNo.Core.Extensions;
 using ObriNoService.Extensions;
 using Castle.Windsor;
 using NHibernate;

@@ -5,6 +5,7 @@ using ObriNo.Core.Data;
 using NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.SessionTypes;
 using System.Linq;
 using ObriNoService.Contracts.Notification;
 

@@ -424,7 +424,7 @@ namespace ObriNoService.Extensions
                 Qualification = rc.Qualification,
                 QualificationBreakdown = FormatQualifyingBreakdown(rc.QualificationBreakdown, maxQualifyingSessions),
                 MissingTx = (!hasKarts || !rc.Karts.Any()) && rc.TransponderNumber == 0,
-                LapAdjustment = rc.LapAdjustment,
+                LapAdjustment = rc.LapAdjustment ?? 0,
                 TempTransponder = rc.TempTransponder,
                 TransponderNumber = rc.EventCompetitor?.TransponderNumber ?? 0,
                 AssignedKarts = hasKarts ? rc.Karts.Select(k => k.ToKartSummaryInfo()).ToArray() : new KartSummaryInfo[] {},
@@ -554,7 +554,7 @@ namespace ObriNoService.Extensions
                 cri.RaceTime = cr.RaceTime;
                 cri.BestLaptime = cr.BestLapTime;
                 cri.IsEligableForBestLap = cr.IsEligableForBestLap;
-                cri.BestLapNumber = cr.BestLapNumber;
+                cri.BestLapNumber = (short)cr.BestLapNumber;
                 cri.AverageLapTime = cr.AverageLapTime;
                 cri.SecondBestLapTime = cr.SecondBestLapTime;
                 cri.ThirdBestLapTime = cr.ThirdBestLapTime;
@@ -616,7 +616,7 @@ namespace ObriNoService.Extensions
                 cri.IsUnconfirmedRecordLap = cr.IsEligableForBestLap && cr.BestLapStatus == ResultBestLapStatus.Unconfirmed;
                 cri.IsConfirmedRecordLap = cr.IsEligableForBestLap && cr.BestLapStatus == ResultBestLapStatus.Confirmed;
                 cri.NumberOfStops = cr.NumberOfStops;
-                cri.GroupCode = cr.Group?.ShortCode ?? "";
+                cri.GroupCode = cr.RaceCompetitor?.Group?.ShortCode ?? "";
                 cri.IsKartCompetitor = cr.RaceCompetitor?.EventCompetitor?.Competitor?.IsKart == true || nameFromKarts;
                 // A row counts as unassigned only when it has no race competitor and no kart could
                 // be found for its transponder.

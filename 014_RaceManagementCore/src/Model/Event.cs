@@ -392,7 +392,7 @@ namespace RaceManagement.Core.Model
             _eventCompetitors.Add(ec);
         }
 
-        public virtual EventCompetitor AddCompetitor(Competitor competitor, CompetitorGroup group)
+        public virtual EventCompetitor AddCompetitor(Competitor competitor, CompetitorGroup group = null)
         {
             // Only saved competitors (id above 0) are checked for duplicates.
             if (competitor.Id > 0 && _eventCompetitors.Any(x => x.Competitor.Id == competitor.Id))

@@ -38,7 +38,7 @@ namespace RaceManagement.Core.Model
         public virtual bool EligableForBonusPoints { get; set; }
         public virtual bool? IneligibleForChampPoints { get; set; }
         public virtual bool? IneligibleForHeatPoints { get; set; }
-        public virtual double PointsAdjustment { get; set; }
+        public virtual double? PointsAdjustment { get; set; }
         public virtual bool? ExcludedFromMeeting { get; set; }
         public virtual PenaltyTypeBase ExclusionType { get; set; }
         public virtual string ExclusionMessage { get; set; }

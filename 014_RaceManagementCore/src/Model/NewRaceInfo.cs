@@ -21,7 +21,7 @@ namespace RaceManagement.Core.Model
 
         private readonly List<Qualification> _qualifications = new List<Qualification>();
 
-        public NewRaceInfo(Session existingSession, int maxInRace, int numberOfQualifiers)
+        public NewRaceInfo(Session existingSession, int maxInRace, int numberOfQualifiers = 0)
         {
             ExistingSession = existingSession;
             RaceName = existingSession.Name;

@@ -32,6 +32,17 @@ namespace RaceManagement.Core.Model
         }
 
         /// <summary>
+        /// The grid place an existing race competitor holds, with its qualification; the race
+        /// competitor itself is kept rather than a new one made.
+        /// </summary>
+        public Qualification(RaceCompetitor raceCompetitor)
+            : this(raceCompetitor.EventCompetitor, raceCompetitor.GridPosition, raceCompetitor.Qualification,
+                raceCompetitor.QualificationBreakdown, raceCompetitor.Drivers, false, false, false)
+        {
+            _raceCompetitor = raceCompetitor;
+        }
+
+        /// <summary>
         /// A grid place for a transponder that no event competitor is known for.
         /// </summary>
         public Qualification(int transponderNumber, short position, string qualificationText, IEnumerable<string> qualificationBreakdown)

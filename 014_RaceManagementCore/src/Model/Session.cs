@@ -1146,7 +1146,7 @@ namespace RaceManagement.Core.Model
             bool forceRecalculate,
             bool excludeAdjustments,
             IEnumerable<ConfirmedResult> current,
-            Dictionary<int,string[]> classFilter)
+            Dictionary<int,string[]> classFilter = null)
         {
             static bool IsIncludedByClassFilter(Dictionary<int, string[]> classFilter, ConfirmedResult cr)
             {
@@ -2138,7 +2138,7 @@ namespace RaceManagement.Core.Model
             return _lapsBycompetitor.Value.UpdateMapping(raceCompetitor, transponder);
         }
 
-        public virtual IReadOnlyCollection<Lap> GetSessionLaps(bool includeIncompleteLaps)
+        public virtual IReadOnlyCollection<Lap> GetSessionLaps(bool includeIncompleteLaps = false)
         {
             return _lapsBycompetitor.Value.GetSessionLaps(includeIncompleteLaps);
         }

@@ -15,7 +15,7 @@ namespace RaceManagement.Core.Model
     /// </summary>
     public partial class SessionBuilder
     {
-        private readonly List<(int Position, EventCompetitor Competitor)> _competitors = new List<(int, EventCompetitor)>();
+        private readonly List<(int Position, EventCompetitor Competitor, IEnumerable<string> TeamDrivers)> _competitors = new List<(int, EventCompetitor, IEnumerable<string>)>();
         private readonly List<Session> _heats = new List<Session>();
         private readonly List<Merge> _merges = new List<Merge>();
         private int? _number;
@@ -36,6 +36,8 @@ namespace RaceManagement.Core.Model
         private bool _gridChanged;
         private short? _champRound;
         private bool _splitGridByClass;
+        private bool _splitGridBySubClass;
+        private bool? _publishLiveResults;
         private short? _numberOfQualifiers;
         private GridTiebreakBase _tiebreak;
         private GridTypeBase _gridType;
@@ -97,11 +99,11 @@ namespace RaceManagement.Core.Model
         }
 
         /// <summary>
-        /// A key given in full ("h1"), followed by the group part.
+        /// A key given in full ("h1"), followed by the group part when there is one.
         /// </summary>
-        public SessionBuilder WithGridKey(string key, IEnumerable<string> suffixes)
+        public SessionBuilder WithGridKey(string key, IEnumerable<string> suffixes = null)
         {
-            var suffix = string.Join("_", suffixes.OrderBy(x => x));
+            var suffix = string.Join("_", (suffixes ?? Enumerable.Empty<string>()).OrderBy(x => x));
             GridKey = string.IsNullOrWhiteSpace(suffix) ? key : $"{key}_{suffix}";
             return this;
         }
@@ -283,9 +285,12 @@ namespace RaceManagement.Core.Model
             return this;
         }
 
-        public SessionBuilder WithCompetitor(int gridPosition, EventCompetitor competitor)
+        /// <summary>
+        /// Puts the competitor on the grid at gridPosition, with the team's drivers when given.
+        /// </summary>
+        public SessionBuilder WithCompetitor(int gridPosition, EventCompetitor competitor, IEnumerable<string> teamDrivers = null)
         {
-            _competitors.Add((gridPosition, competitor));
+            _competitors.Add((gridPosition, competitor, teamDrivers));
             return this;
         }
 
@@ -336,6 +341,18 @@ namespace RaceManagement.Core.Model
         public SessionBuilder SplitGridByClass()
         {
             _splitGridByClass = true;
+            return this;
+        }
+
+        public SessionBuilder SplitGridBySubClass()
+        {
+            _splitGridBySubClass = true;
+            return this;
+        }
+
+        public SessionBuilder WithPublishLiveResults(bool publishLiveResults)
+        {
+            _publishLiveResults = publishLiveResults;
             return this;
         }
 
@@ -404,6 +421,8 @@ namespace RaceManagement.Core.Model
             if (_expectAllInGroup) session.ExpectAllInGroups = true;
             if (_champRound.HasValue) session.ChampRound = _champRound;
             if (_splitGridByClass) session.SplitGridByClass = true;
+            if (_splitGridBySubClass) session.SplitGridBySubClass = true;
+            if (_publishLiveResults.HasValue) session.PublishLiveResults = _publishLiveResults.Value;
             if (_numberOfQualifiers.HasValue) session.AutomaticQualifiers = _numberOfQualifiers;
             if (_tiebreak != null) session.GridTiebreak = _tiebreak;
             if (_gridType != null) session.GridType = _gridType;
@@ -467,9 +486,9 @@ namespace RaceManagement.Core.Model
                 session.AddQualifyingMerge(merge);
             }
 
-            foreach (var (position, competitor) in _competitors)
+            foreach (var (position, competitor, teamDrivers) in _competitors)
             {
-                session.AddCompetitor(competitor, (short)position, string.Empty, Enumerable.Empty<string>(), Enumerable.Empty<string>());
+                session.AddCompetitor(competitor, (short)position, string.Empty, Enumerable.Empty<string>(), teamDrivers ?? Enumerable.Empty<string>());
             }
 
             if (_gridChanged)

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Extensions;
 using ObriNo.Core.Enums;
 
 namespace RaceManagement.Core.Queries
@@ -21,6 +22,8 @@ namespace RaceManagement.Core.Queries
             var contextEvent = nhSession.Get<Event>(eventId);
             Event mergeEvent=null;
             var sessions = contextEvent.Sessions.ToList();
+            // The laps come from each session's passings, which are read by their own queries.
+            sessions.ForEach(s => nhSession.LoadSessionPassings(s.Id, s));
 
             // Only merges already in Complete status that include this event; drafts are left
             // out.

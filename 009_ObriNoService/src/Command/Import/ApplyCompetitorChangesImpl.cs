@@ -162,7 +162,7 @@ namespace ObriNoService.Command.Import
                             // The transponder mapper reuses a stored Transponder whose short or
                             // long number equals the competitor's transponder number. If none
                             // matches, it builds a new one with that number as both values.
-                            foreach (var sessionTup in evt.EnsureInSessions(existing, transponderNumber: null, grab: true, kart: null, number: null, txMapper: (txMapKartNo, kart) => _nhSession.Query<Transponder>().FirstOrDefault(t => t.Id == existing.TransponderNumber || t.LongNumber == existing.TransponderNumber) ?? new Transponder(existing.TransponderNumber, existing.TransponderNumber) ))
+                            foreach (var sessionTup in evt.EnsureInSessions(existing, sessionId: null, isNewCompetitor: true, kart: null, timingSessionId: null, txpSelector: (txMapKartNo, kart) => _nhSession.Query<Transponder>().FirstOrDefault(t => t.Id == existing.TransponderNumber || t.LongNumber == existing.TransponderNumber) ?? new Transponder(existing.TransponderNumber, existing.TransponderNumber) ))
                             {
                                 _nhSession.Save(sessionTup.Item2);
                                 updatedSessions.Add(sessionTup);

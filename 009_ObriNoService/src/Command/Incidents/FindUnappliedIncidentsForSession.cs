@@ -39,7 +39,7 @@ namespace ObriNoService.Command.Incidents
                         || (
                             d.Archived == true &&
                             d.Penalty != null))
-                        && d.PenaltyType != PenaltyType.NoPenalty
+                        && d.PenaltyType != IncidentPenaltyType.NoPenalty
                 )
                 .Select(d => new UnappliedIncidentDto
                 {

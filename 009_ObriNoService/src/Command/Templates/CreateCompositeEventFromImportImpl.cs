@@ -896,7 +896,7 @@ namespace ObriNoService.Command.Templates
                     };
                     foreach (var group in gnp.Key.Groups)
                     {
-                        merge.Groups.Add(group);
+                        merge.AddGroup(group);
                     }
 
                     foreach (var @group in gnp)

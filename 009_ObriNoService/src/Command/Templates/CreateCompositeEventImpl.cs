@@ -118,7 +118,7 @@ namespace ObriNoService.Command.Templates
                         _nhSession.Save(champ);
                         class2Champ[raceClassId] = champ;
 
-                        eventBuilder.WithChampionship(champ, useSeriesPoints: false, useTransponderMap:useTransponderMap);
+                        eventBuilder.WithChampionship(champ, createGroup: false, useTransponderMap:useTransponderMap);
                     }
 
                     var grp = new CompetitorGroup

@@ -9,6 +9,6 @@ namespace RaceManagement.Core.Model.SessionTypes
     {
         public string Comment { get; set; }
 
-        public DateTime? When { get; set; }
+        public DateTime? CommentTime { get; set; }
     }
 }
