@@ -8,6 +8,7 @@ using ObriNoService.Command;
 using ObriNoService.Command.Decoder;
 using ObriNoService.Displays;
 using ObriNoService.Displays.RMonitor;
+using ObriNoService.Displays.SafetyLights;
 using ObriNoService.Integrations.Import;
 using ObriNoService.Integrations.Import.BookNow;
 using ObriNoService.Integrations.Import.Privenex.Ams;
@@ -25,6 +26,7 @@ using Castle.MicroKernel.Resolvers.SpecializedResolvers;
 using log4net;
 using NHibernate;
 using Log4NetLogger = ObriNo.Core.Infrastructure.Logging.Log4NetLogger;
+using RaceManagement.Core.Data;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Exports;
 using RaceManagement.Timing.Engine;
@@ -97,6 +99,7 @@ namespace ObriNoService
                 Component.For<ISession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenSession()).LifestyleTransient(),
                 Component.For<IStatelessSession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenStatelessSession()).LifestyleTransient(),
                 Component.For<IReadOnlySession>().ImplementedBy<ReadOnlySession>().LifestyleTransient(),
+                Component.For<ITemplateRepository>().ImplementedBy<TemplateRepository>().LifestyleSingleton(),
                 Component.For<IDbScriptRunner>().ImplementedBy<SqLiteDbScriptRunner>()
                     .DependsOn(
                         Dependency.OnValue("dbFileName", databaseFilePath),
@@ -121,6 +124,7 @@ namespace ObriNoService
                 Component.For<X2DecoderProxy>().LifestyleTransient(),
                 Component.For<Tranx2SerialDecoderProxy>().LifestyleTransient(),
                 Component.For<LapSnapperDecoder>().LifestyleTransient(),
+                Component.For<NetScan>().LifestyleTransient(),
                 Component.For<Rei2Photocell>().LifestyleTransient(),
                 Component.For<ISafetyLightService>().ImplementedBy<SafetyLightService>().LifestyleSingleton(),
                 Component.For<ISimulatorHandler>().ImplementedBy<SimulatorHandler>().LifestyleSingleton(),
@@ -139,6 +143,7 @@ namespace ObriNoService
                 Component.For<Displays.ISerialPort>().ImplementedBy<Displays.SerialPortWrapper>().LifestyleTransient(),
                 Component.For<ISingleLineLedDisplay>().ImplementedBy<SingleLineLedDisplay>().LifestyleTransient(),
                 Component.For<IMultiLineLedDisplay>().ImplementedBy<MultilineLedDisplay>().LifestyleTransient(),
+                Component.For<ISafetyLightsDisplay>().ImplementedBy<SafetyLightsPanel>().LifestyleTransient(),
                 Component.For<RmonitorServer>().LifestyleTransient(),
                 Component.For<IResultsWebPublisher>().ImplementedBy<ResultsWebPublisher>().LifestyleTransient(),
                 Component.For<IWebPublisherDisplay>().ImplementedBy<ResultsWebPublisherDisplay>().LifestyleTransient(),

@@ -55,7 +55,7 @@ namespace ObriNoService
                     .Subscribe(m => OnSessionStateChanged(m.SessionId, m.Status)),
                 _messenger.Register<ConfirmedResultChanged>()
                     .ObserveOn(_scheduler)
-                    .Subscribe(m => OnSessionStateChanged(m.SessionId, RaceStatus.Completed)),
+                    .Subscribe(m => OnSessionStateChanged(m.SessionId, RaceStatus.ResultConfirmed)),
                 _messenger.Register<RaceGridChanged>()
                     .ObserveOn(_scheduler)
                     .Subscribe(m => OnSessionGridChanged(m)),
@@ -105,7 +105,7 @@ namespace ObriNoService
             {
                 _logger.InfoFormat("Handling SessionStateChanged; sessionId {0}, Status: {1}", sessionId, status);
 
-                if (status == RaceStatus.Completed)
+                if (status == RaceStatus.ResultConfirmed)
                 {
                     using (var ctx = _serviceLocator.CreateResolutionContext())
                     using (var session = ctx.Resolve<ISession>())
@@ -144,7 +144,7 @@ namespace ObriNoService
                                     var repechages = e.Sessions.Where(s => ReferenceEquals(s.Repechage, completeSession)
                                         && s.NumberToQualify != null
                                         && s.NumberToQualify > 0
-                                        && s.Status == RaceStatus.Pending).ToList();
+                                        && s.Status == RaceStatus.NotStarted).ToList();
 
                                     foreach (var repechage in repechages)
                                     {
@@ -295,7 +295,7 @@ namespace ObriNoService
                 // Only pending sessions are updated, so grids of sessions already under way are
                 // never overwritten by a sync.
                 var sessionsNeedingUpdate = session.Query<Session>()
-                    .Where(s => s.SyncGridsWithSession.Id == m.SessionId && s.Status == RaceStatus.Pending)
+                    .Where(s => s.SyncGridsWithSession.Id == m.SessionId && s.Status == RaceStatus.NotStarted)
                     .ToList();
 
                 if (sessionsNeedingUpdate.Count > 0)

@@ -515,7 +515,7 @@ namespace ObriNoService
                     RunSeparateSessions = runSeparateSessionsAvaialble,
                     SessionDuration = (sessionDuration ?? SessionDuration.WithTime(TimeSpan.Zero)).EditValue,
                     DelayBetweenSessions = arriveAndDriveSettings.DelayBetweenSessions,
-                    CanStartArriveAndDrive = (_arriveAndDriveState != ArriveAndDriveState.RunningSessions && (_currentTimingStateSatate == null || _currentTimingStateSatate.TimingState != TimingState.RaceStarted)),
+                    CanStartArriveAndDrive = (_arriveAndDriveState != ArriveAndDriveState.RunningSessions && (_currentTimingStateSatate == null || _currentTimingStateSatate.TimingState != TimingState.Running)),
                     CanStopArriveAndDrive = _arriveAndDriveState == ArriveAndDriveState.RunningSessions
                 };
             }

@@ -276,8 +276,8 @@ namespace RaceManagement.Exports
         [SuppressMessage("ReSharper", "PossibleInvalidOperationException")]
         private TimingStatsEvent CreateEventStatsModel(Event evt)
         {
-            // A session counts as run unless its status is NotRaced or NotSet.
-            var sessions = evt.Sessions.Where(s => s.Status != RaceStatus.NotRaced && s.Status != RaceStatus.NotSet).ToList();
+            // A session counts as run unless its status is NotStarted or Unknown.
+            var sessions = evt.Sessions.Where(s => s.Status != RaceStatus.NotStarted && s.Status != RaceStatus.Unknown).ToList();
 
             // Only confirmed starters with a positive competitor id count as started. The set
             // removes duplicates when someone starts in several sessions.

@@ -40,7 +40,7 @@ namespace RaceManagement.Exports
 
             // Results of an unfinished session are recalculated first so the export reflects the
             // current standings.
-            if (session.Status != RaceStatus.Completed)
+            if (session.Status != RaceStatus.ResultConfirmed)
             {
                 session.RecalculateResult(false);
             }

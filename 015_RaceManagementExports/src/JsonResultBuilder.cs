@@ -27,7 +27,7 @@ namespace RaceManagement.Exports
             // Result versions are shown for the whole event if any group's class is owner-driver.
             bool isOwnerDriver = evt.Groups.Any(g => g.RaceClass.IsOwnerDriver.IsTrue());
             RaceStatus lastSessionStatus = evt.Sessions.OrderByDescending(s => s.ScheduledStartTime).Select(s => s.Status).FirstOrDefault();
-            bool publishEvent = lastSessionStatus is RaceStatus.Closed or RaceStatus.Issued;
+            bool publishEvent = lastSessionStatus is RaceStatus.ResultConfirmed or RaceStatus.Finished;
             var output = new ResultsUpload
             {
                 TimingSystemId = evt.Promoter.ResultsSiteId!.Value,
@@ -131,9 +131,9 @@ namespace RaceManagement.Exports
         private static bool ShouldPublish(bool provisional, RaceStatus state)
         {
             // A final upload always publishes. A provisional upload publishes a session only once
-            // it is Closed. Otherwise its status is sent as Unknown, and penalties, laps and
+            // it is ResultConfirmed. Otherwise its status is sent as Unknown, and penalties, laps and
             // results are sent empty.
-            return !provisional || state == RaceStatus.Closed;
+            return !provisional || state == RaceStatus.ResultConfirmed;
         }
         
         private static ResultSession? CreateResultSession(Session s, IDictionary<int, List<CompetitorLap>> passingsBySession,
@@ -145,7 +145,7 @@ namespace RaceManagement.Exports
             // results read below are current. This mutates the session object.
             if (!provisional)
             {
-                if (s.Status == RaceStatus.Issued)
+                if (s.Status == RaceStatus.Finished)
                 {
                     s.RecalculateResult();
                 }

@@ -22,7 +22,7 @@ namespace RaceManagement.Exports
         public UploadResult Upload(ISession nhSession, Stream stream, Event evt, string eventCode, string eventName, bool provisional, bool hide)
         {
             var sessions = nhSession.QueryOver<Session>()
-                .Where(s => s.Event == evt && s.Status != RaceStatus.Deleted)
+                .Where(s => s.Event == evt && s.Status != RaceStatus.NotStarted)
                 .List();
             var passingsReader = new NhSessionWrapper(nhSession);
             foreach (var s in sessions) passingsReader.LoadSessionPassings(s.Id, s);

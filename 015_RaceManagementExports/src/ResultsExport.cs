@@ -42,7 +42,7 @@ public class ResultsExport : ExportBase
 
         var sessions = nhSession.Query<Session>()
 
-            .Where(s => s.Event == _event && s.Status != RaceStatus.Deleted)
+            .Where(s => s.Event == _event && s.Status != RaceStatus.NotStarted)
 
             .OrderBy(s => s.Number);
 
@@ -60,7 +60,7 @@ public class ResultsExport : ExportBase
 
             // Sessions not yet finalised are recalculated so the export reflects current timing
             // rather than stale stored results.
-            if (session.Status != RaceStatus.Finalised)
+            if (session.Status != RaceStatus.ResultConfirmed)
 
                 session.RecalculateResult(false);
 

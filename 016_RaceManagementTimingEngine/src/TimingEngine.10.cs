@@ -122,16 +122,16 @@ namespace RaceManagement.Timing.Engine
                     }
                 }
 
-                Race.ChangeStatus(RaceStatus.Started);
+                Race.ChangeStatus(RaceStatus.InProgress);
                 SetStartTrackTemp(Race);
                 UpdateSession(Race, statusChanged: true);
 
-                // A restart does not log a second Started event.
+                // A restart does not log a second SessionStart event.
                 if (!isRestart)
                 {
                     if (this._sessionTimer.SessionStartTime.HasValue)
                     {
-                        LogEvent(SessionEventType.Started, passingTimestamp, passingTime);
+                        LogEvent(SessionEventType.SessionStart, passingTimestamp, passingTime);
                     }
                 }
 
@@ -147,9 +147,9 @@ namespace RaceManagement.Timing.Engine
 
                 // A paused race stays paused when the first finisher crosses; otherwise it becomes
                 // finished.
-                Race.ChangeStatus(Race.Status == RaceStatus.Paused ? RaceStatus.Paused : RaceStatus.Finished);
+                Race.ChangeStatus(Race.Status == RaceStatus.RedFlag ? RaceStatus.RedFlag : RaceStatus.Finished);
                 UpdateSession(Race, statusChanged: true);
-                LogEvent(SessionEventType.Finished, passing.PrimaryTimestamp.Item1, passing.Time);
+                LogEvent(SessionEventType.ChequeredFlag, passing.PrimaryTimestamp.Item1, passing.Time);
 
                 return result;
             }
@@ -284,11 +284,11 @@ namespace RaceManagement.Timing.Engine
                     var state = (allFinished || (NullableBoolExtensions.IsTrue(this.Event?.RunSeparateSessions))) ? RaceState.Ended : RaceState.ChequeredFlag;
                     SetSessionState(state);
 
-                    // When a session is reopened, the state is recalculated but no Finished event
+                    // When a session is reopened, the state is recalculated but no ChequeredFlag event
                     // is logged and no countdown or finish is triggered.
                     if (!isReopening)
                     {
-                        LogEvent(SessionEventType.Finished);
+                        LogEvent(SessionEventType.ChequeredFlag);
 
                         if (this._arriveAndDriveState == ArriveAndDriveState.Running &&
                             (NullableBoolExtensions.IsTrue(this.Event?.RunSeparateSessions)))

@@ -86,12 +86,12 @@ public partial class TimingEngine : ITimingEngine, IDisposable
 
                     var sendConfirmedResult = false;
                     // Results are confirmed automatically when the promoter allows it, or always
-                    // for testing events, but only once the session has reached ResultsProvisional
+                    // for testing events, but only once the session has reached Finished
                     // or later.
                     if (sess.Event.Promoter.AutoConfirmResults || sess.Event.EventType == EventType.Testing)
                     {
                         //Session is not completed so nothing write to confirmed result.
-                        if (sess.Status == RaceStatus.ResultsProvisional ||
+                        if (sess.Status == RaceStatus.Finished ||
                             sess.Status == RaceStatus.ResultConfirmed)
                         {
                             _logger.InfoFormat("Setting ConfirmedResults for Session {0} to non-readonly", sess.Id);

@@ -202,7 +202,7 @@ namespace RaceManagement.Timing.Engine
                         // value, so a green flag timestamp is only greater when a green flag was
                         // actually recorded after the last red flag.
                         var lastRedFlagTimestamp = redFlagEvents.Where(e => e.Type == SessionEventType.RedFlag && e.Timestamp.HasValue).OrderByDescending(e => e.Timestamp.Value).Select(e => e.Timestamp.Value).FirstOrDefault();
-                        var lastGreenFlagTimestamp = redFlagEvents.Where(e => e.Type == SessionEventType.GreenFlag && e.Timestamp.HasValue).OrderByDescending(e => e.Timestamp.Value).Select(e => e.Timestamp.Value).FirstOrDefault();
+                        var lastGreenFlagTimestamp = redFlagEvents.Where(e => e.Type == SessionEventType.RedFlagRestart && e.Timestamp.HasValue).OrderByDescending(e => e.Timestamp.Value).Select(e => e.Timestamp.Value).FirstOrDefault();
 
                         // If the last red flag event happens after the green flag event then a red flag restart has taken place
                         // -- delete everything between the red flag and the green flag
@@ -306,7 +306,7 @@ namespace RaceManagement.Timing.Engine
         /// </summary>
         private IEnumerable<SessionEvent> GetRedFlagEvents()
         {
-            return GetSessionEventsForCurrentSession(SessionEventType.RedFlag, SessionEventType.GreenFlag);
+            return GetSessionEventsForCurrentSession(SessionEventType.RedFlag, SessionEventType.RedFlagRestart);
         }
 
         public bool SetFirstFinisher(int sessionId, long passingId)
@@ -334,7 +334,7 @@ namespace RaceManagement.Timing.Engine
                 {
                     var (processedPassings, laps) = SetFirstFinisher(passing);
                     // Change the status of the session
-                    Race.ChangeStatus(RaceStatus.Complete);
+                    Race.ChangeStatus(RaceStatus.Finished);
 
                     var allPassings = processedPassings.ToList();
                     UpdatePassings(allPassings);
@@ -558,11 +558,11 @@ namespace RaceManagement.Timing.Engine
                         changed = true;
                     }
 
-                    // The race status only moves to Running once a start timestamp exists; before
+                    // The race status only moves to InProgress once a start timestamp exists; before
                     // the clock starts, only the session state changes.
                     if (Race.RaceStartTimestamp.HasValue)
                     {
-                        Race.ChangeStatus(RaceStatus.Running);
+                        Race.ChangeStatus(RaceStatus.InProgress);
                         SetStartTrackTemp(Race);
                         changed = true;
                     }
@@ -578,7 +578,7 @@ namespace RaceManagement.Timing.Engine
                         _sessionTimer.SwitchToManualEndMode();
                         _sessionTimer.Resume(false);
                         _arriveAndDriverTimer.SafeDispose();
-                        Race.ChangeStatus(RaceStatus.Running);
+                        Race.ChangeStatus(RaceStatus.InProgress);
                         changed = true;
                     }
                     else if (previousState == RaceState.RedFlag || previousState == RaceState.RedFlagFalseStart)
@@ -661,7 +661,7 @@ namespace RaceManagement.Timing.Engine
 
                     Race.SetRaceStartTime(ts, dateTime, ts);
                     _logger.Info($"Race.SetRaceStartTime called with {ts}, {dateTime}");
-                    LogEvent(SessionEventType.RaceStartTimeSet, ts, dateTime);
+                    LogEvent(SessionEventType.SessionStart, ts, dateTime);
 
                     // In a running race, StartRace is called again so the status moves to Running
                     // now that a start timestamp exists; the lock is re-entrant, so this nested

@@ -129,7 +129,7 @@ namespace RaceManagement.Timing.Engine
             {
                 lock (_lock)
                 {
-                    LogEvent(SessionEventType.FlagChangedToYellow, Race.GetLastPassingTimestamp());
+                    LogEvent(SessionEventType.FullCourseYellow, Race.GetLastPassingTimestamp());
 
                     _yellowFlag = true;
                     NotifyRaceState(CurrentRaceState);
@@ -223,7 +223,7 @@ namespace RaceManagement.Timing.Engine
 
                     // The rollback event is stamped with the latest timestamp among the affected
                     // passings, or the default timestamp when none were affected.
-                    LogEvent(SessionEventType.Rollback, passingsList.Select(x => x.PrimaryTimestamp.Item1).OrderByDescending(x => x).FirstOrDefault());
+                    LogEvent(SessionEventType.RedFlagRollback, passingsList.Select(x => x.PrimaryTimestamp.Item1).OrderByDescending(x => x).FirstOrDefault());
 
                     //handle possibility that the green flag has changed.
                     if (lapNumber == 0)
@@ -388,7 +388,7 @@ namespace RaceManagement.Timing.Engine
                     // The old id is read before the session is cleared so listeners can be told
                     // which session left; zero means none was set.
                     var oldSessionId = Race?.Id ?? 0;
-                    if (Race?.Status == RaceStatus.Live)
+                    if (Race?.Status == RaceStatus.InProgress)
                     {
                         SetSessionAsFinished();
                     }

@@ -411,7 +411,7 @@ namespace RaceManagement.Timing.Engine
                     // no separate start time exists.
                     var (laps, changedLaps) = SetFirstPassing(passing.PrimaryTimestamp.Item1, passing.Time.Value, isRestart);
 
-                Race.ChangeStatus(RaceStatus.Started); // explicitly change the current status
+                Race.ChangeStatus(RaceStatus.InProgress); // explicitly change the current status
 
                 SetStartTrackTemp(Race);
 
@@ -456,7 +456,7 @@ namespace RaceManagement.Timing.Engine
             {
                 // The end of the waved period is stamped with the last passing time, not the wall
                 // clock, so it stays in line with the timing data.
-                LogEvent(SessionEventType.WavedEnd, Race.GetLastPassingTimestamp());
+                LogEvent(SessionEventType.EndFullCourseYellow, Race.GetLastPassingTimestamp());
                 _yellowFlag = false;
                 NotifyRaceState(CurrentRaceState);
             }

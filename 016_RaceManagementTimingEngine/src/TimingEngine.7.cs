@@ -108,9 +108,9 @@ namespace RaceManagement.Timing.Engine
                         }
                     }
 
-                    // if the session has already completed, then mark it as official so that we 
+                    // if the session is still in progress, then mark it as finished so that we 
                     // don't rebuild the laps again later (leads to performance problems)
-                    if (Race?.Status == RaceStatus.Completed)
+                    if (Race?.Status == RaceStatus.InProgress)
                     {
                         SetSessionAsFinished();
                     }
@@ -150,9 +150,9 @@ namespace RaceManagement.Timing.Engine
 
                         var group = race.Groups.LastOrDefault();
 
-                        if (race.Status == RaceStatus.Running || race.Status == RaceStatus.Completed)
+                        if (race.Status == RaceStatus.InProgress || race.Status == RaceStatus.RedFlag)
                         {
-                            // Kept only for sessions that have run; it decides later whether a
+                            // Kept only for sessions under way; it decides later whether a
                             // resync request is worth sending.
                             _lastLoadedPassing = race.GetLastStartFinishPassing();
                         }
@@ -207,10 +207,10 @@ namespace RaceManagement.Timing.Engine
 
                         switch (race.Status)
                         {
-                            case RaceStatus.Completed:
+                            case RaceStatus.InProgress:
                                 if (Race.RaceStartTime.HasValue)
                                 {
-                                    // A completed session restarts the clock only under green-flag
+                                    // A session in progress restarts the clock only under green-flag
                                     // clock start, and only when both the start time and the start
                                     // timestamp were stored.
                                     if (race.RaceStartTimestamp != null && _sessionTimingConfiguration.Value != null && _sessionTimingConfiguration.Value.ClockStartMode == ClockStartMode.GreenFlag)
@@ -224,7 +224,7 @@ namespace RaceManagement.Timing.Engine
                                     SetArriveAndDriveState(ArriveAndDriveState.Running);
                                 }
                                 break;
-                            case RaceStatus.Paused:
+                            case RaceStatus.RedFlag:
                                 if (race.RaceStartTime.HasValue)
                                 {
                                     if (race.RaceStartTimestamp != null)
@@ -269,7 +269,7 @@ namespace RaceManagement.Timing.Engine
                                 break;
 
                             case RaceStatus.Finished:
-                            case RaceStatus.ChequeredFlag:
+                            case RaceStatus.ResultConfirmed:
                                 if (race.RaceStartTime.HasValue)
                                 {
                                     if (race.RaceStartTimestamp != null)
@@ -295,7 +295,7 @@ namespace RaceManagement.Timing.Engine
 
                     // Finished sessions show the weather stored with them; any other session takes
                     // the current weather, with the flag set to true.
-                    if (Race.Status == RaceStatus.Finished || Race.Status == RaceStatus.ChequeredFlag)
+                    if (Race.Status == RaceStatus.Finished || Race.Status == RaceStatus.ResultConfirmed)
                     {
                         UpdateWeatherStatus(Race.WeatherStatus, false);
                     }

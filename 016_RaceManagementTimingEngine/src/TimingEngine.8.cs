@@ -373,13 +373,13 @@ namespace RaceManagement.Timing.Engine
 
                         _resumeTimerOnNextPassing = false;
 
-                        Race.ChangeStatus(RaceStatus.Running);
+                        Race.ChangeStatus(RaceStatus.InProgress);
 
                         SetStartTrackTemp(Race);
 
                         UpdateSession(Race, true);
 
-                        LogEvent(SessionEventType.RaceStart, timestamp, passing.Time);
+                        LogEvent(SessionEventType.RedFlagRestart, timestamp, passing.Time);
 
                         needsResume = true;
                     }
@@ -508,7 +508,7 @@ namespace RaceManagement.Timing.Engine
                         {
                             passingStatus = PassingStatus.InSlow;
 
-                            if (Race.Status == RaceStatus.Running)
+                            if (Race.Status == RaceStatus.InProgress)
                                 checkedFlag = true;
                         }
                         else
@@ -516,7 +516,7 @@ namespace RaceManagement.Timing.Engine
                             if (txId > 0)
                                 _competitorsOnLastLap.Add(txId);
 
-                            if (Race.Status == RaceStatus.Running)
+                            if (Race.Status == RaceStatus.InProgress)
                             {
                                 var currentResult = Race.GetCurrentResult();
 

@@ -334,10 +334,10 @@ namespace RaceManagement.Timing.Engine
             using (_instrumentation.Instrument())
             {
                 var existingSessionStatus = Race.Status;
-                // A manual completion is kept and never overwritten by Complete.
-                if (Race.Status != RaceStatus.ManualComplete)
+                // A confirmed result is kept and never overwritten by Finished.
+                if (Race.Status != RaceStatus.ResultConfirmed)
                 {
-                    Race.ChangeStatus(RaceStatus.Complete);
+                    Race.ChangeStatus(RaceStatus.Finished);
                 }
 
                 SetEndTrackTemp(Race);
@@ -693,7 +693,7 @@ namespace RaceManagement.Timing.Engine
                     // state's judgement off the start loop.
                     case RaceState.Formation:
                     case RaceState.FalseStart:
-                        Race.ChangeStatus(RaceStatus.Waiting);
+                        Race.ChangeStatus(RaceStatus.NotStarted);
                         _runningCompetitors.Clear();
                         break;
                     case RaceState.Running:
@@ -701,7 +701,7 @@ namespace RaceManagement.Timing.Engine
                         break;
                     case RaceState.RedFlag:
                     case RaceState.RedFlagFalseStart:
-                        Race.ChangeStatus(RaceStatus.Suspended);
+                        Race.ChangeStatus(RaceStatus.RedFlag);
                         break;
                 }
             }

@@ -403,7 +403,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
                             var session = db.Get<Session>(timingCurrentSession.CurrentSessionId.Value);
                             // Sessions that are ending or have ended are not recovered. Timing
                             // starts fresh for them.
-                            if (session != null && session.Status != RaceStatus.SessionEnding && session.Status != RaceStatus.SessionEnded)
+                            if (session != null && session.Status != RaceStatus.ResultConfirmed && session.Status != RaceStatus.Finished)
                             {
                                 currentSession = Tuple.Create(session.Event.Id, session.Id);
                             }

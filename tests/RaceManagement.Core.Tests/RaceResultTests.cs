@@ -54,5 +54,36 @@ namespace RaceManagement.Core.Tests
             Assert.Equal(TimeStamp.FromSeconds(29), result[0].BestLapTime);
             Assert.Equal("1 Lap", result[1].Gap);
         }
+
+        [Fact]
+        public void WhenTheStartIsTakenFromTheFirstCrossingThatCrossingOpensLapOne()
+        {
+            var raceClass = new RaceClass { Id = 1, Code = "JUN", Name = "Juniors", TimingPrecision = TimeStamp.Precision.Thousandths };
+            var evt = new Event
+            {
+                Promoter = new Promoter { ClassificationOption = new AllCarsClassification() },
+                Track = new Track { Name = "Home", Length = 1000 }
+            };
+            var race = new Session { Name = "Final", SessionType = new Race(), ConfirmedResults = new System.Collections.Generic.List<ConfirmedResult>() };
+            evt.AddSession(race);
+            var ec = evt.AddCompetitor(new Competitor { Id = 1, Number = "7", Name = "Driver 7", RaceClass = raceClass }, null);
+            ec.Id = 1;
+            var rc = race.AddCompetitor(ec, 0, string.Empty, new string[0], new string[0]);
+            rc.Id = 1;
+            var finish = new Loop { Id = 1, LoopType = LoopType.StartFinish };
+
+            foreach (var seconds in new[] { 100.0, 130, 160, 190 })
+            {
+                race.AddPassing(new Passing(finish, 0, rc.Id, new RawTimeStamp(seconds), null, 10, 80, race, rc), TimeStamp.Zero, ClockStartMode.FirstPassingReceived);
+            }
+
+            race.RecalculateResult(false);
+
+            var result = race.ConfirmedResults.Single(r => r != null);
+            Assert.Equal(TimeStamp.FromSeconds(100), race.RaceStartTimestamp);
+            Assert.Equal((short)3, result.Laps);
+            Assert.Equal(TimeStamp.FromSeconds(90), result.RaceTime);
+            Assert.Equal(TimeStamp.FromSeconds(30), result.BestLapTime);
+        }
     }
 }

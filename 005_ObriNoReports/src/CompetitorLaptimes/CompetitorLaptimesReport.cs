@@ -74,7 +74,7 @@ namespace ObriNo.Reports.CompetitorLaptimes
                         {
                             // Final sessions use the stored confirmed results; any other session
                             // uses a temporary result.
-                            results = (session.Status == RaceStatus.Final ? session.ConfirmedResults : session.GetTemporaryResult(false, Enumerable.Empty<ConfirmedResult>())).ToList();
+                            results = (session.Status == RaceStatus.ResultConfirmed ? session.ConfirmedResults : session.GetTemporaryResult(false, Enumerable.Empty<ConfirmedResult>())).ToList();
                             confirmedResults[session.Id] = results;
                         }
                         // conf may be null; then no best lap or best sector is highlighted.

@@ -555,7 +555,7 @@ namespace ObriNo.Reports.CompetitorResult
 			IList<ResultCompetitor> result;
 			// Confirmed results are used only for events that are not arrive-and-drive. Otherwise
 			// the live session result is used, in its own order.
-			if (ses.Status == RaceStatus.Confirmed && !_evt.IsArriveAndDriveEvent)
+			if (ses.Status == RaceStatus.ResultConfirmed && !_evt.IsArriveAndDriveEvent)
 			{
 				result = ses.ConfirmedResults.Where(cr => cr != null)
 				            .Select(cr => new ResultCompetitor

@@ -153,7 +153,7 @@ namespace ObriNo.Reports.Result
                     var resultsSection = CreateSection(document, pageSetup);
 
                     var headerHeight = SetupResultsHeader(resultsSection.Headers.Primary, session.Event, session.FullName,
-                        "Result", formatted, session.Status == RaceStatus.Posted, session.GetLastIssuedDate(),
+                        "Result", formatted, session.Status == RaceStatus.ResultConfirmed, session.GetLastIssuedDate(),
                         session.ResultVersion, session.FirstIssued, session.Event.GetReportHeaderHeight());
 
                     var showNotifications = notifications.Where(n =>
@@ -182,7 +182,7 @@ namespace ObriNo.Reports.Result
                         resultsSection.PageSetup.DifferentFirstPageHeaderFooter = true;
                         SetupResultsFooter(resultsSection.Footers.FirstPage, session, formatted, true, showNotifications);
                         SetupResultsHeader(resultsSection.Headers.FirstPage, session.Event, session.FullName, "Result",
-                            formatted, session.Status == RaceStatus.Posted, session.GetLastIssuedDate(),
+                            formatted, session.Status == RaceStatus.ResultConfirmed, session.GetLastIssuedDate(),
                             session.ResultVersion, session.FirstIssued, session.Event.GetReportHeaderHeight());
                     }
                     SetupResultsFooter(resultsSection.Footers.Primary, session, formatted, false, new SpecificDriverNotification[0]);
@@ -1341,7 +1341,7 @@ namespace ObriNo.Reports.Result
                 var cRow = competitors.Skip(ix).Take(12).ToList();
                 var lapSection = CreateSection(doc, pageSetup);
 
-                var headerHeight = SetupResultsHeader(lapSection.Headers.Primary, session.Event, session.FullName, "Laptimes", false, session.Status == RaceStatus.Posted, session.GetLastIssuedDate(), session.ResultVersion, session.FirstIssued, session.Event.GetReportHeaderHeight());
+                var headerHeight = SetupResultsHeader(lapSection.Headers.Primary, session.Event, session.FullName, "Laptimes", false, session.Status == RaceStatus.ResultConfirmed, session.GetLastIssuedDate(), session.ResultVersion, session.FirstIssued, session.Event.GetReportHeaderHeight());
                 SetupResultsFooter(lapSection.Footers.Primary, session, false, false, new SpecificDriverNotification[0]);
                 lapSection.PageSetup.TopMargin = headerHeight;
                 lapSection.PageSetup.BottomMargin = Unit.FromCentimeter(3.7);

@@ -132,7 +132,7 @@ namespace ObriNo.Reports.Trophies
             }
 
             var resultsByClass = allFinals
-                .Where(f => (f.Status == Model.RaceStatus.Confirmed) && (f.ConfirmedResults != null) && f.ConfirmedResults.Any())
+                .Where(f => (f.Status == Model.RaceStatus.ResultConfirmed) && (f.ConfirmedResults != null) && f.ConfirmedResults.Any())
                 .SelectMany(s => s.ConfirmedResults.Where(r => (r != null) && (r.RaceCompetitor != null)))
                 .ToLookup(r => r.RaceCompetitor.RaceClassCode);
 

@@ -637,7 +637,7 @@ namespace ObriNo.UI.CommonViews
             {
                 // The print options start from whether this merge shows percentage differences.
                 var opts = new PrintMergeOptionsViewModel(ShowPercentageDiff);
-                await _printOptionsFlyout.Show("Merge Result", ReportTypeInfo.Merge, true, opts, async (pdf, copies) =>
+                await _printOptionsFlyout.Show("Merge Result", ReportTypeInfo.Result, true, opts, async (pdf, copies) =>
                 {
                     // opts is read at print time, so the cutoff entered in the flyout is the one
                     // sent.

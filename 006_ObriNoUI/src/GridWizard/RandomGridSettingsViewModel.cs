@@ -873,7 +873,7 @@ namespace ObriNo.UI.GridWizard
         {
             try
             {
-                await _printOptionsFlyoutViewModel.Show("Heat Grids", ReportTypeInfo.Momentum, true, null, async (pdf, copies) =>
+                await _printOptionsFlyoutViewModel.Show("Heat Grids", ReportTypeInfo.Grid, true, null, async (pdf, copies) =>
                 {
                     var heatGridInfo = BuildHeatGridInfo().ToArray();
                     // The report is keyed to the first selected group's class, so at least one

@@ -50,7 +50,7 @@ namespace ObriNoService.Command
                 {
                     // Only sessions not yet started, with a start time, and starting at or after
                     // the break are looked at.
-                    if (session.Status == RaceStatus.Init
+                    if (session.Status == RaceStatus.NotStarted
                         && session.ScheduledStartTime != null
                         && session.ScheduledStartTime >= newBreak.StartTime)
                     {

@@ -455,7 +455,7 @@ namespace ObriNoService.Command
                                 {
                                     var pos = racers[i];
                                     bool classCheckOK = !heat.SplitGridByClass || pos.RaceClassId == ec.RaceClass.Id;
-                                    if (heat.Status == RaceStatus.Scheduled && classCheckOK)
+                                    if (heat.Status == RaceStatus.NotStarted && classCheckOK)
                                     {
                                         if (ec.IsNovice || !pos.IsNovice)
                                         {

@@ -46,10 +46,10 @@ namespace ObriNoService.Command
 				PointsSchemeBase pointsScheme;
 				switch (args.PointSchemeType)
 				{
-					case Contracts.Dto.PointSchemeTypeInfo.C100EnduranceEventPoints:
+					case Contracts.Dto.PointSchemeTypeInfo.SplitBySubClass:
 						pointsScheme = new RaceManagement.Core.Model.PointSchemes.C100EndurancePointsScheme();
 						break;
-					case Contracts.Dto.PointSchemeTypeInfo.FastestLapInRace:
+					case Contracts.Dto.PointSchemeTypeInfo.BestLapInRace:
 						pointsScheme = new RaceManagement.Core.Model.PointSchemes.FastestLapInRacePointsScheme();
 						break;
 					case Contracts.Dto.PointSchemeTypeInfo.GridPosition:
@@ -58,7 +58,7 @@ namespace ObriNoService.Command
 					case Contracts.Dto.PointSchemeTypeInfo.GridPositionBySubClass:
 						pointsScheme = new RaceManagement.Core.Model.PointSchemes.GridPositionBySubClassPointsScheme();
 						break;
-					case Contracts.Dto.PointSchemeTypeInfo.FastestLapInRaceBySubClass:
+					case Contracts.Dto.PointSchemeTypeInfo.BestLapInRaceBySubClass:
 						pointsScheme = new RaceManagement.Core.Model.PointSchemes.FastestLapInRaceBySubClassPointsScheme();
 						break;
 					// Any type not listed here, including unknown values, becomes a standard

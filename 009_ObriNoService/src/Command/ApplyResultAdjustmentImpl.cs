@@ -38,8 +38,8 @@ namespace ObriNoService.Command
                 }
 
                 // Adjustments are only accepted once the session has finished; both Finished and
-                // Confirmed qualify.
-                if (session.Status != RaceManagement.Core.Model.RaceStatus.Finished && session.Status != RaceManagement.Core.Model.RaceStatus.Confirmed)
+                // ResultConfirmed qualify.
+                if (session.Status != RaceManagement.Core.Model.RaceStatus.Finished && session.Status != RaceManagement.Core.Model.RaceStatus.ResultConfirmed)
                 {
                     throw new Exception($"Session {args.SessionId} is not finished");
                 }

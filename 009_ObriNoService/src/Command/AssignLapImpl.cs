@@ -58,9 +58,9 @@ namespace ObriNoService.Command
                     ses.RecalculateResult(false);
                     tx.Commit();
 
-                    // A confirmed result notice is sent only when the session is not in Race
+                    // A confirmed result notice is sent only when the session is not in InProgress
                     // status.
-                    if (ses.Status != RaceStatus.Race)
+                    if (ses.Status != RaceStatus.InProgress)
                     {
                         _messenger.Send(new ConfirmedResultChanged { SessionId = args.SessionId });
                     }

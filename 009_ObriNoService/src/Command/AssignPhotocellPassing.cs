@@ -108,9 +108,9 @@ namespace ObriNoService.Command
                     _nhSession.SaveOrUpdate(p);
                 }
 
-                // Results are recalculated only outside Race status, but ConfirmedResultChanged is
+                // Results are recalculated only outside InProgress status, but ConfirmedResultChanged is
                 // sent in every case after the commit.
-                if (ses.Status != RaceStatus.Race)
+                if (ses.Status != RaceStatus.InProgress)
                 {
                     ses.RecalculateResult(false);
                 }

@@ -59,8 +59,8 @@ namespace ObriNoService.Command
                     if (_timingEngine.Race != null)
                     {
                         // If the session is confirmed, we need to update the competitor details
-                        if (_timingEngine.Race.Status == RaceStatus.Complete ||
-                            _timingEngine.Race.Status == RaceStatus.Official)
+                        if (_timingEngine.Race.Status == RaceStatus.Finished ||
+                            _timingEngine.Race.Status == RaceStatus.ResultConfirmed)
                         {
                             _messenger.Send(new ConfirmedResultChanged { SessionId = session.Id });
                         }

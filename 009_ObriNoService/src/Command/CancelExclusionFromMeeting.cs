@@ -80,8 +80,8 @@ namespace ObriNoService.Command
                         {
                             // A session in the all-excluded definitive status is marked amended,
                             // and that flag is passed on to the recalculation.
-                            ses.ResultAmended = ses.Status == RaceStatus.DefinitiveAllExcluded;
-                            ses.RecalculateResult(ses.Status == RaceStatus.DefinitiveAllExcluded);
+                            ses.ResultAmended = ses.Status == RaceStatus.ResultConfirmed;
+                            ses.RecalculateResult(ses.Status == RaceStatus.ResultConfirmed);
                             // Records the session ID and whether it counts toward a championship
                             // round (the round value must be above 0), for the messages sent after
                             // commit.

@@ -44,8 +44,8 @@ namespace ObriNoService.Command
                     throw new Exception($"Session {args.SessionId} not found");
                 }
 
-                // Once a session has left Awaiting its grid is history, so clearing is refused.
-                if (session.Status != RaceStatus.Awaiting)
+                // Once a session has left NotStarted its grid is history, so clearing is refused.
+                if (session.Status != RaceStatus.NotStarted)
                 {
                     throw new InvalidOperationException($"Grid cannot be cleared if session has started");
                 }

@@ -47,7 +47,7 @@ namespace ObriNoService.Command
                 session.Number = ev.Sessions.Any() ? ev.Sessions.Max(s=>s.Number) + 1 : 1;
                 session.ScheduledStartTime = args.StartTime;
                 session.Duration = duration;
-                session.Status = RaceStatus.Pending;
+                session.Status = RaceStatus.NotStarted;
 
                 if (args.CopyCopmetitors)
                 {

@@ -35,9 +35,9 @@ namespace ObriNoService.Command
 					throw new Exception($"Event {args.EventId} not found");
 				}
 
-				// Any session of the event that is not Unrun blocks the delete, so an event with
+				// Any session of the event that is not NotStarted blocks the delete, so an event with
 				// no sessions can always be deleted.
-				if (_nhSession.Query<Session>().Where(s => s.Event.Id == args.EventId && s.Status != RaceStatus.Unrun).ToList().Any())
+				if (_nhSession.Query<Session>().Where(s => s.Event.Id == args.EventId && s.Status != RaceStatus.NotStarted).ToList().Any())
 				{
 					throw new Exception($"Cannot delete Event {args.EventId} as it has run sessions");
 				}

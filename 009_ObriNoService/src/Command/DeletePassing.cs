@@ -67,7 +67,7 @@ namespace ObriNoService.Command
 
                 // A running race pushes its own results live, so the confirmed-result notice is
                 // sent only for sessions that are not running.
-                if (ses.Status != RaceStatus.Running)
+                if (ses.Status != RaceStatus.InProgress)
                 {
                     _messenger.Send(new ConfirmedResultChanged()
                     {

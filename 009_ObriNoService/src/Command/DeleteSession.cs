@@ -48,7 +48,7 @@ namespace ObriNoService.Command
 
 				// Only unrun sessions with no recorded passings may be deleted; Take(1) limits the
 				// passing check to one row.
-				if (ses.Status != RaceStatus.Unrun)
+				if (ses.Status != RaceStatus.NotStarted)
 				{
 					throw new Exception("Cannot delete a session that has been run");
 				}

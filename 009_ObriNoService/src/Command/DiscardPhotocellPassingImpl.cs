@@ -76,7 +76,7 @@ namespace ObriNoService.Command {
 
                 // A live session keeps its results as they stand; only a session that is not live
                 // is recalculated here.
-                if (ses.Status != RaceStatus.Live) {
+                if (ses.Status != RaceStatus.InProgress) {
                     ses.RecalculateResult();
                 }
 

@@ -75,8 +75,8 @@ namespace ObriNoService.Command
 						{
 							// Only a completed session is marked as amended. Other statuses are
 							// recalculated but not marked.
-							ses.ResultAmended = ses.Status == RaceStatus.Completed;
-							ses.RecalculateResult(ses.Status == RaceStatus.Completed);
+							ses.ResultAmended = ses.Status == RaceStatus.ResultConfirmed;
+							ses.RecalculateResult(ses.Status == RaceStatus.ResultConfirmed);
 							// The flag is true only for a championship round above zero; a null or
 							// zero round is sent as false.
 							confirmedSendArgs.Add(Tuple.Create(ses.Id, (ses.ChampRound.HasValue && ses.ChampRound.Value > 0)));

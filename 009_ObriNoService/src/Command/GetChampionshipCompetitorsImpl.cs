@@ -36,7 +36,7 @@ namespace ObriNoService.Command
 			// Only events with a non-proposed championship-round session holding a non-removed
 			// competitor of this championship count; deleted events are skipped.
 			var eventIds = _nhSession.Query<Session>()
-				.Where(s => s.ChampRound != null && s.Status != RaceStatus.Deleted && s.RaceCompetitors.Any(rc => !rc.Removed && rc.EventCompetitor.Competitor.Championship == champ) && !s.Event.IsDeleted)
+				.Where(s => s.ChampRound != null && s.Status != RaceStatus.NotStarted && s.RaceCompetitors.Any(rc => !rc.Removed && rc.EventCompetitor.Competitor.Championship == champ) && !s.Event.IsDeleted)
 				.Select(s => s.Event.Id).Distinct().ToList();
 			// One row per event competitor; the subquery counts their non-removed runs in
 			// non-proposed sessions that have a start time.
@@ -46,7 +46,7 @@ namespace ObriNoService.Command
 				.SelectList(list => list.Select(() => evt.Id).Select(() => evt.Name).Select(() => evt.Date).Select(() => comp.Id)
 					.SelectSubQuery(QueryOver.Of<RaceCompetitor>()
 						.JoinAlias(rc => rc.Session, () => ses)
-						.Where(rc => rc.EventCompetitor.Id == ec.Id && rc.Removed == false && ses.Status != RaceStatus.Deleted)
+						.Where(rc => rc.EventCompetitor.Id == ec.Id && rc.Removed == false && ses.Status != RaceStatus.NotStarted)
 						.AndRestrictionOn(rc => rc.RunStartTime)
 						.IsNotNull().ToRowCountQuery()
 					))

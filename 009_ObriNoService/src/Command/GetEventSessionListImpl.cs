@@ -201,7 +201,7 @@ namespace ObriNoService.Command
                     .Select(() => s.SportingState).WithAlias(() => slDto.SportingState)
                     .SelectSubQuery(QueryOver.Of<SessionEvent>()
                         .Where(se => se.Session.Id == s.Id)
-                        .And(se => se.Type == SessionEventType.End)
+                        .And(se => se.Type == SessionEventType.ChequeredFlag)
                         .Select(se => se.EventDateTime)
                         .OrderBy(se=>se.EventDateTime).Asc
                         .Take(1)).WithAlias(() => slDto.EndTime)

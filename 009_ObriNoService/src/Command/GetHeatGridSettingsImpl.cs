@@ -366,7 +366,7 @@ namespace ObriNoService.Command
         {
             // Updating is allowed only when every non-practice session is completed. With no such
             // sessions this is true.
-            bool canUpdate = existingRaces.Where(x => x.SessionType.Id != SessionTypeEnum.Practice).All(x => x.Status == RaceStatus.Completed);
+            bool canUpdate = existingRaces.Where(x => x.SessionType.Id != SessionTypeEnum.Practice).All(x => x.Status == RaceStatus.NotStarted);
 
             List<NewRaceInfo> existingHeats = existingRaces
                 .Where(s => s.SessionType.Id == SessionTypeEnum.Heat)

@@ -48,7 +48,7 @@ namespace ObriNoService.Command
                 };
 
             // Any session where the competitor raced successfully
-            var sessions = evt.Sessions.Where(s => (s.Status == RaceStatus.Finished || s.Status == RaceStatus.Official)
+            var sessions = evt.Sessions.Where(s => (s.Status == RaceStatus.Finished || s.Status == RaceStatus.ResultConfirmed)
                                                    && s.ActiveRaceCompetitors.Any(c => c.EventCompetitor.Id == args.EventCompetitorId)).ToList();
 
             // Stop lookups are limited to the competitor's sessions, and kart classes are read

@@ -42,7 +42,7 @@ namespace ObriNoService.Command
                 {
                     Merge = mg,
                     // Need to check session actually has a race start/scheduled start time and does not pick session with dummy somewhere in them 
-                    LatestRaceStartTime = mg.QualifyingSessions.Where(s => s.Status == RaceStatus.Completed).OrderByDescending(x => x.RaceStartTime).Select(x => x.RaceStartTime).FirstOrDefault(),
+                    LatestRaceStartTime = mg.QualifyingSessions.Where(s => s.Status == RaceStatus.ResultConfirmed).OrderByDescending(x => x.RaceStartTime).Select(x => x.RaceStartTime).FirstOrDefault(),
                     LatestScheduledStartTime = mg.QualifyingSessions.OrderByDescending(x => x.ScheduledStartTime).Select(x => x.ScheduledStartTime).FirstOrDefault()
                 })
                 .OrderByDescending(x => x.LatestRaceStartTime) // first use timestamp to order, ignores time of day and is more accurate than date

@@ -60,8 +60,8 @@ namespace ObriNoService.Command
                 .ThenBy(() => ses.Number).Asc
                 .List();
 
-            // The latest session that has left Income status marks how far the meeting has got.
-            var lastRunSession = sessions.Where(s => s.Status != RaceStatus.Income)
+            // The latest session that has left NotStarted status marks how far the meeting has got.
+            var lastRunSession = sessions.Where(s => s.Status != RaceStatus.NotStarted)
                 .OrderByDescending(s=>s.ScheduledStartTime)
                 .ThenByDescending(s=>s.Number).FirstOrDefault();
 
@@ -73,7 +73,7 @@ namespace ObriNoService.Command
 
             // Sessions are already sorted by start time and number, so FirstOrDefault picks the
             // earliest qualifying one.
-            var session = sessions.Where(s => s.Status == RaceStatus.Income).FirstOrDefault(whereClause);
+            var session = sessions.Where(s => s.Status == RaceStatus.NotStarted).FirstOrDefault(whereClause);
 
             if (session != null)
             {

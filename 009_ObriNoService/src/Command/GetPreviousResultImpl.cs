@@ -38,7 +38,7 @@ namespace ObriNoService.Command
             // Only sessions started today count, so a result from yesterday always gives "No
             // sessions found".
             var lastSession = sessionQuery.Where(x => x.RaceStartTime != null)
-                .And(x => x.RaceStartTime >= DateTime.Today).WhereRestrictionOn(x => x.Status).IsIn(new[] { RaceStatus.Finished, RaceStatus.DoubleFinished })
+                .And(x => x.RaceStartTime >= DateTime.Today).WhereRestrictionOn(x => x.Status).IsIn(new[] { RaceStatus.Finished, RaceStatus.ResultConfirmed })
                 .OrderBy(x => x.RaceStartTime).Desc.Take(1).SingleOrDefault();
 
             if (lastSession == null) throw new NotLoggedException("No sessions found");

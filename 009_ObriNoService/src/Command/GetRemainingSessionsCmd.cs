@@ -39,7 +39,7 @@ namespace ObriNoService.Command
             var sessions = _nhSession
                 .QueryOver<Session>()
                 .Where(s => s.Event.Id == evId)
-                .Where(s => s.Status == RaceStatus.Scheduled || s.Status == RaceStatus.InProgress)
+                .Where(s => s.Status == RaceStatus.NotStarted || s.Status == RaceStatus.InProgress)
                 .List();
 
             // Ids are collected once so session events and stop information load in single queries

@@ -51,7 +51,7 @@ namespace ObriNoService.Command {
             forceRecalculate = args.ForceRecalculate || uniqueCandidates.Any(x => x.Count() > 1);
             // Passings are loaded only when results must be computed: recalculation forced or
             // duplicated, session not completed, or no stored results.
-            if (forceRecalculate || ses.Status != RaceStatus.Completed || ses.ConfirmedResults == null || ses.ConfirmedResults.Count == 0) {
+            if (forceRecalculate || ses.Status != RaceStatus.ResultConfirmed || ses.ConfirmedResults == null || ses.ConfirmedResults.Count == 0) {
                 _nhReadOnlySession.LoadSessionPassings(args.SessionId, ses);
             }
             // Archived karts are excluded, and several karts may share one transponder number,

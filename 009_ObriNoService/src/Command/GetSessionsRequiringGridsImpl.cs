@@ -63,7 +63,7 @@ namespace ObriNoService.Command
                             && s.GridType != null
                             && s.Repechage == ses
                             && s.NumberToQualify > 0
-                            && s.Status == RaceStatus.Awaiting)
+                            && s.Status == RaceStatus.NotStarted)
                         {
                             if (s.GridLastGenerated == null)
                             {

@@ -65,7 +65,7 @@ namespace ObriNoService.Command
         }
         // A paused session counts as unfinished only while it is the race the timing engine
         // currently holds; a paused session the engine is not holding may be recalculated.
-        if (session.Status == RaceStatus.Running || (session.Status == RaceStatus.Paused && _timingEngine.Race != null && _timingEngine.Race.Id == session.Id))
+        if (session.Status == RaceStatus.InProgress || (session.Status == RaceStatus.RedFlag && _timingEngine.Race != null && _timingEngine.Race.Id == session.Id))
         {
           throw new Exception($"Session {args.SessionId} is not finished");
         }

@@ -55,7 +55,7 @@ namespace ObriNoService.Command
                 session.RemoveCompetitor(raceCompetitor);
                 // Results are recalculated only once a result exists; before that the grid change
                 // alone is enough.
-                if (session.Status == RaceStatus.FinalResult || session.ConfirmedResults.Any())
+                if (session.Status == RaceStatus.ResultConfirmed || session.ConfirmedResults.Any())
                 {
                     session.RecalculateResult(false);
                     confirmedResultAffected = true;

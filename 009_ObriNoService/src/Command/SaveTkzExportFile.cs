@@ -46,9 +46,9 @@ namespace ObriNoService.Command
                 throw new Exception($"Event {args.EventId} not found");
             }
 
-            // Deleted sessions are left out of the lap data.
+            // Sessions not yet started are left out of the lap data.
             var sessions = _nhSession.Query<Session>()
-                .Where(s => s.Event.Id == args.EventId && s.Status != RaceStatus.Deleted)
+                .Where(s => s.Event.Id == args.EventId && s.Status != RaceStatus.NotStarted)
                 .ToList();
 
             // Fetches related entities eagerly so that building the model does not trigger lazy

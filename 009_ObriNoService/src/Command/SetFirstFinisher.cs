@@ -67,19 +67,19 @@ namespace ObriNoService.Command
 
                     // Results are only recalculated once they are final or have already been
                     // confirmed; the flag says whether they are final.
-                    if (ses.Status == RaceStatus.Final || ses.ConfirmedResults != null && ses.ConfirmedResults.Any())
+                    if (ses.Status == RaceStatus.ResultConfirmed || ses.ConfirmedResults != null && ses.ConfirmedResults.Any())
                     {
-                        ses.RecalculateResult(ses.Status == RaceStatus.Final);
+                        ses.RecalculateResult(ses.Status == RaceStatus.ResultConfirmed);
                     }
 
                     // Sector count is the largest found among the first 10 laps' competitors, or 0
                     // when there are no laps; it sizes the lap info sent below.
                     var numberOfSectors = allLaps.Take(10).SelectMany(l => l.Competitors).Select(l => l.SectorTimes.Count).OrderByDescending(x => x).FirstOrDefault();
 
-                    // A session still marked Started is moved to Running once a finisher exists.
-                    if (ses.Status == RaceStatus.Started)
+                    // A session in progress is set to InProgress again once a finisher exists.
+                    if (ses.Status == RaceStatus.InProgress)
                     {
-                        ses.ChangeStatus(RaceStatus.Running);
+                        ses.ChangeStatus(RaceStatus.InProgress);
                     }
 
                     transaction.Commit();

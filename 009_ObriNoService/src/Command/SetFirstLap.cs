@@ -78,10 +78,10 @@ namespace ObriNoService.Command
                     // Sector count is the largest SectorTimes count among competitors in the first
                     // ten affected laps, or 0 when none.
                     var numberOfSectors = affectedLaps.Take(10).SelectMany(l => l.Competitors).Select(l => l.SectorTimes.Count).OrderByDescending(x => x).FirstOrDefault(); 
-                    // Choosing a first lap in a green session moves it to Started.
-                    if (session.Status == RaceStatus.Green)
+                    // Choosing a first lap in a session in progress sets it to InProgress again.
+                    if (session.Status == RaceStatus.InProgress)
                     {
-                        session.ChangeStatus(RaceStatus.Started);
+                        session.ChangeStatus(RaceStatus.InProgress);
                     }
                     // Notifications follow the commit so listeners read the saved state.
                     tx.Commit();

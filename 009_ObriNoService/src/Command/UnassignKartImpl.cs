@@ -46,7 +46,7 @@ namespace ObriNoService.Command
                 _timingEngine.UnassignKart(args.SessionId, args.RaceCompetitorId, args.UnassignLaps);
                 // Only these states have results that clients may already show, so only they get a
                 // result-changed notice.
-                if (session.Status == RaceStatus.Racing || session.Status == RaceStatus.Chequered || session.Status == RaceStatus.Confirmed)
+                if (session.Status == RaceStatus.InProgress || session.Status == RaceStatus.Finished || session.Status == RaceStatus.ResultConfirmed)
                 {
                     _messenger.Send(new ConfirmedResultChanged
                     {

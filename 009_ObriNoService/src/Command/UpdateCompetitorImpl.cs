@@ -329,7 +329,7 @@ namespace ObriNoService.Command
                             // pending or started lose this competitor if they hold the old group
                             // but not the new one. ToList is taken first because RemoveCompetitor
                             // changes the collections being enumerated.
-                            foreach (var session in evt.Sessions.Where(s => (s.Status == RaceStatus.Pending || s.Status == RaceStatus.Started) && s.ExpectAllInGroups && s.Groups.Contains(oldGroup) && !s.Groups.Contains(ec.Group)).ToList())
+                            foreach (var session in evt.Sessions.Where(s => (s.Status == RaceStatus.NotStarted || s.Status == RaceStatus.InProgress) && s.ExpectAllInGroups && s.Groups.Contains(oldGroup) && !s.Groups.Contains(ec.Group)).ToList())
                             {
                                 foreach (var c in session.ActiveRaceCompetitors.Where(c => c.EventCompetitor.Id == ec.Id)
                                     .ToList())
@@ -348,7 +348,7 @@ namespace ObriNoService.Command
                             }
 
                             // Also add competitor to active sessions expecting all in groups
-                            foreach (var session in evt.Sessions.Where(s => (s.Status == RaceStatus.Pending || s.Status == RaceStatus.Started) && s.ExpectAllInGroups && s.Groups.Contains(ec.Group)).ToList())
+                            foreach (var session in evt.Sessions.Where(s => (s.Status == RaceStatus.NotStarted || s.Status == RaceStatus.InProgress) && s.ExpectAllInGroups && s.Groups.Contains(ec.Group)).ToList())
                             {
                                 // Appends at the end of the grid, using the current active count
                                 // as the position, so a grid of 12 places the competitor at 12.

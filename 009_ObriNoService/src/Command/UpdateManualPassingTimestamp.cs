@@ -67,7 +67,7 @@ namespace ObriNoService.Command {
                     t.Commit();
 
                     // A confirmed result is announced only for a session that is not running.
-                    if (ses.Status != RaceStatus.Running)
+                    if (ses.Status != RaceStatus.InProgress)
                     {
                         _messenger.Send(new ConfirmedResultChanged
                         {

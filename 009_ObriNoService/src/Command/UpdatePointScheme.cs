@@ -48,10 +48,10 @@ public class UpdatePointSchemeImpl : CommandImplBase<UpdatePointSchemeArgs, Upda
       var schemeType = typeof(StandardPointsScheme);
       switch (args.PointSchemeType)
       {
-        case PointSchemeTypeInfo.C100Endurance:
+        case PointSchemeTypeInfo.SplitBySubClass:
           schemeType = typeof(C100EndurancePointsScheme);
           break;
-        case PointSchemeTypeInfo.FastestLapInRace:
+        case PointSchemeTypeInfo.BestLapInRace:
           schemeType = typeof(FastestLapInRacePointsScheme);
           break;
         case PointSchemeTypeInfo.GridPosition:
@@ -60,7 +60,7 @@ public class UpdatePointSchemeImpl : CommandImplBase<UpdatePointSchemeArgs, Upda
         case PointSchemeTypeInfo.GridPositionBySubClass:
           schemeType = typeof(GridPositionBySubClassPointsScheme);
           break;
-        case PointSchemeTypeInfo.FastestLapInRaceBySubClass:
+        case PointSchemeTypeInfo.BestLapInRaceBySubClass:
           schemeType = typeof(FastestLapInRaceBySubClassPointsScheme);
           break;
       }

@@ -71,7 +71,7 @@ namespace ObriNoService.Displays
                     {
                         display.Name = timingDisplay.Name;
 
-                        if (timingDisplay.StartupMode == StartupMode.AlwaysOn)
+                        if (timingDisplay.StartupMode == StartupMode.Automatic)
                         {
                             // Always-on displays start at once and get no on/off control, since
                             // CanEnable keeps its default here.
@@ -82,7 +82,7 @@ namespace ObriNoService.Displays
                         else
                         {
                             // only allow an on and off button to be displayed if the startup mode is set to On or Off rather than Auto.
-                            display.CanEnable = timingDisplay.StartupMode == StartupMode.Optional;
+                            display.CanEnable = timingDisplay.StartupMode == StartupMode.Manual;
                         }
 
                         _displays.Add(timingDisplay, display);

@@ -50,7 +50,7 @@ namespace ObriNoService.Displays
                             // everything as unsent, so the server receives a full result after any
                             // failure.
                             _lastPublishedResult = null;
-                            _stateChanged.OnNext(DisplayState.Error);
+                            _stateChanged.OnNext(DisplayState.Errored);
                             // Logs an error only when its message differs from the previous one,
                             // so a repeated failure is not logged on every retry.
                             if (msg != lastError)

@@ -202,7 +202,7 @@ using ObriNo.Core;
 				_timingSettings.Load();
 				_numberOfSplits = _timingEngine.NumberOfSplits;
 			    _showStops = _timingEngine.HasPitLoop;
-			    _stateChanged.OnNext(DisplayState.Run);
+			    _stateChanged.OnNext(DisplayState.Connected);
 			}
 		}
 
@@ -300,16 +300,16 @@ using ObriNo.Core;
 						.List();
 
 					var currentSession = results.FirstOrDefault(s => s.Id == sessionId);
-					// The last run session is any other session whose status is not NotRun, taken
+					// The last run session is any other session whose status is not NotStarted, taken
 					// latest by scheduled time and then by number.
-					var lastRunSession = results.Where(s => s.Id != sessionId && s.Status != RaceStatus.NotRun)
+					var lastRunSession = results.Where(s => s.Id != sessionId && s.Status != RaceStatus.NotStarted)
 												.OrderByDescending(s => s.ScheduledStartTime)
 												.ThenByDescending(s => s.Number)
 												.FirstOrDefault();
 					// The next session is the first not-run session in schedule order that is not
 					// scheduled earlier than the last run session. This skips sessions that were
 					// passed over and never run.
-					var nextSession = results.Where(s => s.Id != sessionId && s.Status == RaceStatus.NotRun)
+					var nextSession = results.Where(s => s.Id != sessionId && s.Status == RaceStatus.NotStarted)
 												.Where(s => lastRunSession == null || (s.ScheduledStartTime >= lastRunSession.ScheduledStartTime))
 												.FirstOrDefault();
 

@@ -137,16 +137,16 @@ namespace ObriNoService.Extensions
             switch (tyreType)
             {
                 case TyreType.None:
-                    return TyreTypeInfo.NONE;
+                    return TyreTypeInfo.Unknown;
 
                 case TyreType.Prime:
-                    return TyreTypeInfo.STANDARD;
+                    return TyreTypeInfo.Prime;
 
                 case TyreType.Option:
-                    return TyreTypeInfo.TRAINING;
+                    return TyreTypeInfo.Option;
 
                 case TyreType.Wet:
-                    return TyreTypeInfo.WET;
+                    return TyreTypeInfo.Wet;
 
                 default:
                     // A tyre type with no matching case throws instead of sending an unknown value

@@ -58,11 +58,11 @@ namespace ObriNoService.Extensions
             i.PublicResultsUrl = e.GetResultsUrl();
             i.FirstHeatInOrderOfEntry = e.Promoter.FirstHeatInOrderOfEntry;
             i.ShowGridGeneration = e.ShowGridGeneration.IsTrue();
-            // Started once any session has left NotYetStarted.
-            i.IsStarted = e.Sessions.Any(s => s.Status != RaceStatus.NotYetStarted);
+            // Started once any session has left NotStarted.
+            i.IsStarted = e.Sessions.Any(s => s.Status != RaceStatus.NotStarted);
             // Any() is needed because All() is true on an empty list, so an event with no sessions
             // would count as complete.
-            i.IsComplete = e.Sessions.Any() && e.Sessions.All(s => s.Status != RaceStatus.NotYetStarted);
+            i.IsComplete = e.Sessions.Any() && e.Sessions.All(s => s.Status != RaceStatus.NotStarted);
             // A booking id of "0" counts as not imported, the same as a blank one.
             i.IsImported = !string.IsNullOrWhiteSpace(e.BookingEventId) && e.BookingEventId != "0";
             i.DefaultGridReportFormat = e.Promoter.DefaultGridReportFormat;

@@ -124,11 +124,11 @@ namespace ObriNoService.Extensions
 				return MergeStatus.Complete;
 
 			var statusLookup = merge.QualifyingSessions.ToLookup(x => x.Status);
-			// Count is the number of distinct statuses, so exactly one key that is Official means
-			// every session is official.
-			if (statusLookup.Count == 1 && statusLookup.Contains(RaceStatus.Official))
+			// Count is the number of distinct statuses, so exactly one key that is ResultConfirmed means
+			// every session is confirmed.
+			if (statusLookup.Count == 1 && statusLookup.Contains(RaceStatus.ResultConfirmed))
 				return MergeStatus.Official;
-			if (statusLookup.Contains(RaceStatus.Official))
+			if (statusLookup.Contains(RaceStatus.ResultConfirmed))
 				return MergeStatus.Partial;
 			return MergeStatus.NoResult;
 		}

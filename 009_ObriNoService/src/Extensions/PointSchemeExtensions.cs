@@ -31,22 +31,22 @@ namespace ObriNoService.Extensions
 
 		/// <summary>
 		/// Subclasses must be tested before their base types, or they would map to the base type.
-		/// Any other scheme falls back to FinishingPosition.
+		/// Any other scheme falls back to Standard.
 		/// </summary>
 		private static PointSchemeTypeInfo MapPointSchemeType(PointsSchemeBase pointScheme)
 		{
 			if (pointScheme is C100EndurancePointsScheme)
-				return PointSchemeTypeInfo.C100EnduranceChampionship;
+				return PointSchemeTypeInfo.SplitBySubClass;
 			if (pointScheme is FastestLapInRaceBySubClassPointsScheme)
-				return PointSchemeTypeInfo.FastestLapInRaceBySubClass;
+				return PointSchemeTypeInfo.BestLapInRaceBySubClass;
 			if (pointScheme is FastestLapInRacePointsScheme)
-				return PointSchemeTypeInfo.FastestLapInRace;
+				return PointSchemeTypeInfo.BestLapInRace;
 			if (pointScheme is GridPositionBySubClassPointsScheme)
 				return PointSchemeTypeInfo.GridPositionBySubClass;
 			if (pointScheme is GridPositionPointsScheme)
 				return PointSchemeTypeInfo.GridPosition;
 
-			return PointSchemeTypeInfo.FinishingPosition;
+			return PointSchemeTypeInfo.Standard;
 		}
 
 		/// <summary>

@@ -77,7 +77,7 @@ namespace ObriNoService.Extensions
                 IsCurrentlyLoadedSession = isCurrentlyLoadedSession,
                 State = s.GetState(),
                 SessionStartTime = s.RaceStartTime,
-                SessionEndTime = events.Where(x => x.Type == SessionEventType.FinalizeSession).Select(x => x.EventDateTime).Cast<DateTime?>().FirstOrDefault(),
+                SessionEndTime = events.Where(x => x.Type == SessionEventType.ChequeredFlag).Select(x => x.EventDateTime).Cast<DateTime?>().FirstOrDefault(),
                 SeparateResultByClass = s.SeparateResultByClass,
                 LastPrintedTime = s.LastPrinted,
                 HighlightTesters = s.ShouldHighlightTesters(),
@@ -174,13 +174,13 @@ namespace ObriNoService.Extensions
                     s.Event.GetGroupCompetitors(s.Groups).Any())
                 {
                     // The seed is (true, false): the first flag stays true only while every
-                    // matching session is Pending, and the second turns true once any of them has
+                    // matching session is NotStarted, and the second turns true once any of them has
                     // active competitors. With no matching sessions the seed comes back unchanged,
                     // so the result is false.
                     var statuses = s.Event.Sessions
                         .Where(h => h.SessionType.Id == s.SessionType.Id && 
                             s.Groups.Select(g => g.Id).OrderBy(x => x).SequenceEqual(h.Groups.Select(g => g.Id).OrderBy(x => x)))
-                        .Aggregate((true, false), (sts, x) => (sts.Item1 && x.Status == RaceStatus.Pending, sts.Item2 || x.ActiveRaceCompetitors.Count > 0));
+                        .Aggregate((true, false), (sts, x) => (sts.Item1 && x.Status == RaceStatus.NotStarted, sts.Item2 || x.ActiveRaceCompetitors.Count > 0));
 
                     // Regeneration needs every matching session still pending and at least one of
                     // them already holding drivers; a single started session or an entirely empty
@@ -225,7 +225,7 @@ namespace ObriNoService.Extensions
                 Duration = s.Duration == null ? null : s.Duration.ToString(),
                 ScheduledStartTime = s.ScheduledStartTime,
                 ActualStartTime = s.RaceStartTime,
-                EndTime = events.Where(x => x.Type == SessionEventType.FinalizeSession).Select(x => x.EventDateTime).Cast<DateTime?>().FirstOrDefault(),
+                EndTime = events.Where(x => x.Type == SessionEventType.ChequeredFlag).Select(x => x.EventDateTime).Cast<DateTime?>().FirstOrDefault(),
                 LastPrintTime = s.LastPrinted,
                 LastIssued = s.LastIssued,
                 GridLastGenerated = s.GridLastGenerated,
@@ -295,22 +295,22 @@ namespace ObriNoService.Extensions
             // sessions' statuses are.
             if (merge.Status == MergeStatus.Complete)
             {
-                return SessionListStatusInfo.Issued;
+                return SessionListStatusInfo.ResultConfirmed;
             }
 
             var sessionStatuses = merge.QualifyingSessions.ToLookup(x => x.Status);
 
-            // A result is only fully available when every qualifying session is Finalized, meaning
-            // the lookup holds that single status. A mix that includes Finalized gives a partial
+            // A result is only fully available when every qualifying session is ResultConfirmed, meaning
+            // the lookup holds that single status. A mix that includes ResultConfirmed gives a partial
             // result. A merge with no qualifying sessions falls through to NoResult.
-            if (sessionStatuses.Count == 1 && sessionStatuses.Contains(RaceStatus.Finalized))
+            if (sessionStatuses.Count == 1 && sessionStatuses.Contains(RaceStatus.ResultConfirmed))
             {
                 return SessionListStatusInfo.ResultAvailable;
             }
 
-            if (sessionStatuses.Contains(RaceStatus.Finalized))
+            if (sessionStatuses.Contains(RaceStatus.ResultConfirmed))
             {
-                return SessionListStatusInfo.PartialResult;
+                return SessionListStatusInfo.PartialResultAvailable;
             }
 
             return SessionListStatusInfo.NoResult;
@@ -327,13 +327,13 @@ namespace ObriNoService.Extensions
                 case SessionListStatusInfo.NoResult:
                     return "No result";
 
-                case SessionListStatusInfo.PartialResult:
+                case SessionListStatusInfo.PartialResultAvailable:
                     return "Partial result available";
 
                 case SessionListStatusInfo.ResultAvailable:
                     return "Result available";
 
-                case SessionListStatusInfo.Issued:
+                case SessionListStatusInfo.ResultConfirmed:
                     return merge.ResultAmended ? "Result amended" : "Result issued";
 
                 default:
@@ -342,29 +342,29 @@ namespace ObriNoService.Extensions
         }
 
         /// <summary>
-        /// Finalized maps to Issued. Statuses not listed fall back to Pending.
+        /// Each status maps to the list status of the same name. Statuses not listed fall back to NotStarted.
         /// </summary>
         public static SessionListStatusInfo MapStatus(this RaceStatus status)
         {
             switch (status)
             {
-                case RaceStatus.Pending:
-                    return SessionListStatusInfo.Pending;
+                case RaceStatus.NotStarted:
+                    return SessionListStatusInfo.NotStarted;
 
-                case RaceStatus.Waiting:
-                    return SessionListStatusInfo.Waiting;
+                case RaceStatus.RedFlag:
+                    return SessionListStatusInfo.RedFlag;
 
-                case RaceStatus.Running:
-                    return SessionListStatusInfo.Running;
+                case RaceStatus.InProgress:
+                    return SessionListStatusInfo.InProgress;
 
-                case RaceStatus.Finalized:
-                    return SessionListStatusInfo.Issued;
+                case RaceStatus.ResultConfirmed:
+                    return SessionListStatusInfo.ResultConfirmed;
 
-                case RaceStatus.Amended:
-                    return SessionListStatusInfo.Amended;
+                case RaceStatus.Finished:
+                    return SessionListStatusInfo.Finished;
 
                 default:
-                    return SessionListStatusInfo.Pending;
+                    return SessionListStatusInfo.NotStarted;
             }
         }
 

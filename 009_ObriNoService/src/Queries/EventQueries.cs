@@ -114,7 +114,7 @@ namespace ObriNoService.Queries
             // Only started sessions that finished normally or manually are exported; the Value
             // read on RaceStartTime relies on this filter.
             var importSessionResults = ev.Sessions
-                .Where(s => s.RaceStartTime.HasValue && (s.Status == RaceStatus.Completed || s.Status == RaceStatus.CompletedManually))
+                .Where(s => s.RaceStartTime.HasValue && (s.Status == RaceStatus.Finished || s.Status == RaceStatus.ResultConfirmed))
                 .SelectMany(s => s.ConfirmedResults
                     .Where(r => r != null)
                     .Select(r =>

@@ -11,11 +11,6 @@ namespace ObriNoService.Contracts.Dto
     {
         Enabled = 1,
 		DefaultTimingView = 2,
-		UpdateOnSectorPassings = 4,
-        Grid = 8,
-        ChartData = 16,
-        ShowDetailView = Enabled,
-        SetAsDefaultTimingView = DefaultTimingView,
-        On_Sectors = UpdateOnSectorPassings
+		UpdateOnSectorPassings = 4
     }
 }

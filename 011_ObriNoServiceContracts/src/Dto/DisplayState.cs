@@ -9,8 +9,6 @@ namespace ObriNoService.Contracts.Dto
         Disconnected,
         Connected,
         Slow,
-        Errored,
-        Error = Errored,
-        Run = Connected
+        Errored
     }
 }

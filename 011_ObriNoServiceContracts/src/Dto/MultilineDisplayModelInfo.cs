@@ -8,7 +8,6 @@ namespace ObriNoService.Contracts.Dto
         Type1 = 1,
         Type2 = 2,
         Type3 = 3,
-        Type4 = 4,
-        Trakmate = 5
+        Type4 = 4
     }
 }

@@ -25,12 +25,5 @@ namespace ObriNoService.Contracts.Dto
 
         [Description("Best lap in race (by sub class)")]
         BestLapInRaceBySubClass,
-        C100Endurance,
-        FastestLapInRace = BestLapInRace,
-        FastestLapInRaceBySubClass = BestLapInRaceBySubClass,
-        FinishingPosition = Standard,
-        Normal = Standard,
-        C100EnduranceChampionship = C100Endurance,
-        C100EnduranceEventPoints = C100Endurance
     }
 }

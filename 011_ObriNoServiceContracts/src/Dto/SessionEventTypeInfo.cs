@@ -13,12 +13,6 @@ namespace ObriNoService.Contracts.Dto
         ChequeredFlag,
         RedFlagRollback,
         FullCourseYellow,
-        EndFullCourseYellow,
-        FirstPassingLine,
-        GridSent,
-        RedFlagFalseStart,
-        RestartAvailable,
-        RestartType,
-        SignalOff
+        EndFullCourseYellow
     }
 }

@@ -12,15 +12,6 @@ namespace ObriNoService.Contracts.Dto
         RedFlag = 5,
         NoResult = 10,
         PartialResultAvailable = 11,
-        ResultAvailable = 12,
-        Pending = NotStarted,
-        Waiting = NotStarted,
-        Scheduled = NotStarted,
-        ReadyToRun = NotStarted,
-        Running = InProgress,
-        Issued = ResultConfirmed,
-        Amended = ResultConfirmed,
-        ResultIssued = ResultConfirmed,
-        PartialResult = PartialResultAvailable
+        ResultAvailable = 12
     }
 }

@@ -11,17 +11,6 @@ namespace ObriNoService.Contracts.Dto
         Finished,
         ResultConfirmed,
         RedFlag,
-        Armed,
-        Cancelled,
-        Complete,
-        Confirmed,
-        Finalised,
-        Formation,
-        Paused,
-        Pending,
-        Ready,
-        ResultIssued,
-        Running,
-        Scheduled
+        Cancelled
     }
 }

@@ -11,7 +11,6 @@ namespace ObriNoService.Contracts.Dto
         E2000 = 4,
         Sigma3000 = 5,
         Alge = 6,
-        Sigma3000Tcp = 7,
-        NetworkedSigmaFont = 8
+        Sigma3000Tcp = 7
     }
 }

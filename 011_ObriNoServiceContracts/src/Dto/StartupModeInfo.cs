@@ -7,9 +7,6 @@ namespace ObriNoService.Contracts.Dto
     {
         Automatic = 1,
         Manual,
-        Disabled,
-        Normal = 4,
-        RunOnStartup = 5,
-        StartUpAndConnect = 6
+        Disabled
     }
 }

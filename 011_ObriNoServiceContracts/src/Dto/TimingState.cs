@@ -4,31 +4,5 @@ namespace ObriNoService.Contracts.Dto
     /// NotSet is 0, so a default or unset field reads as NotSet; appending keeps existing numeric
     /// values stable.
     /// </summary>
-    public enum TimingState
-    {
-        NotSet,
-        Formation,
-        FalseStart,
-        Running,
-        ChequeredFlag,
-        Ended,
-        RedFlag,
-        RedFlagFalseStart,
-        Active,
-        FinalLap,
-        Finish,
-        Finished,
-        GreenFlag,
-        JustChequeredFlag,
-        Pass,
-        Paused,
-        Penalty,
-        ResultActive,
-        ResultFinal,
-        Started,
-        Stopped,
-        Waiting,
-        YellowFlag,
-        RaceStarted = Running
-    }
+    public enum TimingState { NotSet, Formation, FalseStart, Running, ChequeredFlag, Ended, RedFlag, RedFlagFalseStart, }
 }

@@ -41,6 +41,7 @@ namespace RaceManagement.Core.Model
             // A UUID is set even for unsaved sessions, so transient laps from timing can be
             // matched to them.
             TimingUuid = Guid.NewGuid(); // assign an ID even if not yet saved to db as we need to be able to match up transient laps from time to time
+            Status = RaceStatus.NotStarted;
             _raceCompetitors = new List<RaceCompetitor>();
             _groups = new List<CompetitorGroup>();
             _qualifyingSessions = new List<Session>();

@@ -1,7 +1,8 @@
 namespace RaceManagement.Core.Model
 {
     /// <summary>
-    /// What a logged session event records.
+    /// What a logged session event records. The numbers are those of the contract's
+    /// SessionEventTypeInfo, which the service sends by casting this value.
     /// </summary>
     public enum SessionEventType
     {
@@ -13,16 +14,6 @@ namespace RaceManagement.Core.Model
         ChequeredFlag,
         RedFlagRollback,
         FullCourseYellow,
-        EndFullCourseYellow,
-        GreenFlag,
-        RaceStart,
-        RaceStartTimeSet,
-        Started,
-        Finished,
-        WavedEnd,
-        End,
-        FinalizeSession,
-        Rollback,
-        FlagChangedToYellow
+        EndFullCourseYellow
     }
 }

@@ -262,9 +262,9 @@ namespace RaceManagement.Timing.Engine.Notification
                             if (_display != null && _display.AutoChequeredFlag)
                             {
                                 // The automatic chequered flag is only raised while the session is
-                                // neither Official nor Prepared, and not when it is already
+                                // neither ResultConfirmed nor NotStarted, and not when it is already
                                 // showing.
-                                if (_currentSession != null && _currentSession.Status != RaceStatus.Official && _currentSession.Status != RaceStatus.Prepared && (_currentNotification == null || _currentNotification.Item1 != DriverNotificationType.ChequeredFlag))
+                                if (_currentSession != null && _currentSession.Status != RaceStatus.ResultConfirmed && _currentSession.Status != RaceStatus.NotStarted && (_currentNotification == null || _currentNotification.Item1 != DriverNotificationType.ChequeredFlag))
                                 {
                                     await ShowChequeredFlag(_currentSession?.Id ?? 0, true, _display.ChequeredFlagOverridesWarnings);
                                 }

@@ -326,7 +326,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
             if (gridResult.QualifyingSessions != null)
             {
-                var sessionsNotConfirmed = gridResult.QualifyingSessions.Where(s => s.Status != SessionState.Confirmed).ToList();
+                var sessionsNotConfirmed = gridResult.QualifyingSessions.Where(s => s.Status != SessionState.ResultConfirmed).ToList();
                 // One unconfirmed session and several get differently worded messages. The
                 // service's own warning is shown below only when no session is unconfirmed.
                 if (sessionsNotConfirmed.Count == 1)

@@ -23,9 +23,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
             _originalDuration = duration;
             Duration = duration;
             
-            // Any status other than ReadyToRun, or any actual start time, marks the session as
+            // Any status other than NotStarted, or any actual start time, marks the session as
             // started.
-            HasStarted = actualStartTime.HasValue || status != SessionListStatusInfo.ReadyToRun;
+            HasStarted = actualStartTime.HasValue || status != SessionListStatusInfo.NotStarted;
         }
 
         public int SessionId { get; }

@@ -181,9 +181,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                     items.Add(new MenuItemViewModel(_setFirstLap, x => SetAsFirstLap(lap.PassingId), null, "SetFirstLap") { CanCheck = false });
                 }
 
-                // In the live session, first finisher can only be set once results are active or
-                // final.
-                if (!IsCurrentSession || (IsCurrentSession && (CurrentTimingState.Item2 == TimingState.ResultActive || CurrentTimingState.Item2 == TimingState.ResultFinal)))
+                // In the live session, first finisher can only be set once the chequered flag is out or
+                // timing has ended.
+                if (!IsCurrentSession || (IsCurrentSession && (CurrentTimingState.Item2 == TimingState.ChequeredFlag || CurrentTimingState.Item2 == TimingState.Ended)))
                 {
                     if (lap.Status == LapStatus.Valid || lap.Status == LapStatus.SlowDown)
                     {
@@ -794,7 +794,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 return;
             }
 
-            var showOnSectors = _timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.On_Sectors);
+            var showOnSectors = _timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.UpdateOnSectorPassings);
             // Unless sector rows are wanted, a lap is shown only if at least one competitor has
             // completed it; ordering by sequence is what the single forward merge below relies on.
             var orderedChangesLaps = changedLaps

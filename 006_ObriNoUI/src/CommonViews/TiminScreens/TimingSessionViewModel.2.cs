@@ -204,8 +204,8 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         }
 
         /// <summary>
-        /// Rebuilds the visible timeline from scratch. Only grid-sent, signal-off, first-passing,
-        /// red-flag false start and restart events are listed, in date order.
+        /// Rebuilds the visible timeline from scratch. Only red flag, chequered flag, session start,
+        /// false start, red flag restart and rollback events are listed, in date order.
         /// </summary>
         private void RefreshItemsAndActions()
         {
@@ -215,11 +215,11 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 SessionEvents.AddRange(_sessionEvents
                         .OrderBy(e => e.EventDate)
                         .Where(e =>
-                            e.EventType == SessionEventTypeInfo.GridSent || e.EventType == SessionEventTypeInfo.SignalOff ||
-                            e.EventType == SessionEventTypeInfo.FirstPassingLine ||
-                            e.EventType == SessionEventTypeInfo.RedFlagFalseStart ||
-                            e.EventType == SessionEventTypeInfo.RestartAvailable ||
-                            e.EventType == SessionEventTypeInfo.RestartType)
+                            e.EventType == SessionEventTypeInfo.RedFlag || e.EventType == SessionEventTypeInfo.ChequeredFlag ||
+                            e.EventType == SessionEventTypeInfo.SessionStart ||
+                            e.EventType == SessionEventTypeInfo.FalseStart ||
+                            e.EventType == SessionEventTypeInfo.RedFlagRestart ||
+                            e.EventType == SessionEventTypeInfo.RedFlagRollback)
                         .Select(e => new SessionEventViewModel
                         {
                             EventType = e.EventType,
@@ -288,7 +288,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             // Live results are used only for the session currently being timed that is not yet
             // finished or issued. Every other case shows the stored result view.
             if (SessionInfo != null && IsCurrentlyLoadedSession &&
-                SessionInfo.Status != SessionState.Finished && SessionInfo.Status != SessionState.ResultIssued)
+                SessionInfo.Status != SessionState.Finished && SessionInfo.Status != SessionState.ResultConfirmed)
             {
                 CurrentView = SessionLiveResult;
                 _logger.Info($"CurrentView -> LiveResults {(auto ? "(auto)" : "")} [sid: {SessionInfo?.SessionId} cs: {IsCurrentlyLoadedSession} sts: {SessionInfo?.Status}]");
@@ -377,7 +377,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         public SessionStatus Status => SessionInfo == null
             ? SessionStatus.Pending
             : IsCurrentlyLoadedSession && SessionInfo.Status != SessionState.Finished &&
-              SessionInfo.Status != SessionState.ResultIssued
+              SessionInfo.Status != SessionState.ResultConfirmed
                 ? SessionStatus.Running
                 : SessionInfo.MapStatus();
 
@@ -542,11 +542,11 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
         /// <summary>
         /// Timing can be started only for a session that is not already loaded on the server, and
-        /// only when the timing state is unknown or not Active.
+        /// only when the timing state is unknown or not Running.
         /// </summary>
         public bool CanTimeSession => !IsCurrentlyLoadedSession &&
                                       (!_timingState.HasValue ||
-                                       _timingState.GetValueOrDefault() != TimingState.Active);
+                                       _timingState.GetValueOrDefault() != TimingState.Running);
 
         public bool ShowAutoPrintStatus => IsCurrentlyLoadedSession && Status != SessionStatus.ResultIssued;
 

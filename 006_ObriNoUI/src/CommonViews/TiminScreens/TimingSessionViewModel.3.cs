@@ -319,8 +319,8 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                                 _selectedView == SelectedView.None ||
                                 _selectedView == SelectedView.Overview)
                             {
-                                if (_timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.ChartData) &&
-                                    _timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.Grid))
+                                if (_timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.Enabled) &&
+                                    _timingSettings.DetailViewState.HasFlag(DetailViewStateInfo.DefaultTimingView))
                                 {
                                     ShowOverviewView(true);
                                 }

@@ -208,7 +208,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 			// Finished, cancelled and finalised sessions are reloaded in full together with their
 			// results. Any other state is patched in place, and the dependent display properties
 			// are re-raised by hand.
-			if (newStatus == SessionState.Finished || newStatus == SessionState.Cancelled || newStatus == SessionState.Finalised)
+			if (newStatus == SessionState.Finished || newStatus == SessionState.Cancelled || newStatus == SessionState.ResultConfirmed)
 			{
 				await ReloadSessionInfo(SessionId, true);
 			}
@@ -285,7 +285,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
 				RefreshItemsAndActions();
 
-				if (SessionInfo != null && SessionInfo.Status == SessionState.Finalised)
+				if (SessionInfo != null && SessionInfo.Status == SessionState.ResultConfirmed)
 				{
 					await LoadSessionResult(SessionId, false, true);
 				}
@@ -711,7 +711,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 				var kartNumber = vm.Karts.Select(x => x.Number).FirstOrDefault() ?? vm.KartNumber;
 				// Removal is allowed only before the competitor has been seen, while the session
 				// is being timed or still scheduled, and only if a kart is shown.
-				var canRemove = !vm.Seen && (SessionInfo.IsCurrentlyLoadedSession || SessionInfo.Status == SessionState.Scheduled) && vm.Karts.Any();
+				var canRemove = !vm.Seen && (SessionInfo.IsCurrentlyLoadedSession || SessionInfo.Status == SessionState.NotStarted) && vm.Karts.Any();
 				await _editGridCompetitorFlyoutViewModel.Show(_eventId, SessionId, vm.EventCompetitorId, vm.RaceCompetitorId, kartNumber, _eventSettings.CompetitorType, canRemove);
 			}
 		}

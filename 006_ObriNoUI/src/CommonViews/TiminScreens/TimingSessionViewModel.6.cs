@@ -44,9 +44,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         }
         public async Task AssignKart(KartViewModel dc)
         {
-            // Karts are allocated only while the session is Armed or Running; in any other state a
+            // Karts are allocated only while the session is NotStarted or InProgress; in any other state a
             // click does nothing.
-            if (dc == null || (SessionInfo.Status != SessionState.Armed && SessionInfo.Status != SessionState.Running))
+            if (dc == null || (SessionInfo.Status != SessionState.NotStarted && SessionInfo.Status != SessionState.InProgress))
             {
                 return;
             }
@@ -63,7 +63,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
         }
         public async Task AssignTxMapKart(MappedTransponderViewModel dc)
         {
-            if (dc == null || (SessionInfo.Status != SessionState.Armed && SessionInfo.Status != SessionState.Running))
+            if (dc == null || (SessionInfo.Status != SessionState.NotStarted && SessionInfo.Status != SessionState.InProgress))
             {
                 return;
             }
@@ -204,9 +204,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
         public string GenerateGridText => SessionGrid.Competitors.Any() ? "Regenerate grid" : "Generate grid";
         /// <summary>
-        /// A grid can be regenerated only while the session is Armed and has a grid type.
+        /// A grid can be regenerated only while the session is NotStarted and has a grid type.
         /// </summary>
-        public bool ShowRegenerateGrid => SessionInfo?.GridType != null && SessionInfo.Status == SessionState.Armed;
+        public bool ShowRegenerateGrid => SessionInfo?.GridType != null && SessionInfo.Status == SessionState.NotStarted;
 
         public async Task ConfirmResult()
         {

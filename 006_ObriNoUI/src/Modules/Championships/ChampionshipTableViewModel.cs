@@ -585,7 +585,7 @@ namespace ObriNo.UI.Modules.Championships
 
                 // The print callback reads vm.Compressed when it runs, so it uses whatever the
                 // official chose in the flyout.
-                await _printOptionsFlyout.Show("Championship Table", ReportTypeInfo.Predefined, true, vm, async (pdf, copies) =>
+                await _printOptionsFlyout.Show("Championship Table", ReportTypeInfo.Unspecified, true, vm, async (pdf, copies) =>
                 {
                     return await _timingServiceClient.Reports.PrintChampionshipTable(_championshipId, vm.Compressed, pdf, copies);
                 });

@@ -1036,7 +1036,7 @@ namespace ObriNo.UI.Modules.Events
     {
       var options = new CompetitorListPrintOptionsViewModel(Classes.Where(c => c.RaceClassId > 0).Select(c => c.RaceClass));
 
-      await _printOptionsFlyout.Show("Competitors", ReportTypeInfo.CompetitorList, true, options, async (pdf, copies) =>
+      await _printOptionsFlyout.Show("Competitors", ReportTypeInfo.Unspecified, true, options, async (pdf, copies) =>
         await _timingServiceClient.Reports.PrintCompetitorList(_eventId, options.Classes.Where(c => c.Selected).Select(c => c.Id).ToArray(), options.PrintOnlyNovices, options.PrintOnlyUnassignedTransponders, options.PrintMembersOnly, false, pdf, copies)
        );
     }

@@ -899,7 +899,7 @@ namespace ObriNo.UI.Modules.Maintenance
 		public async Task Print()
 		{
 			await _printOptionsFlyout.Show(
-				"Kart Detail", ReportTypeInfo.Text, true, null,
+				"Kart Detail", ReportTypeInfo.Unspecified, true, null,
 				async (
 					pdf,
 					copies) =>

@@ -35,8 +35,8 @@ namespace ObriNo.UI.Modules.Maintenance
         private static readonly ServiceIntervalTypeInfo[] _serviceItemTypes = new[]
         {
             ServiceIntervalTypeInfo.None,
-            ServiceIntervalTypeInfo.Date,
-            ServiceIntervalTypeInfo.Lap,
+            ServiceIntervalTypeInfo.Hours,
+            ServiceIntervalTypeInfo.Laps,
         };
         private ServiceIntervalTypeInfo _selectedServiceItemIntervalType;
         private int _serviceItemInterval;

@@ -315,7 +315,7 @@ namespace ObriNo.UI.Modules.Records
             {
                 // Prints the report for the current track only; SelectedTrack is read when the
                 // print callback runs.
-                await _printOptionsFlyout.Show("Records", ReportTypeInfo.Html, true, null, async (pdf, copies) => await _timingServiceClient.Reports.PrintTrackRecords([SelectedTrack.TrackId], pdf, copies));
+                await _printOptionsFlyout.Show("Records", ReportTypeInfo.Unspecified, true, null, async (pdf, copies) => await _timingServiceClient.Reports.PrintTrackRecords([SelectedTrack.TrackId], pdf, copies));
             }
             catch (Exception)
             {

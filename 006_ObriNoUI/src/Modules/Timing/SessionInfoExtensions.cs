@@ -20,15 +20,15 @@ namespace ObriNo.UI.Modules.Timing
         {
             switch (state)
             {
-                case SessionState.Pending:
+                case SessionState.NotStarted:
                     return SessionStatus.Pending;
-                case SessionState.Running:
+                case SessionState.InProgress:
                     return SessionStatus.Running;
                 case SessionState.RedFlag:
                     return SessionStatus.RedFlag;
                 case SessionState.Finished:
                     return SessionStatus.Finished;
-                case SessionState.ResultIssued:
+                case SessionState.ResultConfirmed:
                     return SessionStatus.ResultIssued;
                 default:
                     // Throws rather than falling back to a default, so an unmapped state is
@@ -45,15 +45,15 @@ namespace ObriNo.UI.Modules.Timing
         {
             switch (sessionInfo.Status)
             {
-                case SessionListStatusInfo.Pending:
+                case SessionListStatusInfo.NotStarted:
                     return SessionStatus.Pending;
-                case SessionListStatusInfo.Running:
+                case SessionListStatusInfo.InProgress:
                     return SessionStatus.Running;
                 case SessionListStatusInfo.RedFlag:
                     return SessionStatus.RedFlag;
                 case SessionListStatusInfo.Finished:
                     return SessionStatus.Finished;
-                case SessionListStatusInfo.ResultIssued:
+                case SessionListStatusInfo.ResultConfirmed:
                     return SessionStatus.ResultIssued;
                 case SessionListStatusInfo.NoResult:
                     return SessionStatus.NoResult;

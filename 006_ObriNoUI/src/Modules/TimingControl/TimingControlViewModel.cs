@@ -303,7 +303,7 @@ namespace ObriNo.UI.Modules.TimingControl
                 
                 // Formation options are offered only when a different session arrives already in
                 // formation and contains owner-driver classes.
-                if (newSession && value != null && value.Status == SessionState.Formation)
+                if (newSession && value != null && value.Status == SessionState.NotStarted)
                 {
                     if (value.Groups.Any(g => g.RaceClass.IsOwnerDriver))
                     {
@@ -312,16 +312,16 @@ namespace ObriNo.UI.Modules.TimingControl
                             this.ShowRestartDecoder = true;
                         }
 
-                        if (this._timingSettings.ClockStartMode == ClockStartMode.StartRaceClockClicked && this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional)
+                        if (this._timingSettings.ClockStartMode == ClockStartMode.StartRaceClockClicked && this.TimingButtonStyle == TimingButtonsStyleInfo.Standard)
                         {
                             this.ShowStartClock2 = true;
                         }
                     }
                 }
 
-                // A null session is treated as Formation so that the pause and end-timing
+                // A null session is treated as NotStarted so that the pause and end-timing
                 // availability read as idle.
-                this.CurrentSessionState = value?.Status ?? SessionState.Formation;
+                this.CurrentSessionState = value?.Status ?? SessionState.NotStarted;
                 this.NotifyOfPropertyChange("SessionLoaded");
                 this.NotifyOfPropertyChange("ShowTimingSettingsPanel");
                 if (newSession && value != null)
@@ -592,8 +592,8 @@ namespace ObriNo.UI.Modules.TimingControl
 
         public bool CanEndTimingForEvent => CurrentSession != null &&
                                     (CurrentSession.IsArriveAndDrive ||
-                                     _currentSessionState == SessionState.Running ||
-                                     _currentSessionState == SessionState.Paused);
+                                     _currentSessionState == SessionState.InProgress ||
+                                     _currentSessionState == SessionState.RedFlag);
 
         public bool ShowEndTimingForEvent
         {
@@ -613,8 +613,8 @@ namespace ObriNo.UI.Modules.TimingControl
 
         public bool CanPauseTiming => CurrentSession != null &&
                                       !CurrentSession.IsArriveAndDrive &&
-                                      (_currentSessionState == SessionState.Running ||
-                                       _currentSessionState == SessionState.Paused);
+                                      (_currentSessionState == SessionState.InProgress ||
+                                       _currentSessionState == SessionState.RedFlag);
 
         public bool ShowStartNextArriveAndDriveSessionPanel
         {
@@ -997,13 +997,13 @@ namespace ObriNo.UI.Modules.TimingControl
             // by at least one whole second.
             this.ShowCurrentRaceTimeString = Math.Floor(raceTime.TotalSeconds) != Math.Floor(runningTime.TotalSeconds);
 
-            // Race time at zero while timing is paused means a false start reset the clock, so in
-            // Traditional style the operator is offered the clock restart.
+            // Race time at zero after a false start means the false start reset the clock, so in
+            // Standard style the operator is offered the clock restart.
             if (raceTime == TimeStamp.Zero)
             {
-                if (this._timingState == TimingState.Paused)
+                if (this._timingState == TimingState.FalseStart)
                 {
-                    this.ShowStartClock3 = this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional;
+                    this.ShowStartClock3 = this.TimingButtonStyle == TimingButtonsStyleInfo.Standard;
                     this.ShowResetClock = false;
                 }
             }
@@ -1392,13 +1392,13 @@ namespace ObriNo.UI.Modules.TimingControl
 
             // Green-flag options stay visible only until the race clock starts. The
             // CurrentRaceTime setter hides them when time first moves above zero.
-            this.ShowGreenFlagOptions = timingState == TimingState.GreenFlag && this.CurrentRaceTime == TimeStamp.Zero;
-            // In Arrive style a Finished state does not bring up chequered options. Only
-            // JustChequeredFlag does.
-            this.ShowChequeredFlagOptions = timingState == TimingState.JustChequeredFlag || this.TimingButtonStyle != TimingButtonsStyleInfo.Arrive && timingState == TimingState.Finished;
+            this.ShowGreenFlagOptions = timingState == TimingState.Running && this.CurrentRaceTime == TimeStamp.Zero;
+            // In Corporate style an Ended state does not bring up chequered options. Only
+            // ChequeredFlag does.
+            this.ShowChequeredFlagOptions = timingState == TimingState.ChequeredFlag || this.TimingButtonStyle != TimingButtonsStyleInfo.Corporate && timingState == TimingState.Ended;
             // The manual reset is offered only when the false start did not already reset the
             // clock automatically and time has actually run.
-            this.ShowResetClock = timingState == TimingState.Paused && !this._timingSettings.AutoResetClockOnFalseStart && this.CurrentRaceTime > TimeStamp.Zero;
+            this.ShowResetClock = timingState == TimingState.FalseStart && !this._timingSettings.AutoResetClockOnFalseStart && this.CurrentRaceTime > TimeStamp.Zero;
             this.ShowRedFlagOptions = timingState == TimingState.RedFlag;
             this.ShowYellowFlagOptions = underYellow;
 
@@ -1412,34 +1412,34 @@ namespace ObriNo.UI.Modules.TimingControl
             }
             else if (this.CurrentRaceTime == TimeStamp.Zero)
             {
-                this.ShowStartClock2 = timingState == TimingState.Started && this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional;
-                this.ShowStartClock3 = timingState == TimingState.Paused && this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional;
+                this.ShowStartClock2 = timingState == TimingState.Formation && this.TimingButtonStyle == TimingButtonsStyleInfo.Standard;
+                this.ShowStartClock3 = timingState == TimingState.FalseStart && this.TimingButtonStyle == TimingButtonsStyleInfo.Standard;
             }
         }
 
         private void SetButtonStates()
         {
-            // A session can be started from Started, Paused, RedFlag or YellowFlag. GreenFlag and
-            // Finished are excluded.
+            // A session can be started from Formation, FalseStart, RedFlag or RedFlagFalseStart. Running
+            // and Ended are excluded.
             this.CanStartSession =
                 this._currentSession != null
-                && (this._timingState == TimingState.Started || this._timingState == TimingState.Paused || this._timingState == TimingState.RedFlag || this._timingState == TimingState.YellowFlag);
-            this.CanFalseStart = this._currentSession != null && this._timingState == TimingState.GreenFlag;
-            // Yellow requires green flag plus a running race clock. Red only requires green flag.
-            this.CanYellowFlag = this._currentSession != null && this._timingState == TimingState.GreenFlag && this.CurrentRaceTime > TimeStamp.Zero;
-            this.CanRedFlag = this._currentSession != null && this._timingState == TimingState.GreenFlag;
-            this.CanChequredFlag = this._currentSession != null && (_timingState == TimingState.GreenFlag || _timingState == TimingState.RedFlag || TimingButtonStyle == TimingButtonsStyleInfo.Arrive && _timingState == TimingState.Finished);
-            // Manual passings are blocked before the green flag, that is while Started or Paused.
-            this.CanAddManualPassing = this._currentSession != null && this._timingState != TimingState.Started && this._timingState != TimingState.Paused;
-            this.ShowAllCompetitorsFinished = this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional &&
+                && (this._timingState == TimingState.Formation || this._timingState == TimingState.FalseStart || this._timingState == TimingState.RedFlag || this._timingState == TimingState.RedFlagFalseStart);
+            this.CanFalseStart = this._currentSession != null && this._timingState == TimingState.Running;
+            // Yellow requires Running plus a running race clock. Red only requires Running.
+            this.CanYellowFlag = this._currentSession != null && this._timingState == TimingState.Running && this.CurrentRaceTime > TimeStamp.Zero;
+            this.CanRedFlag = this._currentSession != null && this._timingState == TimingState.Running;
+            this.CanChequredFlag = this._currentSession != null && (_timingState == TimingState.Running || _timingState == TimingState.RedFlag || TimingButtonStyle == TimingButtonsStyleInfo.Corporate && _timingState == TimingState.Ended);
+            // Manual passings are blocked before the green flag, that is while Formation or FalseStart.
+            this.CanAddManualPassing = this._currentSession != null && this._timingState != TimingState.Formation && this._timingState != TimingState.FalseStart;
+            this.ShowAllCompetitorsFinished = this.TimingButtonStyle == TimingButtonsStyleInfo.Standard &&
                                               this._currentSession != null && !this._currentSession.IsArriveAndDrive;
-            this.ShowFalseStart = this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional &&
+            this.ShowFalseStart = this.TimingButtonStyle == TimingButtonsStyleInfo.Standard &&
                                   (this._currentSession == null || !this._currentSession.IsArriveAndDrive);
-            this.ShowRestartSession = this.TimingButtonStyle == TimingButtonsStyleInfo.Arrive ||
+            this.ShowRestartSession = this.TimingButtonStyle == TimingButtonsStyleInfo.Corporate ||
                                       (this._currentSession != null && this._currentSession.IsArriveAndDrive);
-            this.ShowRedFlag = this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional &&
+            this.ShowRedFlag = this.TimingButtonStyle == TimingButtonsStyleInfo.Standard &&
                                (this._currentSession == null || !this._currentSession.IsArriveAndDrive);
-            this.ShowYellowFlag = this.TimingButtonStyle == TimingButtonsStyleInfo.Traditional &&
+            this.ShowYellowFlag = this.TimingButtonStyle == TimingButtonsStyleInfo.Standard &&
                                   (this._currentSession == null || !this._currentSession.IsArriveAndDrive);
         }
 
@@ -1640,8 +1640,8 @@ namespace ObriNo.UI.Modules.TimingControl
 
             await _timingServiceClient.EndSession(CurrentSession.SessionId);
 
-            // In Arrive style the chequered flag also finishes all competitors at once.
-            if (TimingButtonStyle == TimingButtonsStyleInfo.Arrive)
+            // In Corporate style the chequered flag also finishes all competitors at once.
+            if (TimingButtonStyle == TimingButtonsStyleInfo.Corporate)
             {
                 AllCompetitorsFinished();
             }
@@ -1734,7 +1734,7 @@ namespace ObriNo.UI.Modules.TimingControl
                                 foundCurr = true;
                             }
                             else if (foundCurr && 
-                                     session.Status == SessionListStatusInfo.Scheduled)
+                                     session.Status == SessionListStatusInfo.NotStarted)
                             {
                                 SetNextSession(session);
                                 foundNext = true;
@@ -2012,7 +2012,7 @@ namespace ObriNo.UI.Modules.TimingControl
                     ? GridReportFormat.GridFull
                     : GridReportFormat.GridList;
             var po = new PrintGridOptionsViewModel(defaultFormat);
-            await _printOptionsFlyout.Show("Restart List", ReportTypeInfo.RestartOrder, true, po, async (pdf, copies) =>
+            await _printOptionsFlyout.Show("Restart List", ReportTypeInfo.Grid, true, po, async (pdf, copies) =>
             {
                 return await _timingServiceClient.Reports.PrintRestartOrder(_currentSession.SessionId, po.SelectedGridFormat.Item, pdf, copies);
             });

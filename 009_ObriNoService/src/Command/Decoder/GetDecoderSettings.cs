@@ -85,13 +85,13 @@ namespace ObriNoService.Command.Decoder
                     ret.Password = _timingSettings[ObriNo.Core.Enums.TimingSettingKey.TagServerPassword];
                     break;
                 case ObriNo.Core.Enums.DecoderType.Chronelec:
-                    // An unparsable or missing stored value falls back to FromSolexLoop.
+                    // An unparsable or missing stored value falls back to Hardware.
                     ret.TimeSyncMode = System.Enum.TryParse<TimeSyncModeInfo>(_timingSettings[ObriNo.Core.Enums.TimingSettingKey.DecoderTimeSyncMode], out TimeSyncModeInfo result)
                         ? result
-                        : TimeSyncModeInfo.FromSolexLoop;
+                        : TimeSyncModeInfo.Hardware;
                     break;
                 case ObriNo.Core.Enums.DecoderType.PrivenexTagLinkCAN:
-                    ret.TimeSyncMode = TimeSyncModeInfo.FromSolexLoop;
+                    ret.TimeSyncMode = TimeSyncModeInfo.Hardware;
                     break;
                 case ObriNo.Core.Enums.DecoderType.ChronelecSerial2:
                 case ObriNo.Core.Enums.DecoderType.ChronelecEthernet2:

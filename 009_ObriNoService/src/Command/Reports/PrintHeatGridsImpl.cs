@@ -83,9 +83,9 @@ namespace ObriNoService.Command.Reports
                 if (sessions.Any())
                 {
                     // A null GroupId matches every group session; otherwise a session is kept if
-                    // any of its groups has that id. Without PrintAllHeats only Active sessions
+                    // any of its groups has that id. Without PrintAllHeats only NotStarted sessions
                     // are printed.
-                    gridList = sessions.Where(s => (!args.GroupId.HasValue || s.Groups.Any(g => (args.GroupId.Value == g.Id))) && (args.PrintAllHeats || s.Status == RaceStatus.Active))
+                    gridList = sessions.Where(s => (!args.GroupId.HasValue || s.Groups.Any(g => (args.GroupId.Value == g.Id))) && (args.PrintAllHeats || s.Status == RaceStatus.NotStarted))
                         .OrderBy(s => s.Number)
                         .ToSessionGridV2()
                         .ToList();

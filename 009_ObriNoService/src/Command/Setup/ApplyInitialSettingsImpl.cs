@@ -143,7 +143,7 @@ namespace ObriNoService.Command.Setup
 
             UpdateSetting(TimingSettingKey.SystemModeSetting, timingModeInt.ToString());
             //TimingButtonsStyle
-            UpdateSetting(TimingSettingKey.TimingButtonsStyle, (useRental && !useCompetition ? TimingButtonsStyleInfo.Rental : TimingButtonsStyleInfo.Rm).ToString());
+            UpdateSetting(TimingSettingKey.TimingButtonsStyle, (useRental && !useCompetition ? TimingButtonsStyleInfo.Corporate : TimingButtonsStyleInfo.Standard).ToString());
             //RespectFlagsWhenDriverPressesStart
             UpdateSetting(TimingSettingKey.RespectFlagsWhenDriverPressesStart, (true).ToString());
             //BumperReportFooterText
@@ -164,7 +164,7 @@ namespace ObriNoService.Command.Setup
 
             if (eflags.Count > 0)
             {
-                eflags[0].StartupMode = StartupMode.Off;
+                eflags[0].StartupMode = StartupMode.Disabled;
             }
         }
 

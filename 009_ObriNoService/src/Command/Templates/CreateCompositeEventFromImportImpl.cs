@@ -469,11 +469,11 @@ namespace ObriNoService.Command.Templates
         #region Allocation
         private void AllocateGroups(CompetitorGroupAssignment? groupAssignment, CompetitorGroupTemplateInfo[] competitorGroups, List<ValueTuple<ImportClass, ImportEventCompetitor>> groupCompetitors, Dictionary<Guid, Championship> champMap)
         {
-            // OddEvenByNumber puts odd numbers in the first group, and EvenOddNumber puts them in
+            // OddEven puts odd numbers in the first group, and EvenOdd puts them in
             // the second.
             int AllocationNumber(bool isOddNumber)
             {
-                return groupAssignment == CompetitorGroupAssignment.OddEvenByNumber 
+                return groupAssignment == CompetitorGroupAssignment.OddEven 
                     ? (isOddNumber ? 0 : 1) 
                     : (isOddNumber ? 1 : 0);
             }
@@ -489,8 +489,8 @@ namespace ObriNoService.Command.Templates
                     comps[i].CompetitorGroupCode = groupCodes[0];
                 }
             }
-            else if (groupAssignment == CompetitorGroupAssignment.OddEvenByNumber ||
-                     groupAssignment == CompetitorGroupAssignment.EvenOddNumber)
+            else if (groupAssignment == CompetitorGroupAssignment.OddEven ||
+                     groupAssignment == CompetitorGroupAssignment.EvenOdd)
             {
                 if (numGroups != 2)
                 {
@@ -514,7 +514,7 @@ namespace ObriNoService.Command.Templates
                     comps[i].CompetitorGroupCode = groupCodes[i % numGroups];
                 }
             }
-            else if (groupAssignment == CompetitorGroupAssignment.ByNumberOfComps)
+            else if (groupAssignment == CompetitorGroupAssignment.ChampionshipPosition)
             {
                 // Standings come from existing championship tables for every championship in this
                 // import, not just this class group.

@@ -430,10 +430,10 @@ namespace ObriNoService.Command.Templates
 
             int GetGroupIndex(bool isOddNumber)
             {
-                if (ta.GroupAssignment == CompetitorGroupAssignment.AlternateClockwise)
+                if (ta.GroupAssignment == CompetitorGroupAssignment.OddEven)
                 {
-                    // AlternateClockwise swaps the mapping: odd numbers go to the first group and
-                    // even numbers to the second. Plain Alternate sends odd numbers to the second
+                    // OddEven swaps the mapping: odd numbers go to the first group and
+                    // even numbers to the second. EvenOdd sends odd numbers to the second
                     // group.
                     return !isOddNumber ? 1 : 0;
                 }
@@ -442,7 +442,7 @@ namespace ObriNoService.Command.Templates
 
             if (ta.GroupAssignment.HasValue && groupCodes.Count > 0)
             {
-                if (ta.GroupAssignment == CompetitorGroupAssignment.Alternate || ta.GroupAssignment == CompetitorGroupAssignment.AlternateClockwise)
+                if (ta.GroupAssignment == CompetitorGroupAssignment.EvenOdd || ta.GroupAssignment == CompetitorGroupAssignment.OddEven)
                 {
                     if (groupCount != 2)
                         throw new ArgumentException($"{ta.GroupAssignment} CompetitorGroupAssignment can only be used with two groups");
@@ -468,7 +468,7 @@ namespace ObriNoService.Command.Templates
                     }
                     return importClass;
                 }
-                else if (ta.GroupAssignment == CompetitorGroupAssignment.Phoenix)
+                else if (ta.GroupAssignment == CompetitorGroupAssignment.ChampionshipPosition)
                 {
                     // Positions come from the championship table of this class. The lookup matches
                     // on the booking CustomerId against the stored competitor ExternalId. A

@@ -128,7 +128,7 @@ namespace ObriNoService.Command.Templates
                 ShowGridWizard = false,
                 Interleave = false,
                 CompetitorGroups = Array.Empty<CompetitorGroupTemplateInfo>(),
-                GroupAssignment = CompetitorGroupAssignment.ConsecutiveNumbers,
+                GroupAssignment = CompetitorGroupAssignment.None,
                 GenerateGridsForGroups = Array.Empty<GridGenerationOptions>(),
                 Sessions = Array.Empty<SessionTemplateInfo>(),
                 Merges = Array.Empty<MergeTemplateInfo>(),

@@ -117,8 +117,8 @@ namespace ObriNoService.Integrations.Import
                     resultsUrl = evt.GetResultsUrl();
                     importSessionResults = sessionResults;
 
-                    // The status of the session with the latest scheduled start decides the live
-                    // flag. If there are no sessions, the default RaceStatus is used.
+                    // The status of the session with the latest scheduled start decides whether
+                    // the event is complete. If there are no sessions, the default RaceStatus is used.
                     raceStatus = evt.Sessions
                         .Where(s => s.Event.Id == eventId)
                         .OrderByDescending(s => s.ScheduledStartTime)
@@ -128,7 +128,7 @@ namespace ObriNoService.Integrations.Import
                 }
 
                 await _importClient.UpdateEventResults(promoter, eventExternalId, resultsUrl, importSessionResults,
-                    raceStatus == RaceStatus.Running || raceStatus == RaceStatus.Waiting);
+                    raceStatus == RaceStatus.Finished || raceStatus == RaceStatus.ResultConfirmed);
             }
             catch (Exception x)
             {

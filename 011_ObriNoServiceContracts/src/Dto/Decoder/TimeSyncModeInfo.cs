@@ -4,12 +4,5 @@ namespace ObriNoService.Contracts.Dto.Decoder
     /// None is 0 and is the default; members are implicitly numbered, so insert new ones only at
     /// the end.
     /// </summary>
-    public enum TimeSyncModeInfo
-    {
-        None,
-        Hardware,
-        Software,
-        FromSolexLoop = Hardware,
-        ChronelecCueTrigger = Hardware
-    }
+    public enum TimeSyncModeInfo { None, Hardware, Software }
 }

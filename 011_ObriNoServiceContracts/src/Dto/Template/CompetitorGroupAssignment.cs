@@ -4,23 +4,5 @@ namespace ObriNoService.Contracts.Dto.Template
     /// None is 0 and is the default; OddEven and EvenOdd are distinct values, so keep their order
     /// fixed.
     /// </summary>
-    public enum CompetitorGroupAssignment
-    {
-        None,
-        Random,
-        OddEven,
-        EvenOdd,
-        ChampionshipPosition,
-        ConsecutiveNumbers,
-        ImportOrder,
-        LeaderboardByGroup,
-        CompetitorCount,
-        OddEvenByNumber = OddEven,
-        AlternateClockwise = OddEven,
-        EvenOddNumber = EvenOdd,
-        Alternate = EvenOdd,
-        Phoenix = ChampionshipPosition,
-        ByNumberOfComps = ChampionshipPosition,
-        RandomSplit = Random
-    }
+    public enum CompetitorGroupAssignment { None, Random, OddEven, EvenOdd, ChampionshipPosition }
 }

@@ -16,9 +16,6 @@ namespace RaceManagement.Core.Model.Display
         /// </summary>
         Automatic = 1,
         Manual = 2,
-        Disabled = 3,
-        AlwaysOn = Automatic,
-        Optional = Manual,
-        Off = Disabled
+        Disabled = 3
     }
 }

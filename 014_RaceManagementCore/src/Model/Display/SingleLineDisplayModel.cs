@@ -12,7 +12,6 @@ namespace RaceManagement.Core.Model.Display
         RotaryE2000 = 4,
         StByronSigma3000DN = 5,
         SpSystemsAlgeSq3VT100 = 6,
-        StByronSigma3000TNO = 7,
-        NetworkedSigmaFont = 8
+        StByronSigma3000TNO = 7
     }
 }

@@ -497,7 +497,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                 }
                 else
                 {
-                    if (fromRaceStart && lapNumber == 0)
+                    if (fromRaceStart && lapNumber == 0 && passing.PrimaryTimestamp.Item1 > raceStart.Value)
                     {
                         lapNumber = 1;
                         startPassing = null;

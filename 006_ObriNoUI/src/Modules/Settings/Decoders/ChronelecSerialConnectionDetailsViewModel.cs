@@ -24,7 +24,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
             TimeSyncModes = new BindableCollection<TimeSyncModeInfo>(new[]
             {
                 TimeSyncModeInfo.None,
-                TimeSyncModeInfo.ChronelecCueTrigger
+                TimeSyncModeInfo.Hardware
             });
         }
 

@@ -23,7 +23,7 @@ namespace ObriNo.UI.Modules.Settings.Decoders
             TimeSyncModes = new BindableCollection<TimeSyncModeInfo>(new[]
             {
                 TimeSyncModeInfo.None,
-                TimeSyncModeInfo.ChronelecCueTrigger
+                TimeSyncModeInfo.Hardware
             });
         }
 

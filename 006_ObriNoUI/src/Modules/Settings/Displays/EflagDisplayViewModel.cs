@@ -251,7 +251,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
             {
                 // A display with no stored settings starts with id 0, no name, run-on-startup
                 // mode, disabled, the first model, the loopback address and orange numbers.
-                this.Initialise(0, string.Empty, StartupModeInfo.RunOnStartup, false);
+                this.Initialise(0, string.Empty, StartupModeInfo.Automatic, false);
                 this.SelectedModel = this.Models.FirstOrDefault();
                 this.ConnectionDetails = "127.0.0.1";
                 this.SelectedNumberColourOption =

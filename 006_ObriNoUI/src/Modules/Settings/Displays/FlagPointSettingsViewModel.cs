@@ -39,7 +39,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
 
             if (dsp == null)
             {
-                Initialise(0, string.Empty, StartupModeInfo.StartUpAndConnect, false);
+                Initialise(0, string.Empty, StartupModeInfo.Automatic, false);
                 SelectedDisplayType = DisplayTypes.First();
                 ConnectionString = "";
             }

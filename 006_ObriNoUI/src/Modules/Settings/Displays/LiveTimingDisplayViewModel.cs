@@ -23,7 +23,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
 
             if (dsp == null)
             {
-                this.Initialise(0, string.Empty, StartupModeInfo.RunOnStartup, false);
+                this.Initialise(0, string.Empty, StartupModeInfo.Automatic, false);
             }
             else
             {

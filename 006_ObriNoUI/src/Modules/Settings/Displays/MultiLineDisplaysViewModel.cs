@@ -37,7 +37,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
         {
             _initialized = false;
             this.Displays.Clear();
-            // With no stored boards, one default disabled Trakmate board is added so the screen is
+            // With no stored boards, one default disabled Type1 board is added so the screen is
             // never empty.
             if (displays == null || displays.Length == 0)
             {
@@ -47,10 +47,10 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 mlds.Initialise(
                     0,
                     string.Empty,
-                    StartupModeInfo.RunOnStartup,
+                    StartupModeInfo.Automatic,
                     false,
                     string.Empty,
-                    MultilineDisplayModelInfo.Trakmate,
+                    MultilineDisplayModelInfo.Type1,
                     0,
                     _comPorts,
                     this.Save,

@@ -24,7 +24,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
             _initialized = false;
             if (dsp == null)
             {
-                Initialise(0, string.Empty, StartupModeInfo.StartUpAndConnect, false);
+                Initialise(0, string.Empty, StartupModeInfo.Automatic, false);
                 // Port 5000 is the default when no stored settings exist.
                 Port = 5000;
             }

@@ -89,7 +89,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 NotifyOfPropertyChange("ShowSigma3000Settings");
                 // A null model shows neither serial settings nor, because of the next line, hides
                 // network ones: network settings appear whenever serial ones are hidden.
-                ShowComPortSettigs = value != null && value.Item != SingleLineDisplayModelInfo.NetworkedSigmaFont;
+                ShowComPortSettigs = value != null && value.Item != SingleLineDisplayModelInfo.Sigma3000Tcp;
                 ShowNetworkSettings = !ShowComPortSettigs;
             }
         }
@@ -109,7 +109,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
         public int Number { get => _number; set => SetAndSave(ref _number, value); }
 
         public bool ShowSigma3000Settings => SelectedModel != null && (SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000 
-            || SelectedModel.Item == SingleLineDisplayModelInfo.NetworkedSigmaFont);
+            || SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp);
 
         public IObservableCollection<SelectionItem<string>> SigmaFonts { get; private set; }
 
@@ -167,7 +167,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
             if (dsp == null)
             {
                 // default
-                Initialise(0, string.Empty, StartupModeInfo.Normal, false);
+                Initialise(0, string.Empty, StartupModeInfo.Automatic, false);
                 SelectedModel = Models.FirstOrDefault();
                 SelectedComPort = string.Empty;
                 IpAddress = string.Empty;
@@ -180,7 +180,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 SelectedModel = Models.FirstOrDefault(x => x.Item == dsp.Model);
                 // For the networked model the ComPort field carries the IP address, so it goes to
                 // IpAddress and the serial selection is cleared.
-                if (SelectedModel != null && SelectedModel.Item == SingleLineDisplayModelInfo.NetworkedSigmaFont)
+                if (SelectedModel != null && SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp)
                 {
                     IpAddress = dsp.ComPort; // Com Port field stores the ip address for networked displays
                     SelectedComPort = null;
@@ -225,11 +225,11 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 {
                     // Only Sigma models carry a font; other models save an empty string.
                     var font = (SelectedModel != null && (SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000 ||
-                        SelectedModel.Item == SingleLineDisplayModelInfo.NetworkedSigmaFont))
+                        SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp))
                         ? SelectedSigmaFont.Item : "";
                     // Mirrors the load path: the IP address is written into ComPort for the
                     // networked model.
-                    var comPort = SelectedModel.Item == SingleLineDisplayModelInfo.NetworkedSigmaFont ? IpAddress : SelectedComPort;
+                    var comPort = SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp ? IpAddress : SelectedComPort;
                     // Not awaited, and faults are swallowed by the empty continuation, so a failed
                     // save is not reported here.
                     SaveFunc(new SingleLineDisplaySettings
@@ -287,7 +287,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
                 switch (columnName)
                 {
                     case "IpAddress":
-                        if (Enabled && SelectedModel != null && SelectedModel.Item == SingleLineDisplayModelInfo.NetworkedSigmaFont && !IPAddress.TryParse(IpAddress, out var _))
+                        if (Enabled && SelectedModel != null && SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp && !IPAddress.TryParse(IpAddress, out var _))
                         {
                             return "Ip address is not valid";
                         }

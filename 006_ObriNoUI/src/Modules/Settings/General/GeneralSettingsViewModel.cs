@@ -305,14 +305,14 @@ namespace ObriNo.UI.Modules.Settings.General
         {
             // DetailViewState is a flags value. Each of the three detail view options sets or
             // clears its own bit and leaves the other bits unchanged.
-            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView );
+            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.Enabled );
             set
             {
                 if( value )
-                    _timingSettings.DetailViewState |= ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
+                    _timingSettings.DetailViewState |= ObriNoService.Contracts.Dto.DetailViewStateInfo.Enabled;
                 else
                     _timingSettings.DetailViewState &=
-                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.ShowDetailView;
+                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.Enabled;
 
                 NotifyOfPropertyChange( nameof( ShowDetailView ) );
 
@@ -326,15 +326,15 @@ namespace ObriNo.UI.Modules.Settings.General
 
         public bool SetDetailViewAsDefaultTimingView
         {
-            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView );
+            get => _timingSettings.DetailViewState.HasFlag( ObriNoService.Contracts.Dto.DetailViewStateInfo.DefaultTimingView );
             set
             {
                 if( value )
                     _timingSettings.DetailViewState
-                          |= ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
+                          |= ObriNoService.Contracts.Dto.DetailViewStateInfo.DefaultTimingView;
                 else
                     _timingSettings.DetailViewState &=
-                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.SetAsDefaultTimingView;
+                          ~ObriNoService.Contracts.Dto.DetailViewStateInfo.DefaultTimingView;
 
                 NotifyOfPropertyChange( nameof( SetDetailViewAsDefaultTimingView ) );
             }

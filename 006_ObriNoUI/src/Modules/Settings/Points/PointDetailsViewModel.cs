@@ -238,7 +238,7 @@ namespace ObriNo.UI.Modules.Settings.Points
                 _originalState = null;
                 IsNew = true;
                 PointSchemeName = string.Empty;
-                SelectedPointSchemeType = PointSchemeTypes.FirstOrDefault(x => x.Item == PointSchemeTypeInfo.Normal);
+                SelectedPointSchemeType = PointSchemeTypes.FirstOrDefault(x => x.Item == PointSchemeTypeInfo.Standard);
                 IsArchived = false;
                 MembersOnlyScore = false;
                 ExcludedPoints = string.Empty;

@@ -58,10 +58,10 @@ namespace ObriNo.UI.Modules.Settings.Templates
             CompetitorGroupAssignments = new BindableCollection<EnumItemViewModel<CompetitorGroupAssignment>>
             {
                 EnumItemViewModel.Create(CompetitorGroupAssignment.None),
-                EnumItemViewModel.Create(CompetitorGroupAssignment.ImportOrder),
-                EnumItemViewModel.Create(CompetitorGroupAssignment.LeaderboardByGroup),
-                EnumItemViewModel.Create(CompetitorGroupAssignment.CompetitorCount),
-                EnumItemViewModel.Create(CompetitorGroupAssignment.RandomSplit)
+                EnumItemViewModel.Create(CompetitorGroupAssignment.OddEven),
+                EnumItemViewModel.Create(CompetitorGroupAssignment.EvenOdd),
+                EnumItemViewModel.Create(CompetitorGroupAssignment.ChampionshipPosition),
+                EnumItemViewModel.Create(CompetitorGroupAssignment.Random)
             };
             CompetitorGroups = new BindableCollection<CompetitorGroupTemplateViewModel>();
             Classes = new BindableCollection<RaceClassInfo>();

@@ -177,7 +177,7 @@ namespace ObriNo.UI.Modules.Settings.Transponders
             // usable.
             try
             {
-                await _printOptionsFlyout.Show("Transponders", ReportTypeInfo.HireTransponders,
+                await _printOptionsFlyout.Show("Transponders", ReportTypeInfo.Unspecified,
                     pdfEnabled: true,
                     printOptions: null,
                     printerOptions: async (pdf, copies) =>

@@ -669,7 +669,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
 
             // Selected runs are grouped by session, and one print request is sent per session. The
             // callback returns only the last response, and Last throws when nothing is selected.
-            await _printOptionsFlyout.Show("Run", ReportTypeInfo.Run, true, po,
+            await _printOptionsFlyout.Show("Run", ReportTypeInfo.Result, true, po,
                                             async (pdf, copies) =>
                                             {
                                                 var results = new List<PrintCompetitorResultArgs.Response>();

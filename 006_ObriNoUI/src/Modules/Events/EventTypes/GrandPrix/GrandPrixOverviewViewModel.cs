@@ -212,12 +212,12 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
         /// </summary>
         public bool CanTimeSession => _nextSession != null
                               && (!_timingState.HasValue
-                                  || _timingState == TimingState.Waiting
-                                  || _timingState == TimingState.Pass
-                                  || _timingState == TimingState.Penalty
-                                  || _timingState == TimingState.Finish
-                                  || _timingState == TimingState.FinalLap
-                                  || _timingState == TimingState.Stopped);
+                                  || _timingState == TimingState.NotSet
+                                  || _timingState == TimingState.Formation
+                                  || _timingState == TimingState.FalseStart
+                                  || _timingState == TimingState.Ended
+                                  || _timingState == TimingState.ChequeredFlag
+                                  || _timingState == TimingState.RedFlagFalseStart);
 
         public bool ShowNotTimingOverlay => _currentSession == null;
 
@@ -995,7 +995,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // other than the live one.
             var prev = _sessions == null || _sessions.Length == 0 ? null :
                 _sessions.Where(s => _currentSession == null || _currentSession.SessionId != s.SessionId)
-                    .Where(s => s.Status == SessionState.Complete || s.Status == SessionState.Confirmed).OrderByDescending(s => s.SessionStartTime).FirstOrDefault();
+                    .Where(s => s.Status == SessionState.Finished || s.Status == SessionState.ResultConfirmed).OrderByDescending(s => s.SessionStartTime).FirstOrDefault();
             if (prev == null)
             {
                 PreviousSessionName = string.Empty;
@@ -1019,7 +1019,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // The next session is the lowest-numbered ready session other than the live one; the
             // grid reloads only when its name changes.
             var next = _sessions == null || _sessions.Length == 0 ? null :
-                _sessions.Where(s => _currentSession == null || _currentSession.SessionId != s.SessionId).Where(s => s.Status == SessionState.Ready).OrderBy(s => s.SessionNumber).FirstOrDefault();
+                _sessions.Where(s => _currentSession == null || _currentSession.SessionId != s.SessionId).Where(s => s.Status == SessionState.NotStarted).OrderBy(s => s.SessionNumber).FirstOrDefault();
             if (next == null)
             {
                 NextSessionName = string.Empty;
@@ -1240,7 +1240,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             // Only karts that are not allocated in the live result are offered as replacements.
             var availableKartIds = _karts.Where(x => !x.Allocated).Select(x => x.KartId).ToList();
 
-            await _editLiveCompetitorFlyoutViewModel.Show(_eventId, _currentSession.SessionId, vm.EventCompetitorId, vm.RaceCompetitorId, kartNumber, currentKartId, false, TyreTypeInfo.Unset, false, new List<Tuple<string, bool>>(), availableKartIds, _currentSession.TimeStampPrecision, EventCompetitorType.Individual, _event.IsImported);
+            await _editLiveCompetitorFlyoutViewModel.Show(_eventId, _currentSession.SessionId, vm.EventCompetitorId, vm.RaceCompetitorId, kartNumber, currentKartId, false, TyreTypeInfo.Unknown, false, new List<Tuple<string, bool>>(), availableKartIds, _currentSession.TimeStampPrecision, EventCompetitorType.Individual, _event.IsImported);
         }
 
         public void EditNextSessionCompetitor(object val)
