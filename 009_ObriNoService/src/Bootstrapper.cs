@@ -28,6 +28,8 @@ using NHibernate;
 using Log4NetLogger = ObriNo.Core.Infrastructure.Logging.Log4NetLogger;
 using RaceManagement.Core.Data;
 using RaceManagement.Core.Data.NHibernate;
+using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Exports;
 using RaceManagement.Timing.Engine;
 using RaceManagement.Core.Infrastructure;
@@ -95,7 +97,7 @@ namespace ObriNoService
                     .LifestyleTransient(),
 
                 // Database: one session factory; sessions are opened per resolve and closed when released.
-                Component.For<ISessionFactory>().Instance(SessionFactoryBuilder.Build(databaseFilePath)),
+                Component.For<ISessionFactory>().Instance(SeedSessionTypes(SessionFactoryBuilder.Build(databaseFilePath))),
                 Component.For<ISession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenSession()).LifestyleTransient(),
                 Component.For<IStatelessSession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenStatelessSession()).LifestyleTransient(),
                 Component.For<IReadOnlySession>().ImplementedBy<ReadOnlySession>().LifestyleTransient(),
@@ -251,6 +253,44 @@ namespace ObriNoService
             var fileOfflineDatabasePath = PrivenexFolders.GetDbPath("timing.db3", ConfigurationManager.AppSettings["DBPath"]);
             logger.Info("Using db " + fileOfflineDatabasePath);
             return fileOfflineDatabasePath;
+        }
+
+        /// <summary>
+        /// A new database gets the session types the code looks up by id (SessionTypeEnum):
+        /// practice and qualifying are ranked by best lap, race, heat and final by laps and race time.
+        /// </summary>
+        private static ISessionFactory SeedSessionTypes(ISessionFactory sessionFactory)
+        {
+            using (var session = sessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                if (session.QueryOver<SessionTypeBase>().RowCount() == 0)
+                {
+                    var sessionTypes = new[]
+                    {
+                        (Id: SessionTypeEnum.Practice, Type: typeof(Practice), Name: "Practice", Code: "PR"),
+                        (Id: SessionTypeEnum.Qualifying, Type: typeof(Practice), Name: "Qualifying", Code: "Q"),
+                        (Id: SessionTypeEnum.TimedRace, Type: typeof(Race), Name: "Race", Code: "R"),
+                        (Id: SessionTypeEnum.Heat, Type: typeof(Race), Name: "Heat", Code: "H"),
+                        (Id: SessionTypeEnum.Final, Type: typeof(Race), Name: "Final", Code: "F")
+                    };
+                    short order = 1;
+                    foreach (var sessionType in sessionTypes)
+                    {
+                        session.CreateSQLQuery("insert into SessionTypeBase (Id, discriminator, Name, \"Order\", Code) values (:id, :discriminator, :name, :order, :code)")
+                            .SetParameter("id", sessionType.Id)
+                            .SetParameter("discriminator", sessionType.Type.FullName)
+                            .SetParameter("name", sessionType.Name)
+                            .SetParameter("order", order++)
+                            .SetParameter("code", sessionType.Code)
+                            .ExecuteUpdate();
+                    }
+                }
+
+                tx.Commit();
+            }
+
+            return sessionFactory;
         }
 
         private void SetupChronelecConnection(IWindsorContainer container)

@@ -86,7 +86,7 @@ namespace ObriNoService.Command
 
         // Existing manual edits and penalties are kept, so recalculating does not discard
         // stewarding decisions.
-        session.RecalculateResult();
+        session.RecalculateResult(true);
         result = session.ConfirmedResults.ToConfirmedResultInfo(
            session.Penalties.ToLookup(p => p.Competitor.Id).ToDictionary(x => x.Key, x => x.AsEnumerable()),
            transpondersToCompetitorNumbers,

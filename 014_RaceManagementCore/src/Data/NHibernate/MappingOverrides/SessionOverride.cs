@@ -30,7 +30,10 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
             // are saved with it.
             mapping.HasMany(x => x.RaceCompetitors)
                 .Cascade.AllDeleteOrphan();
+            // The result list holds null slots for empty positions, so each result writes its own
+            // session key rather than the list.
             mapping.HasMany(x => x.ConfirmedResults)
+                .Inverse()
                 .Cascade.AllDeleteOrphan();
             mapping.HasMany(x => x.PointSchemes)
                 .Cascade.AllDeleteOrphan();
