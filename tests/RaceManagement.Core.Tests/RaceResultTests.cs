@@ -56,7 +56,7 @@ namespace RaceManagement.Core.Tests
         }
 
         [Fact]
-        public void WhenTheStartIsTakenFromTheFirstCrossingThatCrossingOpensLapOne()
+        public void WhenTheStartIsTakenFromTheFirstCrossingEachCompetitorsFirstCrossingOpensLapOne()
         {
             var raceClass = new RaceClass { Id = 1, Code = "JUN", Name = "Juniors", TimingPrecision = TimeStamp.Precision.Thousandths };
             var evt = new Event
@@ -66,24 +66,38 @@ namespace RaceManagement.Core.Tests
             };
             var race = new Session { Name = "Final", SessionType = new Race(), ConfirmedResults = new System.Collections.Generic.List<ConfirmedResult>() };
             evt.AddSession(race);
-            var ec = evt.AddCompetitor(new Competitor { Id = 1, Number = "7", Name = "Driver 7", RaceClass = raceClass }, null);
-            ec.Id = 1;
-            var rc = race.AddCompetitor(ec, 0, string.Empty, new string[0], new string[0]);
-            rc.Id = 1;
-            var finish = new Loop { Id = 1, LoopType = LoopType.StartFinish };
+            RaceCompetitor Enter(int id, string number)
+            {
+                var ec = evt.AddCompetitor(new Competitor { Id = id, Number = number, Name = "Driver " + number, RaceClass = raceClass }, null);
+                ec.Id = id;
+                var rc = race.AddCompetitor(ec, (short)(id - 1), string.Empty, new string[0], new string[0]);
+                rc.Id = id;
+                return rc;
+            }
 
+            var leader = Enter(1, "7");
+            var second = Enter(2, "8");
+            var finish = new Loop { Id = 1, LoopType = LoopType.StartFinish };
+            void Cross(RaceCompetitor rc, double seconds) =>
+                race.AddPassing(new Passing(finish, 0, rc.Id, new RawTimeStamp(seconds), null, 10, 80, race, rc), TimeStamp.Zero, ClockStartMode.FirstPassingReceived);
+
+            // The leader's crossing starts the clock; the second car crosses just after it, and
+            // the leader stays ahead on every lap.
             foreach (var seconds in new[] { 100.0, 130, 160, 190 })
             {
-                race.AddPassing(new Passing(finish, 0, rc.Id, new RawTimeStamp(seconds), null, 10, 80, race, rc), TimeStamp.Zero, ClockStartMode.FirstPassingReceived);
+                Cross(leader, seconds);
+                Cross(second, seconds + 0.5);
             }
 
             race.RecalculateResult(false);
 
-            var result = race.ConfirmedResults.Single(r => r != null);
+            var result = race.ConfirmedResults.Where(r => r != null).OrderBy(r => r.Position).ToList();
             Assert.Equal(TimeStamp.FromSeconds(100), race.RaceStartTimestamp);
-            Assert.Equal((short)3, result.Laps);
-            Assert.Equal(TimeStamp.FromSeconds(90), result.RaceTime);
-            Assert.Equal(TimeStamp.FromSeconds(30), result.BestLapTime);
+            Assert.Equal(new[] { "7", "8" }, result.Select(r => r.Number));
+            Assert.Equal(new short[] { 3, 3 }, result.Select(r => r.Laps));
+            Assert.Equal(TimeStamp.FromSeconds(90), result[0].RaceTime);
+            Assert.All(new[] { leader, second }, rc => Assert.Equal(new[] { 30.0, 30, 30 },
+                race.GetLapsForCompetitor(rc).Where(l => l.IsComplete && l.LapNumber > 0).Select(l => l.LapTime.Time.TotalSeconds)));
         }
     }
 }

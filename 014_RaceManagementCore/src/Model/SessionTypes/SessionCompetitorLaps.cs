@@ -455,9 +455,10 @@ namespace RaceManagement.Core.Model.SessionTypes
         /// <summary>
         /// Crossings before the race start are formation laps, numbered back from -1. After the
         /// start each crossing completes the next lap, the first one timed from the start. In a
-        /// session timed from the first crossing, that crossing is lap 0 and opens lap 1. From
-        /// the chequered flag, the first crossing is the chequered lap and later ones run after the
-        /// finish. Passings between crossings belong to the lap they fall in.
+        /// session whose clock started on a crossing of the line, each competitor's first crossing
+        /// from the start is lap 0 and opens lap 1. From the chequered flag, the first crossing is
+        /// the chequered lap and later ones run after the finish. Passings between crossings belong
+        /// to the lap they fall in.
         /// </summary>
         private List<CompetitorLap> BuildLaps(RaceCompetitor raceCompetitor, int transponder, int displayTransponder, List<Passing> passings)
         {
@@ -465,6 +466,7 @@ namespace RaceManagement.Core.Model.SessionTypes
             var raceStart = _session?.RaceStartTimestamp;
             var fromRaceStart = raceStart.HasValue && _session?.SessionType != null && _session.SessionType.IsRace;
             var chequered = _session?.ChequeredFlagTimestamp;
+            var startedOnCrossing = fromRaceStart && _passings.Any(p => p.Loop != null && p.Loop.IsFinish && p.PrimaryTimestamp.Item1 == raceStart.Value);
 
             var crossingsBeforeStart = fromRaceStart
                 ? passings.Count(p => p.Loop.IsFinish && p.PrimaryTimestamp.Item1 < raceStart.Value)
@@ -497,7 +499,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                 }
                 else
                 {
-                    if (fromRaceStart && lapNumber == 0 && passing.PrimaryTimestamp.Item1 > raceStart.Value)
+                    if (fromRaceStart && lapNumber == 0 && !startedOnCrossing)
                     {
                         lapNumber = 1;
                         startPassing = null;
@@ -533,7 +535,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                 var status = fromRaceStart && current[0].PrimaryTimestamp.Item1 < raceStart.Value ? LapStatus.Regular
                     : raceStart.HasValue ? LapStatus.Valid : LapStatus.Regular;
                 var incomplete = new CompetitorLap(_session, raceCompetitor, transponder, displayTransponder,
-                    fromRaceStart && lapNumber == 0 && status == LapStatus.Valid ? 1 : lapNumber, status,
+                    fromRaceStart && lapNumber == 0 && !startedOnCrossing && status == LapStatus.Valid ? 1 : lapNumber, status,
                     previousCrossing, null, current,
                     previousCrossing == null && raceStart.HasValue ? raceStart : null)
                 {
