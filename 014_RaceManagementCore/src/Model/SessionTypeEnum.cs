@@ -6,7 +6,8 @@ namespace RaceManagement.Core.Model
     /// Ids of the stored session types, as callers compare SessionType.Id with them. Practice,
     /// Qualifying, TimedRace (race), Heat and Final are the ids ObriNo.Core.Enums.SessionType and
     /// SessionTypeBase name; FinalB is the other final id Session checks (6); the rest take the
-    /// next free ids.
+    /// next free ids. The session list names the race and timed types HeatB and Grid, so those
+    /// are the same ids as TimedRace and Timed.
     /// </summary>
     public static class SessionTypeEnum
     {
@@ -15,11 +16,11 @@ namespace RaceManagement.Core.Model
         public const int TimedRace = 3;
         public const int Heat = SessionTypeBase.RACING;
         public const int HeatA = Heat;
-        public const int HeatB = 5;
+        public const int HeatB = TimedRace;
         public const int FinalB = 6;
         public const int Final = SessionTypeBase.FINAL;
         public const int Timed = 8;
-        public const int Grid = 9;
+        public const int Grid = Timed;
         public const int Warmup = 10;
         public const int Quickfire = 11;
         public const int Transition = 12;

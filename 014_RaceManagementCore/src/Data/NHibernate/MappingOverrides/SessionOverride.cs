@@ -47,7 +47,6 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
             // are other rows of their own tables, so all three are link tables.
             mapping.HasManyToMany(x => x.Groups)
                 .Access.CamelCaseField(Prefix.Underscore)
-                .Table("SessionGroups")
                 .Cascade.None();
             mapping.HasManyToMany(x => x.QualifyingSessions)
                 .Table("SessionQualifyingSessions")
