@@ -97,7 +97,7 @@ namespace ObriNoService
                     .LifestyleTransient(),
 
                 // Database: one session factory; sessions are opened per resolve and closed when released.
-                Component.For<ISessionFactory>().Instance(SeedSessionTypes(SessionFactoryBuilder.Build(databaseFilePath))),
+                Component.For<ISessionFactory>().Instance(SeedReferenceData(SeedSessionTypes(SessionFactoryBuilder.Build(databaseFilePath)))),
                 Component.For<ISession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenSession()).LifestyleTransient(),
                 Component.For<IStatelessSession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenStatelessSession()).LifestyleTransient(),
                 Component.For<IReadOnlySession>().ImplementedBy<ReadOnlySession>().LifestyleTransient(),
@@ -291,6 +291,89 @@ namespace ObriNoService
             }
 
             return sessionFactory;
+        }
+
+        /// <summary>
+        /// A new database gets the grid types, grid tiebreaks, merge types, merge tiebreaks and
+        /// penalty types the code looks up by id: grid types 1 (best laptime), 2/3 (points high-low,
+        /// low-high) and 5 (merge result); grid tiebreaks by RaceManagement.Core.Model.Tiebreaks.Tiebreak;
+        /// merge types by RaceManagement.Core.Model.MergeTypes.MergeType; penalty types 6 (exclusion)
+        /// and 9 (disqualification) as ExcludeFromMeeting takes them. A table that has rows is left as it is.
+        /// </summary>
+        private static ISessionFactory SeedReferenceData(ISessionFactory sessionFactory)
+        {
+            var none = new (string, object)[0];
+            (string Table, int Id, Type Type, string Name, (string Column, object Value)[] Values)[] rows =
+            {
+                ("GridTypeBase", 1, typeof(RaceManagement.Core.Model.Grids.TimedQualifyingGridType), "Best laptime", none),
+                ("GridTypeBase", 2, typeof(RaceManagement.Core.Model.Grids.QualifyingHeatsGridType), "Points (high-low)", none),
+                ("GridTypeBase", 3, typeof(RaceManagement.Core.Model.Grids.QualifyingHeatsGridType), "Points (low-high)", none),
+                ("GridTypeBase", 5, typeof(RaceManagement.Core.Model.Grids.MergeResultGridType), "Merge result", none),
+                ("GridTiebreakBase", 1, typeof(RaceManagement.Core.Model.Tiebreaks.WinsThenBestLapTiebreak), "Wins then best lap", new (string, object)[] { ("Category", 2) }),
+                ("GridTiebreakBase", 2, typeof(RaceManagement.Core.Model.Tiebreaks.FirstHeatResultTiebreak), "First heat finishing position", new (string, object)[] { ("Category", 2) }),
+                ("GridTiebreakBase", 3, typeof(RaceManagement.Core.Model.Tiebreaks.WhenSetLaptimeTiebreak), "Time set first", new (string, object)[] { ("Category", 1) }),
+                ("GridTiebreakBase", 4, typeof(RaceManagement.Core.Model.Tiebreaks.BestLapTiebreak), "Best lap", new (string, object)[] { ("Category", 1) }),
+                ("GridTiebreakBase", 5, typeof(RaceManagement.Core.Model.Tiebreaks.BestResultThenBestLapInLastRaceTiebreak), "Best result then best lap in last race", new (string, object)[] { ("Category", 2) }),
+                ("GridTiebreakBase", 6, typeof(RaceManagement.Core.Model.Tiebreaks.SecondBestLaptimeTiebreak), "Second best laptime", new (string, object)[] { ("Category", 1) }),
+                ("GridTiebreakBase", 7, typeof(RaceManagement.Core.Model.Tiebreaks.BestRaceTimeGridTiebreak), "Best race time", new (string, object)[] { ("Category", 2) }),
+                ("GridTiebreakBase", 8, typeof(RaceManagement.Core.Model.Tiebreaks.BestQualifyingTimeTiebreak), "Best qualifying time", new (string, object)[] { ("Category", 2) }),
+                ("MergeTypeBase", 3, typeof(RaceManagement.Core.Model.MergeTypes.PointsLowHighMergeType), "Points (low-high)", none),
+                ("MergeTypeBase", 4, typeof(RaceManagement.Core.Model.MergeTypes.PointsHighLowMergeType), "Points (high-low)", none),
+                ("MergeTypeBase", 5, typeof(RaceManagement.Core.Model.MergeTypes.FinishingPositionMergeType), "Finishing position", none),
+                ("MergeTypeBase", 9, typeof(RaceManagement.Core.Model.MergeTypes.ChampPointsHighLowMergeType), "Champ points (high-low)", none),
+                ("MergeTiebreakBase", 1, typeof(RaceManagement.Core.Model.MergeTiebreaks.BestPositionMergeTiebreak), "Best position", new (string, object)[] { ("Sequence", 1) }),
+                ("MergeTiebreakBase", 2, typeof(RaceManagement.Core.Model.MergeTiebreaks.BestClassPositionMergeTiebreak), "Best class position", new (string, object)[] { ("Sequence", 2) }),
+                ("MergeTiebreakBase", 3, typeof(RaceManagement.Core.Model.MergeTiebreaks.BestLaptimeMergeTiebreak), "Best laptime", new (string, object)[] { ("Sequence", 3) }),
+                ("MergeTiebreakBase", 4, typeof(RaceManagement.Core.Model.MergeTiebreaks.BestLaptimeInLastRaceMergeTiebreak), "Best laptime in last race", new (string, object)[] { ("Sequence", 4) }),
+                ("MergeTiebreakBase", 5, typeof(RaceManagement.Core.Model.MergeTiebreaks.TimeBestLaptimeSetMergeTiebreak), "Time best laptime set", new (string, object)[] { ("Sequence", 5) }),
+                ("MergeTiebreakBase", 6, typeof(RaceManagement.Core.Model.MergeTiebreaks.BestRaceTimeMergeTiebreak), "Best race time", new (string, object)[] { ("Sequence", 6) }),
+                ("MergeTiebreakBase", 7, typeof(RaceManagement.Core.Model.MergeTiebreaks.TotalScoreThenCountbackThenBestLapMergeTiebreak), "Total score then countback then best lap", new (string, object)[] { ("Sequence", 7) }),
+                ("PenaltyTypeBase", 1, typeof(RaceManagement.Core.Model.Penalties.PositionPenaltyType), "Position", Penalty("POS", "{0} position penalty", "{0} positions penalty", "+{0} Pos")),
+                ("PenaltyTypeBase", 2, typeof(RaceManagement.Core.Model.Penalties.PointPenaltyType), "Points", Penalty("PTS", "{0} point penalty", "{0} points penalty", "-{0} Pts")),
+                ("PenaltyTypeBase", 3, typeof(RaceManagement.Core.Model.Penalties.LapPenaltyType), "Laps", Penalty("LAP", "{0} lap penalty", "{0} laps penalty", "-{0} Laps")),
+                ("PenaltyTypeBase", 4, typeof(RaceManagement.Core.Model.Penalties.GridPenaltyType), "Grid", Penalty("GRID", "{0} grid position penalty", "{0} grid positions penalty", "+{0} Grid")),
+                ("PenaltyTypeBase", 5, typeof(RaceManagement.Core.Model.Penalties.DeleteBestLapsPenaltyType), "Best laps deleted", Penalty("BLD", "Best lap deleted", "{0} best laps deleted", "-{0} BL")),
+                ("PenaltyTypeBase", 6, typeof(RaceManagement.Core.Model.Penalties.ExclusionPenaltyType), "Exclusion", Penalty("EX", "Excluded", "Excluded", "EX")),
+                ("PenaltyTypeBase", 7, typeof(RaceManagement.Core.Model.Penalties.PositionInClassPenaltyType), "Position in class", Penalty("PIC", "{0} position in class penalty", "{0} positions in class penalty", "+{0} Pos (in class)")),
+                ("PenaltyTypeBase", 8, typeof(RaceManagement.Core.Model.Penalties.TimePenaltyType), "Seconds", Penalty("SEC", "{0} second penalty", "{0} seconds penalty", "+{0}s")),
+                ("PenaltyTypeBase", 9, typeof(RaceManagement.Core.Model.Penalties.DisqualificationPenaltyType), "Disqualification", Penalty("DSQ", "Disqualified", "Disqualified", "DSQ"))
+            };
+
+            using (var session = sessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                foreach (var table in rows.GroupBy(r => r.Table))
+                {
+                    if (Convert.ToInt64(session.CreateSQLQuery("select count(*) from " + table.Key).UniqueResult()) != 0)
+                    {
+                        continue;
+                    }
+
+                    foreach (var row in table)
+                    {
+                        var query = session.CreateSQLQuery("insert into " + table.Key + " (Id, discriminator, Name" + string.Concat(row.Values.Select(v => ", " + v.Column))
+                                                           + ") values (:id, :discriminator, :name" + string.Concat(row.Values.Select(v => ", :" + v.Column)) + ")")
+                            .SetParameter("id", row.Id)
+                            .SetParameter("discriminator", row.Type.FullName)
+                            .SetParameter("name", row.Name);
+                        foreach (var value in row.Values)
+                        {
+                            query.SetParameter(value.Column, value.Value);
+                        }
+
+                        query.ExecuteUpdate();
+                    }
+                }
+
+                tx.Commit();
+            }
+
+            return sessionFactory;
+        }
+
+        private static (string Column, object Value)[] Penalty(string code, string singularTemplate, string multipleTemplate, string shortTemplate)
+        {
+            return new (string, object)[] { ("Code", code), ("SingularTemplate", singularTemplate), ("MultipleTemplate", multipleTemplate), ("ShortTemplate", shortTemplate) };
         }
 
         private void SetupChronelecConnection(IWindsorContainer container)

@@ -1,7 +1,8 @@
 namespace ObriNo.UI.CommonViews
 {
     /// <summary>
-    /// The ids of the penalty types the timing service lists; None is id 0.
+    /// The ids of the penalty types the timing service lists; None is id 0. Exclusion is 6 and
+    /// disqualification 9, the ids the service's exclude-from-meeting takes.
     /// </summary>
     public enum PenaltyType
     {
@@ -11,9 +12,9 @@ namespace ObriNo.UI.CommonViews
         Laps = 3,
         Grid = 4,
         Best_Laps_Deleted = 5,
-        Pos_In_Class = 6,
-        EX = 7,
-        Disqualify = 8,
-        Seconds = 9
+        EX = 6,
+        Pos_In_Class = 7,
+        Seconds = 8,
+        Disqualify = 9
     }
 }

@@ -267,6 +267,8 @@ namespace ObriNoService.Command
         private GridTemplateInfo[] FindGridTemplates()
         {
             var templatesRootPath = PrivenexFolders.GetGridTemplatesDirectory();
+            // A new install has no templates folder until one is stored, so it is made here.
+            System.IO.Directory.CreateDirectory(templatesRootPath);
             var paths = System.IO.Directory.GetDirectories(templatesRootPath);
             // "Standard" always comes first and points at the root folder. Each subfolder follows,
             // named after its folder.

@@ -228,6 +228,8 @@ namespace RaceManagement.Core.Builders
                 ThirdPartyId = thirdPartyId,
                 WasImported = !string.IsNullOrWhiteSpace(extId)
             };
+            // The new competitor joins the event's championship for its class, which saves it.
+            _event.Championships.FirstOrDefault(c => c.RaceClass?.Id == rc?.Id)?.AddCompetitor(competitor);
             WithCompetitor(competitor, cg);
             var eventCompetitor = _competitors[_competitors.Count - 1];
             eventCompetitor.TeamName = teamName;

@@ -212,6 +212,16 @@ namespace RaceManagement.Core.Builders
             if (_importDate.HasValue) eventBuilder.WithImportDate(_importDate.Value);
             if (_publishResults) eventBuilder.PublishResultsToWeb();
 
+            // Without booked drivers the event gets its number of drivers as numbered places,
+            // "Driver 1" onwards, as the endurance event makes them.
+            if (_competitors.Count == 0)
+            {
+                for (var i = 1; i <= _numberOfDrivers; i++)
+                {
+                    WithCompetitor(i.ToString(), "Driver " + i, _raceClass, false, null, null, null, false, false, null, null, false);
+                }
+            }
+
             foreach (var competitor in _competitors)
             {
                 competitor.Championship = championship;

@@ -486,9 +486,31 @@ namespace RaceManagement.Core.Model
                 session.AddQualifyingMerge(merge);
             }
 
+            if (!isNew && _competitors.Count > 0)
+            {
+                // A rebuilt grid replaces the session's one, as CreateSessions does for existing
+                // sessions: entrants no longer on it are removed, the others take the places given.
+                foreach (var rc in session.ActiveRaceCompetitors.Where(rc => _competitors.All(c => c.Competitor.Id != rc.EventCompetitorId)).ToList())
+                {
+                    session.RemoveCompetitor(rc);
+                }
+            }
+
             foreach (var (position, competitor, teamDrivers) in _competitors)
             {
                 session.AddCompetitor(competitor, (short)position, string.Empty, Enumerable.Empty<string>(), teamDrivers ?? Enumerable.Empty<string>());
+            }
+
+            if (!isNew)
+            {
+                foreach (var (position, competitor, _) in _competitors)
+                {
+                    var entrant = session.RaceCompetitors.FirstOrDefault(rc => !rc.Removed && (rc.EventCompetitor == competitor || competitor.Id > 0 && rc.EventCompetitorId == competitor.Id));
+                    if (entrant != null)
+                    {
+                        entrant.GridPosition = (short)position;
+                    }
+                }
             }
 
             if (_gridChanged)

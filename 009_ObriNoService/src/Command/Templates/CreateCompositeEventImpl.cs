@@ -161,11 +161,11 @@ namespace ObriNoService.Command.Templates
                     {
                         // Now add competitor rows
                         var prefix = ta.CompetitorPrefix ?? "Driver";
-                        // Last() forces the lazy Select to run so every competitor is added;
-                        // without it WithCompetitor would never be called.
+                        // ToList() forces the lazy Select to run so every competitor is added
+                        // (Last() on a range runs only the last selector on .NET Core).
                         Enumerable.Range(1, ta.NumberOfCompetitors).Select(i => eventBuilder.WithCompetitor(
                             (numberDisplayMode == NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString()),
-                            $"{prefix} {i} ", champ.RaceClass, grp: grp)).Last();
+                            $"{prefix} {i} ", champ.RaceClass, grp: grp)).ToList();
                     }
                 }
 

@@ -183,16 +183,16 @@ namespace ObriNoService.Command.Templates
                     if (args.NumberOfCompetitors > 0)
                     {
                         eb.WithAllCompetitorsSignedOn();
-                        // Last() is needed only to force the lazy Select to run, so every driver
-                        // is added; the result is discarded.
-                        Enumerable.Range(1, args.NumberOfCompetitors).Select(i => eb.WithCompetitor(i.ToString(), "Driver " + i.ToString(), champ.RaceClass, false)).Last();
+                        // ToList() is needed only to force the lazy Select to run, so every driver
+                        // is added (Last() on a range runs only the last selector on .NET Core).
+                        Enumerable.Range(1, args.NumberOfCompetitors).Select(i => eb.WithCompetitor(i.ToString(), "Driver " + i.ToString(), champ.RaceClass, false)).ToList();
                     }
                     else if (args.NumberOfKarts > 0)
                     {
                         eb.WithAllCompetitorsSignedOn();
                         // Same as above for karts; drivers take precedence when both counts are
                         // positive.
-                        Enumerable.Range(1, args.NumberOfKarts).Select(i => eb.WithCompetitor(i.ToString(), "Kart " + i.ToString(), champ.RaceClass, false)).Last();
+                        Enumerable.Range(1, args.NumberOfKarts).Select(i => eb.WithCompetitor(i.ToString(), "Kart " + i.ToString(), champ.RaceClass, false)).ToList();
                     }
                 }
 
@@ -222,7 +222,7 @@ namespace ObriNoService.Command.Templates
                         string name = args.NumberOfGroups == 1 ? "Practice" : string.Format("Group {0} Practice", i);
 
                         SessionBuilder sb = new SessionBuilder().WithName(name)
-                                .WithType(_nhSession.Get<SessionTypeBase>(SessionType.Practice))
+                                .WithType(_nhSession.Get<SessionTypeBase>((int)SessionType.Practice))
                                 .NumberOfGridsToPrint(0)
                                 .NumberOfResultsToPrint((short)args.PracticeSettings.ResultSheetsToprint)
                                 .NumberOfCompetitorResultsToPrint((short)args.PracticeSettings.CompetitorResultsToPrint)
@@ -267,7 +267,7 @@ namespace ObriNoService.Command.Templates
                         string name = args.NumberOfGroups == 1 ? "Qualifying" : $"Group {i} Qualifying";
 
                         SessionBuilder sb = new SessionBuilder().WithName(name)
-                                .WithType(_nhSession.Get<SessionTypeBase>(SessionType.Qualifying))
+                                .WithType(_nhSession.Get<SessionTypeBase>((int)SessionType.Qualifying))
                                 .NumberOfGridsToPrint(0)
                                 .NumberOfResultsToPrint((short)args.QualifyingSettings.ResultSheetsToprint)
                                 .NumberOfCompetitorResultsToPrint((short)args.QualifyingSettings.CompetitorResultsToPrint)
@@ -310,7 +310,7 @@ namespace ObriNoService.Command.Templates
                     // Race settings are always read, so RaceSettings must not be null even though
                     // practice and qualifying are optional.
                     SessionBuilder sb = new SessionBuilder().WithName(name)
-                            .WithType(_nhSession.Get<SessionTypeBase>(SessionType.Race))
+                            .WithType(_nhSession.Get<SessionTypeBase>((int)SessionType.Race))
                             .WithGridType(_nhSession.Load<GridTypeBase>(GridType.QualifyingPosition))
                             .WithTiebreak(_nhSession.Get<GridTiebreakBase>(Tiebreak.TimeSetFirst))
                             .NumberOfGridsToPrint((short)args.RaceSettings.GridSheetsToPrint)

@@ -344,7 +344,7 @@ namespace ObriNoService.Command.Templates
                 }
 
                 // Placeholder drivers are made only when no import filled the grid. They all go
-                // into the first mapped class, and Last() forces the lazy Select to run. In
+                // into the first mapped class, and ToList() forces the lazy Select to run. In
                 // TransponderNumber display mode they get empty numbers.
                 if(!gridCompetitorsPopulated && ta.NumberOfCompetitors > 0)
                 {
@@ -358,7 +358,7 @@ namespace ObriNoService.Command.Templates
                             numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
                             $"{prefix} {i} ",
                             champ.RaceClass,
-                            false)).Last();
+                            false)).ToList();
 
                 }
                 var ev = evBuilder.Build();

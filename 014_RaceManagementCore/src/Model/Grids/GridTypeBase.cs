@@ -27,11 +27,19 @@ namespace RaceManagement.Core.Model.Grids
         public virtual bool AllowQualifyingMerges => false;
 
         /// <summary>
-        /// The races whose grids are built: the session itself.
+        /// The races whose grids are built: the session itself, taking every Nth qualifier from
+        /// the offset it stores (every one when it stores none).
         /// </summary>
         public virtual List<NewRaceInfo> BuildRaces(Session session)
         {
-            return new List<NewRaceInfo> { new NewRaceInfo(session, session.MaxInRace, session.NumberToQualify ?? 0) };
+            return new List<NewRaceInfo>
+            {
+                new NewRaceInfo(session, session.MaxInRace, session.NumberToQualify ?? 0)
+                {
+                    SelectEveryNthDriver = session.SelectEveryNthDriver ?? 1,
+                    SelectOffset = session.SelectOffset ?? 0
+                }
+            };
         }
 
         public abstract SessionBuilder CreateSessionBuilder(Session session, GridTiebreakBase tiebreak, GridOption option);

@@ -171,9 +171,9 @@ namespace RaceManagement.Exports.Excel.ChampTable
                         }
                     }
 
-                    // Merges only when the round produced at least one column. Merging a single
-                    // cell still creates a one-cell region.
-                    if (colIndex > mergeFrom)
+                    // Merges only when the round produced two or more columns; NPOI refuses a
+                    // one-cell region, and a lone column needs none.
+                    if (colIndex > mergeFrom + 1)
                     {
                         sheet.AddMergedRegion(
                             new CellRangeAddress(
