@@ -84,17 +84,24 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
-        public async Task ArriveAndDrive_CreatesTheEvent()
+        public async Task ArriveAndDrive_CreatesTheEventAndStartsItsFirstSession()
         {
             var start = DateTime.Today.AddHours(10);
 
             var created = await _club.Client.CreateArriveAndDrive(_club.TrackId, _club.RaceClassId, KartAssignmentType.FirstLoopPassing, start, true, "10m",
                 TimeSpan.FromSeconds(60), TimeSpan.FromMinutes(10), false, false);
+            // The club saved its loop without restarting the service; the start takes its time from that loop.
+            var started = await _club.Client.StartArriveAndDrive(created.NewEventId);
 
             Assert.True(created.Success, created.Error);
             var found = await _club.Client.FindEvent(created.NewEventId);
             Assert.True(found.Success, found.Error);
             Assert.Equal($"{start:dd-MMM-yyyy} Arrive and Drive @ 10:00", found.Event.Name);
+            Assert.True(started.Success, started.Error);
+            var session = Assert.Single((await _club.Client.GetEventSessionList(created.NewEventId)).Sessions);
+            Assert.Equal("Running", session.State);
+            Assert.Equal("10m", session.Duration);
+            Assert.True((await _club.Client.StopArriveAndDrive(created.NewEventId)).Success);
         }
 
         private static SessionDuration Duration(string text)

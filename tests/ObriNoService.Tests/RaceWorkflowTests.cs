@@ -67,6 +67,19 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task ForcedRecalculation_GivesTheIssuedResultAgain()
+        {
+            Assert.True((await _race.Client.RecalculateResult(_race.SessionId, false)).Success);
+
+            var recalculated = await _race.Client.GetSessionResult(_race.SessionId, null, true);
+            var stored = await _race.Client.GetSessionResult(_race.SessionId, null, false);
+
+            Assert.True(recalculated.Success, recalculated.Error);
+            Assert.Equal(new[] { "Ann Able", "Bob Baker", "Cat Cole" }, recalculated.Result.OrderBy(r => r.Position).Select(r => r.Name));
+            Assert.Equal(new[] { "Ann Able", "Bob Baker", "Cat Cole" }, stored.Result.OrderBy(r => r.Position).Select(r => r.Name));
+        }
+
+        [Fact]
         public async Task ResultReportAndCsvExport_AreWritten()
         {
             var printed = await _race.Client.Reports.PrintResult(new[] { _race.SessionId }, ReportOutput.Pdf,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NHibernate;
+using NHibernate.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Data.NHibernate;
@@ -85,6 +86,48 @@ namespace RaceManagement.Core.Tests
                     Assert.Equal(new[] { 30.5, 30.5 }, laps.Select(l => l.LapTime.Time.TotalSeconds));
                 }
             }
+        }
+
+        /// <summary>
+        /// The timing engine opens a second session while its main session's transaction is open
+        /// (it stores run durations while loading a race), so neither may lock the other out.
+        /// </summary>
+        [Theory]
+        [InlineData(true)] // the first has written: the second reads past it
+        [InlineData(false)] // the first has only read: the second writes
+        public void SecondSession_WorksWhileTheFirstSessionsTransactionIsOpen(bool firstHasWritten)
+        {
+            using var factory = SessionFactoryBuilder.Build(_databaseFile);
+            using (var first = factory.OpenSession())
+            using (var firstTx = first.BeginTransactionEx())
+            {
+                if (firstHasWritten)
+                {
+                    first.Save(new Track { Name = "First", Length = 1000 });
+                    first.Flush();
+                }
+                else
+                {
+                    first.Query<Track>().ToList();
+                }
+
+                using (var second = factory.OpenStatelessSession())
+                using (var secondTx = second.BeginTransactionEx())
+                {
+                    Assert.Empty(second.Query<Track>().ToList());
+                    if (!firstHasWritten)
+                    {
+                        second.Insert(new Track { Name = "Second", Length = 1000 });
+                    }
+
+                    secondTx.Commit();
+                }
+
+                firstTx.Commit();
+            }
+
+            using var check = factory.OpenSession();
+            Assert.Single(check.Query<Track>().ToList());
         }
 
         public void Dispose()

@@ -83,8 +83,9 @@ namespace ObriNoService.Command {
             // empty result never wipes every stored row for the session.
             if (forceRecalculate && idsToKeep.Count > 0) {
                 using (var tx = _nhSession.BeginTransactionEx()) {
-                    // The delete runs on the writable session, inside its transaction.
-                    _nhSession.CreateSQLQuery("DELETE FROM ConfirmedResult WHERE SessionId=:SessionId and Id NOT IN (:IdsToKeep)")
+                    // The delete goes through the read-only session while the transaction is
+                    // opened on the writable session.
+                    _nhReadOnlySession.CreateSQLQuery("DELETE FROM ConfirmedResult WHERE SessionId=:SessionId and Id NOT IN (:IdsToKeep)")
                         .SetParameter("SessionId", args.SessionId)
                         .SetParameterList("IdsToKeep", idsToKeep)
                         .ExecuteUpdate();

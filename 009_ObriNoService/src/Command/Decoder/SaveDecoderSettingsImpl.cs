@@ -9,6 +9,7 @@ using ObriNoService.Contracts.Dto.Decoder;
 using ObriNoService.Extensions;
 using NHibernate;
 using RaceManagement.Core.Extensions;
+using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Interface.Chronelec;
 using RaceManagement.Timing.Engine.Model;
 
@@ -23,11 +24,13 @@ public class SaveDecoderSettingsImpl : CommandImplBase<SaveDecoderSettingsArgs, 
 {
     private readonly ISession _nhSession;
     private readonly ITimingSettings _timingSettings;
+    private readonly ITimingDevices _timingDevices;
 
-    public SaveDecoderSettingsImpl(ISession nhSession, ITimingSettings timingSettings)
+    public SaveDecoderSettingsImpl(ISession nhSession, ITimingSettings timingSettings, ITimingDevices timingDevices)
     {
         _nhSession = nhSession;
         _timingSettings = timingSettings;
+        _timingDevices = timingDevices;
     }
 
     public override SaveDecoderSettingsArgs.Response Execute(SaveDecoderSettingsArgs args)
@@ -165,6 +168,9 @@ public class SaveDecoderSettingsImpl : CommandImplBase<SaveDecoderSettingsArgs, 
                     });
                 break;
         }
+
+        // The devices are rebuilt from the saved loops and settings.
+        _timingDevices.Initialize();
 
         return Success(new SaveDecoderSettingsArgs.Response
         {

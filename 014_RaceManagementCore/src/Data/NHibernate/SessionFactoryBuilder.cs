@@ -1,3 +1,4 @@
+using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -26,11 +27,18 @@ namespace RaceManagement.Core.Data.NHibernate
         /// </summary>
         public static FluentConfiguration Configure(string databaseFile)
         {
+            // The service's sessions each hold their own connection and one may open a transaction
+            // while another's is open (the timing engine does so on one thread). Transactions
+            // therefore begin deferred (ReadCommitted; Serializable would BEGIN IMMEDIATE and take
+            // the write lock at once) and the file keeps a write-ahead log, as the script runner
+            // opens it, so readers work beside the one writer.
             var connectionString = new SQLiteConnectionStringBuilder
             {
                 DataSource = databaseFile,
                 Version = 3,
-                FailIfMissing = false
+                FailIfMissing = false,
+                DefaultIsolationLevel = IsolationLevel.ReadCommitted,
+                JournalMode = SQLiteJournalModeEnum.Wal
             }.ToString();
 
             return Fluently.Configure()
