@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.CommonViews.Flyouts
+{
+    public partial class SessionStartTimeView : UserControl
+    {
+        public SessionStartTimeView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.Shell
+{
+    public partial class IncidentManagementStatusView : UserControl
+    {
+        public IncidentManagementStatusView()
+        {
+            InitializeComponent();
+        }
+    }
+}
