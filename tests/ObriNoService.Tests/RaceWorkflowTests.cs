@@ -4,8 +4,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Castle.Windsor;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using DecoderSimulator;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure.Logging;
@@ -94,6 +97,24 @@ namespace ObriNoService.Tests
             Assert.StartsWith(_race.Home, exported.FilePath);
             var lines = File.ReadAllLines(Path.Combine(exported.FilePath, "Results.txt"));
             Assert.Equal(new[] { "Ann Able", "Bob Baker", "Cat Cole" }, lines.Skip(1).Select(l => l.Split(',')[6]));
+        }
+
+        [Fact]
+        public async Task WebApps_ShowTheRaceFromTheService()
+        {
+            var sessionList = await new ObriNo.Web.Private.Core.Controllers.EventController(_race.Client, new PrivenexLog4NetLoggerFactory())
+                .GetEventSessionList(_race.EventId);
+            var previousResult = await new ObriNo.Web.Public.Core.Controllers.PreviousRaceResultController(_race.Client,
+                new ObriNo.Web.Public.Core.Services.DnsClient(), new HttpContextAccessor()).GetNextRaceGrid(_race.EventId);
+
+            var sessions = JsonSerializer.SerializeToElement(Assert.IsType<OkObjectResult>(sessionList).Value).GetProperty("sessions");
+            var final = Assert.Single(sessions.EnumerateArray());
+            Assert.Equal("Final", final.GetProperty("Name").GetString());
+            Assert.Equal(_race.SessionId, final.GetProperty("Id").GetInt32());
+            var result = JsonSerializer.SerializeToElement(Assert.IsType<OkObjectResult>(previousResult).Value);
+            Assert.Equal(_race.SessionId, result.GetProperty("sessionId").GetInt32());
+            Assert.Equal(new[] { "Ann Able", "Bob Baker", "Cat Cole" },
+                result.GetProperty("items").EnumerateArray().OrderBy(r => r.GetProperty("Position").GetInt32()).Select(r => r.GetProperty("Name").GetString()));
         }
 
         /// <summary>
