@@ -130,7 +130,7 @@ namespace ObriNo.UI.Modules.Settings.Promoters
                         p.SearchEndOffset, p.FirstHeatInOrderOfEntry, p.ClassificationOption, p.ClassifiationLaps, p.ClassificationPercentage,
                         p.AutoConfirmResults, IsDefault, p.DefaultKartAssignmentType, p.DriverNumberDisplayMode, p.PenaltyApplicationOrder,
                         p.RaceNumbersForQualifying, p.ReportFooterImageFullName, p.DefaultGridReportFormat, p.PublicResultUrlRoot, p.NumberOfRecordsToPrint,
-                        p.PlacePenaltyMode, p.DisableReportScaling, p.AutoHoldResult, p.ShowNationality, null, p.LateEntriesOnBackOfGrid,
+                        p.PlacePenaltyMode, p.DisableReportScaling, p.AutoHoldResult, p.ShowNationality, new string[0], p.LateEntriesOnBackOfGrid,
                         p.CompetitorResultReportText, p.CompetitorResultReportImage, p.PaperSize, p.PublishScheduledStartTimes,
                         p.QualifyingSessionPercentageThreshold, p.PublishNotifications, p.PublishSessionRunningTime, p.IncludeDnfInReverseGrids,
                         p.IncludeDnsInReverseGrids, p.IncludeDsqInReverseGrids);
@@ -149,7 +149,7 @@ namespace ObriNo.UI.Modules.Settings.Promoters
                         p.SearchStartOffset, p.SearchEndOffset, p.FirstHeatInOrderOfEntry, p.ClassificationOption, p.ClassifiationLaps,
                         p.ClassificationPercentage, p.AutoConfirmResults, IsDefault, p.DefaultKartAssignmentType, p.DriverNumberDisplayMode,
                         p.PenaltyApplicationOrder, p.RaceNumbersForQualifying, p.ReportFooterImageFullName, p.DefaultGridReportFormat, p.PublicResultUrlRoot,
-                        p.NumberOfRecordsToPrint, p.PlacePenaltyMode, p.DisableReportScaling, p.AutoHoldResult, p.ShowNationality, null,
+                        p.NumberOfRecordsToPrint, p.PlacePenaltyMode, p.DisableReportScaling, p.AutoHoldResult, p.ShowNationality, new string[0],
                         p.LateEntriesOnBackOfGrid, p.CompetitorResultReportText, p.CompetitorResultReportImage, p.PaperSize, p.PublishScheduledStartTimes,
                         p.QualifyingSessionPercentageThreshold, p.PublishNotifications, p.PublishSessionRunningTime, p.IncludeDnfInReverseGrids,
                         p.IncludeDnsInReverseGrids, p.IncludeDsqInReverseGrids);

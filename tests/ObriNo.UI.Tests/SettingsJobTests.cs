@@ -1,0 +1,85 @@
+using System.Linq;
+using System.Reactive.Concurrency;
+using System.Threading.Tasks;
+using Caliburn.Micro;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using ObriNo.Core.Infrastructure;
+using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.Settings.Promoters;
+using ObriNo.UI.Modules.Settings.Tracks;
+using ObriNoService.Client;
+using Xunit;
+using static ObriNo.UI.Tests.TimingServiceCollection;
+
+namespace ObriNo.UI.Tests
+{
+    /// <summary>
+    /// The settings pages as the user works them: open the page, press add, fill in the details
+    /// screen it opens, save, and see the new entry listed; the service then holds it.
+    /// </summary>
+    [Collection(TimingServiceCollection.Name)]
+    public class SettingsJobTests
+    {
+        private readonly ITimingServiceClient _client;
+        private readonly IServiceLocator _serviceLocator;
+
+        public SettingsJobTests(ServiceFixture service)
+        {
+            _client = service.Client;
+
+            // What the client's bootstrapper registers for these pages, without the WPF dispatcher.
+            var container = new WindsorContainer();
+            container.Register(Component.For<ITimingServiceClient>().Instance(_client));
+            container.Register(Component.For<TrackDetailsViewModel>().LifestyleTransient());
+            container.Register(Component.For<PromoterDetailsViewModel>().LifestyleTransient());
+            _serviceLocator = new WindsorServiceLocator(container);
+        }
+
+        [Fact]
+        public async Task AddedTrack_IsSavedAndListed()
+        {
+            var settings = new TrackSettingsViewModel(_client, _serviceLocator, new DispatchedSchedulerWrapper(ImmediateScheduler.Instance));
+            await ScreenExtensions.TryActivateAsync(settings);
+
+            settings.AddTrack();
+            var details = settings.ActiveItem;
+            await Until(() => details.IsNew && details.CircuitMap == string.Empty, "the new track screen to load");
+            details.Code = "UIT";
+            details.TrackName = "Desktop Test Circuit";
+            details.Length = 1150;
+            details.SelectedGridType = details.GridTypes[2];
+            details.MinimumLaptime = "35.5";
+            Assert.True(details.CanSave);
+            details.Save();
+
+            await Until(() => settings.Tracks.ToList().Any(t => t.TrackName == "Desktop Test Circuit"), "the saved track to be listed");
+            var listed = settings.Tracks.Single(t => t.TrackName == "Desktop Test Circuit");
+            var saved = await _client.GetTrack(listed.TrackId);
+            Assert.True(saved.Success, saved.Error);
+            Assert.Equal(("UIT", 1150, "3x2L", "35.500"), (saved.Track.Code, saved.Track.Length, saved.Track.GridType, saved.Track.MinimumLaptime?.ToString()));
+        }
+
+        [Fact]
+        public async Task AddedPromoter_IsSavedWithItsOfficialAndListed()
+        {
+            var settings = new PromoterSettingsViewModel(_client, _serviceLocator, new DispatchedSchedulerWrapper(ImmediateScheduler.Instance));
+            await ScreenExtensions.TryActivateAsync(settings);
+
+            settings.AddPromoter();
+            var details = settings.ActiveItem;
+            details.Name = "Desktop Test Karting";
+            details.Email = "race@example.org";
+            details.AddOfficial();
+            details.Officials[0].OfficialName = "Clerk of the Course";
+            Assert.True(details.CanSave);
+            await details.Save();
+
+            Assert.Null(details.ErrorMessage);
+            await Until(() => settings.Promoters.ToList().Any(p => p.Name == "Desktop Test Karting"), "the saved promoter to be listed");
+            var saved = await _client.GetPromoter(settings.Promoters.Single(p => p.Name == "Desktop Test Karting").PromoterId);
+            Assert.Equal("race@example.org", saved.Promoter.Email);
+            Assert.Equal("Clerk of the Course", Assert.Single(saved.Promoter.Officials).Name);
+        }
+    }
+}
