@@ -1,6 +1,7 @@
 // Stand-in for the outside result services the exports post to: the promoter's results site
 // (api/v2/uploads.json, api/v2/upload/championshipTable), the UKart and TKZ result uploads
-// (multipart "file" part) and the client admin service (api/v1/timingStats).
+// (multipart "file" part), the client admin service (api/v1/timingStats) and the S3 bucket of
+// the TKZ export (PutObject, path-style PUT /bucket/key).
 // It keeps what it is sent in a folder and answers from it.
 using System;
 using System.IO;
@@ -17,7 +18,8 @@ namespace ResultServer
     /// Listens on a prefix such as http://127.0.0.1:5070/. Every POST is stored in the folder as
     /// NNNN-path.json (a gzip body unpacked, the "file" part of a multipart form taken out), with
     /// the request line and headers beside it in NNNN-path.headers.txt, and answered 200
-    /// {"stored":"NNNN-path.json"}. GET received lists the stored uploads as a JSON array and
+    /// {"stored":"NNNN-path.json"}. A PUT is an S3 PutObject: its object (aws-chunked bodies
+    /// unpacked) is stored the same way and answered 200 with its ETag. GET received lists the stored uploads as a JSON array and
     /// GET received/{name} returns one of them.
     /// </summary>
     public sealed class FolderResultServer : IDisposable
@@ -73,7 +75,17 @@ namespace ResultServer
             string contentType = "application/json";
             byte[] body;
 
-            if (request.HttpMethod == "POST")
+            if (request.HttpMethod == "PUT")
+            {
+                var name = await Store(request);
+                status = 200;
+                body = new byte[0];
+                using (var md5 = System.Security.Cryptography.MD5.Create())
+                {
+                    context.Response.AddHeader("ETag", "\"" + Convert.ToHexString(md5.ComputeHash(File.ReadAllBytes(Path.Combine(_folder, name)))).ToLowerInvariant() + "\"");
+                }
+            }
+            else if (request.HttpMethod == "POST")
             {
                 var name = await Store(request);
                 status = 200;
@@ -124,6 +136,11 @@ namespace ResultServer
                 data = unpacked.ToArray();
             }
 
+            if ((request.Headers["x-amz-content-sha256"] ?? "").StartsWith("STREAMING-", StringComparison.Ordinal))
+            {
+                data = UnpackAwsChunked(data);
+            }
+
             var boundary = GetBoundary(request.ContentType);
             if (boundary != null)
             {
@@ -141,6 +158,32 @@ namespace ResultServer
             await File.WriteAllTextAsync(Path.Combine(_folder, stem + ".headers.txt"), headers.ToString());
             await File.WriteAllBytesAsync(Path.Combine(_folder, stem + ".json"), data);
             return stem + ".json";
+        }
+
+        /// <summary>
+        /// The payload of an aws-chunked body: chunks of "hex-size[;extensions]\r\n" then that many
+        /// bytes and "\r\n", up to the chunk of size 0 (the trailers after it are dropped).
+        /// </summary>
+        private static byte[] UnpackAwsChunked(byte[] data)
+        {
+            var payload = new MemoryStream();
+            var crlf = Encoding.ASCII.GetBytes("\r\n");
+            var position = 0;
+            while (position < data.Length)
+            {
+                var lineEnd = IndexOf(data, crlf, position);
+                var sizeText = Encoding.ASCII.GetString(data, position, lineEnd - position).Split(';')[0];
+                var size = Convert.ToInt32(sizeText, 16);
+                if (size == 0)
+                {
+                    break;
+                }
+
+                payload.Write(data, lineEnd + crlf.Length, size);
+                position = lineEnd + crlf.Length + size + crlf.Length;
+            }
+
+            return payload.ToArray();
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -69,6 +70,33 @@ namespace RaceManagement.Exports.Tests
             var results = upload["sessions"][0]["results"];
             Assert.Equal(new[] { 1, 2 }, results.Where(r => (bool)r["finisher"]).Select(r => (int)r["p"]));
             Assert.Contains("Authorization: Token token=secret", File.ReadAllText(Path.Combine(_serverFolder, "0001-api_v2_uploads.headers.txt")));
+        }
+
+        [Fact]
+        public async Task The_tkz_export_is_put_in_its_s3_bucket_under_the_events_key()
+        {
+            using var db = new RaceDatabase($"http://127.0.0.1:{_port}/");
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove("TkzS3ServiceUrl");
+            config.AppSettings.Settings.Add("TkzS3ServiceUrl", $"http://127.0.0.1:{_port}/");
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
+            var settings = new TimingSettings(db.Factory.OpenStatelessSession());
+            settings.Load();
+            settings.EnableTkzExport = true;
+            settings.TkzBucketName = "tkz/results";
+            settings.TkzAccessKey = "key";
+            settings.TkzSecret = "secret";
+
+            var (result, states) = await Upload(db);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(ResultUploadState.TkzUploaded, states.Last());
+            var headers = File.ReadAllText(Path.Combine(_serverFolder, "0002-tkz_results_2024_3_Spring_20Cup.headers.txt"));
+            Assert.StartsWith("PUT /tkz/results/2024-3-Spring%20Cup.json", headers);
+            Assert.Contains("Credential=key/", headers);
+            var events = JToken.Parse(File.ReadAllText(Path.Combine(_serverFolder, "0002-tkz_results_2024_3_Spring_20Cup.json")));
+            Assert.NotEmpty(events);
         }
 
         [Fact]
