@@ -105,6 +105,14 @@ namespace Caliburn.Micro
                 return special(context);
             }
 
+            // A parameter named as an element of the view takes that element's parameter value
+            // (a list's selected item, a text box's text).
+            if (context.Source?.FindName(parameter.Name) is FrameworkElement element
+                && ConventionManager.GetElementConvention(element.GetType())?.ParameterProperty is string property)
+            {
+                return element.GetType().GetProperty(property)?.GetValue(element);
+            }
+
             if (parameter.HasDefaultValue)
             {
                 return parameter.DefaultValue;

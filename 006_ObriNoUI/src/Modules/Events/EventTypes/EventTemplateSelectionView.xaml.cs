@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.Modules.Events.EventTypes
+{
+    public partial class EventTemplateSelectionView : UserControl
+    {
+        public EventTemplateSelectionView()
+        {
+            InitializeComponent();
+        }
+    }
+}
