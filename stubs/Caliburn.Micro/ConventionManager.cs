@@ -139,6 +139,10 @@ namespace Caliburn.Micro
                 ApplyValueConverter(binding, bindableProperty, property);
             }
 
+            // As the library binds: a text box sends each change to the view model, not only when
+            // it loses focus, so guards that read the property follow the typing.
+            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+
             BindingOperations.SetBinding(element, bindableProperty, binding);
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Caliburn.Micro.XamlPlatformProvider (WPF), which is not served here: runs work on
-// the WPF dispatcher and closes a view model's windows.
+// the WPF dispatcher and closes a view model through its parent conductor or its window.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -78,6 +78,13 @@ namespace Caliburn.Micro
 
         public Func<CancellationToken, Task> GetViewCloseAction(object viewModel, ICollection<object> views, bool? dialogResult)
         {
+            // A screen held by a conductor (a tab, a module) is closed by that conductor; only a
+            // screen with no parent conductor closes the window showing it.
+            if (viewModel is IChild child && child.Parent is IConductor conductor)
+            {
+                return cancellationToken => conductor.CloseItemAsync(viewModel, cancellationToken);
+            }
+
             return cancellationToken =>
             {
                 foreach (var view in views)

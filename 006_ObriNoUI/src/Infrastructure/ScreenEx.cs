@@ -7,9 +7,9 @@ namespace ObriNo.UI.Infrastructure
 {
     /// <summary>
     /// Screen base with its own activation and deactivation; the display name defaults to the full
-    /// type name.
+    /// type name. A conductor sets its Parent through IChild, as it does for the library's Screen.
     /// </summary>
-    public class ScreenEx : ViewAware, IScreen
+    public class ScreenEx : ViewAware, IScreen, IChild
     {
         private bool _isActive;
         private bool _isInitialized;
