@@ -131,8 +131,10 @@ namespace ObriNo.UI
                 _container.Register(Component.For<IWindowManager>().ImplementedBy<WindowManager>().LifestyleSingleton());
                 _container.Register(Component.For<IEventAggregator>().ImplementedBy<EventAggregator>().LifestyleSingleton());
                 // Everything in the shell namespace is a singleton, so the one IShell shown at
-                // startup is also what later resolutions return.
-                _container.Register(Classes.FromThisAssembly().InSameNamespaceAs<IShell>().WithServiceDefaultInterfaces().LifestyleSingleton());
+                // startup is also what later resolutions return. The module host is also the
+                // IAppViewModel that startup activates.
+                _container.Register(Classes.FromThisAssembly().InSameNamespaceAs<IShell>().WithServiceDefaultInterfaces()
+                    .ConfigureFor<ModulesViewModel>(c => c.Forward<IAppViewModel>()).LifestyleSingleton());
                 _container.Register(Classes.FromThisAssembly().InSameNamespaceAs<ILicenseFlyoutViewModel>().WithServiceDefaultInterfaces().LifestyleTransient());
                 _container.Register(Classes.FromThisAssembly().InSameNamespaceAs<Modules.TimingControl.ITimingControlViewModel>().WithServiceDefaultInterfaces().LifestyleTransient());
                 // Event and template view models are excluded here because they are registered

@@ -19,9 +19,10 @@ namespace ObriNo.UI.Shell
 
     /// <summary>
     /// Main module host. It lists modules in their Order, with one active at a time, and ticks a
-    /// clock every second while active.
+    /// clock every second while active. It is the app view the startup and first-time setup open
+    /// (IAppViewModel).
     /// </summary>
-    public class ModulesViewModel : Conductor<IScreen>.Collection.OneActive, IModulesViewModel
+    public class ModulesViewModel : Conductor<IScreen>.Collection.OneActive, IModulesViewModel, IAppViewModel
     {
         private readonly IEnumerable<IModule> _modules;
         private readonly IDispatcherScheduler _dispatcherScheduler;
