@@ -309,8 +309,9 @@ public class TimingSettings : ITimingSettings
                || !result;
         set
         {
-            _settings[TimingSettingKey.IsfirstRun] = value.ToString();
-            UpdateSetting(TimingSettingKey.IsfirstRun, value.ToString()).NotAwaited(_logger, nameof(IsfirstRun));
+            // The getter reads a stored "True" as setup done, so the negation is what is stored.
+            _settings[TimingSettingKey.IsfirstRun] = (!value).ToString();
+            UpdateSetting(TimingSettingKey.IsfirstRun, (!value).ToString()).NotAwaited(_logger, nameof(IsfirstRun));
         }
     }
 

@@ -14,6 +14,7 @@ namespace ObriNo.UI.Modules.Startup
     public class FirstTimeSetupViewModel: ScreenEx, IDataErrorInfo
     {
         private readonly ITimingServiceClient _timingServiceClinet;
+        private readonly ITimingSettings _timingSettings;
         private bool _useForCompetititionRacing;
         private bool _useForRentalKarting;
         private bool _loopKartAssignment;
@@ -33,9 +34,10 @@ namespace ObriNo.UI.Modules.Startup
         private string _competitionPromoterName;
         private string _error;
 
-        public FirstTimeSetupViewModel(ITimingServiceClient timingServiceClinet)
+        public FirstTimeSetupViewModel(ITimingServiceClient timingServiceClinet, ITimingSettings timingSettings)
         {
             _timingServiceClinet = timingServiceClinet;
+            _timingSettings = timingSettings;
         }
 
 
@@ -148,7 +150,7 @@ namespace ObriNo.UI.Modules.Startup
         }
 
         /// <summary>
-        /// Skipping saves nothing and goes straight to the main view.
+        /// Skipping applies none of the choices and goes straight to the main view.
         /// </summary>
         public void SkipSetup()
         {
@@ -197,11 +199,13 @@ namespace ObriNo.UI.Modules.Startup
         }
 
         /// <summary>
-        /// Navigation works only when the parent is the shell; with any other parent, or none, this
+        /// Setup is finished once applied or skipped, so it is not offered on the next local start.
+        /// Navigation works only when the parent is the shell; with any other parent, or none, it
         /// does nothing.
         /// </summary>
         private void ShowAppView()
         {
+            _timingSettings.IsfirstRun = false;
             if (Parent is ShellViewModel sh)
             {
                 sh.ActivateItem<IAppViewModel>();
