@@ -1,0 +1,59 @@
+using System;
+using System.Linq;
+using System.Reactive.Concurrency;
+using System.Threading.Tasks;
+using ObriNo.Core;
+using ObriNo.Core.Enums;
+using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.UI.CommonViews.Flyouts;
+using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.Events;
+using ObriNo.UI.Modules.Events.Flyouts;
+using ObriNo.UI.Modules.Events.Flyouts.Import;
+using ObriNoService.Client;
+using ObriNoService.Contracts.Dto;
+using Xunit;
+
+namespace ObriNo.UI.Tests
+{
+    /// <summary>
+    /// The info panel of an open event: it shows the event's settings, the user changes them and
+    /// presses save, and the service holds the change.
+    /// </summary>
+    [Collection(TimingServiceCollection.Name)]
+    public class EventInfoJobTests
+    {
+        private readonly ITimingServiceClient _client;
+
+        public EventInfoJobTests(ServiceFixture service)
+        {
+            _client = service.Client;
+        }
+
+        [Fact]
+        public async Task EditedEventInfo_IsSavedToTheService()
+        {
+            var track = await _client.AddTrack("INF", "Info Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Club Round", KartAssignmentType.Manual, false,
+                DateTime.Today.AddHours(9), new ClassGroupInfo[0]);
+            Assert.True(created.Success, created.Error);
+            var info = new EventInfoViewModel(_client, new ReactiveMessenger(), null, new TimingSettings(_client, NullLogger.Instance),
+                new DispatchedSchedulerWrapper(ImmediateScheduler.Instance), new PrintOptionsFlyoutViewModel(_client), new UploadResultFlyoutViewModel(_client),
+                new AddClassFlyoutViewModel(_client), new SetRaceNumbersViewModel(_client), new AdjustSessionStartTimesViewModel(_client),
+                new AdjustSessionDurationsViewModel(_client), new ImportCompetitorsFlyoutViewModel(_client), new ExportFiaIrkResultFlyoutViewModel(_client));
+
+            await info.Initialize(created.NewEventId);
+            Assert.Null(info.ErrorMessage);
+            Assert.Equal(("Club Round", track.TrackId, promoter.PromoterId, false), (info.EventName, info.SelectedTrack.Id, info.SelectedPromoter.Id, info.PublishNotifications));
+            info.EventName = "Club Round 2";
+            info.PublishNotifications = true;
+            Assert.True(info.CanSave);
+            await info.Save();
+
+            Assert.Null(info.ErrorMessage);
+            var saved = (await _client.FindEvent(created.NewEventId)).Event;
+            Assert.Equal(("Club Round 2", true, track.TrackId, KartAssignmentType.Manual), (saved.Name, saved.PublishNotifications, saved.TrackId, saved.KartAssignmentType));
+        }
+    }
+}
