@@ -32,10 +32,11 @@ namespace Caliburn.Micro
 
         static ConventionManager()
         {
-            AddElementConvention<FrameworkElement>(FrameworkElement.DataContextProperty, "DataContext", "Loaded");
+            AddElementConvention<FrameworkElement>(UIElement.VisibilityProperty, "DataContext", "Loaded");
             AddElementConvention<UserControl>(UserControl.VisibilityProperty, "DataContext", "Loaded");
             AddElementConvention<PasswordBox>(null, "Password", "PasswordChanged");
             AddElementConvention<ButtonBase>(ContentControl.ContentProperty, "DataContext", "Click");
+            AddElementConvention<DatePicker>(DatePicker.SelectedDateProperty, "SelectedDate", "SelectedDateChanged");
             AddElementConvention<ToggleButton>(ToggleButton.IsCheckedProperty, "IsChecked", "Click");
             AddElementConvention<TextBox>(TextBox.TextProperty, "Text", "TextChanged");
             AddElementConvention<TextBlock>(TextBlock.TextProperty, "Text", "DataContextChanged");
