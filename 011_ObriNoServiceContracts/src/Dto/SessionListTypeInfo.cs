@@ -17,7 +17,7 @@ namespace ObriNoService.Contracts.Dto
         Competition = Session,
         Performance = Session,
         Result = Session,
-        Sm = Session,
+        Sm = Break,
         Qualifying = Merge,
         QualifyingMerge = Merge,
         MergedSession = Merge,
