@@ -199,17 +199,17 @@ namespace RaceManagement.Core.Builders
 
         /// <summary>
         /// Adds a new competitor with the given number and name; the external id, when given,
-        /// is the key the per-competitor settings use, and karts is the hire transponder the
-        /// competitor runs with.
+        /// is the key the per-competitor settings use, and the transponder number is the
+        /// competitor's own transponder.
         /// </summary>
         public EventBuilder WithCompetitor(
-            string externalId,
+            string number,
             string name,
             RaceClass rc,
-            bool timed,
-            string teamName = null,
-            int? karts = null,
-            string extId = null,
+            bool isNovice,
+            string subClass = null,
+            int? transponderNumber = null,
+            string externalId = null,
             CompetitorGroup cg = null,
             string resultsNickname = null,
             bool hideOnResults = false,
@@ -218,26 +218,26 @@ namespace RaceManagement.Core.Builders
         {
             var competitor = new Competitor
             {
-                Number = externalId,
+                Number = number,
                 Name = name,
                 RaceClass = rc,
-                ExternalId = extId,
+                SubClass = subClass,
+                ExternalId = externalId,
                 ResultsNickname = resultsNickname,
                 HideOnResults = hideOnResults,
                 GlobalPrivenexId = privenexId,
                 ThirdPartyId = thirdPartyId,
-                WasImported = !string.IsNullOrWhiteSpace(extId)
+                WasImported = !string.IsNullOrWhiteSpace(externalId)
             };
+            if (transponderNumber.HasValue)
+            {
+                competitor.PersonalTransponder = transponderNumber.Value;
+            }
+
             // The new competitor joins the event's championship for its class, which saves it.
             _event.Championships.FirstOrDefault(c => c.RaceClass?.Id == rc?.Id)?.AddCompetitor(competitor);
             WithCompetitor(competitor, cg);
-            var eventCompetitor = _competitors[_competitors.Count - 1];
-            eventCompetitor.TeamName = teamName;
-            if (karts.HasValue && karts.Value > 0)
-            {
-                eventCompetitor.HireTransponder = karts.Value;
-            }
-
+            _competitors[_competitors.Count - 1].IsNovice = isNovice;
             return this;
         }
 

@@ -146,13 +146,13 @@ namespace ObriNoService.Command.Templates
                             }
 
                             eb.WithCompetitor(
-                                      externalId: number,
+                                      number: number,
                                       name: c.c.Name,
                                       rc: champ.RaceClass, 
-                                      timed: false,
-                                      teamName: string.Empty,
-                                      karts: null, 
-                                      extId: c.c.ExternalId,
+                                      isNovice: false,
+                                      subClass: string.Empty,
+                                      transponderNumber: null, 
+                                      externalId: c.c.ExternalId,
                                       cg: null,
                                       resultsNickname: c.c.ResultsNickname,
                                       hideOnResults: c.c.HideOnResults,
