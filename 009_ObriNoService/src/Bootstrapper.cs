@@ -171,6 +171,7 @@ namespace ObriNoService
                 Component.For<IEventSourceClient>().ImplementedBy<PrivenexStandardApiEventSourceClient>().LifestyleSingleton(),
                 Component.For<IEventSourceClient>().ImplementedBy<BookNowEventSourceClient>().LifestyleSingleton(),
                 Component.For<IEventSourceClient>().ImplementedBy<ValbetoParkEventSourceClient>().LifestyleSingleton(),
+                Component.For<IEventSourceClient>().ImplementedBy<NoEventSourceClient>().LifestyleSingleton(),
                 Component.For<IImportClient>().ImplementedBy<ImportClient>().LifestyleSingleton(),
                 Component.For<IImportClientListener>().ImplementedBy<ImportClientListener>().LifestyleSingleton(),
                 Component.For<IIncidentManagementClient>().ImplementedBy<IncidentManagementClient>().LifestyleSingleton(),
