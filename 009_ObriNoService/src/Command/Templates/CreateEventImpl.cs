@@ -279,7 +279,7 @@ namespace ObriNoService.Command.Templates
                                     // competitors.
                                     if (!string.IsNullOrWhiteSpace(c.ExternalId) && c.ExternalId != "0" && !string.IsNullOrWhiteSpace(c.ExternalId) && !c.IsCareOf && champ != null)
                                     {
-                                        competitor = champ.Competitors.FirstOrDefault(x => x.ExternalId == c.ExternalId);
+                                        competitor = champ.Competitors.FirstOrDefault(x => x.ExternalId == c.CustomerId);
                                     }
 
                                     // This is the fallback when no stored competitor has the same
@@ -295,14 +295,14 @@ namespace ObriNoService.Command.Templates
                                         if (competitor == null)
                                         {
                                             // See if we've matched names and they do have an external ID and don't match what's in this race
-                                            competitor = name_matches.FirstOrDefault(x => !competitors.Any(y => y.ExternalId == x.ExternalId));
+                                            competitor = name_matches.FirstOrDefault(x => !competitors.Any(y => y.CustomerId == x.ExternalId));
                                         }
                                         if (competitor != null)
                                         {
                                             // The reused competitor takes the booking's ids, and
                                             // its personal transponder is replaced only when the
                                             // booking supplies one.
-                                            competitor.ExternalId = c.ExternalId;
+                                            competitor.ExternalId = c.CustomerId;
                                             competitor.GlobalPrivenexId = c.PrivenexId;
                                             competitor.ThirdPartyId = c.ThirdPartyId;
                                             if (c.TransponderNumber != null)
@@ -320,7 +320,7 @@ namespace ObriNoService.Command.Templates
                                             !string.IsNullOrWhiteSpace(c.Number) || (numberDisplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber && (!useTransponders || numberDisplayMode != ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber || !ta.RetainKartAcrossSessions)) ?
                                             c.Number : (pos++).ToString(), c.Name, 
                                             cls, false, subClass, 
-                                            c.TransponderNumber, c.ExternalId, 
+                                            c.TransponderNumber, c.CustomerId, 
                                             cg, c.ResultsNickname, c.HideOnResults,
                                             c.PrivenexId, c.ThirdPartyId);
                                     }
@@ -331,12 +331,15 @@ namespace ObriNoService.Command.Templates
 
                                     if (c.SignedOn)
                                     {
-                                        evBuilder.IsSignedOn(cls.Id, c.ExternalId);
+                                        evBuilder.IsSignedOn(cls.Id, c.CustomerId);
                                     }
 
-                                    evBuilder.WithEmailResults(cls.Id, c.ExternalId, c.EmailResults);
-                                    evBuilder.WithPrintLaptimes(cls.Id, c.ExternalId, c.PrintLaptimes);
-                                    evBuilder.WithLastBookingChanged(cls.Id, c.ExternalId, c.LastChanged);
+                                    // Keyed by the customer id and carrying the booking's hash, as the re-sync
+                                    // (FINDIMPCHNGS, REIMPEVTCOMPS) matches and compares entrants.
+                                    evBuilder.WithEmailResults(cls.Id, c.CustomerId, c.EmailResults);
+                                    evBuilder.WithPrintLaptimes(cls.Id, c.CustomerId, c.PrintLaptimes);
+                                    evBuilder.WithLastBookingChanged(cls.Id, c.CustomerId, c.LastChanged);
+                                    evBuilder.WithBookingHash(cls.Id, c.CustomerId, c.GetBookingHash());
                                 }
                             }
                         }
