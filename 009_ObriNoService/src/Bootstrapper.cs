@@ -29,6 +29,7 @@ using Log4NetLogger = ObriNo.Core.Infrastructure.Logging.Log4NetLogger;
 using RaceManagement.Core.Data;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.Display;
 using RaceManagement.Core.Model.SessionTypes;
 using RaceManagement.Exports;
 using RaceManagement.Timing.Engine;
@@ -97,7 +98,7 @@ namespace ObriNoService
                     .LifestyleTransient(),
 
                 // Database: one session factory; sessions are opened per resolve and closed when released.
-                Component.For<ISessionFactory>().Instance(SeedReferenceData(SeedSessionTypes(SessionFactoryBuilder.Build(databaseFilePath)))),
+                Component.For<ISessionFactory>().Instance(SeedDisplays(SeedReferenceData(SeedSessionTypes(SessionFactoryBuilder.Build(databaseFilePath))))),
                 Component.For<ISession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenSession()).LifestyleTransient(),
                 Component.For<IStatelessSession>().UsingFactoryMethod(kernel => kernel.Resolve<ISessionFactory>().OpenStatelessSession()).LifestyleTransient(),
                 Component.For<IReadOnlySession>().ImplementedBy<ReadOnlySession>().LifestyleTransient(),
@@ -362,6 +363,46 @@ namespace ObriNoService
                         }
 
                         query.ExecuteUpdate();
+                    }
+                }
+
+                tx.Commit();
+            }
+
+            return sessionFactory;
+        }
+
+        /// <summary>
+        /// A new database gets one display of each kind the commands and the desktop's display
+        /// settings look up, named by its kind as they look it up (the e-flag controls enable
+        /// "Driver Notification"), switched off (started by hand, not enabled) and set as the
+        /// desktop sets a new one: the LED boards' first models on no COM port yet, the e-flag
+        /// panel on the TV playlist's loopback address, the RMonitor feed on port 5000. The live
+        /// results publisher posts to the promoter's live timing address (WebPublishUrl at the
+        /// initial setup). A database that has displays is left as it is.
+        /// </summary>
+        private static ISessionFactory SeedDisplays(ISessionFactory sessionFactory)
+        {
+            using (var session = sessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                if (Convert.ToInt64(session.CreateSQLQuery("select count(*) from TimingDisplayBase").UniqueResult()) == 0)
+                {
+                    TimingDisplayBase[] displays =
+                    {
+                        new WebPublisherDisplay(),
+                        new SingleLineDisplay { Model = SingleLineDisplayModel.TagHL980 },
+                        new MultiLineDisplay { Model = MultilineDisplayModel.Type1 },
+                        new DriverNotificationDisplay { Model = "TV Playlist", ComPort = "127.0.0.1" },
+                        new SafetyLightsDisplay { ConnectionString = "" },
+                        new RMonitorDisplay { Port = 5000 }
+                    };
+                    foreach (var display in displays)
+                    {
+                        display.Name = display.Type;
+                        display.StartupMode = StartupMode.Manual;
+                        display.Enabled = false;
+                        session.Save(display);
                     }
                 }
 

@@ -5,7 +5,7 @@ namespace RaceManagement.Core.Model.Display
     /// </summary>
     public class DriverNotificationDisplay : LedDisplay
     {
-        public override string Type => "Driver Notification Display";
+        public override string Type => "Driver Notification";
 
         public virtual string Model
         {
