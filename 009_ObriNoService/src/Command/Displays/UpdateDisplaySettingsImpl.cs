@@ -240,6 +240,7 @@ namespace ObriNoService.Command.Displays
                             var fpNew = new FlagPoint
                             {
                                 Name = fp.Name,
+                                Code = fp.Code,
                                 SafetyLightId = fp.SafetyLightId,
                             };
                             // Save assigns the generated Id, which is why fpNew.Id is read only
