@@ -1,7 +1,8 @@
 // Stand-in for the outside result services the exports post to: the promoter's results site
 // (api/v2/uploads.json, api/v2/upload/championshipTable), the UKart and TKZ result uploads
-// (multipart "file" part), the client admin service (api/v1/timingStats) and the S3 bucket of
-// the TKZ export (PutObject, path-style PUT /bucket/key).
+// (multipart "file" part), the client admin service (api/v1/timingStats), the S3 bucket of
+// the TKZ export (PutObject, path-style PUT /bucket/key) and the live results site the web
+// publisher posts each live result to (the promoter's live timing address).
 // It keeps what it is sent in a folder and answers from it.
 using System;
 using System.IO;
