@@ -1,0 +1,114 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using ObriNoService.Client;
+using ObriNoService.Contracts.Dto;
+using ResultServer;
+using Xunit;
+
+namespace ObriNoService.Tests
+{
+    /// <summary>
+    /// The displays of a new database as the desktop's display settings use them: the displays are
+    /// listed, the live results display switched on posts the timed race to the promoter's live
+    /// timing address (WebPublishUrl at the first-time setup, here a result server stand-in in
+    /// this process), and a new flag point keeps its code.
+    /// </summary>
+    public class DisplayJobTests : IClassFixture<DisplayJobTests.PublishedRace>
+    {
+        private readonly PublishedRace _race;
+
+        public DisplayJobTests(PublishedRace race)
+        {
+            _race = race;
+        }
+
+        [Fact]
+        public async Task NewDatabase_ListsItsDisplays_PublishesLiveResults_AndKeepsNewFlagPointCodes()
+        {
+            var displays = (await _race.Client.GetDisplaySettings()).DisplaySettings;
+            Assert.Equal("Single Line Display", displays.SingleLineDisplay.Name);
+            Assert.Equal("Multi Line Display", Assert.Single(displays.MultiLineDisplay).Name);
+            Assert.Equal("Driver Notification", displays.EflagDisplay.Name);
+            Assert.Equal("127.0.0.1", displays.EflagDisplay.ConnectionDetails);
+            Assert.Equal("Safety Lights", displays.SafetyLights.Name);
+            Assert.Equal("RMonitor", displays.RMonitorDisplay.Name);
+            Assert.Equal("Web Publisher", displays.LiveTiming.Name);
+            Assert.True(displays.LiveTiming.Enabled);
+            Assert.False(displays.EflagDisplay.Enabled);
+
+            var posts = Directory.GetFiles(_race.ReceivedFolder, "*-data_club.json").Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
+            Assert.Contains(posts, p => (string)p["SessionName"] == "Race"
+                                        && p["Result"] is JArray rows && rows.Count == 3
+                                        && rows.All(r => (int)r["NumberOfLaps"] == 2));
+
+            var saved = await _race.Client.UpdateDisplaySettings(null, null, null, null, null,
+                new[] { new FlagPointInfo { Name = "Post 1", Code = "P1", SafetyLightId = "L1" } }, null);
+            Assert.True(saved.Success, saved.Error);
+            Assert.Equal("P1", Assert.Single(saved.FlagPoints).Code);
+            Assert.Equal("P1", Assert.Single((await _race.Client.GetDisplaySettings()).DisplaySettings.FlagPoints).Code);
+        }
+
+        /// <summary>
+        /// A club set up with WebPublishUrl on the stand-in; the live results display is switched
+        /// on by name, as the desktop's live timing switch does, before a two lap race is timed.
+        /// </summary>
+        public sealed class PublishedRace : TimedServiceRun, IDisposable
+        {
+            private readonly FolderResultServer _server;
+
+            public PublishedRace()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                ReceivedFolder = Path.Combine(Home, "received");
+                _server = new FolderResultServer($"http://127.0.0.1:{port}/", ReceivedFolder);
+                SetAppSettings(("WebPublishUrl", $"http://127.0.0.1:{port}/data/{{0}}.json"), ("TimeServers", "127.0.0.1"));
+            }
+
+            public string ReceivedFolder { get; }
+
+            protected override async Task Arrange()
+            {
+                var (eventId, competitorIds) = await CreateEvent("Live Cup", 3);
+                var race = await Client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "2L", TrackId = TrackId, SessionTypeId = 3, PublishResults = true });
+                Assert.True(race.Success, race.Error);
+                Assert.True((await Client.AddCompetitorsToSession(eventId, race.NewSessionId, competitorIds)).Success);
+
+                await Restart();
+                var enabled = await Client.EnableDisplay("Web Publisher");
+                Assert.True(enabled.Success, enabled.Error);
+                await Time(eventId, race.NewSessionId, 2);
+            }
+
+            private static void SetAppSettings(params (string Key, string Value)[] settings)
+            {
+                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                foreach (var (key, value) in settings)
+                {
+                    config.AppSettings.Settings.Remove(key);
+                    if (value != null)
+                    {
+                        config.AppSettings.Settings.Add(key, value);
+                    }
+                }
+
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+            }
+
+            public void Dispose()
+            {
+                SetAppSettings(("WebPublishUrl", null), ("TimeServers", null));
+                _server.Dispose();
+            }
+        }
+    }
+}
