@@ -7,16 +7,18 @@ using ObriNo.Core.Model;
 namespace RaceManagement.Core.Model.SessionTypes
 {
     /// <summary>
-    /// The passings of one session, loaded with it or added while it is timed.
+    /// The passings of one session, loaded with it or added while it is timed. The list is the
+    /// session's mapped passing collection (see SessionOverride), so it is kept as given: the
+    /// mapping hands in a lazy list that loads the passings when first read.
     /// </summary>
     public class PassingCollection : IEnumerable<Passing>
     {
-        private List<Passing> _passings = new List<Passing>();
+        private IList<Passing> _passings = new List<Passing>();
 
         public IList<Passing> Passings
         {
             get => _passings;
-            set => _passings = value?.ToList() ?? new List<Passing>();
+            set => _passings = value ?? new List<Passing>();
         }
 
         public void Add(Passing passing)

@@ -8,9 +8,10 @@ using RaceManagement.Core.NHibernateTypes;
 namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
 {
     /// <summary>
-    /// Adjusts the automapped Session: values worked out from other data get no columns, passings
-    /// and aux inputs are loaded by their own queries (see NHibernateExtensions.LoadSessionPassings)
-    /// rather than as collections, and the lists kept as text are stored in one column each.
+    /// Adjusts the automapped Session: values worked out from other data get no columns, the
+    /// passings are a lazy collection of the session (NHibernateExtensions.LoadSessionPassings
+    /// fills them with one query where it is called), aux inputs are loaded by their own query,
+    /// and the lists kept as text are stored in one column each.
     /// </summary>
     public class SessionOverride : IAutoMappingOverride<Session>
     {
@@ -58,6 +59,13 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
                 .ParentKeyColumn("ParentSessionId")
                 .ChildKeyColumn("QualifyingMergeId")
                 .Cascade.None();
+            // The passings are the Passing rows of the session; each passing writes its own
+            // session key. Loaded when first read, so a session loaded any way has its laps.
+            mapping.Component(x => x.PassingCollection, c =>
+                c.HasMany(p => p.Passings)
+                    .KeyColumn("SessionId")
+                    .Inverse()
+                    .Cascade.None());
             // The weather is a value kept in columns of the session row.
             mapping.Component(x => x.WeatherStatus, c =>
             {
@@ -77,7 +85,6 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
             mapping.IgnoreProperty(x => x.GroupCount);
             mapping.IgnoreProperty(x => x.GroupCodes);
             mapping.IgnoreProperty(x => x.CompetitorCount);
-            mapping.IgnoreProperty(x => x.PassingCollection);
             mapping.IgnoreProperty(x => x.AuxInputs);
             mapping.IgnoreProperty(x => x.ExcludeFirstLapFromBestLaps);
             mapping.IgnoreProperty(x => x.MaxPrecision);
