@@ -42,7 +42,8 @@ namespace RaceManagement.Core.Data.NHibernate
             }.ToString();
 
             return Fluently.Configure()
-                .Database(SQLiteConfiguration.Standard.ConnectionString(connectionString))
+                // The dialect declares the column types the code's own SQL reads.
+                .Database(SQLiteConfiguration.Standard.ConnectionString(connectionString).Dialect<SQLiteColumnTypesDialect>())
                 .Mappings(m => m.AutoMappings.Add(CreateModel()))
                 // Columns such as Group are SQL keywords, so keywords are quoted.
                 .ExposeConfiguration(cfg => cfg.SetProperty(global::NHibernate.Cfg.Environment.Hbm2ddlKeyWords, "auto-quote"));
