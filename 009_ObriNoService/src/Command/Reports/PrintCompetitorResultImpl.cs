@@ -47,8 +47,11 @@ namespace ObriNoService.Command.Reports
                 .ThenBy(s => s.Number)
                 .ToList();
 
-            return new CompetitorResultReport(_printProcessor, evt, sessions, args.HideSectorTimes, args.SortOrder,
+            var report = new CompetitorResultReport(_printProcessor, evt, sessions, args.HideSectorTimes, args.SortOrder,
                 args.EventCompetitorIds, args.RaceCompetitorIds);
+            report.PrepareDocument();
+
+            return report;
         }
 
         protected override string[] FormatTransactionLogArgs(Contracts.Command.Reports.PrintCompetitorResultArgs args)
