@@ -32,6 +32,8 @@ namespace ObriNoService.Command
             var max = transponders.Where(t => t.LongNumber > 0).OrderByDescending(t => t.Id).Select(t => t.Id).FirstOrDefault();
 
             var fileName = PrivenexFolders.GetMyDocumentsPath("Transponders.csv");
+            // A new installation has no ObriNo folder in the documents yet.
+            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 
             if(File.Exists(fileName))
                 File.Delete(fileName);
