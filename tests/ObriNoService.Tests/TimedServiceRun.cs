@@ -93,9 +93,10 @@ namespace ObriNoService.Tests
 
         /// <summary>
         /// Times the session from decoder crossings, the drivers finishing in order of their
-        /// numbers a second and a half apart, then issues its result.
+        /// numbers a second and a half apart, then issues its result. The first crossing is
+        /// <paramref name="lead"/> seconds after the green flag.
         /// </summary>
-        protected async Task<ConfirmedResultInfo[]> Time(int eventId, int sessionId, int laps)
+        protected async Task<ConfirmedResultInfo[]> Time(int eventId, int sessionId, int laps, int lead = 40)
         {
             var drivers = (await Client.GetSessionCompetitors(sessionId)).SessionCompetitors.OrderBy(c => int.Parse(c.Number)).ToList();
             var finished = new TaskCompletionSource<bool>();
@@ -109,7 +110,7 @@ namespace ObriNoService.Tests
             {
                 Assert.True((await Client.ChangeSession(eventId, sessionId)).Success);
                 Assert.True((await Client.StartSession(sessionId)).Success);
-                var first = DateTime.UtcNow.AddSeconds(40);
+                var first = DateTime.UtcNow.AddSeconds(lead);
                 for (var lap = 0; lap <= laps; lap++)
                 {
                     for (var i = 0; i < drivers.Count; i++)
