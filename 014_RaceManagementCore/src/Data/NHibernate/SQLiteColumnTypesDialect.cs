@@ -7,7 +7,7 @@ namespace RaceManagement.Core.Data.NHibernate
     /// The SQLite dialect with the column types the code's own SQL reads its values as. SQLite
     /// hands a column back as the .NET type its declared type names, and this NHibernate's
     /// dialect declares only the storage classes (INTEGER, TEXT), which come back as long and
-    /// string. Here whole numbers are INT (read as int, and as the value of an enum), flags BOOL
+    /// string. Here int columns are INT (read as int, and as the value of an enum), flags BOOL
     /// and dates DATETIME, as the queries of PrintNotificationsReport and
     /// GetUpcomingServiceItemsImpl read them.
     /// </summary>
