@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -61,6 +62,21 @@ namespace ObriNoService.Tests
             var notification = await added.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(addTrack.TrackId, notification.TrackId);
             Assert.Equal("Broadcast Circuit", notification.NewTrackInfo.Name);
+        }
+
+        [Fact]
+        public async Task ResynchronizedDisplays_OfANewDatabase_AreEachNotifiedAsSwitchedOff()
+        {
+            using var client = _service.Connect();
+            var states = new List<DisplayStateChanged>();
+            using var subscription = client.DisplayStateChanged.Subscribe(states.Add);
+
+            var synced = await client.ResynchronizeDisplays();
+
+            Assert.True(synced.Success, synced.Error);
+            Assert.Equal(new[] { "Driver Notification", "Multi Line Display", "RMonitor", "Safety Lights", "Single Line Display", "Web Publisher" },
+                states.Select(s => s.Name).OrderBy(n => n));
+            Assert.Equal("disabled", Assert.Single(states, s => s.Name == "Web Publisher").NewState);
         }
 
         [Fact]

@@ -46,7 +46,7 @@ using ObriNo.Core;
 		private readonly Subject<string> _lastError = new Subject<string>();
 		private readonly Subject<string> _lastWarning = new Subject<string>();
 		private readonly ILogger _logger;
-		private readonly Subject<DisplayState> _stateChanged = new Subject<DisplayState>();
+		private readonly BehaviorSubject<DisplayState> _stateChanged = new BehaviorSubject<DisplayState>(DisplayState.Disabled);
 		private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
 		private readonly object _lock = new object();
 		private readonly EventLoopScheduler _scheduler;
