@@ -1,7 +1,7 @@
 // Stand-in for Caliburn.Micro actions (WPF) - ActionMessage, ActionExecutionContext, Parser and
-// MessageBinder - which are not served here: an action message runs the method of its element's
-// data context named MethodName; a method returning a Task runs as a coroutine, so its failure is
-// reported through Coroutine.Completed.
+// MessageBinder - which are not served here: an action message runs the method named MethodName
+// of the nearest data context up the element tree that has it; a method returning a Task runs as
+// a coroutine, so its failure is reported through Coroutine.Completed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interactivity;
+using System.Windows.Media;
 
 namespace Caliburn.Micro
 {
@@ -32,11 +33,24 @@ namespace Caliburn.Micro
     {
         public string MethodName { get; set; }
 
+        /// <summary>
+        /// The texts of the arguments given with the message (Message.Attach).
+        /// </summary>
+        public List<string> Parameters { get; } = new List<string>();
+
         protected override void Invoke(object eventArgs)
         {
-            var target = AssociatedObject?.DataContext;
-            var method = target?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                .FirstOrDefault(m => string.Equals(m.Name, MethodName, StringComparison.OrdinalIgnoreCase));
+            // As the library finds the target: an action in an item template reaches the screen
+            // that holds the list.
+            object target = null;
+            MethodInfo method = null;
+            for (var element = AssociatedObject; element != null && method == null; element = (VisualTreeHelper.GetParent(element) ?? element.Parent) as FrameworkElement)
+            {
+                target = element.DataContext;
+                method = target?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                    .FirstOrDefault(m => string.Equals(m.Name, MethodName, StringComparison.OrdinalIgnoreCase));
+            }
+
             if (method == null)
             {
                 return;
@@ -52,7 +66,8 @@ namespace Caliburn.Micro
                 Method = method
             };
 
-            var parameters = method.GetParameters().Select(p => MessageBinder.Bind(context, p)).ToArray();
+            var parameters = method.GetParameters()
+                .Select((p, i) => i < Parameters.Count ? MessageBinder.Bind(context, Parameters[i]) : MessageBinder.Bind(context, p)).ToArray();
             var result = method.Invoke(target, parameters);
 
             if (result is Task task)
@@ -87,6 +102,14 @@ namespace Caliburn.Micro
                 { "$executionContext", c => c },
                 { "$view", c => c.View }
             };
+
+        /// <summary>
+        /// A given argument: a special value by its name, otherwise its text.
+        /// </summary>
+        internal static object Bind(ActionExecutionContext context, string text)
+        {
+            return SpecialValues.TryGetValue(text, out var special) ? special(context) : text;
+        }
 
         internal static object Bind(ActionExecutionContext context, ParameterInfo parameter)
         {

@@ -62,14 +62,41 @@ namespace Caliburn.Micro
                     }
 
                     ApplyItemTemplate((ItemsControl)element, property);
-                    var selectedPath = GetPropertyCaseInsensitive(viewModelType, "Selected" + Singular(path)) ?? GetPropertyCaseInsensitive(viewModelType, "Active" + Singular(path));
-                    if (selectedPath != null)
-                    {
-                        SetBindingWithoutBindingOverwrite(viewModelType, selectedPath.Name, selectedPath, element, convention, Selector.SelectedItemProperty);
-                    }
-
+                    ConfigureSelectedItem(viewModelType, path, element, convention);
                     return true;
                 };
+
+            // Each tab shows its item's view; the header is the item template the view gives.
+            AddElementConvention<TabControl>(ItemsControl.ItemsSourceProperty, "SelectedItem", "SelectionChanged")
+                .ApplyBinding = (viewModelType, path, property, element, convention) =>
+                {
+                    if (!SetBindingWithoutBindingOverwrite(viewModelType, path, property, element, convention, ItemsControl.ItemsSourceProperty))
+                    {
+                        return false;
+                    }
+
+                    var tabControl = (TabControl)element;
+                    if (tabControl.ContentTemplate == null && tabControl.ContentTemplateSelector == null)
+                    {
+                        tabControl.ContentTemplate = DefaultItemTemplate;
+                    }
+
+                    ConfigureSelectedItem(viewModelType, path, element, convention);
+                    return true;
+                };
+        }
+
+        /// <summary>
+        /// Binds a selector's selected item to Selected{Item} or Active{Item} of the view model,
+        /// when it has one.
+        /// </summary>
+        public static void ConfigureSelectedItem(Type viewModelType, string path, FrameworkElement element, ElementConvention convention)
+        {
+            var selectedPath = GetPropertyCaseInsensitive(viewModelType, "Selected" + Singular(path)) ?? GetPropertyCaseInsensitive(viewModelType, "Active" + Singular(path));
+            if (selectedPath != null)
+            {
+                SetBindingWithoutBindingOverwrite(viewModelType, selectedPath.Name, selectedPath, element, convention, Selector.SelectedItemProperty);
+            }
         }
 
         public static ElementConvention AddElementConvention<T>(DependencyProperty bindableProperty, string parameterProperty, string eventName)

@@ -585,6 +585,8 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
                 TopLevelSelections.Add(new HeatGridsSelectionViewModel(_eventId));
             }
 
+            SelectedTopLevelSelection = TopLevelSelections.First();
+
             // The passing order panel uses the same condition as the session change filter: local
             // mode or full remote control.
             ShowPassingOrderPanel = _timingServiceClient.IsLocal || _systemSettings.FullTimingControlWhenRemote;
