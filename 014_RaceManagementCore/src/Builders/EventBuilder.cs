@@ -189,8 +189,17 @@ namespace RaceManagement.Core.Builders
             return this;
         }
 
+        /// <summary>
+        /// Adds the competitor; a new one (in no championship yet) joins the event's championship
+        /// for its class, which saves it.
+        /// </summary>
         public EventBuilder WithCompetitor(Competitor competitor, CompetitorGroup group)
         {
+            if (competitor.Championship == null)
+            {
+                _event.Championships.FirstOrDefault(c => c.RaceClass?.Id == competitor.RaceClass?.Id)?.AddCompetitor(competitor);
+            }
+
             var eventCompetitor = _event.AddCompetitor(competitor, group);
             eventCompetitor.IsRacing = false;
             _competitors.Add(eventCompetitor);
@@ -234,8 +243,6 @@ namespace RaceManagement.Core.Builders
                 competitor.PersonalTransponder = transponderNumber.Value;
             }
 
-            // The new competitor joins the event's championship for its class, which saves it.
-            _event.Championships.FirstOrDefault(c => c.RaceClass?.Id == rc?.Id)?.AddCompetitor(competitor);
             WithCompetitor(competitor, cg);
             _competitors[_competitors.Count - 1].IsNovice = isNovice;
             return this;
