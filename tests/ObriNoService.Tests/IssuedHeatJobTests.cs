@@ -68,8 +68,8 @@ namespace ObriNoService.Tests
             var competitorResult = await reports.PrintCompetitorResult(_heats.EventId, _heats.EventCompetitorIds, new[] { heat }, false, CompetitorResultSort.Position, ReportOutput.Pdf, Pdf);
 
             Assert.True(lapChart.Success, lapChart.Error);
-            // The leader on each of the three laps.
-            Assert.Contains("1st 11 11 11", Text(Assert.Single(lapChart.ReportFiles)));
+            // The leader on each of the four laps, the first timed from the green flag.
+            Assert.Contains("1 2 3 4 1st 11 11 11 11 ", Text(Assert.Single(lapChart.ReportFiles)));
             foreach (PrintCommandResponse printed in new PrintCommandResponse[] { laptimes, competitorResult })
             {
                 Assert.True(printed.Success, printed.Error);
@@ -152,11 +152,12 @@ namespace ObriNoService.Tests
                     Assert.True((await Client.AddCompetitorsToSession(EventId, HeatIds[i], EventCompetitorIds)).Success);
                 }
 
+                // The merge scores its result on the club points, which the final's grid follows.
                 var merge = await Client.AddMerge(EventId, new UpdateMergeParams
                 {
                     MergeName = "Heats", EventId = EventId, MergeTypeId = 4, // points (high-low)
                     MergeTiebreakId = (await Client.GetMergeTiebreaks()).MergeTiebreaks.First().MergeTiebreakId, TiebreakApplication = MergeTiebreakApplication.Both,
-                    MergeOption = MergeOptions.Sum, QualifyingSessionIds = HeatIds, QualifyingMergeIds = new int[0], HeatPointSchemeIds = new int[0], ChampPointSchemeIds = new int[0]
+                    MergeOption = MergeOptions.Sum, QualifyingSessionIds = HeatIds, QualifyingMergeIds = new int[0], HeatPointSchemeIds = new[] { PointSchemeId }, ChampPointSchemeIds = new int[0]
                 });
                 Assert.True(merge.Success, merge.Error);
                 // The final is added on the merge, then set so that every driver qualifies, as

@@ -944,7 +944,7 @@ namespace RaceManagement.Core.Model
 
         public virtual IReadOnlyCollection<SessionSector> GetSectorBySector()
         {
-            return PassingCollection.GetSectorBySector();
+            return PassingCollection.GetSectorBySector(p => true, GetAllLaps());
         }
 
         public virtual IReadOnlyCollection<SessionSector> GetSectorBySector(Func<Passing, bool> passingSelector)

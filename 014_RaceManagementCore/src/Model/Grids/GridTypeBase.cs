@@ -86,8 +86,10 @@ namespace RaceManagement.Core.Model.Grids
 
         public override SessionBuilder CreateSessionBuilder(Session session, GridTiebreakBase tiebreak, GridOption option)
         {
-            // Schemes whose points rise with position rank the lowest total first.
-            var scheme = session.QualifyingSessions.SelectMany(s => s.HeatPoints).Select(p => p.PointScheme).FirstOrDefault(p => p != null);
+            // Schemes whose points rise with position rank the lowest total first. A merge scores
+            // its result on its own heat points scheme.
+            var scheme = session.QualifyingSessions.SelectMany(s => s.HeatPoints).Concat(session.QualifyingMerges.SelectMany(m => m.HeatPoints))
+                .Select(p => p.PointScheme).FirstOrDefault(p => p != null);
             var comparer = scheme == null || scheme.IsAscending()
                 ? new PointsLowToHighComparer(tiebreak, null)
                 : new PointsHighToLowComparer(tiebreak, null);

@@ -41,18 +41,16 @@ namespace RaceManagement.Core.Model.SessionTypes
                 .FirstOrDefault();
         }
 
-        public IReadOnlyCollection<SessionSector> GetSectorBySector()
-        {
-            return GetSectorBySector(p => true);
-        }
-
         /// <summary>
         /// Every competitor's time between consecutive timing loops, one entry per session lap and
         /// loop the sector ends at, in the order they come round. The gap is to the first
-        /// competitor through that sector on that lap.
+        /// competitor through that sector on that lap. Given the session's laps, a lap 1 they time
+        /// from the race start (the clock started on the green flag) is a sector too, with no
+        /// start passing, ending at the competitor's first passing.
         /// </summary>
-        public IReadOnlyCollection<SessionSector> GetSectorBySector(Func<Passing, bool> passingSelector)
+        public IReadOnlyCollection<SessionSector> GetSectorBySector(Func<Passing, bool> passingSelector, IEnumerable<CompetitorLap> laps = null)
         {
+            var fromRaceStart = new HashSet<Passing>((laps ?? new CompetitorLap[0]).Where(l => l.StartPassing == null && l.LapNumber == 1).SelectMany(l => l.Passings));
             var sectors = new List<CompetitorSector>();
             foreach (var byCompetitor in _passings.Where(p => p.Loop != null && passingSelector(p))
                          .GroupBy(p => p.RaceCompetitor != null ? p.RaceCompetitor.Id : -p.DisplayTransponder))
@@ -61,10 +59,15 @@ namespace RaceManagement.Core.Model.SessionTypes
                 short lapNumber = 0;
                 foreach (var passing in byCompetitor.OrderBy(p => p.PrimaryRawTimestamp.Item1))
                 {
-                    if (previous != null)
+                    if (previous == null && fromRaceStart.Contains(passing))
+                    {
+                        lapNumber = 1;
+                    }
+
+                    if (previous != null || lapNumber == 1)
                     {
                         sectors.Add(new CompetitorSector(passing.RaceCompetitor, passing.Transponder, passing.DisplayTransponder, lapNumber,
-                            previous, passing, previous.Loop.IsPit || passing.Loop.IsPit, passing.IsYellowFlag, TimeStamp.Zero));
+                            previous, passing, previous?.Loop.IsPit == true || passing.Loop.IsPit, passing.IsYellowFlag, TimeStamp.Zero));
                     }
 
                     if (passing.Loop.IsFinish)
