@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -105,7 +104,7 @@ namespace ObriNo.UI
             {
                 // Arguments are joined with single spaces and not re-quoted, so an argument
                 // containing a space reaches the new process split in two.
-                Process.Start(Assembly.GetEntryAssembly().Location, String.Join(" ", args));
+                Process.Start(Environment.ProcessPath, String.Join(" ", args));
             }
         }
 

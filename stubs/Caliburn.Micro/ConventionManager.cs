@@ -175,8 +175,8 @@ namespace Caliburn.Micro
         }
 
         /// <summary>
-        /// Items with no template of their own are shown through their located views, unless the
-        /// items are plain values such as text or numbers.
+        /// Items with no template of their own are shown through their located views, unless a
+        /// generic collection's items are plain values such as text or numbers.
         /// </summary>
         public static DataTemplate DefaultItemTemplate = CreateDefaultItemTemplate();
 
@@ -189,7 +189,7 @@ namespace Caliburn.Micro
             }
 
             var itemType = property?.PropertyType.IsGenericType == true ? property.PropertyType.GetGenericArguments()[0] : null;
-            if (itemType == null || itemType.IsValueType || itemType == typeof(string) || itemType.IsEnum)
+            if (itemType != null && (itemType.IsValueType || itemType == typeof(string)))
             {
                 return;
             }

@@ -345,7 +345,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     // non-empty.
                     foreach (var directory in directories)
                     {
-                        System.Diagnostics.Process.Start(directory);
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(directory) { UseShellExecute = true });
                     }
                 }
             }

@@ -612,7 +612,7 @@ namespace ObriNo.UI.Modules.Championships
                 // A file is opened only when the service reports success and returns a non-blank
                 // path.
                 if (resp.Success && !string.IsNullOrWhiteSpace(resp.FilePath))
-                    Process.Start(resp.FilePath);
+                    Process.Start(new ProcessStartInfo(resp.FilePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

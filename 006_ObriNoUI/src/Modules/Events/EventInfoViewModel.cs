@@ -780,7 +780,7 @@ namespace ObriNo.UI.Modules.Events
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(response.FilePath))
-                        Process.Start(response.FilePath);
+                        Process.Start(new ProcessStartInfo(response.FilePath) { UseShellExecute = true });
                 }
                 catch { }
             }

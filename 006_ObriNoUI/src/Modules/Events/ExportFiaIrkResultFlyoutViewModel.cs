@@ -156,7 +156,7 @@ namespace ObriNo.UI.Modules.Events
                 try
                 {
                     if (Directory.Exists(result.FilesPath))
-                        Process.Start(result.FilesPath);
+                        Process.Start(new ProcessStartInfo(result.FilesPath) { UseShellExecute = true });
                 }
                 catch { }
 

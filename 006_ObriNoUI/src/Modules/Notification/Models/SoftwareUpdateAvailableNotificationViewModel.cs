@@ -65,7 +65,7 @@ namespace ObriNo.UI.Modules.Notification.Models
         public void ViewReleaseNotes()
         {
             // Opens the notes file with the program registered for it in the shell.
-            Process.Start(_release.LocalReleaseNoteFilename);
+            Process.Start(new ProcessStartInfo(_release.LocalReleaseNoteFilename) { UseShellExecute = true });
         }
 
         public async Task InstallUpdate()

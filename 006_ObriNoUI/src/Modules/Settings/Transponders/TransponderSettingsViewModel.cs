@@ -209,7 +209,7 @@ namespace ObriNo.UI.Modules.Settings.Transponders
 
                     if (!string.IsNullOrWhiteSpace(directoryName))
                     {
-                        Process.Start(directoryName);
+                        Process.Start(new ProcessStartInfo(directoryName) { UseShellExecute = true });
                     }
                 }
             }

@@ -158,7 +158,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
                     {
                         // Hands the path to the shell, which opens it with the program associated
                         // with that path.
-                        Process.Start(downloadResult.LogFilePath);
+                        Process.Start(new ProcessStartInfo(downloadResult.LogFilePath) { UseShellExecute = true });
                     }
                 }
                 else
