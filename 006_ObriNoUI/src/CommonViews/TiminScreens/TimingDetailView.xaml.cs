@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Controls;
 
 namespace ObriNo.UI.CommonViews.TiminScreens
@@ -9,6 +10,17 @@ namespace ObriNo.UI.CommonViews.TiminScreens
     {
         public TimingDetailView()
         {
+        }
+
+        /// <summary>
+        /// The view model builds the laps' context menu from its SelectedLaps, which follow the
+        /// rows selected here.
+        /// </summary>
+        private void OnLapsSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var selectedLaps = ((TimingDetailViewModel)DataContext).SelectedLaps;
+            selectedLaps.RemoveRange(e.RemovedItems.OfType<TimingDetailCompetitorLapViewModel>());
+            selectedLaps.AddRange(e.AddedItems.OfType<TimingDetailCompetitorLapViewModel>());
         }
     }
 }
