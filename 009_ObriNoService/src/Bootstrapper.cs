@@ -162,7 +162,7 @@ namespace ObriNoService
                 // Exports and publishing.
                 Component.For<IResultPublisher>().ImplementedBy<ResultPublisher>().LifestyleSingleton(),
                 Component.For<IClientAdminClient>().ImplementedBy<ClientAdminClient>().LifestyleSingleton(),
-                Component.For<IResultApiClient>().ImplementedBy<ResultApiClient>().LifestyleSingleton(),
+                Component.For<IResultApiClient>().ImplementedBy<ResultApiClient>().LifestyleTransient(),
                 Component.For<UkartApiClient>().LifestyleTransient(),
                 Component.For<TkzFileUploadClient>().LifestyleTransient(),
 

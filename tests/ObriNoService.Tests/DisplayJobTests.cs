@@ -17,7 +17,8 @@ namespace ObriNoService.Tests
     /// The displays of a new database as the desktop's display settings use them: the displays are
     /// listed, the live results display switched on posts the timed race to the promoter's live
     /// timing address (WebPublishUrl at the first-time setup, here a result server stand-in in
-    /// this process), and a new flag point keeps its code.
+    /// this process), and a new flag point keeps its code. The race's results are uploaded to the
+    /// promoter's results site (ResultApiUrl, the same stand-in) as the desktop's upload does.
     /// </summary>
     public class DisplayJobTests : IClassFixture<DisplayJobTests.PublishedRace>
     {
@@ -54,9 +55,39 @@ namespace ObriNoService.Tests
             Assert.Equal("P1", Assert.Single((await _race.Client.GetDisplaySettings()).DisplaySettings.FlagPoints).Code);
         }
 
+        [Fact]
+        public async Task ResultUploads_CarryAPenaltyGivenBetweenThem()
+        {
+            var client = _race.Client;
+            var ids = _race.EventCompetitorIds.Select(id => id.ToString()).ToArray();
+            var winner = (await client.GetSessionResult(_race.SessionId, null, false)).Result.Single(r => r.Position == 1);
+            var secondsPenalty = (await client.GetPenaltyTypes()).PenaltyTypes.Single(t => t.Id == 8);
+
+            var first = await Upload();
+            var added = await client.AddPenalty(_race.SessionId, winner.RaceCompetitorId, secondsPenalty, 5f, "Contact at turn 1", false, 0);
+            Assert.True(added.Success, added.Error);
+            var second = await Upload();
+
+            Assert.Equal(ids, first);
+            Assert.Equal(new[] { ids[1], ids[2], ids[0] }, second);
+        }
+
         /// <summary>
-        /// A club set up with WebPublishUrl on the stand-in; the live results display is switched
-        /// on by name, as the desktop's live timing switch does, before a two lap race is timed.
+        /// Uploads the race's results; the event competitor ids of the upload the stand-in
+        /// received, in finishing order.
+        /// </summary>
+        private async Task<string[]> Upload()
+        {
+            var uploaded = await _race.Client.UploadResult(_race.EventId, DateTime.Today, "Live Cup", "LC1", new[] { _race.SessionId }, new int[0], true, Guid.NewGuid());
+            Assert.True(uploaded.Success, uploaded.Error);
+            var upload = JObject.Parse(File.ReadAllText(Directory.GetFiles(_race.ReceivedFolder, "*-api_v2_uploads.json").Max()));
+            return upload["sessions"][0]["results"].OrderBy(r => (int)r["p"]).Select(r => (string)r["ecid"]).ToArray();
+        }
+
+        /// <summary>
+        /// A club set up with WebPublishUrl and ResultApiUrl on the stand-in; the live results
+        /// display is switched on by name, as the desktop's live timing switch does, before a two
+        /// lap race is timed.
         /// </summary>
         public sealed class PublishedRace : TimedServiceRun, IDisposable
         {
@@ -70,22 +101,26 @@ namespace ObriNoService.Tests
                 listener.Stop();
                 ReceivedFolder = Path.Combine(Home, "received");
                 _server = new FolderResultServer($"http://127.0.0.1:{port}/", ReceivedFolder);
-                SetAppSettings(("WebPublishUrl", $"http://127.0.0.1:{port}/data/{{0}}.json"), ("TimeServers", "127.0.0.1"));
+                SetAppSettings(("WebPublishUrl", $"http://127.0.0.1:{port}/data/{{0}}.json"), ("ResultApiUrl", $"http://127.0.0.1:{port}/"), ("TimeServers", "127.0.0.1"));
             }
 
             public string ReceivedFolder { get; }
+            public int EventId { get; private set; }
+            public int[] EventCompetitorIds { get; private set; }
+            public int SessionId { get; private set; }
 
             protected override async Task Arrange()
             {
-                var (eventId, competitorIds) = await CreateEvent("Live Cup", 3);
-                var race = await Client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "2L", TrackId = TrackId, SessionTypeId = 3, PublishResults = true });
+                (EventId, EventCompetitorIds) = await CreateEvent("Live Cup", 3);
+                var race = await Client.AddSession(EventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "2L", TrackId = TrackId, SessionTypeId = 3, PublishResults = true });
                 Assert.True(race.Success, race.Error);
-                Assert.True((await Client.AddCompetitorsToSession(eventId, race.NewSessionId, competitorIds)).Success);
+                SessionId = race.NewSessionId;
+                Assert.True((await Client.AddCompetitorsToSession(EventId, SessionId, EventCompetitorIds)).Success);
 
                 await Restart();
                 var enabled = await Client.EnableDisplay("Web Publisher");
                 Assert.True(enabled.Success, enabled.Error);
-                await Time(eventId, race.NewSessionId, 2);
+                await Time(EventId, SessionId, 2);
             }
 
             private static void SetAppSettings(params (string Key, string Value)[] settings)
@@ -106,7 +141,7 @@ namespace ObriNoService.Tests
 
             public void Dispose()
             {
-                SetAppSettings(("WebPublishUrl", null), ("TimeServers", null));
+                SetAppSettings(("WebPublishUrl", null), ("ResultApiUrl", null), ("TimeServers", null));
                 _server.Dispose();
             }
         }
