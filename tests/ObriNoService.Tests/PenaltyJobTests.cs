@@ -40,6 +40,24 @@ namespace ObriNoService.Tests
             Assert.Equal(new[] { "11", "12", "13", "14" }, await _race.Result(_race.SessionId));
         }
 
+        [Fact]
+        public async Task ReissueAfterAPenaltyThatReorders_ReadsBackIssued()
+        {
+            var penaltyType = (await _race.Client.GetPenaltyTypes()).PenaltyTypes.Single(t => t.Id == 1);
+            var winner = (await _race.Client.GetSessionResult(_race.SessionId, null, false)).Result.Single(r => r.Position == 1);
+            Assert.True((await _race.Client.AddPenalty(_race.SessionId, winner.RaceCompetitorId, penaltyType, 2f, "Contact at turn 1", false, 0)).Success);
+
+            Assert.True((await _race.Client.RecalculateResult(_race.SessionId, false)).Success);
+            var issued = (await _race.Client.GetSession(_race.SessionId)).Session;
+            Assert.True((await _race.Client.RecalculateResult(_race.SessionId, false)).Success);
+            var reissued = (await _race.Client.GetSession(_race.SessionId)).Session;
+            var penalty = Assert.Single((await _race.Client.GetCompetitorPenalties(_race.SessionId, winner.RaceCompetitorId)).Penalties);
+            Assert.True((await _race.Client.RemovePenalty(_race.SessionId, winner.RaceCompetitorId, penalty.PenaltyId)).Success);
+
+            Assert.False(issued.HasUnIssuedResultChanges);
+            Assert.Equal(issued.CurrentResultVersion, reissued.CurrentResultVersion);
+        }
+
         public sealed class TimedRace : TimedServiceRun
         {
             public int SessionId { get; private set; }

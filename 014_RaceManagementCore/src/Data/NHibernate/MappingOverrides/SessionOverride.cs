@@ -32,9 +32,11 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
             mapping.HasMany(x => x.RaceCompetitors)
                 .Cascade.AllDeleteOrphan();
             // The result list holds null slots for empty positions, so each result writes its own
-            // session key rather than the list.
+            // session key rather than the list. It is read back in position order, the order its
+            // hash was taken in.
             mapping.HasMany(x => x.ConfirmedResults)
                 .Inverse()
+                .OrderBy("Position")
                 .Cascade.AllDeleteOrphan();
             mapping.HasMany(x => x.PointSchemes)
                 .Cascade.AllDeleteOrphan();
