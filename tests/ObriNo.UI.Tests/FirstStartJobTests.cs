@@ -59,6 +59,7 @@ namespace ObriNo.UI.Tests
                 Component.For<FirstTimeSetupViewModel>().LifestyleTransient(),
                 Component.For<ILicenseFlyoutViewModel>().ImplementedBy<LicenseFlyoutViewModel>(),
                 Component.For<IReleaseInfoFlyoutViewModel>().ImplementedBy<ReleaseInfoFlyoutViewModel>(),
+                TimingControlJobTests.Control(),
                 Classes.From(typeof(ShellViewModel), typeof(ModulesViewModel), typeof(ServerStatusViewModel), typeof(MessagingService)).Pick()
                     .WithServiceDefaultInterfaces().ConfigureFor<ModulesViewModel>(c => c.Forward<IAppViewModel>()));
             var shell = (ShellViewModel)container.Resolve<IShell>();

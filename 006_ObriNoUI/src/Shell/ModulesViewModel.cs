@@ -16,6 +16,7 @@ namespace ObriNo.UI.Shell
     using ObriNo.Core.Extensions;
     using ObriNo.UI.Infrastructure;
     using ObriNo.UI.Modules.Maintenance;
+    using ObriNo.UI.Modules.TimingControl;
 
     /// <summary>
     /// Main module host. It lists modules in their Order, with one active at a time, and ticks a
@@ -31,6 +32,7 @@ namespace ObriNo.UI.Shell
 
         public ModulesViewModel(IEnumerable<IModule> modules,
                                 IServerStatusViewModel serverStatusViewModel,
+                                ITimingControlViewModel timingControlViewModel,
                                 IDispatcherScheduler dispatcherScheduler,
                                 ITimingSettings timingSettings)
         {
@@ -39,9 +41,12 @@ namespace ObriNo.UI.Shell
             _timingSettings = timingSettings;
 
             ServerStatus = serverStatusViewModel;
+            TimingControl = timingControlViewModel;
         }
 
         public IServerStatusViewModel ServerStatus { get; private set; }
+
+        public ITimingControlViewModel TimingControl { get; private set; }
 
         public DateTime CurrentTime
         {
@@ -54,6 +59,7 @@ namespace ObriNo.UI.Shell
 
             LoadModules();
             ServerStatus.ActivateAsync();
+            TimingControl.ActivateAsync();
 
             // CurrentTime is read fresh on each notification, so this tick is what updates the
             // clock display. Each activation creates a new subscription, which OnDeactivate

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using Caliburn.Micro;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using ObriNo.Core;
+using ObriNo.Core.Enums;
+using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Core.Model;
+using ObriNo.Core.UI.Infrastructure;
+using ObriNo.UI.CommonViews;
+using ObriNo.UI.CommonViews.Flyouts;
+using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.TimingControl;
+using ObriNoService.Client;
+using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Dto.Import;
+using Xunit;
+using static ObriNo.UI.Tests.TimingServiceCollection;
+
+namespace ObriNo.UI.Tests
+{
+    /// <summary>
+    /// Running a race from the timing control the module host shows: a session is timed, the user
+    /// presses start and then the chequered flag, and the service runs the session and ends it.
+    /// </summary>
+    [Collection(TimingServiceCollection.Name)]
+    public class TimingControlJobTests
+    {
+        private readonly ITimingServiceClient _client;
+
+        public TimingControlJobTests(ServiceFixture service)
+        {
+            _client = service.Client;
+        }
+
+        /// <summary>
+        /// The control and its panels as the bootstrapper's namespace scans register them. No key
+        /// handler can be made without WPF's Key (WindowsBase of the WPF runtime), so it gets none.
+        /// </summary>
+        public static IRegistration Control() =>
+            Classes.From(typeof(TimingControlViewModel), typeof(EFlagControlViewModel), typeof(SafetyFlagsStatusViewModel), typeof(EflagTextFlyoutViewModel),
+                typeof(PrintOptionsFlyoutViewModel)).Pick().WithServiceDefaultInterfaces()
+                .ConfigureFor<TimingControlViewModel>(c => c.DependsOn(Dependency.OnValue<IKeyHandler>(null)));
+
+        [Fact]
+        public async Task StartedRace_RunsAndEndsOnTheChequeredFlag()
+        {
+            var track = await _client.AddTrack("TCT", "Control Circuit", 1000, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var raceClass = await _client.AddRaceClass("TC", "Control Karts", new SubClassInfo[0], false, false, false, false,
+                TimeStamp.Precision.Thousandths, false, 0, "#000000", "#FFFFFF", "#FFFF00", "#000000");
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Control Cup", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9),
+                new[] { new ClassGroupInfo { Name = "Control", ClassCodes = "TC", Format = ClassGroupFormatInfo.TotalTime, Classes = new[] { new RaceClassSelectionDto { RaceClassId = raceClass.RaceClassId } } } });
+            var race = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Now, Duration = "10m",
+                TrackId = track.TrackId, SessionTypeId = (int)SessionType.Race });
+            var driver = await _client.AddCompetitor(created.NewEventId, raceClass.RaceClassId, "Dee Driver", number: "7", personalTx: 7007);
+            Assert.True((await _client.AddCompetitorsToSession(created.NewEventId, race.NewSessionId, new[] { driver.EventCompetitorId.Value })).Success);
+
+            var container = new WindsorContainer();
+            container.Register(
+                Component.For<ITimingServiceClient>().Instance(_client),
+                Component.For<ILogger>().Instance(NullLogger.Instance),
+                Component.For<IDispatcherScheduler>().Instance(new DispatchedSchedulerWrapper(ImmediateScheduler.Instance)),
+                Component.For<IMessenger>().ImplementedBy<ReactiveMessenger>(),
+                Component.For<ITimingSettings>().ImplementedBy<TimingSettings>(),
+                Component.For<ISystemSettings>().ImplementedBy<SystemSettings>(),
+                Component.For<IDialog>().ImplementedBy<Dialog>(),
+                Control());
+            var control = (TimingControlViewModel)container.Resolve<ITimingControlViewModel>();
+            var states = new ConcurrentQueue<TimingState>();
+            using var stateChanges = _client.TimingStateChanged.Where(s => s != null).Subscribe(s => states.Enqueue(s.TimingState));
+
+            // Activated as the module host activates it: OnInitialize subscribes it to the service;
+            // OnActivate then fails here only because its F-key handlers name WPF's Key.
+            await Record.ExceptionAsync(() => ScreenExtensions.TryActivateAsync(control));
+            var changed = await _client.ChangeSession(created.NewEventId, race.NewSessionId);
+            Assert.True(changed.Success, changed.Error);
+            await Until(() => control.CurrentSession?.SessionId == race.NewSessionId && control.CanStartSession, "the control to take the session");
+            await control.StartSession();
+            await Until(() => states.Contains(TimingState.Running) && control.CanChequredFlag, "the race to run");
+            await control.ChequredFlag();
+            await Until(() => states.SkipWhile(s => s != TimingState.Running).Contains(TimingState.Ended), "the race to end");
+        }
+    }
+}
