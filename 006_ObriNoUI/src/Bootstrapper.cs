@@ -223,6 +223,12 @@ namespace ObriNo.UI
               .ApplyBinding = delegate (Type viewModelType, string path, PropertyInfo property, FrameworkElement element, ElementConvention convention)
               {
                   ConventionManager.SetBinding(viewModelType, path, property, element, convention, MultiSelectComboBox.ItemsSourceProperty);
+                  // Its ticks go to the view model's Selected{Name} list, where it has one.
+                  var selectedProperty = ConventionManager.GetPropertyCaseInsensitive(viewModelType, "Selected" + path);
+                  if (selectedProperty != null)
+                  {
+                      ConventionManager.SetBinding(viewModelType, selectedProperty.Name, selectedProperty, element, convention, MultiSelectComboBox.SelectedItemsProperty);
+                  }
                   return true;
               };
 

@@ -280,6 +280,9 @@ namespace ObriNo.Core.UI.Controls {
 
         private void CheckBox_OnChecked( object sender, RoutedEventArgs e ) {
             if ( !( sender is FrameworkElement fe ) ) return;
+            // A tick shown for an item already in the list (as the dropdown opens on a loaded
+            // selection) is no choice: it is not added again and the dropdown stays open.
+            if ( fe.DataContext is MultiSelectComboItem shown && SelectedItems.Contains( shown.Item ) ) return;
 
             // SelectedItems must be bound to a modifiable list before the user ticks anything. The
             // tick reaches the checkbox only after the list change flows back through
