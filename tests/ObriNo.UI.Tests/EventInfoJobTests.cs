@@ -40,7 +40,7 @@ namespace ObriNo.UI.Tests
             Assert.True(created.Success, created.Error);
             var info = new EventInfoViewModel(_client, new ReactiveMessenger(), null, new TimingSettings(_client, NullLogger.Instance),
                 new DispatchedSchedulerWrapper(ImmediateScheduler.Instance), new PrintOptionsFlyoutViewModel(_client), new UploadResultFlyoutViewModel(_client),
-                new AddClassFlyoutViewModel(_client), new SetRaceNumbersViewModel(_client), new AdjustSessionStartTimesViewModel(_client),
+                new AddClassFlyoutViewModel(_client), null, new SetRaceNumbersViewModel(_client), new AdjustSessionStartTimesViewModel(_client),
                 new AdjustSessionDurationsViewModel(_client), new ImportCompetitorsFlyoutViewModel(_client), new ExportFiaIrkResultFlyoutViewModel(_client));
 
             await info.Initialize(created.NewEventId);

@@ -1092,16 +1092,17 @@ namespace ObriNo.UI.GridWizard
 
             if (dropInfo.Data is CompetitorGroupInfo competitorClass)
             {
-                // The item is removed first so the insert index refers to the list without it. An
-                // index past the end appends.
+                // The insert index counts the list with the item still in it, so it is taken down
+                // by one when the item sat above it. An index past the end appends.
+                var insertIndex = dropInfo.InsertIndex - (ClassOrder.IndexOf(competitorClass) < dropInfo.InsertIndex ? 1 : 0);
                 ClassOrder.Remove(competitorClass);
-                if (dropInfo.InsertIndex >= ClassOrder.Count)
+                if (insertIndex >= ClassOrder.Count)
                 {
                     ClassOrder.Add(competitorClass);
                 }
                 else
                 {
-                    ClassOrder.Insert(dropInfo.InsertIndex, competitorClass);
+                    ClassOrder.Insert(insertIndex, competitorClass);
                 }
             }
         }

@@ -121,8 +121,8 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
             if (dropInfo.Data is SessionStartTimeViewModel session && session != target)
             {
+                var insertIndex = dropInfo.InsertIndex - (Sessions.IndexOf(session) < dropInfo.InsertIndex ? 1 : 0);
                 Sessions.Remove(session);
-                var insertIndex = dropInfo.InsertIndex;
 
                 // Dropping at or past the end of the list appends the session 10 minutes after the
                 // last remaining one, keeping that session's own day. With one session in the

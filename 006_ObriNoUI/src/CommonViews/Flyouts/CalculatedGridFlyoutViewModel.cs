@@ -516,17 +516,18 @@ namespace ObriNo.UI.CommonViews.Flyouts
             var ev = dropInfo.Data as OrderedClass;
             if (ev != null)
             {
-                // The item is removed before inserting, so InsertIndex now counts from the shorter
-                // list; an index past the end appends the item instead.
+                // InsertIndex counts the list with the item still in it, so it is taken down by one
+                // when the item sat above it; an index past the end appends the item instead.
+                var insertIndex = dropInfo.InsertIndex - (ClassOrder.IndexOf(ev) < dropInfo.InsertIndex ? 1 : 0);
                 ClassOrder.Remove(ev);
 
-                if (dropInfo.InsertIndex >= ClassOrder.Count)
+                if (insertIndex >= ClassOrder.Count)
                 {
                     ClassOrder.Add(ev);
                 }
                 else
                 {
-                    ClassOrder.Insert(dropInfo.InsertIndex, ev);
+                    ClassOrder.Insert(insertIndex, ev);
                 }
             }
         }

@@ -37,6 +37,7 @@ namespace ObriNo.UI.Modules.Events
         private readonly IPrintOptionsFlyoutViewModel _printOptionsFlyout;
         private readonly IUploadResultFlyoutViewModel _uploadResultFlyout;
         private readonly IAddClassFlyoutViewModel _addClassFlyout;
+        private readonly IEditClassFlyoutViewModel _editClassFlyout;
         private readonly ISetRaceNumbersViewModel _setRaceNumbersFlyout;
         private readonly IAdjustSessionStartTimesViewModel _adjustSessionStartTimesFlyout;
         private readonly IAdjustSessionDurationsViewModel _adjustSessionDurationsFlyout;
@@ -82,6 +83,7 @@ namespace ObriNo.UI.Modules.Events
             IPrintOptionsFlyoutViewModel printOptionsFlyout,
             IUploadResultFlyoutViewModel uploadResultFlyout,
             IAddClassFlyoutViewModel addClassFlyout,
+            IEditClassFlyoutViewModel editClassFlyout,
             ISetRaceNumbersViewModel setRaceNumbersFlyout,
             IAdjustSessionStartTimesViewModel adjustSessionStartTimesFlyout,
             IAdjustSessionDurationsViewModel adjustSessionDurationsFlyout,
@@ -96,6 +98,7 @@ namespace ObriNo.UI.Modules.Events
             _printOptionsFlyout = printOptionsFlyout;
             _uploadResultFlyout = uploadResultFlyout;
             _addClassFlyout = addClassFlyout;
+            _editClassFlyout = editClassFlyout;
             _setRaceNumbersFlyout = setRaceNumbersFlyout;
             _adjustSessionStartTimesFlyout = adjustSessionStartTimesFlyout;
             _adjustSessionDurationsFlyout = adjustSessionDurationsFlyout;
@@ -103,7 +106,7 @@ namespace ObriNo.UI.Modules.Events
             _exportFiaIkrResultFlyout = exportFiaIkrResultFlyout;
             _flyoutViewModels = new List<IFlyoutBaseViewModel>
             {
-                _printOptionsFlyout, _uploadResultFlyout, _addClassFlyout, _setRaceNumbersFlyout, _adjustSessionStartTimesFlyout,
+                _printOptionsFlyout, _uploadResultFlyout, _addClassFlyout, _editClassFlyout, _setRaceNumbersFlyout, _adjustSessionStartTimesFlyout,
                 _adjustSessionDurationsFlyout, _importCompetitorsFlyout, _exportFiaIkrResultFlyout
             };
             DisplayName = "Event info";
@@ -736,6 +739,14 @@ namespace ObriNo.UI.Modules.Events
             if (_event != null)
             {
                 await _addClassFlyout.Show(_event);
+            }
+        }
+
+        public async Task EditClass(ChampionshipViewModel championship)
+        {
+            if (_event != null)
+            {
+                await _editClassFlyout.Show(_event, championship.Championship, championship.Groups);
             }
         }
 
