@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using ObriNo.Core.Extensions;
 
 namespace ObriNo.UI.CommonViewModels
@@ -13,6 +16,14 @@ namespace ObriNo.UI.CommonViewModels
         public static EnumItemViewModel<T> Create<T>(T item)
         {
             return new EnumItemViewModel<T>(item);
+        }
+
+        /// <summary>
+        /// One item for each value of the enum, in declaration order.
+        /// </summary>
+        public static List<EnumItemViewModel<T>> All<T>() where T : Enum
+        {
+            return Enum.GetValues(typeof(T)).Cast<T>().Select(x => Create(x)).ToList();
         }
     }
     /// <summary>

@@ -29,8 +29,8 @@ namespace ObriNo.UI.Modules.Settings.Templates
         public ITemplateItemViewModel SelectedTemplateItem
         {
             get => _selectedTemplateItem;
-            // Clears the flag on the previous item first, so at most one item is marked selected
-            // through this property.
+            // The item chosen in the list is shown through SelectTemplateItem, which flags it and
+            // clears the flag on the others.
             set
             {
                 if (_selectedTemplateItem != null)
@@ -42,7 +42,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
 
                 if (value != null)
                 {
-                    _selectedTemplateItem.ItemSelected = true;
+                    SelectTemplateItem(value);
                 }
             }
         }
