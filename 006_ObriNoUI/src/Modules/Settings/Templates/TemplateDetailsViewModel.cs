@@ -281,9 +281,11 @@ namespace ObriNo.UI.Modules.Settings.Templates
         /// </summary>
         private void RemoveItem(ITemplateItemViewModel item)
         {
+            // Removing the item clears the list's selection, and with it the item's flag.
+            var wasSelected = item.ItemSelected;
             _templateItems.Remove(item);
 
-            if (item.ItemSelected)
+            if (wasSelected)
             {
                 SelectTemplateItem(_templateItems[0]);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Caliburn.Micro;
 using ObriNo.Core.Enums;
 using ObriNo.UI.CommonViewModels;
 using ObriNoService.Contracts.Dto;
@@ -61,9 +62,9 @@ namespace ObriNo.UI.Modules.Settings.Templates
         /// <summary>
         /// The merge takes one heat point scheme: the first chosen.
         /// </summary>
-        public List<PointSchemeInfo> SelectedPointSchemes { get; private set; } = new List<PointSchemeInfo>();
+        public BindableCollection<PointSchemeInfo> SelectedPointSchemes { get; private set; } = new BindableCollection<PointSchemeInfo>();
         public List<PointSchemeInfo> ChampPointSchemes => PointSchemes;
-        public List<PointSchemeInfo> SelectedChampPointSchemes { get; private set; } = new List<PointSchemeInfo>();
+        public BindableCollection<PointSchemeInfo> SelectedChampPointSchemes { get; private set; } = new BindableCollection<PointSchemeInfo>();
 
         /// <summary>
         /// The session groups, sessions and other merges the merge is made of.
@@ -118,8 +119,8 @@ namespace ObriNo.UI.Modules.Settings.Templates
             _merge = merge;
             MergeName = merge.Name;
             SelectedMergeType = MergeTypes.FirstOrDefault(t => t.MergeTypeId == merge.MergeTypeId);
-            SelectedPointSchemes = PointSchemes.Where(p => p.PointSchemeId == merge.PointsSchemeId).ToList();
-            SelectedChampPointSchemes = PointSchemes.Where(p => merge.ChampPointsSchemeIds?.Contains(p.PointSchemeId) == true).ToList();
+            SelectedPointSchemes = new BindableCollection<PointSchemeInfo>(PointSchemes.Where(p => p.PointSchemeId == merge.PointsSchemeId));
+            SelectedChampPointSchemes = new BindableCollection<PointSchemeInfo>(PointSchemes.Where(p => merge.ChampPointsSchemeIds?.Contains(p.PointSchemeId) == true));
             PreActivate(sessionNames, null, sessionGroups, otherMergeNames);
         }
 

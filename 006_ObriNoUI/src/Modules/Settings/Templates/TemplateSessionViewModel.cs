@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Caliburn.Micro;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Extensions;
 using ObriNo.Core.Model;
@@ -66,10 +67,10 @@ namespace ObriNo.UI.Modules.Settings.Templates
         public bool AutoAssignTx { get => _session.AutoAssignTx; set => _session.AutoAssignTx = value; }
         public bool SeparateResultByClass { get => _session.SeparateResultsByClass; set => _session.SeparateResultsByClass = value; }
         public bool SplitHeatPointsByClass { get => _session.SplitGridPointsByClass; set => _session.SplitGridPointsByClass = value; }
-        public List<PointSchemeInfo> SelectedPointSchemes { get; private set; } = new List<PointSchemeInfo>();
+        public BindableCollection<PointSchemeInfo> SelectedPointSchemes { get; private set; } = new BindableCollection<PointSchemeInfo>();
         public bool SplitPointsByClass { get => _session.SplitPointsByClass; set => _session.SplitPointsByClass = value; }
         public List<PointSchemeInfo> ChampPointSchemes => PointSchemes;
-        public List<PointSchemeInfo> SelectedChampPointSchemes { get; private set; } = new List<PointSchemeInfo>();
+        public BindableCollection<PointSchemeInfo> SelectedChampPointSchemes { get; private set; } = new BindableCollection<PointSchemeInfo>();
         public bool AllCompetitors { get => _session.AllCompetitors; set => _session.AllCompetitors = value; }
 
         public GridTypeInfo SelectedGridType { get => GridTypes.FirstOrDefault(t => t.GridTypeId == (_session.Grid?.GridTypeId ?? 0)); set { if (value != null) Grid.GridTypeId = value.GridTypeId > 0 ? value.GridTypeId : (int?)null; } }
@@ -162,8 +163,8 @@ namespace ObriNo.UI.Modules.Settings.Templates
             Sequence = sequence;
             SessionGroupName = session.Group;
             SelectedSessionType = SessionTypes.FirstOrDefault(t => t.SessionTypeId == session.SessionTypeId);
-            SelectedPointSchemes = PointSchemes.Where(p => session.PointsSchemeIds?.Contains(p.PointSchemeId) == true).ToList();
-            SelectedChampPointSchemes = PointSchemes.Where(p => session.ChampPointsSchemeIds?.Contains(p.PointSchemeId) == true).ToList();
+            SelectedPointSchemes = new BindableCollection<PointSchemeInfo>(PointSchemes.Where(p => session.PointsSchemeIds?.Contains(p.PointSchemeId) == true));
+            SelectedChampPointSchemes = new BindableCollection<PointSchemeInfo>(PointSchemes.Where(p => session.ChampPointsSchemeIds?.Contains(p.PointSchemeId) == true));
             ResultTiebreaks = new ResultTiebreaksViewModel(GridTiebreaks.Skip(1), session.ResultTiebreak1Id, session.ResultTiebreak2Id, session.ResultTiebreak3Id);
             PreActivate(otherSessionNames, competitorGroups, sessionGroups, mergeNames);
         }
@@ -179,6 +180,12 @@ namespace ObriNo.UI.Modules.Settings.Templates
             if (SelectedSessionType != null)
             {
                 _session.SessionTypeId = SelectedSessionType.SessionTypeId;
+            }
+
+            if (_session.Grid != null)
+            {
+                // The service reads the merge groups into the session and saves them from its grid.
+                _session.Grid.MergeGroups = _session.MergeGroups;
             }
 
             _session.PointsSchemeIds = SelectedPointSchemes.Select(p => p.PointSchemeId).ToArray();

@@ -291,6 +291,12 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
         public async Task SaveChanges()
         {
             ErrorMessage = null;
+            if (SelectedGridType?.GridTypeId > 0 && !SelectedGridType.GridTypeOptions.IsValid())
+            {
+                ErrorMessage = "The grid's options are not complete";
+                return;
+            }
+
             var s = _session;
             var tiebreakIds = ResultTiebreaks?.Ids ?? new int?[3];
             var data = new UpdateSessionParams
