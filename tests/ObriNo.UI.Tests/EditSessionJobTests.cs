@@ -13,7 +13,8 @@ namespace ObriNo.UI.Tests
 {
     /// <summary>
     /// The edit session panel of a session in a two-group event: the user sets its points, group
-    /// and grid type and presses save, and the service's session carries them.
+    /// and grid type and presses save, and the service's session carries them. The session lies
+    /// on a day after the event's date and keeps that day.
     /// </summary>
     [Collection(TimingServiceCollection.Name)]
     public class EditSessionJobTests
@@ -36,7 +37,7 @@ namespace ObriNo.UI.Tests
             var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Two Group Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9),
                 new[] { new ClassGroupInfo { Name = "All", Format = ClassGroupFormatInfo.TotalTime, Classes = new[] { junior, senior }.Select(c => new RaceClassSelectionDto { RaceClassId = c.RaceClassId }).ToArray() } });
             Assert.True(created.Success, created.Error);
-            var session = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
+            var session = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddDays(2).AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
             Assert.True(session.Success, session.Error);
             var panel = new EditSessionFlyoutViewModel(_client);
 
@@ -51,7 +52,7 @@ namespace ObriNo.UI.Tests
             Assert.Null(panel.ErrorMessage);
             Assert.False(panel.IsOpen);
             var saved = (await _client.GetSession(session.NewSessionId)).Session;
-            Assert.Equal($"{scheme.PointSchemeId} {group.Id} 1", $"{string.Join(",", saved.PointsSchemeIds)} {string.Join(",", saved.Groups.Select(g => g.Id))} {saved.GridType?.GridTypeId}");
+            Assert.Equal($"{scheme.PointSchemeId} {group.Id} 1 {DateTime.Today.AddDays(2).AddHours(10)}", $"{string.Join(",", saved.PointsSchemeIds)} {string.Join(",", saved.Groups.Select(g => g.Id))} {saved.GridType?.GridTypeId} {saved.ScheduledStartTime}");
         }
     }
 }

@@ -166,7 +166,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 t0 = session.NewStartTime;
 
                 // adjust the time of each subsequent session if day doesnt change
-                for (var i = i0 + 1; i < Sessions.Count - 1; i++)
+                for (var i = i0 + 1; i < Sessions.Count; i++)
                 {
                     if (Sessions[i].NewStartTime <= t0 && Sessions[i].SelectedDay == Sessions[i - 1].SelectedDay)
                     {

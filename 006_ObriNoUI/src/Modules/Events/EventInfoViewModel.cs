@@ -379,14 +379,17 @@ namespace ObriNo.UI.Modules.Events
             ErrorMessage = null;
             _event = null;
 
-            // The classes are kept in step with the event, which changes when classes are added.
+            // The classes are kept in step with the event, which changes when classes are added,
+            // and with its championship, which a class's edit can switch.
             _eventUpdatedSubscription?.Dispose();
             _eventUpdatedSubscription = _timingServiceClient.EventUpdated
                 .Where(m => m.EventId == EventId)
+                .Select(m => m.NewEventInfo)
+                .Merge(_timingServiceClient.ChampionshipChanged.Where(m => m.EventId == EventId).Select(m => (EventInfo)null))
                 .ObserveOn(_dispatcherScheduler)
-                .Subscribe(async m =>
+                .Subscribe(async newEventInfo =>
                 {
-                    _event = m.NewEventInfo ?? _event;
+                    _event = newEventInfo ?? _event;
                     try
                     {
                         await LoadClasses();

@@ -195,14 +195,17 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
                 Groups.Clear();
                 Groups.AddRange((await _timingServiceClient.GetCompetitorGroups(eventId)).CompetitorGroups ?? new CompetitorGroupInfo[0]);
                 var evt = (await _timingServiceClient.FindEvent(eventId)).Event;
+                var sessions = (await _timingServiceClient.GetEventSessionList(eventId)).Sessions ?? new SessionListInfo[0];
                 StartDays.Clear();
-                // One entry per day of the event, as the copy panel lists them.
+                // One entry per day of the event, as the copy panel lists them, and each day a
+                // session is scheduled on outside them, as the start-times flyout joins them.
+                var days = new List<DateTime>();
                 for (var day = evt.EventDate.Date; day <= evt.EventEndDate.Date; day = day.AddDays(1))
                 {
-                    StartDays.Add(day);
+                    days.Add(day);
                 }
 
-                var sessions = (await _timingServiceClient.GetEventSessionList(eventId)).Sessions ?? new SessionListInfo[0];
+                StartDays.AddRange(days.Concat(sessions.Where(x => x.ScheduledStartTime.HasValue).Select(x => x.ScheduledStartTime.Value.Date)).Distinct().OrderBy(d => d));
                 var gridTypes = (await _timingServiceClient.GetGridTypes()).GridTypes ?? new GridTypeInfo[0];
                 var tiebreaks = (await _timingServiceClient.GetGridTiebreaks()).GridTiebreaks ?? new GridTiebreakInfo[0];
 
