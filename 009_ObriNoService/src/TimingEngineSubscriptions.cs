@@ -91,6 +91,7 @@ namespace ObriNoService
             InitializeSubscriptions();
             InitializeLoopSubscriptions();
             InitializeDisplays();
+            _safetyLightService.Initialize();
 
             // Any SessionChanged raised here is broadcast only once SetTimingServer has supplied a
             // server. Before that, Braodcast and Send skip sending.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;
@@ -77,6 +78,33 @@ namespace ObriNoService.Tests
             Assert.Equal(new[] { "Driver Notification", "Multi Line Display", "RMonitor", "Safety Lights", "Single Line Display", "Web Publisher" },
                 states.Select(s => s.Name).OrderBy(n => n));
             Assert.Equal("disabled", Assert.Single(states, s => s.Name == "Web Publisher").NewState);
+        }
+
+        [Fact]
+        public async Task SafetyLightSet_IsSentToEveryClient_AndListedOnResync()
+        {
+            using var client = _service.Connect();
+            using var watcher = _service.Connect();
+            var saved = await client.UpdateDisplaySettings(null, null, null, null, null, new[]
+            {
+                new FlagPointInfo { Name = "Turn 1", Code = "T1", SafetyLightId = "eflag" },
+                new FlagPointInfo { Name = "Hairpin", Code = "HP", SafetyLightId = "L4" }
+            }, null);
+            Assert.True(saved.Success, saved.Error);
+            var hairpin = saved.FlagPoints.Single(fp => fp.Code == "HP").Id;
+            var lists = new List<SafetyLightsChanged>();
+            using var listed = client.SafetyLightsChanged.Subscribe(lists.Add);
+            var changed = new TaskCompletionSource<SafetyLightChanged>();
+            using var subscription = watcher.SafetyLightChanged.Subscribe(n => changed.TrySetResult(n));
+
+            Assert.True((await client.Resynchronize()).Success);
+            Assert.True((await client.SetSafetyLight(hairpin, (SafetyLightState)2)).Success);
+            var notification = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True((await client.Resynchronize()).Success);
+
+            Assert.Equal((hairpin, (SafetyLightState)2), (notification.SafetyLightId, notification.State));
+            Assert.Equal(new[] { "T1", "HP" }, lists[0].Lights.Select(l => l.Code));
+            Assert.Equal((SafetyLightState)2, lists[1].Lights.Single(l => l.FlagPointId == hairpin).State);
         }
 
         [Fact]

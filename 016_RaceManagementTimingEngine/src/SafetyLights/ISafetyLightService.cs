@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ObriNo.Core.Enums;
 
 namespace RaceManagement.Timing.Engine.SafetyLights
 {
@@ -11,5 +12,8 @@ namespace RaceManagement.Timing.Engine.SafetyLights
         IObservable<SafetyLight[]> FlagPointsChanged { get; }
         IObservable<SafetyLightStatus> SafetyLightStateChanged { get; }
         IEnumerable<SafetyLight> FlagPointStates { get; }
+        void Initialize();
+        void ReloadFlagPoints();
+        void SetFlagState(int flagId, SafetyLightState state, bool confirmed, bool autoRequest);
     }
 }

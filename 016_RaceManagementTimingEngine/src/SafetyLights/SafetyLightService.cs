@@ -31,6 +31,7 @@ namespace RaceManagement.Timing.Engine.SafetyLights {
     private readonly ILogger _logger;
     private SafetyLight[] _safetyLights = Array.Empty<SafetyLight>();
     private Track _currentTrack;
+    private Session _session;
 
     public SafetyLightService(ITimingEngine timingEngine, IReadOnlySession nhSession, ILogger logger) {
       _nhSession = nhSession;
@@ -39,6 +40,7 @@ namespace RaceManagement.Timing.Engine.SafetyLights {
       // differs from the last one.
       timingEngine.SessionChanged.Subscribe(x => {
         var session = x.Item2;
+        _session = session;
         OnSessionChanged(session);
       });
     }
@@ -64,6 +66,14 @@ namespace RaceManagement.Timing.Engine.SafetyLights {
       }
       catch (Exception e) {
         _logger.Error("Initialization failed", e);
+      }
+    }
+
+    public void ReloadFlagPoints() {
+      // Saved flag points replace the list only while no session is loaded; a loaded session keeps
+      // its track's list.
+      if (_session is null) {
+        OnSessionChanged(null);
       }
     }
 

@@ -10,6 +10,7 @@ using ObriNoService.Displays;
 using NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model.Display;
+using RaceManagement.Timing.Engine.SafetyLights;
 
 namespace ObriNoService.Command.Displays
 {
@@ -22,12 +23,14 @@ namespace ObriNoService.Command.Displays
         private readonly IDisplayManager _displayManager;
         private readonly ISession _nhSession;
         private readonly IMessenger _messenger;
+        private readonly ISafetyLightService _safetyLightService;
 
-        public UpdateDisplaySettingsImpl(IDisplayManager displayManager, ISession nhSession, IMessenger messenger)
+        public UpdateDisplaySettingsImpl(IDisplayManager displayManager, ISession nhSession, IMessenger messenger, ISafetyLightService safetyLightService)
         {
             _displayManager = displayManager;
             _nhSession = nhSession;
             _messenger = messenger;
+            _safetyLightService = safetyLightService;
         }
 
         public override UpdateDisplaySettingsArgs.Response Execute(UpdateDisplaySettingsArgs args)
@@ -263,6 +266,7 @@ namespace ObriNoService.Command.Displays
                     // transaction discards them.
                     trans.Commit();
                 }
+                _safetyLightService.ReloadFlagPoints();
             }
 
             return Success(new UpdateDisplaySettingsArgs.Response()

@@ -1,16 +1,24 @@
-// Stand-in for the track's safety lights panel (a device): it drives no lights and only reports
-// itself as enabled or disabled.
+// Stand-in for the track's safety lights panel (a device): it drives no lamps (no panel protocol is
+// in the code). It records each light's state in the safety light service, which every client then
+// hears, and reports itself as enabled or disabled.
 using System;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
+using RaceManagement.Timing.Engine.SafetyLights;
 
 namespace ObriNoService.Displays.SafetyLights
 {
     public class SafetyLightsPanel : ISafetyLightsDisplay
     {
         private readonly BehaviorSubject<string> _stateChanged = new BehaviorSubject<string>("disabled");
+        private readonly ISafetyLightService _safetyLightService;
         private bool _enabled;
+
+        public SafetyLightsPanel(ISafetyLightService safetyLightService)
+        {
+            _safetyLightService = safetyLightService;
+        }
 
         public SafetyLightDisplayType DisplayType { get; set; }
 
@@ -38,6 +46,8 @@ namespace ObriNoService.Displays.SafetyLights
 
         public void SetLight(int flagPointId, SafetyLightState state)
         {
+            // Set by hand, not an automatic request; counted as switched, since no lamp reports back.
+            _safetyLightService.SetFlagState(flagPointId, state, true, false);
         }
 
         public void Start()

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ObriNo.UI.CommonViews
+{
+    public partial class SafetyFlagsView : UserControl
+    {
+        public SafetyFlagsView()
+        {
+            InitializeComponent();
+        }
+    }
+}
