@@ -9,12 +9,11 @@ namespace ObriNo.Core.Extensions
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// The Unix epoch in UTC is used for Utc values and for Unspecified ones after conversion.
+        /// The Unix epoch in UTC is used for Utc values and for Unspecified and Local ones after conversion.
         /// </summary>
         private static readonly DateTime EpocUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         /// <summary>
-        /// A local-kind epoch: Local inputs are measured against local midnight of 1970-01-01, not
-        /// the UTC epoch.
+        /// A local-kind epoch: local midnight of 1970-01-01.
         /// </summary>
         private static readonly DateTime Epoc = new DateTime(1970,1,1,0,0,0,DateTimeKind.Local);
 
@@ -63,7 +62,7 @@ namespace ObriNo.Core.Extensions
                 }
                 case DateTimeKind.Local:
                 default:
-                    return (long)(dateTime - Epoc).TotalMilliseconds;
+                    return (long)(dateTime.ToUniversalTime() - EpocUtc).TotalMilliseconds;
             }
         }
 
