@@ -13,9 +13,10 @@ namespace ObriNo.Core.Infrastructure
     public class HttpClientWrapper
     {
         /// <summary>
-        /// This is a plain static Dictionary with no locking.
+        /// This is a plain static Dictionary; every access is guarded by _sync.
         /// </summary>
         static Dictionary<string, Tuple<HttpClient, DateTime>> _httpClients = new Dictionary<string, Tuple<HttpClient, DateTime>>();
+        static readonly object _sync = new object();
 
         readonly string _key;
         readonly HttpClient _client;
@@ -30,27 +31,28 @@ namespace ObriNo.Core.Infrastructure
             var now = DateTime.UtcNow;
             var key = url.Scheme + ":" + url.Host + (url.IsDefaultPort ? "" : $":{url.Port}");
             
-            var httpClient = (_httpClients.TryGetValue(key, out var cachedClient)) ? cachedClient : null;
-
-            if (httpClient != null)
+            lock (_sync)
             {
-                // A cached client is reused only until its expiry time. After that it is disposed
-                // and replaced.
-                if (httpClient.Item2 > now)
-                    return new HttpClientWrapper(key, httpClient.Item1);
+                var httpClient = (_httpClients.TryGetValue(key, out var cachedClient)) ? cachedClient : null;
 
-                httpClient.Item1.Dispose();
+                if (httpClient != null)
+                {
+                    // A cached client is reused only until its expiry time. After that it is
+                    // replaced; it is not disposed, since other wrappers may still use it.
+                    if (httpClient.Item2 > now)
+                        return new HttpClientWrapper(key, httpClient.Item1);
+                }
+
+                var client = new HttpClient();
+
+                // The timeout applies only when a client is created. A cached client keeps the timeout
+                // it was built with, whatever is passed later.
+                if (timeout.HasValue)
+                    client.Timeout = timeout.Value;
+
+                _httpClients[key] = Tuple.Create(client, now.AddMinutes(30));
+                return new HttpClientWrapper(key, client);
             }
-
-            var client = new HttpClient();
-
-            // The timeout applies only when a client is created. A cached client keeps the timeout
-            // it was built with, whatever is passed later.
-            if (timeout.HasValue)
-                client.Timeout = timeout.Value;
-
-            _httpClients[key] = Tuple.Create(client, now.AddMinutes(30));
-            return new HttpClientWrapper(key, client);
         }
 
         public async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
@@ -73,13 +75,15 @@ namespace ObriNo.Core.Infrastructure
                 // call builds a fresh client. The evicted client is not disposed here, and the
                 // caller still gets the response.
                 if (!response.IsSuccessStatusCode)
-                    _httpClients.Remove(_key);
+                    lock (_sync)
+                        _httpClients.Remove(_key);
 
                 return response;
             }
             catch (Exception) 
             {
-                _httpClients.Remove(_key);
+                lock (_sync)
+                    _httpClients.Remove(_key);
                 throw;
             }
         }
