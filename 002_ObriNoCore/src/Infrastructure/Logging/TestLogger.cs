@@ -77,6 +77,7 @@ namespace ObriNo.Core.Infrastructure.Logging
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ObriNo"));
             // A fresh GUID in the name gives each process its own log file.
             using var fileStream = new StreamWriter(File.OpenWrite(Path.Combine(Path.Combine(Path.GetTempPath(), "ObriNo"), $"TEST-{Guid.NewGuid()}.log")));
+            fileStream.AutoFlush = true;
             // The loop never exits, so the using block never disposes the writer.
             while (true)
             {
