@@ -202,7 +202,7 @@ namespace ObriNo.Core.MultiProcess
             //Resolve relative paths
             var fullClientPath = new FileInfo(clientPath).FullName;
             // With no working directory given, the client's own folder is used.
-            var fullWorkingDir = new DirectoryInfo(workingDirectory ?? Path.GetDirectoryName(clientPath)).FullName;
+            var fullWorkingDir = new DirectoryInfo(workingDirectory ?? Path.GetDirectoryName(fullClientPath)).FullName;
 
             //Start process
             var info = new ProcessStartInfo
