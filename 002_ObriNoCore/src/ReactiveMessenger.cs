@@ -48,17 +48,20 @@ namespace ObriNo.Core
         }
 
         /// <summary>
-        /// The dictionary has no lock, while background sends may call this from several threads at
+        /// The dictionary is locked, since background sends may call this from several threads at
         /// once.
         /// </summary>
         private Subject<TMessage> GetSubject<TMessage>()
         {
-            if (_observables.TryGetValue(typeof(TMessage), out var ret))
-                return (Subject<TMessage>) ret;
+            lock (_observables)
+            {
+                if (_observables.TryGetValue(typeof(TMessage), out var ret))
+                    return (Subject<TMessage>) ret;
 
-            var subject = new Subject<TMessage>();
-            _observables[typeof(TMessage)] = subject;
-            return subject;
+                var subject = new Subject<TMessage>();
+                _observables[typeof(TMessage)] = subject;
+                return subject;
+            }
         }
     }
 }
