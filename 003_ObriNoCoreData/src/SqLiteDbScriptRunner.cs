@@ -274,8 +274,8 @@ namespace ObriNo.Core.Data
     /// <summary>
     /// Writes timing-&lt;stamp&gt;.bak and web-&lt;stamp&gt;.bak, zips them with the image,
     /// signature, tvimage and chronelec.dat files into timing-&lt;stamp&gt;.zip, then deletes the
-    /// .bak files. The stamp has minute resolution, so two backups in the same minute collide on
-    /// the same names.
+    /// .bak files. The stamp has minute resolution, so a second backup in the same minute gets
+    /// the seconds and milliseconds added to its archive name.
     /// </summary>
     public void BackupDb(string backupPath)
     {
@@ -305,6 +305,8 @@ namespace ObriNo.Core.Data
 
       //Create archive with timing, web dbs plus image files
       var archiveFileName = Path.Combine(backupPath, dbBackupFileNameNoExt + ".zip");
+      if (File.Exists(archiveFileName))
+        archiveFileName = Path.Combine(backupPath, dbBackupFileNameNoExt + DateTime.Now.ToString("-ss-fff") + ".zip");
       using (var archive = ZipFile.Open(archiveFileName, ZipArchiveMode.Create))
       {
         archive.CreateEntryFromFile(dbBackup, Path.GetFileName(dbBackup));
@@ -407,7 +409,7 @@ namespace ObriNo.Core.Data
     {
       var timingBackup = backupDbPath;
       // For a zip, both values are replaced by the .bak files found, which may be null. For a
-      // plain file, webBackup stays equal to the input path.
+      // plain file, webBackup is cleared so only the timing database is restored.
       var webBackup = backupDbPath;
       var now = DateTime.Now;
 
@@ -446,6 +448,7 @@ namespace ObriNo.Core.Data
         var copyOfDbToRestore = PrivenexFolders.GetTempPath($"timing-restore-temp-{now:yyyy-MM-dd-HH-mm-ss}.db3");
         File.Copy(backupDbPath, copyOfDbToRestore);
         timingBackup = copyOfDbToRestore;
+        webBackup = null;
         cleanupActions.Add(() => File.Delete(copyOfDbToRestore));
       }
 
@@ -497,7 +500,7 @@ namespace ObriNo.Core.Data
     /// </summary>
     private void CopyDb(string dbFilePath, bool retainLocalSettings, SQLiteConnection targetDbConnection, bool upgradeRequired)
     {
-      var cStr = BuildConnectionString(dbFilePath, _utcDates);
+      var cStr = new SQLiteConnectionStringBuilder(BuildConnectionString(dbFilePath, _utcDates)) { Pooling = false }.ToString();
 
       if (upgradeRequired)
       {
