@@ -273,7 +273,7 @@ namespace ObriNo.Core.UI.Controls {
                                   .ToList();
 
             foreach ( var item in DropdownItemsSource.OfType<MultiSelectComboItem>() )
-                item.IsSelected = collection.Any( x => x == item.Item );
+                item.IsSelected = collection.Any( x => Equals( x, item.Item ) );
 
             SetText();
         }
