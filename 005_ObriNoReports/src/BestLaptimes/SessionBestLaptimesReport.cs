@@ -127,7 +127,7 @@ namespace ObriNo.Reports.BestLaptimes
         string FormatClass(int classCount, string classCode, string subClass)
         {
             if (classCount == 1)
-                return subClass;
+                return subClass ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(subClass))
                 return $@"{classCode} ({subClass})";
             return classCode;
