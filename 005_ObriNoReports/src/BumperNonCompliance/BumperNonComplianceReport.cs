@@ -86,8 +86,8 @@ namespace ObriNo.Reports.BumperNonCompliance
                 headerRow.Format.Font.Bold = true;
                 headerRow.Format.Alignment = ParagraphAlignment.Center;
 
-                // Column 1 is headed "No." but gets the novice flag and column 2 "Nov" gets the
-                // number; the headers and row cells do not line up by label.
+                // Column 1 is headed "No." and gets the number and column 2 "Nov" gets the
+                // novice flag; the headers and row cells line up by label.
                 headerRow.Cells[0].AddParagraph("Class");
                 headerRow.Cells[1].AddParagraph("No.");
                 headerRow.Cells[2].AddParagraph("Nov");
@@ -123,8 +123,8 @@ namespace ObriNo.Reports.BumperNonCompliance
                     row.Format.Alignment = ParagraphAlignment.Center;
 
                     row.Cells[0].AddParagraph(comp.RaceClass.Code);
-                    row.Cells[1].AddParagraph(comp.IsNovice ? "N" : "");
-                    row.Cells[2].AddParagraph(comp.Number).Format.Alignment = ParagraphAlignment.Right;
+                    row.Cells[1].AddParagraph(comp.Number).Format.Alignment = ParagraphAlignment.Right;
+                    row.Cells[2].AddParagraph(comp.IsNovice ? "N" : "");
                     row.Cells[3].AddParagraph(comp.Name).Format.Alignment = ParagraphAlignment.Left;
                     row.Cells[4].AddParagraph(comp.Competitor.LicenseNumber);
 
