@@ -61,10 +61,10 @@ namespace ObriNo.Reports.ChampTable
                 // total values below are current.
                 table.Recalculate(false);
                 var champRounds = table.Championship.NumberOfRounds;
-                // When round scores are combined, each round takes one column, but the per-session
-                // header and body loops below still write HeatsPerRound + PreFinalsPerRound +
-                // FinalsPerRound cells per round.
-                var tableRounds = table.Championship.CombineRoundScores ? 1 : table.Championship.HeatsPerRound + table.Championship.PreFinalsPerRound + table.Championship.FinalsPerRound;
+                // Each round takes one column per session, matching the HeatsPerRound +
+                // PreFinalsPerRound + FinalsPerRound cells that the per-session header and body
+                // loops below write per round.
+                var tableRounds = table.Championship.HeatsPerRound + table.Championship.PreFinalsPerRound + table.Championship.FinalsPerRound;
                 
                 // Extra columns per round come from distinct merged session codes outside H, PF
                 // and F; scores with round 0 or less never get a column.
@@ -246,15 +246,15 @@ namespace ObriNo.Reports.ChampTable
         }
 
         /// <summary>
-        /// Prints a score in 8 pt. Must-count scores that are excluded get one shade; otherwise
-        /// dropped scores get another. Must-count takes priority.
+        /// Prints a score in 8 pt. Must-count scores get one shade; otherwise dropped scores get
+        /// another. Must-count takes priority.
         /// </summary>
         private void FormatCell(Cell cell, Score score)
         {
             cell.AddParagraph(score.ToString());
             cell.Format.Font.Size = 8;
 
-            if (score.MustCount == true && score.Excluded == true)
+            if (score.MustCount == true)
             {
                 cell.Format.Shading.Color = MustCountScoreColour;
             }
