@@ -151,7 +151,7 @@ namespace ObriNo.Reports.ChampTable
 
                         // Must-count shading takes priority, so a score that is both excluded and
                         // must-count never shows as dropped.
-                        if (roundScore.MustCount && roundScore.Excluded) cell.Format.Shading.Color = MustCountScoreColour;
+                        if (roundScore.MustCount) cell.Format.Shading.Color = MustCountScoreColour;
                         else if (roundScore.Dropped) cell.Format.Shading.Color = DroppedScoreColour;
 
                         SetRightBorder(cell);
