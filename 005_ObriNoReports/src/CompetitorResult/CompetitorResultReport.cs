@@ -178,9 +178,9 @@ namespace ObriNo.Reports.CompetitorResult
 						              ? allResults.OrderBy(x => x.res.Position).ToList()
 						              : allResults.OrderBy(x => x.res.Number, new NumberComparer()).ToList();
 
-				// If the first session has no matching competitors, no document is produced at
-				// all. A later session with no matches simply adds no pages.
-				if (isFirstPage && !results.Any())
+				// If no session has matching competitors, no document is produced at all. A
+				// session with no matches simply adds no pages.
+				if (isFirstPage && !results.Any() && ses == _sessions[_sessions.Count - 1])
 				{
 					return null;
 				}
