@@ -107,6 +107,9 @@ namespace ObriNo.Reports.Formation
             section.PageSetup.TopMargin = headerHeight;
             section.PageSetup.BottomMargin = Unit.FromCentimeter(3.7);
 
+            if (filteredLaps.Count == 0)
+                return;
+
             var textFrame = section.AddTextFrame();
             textFrame.WrapFormat.Style                  = WrapStyle.Through;
             textFrame.RelativeHorizontal = RelativeHorizontal.Margin;
@@ -122,8 +125,8 @@ namespace ObriNo.Reports.Formation
                     ? 2
                     : 1.5;
             chart.Width                          = Unit.FromCentimeter(filteredLaps.Count * widthLapFactor);
-            // Height is half a centimetre per competitor in the fullest lap. Max throws when there
-            // are no laps, so a session needs at least one timing line.
+            // Height is half a centimetre per competitor in the fullest lap. A session with no
+            // timing lines gets no chart, so there is always at least one lap here.
             chart.Height                         = Unit.FromCentimeter((filteredLaps.Max(l => l.competitors.Count) / 2.0));
 
             var xSeries = chart.XValues.AddXSeries();
