@@ -463,17 +463,16 @@ namespace ObriNo.Reports.Grid
 
             GridRow gridRow = null;
             // As in the other grids, rows are walked one number at a time toward each competitor's
-            // row. Odd rows take the three-wide layout and even rows the two-wide layout. This
-            // matches BuildGridCompetitoList, where the first row of each class is row 1 for the
-            // first class. After a class gap, the parity shifts unless the gap keeps the
-            // alternation.
+            // row. A competitor's row takes the three-wide layout when its class position falls in
+            // the first three of a five-car block, and the two-wide layout otherwise. This matches
+            // BuildGridCompetitoList. Gap rows between classes keep the odd and even alternation.
             var nextRow = printUpsideDown ? competitors.Max(x => x.RowNumber) + 1 : 0;
             foreach (var competitor in competitors)
             {
                 while (nextRow != competitor.RowNumber)
                 {
                     nextRow = printUpsideDown ? nextRow - 1 : nextRow + 1;
-                    if (nextRow % 2 == 1)
+                    if (nextRow == competitor.RowNumber ? competitor.ClassPosition % 5 < 3 : nextRow % 2 == 1)
                     {
                         gridRow = addGridRowBottomTwo(gridTable);
                     }
