@@ -118,8 +118,8 @@ namespace ObriNo.Reports.GridSummary
             col += 4;
           }
 
-          // Sessions that are not split by class contribute a single empty key, so an unsplit row
-          // prints one block with every competitor.
+          // Sessions that are not split by class contribute a single empty key, so an unsplit
+          // session prints its competitors only in that block.
           var splitClasses = row.SelectMany(s => s.Competitors.GroupBy(x => s.SplitGridByClass ? x.RaceClassCode : string.Empty).Select(x => x.Key)).Distinct().ToList();
 
           var first = true;
@@ -134,13 +134,12 @@ namespace ObriNo.Reports.GridSummary
 
             first = false;
 
-            var currentLineups = row.Select(s => new { Session = s, Competitors = s.Competitors.Where(c => !s.SplitGridByClass || c.RaceClassCode == grp).ToList() }).ToList();
+            var currentLineups = row.Select(s => new { Session = s, Competitors = s.Competitors.Where(c => s.SplitGridByClass ? c.RaceClassCode == grp : grp == string.Empty).ToList() }).ToList();
 
-            var max = currentLineups.SelectMany(x => x.Competitors).OrderByDescending(x => x.GridPosition).Select(x => x.GridPosition).FirstOrDefault();
-            // Loops to the highest grid position found, not the competitor count, so each lineup
-            // is indexed by list position; a lineup with fewer entries just leaves its cells
-            // empty.
-            for (var i = 0; i <= max; i++)
+            var max = currentLineups.Select(x => x.Competitors.Count).DefaultIfEmpty(0).Max();
+            // Loops to the largest lineup size in this block, so each lineup is indexed by list
+            // position; a lineup with fewer entries just leaves its cells empty.
+            for (var i = 0; i < max; i++)
             {
               var r = table.AddRow();
               var c = 0;
