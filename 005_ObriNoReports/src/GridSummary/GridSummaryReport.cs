@@ -135,8 +135,8 @@ namespace ObriNo.Reports.GridSummary
                         columnIndex = columnIndex + 5;
                     }
 
-                    // Sessions not split by class contribute the single key string.Empty, which
-                    // later filters nothing out for them.
+                    // Sessions not split by class contribute the single key string.Empty, and
+                    // their whole grid is printed only in that block.
                     var classes = sessionGrids.SelectMany(s =>
                         s.Competitors.GroupBy(x => s.SplitGridByClass ? x.RaceClassCode : string.Empty).Select(x => x.Key)
                         ).Distinct().ToList();
@@ -156,7 +156,7 @@ namespace ObriNo.Reports.GridSummary
                         {
                             Session = s,
                             Competitors =
-                                s.Competitors.Where(c => !s.SplitGridByClass || c.RaceClassCode == raceClass).ToList()
+                                s.Competitors.Where(c => s.SplitGridByClass ? c.RaceClassCode == raceClass : raceClass == string.Empty).ToList()
                         }).ToList();
 
                         // Highest GridPosition among the filtered competitors of all heats in the
@@ -164,9 +164,8 @@ namespace ObriNo.Reports.GridSummary
                         var maxGridSize = sessionGroups.SelectMany(x => x.Competitors).OrderByDescending(x => x.GridPosition).Select(x => x.GridPosition)
                             .FirstOrDefault();
                         // Positions appear to start at zero, so the count is max + 1: a maximum of
-                        // 4 gives ceil(5 / 2) = 3 rows. A maximum of 0 gives no rows, even if one
-                        // competitor is at position 0.
-                        var maxRows = maxGridSize == 0 ? 0 : (int)Math.Ceiling((maxGridSize + 1) / 2.0);
+                        // 4 gives ceil(5 / 2) = 3 rows. No competitors gives no rows.
+                        var maxRows = !sessionGroups.SelectMany(x => x.Competitors).Any() ? 0 : (int)Math.Ceiling((maxGridSize + 1) / 2.0);
 
                         // Each grid row takes two table rows: a position label above a boxed name.
                         for (var columnNumber = 1; columnNumber <= maxRows; columnNumber++)
