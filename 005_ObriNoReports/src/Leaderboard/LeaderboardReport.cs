@@ -80,9 +80,9 @@ namespace ObriNo.Reports.Leaderboard
                 // heats are assumed to share one scheme. Ties fall to best lap, then competitor
                 // id, which keeps the order stable.
                 if (races.First().HeatPoints.Select(x => x.PointScheme).FirstOrDefault().IsAscending())
-                    leaderboard = leaderboard.OrderBy(x => x.TotalPoints).ThenBy(x => x.BestLaptime).ThenBy(x => x.EventCompetitorId);
+                    leaderboard = leaderboard.OrderBy(x => x.TotalPoints).ThenBy(x => x.BestLaptime == TimeStamp.Zero).ThenBy(x => x.BestLaptime).ThenBy(x => x.EventCompetitorId);
                 else
-                    leaderboard = leaderboard.OrderByDescending(x => x.TotalPoints).ThenBy(x => x.BestLaptime).ThenBy(x => x.EventCompetitorId);
+                    leaderboard = leaderboard.OrderByDescending(x => x.TotalPoints).ThenBy(x => x.BestLaptime == TimeStamp.Zero).ThenBy(x => x.BestLaptime).ThenBy(x => x.EventCompetitorId);
             }
             else
                 leaderboard = leaderboard.OrderBy(x => x.EventCompetitorId);
