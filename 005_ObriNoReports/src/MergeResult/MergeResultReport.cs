@@ -39,6 +39,13 @@ namespace ObriNo.Reports.MergeResult
                 }
             };
 
+            // Results that are not completed are recalculated before the report rows are built
+            // from them.
+            foreach (var merge in _merges.Where(x => x.Item1.Status != MergeStatus.Complete))
+            {
+                merge.Item1.RecalculateResult();
+            }
+
             var mergeResults = _merges.Select(x =>
                 (m: x.Item1,
 #pragma warning disable CA1854 // Prefer the 'IDictionary.TryGetValue(TKey, out TValue)' method
@@ -80,13 +87,6 @@ namespace ObriNo.Reports.MergeResult
                 var showGap = MergeType.IsLaptimeBased(thisMerge.MergeType);
 
                 var maxPrecision = thisMerge.MaxPrecision;
-
-                if (thisMerge.Status != MergeStatus.Complete)
-                {
-                    // Results that are not completed are recalculated before they are read. The
-                    // report rows themselves were already built from the Results taken above.
-                    thisMerge.RecalculateResult();
-                }
 
                 if (thisMerge.Results.Any())
                 {
@@ -387,10 +387,10 @@ namespace ObriNo.Reports.MergeResult
             {
                 return cls ?? string.Empty;
             }
-            else if (!string.IsNullOrWhiteSpace(subClass))
+            else if (!string.IsNullOrWhiteSpace(cls))
             {
                 // This uses the cls value that includes the novice mark, for example "GT (B-N)". A
-                // novice with no sub-class gets only the class code, and the "N" mark is lost.
+                // novice with no sub-class gets the class code with "N", for example "GT (N)".
                 return $"{classCode} ({cls})";
             }
 
