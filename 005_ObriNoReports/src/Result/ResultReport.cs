@@ -1442,12 +1442,12 @@ namespace ObriNo.Reports.Result
 
         private string FormatClass(int classCount, string classCode, string subClass)
         {
-            // With a single class, only the subclass is shown, and it may be null or empty. With
+            // With a single class, only the subclass is shown, and it may be empty. With
             // several classes, the class code is shown, followed by the subclass in parentheses
             // when one is present.
             if (classCount == 1)
             {
-                return subClass;
+                return subClass ?? string.Empty;
             }
 
             if (!string.IsNullOrWhiteSpace(subClass))
