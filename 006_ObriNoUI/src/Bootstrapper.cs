@@ -141,7 +141,8 @@ namespace ObriNo.UI
                 // below by concrete type, not by interface.
                 _container.Register(Classes.FromThisAssembly()
                     .InNamespace("ObriNo.UI.Modules", true)
-                    .Unless(x => typeof(IEventViewModel).IsAssignableFrom(x) || typeof(ITemplateViewModel).IsAssignableFrom(x))
+                    .Unless(x => typeof(IEventViewModel).IsAssignableFrom(x) || typeof(ITemplateViewModel).IsAssignableFrom(x)
+                        || x.Namespace == typeof(Modules.TimingControl.ITimingControlViewModel).Namespace)
                     .WithServiceDefaultInterfaces().LifestyleTransient());
 
                 // MergeViewModel is excluded from these transient scans so only its singleton
