@@ -73,6 +73,7 @@ namespace ObriNo.UI.CommonViews
         public async Task SetSession(int sessionId)
         {
             _sessionId = sessionId;
+            Reset();
             await ReloadIgnoredLaps();
         }
 
