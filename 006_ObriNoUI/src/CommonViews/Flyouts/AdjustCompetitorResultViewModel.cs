@@ -230,7 +230,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
         /// <summary>
         /// Validates the lap and time pairing, then sends the adjustment in one call. A thrown
-        /// exception is swallowed and leaves ErrorMessage unchanged.
+        /// exception is shown through ErrorMessage.
         /// </summary>
         public async Task ApplyAdjustments()
         {
@@ -279,7 +279,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
             catch (Exception ex)
             {
-
+                ErrorMessage = ex.Message;
             }
         }
 
@@ -325,7 +325,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
             catch (Exception ex)
             {
-
+                ErrorMessage = ex.Message;
             }
         }
     }
