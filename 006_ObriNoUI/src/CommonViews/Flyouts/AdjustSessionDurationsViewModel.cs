@@ -73,6 +73,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
             _eventId = eventId;
             IsOpen = true;
             ShowLoadingMessage = true;
+            ErrorMessage = null;
+            Sessions.Clear();
+            SessionTypeDurations.Clear();
 
             await ReloadSessions(eventId);
 
@@ -113,10 +116,14 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     SessionTypeDurations.Clear();
                     SessionTypeDurations.AddRange(sessionTypes.Select(x => x.Value));
                 }
+                else
+                {
+                    ErrorMessage = sessions.Error;
+                }
             }
             catch (Exception ex)
             {
-
+                ErrorMessage = ex.Message;
             }
 
         }
@@ -166,7 +173,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
             catch (Exception ex)
             {
-
+                ErrorMessage = ex.Message;
             }
         }
 
@@ -193,9 +200,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
         public async Task ExitApplyChanges()
         {
             ShowOverlay = false;
-            // Closing goes ahead after Save even if the save failed.
+            // Closing goes ahead only when Save left no error; a failed save stays open and shows it.
             await Save();
-            _confirmExitActionTask.SetResult(true);
+            _confirmExitActionTask.SetResult(!ShowErrorMessage);
         }
 
         public void ExitDiscardChanges()
