@@ -300,12 +300,13 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
         private async Task LoadCompetitors(int sessionId)
         {
+            _allCompetitors = null;
             try
             {
                 var result = await _timingServiceClient.GetSessionCompetitors(sessionId);
 
-                // When the call fails or throws, _allCompetitors keeps whatever was loaded before,
-                // possibly from another session.
+                // When the call fails or throws, _allCompetitors stays empty, so no competitor
+                // from an earlier load can be listed.
                 if (result.Success)
                 {
                     _allCompetitors = result.SessionCompetitors;
