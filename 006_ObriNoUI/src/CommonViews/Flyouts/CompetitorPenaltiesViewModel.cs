@@ -255,6 +255,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             try
             {
+                CompetitorPenalties.Clear();
                 var data = await _timingServiceClient.GetCompetitorPenalties(_sessionId, _raceCompetitorId);
                 if (data.Success)
                 {
