@@ -373,10 +373,11 @@ namespace ObriNo.UI.CommonViews.Flyouts
             _originalNumber = string.Empty;
             _originalName = string.Empty;
 
-            // Setting the name to empty schedules no save, because blank values are skipped.
+            // Setting the name and number to empty schedules no save, because blank values are skipped.
             // Setting NewKartNumber to empty runs its setter against the new competitor's kart
             // lists, which are assigned just above.
             CompetitorName = string.Empty;
+            CompetitorNumber = string.Empty;
             NewKartNumber = string.Empty;
             // Karts is only refilled when the session does not use the transponder map, so it must
             // be cleared here to avoid showing karts from a previous competitor.
