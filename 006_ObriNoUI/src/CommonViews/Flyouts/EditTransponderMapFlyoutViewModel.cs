@@ -73,7 +73,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
 
         /// <summary>
         /// Runs on every KartNumber or TransponderId change of a row; checks it, then saves it.
-        /// Exceptions are swallowed, so a failed save leaves no message on the row.
+        /// An exception during the check or save is shown as a message on the row.
         /// </summary>
         private async Task OnMapViewModelChanged(TrasponderMapViewModel vm)
         {
@@ -90,8 +90,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     vm.IsKartNumberInvalid = true;
                     return;
                 }
-                // A transponder id of zero or less skips this check and is sent as is.
-                if (vm.TransponderId > 0 && !_transponders.Contains(vm.TransponderId))
+                // A transponder id of zero or less, or one typed before the transponder list has
+                // loaded, skips this check and is sent as is.
+                if (vm.TransponderId > 0 && _transponders != null && !_transponders.Contains(vm.TransponderId))
                 {
                     vm.Message = "Unknown transponder number";
                     return;
@@ -101,6 +102,10 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 if (!string.IsNullOrWhiteSpace(vm.KartNumber))
                 {
                     var result = await _timingServiceClient.UpdateTransponderMap(vm.KartNumber, vm.TransponderId);
+                    if (!result.Success)
+                    {
+                        vm.Message = "Could not save";
+                    }
                     // On the first successful save the row becomes an ordinary row and a fresh
                     // blank row is appended, keeping exactly one IsNew row at the end.
                     if (result.Success && vm.IsNew)
@@ -116,6 +121,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             }
             catch (Exception)
             {
+                vm.Message = "Could not save";
             }
         }
 
