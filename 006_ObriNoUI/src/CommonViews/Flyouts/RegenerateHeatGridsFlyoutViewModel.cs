@@ -68,8 +68,8 @@ namespace ObriNo.UI.CommonViews.Flyouts
         
         public async Task Regenerate()
         {
-            // If an exception is thrown, Processing is never reset, leaving the buttons disabled
-            // until Show is called again.
+            // If an exception is thrown, Processing is reset and the exception message is shown
+            // as the error.
             try
             {
                 ErrorMessage = null;
@@ -91,8 +91,10 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     Processing = false;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = "Unable to generate grids." + Environment.NewLine + ex.Message;
+                Processing = false;
             }
         }
 
