@@ -68,6 +68,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             _sessionId = sessionId;
             SelectedOption = Options[0];
+            Error = null;
             IsOpen = true;
             EnableReorder = true;
 
@@ -79,13 +80,18 @@ namespace ObriNo.UI.CommonViews.Flyouts
             var args = await _timingServiceClient
                 .GetSessionCompetitors(_sessionId);
 
-            // On failure the previous list stays in place, so a reopened flyout can show another
+            // On failure the previous list is cleared, so a reopened flyout never shows another
             // session's competitors.
             if (args.Success)
             {
                 _logger.Info("Refreshing competitors");
                 SplitGridByClass = args.SplitGridByClass;
                 UpdateCompetitorList(args.SessionCompetitors);
+            }
+            else
+            {
+                UpdateCompetitorList(new SessionCompetitorInfo[0]);
+                Error = "Loading competitors failed";
             }
         }
 
@@ -170,6 +176,12 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             try
             {
+                // An empty list is one that failed to load; the service would remove every
+                // competitor missing from it.
+                if (_sessionCompetitors.Count == 0)
+                {
+                    return;
+                }
                 var competitors = _sessionCompetitors.Select(c => c.Competitor).ToArray();
                 var response = await _timingServiceClient.SessionGrids.ApplyGridChange(_sessionId, competitors);
                 if (response.Success)
