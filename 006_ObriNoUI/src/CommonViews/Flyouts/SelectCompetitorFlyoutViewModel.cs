@@ -131,7 +131,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 _competitorAdded = _timingServiceClient.CompetitorAdded
                     .Where(x => x.SessionId == _sessionId)
                     .ObserveOn(_dispatcherScheduler)
-                    .Subscribe(async x => await OnCompetitorAdded(x.EventCompetitorId));
+                    .Subscribe(x => OnCompetitorAdded(x.EventCompetitorId).NotAwaited(_logger));
             }
         }
 
