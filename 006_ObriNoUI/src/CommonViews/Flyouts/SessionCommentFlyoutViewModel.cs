@@ -51,6 +51,11 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             try
             {
+                if (_timers.TryGetValue("CompetitorName", out var pending) && pending.Enabled)
+                {
+                    pending.Stop();
+                    await UpdateComment();
+                }
                 _sessionId = sessionId;
                 IsOpen = true;
 
