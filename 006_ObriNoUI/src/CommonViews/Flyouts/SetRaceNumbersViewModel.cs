@@ -108,6 +108,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
       }
       catch (Exception ex)
       {
+        ErrorMessage = ex.Message;
       }
     }
   }
