@@ -46,7 +46,7 @@ namespace ObriNo.UI.CommonViews
 			LastPassings = new BindableCollection<LastPassingStateViewModel>();
 		}
 
-		private Dictionary<string, int> _transponderMap;
+		private Dictionary<string, int> _transponderMap = new Dictionary<string, int>();
 		private bool _useTxMap;
 
 		public IObservableCollection<LastPassingStateViewModel> LastPassings { get; }
@@ -166,6 +166,9 @@ namespace ObriNo.UI.CommonViews
 		{
 			try
 			{
+				if (sessionInfo != null && _currentSessionId == sessionInfo.SessionId)
+					return;
+
 				LastPassings.Clear();
 				_competitorLastLaps.Clear();
 
@@ -178,9 +181,6 @@ namespace ObriNo.UI.CommonViews
 					_useTxMap = false;
 					return;
 				}
-
-				if (_currentSessionId == sessionInfo.SessionId)
-					return;
 
 				_currentSessionId = sessionInfo.SessionId;
 				_currentEventId = sessionInfo.EventId;
