@@ -256,7 +256,7 @@ namespace ObriNo.UI.CommonViews
 
         /// <summary>
         /// Sends only the rows that are still Selected. Every row is marked Processing, which turns
-        /// off CanSelect for them. Processing is not cleared here afterwards.
+        /// off CanSelect for them. On success the list is reloaded; on failure Processing is cleared again.
         /// </summary>
         public async Task ApplyPenalties()
 		{
@@ -283,9 +283,20 @@ namespace ObriNo.UI.CommonViews
 					unappliedIncidentViewModel.Processing = true;
 				}
 				var result = await _timingServiceClient.Incidents.AddIncidentPenalties(sessionId, incidentPenalties);
+				if (result.Success)
+				{
+					await LoadUnappliedIncidents(sessionId);
+				}
+				else
+				{
+					foreach (var unappliedIncidentViewModel in UnappliedIncidentDecisions)
+						unappliedIncidentViewModel.Processing = false;
+				}
 			}
 			catch (Exception)
 			{
+				foreach (var unappliedIncidentViewModel in UnappliedIncidentDecisions)
+					unappliedIncidentViewModel.Processing = false;
             } finally
             {
 				EnableApplyPenalties = true;
