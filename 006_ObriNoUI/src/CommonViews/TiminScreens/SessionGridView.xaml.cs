@@ -173,7 +173,7 @@ public class TimingGridViewModel : ScreenEx, ITimingView, GongSolutions.Wpf.Drag
 
             CompetitorResultViewModelExtensions.MapGridCompetitor(c, competitorItem, _timingSettings.Mode, _timingSettings.ShowTransponderMap && sessionInfo.UseTransponderMap, ShowKart,
                 duplicateTransponderNumbers.Contains(c.TransponderNumber),
-                duplicateNumbers.Contains(c.Number));
+                duplicateNumbers.Contains(ShowKart ? c.AssignedKarts.Select(k => k.Number).FirstOrDefault() : c.Number));
             updateCompetitorKarts(competitorItem, c.AssignedKarts);
 
             classes[c.ClassCode] = true;
@@ -411,7 +411,13 @@ public class TimingGridViewModel : ScreenEx, ITimingView, GongSolutions.Wpf.Drag
         { }
     }
 
-    public string GenerateGridsError { get; set; }
+    private string _generateGridsError;
+
+    public string GenerateGridsError
+    {
+        get => _generateGridsError;
+        set => Set(ref _generateGridsError, value, nameof(GenerateGridsError));
+    }
 
 
     public void DragOver(IDropInfo dropInfo)
