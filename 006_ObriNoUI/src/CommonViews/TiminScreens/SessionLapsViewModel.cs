@@ -102,7 +102,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
                 // values.
                 _isRace = getSessionResponse.Success && getSessionResponse.Session.IsRace;
 
-                _precision = getSessionResponse.Session.TimeStampPrecision;
+                _precision = getSessionResponse.Success ? getSessionResponse.Session.TimeStampPrecision : _precision;
                 await LoadLaps();
             }
             catch (Exception)
