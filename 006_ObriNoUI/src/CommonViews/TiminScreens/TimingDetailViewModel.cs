@@ -424,6 +424,8 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             // When not active, OnActivate runs SetUp later instead.
             if (IsActive)
             {
+                _subscriptions.ForEach(x => x.Dispose());
+                _subscriptions.Clear();
                 await SetUp();
             }
         }
@@ -771,9 +773,9 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 
                     // add all because they were empty anyway
                     var laps = lr.Laps.ToList();
-                    // The list was emptied before loading, so everything is added; the count is
-                    // passed as the highest sequence for trimming.
-                    UpdateLaps(laps, laps.Count);
+                    // The list was emptied before loading, so everything is added; the highest
+                    // loaded sequence is passed for trimming.
+                    UpdateLaps(laps, laps.Select(l => l.Sequence).DefaultIfEmpty(0).Max());
                 }
             }
             catch (Exception e)
@@ -815,7 +817,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             CleanupSkippedSeuqneces(orderedChangesLaps);
 
             // find insertion point
-            var insertionPoint = Math.Max(0, Laps.Count - 1);
+            var insertionPoint = Laps.Count;
             // Walk back from the end past rows whose sequence is at or after the lowest changed
             // sequence, so the merge below starts where the changed block begins in the
             // sequence-ordered list.
