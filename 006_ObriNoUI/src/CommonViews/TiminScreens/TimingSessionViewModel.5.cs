@@ -166,8 +166,7 @@ namespace ObriNo.UI.CommonViews.TiminScreens
 					Allocated = false
 				};
 
-				MappedTranspondersView.AddNew();
-				MappedTransponders.Add(mapped);
+				MappedTranspondersView.AddNewItem(mapped);
 				MappedTranspondersView.CommitNew();
 			}
 
