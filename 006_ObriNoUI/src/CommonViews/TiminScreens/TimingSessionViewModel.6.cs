@@ -361,7 +361,10 @@ namespace ObriNo.UI.CommonViews.TiminScreens
             }
             if (dropInfo.Data is KartViewModel kart)
             {
-                await AllocateKart(targetItem, kart);
+                if (targetItem != null)
+                {
+                    await AllocateKart(targetItem, kart);
+                }
             }
             else if (dropInfo.Data is MappedTransponderViewModel txMap)
             {
