@@ -69,7 +69,7 @@ public sealed class EditableTypeDescriptor : CustomTypeDescriptor
 
         foreach (PropertyDescriptor property in GetProperties())
         {
-            var matches = true;
+            var matches = attributes!.Length == 0;
             // attributes must not be null.
             foreach (var attribute in attributes!)
                 if (property.Attributes.Contains(attribute))
