@@ -41,7 +41,7 @@ internal static class DelegatePropertyFactory
         {
             var setFuncType = typeof(Action<,>).MakeGenericType(property.DeclaringType!, property.PropertyType);
             var setPropertyType = typeof(DelegatePropertyWriter<,>).MakeGenericType(property.DeclaringType!, property.PropertyType);
-            if (property.CanWrite)
+            if (property.CanWrite && property.GetSetMethod() != null)
             {
                 var set = property.GetSetMethod();
                 var setFunc = Delegate.CreateDelegate(setFuncType, set!);
