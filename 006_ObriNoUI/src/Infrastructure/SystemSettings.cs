@@ -99,7 +99,7 @@ namespace ObriNo.UI.Infrastructure
                     {
                         // Properties missing from the file keep the type's defaults rather than
                         // those of Settings.Default, e.g. the enums' zero value.
-                        _settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(settingFilePath));
+                        _settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(settingFilePath)) ?? Settings.Default;
                     }
                     catch (Exception)
                     {
