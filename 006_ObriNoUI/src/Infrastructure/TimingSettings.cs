@@ -55,10 +55,19 @@ public class TimingSettings : ITimingSettings
             // A failed response leaves the previous cache as it was instead of clearing it.
             if (response.Success)
             {
-                _settings.Clear();
+                foreach (var key in new List<TimingSettingKey>(_settings.Keys))
+                {
+                    if (!IsSavePending(key))
+                    {
+                        _settings.Remove(key);
+                    }
+                }
                 foreach (var setting in response.Settings)
                 {
-                    _settings[setting.Key] = setting.Value;
+                    if (!IsSavePending(setting.Key))
+                    {
+                        _settings[setting.Key] = setting.Value;
+                    }
                 }
             }
 
@@ -417,5 +426,10 @@ public class TimingSettings : ITimingSettings
     }
     
     private IDisposable? _settingChangedObserver;
+
+    private bool IsSavePending(TimingSettingKey key)
+    {
+        return _timers.TryGetValue(key.ToString(), out var timer) && timer.Enabled;
+    }
 
 }
