@@ -213,8 +213,9 @@ namespace ObriNo.UI.Modules.Championships
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error("Failed to load championships", ex);
             }
         }
 
