@@ -131,10 +131,13 @@ namespace ObriNo.UI.Modules.Championships.Flyouts
                 else
                 {
                     Error = $"Copy failed, {response.Error}";
+                    NotifyOfPropertyChange(nameof(Error));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Error = $"Copy failed, {ex.Message}";
+                NotifyOfPropertyChange(nameof(Error));
               
             }
         }
