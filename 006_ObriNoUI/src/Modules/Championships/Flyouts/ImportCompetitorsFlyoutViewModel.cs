@@ -74,6 +74,7 @@ namespace ObriNo.UI.Modules.Championships.Flyouts {
 		/// previous list unchanged. Blank lines after the header still produce an empty competitor.
 		/// </summary>
 		public void Load() {
+			try {
 			var lines = File.ReadAllLines(ImportFileName);
 
 			var headerLine = lines.FirstOrDefault();
@@ -91,6 +92,10 @@ namespace ObriNo.UI.Modules.Championships.Flyouts {
 
 			Competitors.Clear();
 			Competitors.AddRange(competitors);
+			}
+			catch (Exception ex) {
+				Message = ex.Message;
+			}
 		}
 
 		public async Task Save() {
