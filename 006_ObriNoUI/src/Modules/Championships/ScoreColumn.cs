@@ -23,7 +23,7 @@ namespace ObriNo.UI.Modules.Championships
 
                 // The style is only looked up when a binding exists; an unresolved key yields null
                 // and leaves the default style.
-                element.Style = DataGridOwner.FindResource("ScoreCellStyle") as Style;
+                element.Style = DataGridOwner.TryFindResource("ScoreCellStyle") as Style;
             }
 
             return element;
