@@ -21,7 +21,7 @@ namespace ObriNo.UI.Modules.Events
 
             // Items that are not competitors, or lack a class code, sort before those that have
             // one.
-            if(l == null && r == null)
+            if((l == null || string.IsNullOrWhiteSpace(l.ClassCode)) && (r == null || string.IsNullOrWhiteSpace(r.ClassCode)))
                 return 0;
 
             if (l == null || string.IsNullOrWhiteSpace(l.ClassCode))
