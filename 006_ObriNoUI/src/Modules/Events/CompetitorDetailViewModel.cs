@@ -122,7 +122,7 @@ namespace ObriNo.UI.Modules.Events
                 {
                     Countries.Clear();
                     // The placeholder with id 0 is always put first. RefreshCompetitor falls back
-                    // to Countries.First() when there is no code or no match, so this entry must
+                    // to the first entry of Countries when there is no code or no match, so this entry must
                     // stay at index 0.
                     Countries.AddRange(new [] { new CountryViewModel(0,0,"","","<No nationality selected>")}
                     .Concat(response.Countries.OrderBy(x => x.Sequence).Select(c => new CountryViewModel(c.Id, c.Sequence, c.Privenex2, c.Privenex3, c.Name))));
@@ -145,14 +145,19 @@ namespace ObriNo.UI.Modules.Events
 
         private async Task OnCompetitorAdded(int competitorId, int eventCompetitorId)
         {
-            // Notifications are filtered by CompetitorId rather than EventCompetitorId, so the
-            // entry for this person is matched. The event's own entry id is then used to fetch the
-            // fresh data.
-            if (competitorId != _competitorId)
+            // Notifications are filtered by CompetitorId, and by EventCompetitorId once this entry
+            // has one, so the entry for this person is matched. The event's own entry id is then
+            // used to fetch the fresh data.
+            if (competitorId != _competitorId || (_eventCompetitorId != 0 && eventCompetitorId != _eventCompetitorId))
             {
                 return;
             }
             var result = await _timingServiceClient.GetCompetitor(eventCompetitorId);
+            // A failed refetch carries no competitor, and the editor is left as it is.
+            if (result.Competitor == null)
+            {
+                return;
+            }
             // Every bound field is replaced with the server's values, including ones the user may
             // be editing at that moment.
             RefreshCompetitor(result.Competitor);
@@ -160,7 +165,7 @@ namespace ObriNo.UI.Modules.Events
 
         private void OnCompetitorUpdated(EventCompetitorInfo competitor)
         {
-            if (competitor.CompetitorId != _competitorId)
+            if (competitor.CompetitorId != _competitorId || competitor.EventCompetitorId != _eventCompetitorId)
             {
                 return;
             }
@@ -286,8 +291,8 @@ namespace ObriNo.UI.Modules.Events
             SelectedGroup = Groups.FirstOrDefault( g => g.Id == competitor.GroupId);
 
             SelectedCountry = !string.IsNullOrWhiteSpace(competitor.CountryCode) 
-                                 ? Countries.FirstOrDefault( x => x.Privenex2 == competitor.CountryCode) ?? Countries.First()
-                                 : Countries.First();
+                                 ? Countries.FirstOrDefault( x => x.Privenex2 == competitor.CountryCode) ?? Countries.FirstOrDefault()
+                                 : Countries.FirstOrDefault();
             
             CanDelete = competitor.CanDelete;
             // Delete is both shown and enabled only when the server says this entry can be
@@ -531,7 +536,7 @@ namespace ObriNo.UI.Modules.Events
             var eventArgs = context.EventArgs as KeyEventArgs;
             if (eventArgs != null )
             {
-                if( eventArgs.Key == Key.Return )
+                if( eventArgs.Key == Key.Return && CanSave )
                 {
                     await SaveChanges(false);
                 }
