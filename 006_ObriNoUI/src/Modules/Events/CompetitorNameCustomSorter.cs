@@ -18,11 +18,10 @@ namespace ObriNo.UI.Modules.Events
                 return 0;
             }
 
-            // Blank entries sort before named ones; if both are blank, x still comes first, so two
-            // blanks never compare equal.
+            // Blank entries sort before named ones; if both are blank, they compare equal.
             if (l is null || string.IsNullOrWhiteSpace(l.Name))
             {
-                return -1;
+                return (r is null || string.IsNullOrWhiteSpace(r.Name)) ? 0 : -1;
             }
 
             if (r is null || string.IsNullOrWhiteSpace(r.Name))
