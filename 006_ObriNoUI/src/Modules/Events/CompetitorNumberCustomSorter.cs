@@ -22,11 +22,11 @@ namespace ObriNo.UI.Modules.Events
                 return 0;
             }
 
-            // Blank or missing numbers sort before the rest; if both are blank, x still comes
-            // first.
+            // Blank or missing numbers sort before the rest; if both are blank, they compare
+            // as equal.
             if (l is null || string.IsNullOrWhiteSpace(l.Number))
             {
-                return -1;
+                return (r is null || string.IsNullOrWhiteSpace(r.Number)) ? 0 : -1;
             }
 
             if (r is null || string.IsNullOrWhiteSpace(r.Number))
