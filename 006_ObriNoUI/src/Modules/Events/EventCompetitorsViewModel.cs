@@ -242,8 +242,8 @@ namespace ObriNo.UI.Modules.Events
     private async Task OnCompetitorDeleted(CompetitorDeleted message)
     {
       // A championship id below 0 means the "All" view, which reloads on any delete.
-      if (message.ChampionshipId == SelectedClasse.ChampionshipId || SelectedClasse.ChampionshipId < 0)
-        await LoadCompetitors(message.ChampionshipId);
+      if (SelectedClasse != null && (message.ChampionshipId == SelectedClasse.ChampionshipId || SelectedClasse.ChampionshipId < 0))
+        await LoadCompetitors(SelectedClasse.ChampionshipId);
     }
 
     private async Task OnCompetitorsMerged(CompetitorMerged message)
@@ -354,7 +354,7 @@ namespace ObriNo.UI.Modules.Events
           UpdateCompetitorDetailViewModel(competitor.Competitor, viewModel);
           Competitors.CommitEdit();
         }
-        else
+        else if (SelectedClasse != null && (SelectedClasse.ChampionshipId < 0 || competitor.Competitor.RaceClassId == SelectedClasse.RaceClassId))
         {
           // Passes commit as true, so AddNewItem is paired with CommitNew and the view does not
           // stay in an add transaction.
@@ -425,6 +425,9 @@ namespace ObriNo.UI.Modules.Events
         var hasSelection = SelectedClasse != null;
         var currentSelection = SelectedClasse?.RaceClassId ?? -1;
         var champs = await _timingServiceClient.GetEventChampionships(_eventId);
+        // A failed call carries no championships, and the classes shown are kept.
+        if (!champs.Success)
+          return;
 
         Classes.Clear();
         // The "All" row allows personal transponders if any championship's class does, so the
