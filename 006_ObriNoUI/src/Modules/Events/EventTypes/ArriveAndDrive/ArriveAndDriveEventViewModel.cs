@@ -627,9 +627,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive
         {
             //Default to 15 min if no duration or can't parse
             SessionDuration defaultRunDuration;
-            if (!SessionDuration.TryParse(_event.DefaultRunDuration, out defaultRunDuration))
+            if (_event == null || !SessionDuration.TryParse(_event.DefaultRunDuration, out defaultRunDuration))
                 defaultRunDuration = SessionDuration.WithTime(15.Minutes());
-            _addCompetitorViewModel.Show(_eventId, defaultRunDuration, _event.StartTime ?? DateTime.Now);
+            _addCompetitorViewModel.Show(_eventId, defaultRunDuration, _event?.StartTime ?? DateTime.Now);
 
         }
 
