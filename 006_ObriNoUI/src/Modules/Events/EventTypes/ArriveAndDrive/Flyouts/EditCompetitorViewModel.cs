@@ -107,7 +107,14 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 						// saved; blank names are never saved.
 						Delay("CompetitorName", 500, async () =>
 						{
-							await UpdateCompetitorName();
+							try
+							{
+								await UpdateCompetitorName();
+							}
+							catch (Exception)
+							{
+
+							}
 						});
 					}
 				}
@@ -129,7 +136,14 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 				{
 					Delay("CompetitorName", 500, async () =>
 					{
-						await UpdateCompetitorName();
+						try
+						{
+							await UpdateCompetitorName();
+						}
+						catch (Exception)
+						{
+
+						}
 					});
 				}
 			}
