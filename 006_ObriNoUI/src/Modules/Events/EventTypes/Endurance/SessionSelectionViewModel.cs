@@ -130,7 +130,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
         }
 
         private int _resultVersion;
-        public int ResultVersion { get => _resultVersion; set { Set(ref _resultVersion, value); NotifyOfPropertyChange(nameof(StateText)); } }
+        public int ResultVersion { get => _resultVersion; set { Set(ref _resultVersion, value); NotifyOfPropertyChange(nameof(StateText)); NotifyOfPropertyChange(nameof(IconState)); } }
         
         public string State { get => _state; set { Set(ref _state, value);
                 NotifyOfPropertyChange(() => StateText);
