@@ -591,10 +591,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             else
             {
                 mtvm = new MappedTransponderViewModel { Number = kartNumber, TransponderId = transponderId, Allocated = false };
-                // A new number is added between AddNew and CommitNew so the custom sort places it
+                // A new number is added between AddNewItem and CommitNew so the custom sort places it
                 // without a full refresh.
-                MappedTranspondersView.AddNew();
-                _mappedTransponders.Add(mtvm);
+                MappedTranspondersView.AddNewItem(mtvm);
                 MappedTranspondersView.CommitNew();
             }
 
