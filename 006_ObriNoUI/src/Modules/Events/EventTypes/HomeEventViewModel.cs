@@ -225,15 +225,15 @@ namespace ObriNo.UI.Modules.Events.EventTypes
             _subscriptions.Add(_timingServiceClient.DatabaseRestored
                 .ObserveOn(_dispatcherScheduler)
                 .Subscribe(async e => { await OnDatabaseRestored(); }));
-            // Events is read here on the notification thread, before marshalling to the
-            // dispatcher. Sessions of events that are not listed are ignored.
+            // Events is read here on the dispatcher, after marshalling the notification.
+            // Sessions of events that are not listed are ignored.
             _subscriptions.Add(_timingServiceClient.SessionStateChanged
-                .Where(s => Events.Any(e => e.EventId == s.EventId))
                 .ObserveOn(_dispatcherScheduler)
+                .Where(s => Events.Any(e => e.EventId == s.EventId))
                 .Subscribe(async e => { await OnEventSessionUpdated(e.EventId); }));
             _subscriptions.Add(_timingServiceClient.SessionUpdated
-                .Where(s => Events.Any(e => e.EventId == s.EventId))
                 .ObserveOn(_dispatcherScheduler)
+                .Where(s => Events.Any(e => e.EventId == s.EventId))
                 .Subscribe(async e => { await OnEventSessionUpdated(e.EventId); }));
             _subscriptions.Add(_timingServiceClient.SessionChanged
                 .ObserveOn(_dispatcherScheduler)
@@ -553,8 +553,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes
                     // Bookings with the same ExternalId collapse to the first one returned.
                     var events = result.Events.GroupBy(e => e.ExternalId).Select(e => e.First()).ToList();
                     // Existing rows are reused in place: extra rows are dropped from the end and
-                    // missing rows are appended. A reused row keeps its Selected flag, because
-                    // UpdateBookedEvent does not touch it.
+                    // missing rows are appended. Selection follows the booking's ExternalId,
+                    // not the row position.
+                    var selectedId = SelectedBookingInfo?.Item1;
                     while (BookedEvents.Count > events.Count)
                     {
                         BookedEvents.RemoveAt(BookedEvents.Count - 1);
@@ -567,7 +568,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes
                             BookedEvents.Add(new EventBookingViewModel());
                         }
                         UpdateBookedEvent(events[i], BookedEvents[i], promoterId);
+                        BookedEvents[i].Selected = selectedId != null && BookedEvents[i].ExternalId == selectedId;
                     }
+                    NotifyOfPropertyChange(nameof(CreateEventHeader));
                     if (BookedEvents.Count == 0)
                     {
                         NoBookedEventsMessage = "No bookings found";
