@@ -387,6 +387,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                 // Every selected class except the first gets its own new group, with Sequence 1,
                 // and inherits the first class's championship round. The first class stays in its
                 // original group.
+                var originalGroup = selectedClass.Group;
                 selectedClass.Group = new RaceClassGroupInfo
                 {
                     GroupId = Guid.NewGuid(),
@@ -399,11 +400,11 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                 _eventDetails.ClassGroups = _eventDetails.ClassGroups.Concat(new[] {selectedClass.Group}).ToArray();
                 if (firstClass != null)
                 {
-                    firstClass.Group.ClassGrouping = firstClass.Group.ClassGrouping
+                    originalGroup.ClassGrouping = originalGroup.ClassGrouping
                         .Where(x => x.FormattedClassCode != selectedClass.FormattedClassCode).ToArray();
-                    firstClass.Group.Name =
+                    originalGroup.Name =
                         string.Join(" / ",
-                            firstClass.Group.ClassGrouping.Select(cg => cg.ClassName));
+                            originalGroup.ClassGrouping.Select(cg => cg.ClassName));
                 }
             }
 
