@@ -178,15 +178,15 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                 {
                     // A class-specific entry exists only for the Heats format (template id -1)
                     // when the import defaults carry a class override. Here sessions whose
-                    // MinCompetitors is below the class's competitor count are dropped, so a C or
-                    // B final only appears when the class is small enough. Example:
-                    // CFinalThreshold 10 and 14 competitors leaves the C final out.
+                    // MinCompetitors is above the class's competitor count are dropped, so a C or
+                    // B final only appears when the class is large enough. Example:
+                    // CFinalThreshold 10 and 14 competitors keeps the C final.
                     if (_templateSessions.TryGetValue(k, out var sts) && sts.Any()) {
                         p = new TempateSessionsViewModel {
                             TemplateId = k.Item1,
                             ClassCode = k.Item2,
                             TemplateName = t.cf.Name,
-                            Sessions = sts.Where(s => (s.MinCompetitors ?? t.comps) >= t.comps).Select(x => new TemplateSessionDurationViewModel { SessionTypeId = x.SessionTypeId, SessionTypeCode = x.SessionTypeCode, SessionTypeName = x.SessionTypeName, SessionName = x.SessionName, GroupName = x.GroupName, Duration = x.Duration, DurationChanged = validationCallback }).ToArray()
+                            Sessions = sts.Where(s => (s.MinCompetitors ?? t.comps) <= t.comps).Select(x => new TemplateSessionDurationViewModel { SessionTypeId = x.SessionTypeId, SessionTypeCode = x.SessionTypeCode, SessionTypeName = x.SessionTypeName, SessionName = x.SessionName, GroupName = x.GroupName, Duration = x.Duration, DurationChanged = validationCallback }).ToArray()
                         };
                         nptses[k] = p;
                     }
