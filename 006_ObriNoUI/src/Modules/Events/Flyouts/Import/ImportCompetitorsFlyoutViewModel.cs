@@ -274,7 +274,17 @@ namespace ObriNo.UI.Modules.Events.Flyouts.Import
             {
                 var competitor = new ImportCompetitor();
                 // Fields are split on every comma, with no quote handling.
+                if (string.IsNullOrWhiteSpace(line))
+                {
+                    continue;
+                }
+
                 var fields = line.Split(',');
+                var maxIndex = lookup.Values.DefaultIfEmpty(-1).Max();
+                if (fields.Length <= maxIndex)
+                {
+                    fields = fields.Concat(Enumerable.Repeat("", maxIndex + 1 - fields.Length)).ToArray();
+                }
 
                 if (lookup.TryGetValue("Id", out var id))
                 {
