@@ -54,7 +54,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts.Import
             // specially.
             var headings = line.Split(',');
             // Blank headings are left out of the map.
-            Map.AddRange(headings.Where(col => !string.IsNullOrWhiteSpace(col)).Select((col, ix) => new ColumnMapViewModel(col, ix, _knownColumns)));
+            Map.AddRange(headings.Select((col, ix) => (col, ix)).Where(x => !string.IsNullOrWhiteSpace(x.col)).Select(x => new ColumnMapViewModel(x.col, x.ix, _knownColumns)));
         }
 
         public void Next()
