@@ -316,9 +316,9 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                 {
                     await fs.CopyToAsync(gzs, 4096);
                 }
-                // GetBuffer returns the whole underlying array, which can be longer than the
-                // written data, so trailing zero bytes may be sent.
-                compressedData = ms.GetBuffer();
+                // ToArray copies only the written data, which is still readable after the gzip
+                // stream has closed ms.
+                compressedData = ms.ToArray();
             }
             var loadEventResponse = await _timingServiceClient.Import.LoadEventFromFile(promoterId, importFilePath, compressedData);
             if (loadEventResponse.Success)
@@ -357,11 +357,12 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             try
             {
                 // SelectedPromoter is null when no promoters were loaded; the resulting exception
-                // is swallowed below.
+                // is reported below.
                 await InitializeImportFromFile(SelectedPromoter.PromoterId, ImportFileName);
             }
             catch (Exception e)
             {
+                ErrorMessage = "Unable to load event details. " + e.Message;
             }
         }
 
