@@ -283,9 +283,9 @@ namespace ObriNo.UI.Modules.Events.Templates
             get
             {
                 var startTime = StartTime;
-                return SelectedTrack != null && SelectedClasse != null && startTime >= StartTime &&
-                       ((RunSingleSession && DefaultRunDuration != null && DefaultRunDuration.HasValue && DelayBetweenSessions > 0)
-                       || (RunIndividualSessions && SessionDuration != null && SessionDuration.HasValue && HideCompeitorAfter > 0));
+                return SelectedTrack != null && SelectedClasse != null && SelectedKartAssignment != null && startTime >= StartTime &&
+                       ((RunSingleSession && DefaultRunDuration != null && DefaultRunDuration.HasValue && HideCompeitorAfter > 0)
+                       || (RunIndividualSessions && SessionDuration != null && SessionDuration.HasValue && DelayBetweenSessions > 0));
             }
         }
 
