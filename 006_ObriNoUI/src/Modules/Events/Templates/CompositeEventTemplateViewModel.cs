@@ -249,6 +249,7 @@ namespace ObriNo.UI.Modules.Events.Templates
                     GroupName = $"Group {code}",
                     GroupDataChanged = OnGroupDataChanged
                 });
+            OnGroupDataChanged();
         }
     }
 }
