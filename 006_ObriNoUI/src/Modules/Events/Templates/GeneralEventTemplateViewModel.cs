@@ -301,9 +301,11 @@ namespace ObriNo.UI.Modules.Events.Templates
                 OnClassSelectionChanged(settings);
                 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                // The flyout shows Error after Initialize, and CanGoForward stays false while it
+                // is set.
+                Error = e.Message;
             }
             finally
             {
