@@ -460,7 +460,7 @@ namespace ObriNo.UI.Modules.Maintenance
                             return "Number is already in use";
                         }
                         break;
-                    case "Name":
+                    case "KartName":
                         // Names must be unique across all classes, not just within one. The
                         // message names the first clashing kart by its class and number.
                         var existingKartsNames = _karts.Where(x => !x.Archived && x.Name.Equals(KartName) && x.KartId != KartId).ToList();
@@ -613,7 +613,10 @@ namespace ObriNo.UI.Modules.Maintenance
 		private void OnKartAdded(KartAdded kartAdded)
 		{
 			_karts.Add(kartAdded.NewKartInfo);
-			UpdateKartDetails(kartAdded.NewKartInfo);
+			if (kartAdded.NewKartInfo.KartId == KartId)
+			{
+				UpdateKartDetails(kartAdded.NewKartInfo);
+			}
 		}
 
 		private void UpdateKartDetails(KartInfo newKartInfo)
