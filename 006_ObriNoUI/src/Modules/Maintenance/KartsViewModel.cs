@@ -148,12 +148,12 @@ namespace ObriNo.UI.Modules.Maintenance
         {
             var idx = Karts.Count;
             // Walks back from the end to find the insertion point for the new kart.
-            while (idx > 0 && (Karts[idx - 1].RaceClassId < kartAdded.NewKartInfo.RaceClassId && _numberComparer.Compare(Karts[idx - 1].Number, kartAdded.NewKartInfo.Number) > 0))
+            while (idx > 0 && (Karts[idx - 1].RaceClassId > kartAdded.NewKartInfo.RaceClassId || (Karts[idx - 1].RaceClassId == kartAdded.NewKartInfo.RaceClassId && _numberComparer.Compare(Karts[idx - 1].Number, kartAdded.NewKartInfo.Number) > 0)))
                 idx--;
 
             var vm = UpdateKart(new KartViewModel(), kartAdded.NewKartInfo);
 
-            if (idx == Karts.Count-1)
+            if (idx == Karts.Count)
                 Karts.Add(vm);
             else
                 Karts.Insert(Math.Max(idx, 0), vm);
