@@ -208,7 +208,7 @@ namespace ObriNo.UI.Modules.Records
             ClassName = className;
             // Clearing the selection first means UpdateRecords finds no previous selection and
             // picks the fastest record.
-            SelectedRecord = null;
+            _selectedRecord = null;
 
             UpdateRecords(records);
 
@@ -324,8 +324,9 @@ namespace ObriNo.UI.Modules.Records
                 NotifyOfPropertyChange(nameof(CanSave));
                 NotifyOfPropertyChange(nameof(CanDelete));
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                ErrorMessage = "Unable to save record: " + e.Message;
             }
         }
 
