@@ -39,6 +39,7 @@ namespace ObriNo.UI.Modules.Records
         private TrackInfo _selectedTrack;
         private ClassRecordInfo _selectedClasse;
         private ClassTrackRecordsViewModel _classRecordsViewModel;
+        private int _loadClassesVersion;
 
         public RecordsModuleViewModel(ITimingServiceClient timingServiceClient, IDispatcherScheduler dispatcherScheduler,
             IPrintOptionsFlyoutViewModel printOptionsFlyout, IMessenger messenger, ILogger logger)
@@ -246,6 +247,7 @@ namespace ObriNo.UI.Modules.Records
         {
             try
             {
+                var version = ++_loadClassesVersion;
                 SelectedClasse = null;
                 Classes.Clear();
 
@@ -259,6 +261,12 @@ namespace ObriNo.UI.Modules.Records
 
                     // Wait for both to complete
                     await Task.WhenAll(getClasses, getRecords);
+
+                    // A newer load has started since this one; its results replace these.
+                    if (version != _loadClassesVersion)
+                    {
+                        return;
+                    }
 
                     // Access results
                     var classesResult = getClasses.Result;
