@@ -301,8 +301,10 @@ namespace ObriNo.UI.Modules.Settings.Classes
             ClassName = cls.Name;
             SubClasses.Clear();
             // Rows built from server data have no callback, so editing them never adds a blank
-            // row. Only the trailing row added next carries the callback.
+            // row. Only the trailing row added next carries the callback. Any edit of their code
+            // or colours refreshes CanSave.
             SubClasses.AddRange(cls.SubClasses.Select(sc => new SubClassViewModel { Code = sc.Code, NumberBgColour = sc.NumberBgColour, NumberFgColour = sc.NumberFgColour }));
+            foreach (var row in SubClasses) row.PropertyChanged += (s, e) => NotifyOfPropertyChange(nameof(CanSave));
             SubClasses.Add(new SubClassViewModel(sc => EnsureBlankSubClassRow()));
             AllowSubClassLapRecords = cls.AllowSubClassLapRecords;
             IsChampClass = cls.IsChampClass;
@@ -322,6 +324,7 @@ namespace ObriNo.UI.Modules.Settings.Classes
         {
             // A new blank row is added only when no row has a blank code. This keeps exactly one
             // spare row at the end without stacking empty rows.
+            NotifyOfPropertyChange(nameof(CanSave));
             if (SubClasses.All(sc => !string.IsNullOrWhiteSpace(sc.Code))) SubClasses.Add(new SubClassViewModel(sc => EnsureBlankSubClassRow()));
         }
 
