@@ -146,7 +146,7 @@ namespace ObriNo.UI.Modules.Settings.Devices
                 claim.Selected = device.SelectedClaims.Contains(claim.Code);
             }
 
-            NotifyOfPropertyChange(nameof(Initialize));
+            Refresh();
         }
 
         public IObservableCollection<ClaimSelectionItem> Claims { get; }
