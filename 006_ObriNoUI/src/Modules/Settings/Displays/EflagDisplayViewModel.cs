@@ -25,7 +25,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
         /// Notification types listed here are left out of DisplayOptions. The constructor reads
         /// this array, so it must hold a value before any instance is built.
         /// </summary>
-        private static readonly DriverNotificationType[] UnselectableNotifications;
+        private static readonly DriverNotificationType[] UnselectableNotifications = new DriverNotificationType[0];
 
         private readonly ISerialPortMonitor _serialPortMonitor;
         private string _selectedModel;
