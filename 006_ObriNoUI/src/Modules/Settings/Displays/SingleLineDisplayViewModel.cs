@@ -212,9 +212,10 @@ namespace ObriNo.UI.Modules.Settings.Displays
         protected override void Save()
         {
             // Does not save while required choices are missing, or while an enabled serial display
-            // has no port from the current list. The edit stays on screen and is saved by the next
-            // valid change.
-            if (SelectedStartupMode == null || SelectedModel == null || (Enabled && ShowComPortSettigs && (string.IsNullOrWhiteSpace(SelectedComPort) || !ComPorts.Contains(SelectedComPort))))
+            // has no port from the current list, or an enabled networked display has no parseable
+            // IP address. The edit stays on screen and is saved by the next valid change.
+            if (SelectedStartupMode == null || SelectedModel == null || (Enabled && ShowComPortSettigs && (string.IsNullOrWhiteSpace(SelectedComPort) || !ComPorts.Contains(SelectedComPort)))
+                || (Enabled && SelectedModel.Item == SingleLineDisplayModelInfo.Sigma3000Tcp && !IPAddress.TryParse(IpAddress, out var _)))
             {
                 return;
             }
