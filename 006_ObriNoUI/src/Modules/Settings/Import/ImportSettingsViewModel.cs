@@ -480,7 +480,7 @@ namespace ObriNo.UI.Modules.Settings.Import
 
         /// <summary>
         /// The base activation runs only after the settings have loaded. Any exception from loading
-        /// is swallowed, which also skips base.OnActivate, and no error message is shown.
+        /// is shown through ErrorMessage, and the base activation still runs.
         /// </summary>
         protected override async void OnActivate()
         {
@@ -490,9 +490,10 @@ namespace ObriNo.UI.Modules.Settings.Import
 
                 base.OnActivate();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ErrorMessage = "Failed to load settings - " + ex.Message;
+                base.OnActivate();
             }
         }
 
@@ -728,8 +729,8 @@ namespace ObriNo.UI.Modules.Settings.Import
 
         /// <summary>
         /// The message is cleared first so an earlier failure does not remain after a later
-        /// successful save. Exceptions while building or sending are swallowed and leave
-        /// ErrorMessage empty.
+        /// successful save. Exceptions while building or sending are shown through
+        /// ErrorMessage.
         /// </summary>
         public async Task Save()
         {
@@ -737,6 +738,12 @@ namespace ObriNo.UI.Modules.Settings.Import
 
             try
             {
+                if (SelectedDefaultFormat == null)
+                {
+                    ErrorMessage = "Failed to save settings - no default format selected";
+                    return;
+                }
+
                 var settings = new ImportDefaultInfo
                 {
                     DefaultClassFormat = new ImportFormatInfo
@@ -745,7 +752,7 @@ namespace ObriNo.UI.Modules.Settings.Import
                         TemplateId = SelectedDefaultFormat.TemplateId,
                         TemplateName = SelectedDefaultFormat.TemplateName
                     },
-                    ClassFormats = ClassFormatOverrides.Where(x => x.SelectedRaceClasse != null).ToDictionary(x => x.SelectedRaceClasse.Code, x => new ImportFormatInfo
+                    ClassFormats = ClassFormatOverrides.Where(x => x.SelectedRaceClasse != null && x.SelectedFormat != null).GroupBy(x => x.SelectedRaceClasse.Code).Select(g => g.First()).ToDictionary(x => x.SelectedRaceClasse.Code, x => new ImportFormatInfo
                     {
                         Format = x.SelectedFormat.IsHeats ? ClassGroupFormatInfo.Heat : ClassGroupFormatInfo.Cast,
                         TemplateId = x.SelectedFormat.TemplateId,
@@ -787,6 +794,8 @@ namespace ObriNo.UI.Modules.Settings.Import
                         FinalDuration = AFinalDuration,
                         ClassOverrides = ClassDurationOverrides
                             .Where(x => x.SelectedClasse != null)
+                            .GroupBy(x => x.SelectedClasse.Code)
+                            .Select(g => g.First())
                             .ToDictionary(x => x.SelectedClasse.Code, x => new DurationSettingsInfo
                             {
                                 PracticeDuration = x.PracticeDuration,
@@ -840,9 +849,9 @@ namespace ObriNo.UI.Modules.Settings.Import
                     ErrorMessage = "Failed to save settings - " + response.Error;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ErrorMessage = "Failed to save settings - " + ex.Message;
             }
         }
     }
