@@ -162,6 +162,7 @@ namespace ObriNo.UI.Modules.Settings.Penalties
                 if (response.Success)
                 {
                     PenaltySchemeName = response.Scheme.Name;
+                    IsArchived = response.Scheme.Archived;
 
                     ReloadTemplates(response.Scheme);
                 }
