@@ -371,9 +371,12 @@ namespace ObriNo.UI.Modules.Settings.Points
 
                 if (success)
                     NotifyOfPropertyChange("CanSave");
+                else
+                    System.Windows.MessageBox.Show("The points scheme could not be saved.");
             }
             catch (Exception)
             {
+                System.Windows.MessageBox.Show("The points scheme could not be saved.");
             }
         }
     }
