@@ -337,8 +337,9 @@ namespace ObriNo.UI.Modules.Settings.Templates
                     UpdateState(template);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = $"Failed to load template: {ex.Message}";
             }
         }
 
