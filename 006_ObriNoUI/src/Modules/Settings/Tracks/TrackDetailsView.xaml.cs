@@ -276,6 +276,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
             TrackFlagPoints.Add(new TrackFlagPointViewModel(0, nextSequence, null, FlagPointType.Light, 0,
                 FlagPointChanged,
                 DeleteFlagPoint));
+            NotifyOfPropertyChange(nameof(CanSave));
         }
 
         private void FlagPointChanged(TrackFlagPointViewModel flagPoint)
@@ -284,11 +285,12 @@ namespace ObriNo.UI.Modules.Settings.Tracks
         }
 
         /// <summary>
-        /// Removal does not raise CanSave here.
+        /// Removal raises CanSave here.
         /// </summary>
         private void DeleteFlagPoint(TrackFlagPointViewModel flagPoint)
         {
             TrackFlagPoints.Remove(flagPoint);
+            NotifyOfPropertyChange(nameof(CanSave));
         }
 
         /// <summary>
