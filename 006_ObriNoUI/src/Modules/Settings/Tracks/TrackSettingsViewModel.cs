@@ -137,11 +137,11 @@ namespace ObriNo.UI.Modules.Settings.Tracks
             {
                 Tracks.Clear();
                 // Initial order uses OrderBy's default comparer, which can differ from the ordinal
-                // case-insensitive order used for insertions. Code is not copied here, so it stays
-                // empty until an update notification.
+                // case-insensitive order used for insertions.
                 Tracks.AddRange(response.Tracks.OrderBy(x => x.Name).Select(t => new TrackViewModel
                 {
                     TrackId = t.TrackId,
+                    Code = t.Code,
                     TrackName = t.Name,
                     Length = t.Length,
                     GridType = t.GridType
