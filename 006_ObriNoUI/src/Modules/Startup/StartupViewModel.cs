@@ -251,9 +251,10 @@ namespace ObriNo.UI.Modules.Startup
                 bool shutdown = await Task.Run(CheckForUpdate);
                 if (shutdown)
                 {
-                    // Shutdown is requested but execution continues into the connection setup
-                    // below; the update path relies on the process exiting.
+                    // Shutdown is requested and the connection setup below is skipped so the
+                    // updater can run.
                     Exit();
+                    return;
                 }
 
                 await SetupTimingServerConnection();
@@ -633,8 +634,8 @@ namespace ObriNo.UI.Modules.Startup
             var attempt = 1;
             var connected = false;
 
-            // Only exceptions advance the counter; a connection method that returns false without
-            // throwing is retried with no delay and no limit.
+            // An exception or a false result advances the counter and waits before the next
+            // attempt.
             while (attempt <= 20 && !connected)
             {
                 try
@@ -651,7 +652,10 @@ namespace ObriNo.UI.Modules.Startup
                         StartupMessage = $"Connection attempt {attempt} failed, retrying...";
                     }
                     _logger.Warn($"Conntection attempt {attempt} failed.", ex);
+                }
 
+                if (!connected)
+                {
                     attempt++;
                     await Task.Delay(2500);
                 }
