@@ -71,7 +71,7 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 				StartDays.Clear();
 				// One entry per calendar day from event start to end inclusive; an end date before
 				// the start gives an empty list.
-				for (var day = session.EventStartDate; day <= session.EventEndDate.Date; day = day.AddDays(1))
+				for (var day = session.EventStartDate.Date; day <= session.EventEndDate.Date; day = day.AddDays(1))
 				{
 					StartDays.Add(day);
 				}
