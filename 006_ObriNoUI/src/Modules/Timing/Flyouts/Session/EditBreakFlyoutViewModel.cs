@@ -192,7 +192,7 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 
             // The end is compared by date only, so an end date with a time of day still includes
             // that day.
-            for (var dt = evt.EventStartDate; dt <= evt.EventEndDate.Date; dt = dt.AddDays(1))
+            for (var dt = evt.EventStartDate.Date; dt <= evt.EventEndDate.Date; dt = dt.AddDays(1))
             {
                 days.Add(dt);
             }
@@ -235,9 +235,9 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Error = ex.Message;
             }
 
         }
