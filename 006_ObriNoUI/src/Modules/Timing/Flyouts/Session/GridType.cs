@@ -414,9 +414,9 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 
 		public override bool IsValid()
 		{
-			// Any one clause is enough; for example ToPosition 10 with FromPosition null passes
+			// A real merge is required, then any one clause is enough; for example ToPosition 10 with FromPosition null passes
 			// because null is read as 0, while a null ToPosition fails the position comparisons.
-			return (SelectedMerge != null && SelectedMerge.Id > 0 && !Repecharge || (SelectedRepechargeSession != null && AllQualify)
+			return SelectedMerge != null && SelectedMerge.Id > 0 && (!Repecharge || (SelectedRepechargeSession != null && AllQualify)
 				|| (ToPosition >= 0 && AllQualify) || ToPosition >= (FromPosition ?? 0));
 		}
 
