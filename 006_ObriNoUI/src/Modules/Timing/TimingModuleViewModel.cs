@@ -260,6 +260,7 @@ namespace ObriNo.UI.Modules.Timing
                 else
                 {
                     ActiveItem.SafeDispose();
+                    DeactivateItemAsync(ActiveItem, true);
                 }
             }
         }
@@ -309,6 +310,11 @@ namespace ObriNo.UI.Modules.Timing
         private async void OnEventAdded(int eventId)
         {
             var args = await _timingServiceClient.GetEventSessions(eventId);
+            if (!args.Success)
+            {
+                return;
+            }
+
             foreach (var s in args.Sessions)
             {
                 var selectionVm = (SessionSelectionViewModel)_sortedSessions.AddNew();
@@ -320,6 +326,11 @@ namespace ObriNo.UI.Modules.Timing
         private async void OnSessionAdded(int sessionId)
         {
             var args = await _timingServiceClient.GetSession(sessionId);
+            if (!args.Success)
+            {
+                return;
+            }
+
             var selectionVm = (SessionSelectionViewModel)_sortedSessions.AddNew();
             MapSession(args.Session, selectionVm);
             _sortedSessions.CommitNew();
