@@ -76,7 +76,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
 
                 if (updateCheckResponse.Success)
                 {
-                    _updateViewModel = new EflagUpdateViewModel(_timingServiceClient, updateCheckResponse.CurrentVersion, updateCheckResponse.AvailableVersion, updateCheckResponse.Address, updateCheckResponse.OS, updateCheckResponse.DisplaySize);
+                    UpdateViewModel = new EflagUpdateViewModel(_timingServiceClient, updateCheckResponse.CurrentVersion, updateCheckResponse.AvailableVersion, updateCheckResponse.Address, updateCheckResponse.OS, updateCheckResponse.DisplaySize);
                 }
             }
         }
