@@ -7,6 +7,6 @@ namespace ObriNo.UI.Modules.Tools.Loops
     {
         Info = 1,
         Warning = 2,
-        Error = 2
+        Error = 3
     }
 }
