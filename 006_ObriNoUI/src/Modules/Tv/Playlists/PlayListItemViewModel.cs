@@ -54,8 +54,8 @@ namespace ObriNo.UI.Modules.Tv.Playlists
             ItemName = _item.Name;
             Duration = _item.Duration;
 
-            // When no type matches, the setter reads value.Item on null and throws, so this
-            // constructor fails for Video items.
+            // When no type matches, SelectedItemType is null and no settings view model is
+            // created for Video items.
             SelectedItemType = ItemTypes.FirstOrDefault(i => i.Item == item.ItemType);
         }
 
@@ -81,7 +81,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists
                 // The settings view model is rebuilt on every type change and seeded from the
                 // stored address and args, not from edits made under the previous type.
                 Set(ref _selectedItemType, value);
-                Settings = GetSettingsView(value.Item);
+                Settings = value != null ? GetSettingsView(value.Item) : null;
                 Settings?.Initialize(_item.Address, _item.Args);
             }
         }
@@ -129,9 +129,10 @@ namespace ObriNo.UI.Modules.Tv.Playlists
         /// </summary>
         public void AddOrUpdate()
         {
-            var address = Settings.Address ;
-            var args = Settings.Args;
-            _saveOrUpdate(_item, ItemName,SelectedItemType.Item, Duration, address, args, _activationTypes.Select(t => t.ToTvPlayListItemActivationInfo()));
+            // An item with no listed type, e.g. Video, keeps its stored type, address and args.
+            var address = Settings != null ? Settings.Address : _item.Address;
+            var args = Settings != null ? Settings.Args : _item.Args;
+            _saveOrUpdate(_item, ItemName,SelectedItemType?.Item ?? _item.ItemType, Duration, address, args, _activationTypes.Select(t => t.ToTvPlayListItemActivationInfo()));
         }
 
         public bool ShowRemoveItem => !_item.AddItemPlaceholder;
