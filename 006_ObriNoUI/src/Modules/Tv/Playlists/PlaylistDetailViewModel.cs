@@ -222,15 +222,23 @@ namespace ObriNo.UI.Modules.Tv.Playlists
                         // add. PlaylistId and ShowPlaylistId are not re-notified here.
                         playList.PlayListId = result.TvPlaylistId;
                     }
+                    else
+                    {
+                        Message = "The playlist could not be saved";
+                    }
                 }
                 else
                 {
                     // Archived is sent only on update; a new playlist is added without it.
-                    var _ = (await _timingServiceClient.Tv.UpdatePlaylist(_playList.PlayListId, PlaylistName, tvPlaylistItems, Archived)).Success;
+                    if(!(await _timingServiceClient.Tv.UpdatePlaylist(_playList.PlayListId, PlaylistName, tvPlaylistItems, Archived)).Success)
+                    {
+                        Message = "The playlist could not be saved";
+                    }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Message = "The playlist could not be saved: " + ex.Message;
             }
         }
 
