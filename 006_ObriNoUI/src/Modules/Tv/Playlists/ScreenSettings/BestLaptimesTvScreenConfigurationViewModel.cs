@@ -229,7 +229,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists.ScreenSettings
 					}.Concat(response.Tracks));
 				}
 			}
-			catch (Exception)
+			catch (Exception) when (Tracks.Count > 0)
 			{
 			}
 		}
@@ -250,7 +250,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists.ScreenSettings
 					}.Concat(response.Classes));
 				}
 			}
-			catch (Exception)
+			catch (Exception) when (Classes.Count > 0)
 			{
 			}
 		}
