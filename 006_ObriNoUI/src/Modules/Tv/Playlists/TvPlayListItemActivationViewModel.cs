@@ -64,7 +64,8 @@ namespace ObriNo.UI.Modules.Tv.Playlists
                 Set(ref _selectedActivationType, value);
                 // The type is written through at once; offsets stay in the object even when they
                 // are hidden.
-                _activation.Type = value.Item;
+                if (value != null)
+                    _activation.Type = value.Item;
                 NotifyOfPropertyChange(nameof(ShowOffsets));
             }
         }
@@ -73,7 +74,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists
         /// Offsets are shown only for AfterDelay; any other type keeps whatever offsets were set
         /// earlier.
         /// </summary>
-        public bool ShowOffsets => SelectedActivationType.Item == TvPlaylistItemActivationType.AfterDelay;
+        public bool ShowOffsets => SelectedActivationType?.Item == TvPlaylistItemActivationType.AfterDelay;
 
         public int TimeOffset
         {
