@@ -110,7 +110,7 @@ namespace ObriNo.Web.Private.Core.Controllers
         {
             var getResponse = await _timingServiceClient.GetSession(sessionId);
 
-            await _timingServiceClient.UpdateSession(sessionId, new UpdateSessionParams
+            var updateResponse = await _timingServiceClient.UpdateSession(sessionId, new UpdateSessionParams
             {
                 SessionName = args.Name,
                 ScheduledStartTime = args.ScheduledStartTime,
@@ -135,6 +135,11 @@ namespace ObriNo.Web.Private.Core.Controllers
                 QualifyingGroups = getResponse.Session.MergeQualifyingGroups,
                 ChampionshipSessionType = getResponse.Session.ChampionshipSessionType
             });
+
+            if (!updateResponse.Success)
+            {
+                throw new Exception(updateResponse.Error);
+            }
 
             return Ok();
         }
