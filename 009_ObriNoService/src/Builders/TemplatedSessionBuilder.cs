@@ -713,7 +713,7 @@ namespace ObriNoService.Builders
                 // only its first decimal digit counts. For example, 3.2 becomes round 3, sequence
                 // 2, and 3.25 also becomes sequence 2. A value such as 3.15 can land on 1 because
                 // of binary rounding.
-                Sequence = (int)((sequence - (int)sequence) * 10);
+                Sequence = (int)Math.Floor(Math.Round((sequence - (int)sequence) * 10, 9));
                 Session = session;
                 GroupNumber = groupNumber;
                 StartTimeOffset = startTimeOffset;
