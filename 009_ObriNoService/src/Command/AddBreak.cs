@@ -57,7 +57,7 @@ namespace ObriNoService.Command
                         // This is the first session affected, so we calculate the time push
                         if (adjustmentTime == TimeSpan.Zero
                             && session.ScheduledStartTime.Value.Date == newBreak.StartTime.Date
-                            && session.ScheduledStartTime > newBreak.StartTime
+                            && session.ScheduledStartTime >= newBreak.StartTime
                             && session.ScheduledStartTime < newBreak.EndTime)
                         {
                             // For example, a break from 12:00 to 12:30 and a first session at
