@@ -74,18 +74,19 @@ namespace ObriNoService.Command
                     .WhereRestrictionOn(x => x.Id).IsIn(args.EventCompetitorIds)
                     .List();
 
-                // The highest grid position among active entrants, or 0 when there are none.
+                // The highest grid position among active entrants, or -1 when there are none.
                 maxGridPosition = ses.ActiveRaceCompetitors
                     .Select(x => x.GridPosition)
                     .OrderByDescending(x => x)
-                    .FirstOrDefault();
+                    .DefaultIfEmpty((short)-1)
+                    .First();
 
-                // The post-increment hands each entrant the current value before raising it. With
-                // a highest position of 5 and three entrants, the positions are 5, 6 and 7, so the
-                // first one takes the same slot as the current last entrant. On an empty grid they
-                // are 0, 1 and 2. Because the short is not checked, it would wrap past 32767.
+                // The pre-increment raises the value before handing it to each entrant. With
+                // a highest position of 5 and three entrants, the positions are 6, 7 and 8. On an
+                // empty grid they are 0, 1 and 2. Because the short is not checked, it would wrap
+                // past 32767.
                 newRaceCompetitors = eventCompetitors.Select(c =>
-                    ses.AddCompetitor(c, maxGridPosition++, "", Enumerable.Empty<string>(), Enumerable.Empty<string>())
+                    ses.AddCompetitor(c, ++maxGridPosition, "", Enumerable.Empty<string>(), Enumerable.Empty<string>())
                 ).ToList();
 
                 ses.GridLastGenerated = DateTime.Now;
