@@ -39,12 +39,12 @@ namespace ObriNoService.Command.Analysis
             DateTime to = args.To;
 
             
-            // Loop and race competitor are left joins, but the event competitor join is inner by
-            // default, so passings without a race competitor's event competitor are dropped.
+            // Loop, race competitor and event competitor are left joins, so passings without a
+            // race competitor's event competitor are kept with a null event competitor id.
             loops = _nhSession.QueryOver(() => pas)
                                 .JoinAlias(() => pas.Loop, () => l, NHibernate.SqlCommand.JoinType.LeftOuterJoin)
                                 .JoinAlias(() => pas.RaceCompetitor, () => rc, NHibernate.SqlCommand.JoinType.LeftOuterJoin)
-                                .JoinAlias(() => rc.EventCompetitor, () => ec)
+                                .JoinAlias(() => rc.EventCompetitor, () => ec, NHibernate.SqlCommand.JoinType.LeftOuterJoin)
                                 .Where(() => pas.Time >= from && pas.Time <= to)
                                 .SelectList(list => list.Select(() => l.Id)
                                                         .Select(() => l.Name)
@@ -66,8 +66,8 @@ namespace ObriNoService.Command.Analysis
                                     // Column order here must match the SelectList order above;
                                     // indexes 0 to 9 follow it exactly.
                                     int id = Convert.ToInt32(x[0]);
-                                    // A null loop name from the left join would throw here.
-                                    string name = x[1].ToString();
+                                    // A null loop name from the left join stays null.
+                                    string name = x[1]?.ToString();
                                     PassingSource source = (PassingSource)Convert.ToInt32(x[2]);
                                     DateTime? time = x[3] != null ? Convert.ToDateTime(x[3]) : (DateTime?)null;
                                     // A missing noise value becomes 0, which then skips dBm
