@@ -24,14 +24,14 @@ namespace ObriNoService.Command {
         }
 
         /// <summary>
-        /// Moves every record of the class set before the archive date into the archive table, then
+        /// Moves every record of the class on the track set before the archive date into the archive table, then
         /// marks older results as track-record holders; all of it is one transaction.
         /// </summary>
         public override ArchiveTrackRecordsArgs.Response Execute(ArchiveTrackRecordsArgs args) {
             var trackRecordsToArchive = new List<int>();
             using (var t = _nhSession.BeginTransactionEx()) {
                 var trackRecords = _nhSession.Query<TrackRecord>()
-                    .Where(r => r.Class.Id == args.RaceClassId && r.WhenSet < args.ArchiveDate.Date);
+                    .Where(r => r.Class.Id == args.RaceClassId && r.Track.Id == args.TrackId && r.WhenSet < args.ArchiveDate.Date);
                 if (args.MatchSubClass) {
                     trackRecords = trackRecords.Where(r => r.SubClass == args.SubClass);
                 }
