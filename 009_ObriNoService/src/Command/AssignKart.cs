@@ -135,7 +135,7 @@ namespace ObriNoService.Command
                         _messenger.Send(new LapsChanged
                         {
                             SessionId = ses.Id,
-                            ChangedLaps = changedLaps.Select(l => l.ToLapInfo(numberOfSectors, ses.ChequeredFlagTimestamp, ses)).ToArray(),
+                            ChangedLaps = allLaps.Select(l => l.ToLapInfo(numberOfSectors, ses.ChequeredFlagTimestamp, ses)).ToArray(),
                             MaxSequence = ses.MaxLapSequence()
                         });
                     }
