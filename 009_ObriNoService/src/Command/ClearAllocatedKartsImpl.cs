@@ -35,7 +35,7 @@ namespace ObriNoService.Command
         public override ClearAllocatedKartsArgs.Response Execute(ClearAllocatedKartsArgs args)
         {
             // The database is changed only when the engine is not timing this session; for the
-            // live race nothing is cleared, yet a successful response is still returned.
+            // live race nothing is cleared and an unsuccessful response is returned.
             if (_timingEngine.Race == null || _timingEngine.Race.Id != args.SessionId)
             {
                 var raceCompetitors = new List<RaceManagement.Core.Model.RaceCompetitor>();
@@ -112,6 +112,14 @@ namespace ObriNoService.Command
                         RaceCompetitorIds = raceCompetitors.Select(rc => rc.Id).ToArray()
                     });
                 }
+            }
+            else
+            {
+                return new ClearAllocatedKartsArgs.Response
+                {
+                    Success = false,
+                    Error = $"Session {args.SessionId} is currently being timed"
+                };
             }
 
             return Success(new ClearAllocatedKartsArgs.Response());
