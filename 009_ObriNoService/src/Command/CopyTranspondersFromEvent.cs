@@ -53,6 +53,7 @@ namespace ObriNoService.Command
                                                                              x.Competitor.Id == c.Competitor.Id &&
                                                                              x.RaceClass.Id == c.RaceClass.Id)
                             ?? sourceEvent.EventCompetitors.FirstOrDefault(x => x.IsRacing &&
+                                                                                c.Competitor.ExternalId != null &&
                                                                                 x.Competitor.ExternalId == c.Competitor.ExternalId &&
                                                                                 x.RaceClass.Id == c.RaceClass.Id);
                     if (t != null)
