@@ -131,7 +131,12 @@ namespace ObriNoService.Command.Displays
 			foreach (var directory in directories)
 			{
 				var directoryInfo = new DirectoryInfo(directory);
-				UploadFiles(client, directory, remotePath + "/" + directoryInfo.Name);
+				var remoteDirectoryPath = remotePath + "/" + directoryInfo.Name;
+				if (!client.Exists(remoteDirectoryPath))
+				{
+					client.CreateDirectory(remoteDirectoryPath);
+				}
+				UploadFiles(client, directory, remoteDirectoryPath);
 			}
 		}
 
