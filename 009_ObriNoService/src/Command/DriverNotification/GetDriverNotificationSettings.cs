@@ -30,9 +30,9 @@ namespace ObriNoService.Command.DriverNotification
             // because the tuple is read below.
             var task = _notificationService.DisplayStateChanged.Where(x => x!=null).Take(1).ToTask();
 
-            // The wait is capped at 2 seconds, but task.Result below blocks again until a value
-            // arrives.
-            task.Wait(TimeSpan.FromSeconds(2));
+            // The wait is capped at 2 seconds; without a value by then the command fails.
+            if (!task.Wait(TimeSpan.FromSeconds(2)))
+                throw new TimeoutException("No display state was received within 2 seconds.");
             var showKnob = _notificationService.ShowKnob;
             var filter = _notificationService.Filter;
             
