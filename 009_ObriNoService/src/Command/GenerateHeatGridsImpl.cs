@@ -84,9 +84,14 @@ namespace ObriNoService.Command
                 {
                     // all competitors must participate in at least one race (heat / practice)
                     var existingHeats = @event.Sessions.Where(x => x.SessionType.Id == SessionTypeBase.RACING && x.HasGroup(groups));
-                    // If no racing heats exist yet for these groups, numHeats is zero and the
-                    // floating division yields infinity before the cast to int.
+                    // If no racing heats exist yet for these groups, there is no heat count to
+                    // divide by, so the request is rejected.
                     var numHeats = existingHeats.Count();
+                    if (numHeats == 0)
+                    {
+                        throw new ArgumentException(
+                            string.Format("No heats found for groups [{0}]", string.Join(",", args.Groups.Select(x => x.Id))));
+                    }
                     maxInHeat = (int) Math.Ceiling((double) (allCompetitors.Count*gridSettings.HeatsPerDriver)/numHeats);
                 }
                 else
