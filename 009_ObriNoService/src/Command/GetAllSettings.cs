@@ -38,7 +38,7 @@ namespace ObriNoService.Command
                     var key = (TimingSettingKey) Enum.Parse(typeof(TimingSettingKey), s.Id.ToString());
                     return new Contracts.Dto.TimingSettingInfo { Key = key, Value = s.Value };
                 }).ToArray(),
-                IsFirstRun = IsLocal && savedSettings.Any(s => s.Id == TimingSettingKey.TimingEngineId && !string.IsNullOrEmpty(s.Value))
+                IsFirstRun = IsLocal && !savedSettings.Any(s => s.Id == TimingSettingKey.TimingEngineId && !string.IsNullOrEmpty(s.Value))
             });
         }
 
