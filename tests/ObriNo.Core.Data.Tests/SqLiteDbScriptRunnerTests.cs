@@ -12,6 +12,8 @@ namespace ObriNo.Core.Data.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "dbrunner-" + Guid.NewGuid().ToString("N"));
         private readonly SqLiteDbScriptRunner _runner;
+        private readonly string _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string _previousTemp = Environment.GetEnvironmentVariable("TMPDIR");
 
         public SqLiteDbScriptRunnerTests()
         {
@@ -21,6 +23,8 @@ namespace ObriNo.Core.Data.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfigHome);
+            Environment.SetEnvironmentVariable("TMPDIR", _previousTemp);
             SQLiteConnection.ClearAllPools();
             Directory.Delete(_root, true);
         }
@@ -79,6 +83,56 @@ namespace ObriNo.Core.Data.Tests
             Assert.Equal("Error executing script 002_broken.sql", error.Message);
             Assert.Equal(new[] { "001_decoder.sql" }, Query("SELECT ScriptName FROM Scripts"));
             Assert.Equal(new[] { "Decoder", "Scripts" }, Query("SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name"));
+        }
+
+        /// <summary>
+        /// Points app data (where web.db lives) and the temp folder into this test's folder, and
+        /// creates a timing database holding one decoder named <paramref name="decoder"/>.
+        /// </summary>
+        private void UseTestFolders(string decoder)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(_root, "tmp")).FullName);
+            Directory.CreateDirectory(Path.Combine(_root, "ObriNo", "Data"));
+            AddScript("001_decoder.sql", $"CREATE TABLE Decoder (Id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Decoder (Name) VALUES ('{decoder}');");
+            _runner.CreateDatabaseIfNotExists();
+            _runner.UpgradeDb();
+        }
+
+        [Fact]
+        public void Two_backups_in_the_same_minute_are_both_kept()
+        {
+            UseTestFolders("Loop 1");
+            var backups = Path.Combine(_root, "backups");
+
+            _runner.BackupDb(backups);
+            _runner.BackupDb(backups);
+
+            Assert.Equal(2, Directory.GetFiles(backups, "timing-*.zip").Length);
+        }
+
+        [Fact]
+        public void Restoring_a_plain_timing_database_replaces_the_timing_data_only()
+        {
+            UseTestFolders("Loop 1");
+            using (var web = new SQLiteConnection($"Data Source={Path.Combine(_root, "ObriNo", "Data", "web.db")}"))
+            {
+                web.Open();
+                using (var command = web.CreateCommand())
+                {
+                    command.CommandText = "CREATE TABLE WebUser (Name TEXT); INSERT INTO WebUser VALUES ('admin');";
+                    command.ExecuteNonQuery();
+                }
+            }
+            var other = new SqLiteDbScriptRunner(NullLogger.Instance, Path.Combine(_root, "other.db3"), _root, false);
+            other.CreateDatabaseIfNotExists();
+            File.WriteAllText(Path.Combine(_root, "sqlite", "001_decoder.sql"), "CREATE TABLE Decoder (Id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Decoder (Name) VALUES ('Loop 9');");
+            other.UpgradeDb();
+            SQLiteConnection.ClearAllPools();
+
+            _runner.RestoreDb(Path.Combine(_root, "other.db3"), false);
+
+            Assert.Equal(new[] { "Loop 9" }, Query("SELECT Name FROM Decoder"));
         }
     }
 }

@@ -3,11 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Reports.CompetitorResult;
+using ObriNo.Reports.Formation;
+using ObriNo.Reports.Grid;
+using ObriNo.Reports.GridSummary;
 using ObriNo.Reports.LapChart;
+using ObriNo.Reports.Model;
 using ObriNo.Reports.PrintProcessing;
 using ObriNo.Reports.Result;
+using ObriNo.Reports.Trophies;
 using RaceManagement.Core;
 using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.SessionTypes;
 using Xunit;
 
 namespace ObriNo.Reports.Tests
@@ -96,6 +103,64 @@ namespace ObriNo.Reports.Tests
             {
                 File.Delete(image.TempFilePath);
             }
+        }
+
+        private string RenderedText(ReportBase report)
+        {
+            Assert.True(report.PrepareDocument());
+            return string.Join(" ", RaceFixture.PageTexts(report.ExportToPdf(false, _folder).TempFilePath));
+        }
+
+        private static SessionGrid Grid(string gridType, bool splitByClass, params (string cls, string number)[] cars)
+        {
+            return new SessionGrid
+            {
+                Name = "Heat 1", GridType = gridType, SplitGridByClass = splitByClass, TrackName = "Home Circuit",
+                Competitors = cars.Select((c, i) => new SessionGridCompetitor { RaceClassCode = c.cls, RaceClassName = c.cls, Number = c.number, Name = "Car " + c.number, Qualification = "", GridPosition = i, OverallPosition = i + 1, ClassGridPosition = i + 1 }).ToList()
+            };
+        }
+
+        [Fact]
+        public void ThreeByTwoGridSplitByClassPlacesTheSecondClassAfterAFourCarClass()
+        {
+            var grid = Grid(Track.ThreeByTwoPoleOnLeft, true, ("JUN", "1"), ("JUN", "2"), ("JUN", "3"), ("JUN", "4"), ("SEN", "5"), ("SEN", "6"));
+
+            var text = RenderedText(new FullPageGridReport(new PdfPrintProcessor(_folder), RaceFixture.TimedRace().Event, new[] { grid }, false));
+
+            Assert.Contains("Car 6", text);
+        }
+
+        [Fact]
+        public void GridSummaryPrintsAHeatHoldingOnlyThePoleCar()
+        {
+            var text = RenderedText(new GridSummaryReport(new PdfPrintProcessor(_folder), new List<SessionGrid> { Grid(Track.TwoByTwoPoleOnLeft, false, ("JUN", "9")) }, RaceFixture.TimedRace().Event, false));
+
+            Assert.Contains("Car 9", text);
+        }
+
+        [Fact]
+        public void FormationAndTrophyReportsBuildWhileAnotherSessionIsUntimed()
+        {
+            var race = RaceFixture.TimedRace();
+            var untimed = new Session { Name = "Heat 2", SessionType = new Race(), Track = race.Track };
+            race.Event.AddSession(untimed);
+            untimed.AddCompetitor(race.ActiveRaceCompetitors.First().EventCompetitor, 0, string.Empty, new string[0], new string[0]);
+
+            Assert.True(new FormationAnalysisReport(new PdfPrintProcessor(_folder), new[] { untimed }).PrepareDocument());
+            var trophies = new TrophyReport(new PdfPrintProcessor(_folder), race.Event, new[] { Tuple.Create(race.ActiveRaceCompetitors.First().EventCompetitor.RaceClass, 3, false, true) });
+            Assert.Contains("28.500", RenderedText(trophies));
+        }
+
+        [Fact]
+        public void CompetitorAnalysisCoversACompetitorAbsentFromTheFirstSession()
+        {
+            var race = RaceFixture.TimedRace();
+            var empty = new Session { Name = "Heat 2", SessionType = new Race(), Track = race.Track, ConfirmedResults = new List<ConfirmedResult>() };
+            race.Event.AddSession(empty);
+
+            var report = new CompetitorResultReport(new PdfPrintProcessor(_folder), race.Event, new List<Session> { empty, race }, false, default, new[] { 2 });
+
+            Assert.Contains("Bob Racer", RenderedText(report));
         }
 
         public void Dispose()
