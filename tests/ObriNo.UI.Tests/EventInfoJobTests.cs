@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
 using ObriNo.Core;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure.Logging;
+using ObriNo.Core.Model;
 using ObriNo.UI.CommonViews.Flyouts;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Modules.Events;
@@ -12,6 +14,7 @@ using ObriNo.UI.Modules.Events.Flyouts;
 using ObriNo.UI.Modules.Events.Flyouts.Import;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Dto.Import;
 using Xunit;
 
 namespace ObriNo.UI.Tests
@@ -54,6 +57,39 @@ namespace ObriNo.UI.Tests
             Assert.Null(info.ErrorMessage);
             var saved = (await _client.FindEvent(created.NewEventId)).Event;
             Assert.Equal(("Club Round 2", true, track.TrackId, KartAssignmentType.Manual), (saved.Name, saved.PublishNotifications, saved.TrackId, saved.KartAssignmentType));
+        }
+
+        [Fact]
+        public async Task ImportedCompetitorsFile_AddsEachRowByItsMappedColumns()
+        {
+            var track = await _client.AddTrack("IMC", "Import Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var raceClass = await _client.AddRaceClass("IMP", "Import Karts", new SubClassInfo[0], false, false, false, false,
+                TimeStamp.Precision.Thousandths, false, 0, "#000000", "#FFFFFF", "#FFFF00", "#000000");
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Import Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9),
+                new[] { new ClassGroupInfo { Name = "Import", ClassCodes = "IMP", Format = ClassGroupFormatInfo.TotalTime, Classes = new[] { new RaceClassSelectionDto { RaceClassId = raceClass.RaceClassId } } } });
+            Assert.True(created.Success, created.Error);
+            // A spreadsheet's export: an empty first column and a blank last line.
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, ",Id,No,Class,FirstName,LastName\n,E1,7,IMP,Ann,Lee\n,E2,8,IMP,Bo,Ray\n\n");
+            var import = new ImportCompetitorsFlyoutViewModel(_client);
+
+            await import.Show(created.NewEventId, (await _client.GetEventChampionships(created.NewEventId)).Championships.ToList());
+            import.FileName = file;
+            await import.LoadFile();
+            var mapping = (ImportCompetitorsMappingViewModel)import.Step;
+            foreach (var column in mapping.Map)
+            {
+                column.SelectedKnownColumn = column.Heading;
+            }
+            mapping.Next();
+            var rows = (ImportCompetitorsImportViewModel)import.Step;
+            Assert.True(rows.CanImport);
+            await rows.Import();
+            File.Delete(file);
+
+            var entered = (await _client.GetEventCompetitors(created.NewEventId, null)).Competitors;
+            Assert.Equal(new[] { "7 Ann Lee E1", "8 Bo Ray E2" }, entered.OrderBy(c => c.Number).Select(c => $"{c.Number} {c.Name} {c.ExternalId}"));
         }
     }
 }
