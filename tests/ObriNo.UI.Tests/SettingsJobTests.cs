@@ -1,14 +1,21 @@
+using System;
 using System.Linq;
 using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
+using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
+using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.Settings.Penalties;
 using ObriNo.UI.Modules.Settings.Promoters;
 using ObriNo.UI.Modules.Settings.Tracks;
 using ObriNoService.Client;
+using ObriNoService.Contracts.Dto;
 using Xunit;
 using static ObriNo.UI.Tests.TimingServiceCollection;
 
@@ -80,6 +87,36 @@ namespace ObriNo.UI.Tests
             var saved = await _client.GetPromoter(settings.Promoters.Single(p => p.Name == "Desktop Test Karting").PromoterId);
             Assert.Equal("race@example.org", saved.Promoter.Email);
             Assert.Equal("Clerk of the Course", Assert.Single(saved.Promoter.Officials).Name);
+        }
+
+        [Fact]
+        public async Task RenamedArchivedPenaltyScheme_StaysArchived()
+        {
+            var id = (await _client.AddPenaltyScheme(new PenaltySchemeInfo { Name = "Old Club Penalties", Templates = new PenaltyTemplateInfo[0] })).NewPenaltySchemeId;
+            await _client.UpdatePenaltyScheme(new PenaltySchemeInfo { PenaltySchemeId = id, Name = "Old Club Penalties", Archived = true, Templates = new PenaltyTemplateInfo[0] });
+
+            var scheme = new PenaltySchemeViewModel(id, _client);
+            await ScreenExtensions.TryActivateAsync(scheme);
+            await Until(() => scheme.PenaltySchemeName == "Old Club Penalties", "the scheme to load");
+            scheme.PenaltySchemeName = "Older Club Penalties";
+            await scheme.Save();
+
+            var saved = (await _client.GetPenaltyScheme(id)).Scheme;
+            Assert.Equal(("Older Club Penalties", true), (saved.Name, saved.Archived));
+        }
+
+        [Fact]
+        public async Task TypedTimingName_SurvivesAReloadBeforeItIsSaved()
+        {
+            var settings = new TimingSettings(_client, NullLogger.Instance);
+            await settings.Load();
+            var saved = _client.TimingSettingChanged.FirstAsync(x => x.SettingKey == TimingSettingKey.TimingName).ToTask();
+            settings.TimingName = "Desktop Timing";
+            // Another setting's save reloads the settings while the typed name waits for its save.
+            await settings.Load();
+
+            Assert.Equal("Desktop Timing", settings.TimingName);
+            Assert.Equal("Desktop Timing", (await saved.WaitAsync(TimeSpan.FromSeconds(10))).NewSettingValue);
         }
     }
 }
