@@ -9,6 +9,7 @@ using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using ObriNo.Core;
 using ObriNo.Core.Enums;
+using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
 using ObriNo.Core.UI.Infrastructure;
@@ -85,6 +86,50 @@ namespace ObriNo.UI.Tests
             await Until(() => states.Contains(TimingState.Running) && control.CanChequredFlag, "the race to run");
             await control.ChequredFlag();
             await Until(() => states.SkipWhile(s => s != TimingState.Running).Contains(TimingState.Ended), "the race to end");
+        }
+
+        [Fact]
+        public async Task RunningRace_PassingOrderKeepsItsPassingsWhenTheSessionIsResent()
+        {
+            var track = await _client.AddTrack("TPO", "Passing Circuit", 1000, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var raceClass = await _client.AddRaceClass("TP", "Passing Karts", new SubClassInfo[0], false, false, false, false,
+                TimeStamp.Precision.Thousandths, false, 0, "#000000", "#FFFFFF", "#FFFF00", "#000000");
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Passing Cup", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9),
+                new[] { new ClassGroupInfo { Name = "Passing", ClassCodes = "TP", Format = ClassGroupFormatInfo.TotalTime, Classes = new[] { new RaceClassSelectionDto { RaceClassId = raceClass.RaceClassId } } } });
+            var race = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Now, Duration = "10m",
+                TrackId = track.TrackId, SessionTypeId = (int)SessionType.Race });
+            var driver = await _client.AddCompetitor(created.NewEventId, raceClass.RaceClassId, "Pat Passer", number: "5", personalTx: 5005);
+            Assert.True((await _client.AddCompetitorsToSession(created.NewEventId, race.NewSessionId, new[] { driver.EventCompetitorId.Value })).Success);
+            var states = new ConcurrentQueue<TimingState>();
+            using var stateChanges = _client.TimingStateChanged.Where(s => s != null && s.SessionId == race.NewSessionId).Subscribe(s => states.Enqueue(s.TimingState));
+            // The service's decoder stand-in times the passings.
+            await _client.Decoder.ConnectSimulator();
+            Assert.True((await _client.ChangeSession(created.NewEventId, race.NewSessionId)).Success);
+            await Until(() => states.Contains(TimingState.Formation), "the session to wait on the grid");
+            await _client.StartSession(race.NewSessionId);
+            await Until(() => states.Contains(TimingState.Running), "the race to run");
+            try
+            {
+                Assert.True((await _client.Decoder.SimulatePassing(5005, DateTime.UtcNow.ToEpocTime())).Success);
+                var panel = new PassingOrderStatusViewModel(_client, new DispatchedSchedulerWrapper(ImmediateScheduler.Instance), new TimingSettings(_client, NullLogger.Instance),
+                    null, null, new ReactiveMessenger(), null);
+                await ScreenExtensions.TryActivateAsync(panel);
+                var sessionsHeard = 0;
+                using var sessionChanges = _client.SessionChanged.Subscribe(_ => sessionsHeard++);
+
+                // Each screen that resynchronises has the service send the current session again.
+                await _client.Resynchronize();
+                await Until(() => panel.LastPassings.Count == 1, "the panel to show the passing");
+                await _client.Resynchronize();
+                await Until(() => sessionsHeard == 2, "the session to be sent again");
+                Assert.Single(panel.LastPassings);
+            }
+            finally
+            {
+                await _client.EndSession(race.NewSessionId);
+                await Until(() => states.Contains(TimingState.Ended), "the race to end");
+            }
         }
     }
 }
