@@ -256,7 +256,7 @@ namespace ObriNo.UI.CommonViews
 
         /// <summary>
         /// Sends only the rows that are still Selected. Every row is marked Processing, which turns
-        /// off CanSelect for them. On success the list is reloaded; on failure Processing is cleared again.
+        /// off CanSelect for them. On success the list is reloaded; Processing is cleared again afterwards.
         /// </summary>
         public async Task ApplyPenalties()
 		{
@@ -287,18 +287,13 @@ namespace ObriNo.UI.CommonViews
 				{
 					await LoadUnappliedIncidents(sessionId);
 				}
-				else
-				{
-					foreach (var unappliedIncidentViewModel in UnappliedIncidentDecisions)
-						unappliedIncidentViewModel.Processing = false;
-				}
 			}
 			catch (Exception)
 			{
-				foreach (var unappliedIncidentViewModel in UnappliedIncidentDecisions)
-					unappliedIncidentViewModel.Processing = false;
             } finally
             {
+				foreach (var unappliedIncidentViewModel in UnappliedIncidentDecisions)
+					unappliedIncidentViewModel.Processing = false;
 				EnableApplyPenalties = true;
             }
 		}

@@ -268,19 +268,19 @@ namespace ObriNo.UI.Modules.Events.Flyouts.Import
             // If several mappings name the same column, the first index wins.
             var lookup = map.ToLookup(x => x.Item1, x => x.Item2)
                 .ToDictionary(x => x.Key, x => x.First());
+            var maxIndex = lookup.Values.DefaultIfEmpty(-1).Max();
 
             var competitors = new List<ImportCompetitor>();
             while ((line = tr.ReadLine()) != null)
             {
-                var competitor = new ImportCompetitor();
-                // Fields are split on every comma, with no quote handling.
                 if (string.IsNullOrWhiteSpace(line))
                 {
                     continue;
                 }
 
+                var competitor = new ImportCompetitor();
+                // Fields are split on every comma, with no quote handling.
                 var fields = line.Split(',');
-                var maxIndex = lookup.Values.DefaultIfEmpty(-1).Max();
                 if (fields.Length <= maxIndex)
                 {
                     fields = fields.Concat(Enumerable.Repeat("", maxIndex + 1 - fields.Length)).ToArray();
