@@ -49,7 +49,7 @@ namespace ObriNoService.Command
 
             return Success(new GetEventChampionshipsArgs.Response
             {
-                Championships = evt.Championships.Select(
+                Championships = (evt == null ? Enumerable.Empty<Championship>() : evt.Championships).Select(
                     c => c.ToEventChampionshipInfo(
                         evt.Groups.Where(g => g.RaceClass.Id == c.RaceClass.Id),
                         evt,
