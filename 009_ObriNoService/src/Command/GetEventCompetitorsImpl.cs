@@ -210,7 +210,7 @@ namespace ObriNoService.Command
                                 int round = roundsByChamp.TryGetValue(cs.Competitor.Championship.Id, out var r) ? r : 99;
                                 return cs.HasEligableScores(round);
                             })
-                            .OrderByDescending(p => p.Position)
+                            .OrderBy(p => p.Position)
                             .Select(p => (int?)p.Position)
                             .FirstOrDefault());
 
