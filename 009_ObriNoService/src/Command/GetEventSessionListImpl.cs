@@ -462,7 +462,7 @@ namespace ObriNoService.Command
                     // The neighbouring entry passed in is the one the placeholder follows: the
                     // last entry when appending, otherwise the entry just before position q.
                     sessionInfos.Add(merge.ToSessionListInfo(eDtoResult.Id, eDtoResult.Date, eDtoResult.EventType,
-                        eDtoResult.Name, sessionInfos.Last()));
+                        eDtoResult.Name, sessionInfos.LastOrDefault()));
                 }
                 else if (q == 0)
                 {
