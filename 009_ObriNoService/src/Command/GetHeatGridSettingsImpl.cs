@@ -149,7 +149,7 @@ namespace ObriNoService.Command
             {
                 heatPoints = firstExistingHeat.HeatPoints.Select(hp => hp.PointScheme).ToList();
                 heatChampPoints = firstExistingHeat.ChampPoints.Select(hp => hp.PointScheme).ToList();
-                heatDuration = firstExistingHeat.Duration.EditValue;
+                heatDuration = firstExistingHeat.Duration?.EditValue ?? heatDuration;
 
                 // The group name is taken from the text before the last "Heat", without the
                 // separating space. For example, "Juniors Heat 1" gives index 8 and the name
@@ -460,9 +460,9 @@ namespace ObriNoService.Command
                 foreach (var r in recipients)
                 {
                     bool placed = false;
-                    if (!ignoreClasses)
+                    if (ignoreClasses)
                     {
-                        // add at the end regardless of class, as no novice is in the same class
+                        // add at the end regardless of class, as classes are mixed
                         r.AddQualification(new Qualification(novice, r.Qualifications.Count == 0 ? (short)0 : (short)(r.Qualifications.Max(x => x.Position) + 1), string.Empty,
                             Enumerable.Empty<string>(), Enumerable.Empty<string>(),
                             false, false, false));
