@@ -46,7 +46,7 @@ namespace ObriNoService.Command
                     LatestScheduledStartTime = mg.QualifyingSessions.OrderByDescending(x => x.ScheduledStartTime).Select(x => x.ScheduledStartTime).FirstOrDefault()
                 })
                 .OrderByDescending(x => x.LatestRaceStartTime) // first use timestamp to order, ignores time of day and is more accurate than date
-                .ThenBy(x => x.LatestScheduledStartTime) // finally use scheduled start to order if cannot get a matching time stamp
+                .ThenByDescending(x => x.LatestScheduledStartTime) // finally use scheduled start to order if cannot get a matching time stamp
                 .Select(x => x.Merge)
                 .FirstOrDefault();
 
