@@ -81,7 +81,7 @@ namespace ObriNoService.Command.Import
             var timeoutTask = Task.Delay(TimeSpan.FromSeconds(60));
 
             // The wait does not cancel the fetch. If the timeout wins, the warning is set here,
-            // but reading Result below still blocks until the fetch finishes or fails.
+            // and Result below is not read, so the event list stays empty.
             Task.WaitAny(aggTask, timeoutTask);
             if (!aggTask.IsCompleted)
             {
@@ -96,7 +96,10 @@ namespace ObriNoService.Command.Import
                     // Result rethrows a failed fetch wrapped in an AggregateException. Catching it
                     // here turns any fetch failure into a warning with an empty list instead of an
                     // error.
-                    events = aggTask.Result;
+                    if (aggTask.IsCompleted)
+                    {
+                        events = aggTask.Result;
+                    }
                 }
                 catch (Exception e)
                 {
