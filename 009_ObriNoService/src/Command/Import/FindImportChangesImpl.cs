@@ -197,11 +197,11 @@ namespace ObriNoService.Command.Import
             }
 
             // Withdrawn means a racing entry with an external id that appears nowhere in this
-            // import and was not matched by a merge. Since only changed bookings are fetched, an
-            // unchanged booking missing from the result is also listed here.
+            // import and was not matched by a merge. Only a full fetch lists every booking, so
+            // withdrawals are looked for only when no earlier booking change was stored.
             var importBookingIds = new HashSet<string>(importCompetitors.Select(c => c.CustomerId));
             var deletedCompetitorChanges = existingEventCompetitors
-                .Where(c => c.IsRacing && !String.IsNullOrWhiteSpace(c.Competitor.ExternalId) && !importBookingIds.Contains(c.Competitor.ExternalId) && !matchedEventCompetitorIds.Contains(c.Id))
+                .Where(c => lastBookingChange == null && c.IsRacing && !String.IsNullOrWhiteSpace(c.Competitor.ExternalId) && !importBookingIds.Contains(c.Competitor.ExternalId) && !matchedEventCompetitorIds.Contains(c.Id))
                 .Select(c => new ImportCompetitorChange
                 {
                     Type = ImportChangeType.DeletedCompetitor,
