@@ -108,6 +108,26 @@ namespace ObriNoService.Command
                         .Where(s => s.Competitor == competitorToKeep)
                         .SingleOrDefault();
 
+                    // When the kept competitor has no score record, a new one is made in the table
+                    // holding the removed record, so the removed scores are moved into it below
+                    // rather than lost.
+                    if (keepScores == null)
+                    {
+                        var table = _nhSession.QueryOver<ChampionshipTable>()
+                            .JoinQueryOver<CompetitorChampScores>(t => t.Scores)
+                            .Where(s => s.Id == toRemove.Id)
+                            .SingleOrDefault();
+                        keepScores = new CompetitorChampScores(competitorToKeep)
+                        {
+                            Position = toRemove.Position,
+                            Tiebreak = toRemove.Tiebreak,
+                            Penalty = toRemove.Penalty
+                        };
+                        keepScores.SetEligableBonusRounds(new System.Collections.Generic.HashSet<int>(toRemove.EligableBonusRounds));
+                        table.Scores.Remove(toRemove);
+                        table.Scores.Add(keepScores);
+                    }
+
                     if (keepScores != null)
                     {
                         // Drains the list from the front, so each score is detached from the
@@ -169,8 +189,6 @@ namespace ObriNoService.Command
                         }
                     }
 
-                    // Runs even when the kept competitor has no score record, in which case the
-                    // removed scores are lost rather than moved.
                     _nhSession.Delete(toRemove);
                 }
 
