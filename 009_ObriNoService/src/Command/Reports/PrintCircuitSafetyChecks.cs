@@ -49,13 +49,13 @@ namespace ObriNoService.Command.Reports
             var checksQueryable = nhReadonlySession.Query<CircuitSafetyCheck>();
             if (args.FromDate.HasValue)
             {
-                // Both bounds are cut to midnight, so a ToDate bound excludes checks later than
-                // 00:00 on that day.
+                // Both bounds are cut to midnight; the ToDate bound takes in the whole of that day.
                 checksQueryable = checksQueryable.Where(c => c.WhenChecked >= args.FromDate.Value.Date);
             }
             if (args.ToDate.HasValue)
             {
-                checksQueryable = checksQueryable.Where(c => c.WhenChecked <= args.ToDate.Value.Date);
+                var toDateExclusive = args.ToDate.Value.Date.AddDays(1);
+                checksQueryable = checksQueryable.Where(c => c.WhenChecked < toDateExclusive);
             }
 
             var data = checksQueryable.OrderByDescending(c => c.WhenChecked).ToList();
