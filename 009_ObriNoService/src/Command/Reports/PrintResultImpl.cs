@@ -108,9 +108,13 @@ namespace ObriNoService.Command.Reports
             {
                 foreach (var sessionId in args.SessionIds)
                 {
-                    // Get returns null for an id that no longer exists, so a missing session fails
-                    // here and the transaction is never committed.
+                    // Get returns null for an id that no longer exists, so a missing session is
+                    // skipped and the remaining sessions are still stamped.
                     var session = nhSession.Get<Session>(sessionId);
+                    if (session == null)
+                    {
+                        continue;
+                    }
                     session.LastPrinted = now;
                     nhSession.Update(session);
                 }
