@@ -71,10 +71,14 @@ namespace ObriNoService.Command
                     var scores = table.Scores.FirstOrDefault(s => s.Competitor.Id == args.CompetitorId);
                     if (scores == null)
                     {
-                        // If the competitor id is unknown, Get yields null and the row is built
-                        // around a null competitor.
-                        scores = new CompetitorChampScores(_nhSession.Get<RaceManagement.Core.Model.Competitor>(
-                            args.CompetitorId));
+                        // An unknown competitor id is an error, as for the championship above.
+                        var competitor = _nhSession.Get<RaceManagement.Core.Model.Competitor>(args.CompetitorId);
+                        if (competitor == null)
+                        {
+                            throw new Exception($"Competitor {args.CompetitorId} not found");
+                        }
+
+                        scores = new CompetitorChampScores(competitor);
                         table.Scores.Add(scores);
                     }
 
