@@ -65,8 +65,10 @@ namespace ObriNoService.Command
                     var scores = table.Scores.FirstOrDefault(s => s.Competitor.Id == args.CompetitorId);
                     if (scores == null)
                     {
-                        scores = new CompetitorChampScores(_nhSession.Get<RaceManagement.Core.Model.Competitor>(
-                            args.CompetitorId));
+                        var competitor = _nhSession.Get<RaceManagement.Core.Model.Competitor>(args.CompetitorId);
+                        if (competitor == null)
+                            throw new System.Exception($"Competitor {args.CompetitorId} not found");
+                        scores = new CompetitorChampScores(competitor);
                         table.Scores.Add(scores);
                     }
 
