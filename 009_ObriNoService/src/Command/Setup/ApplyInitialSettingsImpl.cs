@@ -119,15 +119,17 @@ namespace ObriNoService.Command.Setup
             //if manual kart assignment is true - create a KartMaintenanceSettings record because it is designed to be used with this setting
             if (useRental && !useTxMap)
             {
-                // This record has a fixed Id of 1 and is saved unconditionally. If a row with that
-                // Id already exists, the save may conflict.
-                var maintenanceSettings = new KartMaintenanceSettings
+                // This record has a fixed Id of 1 and is saved only when no row with that Id exists.
+                if (!nhSession.Query<KartMaintenanceSettings>().Any(m => m.Id == 1))
                 {
-                    Id = 1,
-                    FuelLapsPerTank = 0,
-                };
+                    var maintenanceSettings = new KartMaintenanceSettings
+                    {
+                        Id = 1,
+                        FuelLapsPerTank = 0,
+                    };
 
-                nhSession.Save(maintenanceSettings);
+                    nhSession.Save(maintenanceSettings);
+                }
             }
 
             //TXMAP_ENABLED
