@@ -665,10 +665,10 @@ namespace ObriNoService.Command.Templates
                 // groups are sorted together by round, group number and sequence so their sessions
                 // alternate. Groups with Interleave false are appended afterwards, each block
                 // sorted on its own.
-                var customGroups = groupSessions.Where(x => x.Value.Item1).ToList();
+                var customGroups = groupSessions.Where(x => !x.Value.Item1).ToList();
 
                 var sessionList =
-                    groupSessions.Where(x => !x.Value.Item1)
+                    groupSessions.Where(x => x.Value.Item1)
                         .SelectMany(x => x.Value.Item2)
                         .OrderBy(
                             x => x.Round)
@@ -678,13 +678,13 @@ namespace ObriNoService.Command.Templates
                             x => x.Sequence)
                         .Concat(
                             customGroups.
-                            SelectMany(x => x.Value.Item2)
+                            SelectMany(x => x.Value.Item2
                             .OrderBy(
-                                x => x.Round)
+                                y => y.Round)
                             .ThenBy(
-                                x => x.GroupNumber)
+                                y => y.GroupNumber)
                             .ThenBy(
-                                x => x.Sequence))
+                                y => y.Sequence)))
                         .ToList();
 
                 int sequence = 0;
