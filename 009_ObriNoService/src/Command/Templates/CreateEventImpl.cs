@@ -346,7 +346,8 @@ namespace ObriNoService.Command.Templates
                     }
                 }
 
-                // Placeholder drivers are made only when no import filled the grid. They all go
+                // Placeholder drivers are made only when no import filled the grid and a class is
+                // mapped. They all go
                 // into the first mapped class, and ToList() forces the lazy Select to run. In
                 // TransponderNumber display mode they get empty numbers.
                 if(!gridCompetitorsPopulated && ta.NumberOfCompetitors > 0)
@@ -355,13 +356,16 @@ namespace ObriNoService.Command.Templates
                     var champ = classChampMap.Select(x => x.Value).FirstOrDefault().Item1;
                     var numberDisaplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.CompetitorNumber);
                     var prefix = ta.CompetitorPrefix ?? "Driver";
-                    Enumerable.Range(1, ta.NumberOfCompetitors)
-                        .Select(i =>
-                        evBuilder.WithCompetitor(
-                            numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
-                            $"{prefix} {i} ",
-                            champ.RaceClass,
-                            false)).ToList();
+                    if (champ != null)
+                    {
+                        Enumerable.Range(1, ta.NumberOfCompetitors)
+                            .Select(i =>
+                            evBuilder.WithCompetitor(
+                                numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
+                                $"{prefix} {i} ",
+                                champ.RaceClass,
+                                false)).ToList();
+                    }
 
                 }
                 var ev = evBuilder.Build();
@@ -412,7 +416,7 @@ namespace ObriNoService.Command.Templates
         private IEnumerable<ImportEventCompetitor> GetClassGroupMap(IEnumerable<ImportEventCompetitor> competitors, EventTemplateArgs ta, Championship championship)
         {
             var importClass = competitors.ToList();
-            var groupCodes = ta.CompetitorGroups.Select(g => g.Code).ToList();
+            var groupCodes = ta.CompetitorGroups?.Select(g => g.Code).ToList() ?? new List<string>();
             int groupCount = groupCodes.Count;
             // With a single group every competitor gets that code whatever GroupAssignment says.
             // This also means the two-group check below never fires for one group.
@@ -475,9 +479,17 @@ namespace ObriNoService.Command.Templates
                 {
                     // Positions come from the championship table of this class. The lookup matches
                     // on the booking CustomerId against the stored competitor ExternalId. A
-                    // competitor with no row gets the default int 0 from FirstOrDefault, not the
-                    // 999 set above, so unranked drivers sort ahead of ranked ones. With two
+                    // competitor with no row keeps the 999 set below, so unranked drivers sort
+                    // after ranked ones. With two
                     // groups and positions 0,1,2,3 the groups go A,B,A,B.
+                    if (championship == null)
+                    {
+                        for (int i = 0; i < sortedCompetitors.Count; i++)
+                        {
+                            sortedCompetitors[i].CompetitorGroupCode = groupCodes[i % groupCount];
+                        }
+                        return importClass;
+                    }
                     var champCompetitors = _nhSession.Query<ChampionshipTable>()
                         .Where(ct => ct.Championship.Id == championship.Id)
                         .SelectMany(ct => ct.Scores.Select(s => new { ChampionshipId = ct.Championship.Id, ExternalId = s.Competitor.ExternalId, s.Position }))
@@ -489,8 +501,8 @@ namespace ObriNoService.Command.Templates
 
                             position = champCompetitors
                             .Where(cc => cc.ChampionshipId == championship.Id && cc.ExternalId == c.CustomerId)
-                            .Select(cc => cc.Position)
-                            .FirstOrDefault();
+                            .Select(cc => (int?)cc.Position)
+                            .FirstOrDefault() ?? position;
                             return (c, position);
                         })
                         .ToList();
