@@ -28,7 +28,7 @@ namespace ObriNoService.Command.Templates
             DurationSettingsInfo clsOverride = null;
 
             // The same first-match rule applies to the heat, A, B and C final getters below.
-            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride))
+            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride)) && clsOverride != null
                 ? clsOverride.HeatDuration
                 : defaults.HeatDuration;
         }
@@ -37,7 +37,7 @@ namespace ObriNoService.Command.Templates
         {
             DurationSettingsInfo clsOverride = null;
 
-            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride))
+            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride)) && clsOverride != null
                 ? clsOverride.FinalDuration
                 : defaults.FinalDuration;
         }
@@ -46,7 +46,7 @@ namespace ObriNoService.Command.Templates
         {
             DurationSettingsInfo clsOverride = null;
 
-            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride))
+            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride)) && clsOverride != null
                 ? clsOverride.BFinalDuration
                 : defaults.BFinalDuration;
         }
@@ -55,7 +55,7 @@ namespace ObriNoService.Command.Templates
         {
             DurationSettingsInfo clsOverride = null;
 
-            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride))
+            return classCodes.Any(cls => defaults.ClassOverrides.TryGetValue(cls, out clsOverride)) && clsOverride != null
                 ? clsOverride.CFinalDuration
                 : defaults.CFinalDuration;
         }
