@@ -99,7 +99,7 @@ namespace ObriNoService.Command.Tv
                 item.Duration = i.Duration;
                 item.Address = i.Address;
                 item.Args = i.Args;
-                item.ActivationTypes = new List<TvPlayListItemActivation>();
+                item.ActivationTypes = item.ActivationTypes ?? new List<TvPlayListItemActivation>();
 
                 var removedActivations = item.ActivationTypes.Where(t => i.ActivationTypes.All(it => it.Id != t.Id)).ToList();
                 foreach (var a in removedActivations)
