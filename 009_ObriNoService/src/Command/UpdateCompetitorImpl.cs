@@ -89,6 +89,7 @@ namespace ObriNoService.Command
                     eventCompetitorId = newEc.Id;
                     rc.EventCompetitor = newEc;
                     _nhSession.Save(rc);
+                    ec = newEc;
 
                 }
                 else
@@ -322,8 +323,8 @@ namespace ObriNoService.Command
                         _nhSession.SaveOrUpdate(ec.Competitor);
 
                         // Grids change only when a group id was supplied and it differs from the
-                        // old group. This assumes the old and new groups both exist.
-                        if (args.GroupId != null && oldGroup.Id != ec.Group.Id)
+                        // old group. This assumes the new group exists.
+                        if (args.GroupId != null && oldGroup?.Id != ec.Group.Id)
                         {
                             // Sessions that expect every competitor of their groups and are still
                             // pending or started lose this competitor if they hold the old group
@@ -352,10 +353,12 @@ namespace ObriNoService.Command
                             {
                                 // Appends at the end of the grid, using the current active count
                                 // as the position, so a grid of 12 places the competitor at 12.
-                                // These sessions are not queued for grid notifications.
+                                // These sessions are also queued for grid notifications.
                                 session.AddCompetitor(ec, (short)session.ActiveRaceCompetitors.Count, string.Empty, Enumerable.Empty<string>(), Enumerable.Empty<string>());
 
                                 session.GridLastGenerated = DateTime.Now;
+
+                                gridChangedSessions.Add(session);
                             }
                         }
                     }
