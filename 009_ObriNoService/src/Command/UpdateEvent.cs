@@ -126,8 +126,8 @@ namespace ObriNoService.Command
 
 						foreach (var s in evt.Sessions.Where(s => s.ScheduledStartTime.HasValue))
 						{
-							// Each session keeps its time of day but takes the event's new day.
-							s.ScheduledStartTime = evt.ScheduledStartTime.Value.Date.Add(s.ScheduledStartTime.Value.TimeOfDay);
+							// Each session moves by the same number of days, keeping its time of day.
+							s.ScheduledStartTime = s.ScheduledStartTime.Value.Add(daySpanChange);
 						}
 					}
 				}
