@@ -47,9 +47,9 @@ public class UpdatePenaltySchemeImpl : CommandImplBase<UpdatePenaltySchemeArgs, 
 
       penaltyScheme.Name = args.PenaltyScheme.Name;
       penaltyScheme.Archived = args.PenaltyScheme.Archived;
-      // Templates whose ids are not in the request are removed first. This line reads Templates
-      // without a null guard, unlike the loop below.
-      foreach (PenaltyTemplate template in penaltyScheme.Templates.Where(x => args.PenaltyScheme.Templates.All(t => t.PenaltyTemplateId != x.Id)).ToList())
+      // Templates whose ids are not in the request are removed first. A missing list is treated as
+      // empty, as in the loop below.
+      foreach (PenaltyTemplate template in penaltyScheme.Templates.Where(x => (args.PenaltyScheme.Templates ?? []).All(t => t.PenaltyTemplateId != x.Id)).ToList())
       {
         penaltyScheme.RemoveTemplate(template);
       }
