@@ -306,11 +306,11 @@ namespace ObriNoService.Command
                             }
                             
                             var qsessToRemove =
-                                ses.QualifyingSessions.Where(s => !args.GridTypeInfo.QualifyingSessionIds.Contains(s.Id))
+                                ses.QualifyingMerges.Where(m => !args.GridTypeInfo.QualifyingMergeIds.Contains(m.Id))
                                     .ToList();
                             foreach( var qsess in qsessToRemove )
                             {
-                                ses.RemoveQualifyingSession( qsess );
+                                ses.QualifyingMerges.Remove( qsess );
                             }
                         }
                         else
