@@ -203,9 +203,17 @@ namespace ObriNoService.Displays
 
             if (original == null)
             {
-                // The result can be null for a subtype CreateDisplay does not handle, and it is
-                // not started here even if Enabled.
-                _displays[display] = CreateDisplay(display);
+                // The result can be null for a subtype CreateDisplay does not handle, and is then
+                // not stored; it is not started here even if Enabled.
+                var created = CreateDisplay(display);
+                if (created == null)
+                {
+                    _logger.Error($"Unable to create display {display.GetType()}");
+                }
+                else
+                {
+                    _displays[display] = created;
+                }
             }
             else
             {
@@ -226,7 +234,7 @@ namespace ObriNoService.Displays
                 var d = (ISingleLineLedDisplay)display;
                 d.ComPort = singleLineDisplay.ComPort;
                 d.Luminicity = singleLineDisplay.Luminicity;
-                d.DisplayId = singleLineDisplay.DisplayId;
+                d.DisplayId = Math.Max(1, singleLineDisplay.DisplayId);
                 d.Model = singleLineDisplay.Model;
                 d.AdditionalSettings = singleLineDisplay.AdditionalSettings;
             }
