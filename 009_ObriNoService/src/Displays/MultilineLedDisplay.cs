@@ -296,7 +296,7 @@ namespace ObriNoService.Displays
 			{
 				var prevPage = _page;
 				_page++;
-				if (results == null || results.Count < (_staticRows + ((_totalLines - _staticRows) * _page)))
+				if (results == null || results.Count <= (_staticRows + ((_totalLines - _staticRows) * _page)))
 					_page = 0;
 				return _page != prevPage;
 			}
