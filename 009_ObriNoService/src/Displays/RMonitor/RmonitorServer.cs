@@ -18,7 +18,6 @@ namespace ObriNoService.Displays.RMonitor
 {
     public class RmonitorServer : IDisplay
     {
-        IDisposable _timer;
         private readonly ITimingEngine _timingEngine;
         private readonly ILogger _logger;
         /// <summary>
@@ -93,11 +92,11 @@ namespace ObriNoService.Displays.RMonitor
             // lets a later Start add a fresh set.
             _timingSubscriptions.AddRange(new IDisposable[]
             {
-                _timingEngine.SessionChanged.SubscribeOn(_eventLoop).Subscribe(x => HandleSessionChanged(x.Item2)),
-                _timingEngine.RemainingDurationChanged.SubscribeOn(_eventLoop).Subscribe(HandleRemainingDurationChanged),
-                _timingEngine.RaceTime.SubscribeOn(_eventLoop).Subscribe(x => HandleSessionTimeChanged(x.TotalElapsedTime, x.TimeOfDay)),
-                _timingEngine.RaceStateChanged.SubscribeOn(_eventLoop).Subscribe(HandleRaceStateChanged),
-                _timingEngine.ResultsChanged.SubscribeOn(_eventLoop).Subscribe(HandleResultsChanged)
+                _timingEngine.SessionChanged.ObserveOn(_eventLoop).Subscribe(x => HandleSessionChanged(x.Item2)),
+                _timingEngine.RemainingDurationChanged.ObserveOn(_eventLoop).Subscribe(HandleRemainingDurationChanged),
+                _timingEngine.RaceTime.ObserveOn(_eventLoop).Subscribe(x => HandleSessionTimeChanged(x.TotalElapsedTime, x.TimeOfDay)),
+                _timingEngine.RaceStateChanged.ObserveOn(_eventLoop).Subscribe(HandleRaceStateChanged),
+                _timingEngine.ResultsChanged.ObserveOn(_eventLoop).Subscribe(HandleResultsChanged)
             });
 
             _stateChanged.OnNext("running");
@@ -190,7 +189,7 @@ namespace ObriNoService.Displays.RMonitor
             var tcpListener = new TcpListener(endpoint);
 
             // Every 100ms this will send a heartbeat to all clients
-            _timer = Observable.Interval(TimeSpan.FromMilliseconds(100))
+            var timer = Observable.Interval(TimeSpan.FromMilliseconds(100))
                 .ObserveOn(_eventLoop)
                 .Subscribe(_ => SendHeartbeat());
 
@@ -203,6 +202,7 @@ namespace ObriNoService.Displays.RMonitor
             try
             {
                 tcpListener.Start();
+                using var cancelRegistration = ct.Token.Register(() => tcpListener.Stop());
                 while (!ct.IsCancellationRequested)
                 {
                     _logger.Info($"Waiting for connection on port {Port}");
@@ -211,7 +211,7 @@ namespace ObriNoService.Displays.RMonitor
                     var clientEndPoint = newClient.Client.RemoteEndPoint as IPEndPoint;
                     _logger.Info($"Connection received from {clientEndPoint}");
                     RMonitorConnectionHandler newHandler = new(newClient, ct.Token, statusHandler, _logger);
-                    this._handlers.Add(newHandler);
+                    _eventLoop.Schedule(() => this._handlers.Add(newHandler));
                     newHandler.Start();
                     // A client that connects before any session exists gets no refresh now. It
                     // receives one when the next session change calls SendRefresh.
@@ -224,13 +224,12 @@ namespace ObriNoService.Displays.RMonitor
             finally
             {
                 tcpListener.Stop();
-            }
-
-            _timer.Dispose();
-            statusChangeSubscription.Dispose();
-            foreach (var handler in this._handlers)
-            {
-                handler.Dispose();
+                timer.Dispose();
+                statusChangeSubscription.Dispose();
+                foreach (var handler in this._handlers)
+                {
+                    handler.Dispose();
+                }
             }
         }
 
