@@ -203,7 +203,7 @@ namespace ObriNoService.Displays
 
         private static bool SetIfNotNull<T>(Action<T> setter, T newVal, T oldVal)
         {
-            if (newVal != null && oldVal != null)
+            if (newVal == null)
                 return false;
 
             return Set(setter, newVal, oldVal);
@@ -248,14 +248,14 @@ namespace ObriNoService.Displays
                 _logger.Info("Message logging " + (_logEnabled ? "enabled to " + _logDir : "disabled"));
 
                 // The counter restarts at zero each time logging is set up, then moves past the
-                // highest purely numeric file name already in the directory so that old files are
-                // not overwritten.
+                // highest numeric sequence prefix of the file names already in the directory so
+                // that old files are not overwritten.
                 _logSequenceNumber = 0;
                 if (_logEnabled)
                 {
                     foreach (var file in Directory.GetFiles(_logDir))
                     {
-                        var fn = Path.GetFileNameWithoutExtension(file);
+                        var fn = Path.GetFileNameWithoutExtension(file).Split('-')[0];
                         if (int.TryParse(fn, out int i) && i > _logSequenceNumber)
                             _logSequenceNumber = i;
                     }
