@@ -130,6 +130,7 @@ using ObriNo.Core;
 		{
 			_logger.Info(@"Starting WebPublisher V2");
 			InitializeLogging(logDirectory);
+			_publishTaskCancellationSource?.Cancel();
 			_publishTaskCancellationSource = new CancellationTokenSource();
 			// The publish loop runs on its own long-running task and stops through the
 			// cancellation token that Stop cancels.
