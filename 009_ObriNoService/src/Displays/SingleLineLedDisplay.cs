@@ -488,6 +488,8 @@ namespace ObriNoService.Displays
                     // blocks the caller until Connect returns or throws.
                     if (!_tcpClient.Connected)
                     {
+                        _tcpClient.SafeDispose();
+                        _tcpClient = new TcpClient { SendTimeout = 2000, ReceiveTimeout = 2000 };
                         _tcpClient.Connect(new IPEndPoint(IPAddress.Parse(ConnectionDetails),4444));
                         _stateChanged.OnNext("connected");
                     }
