@@ -136,10 +136,10 @@ namespace ObriNoService.Extensions
         {
             var lastPass = l.EndPassing;
             
-            // With at most one split, only the final passing is reported. Its loop is read without
-            // a null check here, unlike the fallback below.
+            // With at most one split, only the final passing is reported. A missing loop is shown
+            // as "-", as in the fallback below.
             if (numberOfSplits <= 1 && lastPass != null) 
-                return new[] { new SplitLoopInfo(lastPass.Loop.Code, l.EndTimestamp, l.LapTime.Time, lastPass.Hits, lastPass.Signal) };
+                return new[] { new SplitLoopInfo(lastPass.Loop == null ? "-" : lastPass.Loop.Code, l.EndTimestamp, l.LapTime.Time, lastPass.Hits, lastPass.Signal) };
 
             // Flattens every split's passing data into one list in timestamp order. A missing loop
             // is shown as "-".
