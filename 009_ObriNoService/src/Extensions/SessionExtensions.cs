@@ -624,10 +624,9 @@ namespace ObriNoService.Extensions
 
                 returnList.Add(cri);
 
-                // A lap of 5 seconds or less can never replace an existing best. The first
-                // eligible lap is taken without that check, so a short first lap can hold the best
-                // until a longer valid lap beats it.
-                if (cri.IsEligableForBestLap && (bestLap == null || (cri.BestLaptime < bestLap.Value && cri.BestLaptime > TimeStamp.FromSeconds(5))))
+                // A lap of 5 seconds or less never counts as the race best, including for the
+                // first eligible row.
+                if (cri.IsEligableForBestLap && cri.BestLaptime > TimeStamp.FromSeconds(5) && (bestLap == null || cri.BestLaptime < bestLap.Value))
                     bestLap = cri.BestLaptime;
 
                 // Null sector times compare false with "<", so they never replace a set best.
