@@ -90,12 +90,16 @@ namespace ObriNoService
                     // exits on the while test.
                     if (_queue.TryTake(out var a, 1000, ct))
                     { 
-                        // Any exception from a queued action is swallowed here so one failing
-                        // message does not stop the consumer; the handlers log their own errors.
+                        // Any exception from a queued action is caught and logged here so one
+                        // failing message does not stop the consumer.
                         a();
                     }
                 }
-                catch (Exception) { }
+                catch (OperationCanceledException) { }
+                catch (Exception ex)
+                {
+                    _logger.Error("Error processing grid queue item", ex);
+                }
             }
         }
 
@@ -170,11 +174,10 @@ namespace ObriNoService
                                         foreach (var qualification in qualifications)
                                         {
                                             added.Add(qualification.AddToSession(repechage, qualification.Position));
-                                            // The repechage is added once per qualifier, so
-                                            // nextSessions can hold duplicates. The Distinct below
-                                            // stops duplicate notifications, but the grid-hash
-                                            // loop still visits each duplicate.
-                                            nextSessions.Add(repechage);
+                                            // The repechage is added once, when it gets at least
+                                            // one qualifier.
+                                            if (!nextSessions.Contains(repechage))
+                                                nextSessions.Add(repechage);
                                         }
 
                                         // Earlier qualifiers from this same session that were not
