@@ -120,12 +120,16 @@ namespace ObriNoService.Integrations.Import.BookNow
 
         /// <summary>
         /// There is no server-side change filter: the whole event is reloaded and every competitor
-        /// is returned, whatever lastChange is. A null event from LoadEvent would throw here.
+        /// is returned, whatever lastChange is. A null event from LoadEvent yields an empty list.
         /// </summary>
         public async Task<IEnumerable<ImportEventCompetitor>> FindChangedCompetitors(
             string baseUri, string key, string token, string externalEventId, DateTime eventDate, DateTimeOffset? lastChange, IEnumerable<string> resourceIds)
         {
             var importEvent = await LoadEvent(baseUri, key, token, externalEventId, eventDate, resourceIds);
+            if (importEvent == null)
+            {
+                return Enumerable.Empty<ImportEventCompetitor>();
+            }
             var competitors = 
                     importEvent.ClassGroups.SelectMany(g =>
                         g.Classes.SelectMany(c => c.Competitors))
