@@ -20,7 +20,7 @@ namespace ObriNoService.Integrations.Import
 
         /// <summary>
         /// Static, so every ImportClient instance shares it; entries are never removed, and it is
-        /// accessed without a lock.
+        /// accessed under a lock on itself.
         /// </summary>
         private static readonly Dictionary<Guid, ImportEventDetails> Cache = new Dictionary<Guid, ImportEventDetails>();
         private readonly Dictionary<int, IObservable<string>> _eventChangedListeners = new Dictionary<int, IObservable<string>>();
@@ -68,7 +68,7 @@ namespace ObriNoService.Integrations.Import
             ev.Promoter = promoter;
             // Cached after Promoter is set, so a later GetCachedImport returns the import already
             // tied to its promoter.
-            Cache[ev.ImportId] = ev;
+            lock (Cache) Cache[ev.ImportId] = ev;
             return ev;
         }
 
@@ -79,7 +79,7 @@ namespace ObriNoService.Integrations.Import
 
             ev.ImportId = Guid.NewGuid();
             ev.Promoter = promoter;
-            Cache[ev.ImportId] = ev;
+            lock (Cache) Cache[ev.ImportId] = ev;
             return ev;
         }
 
@@ -97,7 +97,7 @@ namespace ObriNoService.Integrations.Import
         public ImportEventDetails GetCachedImport(Guid importId)
         {
             // Null for an unknown or never-cached id rather than throwing.
-            return Cache.TryGetValue(importId, out var ev) ? ev : null;
+            lock (Cache) return Cache.TryGetValue(importId, out var ev) ? ev : null;
         }
 
         public Task<IEnumerable<ImportResource>> FindResources(Promoter promoter)
