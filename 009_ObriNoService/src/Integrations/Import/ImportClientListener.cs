@@ -166,9 +166,9 @@ namespace ObriNoService.Integrations.Import
 
                 //playback event competitors from import system
                 var lastChangeTime = events
-                    .SelectMany(e => e.EventCompetitors.Where(x => x.BookingLastChange.HasValue).Select(x => x.BookingLastChange).OrderByDescending(x => x).Take(1))
+                    .Select(e => e.EventCompetitors.Max(x => x.BookingLastChange))
                     .OrderBy(x => x)
-                    .LastOrDefault();
+                    .FirstOrDefault();
                 try
                 {
                     _logger.Info($"Loading changed competitors [promoter: {promoter.Name}, date: {events[0].Date}, from: {lastChangeTime}");
@@ -184,6 +184,10 @@ namespace ObriNoService.Integrations.Import
                     // leaves the earlier ones committed, and their messages have already gone out.
                     foreach (var evt in events)
                     {
+                        changedSessionIds.Clear();
+                        changedEventCompetitors.Clear();
+                        sessionChangeNotifications.Clear();
+                        newEventInfo = null;
                         using (var nhSession = resolutionContext.Resolve<ISession>())
                         using (var tx = nhSession.BeginTransactionEx())
                         {
@@ -328,8 +332,8 @@ namespace ObriNoService.Integrations.Import
                                 }
                             }
 
-                            // changedEventCompetitors is shared across events and never cleared,
-                            // so later events also re-check entrants from earlier ones.
+                            // changedEventCompetitors is cleared for each event, so only this
+                            // event's entrants are re-checked.
                             if (changedEventCompetitors.Count > 0)
                             {
                                 //sync sessions for changed competitors .. this ensures that the group on the racecompetitor matches the eventcompetitor
@@ -386,8 +390,8 @@ namespace ObriNoService.Integrations.Import
                         //only send at this point, so that we've committed any db changes first
                         _messenger.Send(new EventCompetitorsUpdated { EventId = currentEventId, ChampionshipIds = updatedChampionshipIds.ToArray() });
 
-                        // changedSessionIds and sessionChangeNotifications add up across events.
-                        // With several events, later iterations send the earlier entries again.
+                        // changedSessionIds and sessionChangeNotifications are cleared for each
+                        // event, so only this event's entries are sent.
                         foreach (var sessionId in changedSessionIds)
                         {
                             _messenger.Send(new RaceGridChanged { EventId = currentEventId, SessionId = sessionId });
