@@ -82,9 +82,15 @@ namespace ObriNoService.Integrations.Import.Valbeto
                             // Materialised once so the circuit map and the returned result come
                             // from the same mapped objects.
                             var evts = events.ToList();
-                            foreach (var evt in evts)
+                            lock (_trackMap)
                             {
-                                _trackMap[evt.ExternalId] = evt.Circuit;
+                                foreach (var evt in evts)
+                                {
+                                    if (evt.ExternalId != null)
+                                    {
+                                        _trackMap[evt.ExternalId] = evt.Circuit;
+                                    }
+                                }
                             }
                             tcs.SetResult(evts);
                         }
@@ -155,7 +161,13 @@ namespace ObriNoService.Integrations.Import.Valbeto
                                 importEvent.EventSource = EventSource.MicroTiming200;
                                 // Only set when the circuit map has an entry for this id.
                                 // Otherwise TrackName keeps whatever Map left there.
-                                if (_trackMap.TryGetValue(externalEventId.ToString(), out var trackName))
+                                string trackName;
+                                bool found;
+                                lock (_trackMap)
+                                {
+                                    found = _trackMap.TryGetValue(externalEventId.ToString(), out trackName);
+                                }
+                                if (found)
                                 {
                                     importEvent.TrackName = trackName;
                                 }
