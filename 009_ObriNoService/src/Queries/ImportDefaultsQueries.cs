@@ -87,6 +87,25 @@ namespace ObriNoService.Queries
 
                     defaultsJson["ClassFormats"] = JObject.Parse("{}");
                     defaultInfo = JsonConvert.DeserializeObject<ImportDefaultInfo>(defaultsJson.ToString(Formatting.None));
+
+                    if (defaultInfo.HeatSettings?.MergeSettings != null && defaultInfo.HeatSettings.MergeSettings.MergeTiebreak == null)
+                    {
+                        var mergeTiebreakId = defaultsJson["HeatSettings"]?["MergeSettings"]?["MergeTiebreakId"];
+                        if (mergeTiebreakId != null)
+                        {
+                            defaultInfo.HeatSettings.MergeSettings.MergeTiebreak = new MergeTiebreakSettingInfo
+                            {
+                                TiebreakId = mergeTiebreakId.Value<int>(),
+                                ApplyTo = MergeTiebreakApplication.Both
+                            };
+                        }
+                    }
+
+                    if (defaultInfo.TrackDefaults == null)
+                    {
+                        defaultInfo.TrackDefaults = new ImportTrackDefaults {Enabled = false,
+                            ClassDefaultTracks = new Dictionary<string, int>()};
+                    }
                 }
             }
 
