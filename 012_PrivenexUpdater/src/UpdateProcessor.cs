@@ -177,14 +177,16 @@ namespace Privenex.Updater
         }
 
         /// <summary>
-        /// Quotes per the Windows command-line parsing rules. Null becomes an empty string, and an
-        /// empty value produces no argument at all, which shifts the positions of later arguments.
+        /// Quotes per the Windows command-line parsing rules. Null and empty values become an empty
+        /// quoted argument, so later arguments keep their positions.
         /// Backslashes are doubled only before a quote or at the end: a\"b becomes "a\\\"b".
         /// </summary>
         private static string QuoteArgument(string value)
         {
-            if (string.IsNullOrEmpty(value) || value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
-                return value ?? string.Empty;
+            if (string.IsNullOrEmpty(value))
+                return "\"\"";
+            if (value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+                return value;
 
             var sb = new StringBuilder("\"");
             var backslashes = 0;
