@@ -203,14 +203,15 @@ namespace Privenex.Updater.UI {
             }
             catch (Exception x) {
                 Error = $"There was an error downloading the file: {x.Message}";
+                IsComplete = true;
                 return;
             }
             if (downloadSuccess) {
-                // The pause happens only when the uninstall reported progress.
-                if (await UninstallIfNeeded()) {
-                    await Task.Delay(500);
-                }
                 try {
+                    // The pause happens only when the uninstall reported progress.
+                    if (await UninstallIfNeeded()) {
+                        await Task.Delay(500);
+                    }
                     await Install();
                 }
                 catch (Exception x) {
@@ -292,6 +293,7 @@ namespace Privenex.Updater.UI {
             }
             catch (Exception x) {
                 _logger.Error("Installation failed", x);
+                tcs.TrySetException(x);
             }
             return tcs.Task;
         }
