@@ -8,12 +8,12 @@ namespace RaceManagement.Core.Data.NHibernate.MappingOverrides
     {
         public void Override(AutoMapping<ClassGroup> mapping)
         {
-            // The Sequence column keeps the order of the list. Cascade.AllDeleteOrphan here also
-            // reaches the class rows, not only the link rows.
+            // The Sequence column keeps the order of the list. Cascade.SaveUpdate here saves
+            // the class rows but never deletes them; only the link rows are removed.
             mapping.HasManyToMany(x => x.Classes)
                    .AsList(x => x.Column("Sequence"))
                    .LazyLoad()
-                   .Cascade.AllDeleteOrphan();
+                   .Cascade.SaveUpdate();
         }
     }
 }
