@@ -79,7 +79,7 @@ namespace RaceManagement.Core.Model.Championships
                 // A cleared score is put back when it has no score value, is not tied to a
                 // session, or its session is not among the sessions passed in. Scores for sessions
                 // that were processed are not restored, since the new results replace them.
-                foreach (var s in score.Value.Where(s => !s.Score(Championship.MembersOnly).HasValue || s.Session == null || !sessions.Any(x => x.Id == s.Id)))
+                foreach (var s in score.Value.Where(s => !s.Score(Championship.MembersOnly).HasValue || s.Session == null || !sessions.Any(x => x.Id == s.Session.Id)))
                 {
                     competitorScore.Scores.Add(s);
                 }
