@@ -231,7 +231,7 @@ namespace RaceManagement.Core.Model.Championships
                 // Only rounds after DropScoresFromRound can give drops. Example: RoundsToDrop 2,
                 // from round 5, 6 rounds so far gives min(2, 1) = 1.
                 int scoresToDrop = Math.Min(Competitor.Championship.RoundsToDrop, numberOfRoundsSoFar - Competitor.Championship.DropScoresFromRound);
-                return CalculateDroppedRoundScore(Scores, scoresToDrop, numberOfRoundsSoFar, abandonedRounds);
+                return CalculateDroppedRoundScore(Scores, scoresToDrop, numberOfRoundsSoFar, abandonedRounds) + TotalBonusPoints - Penalty.GetValueOrDefault();
             }
 
             // These calls only set the Dropped flags, and their results are ignored. BestScore
@@ -336,9 +336,9 @@ namespace RaceManagement.Core.Model.Championships
                 {
                     score.Dropped = true;
                     droppedCount++;
-                    // Scores below 1, or missing ones (a null compares false), count towards the
+                    // Scores below 1, or missing ones, count towards the
                     // zero limit.
-                    if (scoreVal < 1)
+                    if (scoreVal.GetValueOrDefault() < 1)
                         droppedZeroCount++;
                 }
                 else
