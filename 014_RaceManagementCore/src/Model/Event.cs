@@ -934,8 +934,8 @@ namespace RaceManagement.Core.Model
             }
 
             var trail = root.AbsolutePath.EndsWith("/") ? "" : "/";
-            // If the API root has no path, the path is left empty, so the link is just the root.
-            var path = root.AbsolutePath == "/" ? "" : root.AbsolutePath + trail + ResultsChampCode + "/" + ResultsEventCode;
+            // If the API root has no path, the codes are resolved directly against the root.
+            var path = (root.AbsolutePath == "/" ? "" : root.AbsolutePath + trail) + ResultsChampCode + "/" + ResultsEventCode;
             if (!Uri.TryCreate(root, path, out var uri))
             {
                 return string.Empty;
