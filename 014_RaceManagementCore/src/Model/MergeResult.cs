@@ -62,10 +62,10 @@ namespace RaceManagement.Core.Model
 		public virtual string GroupPositionCode { get; set; }
 		
 		/// <summary>
-		/// Orders by ascending scheduled start, so this returns the earliest session, not the
-		/// latest. Returns null when there are no session rows, and throws if a row has no Session.
+		/// Orders by descending scheduled start, so this returns the latest session. Returns null
+		/// when there are no session rows; rows with no Session are skipped.
 		/// </summary>
-		public virtual Session LastSession { get { return SessionResults.OrderBy(s => s.Session.ScheduledStartTime).Select(s => s.Session).FirstOrDefault(); } }
+		public virtual Session LastSession { get { return SessionResults.Where(s => s.Session != null).OrderByDescending(s => s.Session.ScheduledStartTime).Select(s => s.Session).FirstOrDefault(); } }
 
 		public virtual double? AdjustedHeatPoints { get; set; }
 		
