@@ -13,8 +13,8 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
   {
     public override IEnumerable<IReadOnlyCollection<System.Tuple<string, MergeResult>>> ApplyTiebreak(IReadOnlyCollection<System.Tuple<string, MergeResult>> tiedResults, MergeTiebreakApplication application)
     {
-      // Competitors with no qualifying race get a null key and form their own group; OrderBy
-      // places null keys before any lap time.
+      // Competitors with no qualifying race get a null key and form their own group; the
+      // ordering places null keys after any lap time.
       return tiedResults
                     .Select(x =>
                     {
@@ -34,7 +34,8 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
                         };
                     })
                     .GroupBy(x => x.bl)
-                    .OrderBy(x => x.Key)
+                    .OrderBy(x => x.Key == null)
+                    .ThenBy(x => x.Key)
                     .Select(x =>
                         x
                             .Select(r =>
