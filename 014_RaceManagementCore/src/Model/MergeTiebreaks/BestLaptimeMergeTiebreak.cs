@@ -19,8 +19,8 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
       return tiedResults
                     .Select(x =>
                     {
-                        // A null best lap groups together and sorts first under OrderBy, ahead of
-                        // every real lap time.
+                        // A null best lap groups together and sorts last, behind every real lap
+                        // time.
                         return new
                         {
                             tbText = x.Item1, 
@@ -34,7 +34,8 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
                         };
                     })
                     .GroupBy(x => x.bli?.bl)
-                    .OrderBy(x => x.Key)
+                    .OrderBy(x => x.Key == null)
+                    .ThenBy(x => x.Key)
                     .Select(x =>
                         x
                             .Select(r => new System.Tuple<string, MergeResult>(
