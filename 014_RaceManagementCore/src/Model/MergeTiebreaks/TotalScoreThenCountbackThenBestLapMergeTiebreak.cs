@@ -43,6 +43,7 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
                 })
                 .GroupBy(x => x.Countback)
                 .OrderBy(x => x.Key.Item1, isLowHigh ? new AscendingPointsComparer() as IComparer<Tuple<double, bool?>[]> : new DescendingPointsComparer())
+                .ThenBy(x => x.Key.Item2 == null ? 1 : 0)
                 .ThenBy(x => x.Key.Item2)
                 .Select(x => x.Select(r => Tuple.Create(r.tbText + " " + FormatTiebreaktext(r.Countback.Item1, r.Countback.Item2), r.mr)).ToArray());
         }
