@@ -66,7 +66,7 @@ namespace RaceManagement.Core.Model.MergeTypes
                         CompetitorClassCode = y.Key.ClassCode,
                         CompetitorSubClass = y.Key.SubClass,
                         SessionResults = Enumerable.Concat(y.counted, y.dropped).ToList(),
-                        OverallPosition = y.counted.Where(r => r.BestLapTime.HasValue).Average(r => r.Position),
+                        OverallPosition = y.counted.Average(r => r.Position),
                         OverallResult = y.counted.Average(r => r.Position).ToString()
                     };
                     break;
