@@ -181,9 +181,9 @@ namespace RaceManagement.Core.Model.MergeTypes
                 mergelist.ToLookup(mr => classKeySelector.Invoke(mr.CompetitorClassCode, mr.CompetitorSubClass)),
                 tiebreaks);
 
-            // Ascending points, then Tiebreak. A null OverallPoints sorts before any number here,
-            // so competitors with no counted scores come first.
-            return mergelist.OrderBy(x => x.OverallPoints).ThenBy(x => x.Tiebreak).ToList();
+            // Ascending points, then Tiebreak. A null OverallPoints sorts after every number here,
+            // so competitors with no counted scores come last.
+            return mergelist.OrderBy(x => x.OverallPoints.HasValue == false).ThenBy(x => x.OverallPoints).ThenBy(x => x.Tiebreak).ToList();
         }
 
         protected override string FormatResult(MergeSessionResult mergeSessionResult)
