@@ -12,7 +12,7 @@ namespace RaceManagement.Core.Model.Penalties
 			ApplyPenaltiesIn penaltyApplicationOrder)
 		{
 			// Uses the first match anywhere, index 0 included, unlike the place penalties.
-			var confirmedResult = result.FirstOrDefault(x => x != null && x.RaceCompetitor.Id == this.Competitor.Id);
+			var confirmedResult = result.FirstOrDefault(x => x != null && x.RaceCompetitor != null && x.RaceCompetitor.Id == this.Competitor.Id);
 			if (confirmedResult != null)
 			{
 				confirmedResult.AdjustmentType = AdjustmentType.WithPenalties;
