@@ -35,8 +35,8 @@ namespace RaceManagement.Core.Model.PointSchemes
 
     public override void AssignPoints(Merge merge, IList<MergeResult> result, PointSchemeType type)
     {
-      // Null merge results are not filtered here; the base scheme drops them after grouping.
-      List<MergeResult>[] grouped = result.ToLookup(mr => mr.CompetitorSubClass).Select(x => x.ToList()).ToArray();
+      // Null merge results are skipped before grouping.
+      List<MergeResult>[] grouped = result.Where(mr => mr != null).ToLookup(mr => mr.CompetitorSubClass).Select(x => x.ToList()).ToArray();
       foreach (List<MergeResult> classResult in grouped)
       {
         // ordering is done by the fastest lap scheme itself
