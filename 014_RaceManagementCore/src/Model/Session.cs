@@ -775,7 +775,7 @@ namespace RaceManagement.Core.Model
 
         public virtual void RemoveCompetitor(RaceCompetitor raceCompetitor)
         {
-            RaceCompetitor rcToRemove = _raceCompetitors.FirstOrDefault(x => x.Id == raceCompetitor.Id);
+            RaceCompetitor rcToRemove = _raceCompetitors.FirstOrDefault(x => ReferenceEquals(x, raceCompetitor) || x.Id > 0 && x.Id == raceCompetitor.Id);
             if (rcToRemove != null)
             {
                 rcToRemove.Removed = true;
@@ -1003,10 +1003,10 @@ namespace RaceManagement.Core.Model
             var result = _lapsBycompetitor.Value.SetFirstPassing(passing);
 
             // Wall-clock start time is moved by the same offset as the timestamp; e.g. an old
-            // start 2 s after the new first passing moves the start time 2 s later.
+            // start 2 s after the new first passing moves the start time 2 s earlier.
             if (RaceStartTime != null)
             {
-                var timestampOffset = oldStart.HasValue ? oldStart.Value - passing.PrimaryTimestamp.Item1 : TimeStamp.Zero;
+                var timestampOffset = oldStart.HasValue ? passing.PrimaryTimestamp.Item1 - oldStart.Value : TimeStamp.Zero;
                 var adjustedStartTime = RaceStartTime.Value.AddSeconds(timestampOffset.TotalSeconds);
                 SetRaceStartTime(passing.PrimaryTimestamp.Item1, adjustedStartTime, passing.PrimaryTimestamp.Item1);
             }
