@@ -183,14 +183,18 @@ public partial class SessionBuilder
         }
 
         var index = qualifications.Count - 1;
-        // The loop stops at index 0 without testing it. A competitor who is not found is therefore
-        // treated as index 0.
-        for (; index > 0; index--)
+        // The loop tests every index down to 0. A competitor who is not found is left untouched.
+        for (; index >= 0; index--)
         {
             if (qualifications[index].EventCompetitorId == eventCompetitorId)
             {
                 break;
             }
+        }
+
+        if (index < 0)
+        {
+            return;
         }
 
         // Fractional penalty totals are truncated toward zero.
