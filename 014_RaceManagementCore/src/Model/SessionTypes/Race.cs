@@ -42,6 +42,9 @@ namespace RaceManagement.Core.Model.SessionTypes
                         item.Gap = string.Empty;
                         item.Split = string.Empty;
                         leader = item;
+                        var leaderFinish = item.Session.Event.Promoter.ClassificationOption.IsFinisher(item.Starter, item.Laps, item.RaceTime, item.Laps, item.RaceTime);
+                        item.Finisher = leaderFinish.Item1;
+                        item.FinisherCalc = leaderFinish.Item2;
                     }
                     else
                     {
@@ -49,7 +52,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                         item.Split = FormatGap(prev, item, precision);
                         // Finisher status is judged against the leader's laps and race time by the
                         // promoter's classification option. The leader never passes through this
-                        // branch, so its Finisher flag keeps whatever value it already had.
+                        // branch; its Finisher flag is judged against its own laps and race time.
                         var finish = item.Session.Event.Promoter.ClassificationOption.IsFinisher(item.Starter, item.Laps, item.RaceTime, leader.Laps, leader.RaceTime);
                         item.Finisher = finish.Item1;
                         item.FinisherCalc = finish.Item2;
