@@ -211,7 +211,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                     cr.OverdueThreshold = CalculateOverdueThreshold(leader, cr, session.FirstTimedLapNumber);
                     // latestTS is the largest RaceTime across all entries, which is compared
                     // against the threshold.
-                    var isOverdue = cr.OverdueThreshold < latestTS;
+                    var isOverdue = cr.OverdueThreshold > TimeStamp.Zero && cr.OverdueThreshold < latestTS;
                     // Behind is measured against the first entry shown on screen and Gap against
                     // the previous entry shown on screen, so hidden entries are never used as
                     // reference points. Both are blank for the first shown entry. Before the race
