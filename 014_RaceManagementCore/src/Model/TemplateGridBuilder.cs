@@ -318,9 +318,11 @@ namespace RaceManagement.Core.Model
                 // add to each newRaceInfo until we've added them to the number of defined heats
                 foreach (var newHeat in heats.OrderBy(r => r.NumberOfCompetitors).Take(HeatsPerCompetitor))
                 {
-                    // The position is taken from the count, so it follows on only while the heat's
-                    // positions run from 0 without gaps.
-                    var pos = (short) newHeat.NumberOfCompetitors;
+                    // The position follows on from the heat's highest position, so gaps left
+                    // between groups do not cause a clash.
+                    var pos = (short) (newHeat.NumberOfCompetitors == 0
+                        ? 0
+                        : newHeat.Qualifications.Max(x => x.Position) + 1);
                     newHeat.AddQualification(new Qualification(comp, pos, string.Empty, Enumerable.Empty<string>(),
                         Enumerable.Empty<string>(), false, false, false));
                 }
@@ -464,7 +466,9 @@ namespace RaceManagement.Core.Model
                 // multiheat setting
                 foreach (var newHeat in newRaces.OrderBy(r => r.NumberOfCompetitors).Take(HeatsPerCompetitor))
                 {
-                    var pos = (short) newHeat.NumberOfCompetitors;
+                    var pos = (short) (newHeat.NumberOfCompetitors == 0
+                        ? 0
+                        : newHeat.Qualifications.Max(x => x.Position) + 1);
                     newHeat.AddQualification(new Qualification(comp, pos, string.Empty, Enumerable.Empty<string>(),
                         Enumerable.Empty<string>(), false, false, false));
                 }
@@ -498,7 +502,7 @@ namespace RaceManagement.Core.Model
             var thisRange = Enumerable.Range(1, competitors.Count).Except(inRace.Keys);
             // Registered entrants who did not fit in the first heat come first, ahead of those
             // with no registration order.
-            var entries = rgo.Concat(competitors.Except(inRace.Values)).ToList();
+            var entries = rgo.Concat(competitors.Except(inRace.Values).Except(rgo)).ToList();
             foreach (var position in thisRange)
             {
                 if (entries.Count == 0)
