@@ -34,7 +34,10 @@ namespace RaceManagement.Core.Model.Tiebreaks
                 }
             }
 
-            // Last() throws if either competitor has no results.
+            // A competitor with no results ranks after one that has results.
+            if (listC1.Count == 0 || listC2.Count == 0)
+                return listC2.Count.CompareTo(listC1.Count);
+
             var r1 = c1.Results.Select(r => r).OrderBy(x => x.ScheduledStartTime).Last();
             var r2 = c2.Results.Select(r => r).OrderBy(x => x.ScheduledStartTime).Last();
 
