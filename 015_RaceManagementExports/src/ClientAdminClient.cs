@@ -127,12 +127,12 @@ namespace RaceManagement.Exports
                         var nextItem = retryRequests.OrderBy(x => x.NextRetryTime).First();
                         // Marking the event as queued before the attempt keeps it in the backlog
                         // query if the process stops during the upload.
-                        SetEventAsQueued(nextItem.EventId);
+                        TrySetEventAsQueued(nextItem.EventId);
                         await UploadStatistics(nextItem.EventId, nextItem.RetryCount + 1);
                     }
                     else if(_backgroundProcessingStack.TryPop(out eventId))
                     {
-                        SetEventAsQueued(eventId);
+                        TrySetEventAsQueued(eventId);
                         await UploadStatistics(eventId, 1);
                     }
 
@@ -265,10 +265,10 @@ namespace RaceManagement.Exports
             catch(Exception ex)
             {
                 _logger.Error($"Failed to upload statistics for event {eventId}", ex);
-                SetEventAsQueued(eventId);
+                TrySetEventAsQueued(eventId);
                 // Backoff in minutes is 2^attempt, capped at 60. For example, attempt 1 waits 2
                 // min, attempt 3 waits 8 min, and attempt 6 or later waits 60 min. A failure
-                // inside SetEventAsQueued above would skip this line and drop the retry.
+                // inside SetEventAsQueued above is logged and the retry is still added.
                 _failedUploads.Add(new FailedRequest(eventId, attempt, DateTime.UtcNow.AddMinutes(Math.Min(Math.Pow(2, attempt), 60))));
             }
         }
@@ -471,6 +471,18 @@ namespace RaceManagement.Exports
                         .SetInt32("hash", hash)
                         .ExecuteUpdate();
                 trx.Commit();
+            }
+        }
+
+        private void TrySetEventAsQueued(int eventId)
+        {
+            try
+            {
+                SetEventAsQueued(eventId);
+            }
+            catch(Exception ex)
+            {
+                _logger.Error($"Failed to set event {eventId} as queued", ex);
             }
         }
 
