@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ObriNo.Core.Comparers;
@@ -129,9 +130,9 @@ namespace RaceManagement.Exports
                 List<string> row = new List<string>();
                 foreach (var kvp in competitorLaps.OrderBy(c1 => c1.Key.Number, numberComparer))
                 {
-                    // Times are written in seconds with the current culture, so a comma decimal
-                    // separator would split a value across columns.
-                    row.Add(kvp.Value.Count > lapNo ? kvp.Value[lapNo].Time.TotalSeconds.ToString() : "0");
+                    // Times are written in seconds with the invariant culture, so the decimal
+                    // separator is always a point and never splits a value across columns.
+                    row.Add(kvp.Value.Count > lapNo ? kvp.Value[lapNo].Time.TotalSeconds.ToString(CultureInfo.InvariantCulture) : "0");
                 }
                 WriteRow(sw, row.ToArray());
             }
