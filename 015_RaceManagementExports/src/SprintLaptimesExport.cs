@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ObriNo.Core.Enums;
@@ -82,9 +83,9 @@ namespace RaceManagement.Exports
 			        currentRacer = row.CompetitorId;
 			    }
 
-			    // A lap of 1 minute 2.5 seconds becomes "62.5"; the format follows the current
+			    // A lap of 1 minute 2.5 seconds becomes "62.5"; the format uses the invariant
 			    // culture.
-			    currentRow.Add(row.LapTime.Time.TotalSeconds.ToString());
+			    currentRow.Add(row.LapTime.Time.TotalSeconds.ToString(CultureInfo.InvariantCulture));
 			}
 		    // Flush the last row; when no laps qualify, currentRow stays null and the file gets no
 		    // rows.
