@@ -296,6 +296,10 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
                     catch (TimeoutException)
                     {
                     }
+                    catch (Exception ex)
+                    {
+                        DecoderLog.Warn("Error polling decoder status", ex);
+                    }
                 });
 
             try
