@@ -11,6 +11,7 @@ using RaceManagement.Timing.Engine.Interface.LapSnapper.Messages;
 using System.Threading;
 using System.Reactive.Subjects;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 
 namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 {
@@ -88,12 +89,12 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
                 // Only the first Server Status after the login is used. A Connect Error (6002)
                 // faults this subject, so the await below throws and Connect returns false.
-                var serverStatus = _serverStatusReceived.Take(1);
+                var serverStatus = _serverStatusReceived.Take(1).Timeout(TimeSpan.FromSeconds(2d)).FirstAsync().ToTask();
 
                 await this.SendMessage(new ConnectMessage(new[] { '1', '2', '3', '4' }));
 
                 // The server will respond with an initial Server Status message
-                var response = await serverStatus.Timeout(TimeSpan.FromSeconds(2d)).FirstAsync();
+                var response = await serverStatus;
 
                 // When a status does arrive, true is returned and ServerVersion is set from its
                 // DecoderInfo.
@@ -148,11 +149,11 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
         {
             // The first time reply is taken. A Get Time Error (6102) faults this subject, and the
             // await below throws, as does a 2-second timeout.
-            var response = _getTimeReceived.Take(1);
+            var response = _getTimeReceived.Take(1).Timeout(TimeSpan.FromSeconds(2d)).FirstAsync().ToTask();
 
             await this.SendMessage(new GetTimeMessage());
 
-            var result = await response.Timeout(TimeSpan.FromSeconds(2d)).FirstAsync();
+            var result = await response;
 
             return new RawTimeStamp(result.DecoderTime);
         }
@@ -179,6 +180,13 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
                     var numBytesRead = await readTask;
 
+                    // Zero bytes means the decoder closed the connection
+                    if (numBytesRead == 0)
+                    {
+                        _log("Connection to decoder closed");
+                        break;
+                    }
+
                     if (numBytesRead > 0)
                     {
                         // data is the bytes kept from earlier reads followed by the ones just
@@ -189,7 +197,20 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
                         var (broken, message, newbuffer, newoffset) = this.ParseMessage(data);
                         buffer = newbuffer;
                         offset = newoffset;
+
+                        // Handle any further complete frames already held
+                        while (broken && offset > 0)
+                        {
+                            data = new byte[offset];
+                            Array.Copy(buffer, data, offset);
+                            (broken, message, buffer, offset) = this.ParseMessage(data);
+                        }
                     }
+                }
+                catch (Exception ex) when (ex is System.IO.IOException || ex is ObjectDisposedException || ex is OperationCanceledException)
+                {
+                    _log("Connection to decoder lost");
+                    break;
                 }
                 catch (Exception)
                 {
