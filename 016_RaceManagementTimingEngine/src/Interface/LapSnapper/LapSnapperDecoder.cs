@@ -40,6 +40,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
         private IDisposable _connectionStateSubscription;
         private IDisposable _passingSubscription;
         private Timer _timeSyncTimer;
+        private volatile bool _disposed;
 
         public LapSnapperDecoder(Loop loop, ILogger logger, NetScan netScan, string connectionDetails)
         {
@@ -310,11 +311,16 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
         /// <summary>
         /// Waits 10 seconds before retrying. Connect schedules another retry itself on failure, so
-        /// this repeats until a connect succeeds.
+        /// this repeats until a connect succeeds or the decoder is disposed.
         /// </summary>
         protected async Task TryToReconnect()
         {
             await Task.Delay(TimeSpan.FromSeconds(10));
+
+            if (_disposed)
+            {
+                return;
+            }
 
             try
             {
@@ -380,6 +386,10 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
             {
                 Log("Timed out checking time sync");
             }
+            catch (Exception ex)
+            {
+                Log($"Error checking time sync, {ex}");
+            }
         }
 
         /// <summary>
@@ -400,6 +410,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
         public void Dispose()
         {
+            _disposed = true;
             Disconnect();
         }
 
