@@ -92,6 +92,7 @@ namespace RaceManagement.Timing.Engine.Interface.Microgate
                 _cancellationToken = new CancellationTokenSource();
                 _listenTask = Task.Run(() => BeginListen(_cancellationToken.Token), _cancellationToken.Token);
 
+                IsConnected = _serialPort.IsOpen;
                 _connectionStatus.OnNext(_serialPort.IsOpen);
 
                 return Task.FromResult(_serialPort.IsOpen);
@@ -164,18 +165,39 @@ namespace RaceManagement.Timing.Engine.Interface.Microgate
                 var readBuffer = new List<byte>();
 
                 // Read and parse errors are swallowed so one bad read does not stop listening.
-                // Only cancellation ends the loop.
+                // Cancellation ends the loop, as does a port found closed after a failed read.
                 while (!ct.IsCancellationRequested)
                 {
                     try
                     {
                         var moreData = _serialPort.Read();
+                        // An empty read is a failed read (the port wrapper logs it): pause before
+                        // the next attempt.
+                        if (moreData.Length == 0 && ct.WaitHandle.WaitOne(500))
+                        {
+                            break;
+                        }
+
                         readBuffer.AddRange(moreData);
                         readBuffer = ParseBuffer(readBuffer);
+                    }
+                    catch (TimeoutException)
+                    {
+                        // No data within the read timeout: the line is idle, read again at once.
                     }
                     catch (Exception)
                     {
                         // ignored...
+                        if (ct.WaitHandle.WaitOne(500))
+                        {
+                            break;
+                        }
+
+                        if (!_serialPort.IsOpen)
+                        {
+                            NotifyDisconnected();
+                            break;
+                        }
                     }
                 }
             }
