@@ -100,9 +100,9 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
             for (int i = 0; i < data.Length; ++i)
             {
-                // The first byte is the start marker and is never escaped; the last two positions
-                // are also left alone, so only the closing marker is meant to be skipped there.
-                if (i > 0 && i < data.Length - 2 && (data[i] == SOR || data[i] == EOR || data[i] == ESC))
+                // The first byte is the start marker and is never escaped; the last position is
+                // the closing marker and is also left alone.
+                if (i > 0 && i < data.Length - 1 && (data[i] == SOR || data[i] == EOR || data[i] == ESC))
                 {
                     retv.Add(ESC);
                     retv.Add((byte)(data[i] + 32));
@@ -386,6 +386,9 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
                 case P3RecordType.Error:
                     return new P3ErrorMessage(version, fields);
+
+                case P3RecordType.GeneralSettings:
+                    return new P3GeneralSettingsMessage(version, fields);
 
                 default:
                     return null;
