@@ -321,12 +321,13 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
                                             )
                                 ).ToList();
 
-                            // The task is never completed on error; failures are only logged.
+                            // On error the failure is logged and the task is faulted.
                             tcs.SetResult(bridges);
                         },
                         e =>
                         {
                             _decoderMessageLog.Info($"GetLoops observable errored: {e}");
+                            tcs.TrySetException(e);
                         }
                     );
             });
@@ -583,12 +584,15 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
 
             if (_mta != null)
             {
-                // Unlike the other streams, this has no null check. Every subscriber adds another
-                // handler, so each device batch is delivered once per handler to every observer.
-                _mta.DeviceContainer.NotifyHandlers +=
-                    (type, decoders, subject) =>
-                        _eventHook.OnNext(
-                            () => NotifyObservers(_deviceConfigurationObservers, decoders));
+                // The handler is attached only while the container has none, so each device batch
+                // is delivered once to every observer.
+                if (_mta.DeviceContainer.NotifyHandlers == null)
+                {
+                    _mta.DeviceContainer.NotifyHandlers +=
+                        (type, decoders, subject) =>
+                            _eventHook.OnNext(
+                                () => NotifyObservers(_deviceConfigurationObservers, decoders));
+                }
 
                 _mta.SubscribeToObjectData(MTAOBJECTDATA.DEVICE);
             }
@@ -709,18 +713,21 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
                     NotifyObservers(_systemInfoObservers, mapSystemInfo(_mta.SystemSetupContainer.CurrentSystemSetup));
                 }
 
-                // This handler is added on every subscription and is never guarded, so each system
-                // info update repeats once per subscription made while connected.
-                _mta.SystemSetupContainer.NotifyHandlers +=
-                (type, systems, subject) =>
-                    _eventHook.OnNext(
-                        () =>
-                            {
-                                foreach (var system in systems)
+                // This handler is added only while the container has none, so each system info
+                // update is delivered once to every observer.
+                if (_mta.SystemSetupContainer.NotifyHandlers == null)
+                {
+                    _mta.SystemSetupContainer.NotifyHandlers +=
+                    (type, systems, subject) =>
+                        _eventHook.OnNext(
+                            () =>
                                 {
-                                    NotifyObservers(_systemInfoObservers, mapSystemInfo(system));
-                                }
-                            });
+                                    foreach (var system in systems)
+                                    {
+                                        NotifyObservers(_systemInfoObservers, mapSystemInfo(system));
+                                    }
+                                });
+                }
             }
         }
 
