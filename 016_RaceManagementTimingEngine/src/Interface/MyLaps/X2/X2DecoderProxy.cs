@@ -119,7 +119,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
                 // change and not on the initial value.
                 bool first = true;
 
-                _x2Connection.ConnectionStateChanged.Subscribe(async (connected) =>
+                _disposables.Add(_x2Connection.ConnectionStateChanged.Subscribe(async (connected) =>
                 {
                     try
                     {
@@ -165,7 +165,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
                 () =>
                 {
                     _decoderMessageLog.Debug("ConnectionStatus subscription completed");
-                });
+                }));
             }
             catch (Exception e)
             {
