@@ -40,6 +40,11 @@ namespace RaceManagement.Timing.Engine
                 // The loop always comes from the device or the simulator, even when the caller
                 // supplies a timestamp; only the time itself is replaced.
                 var (loop, ts) = await GetCurrentTimestampAsync();
+                if (loop == null)
+                {
+                    return (false, 0);
+                }
+
                 var newTimestamp = timestamp ?? ts;
             
                 // With no competitor given, the passing is recorded with transponder 0 and is left

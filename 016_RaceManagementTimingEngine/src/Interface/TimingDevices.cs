@@ -422,6 +422,10 @@ namespace RaceManagement.Timing.Engine.Interface
         public async Task<(RaceManagement.Core.Model.Loop,RawTimeStamp)> GetCurrentTimestamp()
         {
             var decoder = _decoders.Where(d => d.decoder.Loop.IsFinish).Select(d => d.decoder).FirstOrDefault();
+            if (decoder == null)
+            {
+                return default;
+            }
             return ( decoder.Loop, await decoder.GetCurrentTimestamp());
         }
 
