@@ -48,6 +48,7 @@ namespace RaceManagement.Timing.Engine.Notification
             lock (_notificationsLock)
             {
                 _completeItems.Clear();
+                _displayItems.Clear();
                 var notCompleted = new List<DriverNotification>();
                 foreach (var notification in items)
                 {
