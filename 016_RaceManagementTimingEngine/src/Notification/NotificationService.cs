@@ -1249,14 +1249,14 @@ namespace RaceManagement.Timing.Engine.Notification
                                              && rc.Removed == false 
                                              && rc.EventCompetitor != null 
                                              && rc.EventCompetitor.Competitor.Number == notificationCompetitor.CompetitorNumber)
-                                .GroupBy(rc => rc.EventCompetitor.Competitor.Number)
+                                .GroupBy(rc => rc.Id)
                                 .Count() > 1;
                         }
                         else if (!string.IsNullOrWhiteSpace(notificationCompetitor.KartNumber))
                         {
                             showColours = nhSession.Query<RaceCompetitor>()
                                 .Where(rc => rc.Session.Id == sessionId && rc.Removed == false && rc.KartNumber == notificationCompetitor.KartNumber)
-                                .GroupBy(rc => rc.KartNumber)
+                                .GroupBy(rc => rc.Id)
                                 .Count() > 1;
                         }
                         else if (notificationCompetitor.Karts.Any())
@@ -1264,9 +1264,8 @@ namespace RaceManagement.Timing.Engine.Notification
                             var notificationKartNumbers = notificationCompetitor.Karts.Select(k => k.Number).ToList();
                             showColours = nhSession.Query<RaceCompetitor>()
                                                     .Where(rc => rc.Session.Id == sessionId && rc.Removed == false)
-                                                    .SelectMany(rc => rc.Karts)
-                                                    .Where(k => notificationKartNumbers.Contains(k.Number))
-                                                    .GroupBy(k => k.Number)
+                                                    .Where(rc => rc.Karts.Any(k => notificationKartNumbers.Contains(k.Number)))
+                                                    .GroupBy(rc => rc.Id)
                                                     .Count() > 1;
                         }
                         break;
