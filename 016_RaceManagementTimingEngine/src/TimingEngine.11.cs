@@ -271,8 +271,8 @@ public partial class TimingEngine : ITimingEngine, IDisposable
                     {
                         competitor.TempTransponder > 0 ? (int)competitor.TempTransponder : competitor.TransponderNumber
                     }
-                    .Concat(competitor.EventCompetitor.AdditionalTransponders
-                        .Select(t => t.Transponder)
+                    .Concat((competitor.EventCompetitor?.AdditionalTransponders?
+                        .Select(t => t.Transponder) ?? Enumerable.Empty<int>())
                         .Where(t => t > 0)));
                 }
 
