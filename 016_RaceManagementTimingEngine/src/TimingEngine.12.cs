@@ -529,7 +529,7 @@ namespace RaceManagement.Timing.Engine
             // The kart flag is raised only during formation and when some row already has a kart
             // or kart number.
             bool karts = previous == RaceState.Formation &&
-                         LatestResult.Value.Result.Any(x => x.Karts.Any() || !string.IsNullOrWhiteSpace(x.KartNumber));
+                         LatestResult.Value.Result.Any(x => x is not null && (x.Karts.Any() || !string.IsNullOrWhiteSpace(x.KartNumber)));
 
             _resultsChanged.OnNext(new ResultChangeArgs(LatestResult.Value, previous, karts));
         }
