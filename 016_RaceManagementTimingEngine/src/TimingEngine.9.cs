@@ -214,9 +214,9 @@ namespace RaceManagement.Timing.Engine
 
                 if (matchingEventCompetitors.Count == 0 && Event != null && Event.RetainKartAcrossSessions)
                 {
-                    // karts retained across sessions: match on competitor number as well
+                    // karts retained across sessions: match on competitor number instead
                     matchingEventCompetitors = Event.EventCompetitors
-                        .Where(ec => ec.IsRacing && ec.Number == kartNumber && ec.KartNumber == kartNumber &&
+                        .Where(ec => ec.IsRacing && ec.Number == kartNumber &&
                                      Race.RaceCompetitors.All(x => x.EventCompetitorId != ec.Id)).ToList();
                 }
 
