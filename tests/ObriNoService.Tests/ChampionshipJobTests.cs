@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNoService.Client;
+using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Command.Reports;
 using ObriNoService.Contracts.Dto;
 using Xunit;
@@ -47,6 +48,49 @@ namespace ObriNoService.Tests
             Assert.True(exported.Success, exported.Error);
             var workbook = File.ReadAllBytes(Path.Combine(exported.FilePath, "Senior Table.xls"));
             Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, workbook.Take(4));
+        }
+
+        [Fact]
+        public async Task MergingAScoredCompetitorIntoOneWithoutScores_KeepsTheScores()
+        {
+            var (championshipId, keep, remove) = await TwoDriverChampionship("Merge Championship");
+            Assert.True((await _round.Client.SetChampionshipTableRaceScore(championshipId, remove, "F", 1, 1, 10)).Success);
+
+            var merged = await _round.Client.MergeCompetitor(championshipId, keep, remove);
+
+            Assert.True(merged.Success, merged.Error);
+            var table = (await _round.Client.GetChampionshipTable(championshipId, true)).Table;
+            Assert.Equal(10.0, Assert.Single(table.Scores).TotalScore);
+            Assert.Equal(keep, table.Scores[0].CompetitorId);
+        }
+
+        [Fact]
+        public async Task ScoreForAnUnknownCompetitor_IsRefused_AndTheTableStillLoads()
+        {
+            var (championshipId, keep, _) = await TwoDriverChampionship("Manual Championship");
+            Assert.True((await _round.Client.SetChampionshipTableRaceScore(championshipId, keep, "F", 1, 1, 10)).Success);
+
+            var raceScore = await _round.Client.SetChampionshipTableRaceScore(championshipId, 999999, "F", 1, 1, 8);
+            var roundScore = await _round.Client.SetChampionshipTableRoundScore(championshipId, 999999, 1, 8);
+
+            Assert.False(raceScore.Success);
+            Assert.False(roundScore.Success);
+            var table = await _round.Client.GetChampionshipTable(championshipId, false);
+            Assert.True(table.Success, table.Error);
+            Assert.Equal(10.0, Assert.Single(table.Table.Scores).TotalScore);
+        }
+
+        private async Task<(int ChampionshipId, int First, int Second)> TwoDriverChampionship(string name)
+        {
+            Assert.True((await _round.Client.AddChampionship(_round.RaceClassId, name, numberOfRounds: 2, finalsPerRound: 1)).Success);
+            var championshipId = (await _round.Client.GetChampionships(false)).Championships.Single(c => c.ChampionshipName == name).ChampionshipId;
+            Assert.True((await _round.Client.AddChampionshipCompetitors(championshipId, new[]
+            {
+                new AddChampionshipCompetitorsInfo { Number = "21", Name = "Kim Keep" },
+                new AddChampionshipCompetitorsInfo { Number = "22", Name = "Ray Remove" }
+            })).Success);
+            var competitors = (await _round.Client.GetChampionshipCompetitors(championshipId)).Competitors.OrderBy(c => c.Number).ToList();
+            return (championshipId, competitors[0].CompetitorId, competitors[1].CompetitorId);
         }
 
         public sealed class ChampionshipRound : TimedServiceRun

@@ -100,6 +100,16 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task ResultReport_ListingASessionNoLongerThere_IsStillPrinted()
+        {
+            var printed = await _race.Client.Reports.PrintResult(new[] { _race.SessionId, 999999 }, ReportOutput.Pdf,
+                new[] { Tuple.Create(string.Empty, 1) }, false, false, null, false);
+
+            Assert.True(printed.Success, printed.Error);
+            Assert.Single(printed.ReportFiles);
+        }
+
+        [Fact]
         public async Task WebApps_ShowTheRaceFromTheService()
         {
             var sessionList = await new ObriNo.Web.Private.Core.Controllers.EventController(_race.Client, new PrivenexLog4NetLoggerFactory())

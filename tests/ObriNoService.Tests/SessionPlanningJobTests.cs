@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ObriNo.Core.Model;
 using ObriNoService.Client;
+using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using Xunit;
 
@@ -64,6 +65,22 @@ namespace ObriNoService.Tests
 
             Assert.Empty((await client.GetTrackRecords(_club.TrackId)).Records);
             Assert.Equal("Bob Baker", Assert.Single((await client.GetTrackRecords(otherTrack)).Records).CompetitorName);
+        }
+
+        [Fact]
+        public async Task MergeOfADeletedOnlySession_IsStillListed()
+        {
+            var client = _club.Client;
+            var (eventId, _) = await _club.NewEvent("Merge Cup", 0);
+            var session = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Heat", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 4 });
+            var tiebreak = (await client.GetMergeTiebreaks()).MergeTiebreaks.First();
+            Assert.True((await client.AddMerge(eventId, new UpdateMergeParams { MergeName = "Heats result", EventId = eventId, MergeTypeId = 4, MergeTiebreakId = tiebreak.MergeTiebreakId, QualifyingSessionIds = new[] { session.NewSessionId } })).Success);
+
+            Assert.True((await client.DeleteSession(eventId, session.NewSessionId)).Success);
+
+            var list = await client.GetEventSessionList(eventId);
+            Assert.True(list.Success, list.Error);
+            Assert.Equal("Heats result", Assert.Single(list.Sessions).Name);
         }
 
         public sealed class Club : TimedServiceRun
