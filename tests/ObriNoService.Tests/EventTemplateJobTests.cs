@@ -52,6 +52,20 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task EventFromTemplateWithNoClass_IsCreatedWithoutPlaceholderDrivers()
+        {
+            var created = await _club.Client.CreateEvent("Open Day", new EventTemplateArgs
+            {
+                TemplateName = "New event", RaceClassIds = new int[0], ChampionshipIds = new int[0], TrackId = _club.TrackId, EventDate = DateTime.Today, StartTime = DateTime.Today.AddHours(9),
+                KartAssignmentType = KartAssignmentType.Manual, CompetitorGroups = new CompetitorGroupTemplateInfo[0], GenerateGridsForGroups = new GridGenerationOptions[0], Merges = new MergeTemplateInfo[0],
+                Sessions = new SessionTemplateInfo[0], NumberOfCompetitors = 4
+            });
+
+            Assert.True(created.Success, created.Error);
+            Assert.Empty((await _club.Client.GetEventCompetitors(created.NewEventId, null, null, null)).Competitors);
+        }
+
+        [Fact]
         public async Task EnduranceEvent_HasPracticeQualifyingAndRaceForItsDrivers()
         {
             var created = await _club.Client.CreateEndurance(_club.TrackId, _club.RaceClassId, "Enduro", KartAssignmentType.Manual, false, DateTime.Now, null,

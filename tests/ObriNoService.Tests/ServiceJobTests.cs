@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Dto.Tv;
 using ObriNoService.Contracts.Notification;
 using Xunit;
 
@@ -105,6 +106,36 @@ namespace ObriNoService.Tests
             Assert.Equal((hairpin, (SafetyLightState)2), (notification.SafetyLightId, notification.State));
             Assert.Equal(new[] { "T1", "HP" }, lists[0].Lights.Select(l => l.Code));
             Assert.Equal((SafetyLightState)2, lists[1].Lights.Single(l => l.FlagPointId == hairpin).State);
+        }
+
+        [Fact]
+        public async Task RentalSetupRunAgain_Succeeds()
+        {
+            using var client = _service.Connect();
+
+            for (var run = 0; run < 2; run++)
+            {
+                var applied = await client.Setup.ApplyInitialSettings(false, true, null, null, null, 0, null, null, null, "Karting", "karting", "karting", 1, "", "", false, KartAssignmentType.Manual);
+                Assert.True(applied.Success, applied.Error);
+            }
+        }
+
+        [Fact]
+        public async Task PlaylistSavedAgain_KeepsItsItemsActivation()
+        {
+            using var client = _service.Connect();
+            var added = await client.Tv.AddPlaylist("Pit wall", new[]
+            {
+                new TvPlaylistItemInfo { ItemType = TvPlaylistItemType.Screen, Name = "Results", Duration = 20, Address = "results",
+                    ActivationTypes = new[] { new TvPlayListItemActivationInfo { Type = TvPlaylistItemActivationType.AfterDelay, TimeOffset = 30 } } }
+            });
+            Assert.True(added.Success, added.Error);
+            var saved = (await client.Tv.GetPlaylists()).PlayLists.Single(p => p.Id == added.TvPlaylistId);
+
+            Assert.True((await client.Tv.UpdatePlaylist(saved.Id, saved.Name, saved.Items, false)).Success);
+
+            var activation = Assert.Single(Assert.Single((await client.Tv.GetPlaylists()).PlayLists.Single(p => p.Id == saved.Id).Items).ActivationTypes);
+            Assert.Equal(saved.Items[0].ActivationTypes[0].Id, activation.Id);
         }
 
         [Fact]

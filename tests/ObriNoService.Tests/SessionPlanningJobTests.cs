@@ -5,6 +5,7 @@ using ObriNo.Core.Model;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Notification;
 using Xunit;
 
 namespace ObriNoService.Tests
@@ -40,6 +41,28 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task DriverMovedIntoAGroup_IsSentOnTheGridOfThatGroupsSession()
+        {
+            var client = _club.Client;
+            var (eventId, drivers) = await _club.NewEvent("Group Cup", 2);
+            Assert.True((await client.UpdateCompetitorGroups(eventId, new[] { new CompetitorGroupInfo { Name = "Group B", ShortCode = "B", RaceClass = new RaceClassInfo { Code = "SNR" } } }, _club.RaceClassId)).Success);
+            var groupB = (await client.GetCompetitorGroups(eventId)).CompetitorGroups.Single(g => g.ShortCode == "B").Id;
+            var session = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Group B Race", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7, GroupIds = new[] { groupB }, ExpectAllInGroups = true });
+            var grid = new TaskCompletionSource<SessionGridChanged>();
+            using var subscription = client.SessionGridChanged.Subscribe(n =>
+            {
+                if (n.SessionId == session.NewSessionId && n.SessionCompetitors.Any())
+                {
+                    grid.TrySetResult(n);
+                }
+            });
+
+            Assert.True((await client.UpdateCompetitor(eventId, drivers[0], null, groupId: groupB)).Success);
+
+            Assert.Equal("11", Assert.Single((await grid.Task.WaitAsync(TimeSpan.FromSeconds(10))).SessionCompetitors).Number);
+        }
+
+        [Fact]
         public async Task BreakFromASessionsStart_PushesTheSessionToItsEnd()
         {
             var client = _club.Client;
@@ -50,6 +73,24 @@ namespace ObriNoService.Tests
             Assert.True((await client.AddBreak(eventId, "Lunch", noon, noon.AddMinutes(30))).Success);
 
             Assert.Equal(noon.AddMinutes(30), (await client.GetSession(session.NewSessionId)).Session.ScheduledStartTime);
+        }
+
+        [Fact]
+        public async Task MovingATwoDayEvent_KeepsItsSecondDaySessionOnTheSecondDay()
+        {
+            var client = _club.Client;
+            var (eventId, _) = await _club.NewEvent("Two Day Cup", 0);
+            var evt = (await client.FindEvent(eventId)).Event;
+            var dayTwo = evt.EventDate.Date.AddDays(1).AddHours(10);
+            var session = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = dayTwo, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7 });
+
+            var updated = await client.UpdateEvent(eventId, evt.Name, evt.EventDate.AddDays(7), evt.EventDate.AddDays(8), evt.PromoterId, evt.TrackId, evt.IsTeamEvent, evt.PublishLiveResults,
+                evt.ResultsEventCode, evt.KartAssignmentType, evt.RetainKartAcrossSessions, evt.UseTransponderMap, new EventOfficialInfo[0], null, null, evt.ShowInWebsiteEventList,
+                evt.CompetitorType, evt.PrimaryTimingSource, evt.NumberDisplayMode, evt.UkartEventId, evt.PublishScheduledStartTimes, evt.QualifyingSessionPercentageThreshold,
+                evt.PublishNotifications, evt.PublishSessionRunningTime);
+
+            Assert.True(updated.Success, updated.Error);
+            Assert.Equal(dayTwo.AddDays(7), (await client.GetSession(session.NewSessionId)).Session.ScheduledStartTime);
         }
 
         [Fact]
