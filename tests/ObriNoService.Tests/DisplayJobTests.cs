@@ -72,6 +72,20 @@ namespace ObriNoService.Tests
             Assert.Equal(new[] { ids[1], ids[2], ids[0] }, second);
         }
 
+        [Fact]
+        public async Task RMonitorFeed_SwitchedOnTwice_StillAnswersAClient()
+        {
+            Assert.True((await _race.Client.EnableDisplay("RMonitor")).Success);
+            Assert.True((await _race.Client.EnableDisplay("RMonitor")).Success);
+
+            using var feed = new TcpClient();
+            await feed.ConnectAsync(IPAddress.Loopback, 5000);
+            using var reader = new StreamReader(feed.GetStream());
+            var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
+
+            Assert.StartsWith("$", line);
+        }
+
         /// <summary>
         /// Uploads the race's results; the event competitor ids of the upload the stand-in
         /// received, in finishing order.

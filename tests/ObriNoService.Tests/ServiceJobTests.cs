@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -136,6 +137,27 @@ namespace ObriNoService.Tests
 
             var activation = Assert.Single(Assert.Single((await client.Tv.GetPlaylists()).PlayLists.Single(p => p.Id == saved.Id).Items).ActivationTypes);
             Assert.Equal(saved.Items[0].ActivationTypes[0].Id, activation.Id);
+        }
+
+        [Fact]
+        public async Task ImportDefaults_StoredInTheOlderFormat_AreReadWithTrackDefaultsAndMergeTiebreak()
+        {
+            using (var db = new SQLiteConnection($"Data Source={_service.DatabaseFile}"))
+            {
+                db.Open();
+                using var insert = db.CreateCommand();
+                insert.CommandText = "insert into ImportDefaults (TemplateCode, Defaults) values ('MSA', @defaults)";
+                insert.Parameters.AddWithValue("@defaults", @"{""DefaultClassFormat"":1,""HeatSettings"":{""MergeSettings"":{""MergeTiebreakId"":2}}}");
+                insert.ExecuteNonQuery();
+            }
+
+            using var client = _service.Connect();
+            var loaded = await client.Import.GetImportDefaults();
+
+            Assert.True(loaded.Success, loaded.Error);
+            Assert.False(loaded.Defaults.TrackDefaults.Enabled);
+            var tiebreak = loaded.Defaults.HeatSettings.MergeSettings.MergeTiebreak;
+            Assert.Equal((2, MergeTiebreakApplication.Both), (tiebreak.TiebreakId, tiebreak.ApplyTo));
         }
 
         [Fact]
