@@ -88,6 +88,35 @@ namespace RaceManagement.Core.Tests
             }
         }
 
+        [Fact]
+        public void DeletingAClassGroupKeepsItsClasses()
+        {
+            using var factory = SessionFactoryBuilder.Build(_databaseFile);
+            int groupId;
+            using (var nh = factory.OpenSession())
+            using (var tx = nh.BeginTransaction())
+            {
+                var raceClass = new RaceClass { Code = "JUN", Name = "Juniors" };
+                nh.Save(raceClass);
+                nh.Save(new Competitor { Name = "Ann Driver", Number = "7", RaceClass = raceClass });
+                var group = new ClassGroup { Name = "Karts", Classes = new List<RaceClass> { raceClass } };
+                nh.Save(group);
+                tx.Commit();
+                groupId = group.Id;
+            }
+
+            using (var nh = factory.OpenSession())
+            using (var tx = nh.BeginTransaction())
+            {
+                nh.Delete(nh.Get<ClassGroup>(groupId));
+                tx.Commit();
+            }
+
+            using var check = factory.OpenSession();
+            Assert.Empty(check.Query<ClassGroup>().ToList());
+            Assert.Equal("JUN", Assert.Single(check.Query<RaceClass>().ToList()).Code);
+        }
+
         /// <summary>
         /// The timing engine opens a second session while its main session's transaction is open
         /// (it stores run durations while loading a race), so neither may lock the other out.

@@ -99,5 +99,20 @@ namespace RaceManagement.Core.Tests
             Assert.All(new[] { leader, second }, rc => Assert.Equal(new[] { 30.0, 30, 30 },
                 race.GetLapsForCompetitor(rc).Where(l => l.IsComplete && l.LapNumber > 0).Select(l => l.LapTime.Time.TotalSeconds)));
         }
+
+        [Fact]
+        public void ResultsLinkUnderAnApiRootWithoutAPathNamesTheChampionshipAndTheEvent()
+        {
+            var evt = new Event
+            {
+                Date = new DateTime(2026, 5, 1),
+                PublishResultsToWeb = true,
+                ResultsEventCode = "R1",
+                Promoter = new Promoter { ResultApiUri = "https://results.example" }
+            };
+
+            // With no championship code the event's year stands in for it.
+            Assert.Equal("https://results.example/2026/R1", evt.GetResultsUrl());
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using RaceManagement.Core.Model;
+using RaceManagement.Core.Model.Championships;
 using RaceManagement.Core.Model.MergeTiebreaks;
 using RaceManagement.Core.Model.MergeTypes;
 using RaceManagement.Core.Model.Penalties;
@@ -65,6 +66,34 @@ namespace RaceManagement.Core.Tests
             Assert.True(result[0].Tiebreak < result[1].Tiebreak);
         }
 
+        [Theory]
+        [InlineData(typeof(BestLaptimeMergeTiebreak))]
+        [InlineData(typeof(BestLaptimeInLastRaceMergeTiebreak))]
+        [InlineData(typeof(TotalScoreThenCountbackThenBestLapMergeTiebreak))]
+        public void ATiedCompetitorWithoutALapRanksBehindOneWithALap(System.Type tiebreak)
+        {
+            var a = Entry(1, "11");
+            var b = Entry(2, "22");
+            var c = Entry(3, "33");
+            var heat1 = new Session { Id = 1, Name = "Heat 1" };
+            heat1.SetRaceStartTime(TimeStamp.FromSeconds(10), new System.DateTime(2026, 5, 1, 10, 0, 0), TimeStamp.FromSeconds(10));
+            heat1.ConfirmedResults = new List<ConfirmedResult> { Result(heat1, a, 1, 0, 30.1), Result(heat1, b, 2, 2, 0), Result(heat1, c, 3, 3, 31.0) };
+            var heat2 = new Session { Id = 2, Name = "Heat 2" };
+            heat2.SetRaceStartTime(TimeStamp.FromSeconds(10), new System.DateTime(2026, 5, 1, 11, 0, 0), TimeStamp.FromSeconds(10));
+            heat2.ConfirmedResults = new List<ConfirmedResult> { Result(heat2, b, 1, 0, 0), Result(heat2, a, 2, 2, 30.2), Result(heat2, c, 3, 3, 30.9) };
+
+            var tiebreaks = new[] { new MergeTiebreak { Tiebreak = (MergeTiebreakBase)System.Activator.CreateInstance(tiebreak), ApplyTo = MergeTiebreakApplication.Both } };
+            var result = new PointsLowHighMergeType().CalculateResult(
+                    new[] { new MergeSourceSession(heat1, 1, "H1"), new MergeSourceSession(heat2, 2, "H2") },
+                    new Merge[0], MergeGrouping.Driver, MergeOptions.Sum, false, tiebreaks, GridOption.None, 0, ec => true, (cls, sub) => "")
+                .SelectMany(g => g)
+                .OrderBy(r => r.Position)
+                .ToList();
+
+            // A and B both have 2 points; B set no lap in either heat.
+            Assert.Equal(new[] { "11", "22", "33" }, result.Select(r => r.CompetitorNumber));
+        }
+
         [Fact]
         public void PointsGoToFinishersInOrderAndNonStartersDoNotUseAScoringPlace()
         {
@@ -83,6 +112,45 @@ namespace RaceManagement.Core.Tests
             Assert.Equal(6, winner.TrueHeatPoints); // [grid] is the 3 entries
             Assert.Equal(1, nonStarter.TrueHeatPoints);
             Assert.Equal(4, third.TrueHeatPoints);
+        }
+
+        [Fact]
+        public void ChampionshipPenaltyCountsInThePositionsWhenWholeRoundsAreDropped()
+        {
+            var championship = new Championship { DropWholeRounds = true, DropScoresFromRound = 1 };
+            var penalised = new CompetitorChampScores(new Competitor { Id = 1, Number = "1", RaceClass = Juniors });
+            var other = new CompetitorChampScores(new Competitor { Id = 2, Number = "2", RaceClass = Juniors });
+            championship.AddCompetitor(penalised.Competitor);
+            championship.AddCompetitor(other.Competitor);
+            penalised.SetRoundScore(1, 10);
+            penalised.Penalty = 5;
+            other.SetRoundScore(1, 8);
+            var table = new ChampionshipTable { Championship = championship, Scores = new List<CompetitorChampScores> { penalised, other } };
+
+            table.Recalculate(false);
+
+            Assert.Equal(new[] { "2", "1" }, table.Scores.OrderBy(s => s.Position).Select(s => s.Competitor.Number));
+        }
+
+        [Fact]
+        public void ChampionshipScoreOfAReprocessedSessionTheCompetitorLeftIsNotKept()
+        {
+            var championship = new Championship { Id = 1 };
+            var competitor = new Competitor { Id = 1, Number = "1", RaceClass = Juniors };
+            championship.AddCompetitor(competitor);
+            var evt = new Event { Id = 3 };
+            var final = new Session { Id = 7, Name = "Final", ChampRound = 1 };
+            var oldScore = new ChampionshipScore { Id = 50, RoundNumber = 1, Event = evt, Session = final, SessionTypeCode = "F", TrueScore = 10 };
+            var table = new ChampionshipTable
+            {
+                Championship = championship,
+                Scores = new List<CompetitorChampScores> { new CompetitorChampScores(competitor, new List<ChampionshipScore> { oldScore }) }
+            };
+
+            // The final is scored again without the competitor, who has left it.
+            table.AddEventScores(evt, new Dictionary<short, List<Session>> { { 1, new List<Session> { final } } }, new Dictionary<short, List<Merge>>());
+
+            Assert.Empty(table.Scores);
         }
 
         [Theory]
