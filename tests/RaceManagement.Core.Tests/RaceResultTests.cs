@@ -114,5 +114,48 @@ namespace RaceManagement.Core.Tests
             // With no championship code the event's year stands in for it.
             Assert.Equal("https://results.example/2026/R1", evt.GetResultsUrl());
         }
+
+        [Fact]
+        public void ChoosingAnEarlierFirstPassingMovesTheStartTimeEarlierByTheSameAmount()
+        {
+            var raceClass = new RaceClass { Id = 1, Code = "JUN", Name = "Juniors", TimingPrecision = TimeStamp.Precision.Thousandths };
+            var evt = new Event
+            {
+                Promoter = new Promoter { ClassificationOption = new AllCarsClassification() },
+                Track = new Track { Name = "Home", Length = 1000 }
+            };
+            var race = new Session { Name = "Final", SessionType = new Race(), ConfirmedResults = new System.Collections.Generic.List<ConfirmedResult>() };
+            evt.AddSession(race);
+            var ec = evt.AddCompetitor(new Competitor { Id = 1, Number = "1", Name = "Driver 1", RaceClass = raceClass }, null);
+            ec.Id = 1;
+            var rc = race.AddCompetitor(ec, 0, string.Empty, new string[0], new string[0]);
+            rc.Id = 1;
+            var finish = new Loop { Id = 1, LoopType = LoopType.StartFinish };
+            race.SetRaceStartTime(TimeStamp.FromSeconds(100), new DateTime(2026, 5, 1, 12, 0, 0), TimeStamp.FromSeconds(100));
+            var early = new Passing(finish, 0, rc.Id, new RawTimeStamp(98.0), null, 10, 80, race, rc);
+            race.AddPassing(early, TimeStamp.Zero, ClockStartMode.GreenFlag);
+
+            race.SetFirstPassing(early);
+
+            Assert.Equal(TimeStamp.FromSeconds(98), race.RaceStartTimestamp);
+            Assert.Equal(new DateTime(2026, 5, 1, 11, 59, 58), race.RaceStartTime);
+        }
+
+        [Fact]
+        public void RemovingAnUnsavedEntryRemovesThatEntryOnly()
+        {
+            var raceClass = new RaceClass { Code = "JUN", Name = "Juniors" };
+            var evt = new Event();
+            var race = new Session { Name = "Heat 1", SessionType = new Race() };
+            evt.AddSession(race);
+            var entries = new[] { "1", "2", "3" }
+                .Select((number, i) => race.AddCompetitor(evt.AddCompetitor(new Competitor { Number = number, Name = "Driver " + number, RaceClass = raceClass }, null), (short)i, string.Empty, new string[0], new string[0]))
+                .ToList();
+
+            race.RemoveCompetitor(entries[1]);
+
+            Assert.Equal(new[] { "1", "3" }, race.ActiveRaceCompetitors.Select(x => x.CompetitorNumber));
+            Assert.Equal(new short[] { 0, 1 }, race.ActiveRaceCompetitors.Select(x => x.GridPosition));
+        }
     }
 }

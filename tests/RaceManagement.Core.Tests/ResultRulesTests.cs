@@ -174,5 +174,104 @@ namespace RaceManagement.Core.Tests
             Assert.Equal(new short[] { 1, 2, 3 }, result.Skip(1).Select(r => r.Position));
             Assert.Equal((short)1, result.Single(r => r?.RaceCompetitor == penalised).OriginalPosition);
         }
+
+        private class FixedOrderSessionBuilder : SessionBuilder
+        {
+            private readonly List<Qualification> _order;
+
+            public FixedOrderSessionBuilder(Session qualifying, List<Qualification> order)
+                : base(new[] { qualifying }, new Merge[0], false, 0, false, false, false, false)
+            {
+                _order = order;
+            }
+
+            protected override (List<Qualification> qualifications, string qualificationText, double percentage) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges)
+                => (_order, string.Empty, 0);
+        }
+
+        [Fact]
+        public void GridPenaltyOfADriverNotOnThisGridMovesNobody()
+        {
+            var heat = new Session();
+            var elsewhere = Entry(9, "99");
+            heat.AddPenalty(new GridPenalty { Competitor = elsewhere, Penalty = 2 });
+            var order = new[] { Entry(1, "1"), Entry(2, "2"), Entry(3, "3") }
+                .Select((rc, i) => new Qualification(rc.EventCompetitor, (short)i, string.Empty, new string[0], new string[0], false, false, false))
+                .ToList();
+
+            var grid = new FixedOrderSessionBuilder(heat, order).BuildQualifications(new Event()).qualifications;
+
+            Assert.Equal(new[] { 1, 2, 3 }, grid.Select(q => q.EventCompetitorId));
+            Assert.Equal(new short[] { 0, 1, 2 }, grid.Select(q => q.Position));
+        }
+
+        [Fact]
+        public void AveragedFinishingPositionsCountASessionWithoutALap()
+        {
+            var a = Entry(1, "11");
+            var b = Entry(2, "22");
+            var c = Entry(3, "33");
+            var heat1 = new Session { Id = 1, Name = "Heat 1" };
+            heat1.ConfirmedResults = new List<ConfirmedResult> { Result(heat1, a, 1, 0, 30.1), Result(heat1, b, 2, 0, 30.5), Result(heat1, c, 3, 0, 31.0) };
+            var heat2 = new Session { Id = 2, Name = "Heat 2" };
+            heat2.ConfirmedResults = new List<ConfirmedResult> { Result(heat2, b, 1, 0, 30.0), Result(heat2, c, 2, 0, 30.9), Result(heat2, a, 3, 0, 0, starter: false) };
+
+            var result = new FinishingPositionMergeType().CalculateResult(
+                    new[] { new MergeSourceSession(heat1, 1, "H1"), new MergeSourceSession(heat2, 2, "H2") },
+                    new Merge[0], MergeGrouping.Driver, MergeOptions.Average, false, new MergeTiebreak[0], GridOption.None, 0, ec => true, (cls, sub) => "")
+                .SelectMany(g => g)
+                .OrderBy(r => r.Position)
+                .ToList();
+
+            // A did not start heat 2 and was classified 3rd: 1 and 3 average 2, behind B's 1.5.
+            Assert.Equal(new[] { "22", "11", "33" }, result.Select(r => r.CompetitorNumber));
+            Assert.Equal(new double[] { 1.5, 2, 2.5 }, result.Select(r => r.OverallPosition));
+        }
+
+        [Fact]
+        public void PointPenaltyPassesOverAnUnmatchedTransponderResult()
+        {
+            var session = new Session();
+            var penalised = Entry(1, "1");
+            var result = new List<ConfirmedResult>
+            {
+                null,
+                new ConfirmedResult { Session = session, Transponder = 1234, Position = 1, Starter = true, Finisher = true },
+                Result(session, penalised, 2, 0, 30)
+            };
+
+            new PointPenalty { Competitor = penalised, Penalty = 2 }.ApplyPenalty(result, PlacePenaltyMode.NoRestriction, ApplyPenaltiesIn.OrderIssued);
+
+            Assert.Equal(AdjustmentType.WithPenalties, result[2].AdjustmentType);
+        }
+
+        [Fact]
+        public void WhenTheWinnerIsMadeANonStarterTheNextCarLeadsTheRecalculatedResult()
+        {
+            var race = new Session { SessionType = new Race(), ConfirmedResults = new List<ConfirmedResult>() };
+            new Event { Promoter = new Promoter { ClassificationOption = new PercentageLapsClassification { MinPercentage = 50 } } }.AddSession(race);
+            ConfirmedResult Stored(int id, short position, short laps, bool finisher)
+            {
+                var r = Result(race, Entry(id, id.ToString()), position, 0, 30);
+                r.TrueLaps = laps;
+                r.TrueRaceTime = TimeStamp.FromSeconds(laps * 30);
+                r.Finisher = finisher;
+                return r;
+            }
+
+            // As classified before: B and C had under half the winner's 10 laps.
+            var winner = Stored(1, 1, 10, true);
+            race.ConfirmedResults.Add(null);
+            race.ConfirmedResults.Add(winner);
+            race.ConfirmedResults.Add(Stored(2, 2, 4, false));
+            race.ConfirmedResults.Add(Stored(3, 3, 3, false));
+            winner.StarterOverride = false;
+
+            race.RecalculateConfirmedResult(false);
+
+            var result = race.ConfirmedResults.Where(r => r != null).OrderBy(r => r.Position).ToList();
+            Assert.Equal(new[] { "2", "3", "1" }, result.Select(r => r.Number));
+            Assert.Equal(new[] { true, true, false }, result.Select(r => r.Finisher));
+        }
     }
 }

@@ -54,6 +54,61 @@ namespace RaceManagement.Core.Tests
             Assert.All(starts, s => Assert.Equal(heatsPerCompetitor, s.Count()));
         }
 
+        [Fact]
+        public void FirstHeatInRegistrationOrderStillGivesEveryEntrantTheirHeats()
+        {
+            // Five entrants registered in order, three with no registration order.
+            var entrants = Enumerable.Range(1, 8)
+                .Select(i => new EventCompetitor { Id = i, Competitor = new Competitor { Id = i, Number = i.ToString() }, RegistrationOrder = i <= 5 ? (short?) i : null })
+                .ToList();
+            var builder = new TemplateGridBuilder(new TemplateRepository(), _directory)
+                .WithGroupName("Juniors")
+                .WithTrack(new Track { Name = "Home" })
+                .WithCompetitors(entrants);
+            builder.MaxInRace = 4;
+            builder.HeatsPerCompetitor = 1;
+            builder.FirstHeatInRegistrationOrder = true;
+
+            var heats = builder.CreateHeats();
+
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, heats.SelectMany(h => h.Qualifications).Select(q => q.EventCompetitorId).OrderBy(x => x));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LateEntryOfASecondGroupTakesAFreeGridSlot(bool lateEntryIsNovice)
+        {
+            var groups = new List<CompetitorGroup>
+            {
+                new CompetitorGroup { Id = 1, RaceClass = new RaceClass { Code = "A" } },
+                new CompetitorGroup { Id = 2, RaceClass = new RaceClass { Code = "B" } }
+            };
+            EventCompetitor Entrant(int id, CompetitorGroup group, bool novice = false, bool late = false) =>
+                new EventCompetitor { Id = id, Competitor = new Competitor { Id = id, Number = id.ToString() }, Group = group, IsNovice = novice, IsLateEntry = late, RegistrationOrder = (short) id };
+            // Group A fills grid slots 0-2, so group B starts on the next even slot, 4.
+            var entrants = new List<EventCompetitor>
+            {
+                Entrant(1, groups[0]), Entrant(2, groups[0]), Entrant(3, groups[0]),
+                Entrant(4, groups[1]), Entrant(5, groups[1]), Entrant(6, groups[1], novice: true),
+                Entrant(7, groups[1], novice: lateEntryIsNovice, late: true)
+            };
+            var builder = new TemplateGridBuilder(new TemplateRepository(), _directory)
+                .WithGroups(groups)
+                .WithGroupName("Juniors")
+                .WithTrack(new Track { Name = "Home" })
+                .WithCompetitors(entrants);
+            builder.MaxInRace = 10;
+            builder.HeatsPerCompetitor = 1;
+            builder.SplitGrid = true;
+            builder.LateEntriesOnBackOfGrid = true;
+
+            var heat = Assert.Single(builder.CreateHeats());
+
+            Assert.Equal(7, heat.NumberOfCompetitors);
+            Assert.Equal(7, heat.Qualifications.Select(q => q.Position).Distinct().Count());
+        }
+
         [Theory]
         [InlineData(false, 0)]
         [InlineData(true, 3)]
