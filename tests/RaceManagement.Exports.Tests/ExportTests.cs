@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -32,6 +33,31 @@ namespace RaceManagement.Exports.Tests
             Assert.Equal(new[] { "1", "7", "JR", "Ann van Dijk", "3" }, new[] { rows[1][3], rows[1][4], rows[1][5], rows[1][6], rows[1][10] });
             Assert.Equal(new[] { "2", "12", "Smith", "3" }, new[] { rows[2][3], rows[2][4], rows[2][6], rows[2][10] });
             Assert.Contains(rows.Skip(1), r => r[6] == "Bob Jones" && r[3] == "DNS");
+        }
+
+        [Fact]
+        public void Lap_time_exports_write_fractional_seconds_with_a_point_in_a_comma_culture()
+        {
+            using var db = new RaceDatabase(smithLapSeconds: 61.5);
+            var previous = CultureInfo.CurrentCulture;
+            var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = commaCulture;
+            try
+            {
+                using var session = db.OpenReadOnly();
+                var evt = session.Get<RaceManagement.Core.Model.Event>(db.EventId);
+                new SprintLaptimesExport(session, _folder, evt).Export();
+                new EnduroLaptimesExport(session, _folder, evt).Export();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+
+            Assert.Contains("1,'Final',12,'Smith',61.5,61.5,61.5", File.ReadAllLines(Path.Combine(_folder, "SprintLaptimes.csv")));
+            // one column per competitor in number order: 7 (Ann), then 12 (Smith)
+            Assert.Equal(new[] { "60,61.5", "60,61.5", "60,61.5" }, File.ReadAllLines(Path.Combine(_folder, "EnduroLaptimes.csv")).Skip(3));
         }
 
         [Fact]

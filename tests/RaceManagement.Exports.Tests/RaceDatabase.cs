@@ -19,7 +19,7 @@ namespace RaceManagement.Exports.Tests
     {
         private readonly string _file = Path.Combine(Path.GetTempPath(), $"exports-{Guid.NewGuid():N}.db3");
 
-        public RaceDatabase(string resultApiUri = "http://127.0.0.1:1/")
+        public RaceDatabase(string resultApiUri = "http://127.0.0.1:1/", double smithLapSeconds = 61.0)
         {
             Factory = SessionFactoryBuilder.Build(_file);
             using var session = Factory.OpenSession();
@@ -56,7 +56,7 @@ namespace RaceManagement.Exports.Tests
             var smith = AddCompetitor(session, evt, race, group, raceClass, "Smith", "12", "NL", "L-12", 1);
             AddCompetitor(session, evt, race, group, raceClass, "Bob Jones", "3", "GB", "L-3", 2);
 
-            // a formation lap, the start at 100 s, then three laps of 60 s (Ann) and 61 s (Smith)
+            // a formation lap, the start at 100 s, then three laps of 60 s (Ann) and 61 s (Smith, unless given)
             race.SetRaceStartTime(TimeStamp.FromSeconds(100), new DateTime(2024, 3, 9, 10, 1, 40), TimeStamp.FromSeconds(100));
             var passingNumber = 1;
             AddPassing(session, race, loop, ann, 7, 90, passingNumber++);
@@ -64,7 +64,7 @@ namespace RaceManagement.Exports.Tests
             for (var lap = 1; lap <= 3; lap++)
             {
                 AddPassing(session, race, loop, ann, 7, 100 + lap * 60.0, passingNumber++);
-                AddPassing(session, race, loop, smith, 12, 100 + lap * 61.0, passingNumber++);
+                AddPassing(session, race, loop, smith, 12, 100 + lap * smithLapSeconds, passingNumber++);
             }
 
             // the results are issued
