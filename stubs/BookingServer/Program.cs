@@ -1,5 +1,5 @@
 // Stand-in for the booking systems the timing service imports events and entrants from and sends
-// results back to (the clients in 009_ObriNoService/src/Integrations/Import): Jalnotia, AMS,
+// results back to (the clients in ObriNoService/src/Integrations/Import): Jalnotia, AMS,
 // BookNow, Valbeto and the Standard API. It answers only the requests those clients make, from the
 // events a run puts in its folder (one JSON file per event, in the shape the client reads when it
 // loads that event), and keeps what is posted back so that a run can read it (GET /received).
