@@ -149,7 +149,7 @@ namespace RaceManagement.Timing.Engine
         int? GetNumberOfLapsForEventCompetitor(int id);
         void UpdateWeatherStatus(WeatherStatus status);
         string GetTeamDriver(int raceCompetitorId);
-        void SetTeamDriver(int raceCompetitorid, string driverName);
+        void SetTeamDriver(int raceCompetitorId, string driverName);
         CurrentResult? LatestResult { get; }
 
         Duration CurrentDuration { get; }

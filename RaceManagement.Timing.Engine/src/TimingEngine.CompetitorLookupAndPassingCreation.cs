@@ -135,8 +135,8 @@ namespace RaceManagement.Timing.Engine
         /// <summary>
         ///     Rebuilds the unassigned competitors.
         /// </summary>
-        /// <param name="unassignedComopetitorsInGridOrder">The unassigned comopetitors in grid order.</param>
-        private void RebuildUnassignedCompetitors(IOrderedEnumerable<RaceCompetitor> unassignedComopetitorsInGridOrder)
+        /// <param name="unassignedCompetitorsInGridOrder">The unassigned competitors in grid order.</param>
+        private void RebuildUnassignedCompetitors(IOrderedEnumerable<RaceCompetitor> unassignedCompetitorsInGridOrder)
         {
             // Outside CommunalSwap the queue is left empty, so auto-allocation from unassigned
             // competitors only happens in communal swap events.
@@ -146,7 +146,7 @@ namespace RaceManagement.Timing.Engine
             {
                 // Ensure there are no duplicates of competitors in the queue
                 var ids = new HashSet<int>();
-                foreach (var comp in unassignedComopetitorsInGridOrder)
+                foreach (var comp in unassignedCompetitorsInGridOrder)
                 {
                     if (!ids.Contains(comp.Id))
                     {

@@ -42,7 +42,7 @@ namespace RaceManagement.Timing.Engine
                     () => _logger.Info("decoder.PassingReceived subscription completed")));
 
             _disposables.Add(_timingDevices.AuxMessageReceived.Where(x => !_disposed).ObserveOn(_scheduler)
-                .Subscribe(x => DecoderAuxMessageRecevied(x.Item1, x.Item2),
+                .Subscribe(x => DecoderAuxMessageReceived(x.Item1, x.Item2),
                     e => _logger.Error("decoder.AuxMessageReceived subscription errored", e),
                     () => _logger.Info("decoder.AuxMessageReceived subscription completed")));
 
@@ -77,7 +77,7 @@ namespace RaceManagement.Timing.Engine
                 }));
         }
 
-        private void DecoderAuxMessageRecevied(ITimingDevice device, AuxMessage auxMessage)
+        private void DecoderAuxMessageReceived(ITimingDevice device, AuxMessage auxMessage)
         {
             using (_instrumentation.Instrument())
             {

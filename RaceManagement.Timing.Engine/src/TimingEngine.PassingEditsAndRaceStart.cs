@@ -582,7 +582,7 @@ namespace RaceManagement.Timing.Engine
                         IsLastLap = false;
                         _sessionTimer.SwitchToManualEndMode();
                         _sessionTimer.Resume(false);
-                        _arriveAndDriverTimer.SafeDispose();
+                        _arriveAndDriveTimer.SafeDispose();
                         Race.ChangeStatus(RaceStatus.InProgress);
                         changed = true;
                     }

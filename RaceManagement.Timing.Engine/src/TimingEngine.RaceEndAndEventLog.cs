@@ -295,7 +295,7 @@ namespace RaceManagement.Timing.Engine
                         {
                             // Any earlier countdown is disposed before a new one is created, so
                             // only one countdown timer is active at a time.
-                            this._arriveAndDriverTimer.SafeDispose();
+                            this._arriveAndDriveTimer.SafeDispose();
                             _forceNextArriveAndDriveSession = false;
                             // The session id and event are captured now because by the time the
                             // timer fires, Race may already point at a different session; the
@@ -311,7 +311,7 @@ namespace RaceManagement.Timing.Engine
                             // 90 seconds the countdown publishes 90 down to 1 and the tick with
                             // value 90 starts the next session. Disposal of the engine stops
                             // further ticks.
-                            this._arriveAndDriverTimer = Observable.Interval(TimeSpan.FromSeconds(1))
+                            this._arriveAndDriveTimer = Observable.Interval(TimeSpan.FromSeconds(1))
                                 .TakeWhile(x => x <= delayInSeconds && !this._disposed)
                                 .ObserveOn(this._scheduler)
                                 .Subscribe(x =>
@@ -351,7 +351,7 @@ namespace RaceManagement.Timing.Engine
 
                                     // The timer disposes itself once it has acted, so the switch
                                     // to the next session happens at most once per countdown.
-                                    this._arriveAndDriverTimer.SafeDispose();
+                                    this._arriveAndDriveTimer.SafeDispose();
                                 }
                                 else
                                 {

@@ -147,7 +147,7 @@ namespace RaceManagement.Timing.Engine
 
                         // The pending arrive-and-drive timer is disposed before a session is
                         // created, so it cannot fire for the session being started here.
-                        _arriveAndDriverTimer.SafeDispose();
+                        _arriveAndDriveTimer.SafeDispose();
 
                         // Sessions are numbered from one within the event. An event with 3
                         // sessions gets session 4.
@@ -201,7 +201,7 @@ namespace RaceManagement.Timing.Engine
             }
         }
 
-        private void PrintCompetitorResult(int sessionId, int[] raceCompetitorIds, short nubmerOfCopies)
+        private void PrintCompetitorResult(int sessionId, int[] raceCompetitorIds, short numberOfCopies)
         {
 
             using (_instrumentation.Instrument("PrintCompetitorResult"))
@@ -225,7 +225,7 @@ namespace RaceManagement.Timing.Engine
                             var result = report.PrepareDocument();
                             // Only printers flagged as default receive the report, each with the
                             // requested number of copies. With none flagged, nothing is printed.
-                            var printers = session.QueryOver<Printer>().Where(x => x.IsDefault).List().Select(p => new PrinterInfo { Printer = p, NumberOfCopies = nubmerOfCopies }).ToList();
+                            var printers = session.QueryOver<Printer>().Where(x => x.IsDefault).List().Select(p => new PrinterInfo { Printer = p, NumberOfCopies = numberOfCopies }).ToList();
                             // When the document cannot be prepared, nothing is printed and only
                             // the printer list is logged.
                             if (result)
@@ -250,7 +250,7 @@ namespace RaceManagement.Timing.Engine
             }
         }
 
-        private void PrintResult(int sessionId, short nubmerOfCopies, string caller)
+        private void PrintResult(int sessionId, short numberOfCopies, string caller)
         {
             using (_instrumentation.Instrument("PrintResult"))
             {
@@ -272,7 +272,7 @@ namespace RaceManagement.Timing.Engine
                         };
                         var report = new ResultReport(_printProcessor, cfRes, false, false, null, logger: _logger);
                         report.PrepareDocument();
-                        var printers = session.QueryOver<Printer>().Where(x => x.IsDefault).List().Select(p => new PrinterInfo { Printer = p, NumberOfCopies = nubmerOfCopies });
+                        var printers = session.QueryOver<Printer>().Where(x => x.IsDefault).List().Select(p => new PrinterInfo { Printer = p, NumberOfCopies = numberOfCopies });
                         report.Print(printers);
                     }
                 }

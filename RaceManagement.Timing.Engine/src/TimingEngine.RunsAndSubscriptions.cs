@@ -211,7 +211,7 @@ namespace RaceManagement.Timing.Engine
 				// The timer and scheduler are stopped first, so no scheduled callbacks reach the
 				// engine while its state is being torn down.
 				_sessionTimer.SafeDispose();
-				_arriveAndDriverTimer.SafeDispose();
+				_arriveAndDriveTimer.SafeDispose();
 				(_scheduler as IDisposable).SafeDispose();
 
                 //Some of the other stuff running in the timing engine

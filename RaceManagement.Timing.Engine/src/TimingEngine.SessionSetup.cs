@@ -203,7 +203,7 @@ namespace RaceManagement.Timing.Engine
                         // may then start, pause or stop it.
                         _sessionTimer.Initialize(race.Duration, RemainingDurationDirection);
                         UpdateSessionDuration(race.Id, race.Duration);
-                        _sessionTimingConfiguration.OnNext(BuildSessionTimingconfiguration(race));
+                        _sessionTimingConfiguration.OnNext(BuildSessionTimingConfiguration(race));
 
                         switch (race.Status)
                         {
@@ -348,7 +348,7 @@ namespace RaceManagement.Timing.Engine
             }
         }
 
-        private SessionTimingConfiguration BuildSessionTimingconfiguration(Session race)
+        private SessionTimingConfiguration BuildSessionTimingConfiguration(Session race)
         {
             var currentConfig = _sessionTimingConfiguration.Value;
 

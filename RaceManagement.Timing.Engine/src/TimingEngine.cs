@@ -98,7 +98,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
     private readonly BehaviorSubject<ArriveAndDriveState> _arriveAndDriveStateChanged = new(ArriveAndDriveState.Disabled);
     private Dictionary<int, Kart> _karts = new();
     private bool _allFinished;
-    private IDisposable _arriveAndDriverTimer;
+    private IDisposable _arriveAndDriveTimer;
     private ArriveAndDriveSettings _arriveAndDriveSettings;
     private ArriveAndDriveState _arriveAndDriveState;
     private WeatherStatus _currentWeatherStatus;
