@@ -206,7 +206,7 @@ namespace RaceManagement.Timing.Engine
 
         void AssignLap(int sessionId, long lapPassingId, int raceCompetitorId);
         void DeletePassing(int sessionId, long passingId);
-        void UpdateManualPasssingTimestamp(int sessionId, int raceCompetitorId, long lapPassingId, RawTimeStamp timeStamp);
+        void UpdateManualPassingTimestamp(int sessionId, int raceCompetitorId, long lapPassingId, RawTimeStamp timeStamp);
         
         void ConnectSimulator();
         void DisconnectSimulator();

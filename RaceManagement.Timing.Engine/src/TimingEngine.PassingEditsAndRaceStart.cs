@@ -132,7 +132,7 @@ namespace RaceManagement.Timing.Engine
             }
         }
 
-        public void UpdateManualPasssingTimestamp(int sessionId, int raceCompetitorId, long lapPassingId,
+        public void UpdateManualPassingTimestamp(int sessionId, int raceCompetitorId, long lapPassingId,
             Pkt.RawTimeStamp timestamp)
         {
             if (Race == null)
@@ -145,7 +145,7 @@ namespace RaceManagement.Timing.Engine
                 return;
             }
             
-            using (_instrumentation.Instrument(nameof(UpdateManualPasssingTimestamp)))
+            using (_instrumentation.Instrument(nameof(UpdateManualPassingTimestamp)))
             {
                 lock (_lock)
                 {

@@ -45,7 +45,7 @@ namespace ObriNoService.Command {
         {
             if (_timingEngine.Race != null && _timingEngine.Race.Id == args.SessionId)
             {
-                _timingEngine.UpdateManualPasssingTimestamp(args.SessionId, args.RaceCompetitorId, args.LapPassingId, args.TimeStamp);
+                _timingEngine.UpdateManualPassingTimestamp(args.SessionId, args.RaceCompetitorId, args.LapPassingId, args.TimeStamp);
             }
             else
             {
