@@ -45,7 +45,7 @@ namespace RaceManagement.Timing.Engine.Notification
         public bool IsCancelled { get { return _notification.IsCancelled.IsTrue(); } }
         public int Priority { get { return _notification.Priority; } }
 
-        public bool IsQuqued
+        public bool IsQueued
         {
             get
             {

@@ -94,7 +94,7 @@ namespace RaceManagement.Timing.Engine.Notification
         Task ClearStationaryRedFlag(int sessionId);
         Task ClearGreenLights(int sessionId);
         Task ClearFinalLap(int sessionId);
-        Task ClearFlaseStart(int sessionId);
+        Task ClearFalseStart(int sessionId);
         Task ClearPoleDriverSlowDown(int sessionId);
         Task ClearSlowDown(int sessionId);
         Task ClearStayInFormation(int sessionId);

@@ -74,7 +74,7 @@ namespace RaceManagement.Timing.Engine.Notification
         /// item has been shown for at least 3 s, so a line crossed right as it appears does not
         /// dismiss it.
         /// </summary>
-        public (bool updated, List<DriverNotification> notifications, DriverNotificationItem activeNotification, DriverNotificationItem activeHold) OnPassingRecevied(Passing passing)
+        public (bool updated, List<DriverNotification> notifications, DriverNotificationItem activeNotification, DriverNotificationItem activeHold) OnPassingReceived(Passing passing)
         {
             lock (_notificationsLock)
             {
@@ -509,9 +509,9 @@ namespace RaceManagement.Timing.Engine.Notification
         /// <summary>
         /// Applies each modification to working copies of the two lists and returns them along with
         /// every notification whose state changed. The caller swaps these lists in afterwards. The
-        /// currentRaceTimez parameter is not read.
+        /// currentRaceTime parameter is not read.
         /// </summary>
-        protected (List<DriverNotificationItem> displayItems, List<DriverNotificationItem> completeItems, List<DriverNotification> modified) Recalculate(IEnumerable<ModifiedDriverNotificationItem> modified, List<DriverNotificationItem> displayItems, List<DriverNotificationItem> completeItems, TimeStamp currentRaceTimez)
+        protected (List<DriverNotificationItem> displayItems, List<DriverNotificationItem> completeItems, List<DriverNotification> modified) Recalculate(IEnumerable<ModifiedDriverNotificationItem> modified, List<DriverNotificationItem> displayItems, List<DriverNotificationItem> completeItems, TimeStamp currentRaceTime)
         {
             // Starts from every modified notification, so the result is never empty when modified
             // is not empty. A HashSet keeps each notification only once even when it is added

@@ -37,7 +37,7 @@ namespace RaceManagement.Timing.Engine.Notification
         readonly ILogger _logger;
         readonly IInstrumentation _instrumentation;
         readonly ISystemTime _systemTime;
-        readonly NotificationList _notifcations;
+        readonly NotificationList _notifications;
         Tuple<DriverNotificationType, DriverNotificationItem, DriverNotificationItem> _currentNotification;
         Session _currentSession;
         readonly object _padlock = new object();
@@ -60,7 +60,7 @@ namespace RaceManagement.Timing.Engine.Notification
             _systemTime = systemTime;
             // Hold time is read through a delegate, so a change on the display takes effect
             // without rebuilding the list.
-            _notifcations = new NotificationList(_systemTime, () => _display.HoldTime, _logger);
+            _notifications = new NotificationList(_systemTime, () => _display.HoldTime, _logger);
 
             // Every subscription below runs its handler on the task pool, so handlers for
             // different events can run at the same time. Only the save and comparison in
@@ -118,7 +118,7 @@ namespace RaceManagement.Timing.Engine.Notification
                     return;
 
                 _logger.DebugFormat("Handling PassingAdded Loop: {0} {1} [{2}]", passing.Loop.Code, passing.RaceCompetitor.NumberAndName, passing.PrimaryTimestamp.Item1);
-                var (changed, modified, first, second) = _notifcations.OnPassingRecevied(passing);
+                var (changed, modified, first, second) = _notifications.OnPassingReceived(passing);
                 if (changed) await UpdateDisplay(modified, first, second);
             }
         }
@@ -133,14 +133,14 @@ namespace RaceManagement.Timing.Engine.Notification
                     _display.MaintainConnection = session != null;
                     // The old list is emptied before loading, so nothing from the previous session
                     // survives a switch or an unload.
-                    _notifcations.Clear();
+                    _notifications.Clear();
 
                     await Task.Run(async () =>
                     {
                         // With no session, an empty set is loaded, which clears the board through
                         // the normal update path.
                         var notifications = session != null ? LoadNotificationsForSession(session.Id) : Enumerable.Empty<DriverNotification>();
-                        var (modified, first, second) = _notifcations.InitializeForSession(notifications);
+                        var (modified, first, second) = _notifications.InitializeForSession(notifications);
                         await UpdateDisplay(modified, first, second);
 
                         if (session == null)
@@ -206,7 +206,7 @@ namespace RaceManagement.Timing.Engine.Notification
 
         private async Task OnRaceTimeChanged(TimeSpan raceTime)
         {
-            var (changed, modified, first, second) = _notifcations.OnRaceTimeChanged(new TimeStamp(raceTime)); 
+            var (changed, modified, first, second) = _notifications.OnRaceTimeChanged(new TimeStamp(raceTime)); 
             if (changed) await UpdateDisplay(modified, first, second);
         }
 
@@ -216,7 +216,7 @@ namespace RaceManagement.Timing.Engine.Notification
             if (result.Session == null || _currentSession == null || result.Session.Id != _currentSession.Id)
                 return;
 
-            var (changed, modified, first, second) = _notifcations.OnCurrentResultChanged(result);
+            var (changed, modified, first, second) = _notifications.OnCurrentResultChanged(result);
             if (changed) await UpdateDisplay(modified, first, second);
         }
 
@@ -360,7 +360,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             // Each call returns a new list of converted items, so callers cannot change the live
             // set.
-            get { return _notifcations.AllNotifications.Select(x => x.AsNotification()).ToList(); }
+            get { return _notifications.AllNotifications.Select(x => x.AsNotification()).ToList(); }
         }
 
         public IEnumerable<DriverNotification> GetAllNotificationsForSession(int sessionid)
@@ -1069,9 +1069,9 @@ namespace RaceManagement.Timing.Engine.Notification
             }
         }
 
-        public async Task ClearFlaseStart(int sessionId)
+        public async Task ClearFalseStart(int sessionId)
         {
-            using (_instrumentation.Instrument(nameof(ClearFlaseStart)))
+            using (_instrumentation.Instrument(nameof(ClearFalseStart)))
             {
                 await ClearNotification(DriverNotificationType.FalseStart);
             }
@@ -1170,7 +1170,7 @@ namespace RaceManagement.Timing.Engine.Notification
             using (_instrumentation.Instrument(nameof(CancelNotification)))
             {
                 // This cancels one notification by its id, whatever its type.
-                var (changed, modified, first, second) = _notifcations.CancelNotification(notificationId);
+                var (changed, modified, first, second) = _notifications.CancelNotification(notificationId);
                 if (changed) await UpdateDisplay(modified, first, second);
             }
         }
@@ -1179,7 +1179,7 @@ namespace RaceManagement.Timing.Engine.Notification
         {
             using (_instrumentation.Instrument(nameof(ClearCurrentNotification)))
             {
-                var (changed, modified, first, second) = _notifcations.ClearNotification(type, notificationId);
+                var (changed, modified, first, second) = _notifications.ClearNotification(type, notificationId);
                 if (changed)
                 {
                     await UpdateDisplay(modified, first, second);
@@ -1328,7 +1328,7 @@ namespace RaceManagement.Timing.Engine.Notification
 
                 // The override settings are read on every add, so changes to the display settings
                 // apply to the next notification.
-                var (changed, modified, first, second) = _notifcations.AddNotification(notification, _display.LastLapOverridesWarnings, _display.ChequeredFlagOverridesWarnings);
+                var (changed, modified, first, second) = _notifications.AddNotification(notification, _display.LastLapOverridesWarnings, _display.ChequeredFlagOverridesWarnings);
                 if (changed) await UpdateDisplay(modified, first, second);
             }
         }

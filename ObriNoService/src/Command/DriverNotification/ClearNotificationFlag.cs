@@ -88,7 +88,7 @@ namespace ObriNoService.Command.DriverNotification
                     break;
                 // The service method name is used as it is spelled.
                 case Contracts.Dto.NotificationFlagTypeInfo.FalseStart:
-                    _notificationService.ClearFlaseStart(args.SessionId);
+                    _notificationService.ClearFalseStart(args.SessionId);
                     break;
                 case Contracts.Dto.NotificationFlagTypeInfo.PoleDriverSlowDown:
                     _notificationService.ClearPoleDriverSlowDown(args.SessionId);
