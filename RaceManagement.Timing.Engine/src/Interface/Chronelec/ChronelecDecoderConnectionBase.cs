@@ -108,7 +108,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
         private const char CR = '\r';
         private const char LF = '\n';
 
-        private static readonly DateTime EpocUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static readonly DateTime EpochUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         private readonly Dictionary<Guid, Tuple<Loop, IObserver<Tuple<AuxChannel, ChronelecAuxInput>>>> _auxEventObservers = new Dictionary<Guid, Tuple<Loop, IObserver<Tuple<AuxChannel, ChronelecAuxInput>>>>();
 
@@ -351,7 +351,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
                     var n = DateTime.UtcNow;
                     // Offset is whole UTC seconds since 1970 times 1000 minus decoder time.
                     // Example: 1,700,000,000 s gives 1,700,000,000,000 minus decoder time.
-                    _timestampOffset = new RawTimeStamp((long)(n - EpocUtc).TotalSeconds) * 1000.0 - decoderTime;
+                    _timestampOffset = new RawTimeStamp((long)(n - EpochUtc).TotalSeconds) * 1000.0 - decoderTime;
                     Log($"** Applying timestamp offset: {_timestampOffset} [{n.ToString("yyyy-MM-dd HH:mm:ss.fffff")}], decoder time: {decoderTime}");
                     break;
             }
@@ -619,7 +619,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
             var ms = msg.Substring(21, 3);
             var round = msg.Substring(25, 2);
             var hits = msg.Substring(28, 2);
-            var sinal = msg.Substring(31, 1);
+            var signal = msg.Substring(31, 1);
             var lb = msg.Substring(33, 4);
 
             if (!uint.TryParse(txNum, out uint tx))
@@ -647,7 +647,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
             // Parse failures leave these fields as 0 and do not reject the passing.
             short.TryParse(round, out short passinground);
             short.TryParse(hits, out short passinghits);
-            short.TryParse(sinal, out short passingsinal);
+            short.TryParse(signal, out short passingsignal);
 
             // Clock time is the offset plus the time of day, so in software mode it becomes
             // absolute.
@@ -665,7 +665,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
                 DateTime.Now,
                 passinghits,
                 passinground,
-                passingsinal == 3,
+                passingsignal == 3,
                 rawTicks,
                 isResend);
 

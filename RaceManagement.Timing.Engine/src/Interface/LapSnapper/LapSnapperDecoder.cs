@@ -33,7 +33,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
         /// A BehaviorSubject starting at false, so a new subscriber at once gets the current
         /// connected state.
         /// </summary>
-        private readonly BehaviorSubject<bool> _connectionStastusChanged = new BehaviorSubject<bool>(false);
+        private readonly BehaviorSubject<bool> _connectionStatusChanged = new BehaviorSubject<bool>(false);
         private readonly Subject<ConnectionError> _connectionError = new Subject<ConnectionError>();
         private readonly Subject<RawTimeStamp?> _startTriggerSubject = new Subject<RawTimeStamp?>();
         private LapSnapperConnection _connection;
@@ -85,7 +85,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
             { "IpAddress", $"{Address}:{9001}" }
         };
 
-        public IObservable<bool> ConnectionStatus => _connectionStastusChanged;
+        public IObservable<bool> ConnectionStatus => _connectionStatusChanged;
 
         public bool CanResyncPassings => false;
 
@@ -286,7 +286,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
             IsConnected = true;
             UpdateStatus();
-            _connectionStastusChanged.OnNext(true);
+            _connectionStatusChanged.OnNext(true);
         }
 
         protected void OnDisconnected()
@@ -405,7 +405,7 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
             _connection = null;
             IsConnected = false;
 
-            _connectionStastusChanged.OnNext(false);
+            _connectionStatusChanged.OnNext(false);
         }
 
         public void Dispose()

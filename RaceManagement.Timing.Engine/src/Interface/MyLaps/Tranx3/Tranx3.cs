@@ -26,7 +26,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
         /// connection reads as unlocked.
         /// </summary>
         public bool Locked => _connected && _locked;
-        public byte NumberOfSalellites => _numberOfSatellites;
+        public byte NumberOfSatellites => _numberOfSatellites;
     }
 
     /// <summary>
@@ -578,12 +578,12 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
         }
     }
 
-    public class P3NetworkSettingsCommnad : P3Command
+    public class P3NetworkSettingsCommand : P3Command
     {
         /// <summary>
         /// Asks for all eleven network setting fields that the settings message reads back.
         /// </summary>
-        public P3NetworkSettingsCommnad() : base(P3RecordType.NetSettings, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b }) { }
+        public P3NetworkSettingsCommand() : base(P3RecordType.NetSettings, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b }) { }
     }
 
     public class P3NetworkSettingsMessage : P3Message
@@ -792,7 +792,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
                 Voltage,
                 GpsState.Connected,
                 GpsState.Locked,
-                GpsState.NumberOfSalellites);
+                GpsState.NumberOfSatellites);
         }
     }
 

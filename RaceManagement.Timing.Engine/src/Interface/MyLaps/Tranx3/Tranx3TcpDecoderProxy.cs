@@ -38,7 +38,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		private readonly Subject<TimingDeviceStatus> _statusChanged = new Subject<TimingDeviceStatus>();
 
-		private readonly BehaviorSubject<bool> _connectionStastusChanged = new BehaviorSubject<bool>(false);
+		private readonly BehaviorSubject<bool> _connectionStatusChanged = new BehaviorSubject<bool>(false);
 
 		private readonly Subject<P3Message> _commandResponseReceived = new Subject<P3Message>();
 
@@ -76,7 +76,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		private double _noise;
 
-		private static readonly DateTime _epocUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		private static readonly DateTime _epochUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 		public Tranx3TcpDecoderProxy(IPAddress url, int port)
 		{
@@ -265,7 +265,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 				LogDebug($"Calculating P3 time offset: Decoder timestamp [{timeMessage.RtcTime} {timeMessage.UtcTime}]");
 				// Dividing by 1,000,000 turns microseconds into seconds. Example:
 				// 1,700,000,000,500,000 µs is 1,700,000,000.5 s after the epoch.
-				DateTime decoderTimestamp = ((timeMessage.UtcTime > 0) ? _epocUtc.Add(TimeSpan.FromSeconds((double)timeMessage.UtcTime / 1000000.0)) : _epocUtc.Add(TimeSpan.FromSeconds((double)timeMessage.RtcTime / 1000000.0)));
+				DateTime decoderTimestamp = ((timeMessage.UtcTime > 0) ? _epochUtc.Add(TimeSpan.FromSeconds((double)timeMessage.UtcTime / 1000000.0)) : _epochUtc.Add(TimeSpan.FromSeconds((double)timeMessage.RtcTime / 1000000.0)));
 				// Positive when the system clock is ahead of the decoder.
 				TimeSpan timeOffset = DateTime.UtcNow - decoderTimestamp.ToUniversalTime();
 				LogDebug("P3 time offset: " + timeOffset.TotalMilliseconds + "ms");
@@ -412,7 +412,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 					// the Unix epoch. Example: 1,700,000,000,123,456 µs becomes 1,700,000,000,123
 					// ms. UtcTime is preferred, and RtcTime is used only when UtcTime is 0.
 					ulong passingTimestamp = ((passingMessage.UtcTime > 0) ? passingMessage.UtcTime : passingMessage.RtcTime) / 1000;
-					DateTime time = GetLocalTime(_epocUtc.Add(TimeSpan.FromMilliseconds(passingTimestamp)));
+					DateTime time = GetLocalTime(_epochUtc.Add(TimeSpan.FromMilliseconds(passingTimestamp)));
 					PassingRecord passing = new PassingRecord(Loop, (int)passingMessage.PassingNumber, (int)passingMessage.Transponder, new RawTimeStamp((long)passingTimestamp), time, (short)passingMessage.Hits, passingMessage.Strength, passingMessage.LowBattery, passingMessage.UtcTime != 0, passingMessage.GpsLocked, passingTimestamp, passingMessage.IsResend, PassingSource.RawPassing, _noise);
 					// A passing that carries field 133 is routed as a resend rather than a live
 					// passing. The field's value is only used to test for its presence.
@@ -445,7 +445,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 				case P3RecordType.Status:
 				{
 					P3StatusMessage msg2 = (P3StatusMessage)msg;
-					UpdateStatus(msg2.Noise, msg2.GpsState.Locked, msg2.GpsState.Connected, msg2.GpsState.NumberOfSalellites, msg2.Temp, msg2.Voltage);
+					UpdateStatus(msg2.Noise, msg2.GpsState.Locked, msg2.GpsState.Connected, msg2.GpsState.NumberOfSatellites, msg2.Temp, msg2.Voltage);
 					break;
 				}
 				default:
@@ -640,7 +640,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		public IObservable<TimingDeviceStatus> StatusChanged => _statusChanged;
 
-		public IObservable<bool> ConnectionStatus => _connectionStastusChanged;
+		public IObservable<bool> ConnectionStatus => _connectionStatusChanged;
 
 		public string ConnectionDetails => string.Join(Environment.NewLine, DeviceInfo.Select((KeyValuePair<string, string> x) => $"{x.Key}: {x.Value}"));
 
@@ -730,7 +730,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 
 		public IObservable<ConnectionError> ConnectionError => _connectionError;
 
-		public IObservable<TwoWayMessageNotification> TwoWayMessageRecevied { get; private set; }
+		public IObservable<TwoWayMessageNotification> TwoWayMessageReceived { get; private set; }
 
 		protected ILogger DecoderLog { get; }
 
@@ -823,7 +823,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 			if (!IsConnected)
 			{
 				IsConnected = true;
-				_connectionStastusChanged.OnNext(value: true);
+				_connectionStatusChanged.OnNext(value: true);
 			}
 		}
 
@@ -837,7 +837,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 				IsConnected = false;
 				_timeOfLastMessage = null;
 				_clockSyncTimer.SafeDispose();
-				_connectionStastusChanged.OnNext(value: false);
+				_connectionStatusChanged.OnNext(value: false);
 			}
 		}
 
