@@ -21,12 +21,12 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps
             // shift-and-XOR steps; only the low 16 bits are kept when stored.
             for (int i = 0; i < 256; i++)
             {
-                int num2 = i << 8;
+                int entry = i << 8;
                 for (int j = 0; j < 8; j++)
                 {
-                    num2 = (num2 << 1) ^ (((num2 & 0x8000) != 0) ? 0x1021 : 0);
+                    entry = (entry << 1) ^ (((entry & 0x8000) != 0) ? 0x1021 : 0);
                 }
-                Crc16Table[i] = (ushort)num2;
+                Crc16Table[i] = (ushort)entry;
             }
         }
 
@@ -59,8 +59,8 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps
             // length + 1 bytes; for start 0 and length 3 that is bytes 0 to 3.
             for (int index = start; index <= Math.Min(start + length, message.Length - 1); index++)
             {
-                byte num3 = message[index];
-                crc = (ushort)((Crc16Table[(crc >> 8) & 0xff] ^ (crc << 8)) ^ num3);
+                byte value = message[index];
+                crc = (ushort)((Crc16Table[(crc >> 8) & 0xff] ^ (crc << 8)) ^ value);
             }
 
             return crc;

@@ -458,13 +458,13 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
                 if (fieldLength > fieldData.Length - position)
                     throw new Exception(string.Format("Field {0} length {1} exceeds remaining record data {2}", typeOfField, fieldLength, fieldData.Length - position));
 
-                var data2 = new byte[fieldLength];
+                var fieldBytes = new byte[fieldLength];
 
-                Array.Copy(fieldData, position, data2, 0x00, fieldLength);
+                Array.Copy(fieldData, position, fieldBytes, 0x00, fieldLength);
 
                 position += fieldLength;
 
-                fields.Add(new P3Field(typeOfField, fieldLength, data2));
+                fields.Add(new P3Field(typeOfField, fieldLength, fieldBytes));
             }
 
             return fields;

@@ -205,17 +205,17 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 							CheckClockSync();
 						});
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						DecoderLog.Warn("Failed to get time offset", ex2);
+						DecoderLog.Warn("Failed to get time offset", ex);
 					}
 					try
 					{
 						Version = await GetVersion().ConfigureAwait(continueOnCapturedContext: false);
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						DecoderLog.Warn("Failed to get decoder " + Loop?.ToString() + " version.", ex3);
+						DecoderLog.Warn("Failed to get decoder " + Loop?.ToString() + " version.", ex);
 					}
 					_lastConnectionTime = DateTime.UtcNow;
 					OnConnected();
@@ -240,9 +240,9 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 					return await Task.Run(() => connected);
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				DecoderLog.Error("Failed to connect to decoder " + Loop?.ToString() + ".", ex4);
+				DecoderLog.Error("Failed to connect to decoder " + Loop?.ToString() + ".", ex);
 			}
 			Disconnect();
 			TryToReconnect();
@@ -252,8 +252,8 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 		public async Task<RawTimeStamp> GetCurrentTimestamp()
 		{
 			P3TimeMessage timeMessage = await GetTime();
-			ulong timestamp2 = ((timeMessage.UtcTime > 0) ? timeMessage.UtcTime : timeMessage.RtcTime) / 1000;
-			return new RawTimeStamp((long)timestamp2);
+			ulong timestamp = ((timeMessage.UtcTime > 0) ? timeMessage.UtcTime : timeMessage.RtcTime) / 1000;
+			return new RawTimeStamp((long)timestamp);
 		}
 
 		private async Task<TimeSpan?> CalculateSystemTimeOffset()
@@ -444,8 +444,8 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 				}
 				case P3RecordType.Status:
 				{
-					P3StatusMessage msg2 = (P3StatusMessage)msg;
-					UpdateStatus(msg2.Noise, msg2.GpsState.Locked, msg2.GpsState.Connected, msg2.GpsState.NumberOfSatellites, msg2.Temp, msg2.Voltage);
+					P3StatusMessage statusMessage = (P3StatusMessage)msg;
+					UpdateStatus(statusMessage.Noise, statusMessage.GpsState.Locked, statusMessage.GpsState.Connected, statusMessage.GpsState.NumberOfSatellites, statusMessage.Temp, statusMessage.Voltage);
 					break;
 				}
 				default:
