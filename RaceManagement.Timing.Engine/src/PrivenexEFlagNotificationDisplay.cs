@@ -697,7 +697,7 @@ namespace RaceManagement.Timing.Engine
                 LastError = ex.Message;
                 _stateChanged.OnNext("errored");
                 _logger.Error("Error showing notification", ex);
-                return Tuple.Create(false, (Exception)new Exception("Failed to show runing time on eflag", ex));
+                return Tuple.Create(false, new Exception("Failed to show runing time on eflag", ex));
             }
         }
         #endregion

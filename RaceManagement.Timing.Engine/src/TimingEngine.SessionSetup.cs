@@ -259,7 +259,7 @@ namespace RaceManagement.Timing.Engine
                                         {
                                             raceClockXSecondsIntoSession = TimeSpan.Zero;
                                         }
-                                        PauseRaceTimer(race.Id, (TimeSpan)raceClockXSecondsIntoSession);
+                                        PauseRaceTimer(race.Id, raceClockXSecondsIntoSession);
                                         break;
                                     }
                                 }

@@ -222,7 +222,7 @@ public partial class TimingEngine : ITimingEngine, IDisposable
             txn.Commit();
         }
 #pragma warning restore IDE0039 // Use local function
-        _sessionChanged.OnNext(Tuple.Create((int)oldSessionId, session, classes, hasPitStops));
+        _sessionChanged.OnNext(Tuple.Create(oldSessionId, session, classes, hasPitStops));
     }
 
     public void StartDecoders()

@@ -639,7 +639,7 @@ namespace RaceManagement.Timing.Engine.Interface.Chronelec
             }
 
             // Seconds since midnight with milliseconds; for example 01:02:03.045 gives 3723.045.
-            var rawTicks = (h * 3600) + (m * 60) + s + ((double)mils / (double)1000);
+            var rawTicks = (h * 3600) + (m * 60) + s + ((double)mils / 1000);
             // Same value as a string, with milliseconds padded to 3 digits so 45 ms reads .045,
             // not .45.
             var tsString = $"{(h * 3600) + (m * 60) + s}.{mils.ToString().PadLeft(3, '0')}";

@@ -177,7 +177,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 							// Decoder time in microseconds divided by 1000 gives milliseconds, the
 							// same unit as RawTimestamp.
 							double timestamp = ((timeMessage.UtcTime > 0) ? timeMessage.UtcTime : timeMessage.RtcTime) / 1000.0;
-							if (_lastPassing.HasValue && timestamp < (double)_lastPassing.Value.RawTimestamp)
+							if (_lastPassing.HasValue && timestamp < _lastPassing.Value.RawTimestamp)
 							{
 								_connectionError.OnNext(new ConnectionError(Loop, "Unable to reconnect to decoder as decoder time is in the past."));
 								LogDebug("Unable to reconnect to decoder as decoder time is in the past.");
@@ -265,7 +265,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 				LogDebug($"Calculating P3 time offset: Decoder timestamp [{timeMessage.RtcTime} {timeMessage.UtcTime}]");
 				// Dividing by 1,000,000 turns microseconds into seconds. Example:
 				// 1,700,000,000,500,000 µs is 1,700,000,000.5 s after the epoch.
-				DateTime decoderTimestamp = ((timeMessage.UtcTime > 0) ? _epochUtc.Add(TimeSpan.FromSeconds((double)timeMessage.UtcTime / 1000000.0)) : _epochUtc.Add(TimeSpan.FromSeconds((double)timeMessage.RtcTime / 1000000.0)));
+				DateTime decoderTimestamp = ((timeMessage.UtcTime > 0) ? _epochUtc.Add(TimeSpan.FromSeconds(timeMessage.UtcTime / 1000000.0)) : _epochUtc.Add(TimeSpan.FromSeconds(timeMessage.RtcTime / 1000000.0)));
 				// Positive when the system clock is ahead of the decoder.
 				TimeSpan timeOffset = DateTime.UtcNow - decoderTimestamp.ToUniversalTime();
 				LogDebug("P3 time offset: " + timeOffset.TotalMilliseconds + "ms");
@@ -496,7 +496,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.Tranx3
 		private void NotifyStatus()
 		{
 			// Noise below 25 is Good, 25 to 50 inclusive is Poor, and above 50 is Bad.
-			_statusChanged.OnNext(new TimingDeviceStatus(_noise, (_noise < 25.0) ? LoopQuality.Good : ((double)_noise <= 50.0) ? LoopQuality.Poor : LoopQuality.Bad, _gpsConnected, _gpsSynchronised, _numberOfSatellites, _temp, _voltage, null, true, false, false, ""));
+			_statusChanged.OnNext(new TimingDeviceStatus(_noise, (_noise < 25.0) ? LoopQuality.Good : (_noise <= 50.0) ? LoopQuality.Poor : LoopQuality.Bad, _gpsConnected, _gpsSynchronised, _numberOfSatellites, _temp, _voltage, null, true, false, false, ""));
 		}
 
 		private void UpdatePassing(PassingRecord passing, ulong? requestId)
