@@ -105,19 +105,15 @@ namespace RaceManagement.Timing.Engine.Model
 								_logger.ErrorFormat("Unable to parse connection details {0} for decoder {1}", d.ConnectionDetails, d.Id);
 								break;
 							case DecoderType.X2:
-								var x2DecoderProxy = _serviceLocator.RootResolutionContext.Resolve<X2DecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
-								return x2DecoderProxy;
+								return _serviceLocator.RootResolutionContext.Resolve<X2DecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 							case DecoderType.ChronelecSerial2:
-								var chronProxy = _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
-								return chronProxy;
+								return _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 							
 							case DecoderType.ChronelecEthernet2:
-								var chronNativeProxy = _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
-								return chronNativeProxy;
+								return _serviceLocator.RootResolutionContext.Resolve<ChronelecDecoderProxy>(new { loop = l, connectionDetails = d.ConnectionDetails });
 							
 							case DecoderType.LapSnapper:
-								var lapsnapperProxy = _serviceLocator.RootResolutionContext.Resolve<LapSnapperDecoder>(new { loop = l, connectionDetails = d.ConnectionDetails });
-								return lapsnapperProxy;
+								return _serviceLocator.RootResolutionContext.Resolve<LapSnapperDecoder>(new { loop = l, connectionDetails = d.ConnectionDetails });
 						}
 						// Unlisted decoder types produce null and are filtered out below.
 						return null;
