@@ -88,12 +88,12 @@ namespace RaceManagement.Timing.Engine
                         // The red flag's event time minus the race start gives the elapsed session
                         // time at which the clock is frozen; e.g. a 10:05:30 red flag on a
                         // 10:00:00 start pauses the clock at 5m30s.
-                        var concertedDuration = redFlagLogEvent.EventDateTime - Race.RaceStartTime.Value;
+                        var elapsedAtRedFlag = redFlagLogEvent.EventDateTime - Race.RaceStartTime.Value;
                         // A red flag logged before the recorded start would give a negative
                         // elapsed time, so it is clamped to zero before it reaches the timer.
-                        if (concertedDuration.TotalSeconds < 0) { concertedDuration = TimeSpan.Zero; }
+                        if (elapsedAtRedFlag.TotalSeconds < 0) { elapsedAtRedFlag = TimeSpan.Zero; }
 
-                        PauseRaceTimer(sessionId, concertedDuration);
+                        PauseRaceTimer(sessionId, elapsedAtRedFlag);
                     }
 
                     var competitorInfos = result.Value.Result;

@@ -358,11 +358,11 @@ namespace RaceManagement.Timing.Engine
                             // dropped.
                             if (rc.Karts.Any())
                             {
-                                foreach (Kart rckrt in rc.Karts)
+                                foreach (Kart kart in rc.Karts)
                                 {
                                     // Transponders of assigned karts are kept, so they are taken
                                     // out of the removal list.
-                                    staleTransponders.Remove(rckrt.TransponderNumber);
+                                    staleTransponders.Remove(kart.TransponderNumber);
                                 }
 
                                 foreach (int t in staleTransponders)

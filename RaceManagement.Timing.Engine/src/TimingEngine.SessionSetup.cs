@@ -88,9 +88,9 @@ namespace RaceManagement.Timing.Engine
                                 foreach (var dup in dups)
                                 {
                                     string txString;
-                                    if (_transpondersByLongNumber.TryGetValue(dup.Key, out var founder))
+                                    if (_transpondersByLongNumber.TryGetValue(dup.Key, out var foundTransponder))
                                     {
-                                        txString = $"TX {founder.Id} ({dup.Key})";
+                                        txString = $"TX {foundTransponder.Id} ({dup.Key})";
                                     }
                                     else
                                     {

@@ -265,7 +265,7 @@ namespace RaceManagement.Timing.Engine.Interface
                                                                                                        })
                                                                                         .Subscribe(s =>
                                                                                                    {
-                                                                                                       var mewLoopStatus = new DecoderInfo(d,
+                                                                                                       var newLoopStatus = new DecoderInfo(d,
                                                                                                                                            s.Item1,
                                                                                                                                            s.Item2.Noise,
                                                                                                                                            s.Item2.Quality,
@@ -284,10 +284,10 @@ namespace RaceManagement.Timing.Engine.Interface
                                                                                                        {
                                                                                                            // The cache is keyed by loop id, so a later update
                                                                                                            // for the same loop replaces the earlier one.
-                                                                                                           _deviceStatusCache[d.Loop.Id] = mewLoopStatus;
+                                                                                                           _deviceStatusCache[d.Loop.Id] = newLoopStatus;
                                                                                                        }
 
-                                                                                                       NotifyStatusChange(mewLoopStatus);
+                                                                                                       NotifyStatusChange(newLoopStatus);
                                                                                                    })
                                                                         };
                                                     // Connect is called only after all forwarding

@@ -293,22 +293,22 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
                         // With 30 bytes held and msgLength 10, 16 bytes are consumed and the 14
                         // that follow are kept, with offset 14.
-                        var newbufffer = new byte[4096];
-                        Array.Copy(data, msgLength + 6, newbufffer, 0, data.Length - (msgLength + 6));
+                        var newBuffer = new byte[4096];
+                        Array.Copy(data, msgLength + 6, newBuffer, 0, data.Length - (msgLength + 6));
 
                         // Keep the bytes that follow this message
-                        return (true, det, newbufffer, data.Length - (msgLength + 6));
+                        return (true, det, newBuffer, data.Length - (msgLength + 6));
                     }
                 }
             }
 
             // Too few bytes for a whole frame: everything is kept and the next read appends after
             // it.
-            int bufdaata = data.Length;
-            var datata = new byte[4096];
-            Array.Copy(data, datata, data.Length);
+            int offset = data.Length;
+            var buffer = new byte[4096];
+            Array.Copy(data, buffer, data.Length);
             
-            return (false, null, datata, bufdaata);
+            return (false, null, buffer, offset);
         }
 
         /// <summary>

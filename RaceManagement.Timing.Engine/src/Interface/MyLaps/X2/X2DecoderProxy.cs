@@ -237,9 +237,9 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
         /// <summary>
         /// Integer division truncates: 1,234,567 becomes 1234.
         /// </summary>
-        private static RawTimeStamp CreateTimestamp(long uctTimestamp)
+        private static RawTimeStamp CreateTimestamp(long utcTimestamp)
         {
-            return new RawTimeStamp(uctTimestamp / 1000);
+            return new RawTimeStamp(utcTimestamp / 1000);
         }
 
         public IObservable<FirstContact> FirstContactReceived =>
