@@ -38,7 +38,7 @@ namespace RaceManagement.Timing.Engine
             var newPassingsList = (newPassings ?? Enumerable.Empty<Passing>()).ToList();
             var deletedPassingsList = (deletedPassings ?? Enumerable.Empty<Passing>()).ToList();
             
-            using (_instrumentation.Instrument("UpdatePassings", new System.Func<string>(() => $"{newPassingsList.Count} new, {modifiedPassingsList.Count} modified, {deletedPassingsList.Count} deleted")))
+            using (_instrumentation.Instrument("UpdatePassings", () => $"{newPassingsList.Count} new, {modifiedPassingsList.Count} modified, {deletedPassingsList.Count} deleted"))
             {
                 // With nothing to insert, update or delete, no transaction is opened and no
                 // notifications are sent.
