@@ -623,7 +623,7 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
 
                 var deviceStatus = _liveData.DeviceStatusContainer;
 
-                deviceStatus.NotifyHandlers += (type, decoderStatus, arg3) =>
+                deviceStatus.NotifyHandlers += (type, decoderStatus, subject) =>
                 {
                     _eventHook.OnNext(
                         () => NotifyObservers(_deviceStatusObservers, LogDecoderStatus(type, decoderStatus)));
@@ -662,10 +662,10 @@ namespace RaceManagement.Timing.Engine.Interface.MyLaps.X2
 
                 var loopStatus = _liveData.LoopStatusContainer;
 
-                loopStatus.NotifyHandlers += (type, loopStatus2, arg3) =>
+                loopStatus.NotifyHandlers += (type, changedLoopStatus, subject) =>
                 {
                     _eventHook.OnNext(
-                        () => NotifyObservers(_loopStatusObservers, LogLoopStatus(type, loopStatus2)));
+                        () => NotifyObservers(_loopStatusObservers, LogLoopStatus(type, changedLoopStatus)));
                 };
 
                 _liveData.SubscribeToEventData(MTAEVENTDATA.MDATASTATUS);
