@@ -281,10 +281,10 @@ public class SessionTimer : ISessionTimer, IDisposable
             HasTimeChanged(timeOfDay, _lastPublishedTimeOfDay!.Value))
         {
             var offsetSessionTime = new TimeSpan(offsetTime.Hours, offsetTime.Minutes, offsetTime.Seconds);
-            var timeOfDay2 = new TimeSpan(timeOfDay.Hours, timeOfDay.Minutes, timeOfDay.Seconds);
+            var wholeSecondTimeOfDay = new TimeSpan(timeOfDay.Hours, timeOfDay.Minutes, timeOfDay.Seconds);
 
-            _logger.Info($"Publishing session time : [{sessionTime}, {offsetSessionTime}, {timeOfDay2} ({now.TimeOfDay})]");
-            _sessionTimeSubject.OnNext(new RaceTimeArgs(sessionTime, offsetSessionTime, timeOfDay2));
+            _logger.Info($"Publishing session time : [{sessionTime}, {offsetSessionTime}, {wholeSecondTimeOfDay} ({now.TimeOfDay})]");
+            _sessionTimeSubject.OnNext(new RaceTimeArgs(sessionTime, offsetSessionTime, wholeSecondTimeOfDay));
         }
 
         _lastPublishedSessionTime = time;
