@@ -70,13 +70,13 @@ namespace RaceManagement.Timing.Engine.Model
 								tranX2DecoderProxy.Loop = l;
 								return tranX2DecoderProxy;
 							case DecoderType.Tranx2Tcp:
-								var tranXStuff = d.ConnectionDetails.Split(':');
-								if (IPAddress.TryParse(tranXStuff.FirstOrDefault() ?? string.Empty, out var tranxIpAddress))
+								var tranxTokens = d.ConnectionDetails.Split(':');
+								if (IPAddress.TryParse(tranxTokens.FirstOrDefault() ?? string.Empty, out var tranxIpAddress))
 								{
 									// Skip(1) with FirstOrDefault gives null when there is no
 									// colon, and the null is mapped to an empty string so TryParse
 									// fails instead of throwing.
-									if (int.TryParse(tranXStuff.Skip(1).FirstOrDefault() ?? string.Empty, out var tranxPort))
+									if (int.TryParse(tranxTokens.Skip(1).FirstOrDefault() ?? string.Empty, out var tranxPort))
 									{										
 										return new Tranx2TcpDecoderProxy2(tranxIpAddress, tranxPort, _timingSettings.DecoderTimeSyncMode)
 										{										
@@ -90,10 +90,10 @@ namespace RaceManagement.Timing.Engine.Model
 								// removes.
 								break;
 							case DecoderType.Tranx3:
-								var tr3Stuff = d.ConnectionDetails.Split(':');
-								if (IPAddress.TryParse(tr3Stuff.FirstOrDefault() ?? string.Empty, out var tr3IpAddress))
+								var tr3Tokens = d.ConnectionDetails.Split(':');
+								if (IPAddress.TryParse(tr3Tokens.FirstOrDefault() ?? string.Empty, out var tr3IpAddress))
 								{
-									if (int.TryParse(tr3Stuff.Skip(1).FirstOrDefault() ?? string.Empty, out var tr3Port))
+									if (int.TryParse(tr3Tokens.Skip(1).FirstOrDefault() ?? string.Empty, out var tr3Port))
 									{
 										return new Tranx3TcpDecoderProxy(tr3IpAddress, tr3Port)
 										{
