@@ -7,9 +7,9 @@ using RaceManagement.Core.Extensions;
 
 namespace ObriNoService.Command
 {
-    public class SetNoChampPoints : CommandBase<SetNoChampPointsArgs, SetNoChampPointsArgs.Response, SetNoChampPointsyImpl>
+    public class SetNoChampPoints : CommandBase<SetNoChampPointsArgs, SetNoChampPointsArgs.Response, SetNoChampPointsImpl>
     {
-        #region Overrides of CommandBase<SetNoChampPointsArgs,SetNoChampPointsArgs.Response,SetNoChampPointsyImpl>
+        #region Overrides of CommandBase<SetNoChampPointsArgs,SetNoChampPointsArgs.Response,SetNoChampPointsImpl>
 
         public override string Name => SetNoChampPointsArgs.Command;
 
@@ -19,11 +19,11 @@ namespace ObriNoService.Command
     /// <summary>
     /// Flags an entry as excluded from championship and heat points.
     /// </summary>
-    public class SetNoChampPointsyImpl : CommandImplBase<SetNoChampPointsArgs, SetNoChampPointsArgs.Response>
+    public class SetNoChampPointsImpl : CommandImplBase<SetNoChampPointsArgs, SetNoChampPointsArgs.Response>
     {
         private readonly ISession _nhSession;
 
-        public SetNoChampPointsyImpl(ISession nhSession)
+        public SetNoChampPointsImpl(ISession nhSession)
         {
             _nhSession = nhSession;
         }

@@ -11,10 +11,10 @@ using ObriNoService.Contracts.Notification;
 
 namespace ObriNoService.Command
 {
-    public class UpdateSessionInvestagoryComments : CommandBase<
+    public class UpdateSessionInvestigatoryComments : CommandBase<
             UpdateSessionInvestigatoryCommentsArgs,
             UpdateSessionInvestigatoryCommentsArgs.Response,
-            UpdateSessionInvestagoryCommentsImpl>
+            UpdateSessionInvestigatoryCommentsImpl>
     {
         public override string Name => UpdateSessionInvestigatoryCommentsArgs.Command;
     }
@@ -22,13 +22,13 @@ namespace ObriNoService.Command
     /// <summary>
     /// Appends sporting and technical steward comments to a session.
     /// </summary>
-    public class UpdateSessionInvestagoryCommentsImpl :
+    public class UpdateSessionInvestigatoryCommentsImpl :
         CommandImplBase<UpdateSessionInvestigatoryCommentsArgs, UpdateSessionInvestigatoryCommentsArgs.Response>
     {
         private readonly IMessenger _messenger;
         private readonly ISession _nhSession;
 
-        public UpdateSessionInvestagoryCommentsImpl(ISession nhSession, IMessenger messenger)
+        public UpdateSessionInvestigatoryCommentsImpl(ISession nhSession, IMessenger messenger)
         {
             _nhSession = nhSession;
             _messenger = messenger;

@@ -8,17 +8,17 @@ using NHibernate;
 
 namespace ObriNoService.Command
 {
-    public class UpdateSessionInvestagoryState : CommandBase<UpdateSessionInvestigatoryStateArgs, UpdateSessionInvestigatoryStateArgs.Response, UpdateSessionInvestagoryStateImpl>
+    public class UpdateSessionInvestigatoryState : CommandBase<UpdateSessionInvestigatoryStateArgs, UpdateSessionInvestigatoryStateArgs.Response, UpdateSessionInvestigatoryStateImpl>
     {
         public override string Name { get { return UpdateSessionInvestigatoryStateArgs.Command; } }
     }
 
-    public class UpdateSessionInvestagoryStateImpl : CommandImplBase<UpdateSessionInvestigatoryStateArgs, UpdateSessionInvestigatoryStateArgs.Response>
+    public class UpdateSessionInvestigatoryStateImpl : CommandImplBase<UpdateSessionInvestigatoryStateArgs, UpdateSessionInvestigatoryStateArgs.Response>
     {
         private readonly IMessenger _messenger;
         private readonly ISession _nhSession;
 
-        public UpdateSessionInvestagoryStateImpl(ISession nhSession, IMessenger messenger)
+        public UpdateSessionInvestigatoryStateImpl(ISession nhSession, IMessenger messenger)
         {
             _nhSession = nhSession;
             _messenger = messenger;
