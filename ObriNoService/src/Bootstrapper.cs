@@ -134,14 +134,14 @@ namespace ObriNoService
 
                 // Driver notifications go to the e-flag panel, or to the older CP5200 panel when the
                 // useCP5250eFlag file is present.
-                UseLegacyeFlag()
+                UseLegacyEflag()
                     ? Component.For<IDriverNotificationDisplay>().ImplementedBy<LedSynergyCp5200NotificationDisplay>().LifestyleSingleton()
                     : Component.For<IDriverNotificationDisplay>().ImplementedBy<PrivenexEFlagNotificationDisplay>().LifestyleSingleton(),
                 Component.For<INotificationService>().ImplementedBy<NotificationService>().LifestyleSingleton(),
 
                 // Displays.
                 Component.For<IDisplayManager>().ImplementedBy<DisplayManager>()
-                    .DependsOn(Dependency.OnValue("useLegacyEflag", UseLegacyeFlag()))
+                    .DependsOn(Dependency.OnValue("useLegacyEflag", UseLegacyEflag()))
                     .LifestyleSingleton(),
                 Component.For<Displays.ISerialPort>().ImplementedBy<Displays.SerialPortWrapper>().LifestyleTransient(),
                 Component.For<ISingleLineLedDisplay>().ImplementedBy<SingleLineLedDisplay>().LifestyleTransient(),
@@ -511,7 +511,7 @@ namespace ObriNoService
             }
         }
 
-        private bool UseLegacyeFlag()
+        private bool UseLegacyEflag()
         {
             var path = PrivenexFolders.GetAppDataPath("useCP5250eFlag");
             return File.Exists(path);

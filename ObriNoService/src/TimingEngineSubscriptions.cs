@@ -52,7 +52,7 @@ namespace ObriNoService
 
         private TimingServer _server;
         private Session _currentSession;
-        private TimingStateChanged _currentTimingStateSatate;
+        private TimingStateChanged _currentTimingState;
         private SessionResultChanged _currentSessionResult;
         private RemainingDurationChanged _currentRemainingDuration;
         private ArriveAndDriveState _arriveAndDriveState;
@@ -94,7 +94,7 @@ namespace ObriNoService
             _safetyLightService.Initialize();
 
             // Any SessionChanged raised here is broadcast only once SetTimingServer has supplied a
-            // server. Before that, Braodcast and Send skip sending.
+            // server. Before that, Broadcast and Send skip sending.
             CheckForCurrentSession();
         }
 
@@ -192,7 +192,7 @@ namespace ObriNoService
                                                     .Subscribe(OnSessionEventUpdated));
 
             _timingEngineSubscriptions.Add(_safetyLightService.FlagPointsChanged.Subscribe(OnFlagPointsChanged));
-            _timingEngineSubscriptions.Add(_safetyLightService.SafetyLightStateChanged.Subscribe(x => OnSafelyLightChanged(x.SafetyLightId,
+            _timingEngineSubscriptions.Add(_safetyLightService.SafetyLightStateChanged.Subscribe(x => OnSafetyLightChanged(x.SafetyLightId,
                                                                                                                            x.State,
                                                                                                                            x.StateUnconfirmed)));
 
@@ -287,7 +287,7 @@ namespace ObriNoService
             using (_instrumentation.Instrument())
             {
                 _sessionEvents.Add(se);
-                Braodcast("N_SESEVTADD", new SessionEventAdded
+                Broadcast("N_SESEVTADD", new SessionEventAdded
                 {
                     SessionEventId = se.Id,
                     SessionId = se.Session.Id,
@@ -306,7 +306,7 @@ namespace ObriNoService
                 // Updates are appended, not replaced, so a replay to a new client can include both
                 // the original and the updated copy of an event.
                 _sessionEvents.Add(se);
-                Braodcast("N_SESEVTUPD", new SessionEventUpdated
+                Broadcast("N_SESEVTUPD", new SessionEventUpdated
                 {
                     SessionEventId = se.Id,
                     SessionId = se.Session.Id,
@@ -322,7 +322,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_NSESCNTD", new NextSessionCountdownChanged
+                Broadcast("N_NSESCNTD", new NextSessionCountdownChanged
                 {
                     CurrentSessionId = currentSessionId,
                     RemainingSeconds = countdownInSeconds
@@ -334,7 +334,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_DSPSTCHG", new DisplayStateChanged
+                Broadcast("N_DSPSTCHG", new DisplayStateChanged
                 {
                     Type = type,
                     Name = name,
@@ -351,7 +351,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_FSTCTRCV", new FirstContactReceived
+                Broadcast("N_FSTCTRCV", new FirstContactReceived
                 {
                     FirstContact = new FirstContactInfo
                     {
@@ -464,12 +464,12 @@ namespace ObriNoService
 
         private void OnFlagPointsChanged(IEnumerable<SafetyLight> safetyLights)
         {
-            Braodcast("N_SFTLTSCHG", MapSafetyLights(safetyLights));
+            Broadcast("N_SFTLTSCHG", MapSafetyLights(safetyLights));
         }
 
-        private void OnSafelyLightChanged(int safetyLightId, SafetyLightState state, bool stateUnconfirmed)
+        private void OnSafetyLightChanged(int safetyLightId, SafetyLightState state, bool stateUnconfirmed)
         {
-            Braodcast("N_SFTLTCHG", new SafetyLightChanged
+            Broadcast("N_SFTLTCHG", new SafetyLightChanged
             {
                 SafetyLightId = safetyLightId,
                 State = state,
@@ -508,15 +508,15 @@ namespace ObriNoService
                 SessionDuration sessionDuration;
                 // RunSeparateSessions is true only when SessionLength parses as a SessionDuration.
                 // If parsing fails, the duration sent is zero.
-                var runSeparateSessionsAvaialble = SessionDuration.TryParse(arriveAndDriveSettings.SessionLength, out sessionDuration);
+                var runSeparateSessionsAvailable = SessionDuration.TryParse(arriveAndDriveSettings.SessionLength, out sessionDuration);
                 return new ArriveAndDriveSettingsChanged
                 {
                     ArriveAndDriveRunning = (_arriveAndDriveState == ArriveAndDriveState.RunningSessions),
                     CurrentEventId = (_timingEngine.Event == null || !_timingEngine.Event.IsArriveAndDriveEvent) ? 0 : _timingEngine.Event.Id,
-                    RunSeparateSessions = runSeparateSessionsAvaialble,
+                    RunSeparateSessions = runSeparateSessionsAvailable,
                     SessionDuration = (sessionDuration ?? SessionDuration.WithTime(TimeSpan.Zero)).EditValue,
                     DelayBetweenSessions = arriveAndDriveSettings.DelayBetweenSessions,
-                    CanStartArriveAndDrive = (_arriveAndDriveState != ArriveAndDriveState.RunningSessions && (_currentTimingStateSatate == null || _currentTimingStateSatate.TimingState != TimingState.Running)),
+                    CanStartArriveAndDrive = (_arriveAndDriveState != ArriveAndDriveState.RunningSessions && (_currentTimingState == null || _currentTimingState.TimingState != TimingState.Running)),
                     CanStopArriveAndDrive = _arriveAndDriveState == ArriveAndDriveState.RunningSessions
                 };
             }
@@ -538,14 +538,14 @@ namespace ObriNoService
 
                     // session may be null, and then clients receive an ActiveSessionChanged with
                     // only OldSessionId set.
-                    Braodcast("N_SES", new ActiveSessionChanged
+                    Broadcast("N_SES", new ActiveSessionChanged
                     {
                         OldSessionId = oldSessionId,
                         Session = session?.ToSessionInfo(Enumerable.Empty<SessionEvent>(), true, kartClasses, hasPitStops)
                     });
 
                     var arriveAndDriveSettingsChanged = GetArriveAndDriveSettings();
-                    Braodcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
+                    Broadcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
                 }
                 catch (Exception e)
                 {
@@ -562,7 +562,7 @@ namespace ObriNoService
                 // first 10 laps. Laps beyond those are not checked. With no laps or no
                 // competitors, FirstOrDefault gives 0.
                 var numberOfSectors = laps.Take(10).SelectMany(l => l.Competitors).Select(l => l.SectorTimes.Count).OrderByDescending(x => x).FirstOrDefault();
-                Braodcast("N_LPSCHG",
+                Broadcast("N_LPSCHG",
                           new LapsChanged
                           {
                               SessionId = session.Id,
@@ -577,7 +577,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_SESDUR", new SessionDurationChanged
+                Broadcast("N_SESDUR", new SessionDurationChanged
                 {
                     Duration = sessionDuration == null ? String.Empty : sessionDuration.EditValue
                 });
@@ -587,14 +587,14 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_SESTIMCFGCHG", new SessionTimingConfigurationChanged
+                Broadcast("N_SESTIMCFGCHG", new SessionTimingConfigurationChanged
                 {
                     Config = cfg
                 });
             }
         }
 
-        private void Braodcast(string commandName, object message)
+        private void Broadcast(string commandName, object message)
         {
             using (_instrumentation.Instrument())
             {
@@ -621,9 +621,9 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                if (_currentTimingStateSatate != null)
+                if (_currentTimingState != null)
                 {
-                    Send(session, "N_TSTATE", _currentTimingStateSatate);
+                    Send(session, "N_TSTATE", _currentTimingState);
                 }
             }
         }
@@ -634,16 +634,16 @@ namespace ObriNoService
             {
                 // The latest timing state is kept so NotifyTimingState can replay it to a client
                 // that joins later.
-                _currentTimingStateSatate = new TimingStateChanged
+                _currentTimingState = new TimingStateChanged
                 {
                     SessionId = sessionId,
                     TimingState = (TimingState)raceState,
                     UnderYellow = underYellow
                 };
 
-                Braodcast("N_TSTATE", _currentTimingStateSatate);
+                Broadcast("N_TSTATE", _currentTimingState);
                 var arriveAndDriveSettingsChanged = GetArriveAndDriveSettings();
-                Braodcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
+                Broadcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
             }
         }
 
@@ -653,7 +653,7 @@ namespace ObriNoService
             {
                 _logger.InfoFormat("Handling SessionStatusChanged; session {0}, status: {1}", sessionId, status);
 
-                Braodcast("N_SESSTATE", new SessionStateChanged
+                Broadcast("N_SESSTATE", new SessionStateChanged
                 {
                     SessionId = sessionId,
                     EventId = eventId,
@@ -673,7 +673,7 @@ namespace ObriNoService
                 // when a session finishes.
                 if (status == RaceStatus.Finished)
                 {
-                    Braodcast("N_UPDSESCNFRES", new ConfirmedResultChanged
+                    Broadcast("N_UPDSESCNFRES", new ConfirmedResultChanged
                     {
                         SessionId = sessionId,
                         EventId = eventId,
@@ -681,7 +681,7 @@ namespace ObriNoService
                     });
 
                     var arriveAndDriveSettingsChanged = GetArriveAndDriveSettings();
-                    Braodcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
+                    Broadcast("N_ADSETCHG", arriveAndDriveSettingsChanged);
                 }
             }
         }
@@ -740,7 +740,7 @@ namespace ObriNoService
                     PublishResult = _timingEngine.PublishLiveResults
                 };
 
-                Braodcast("N_RESULT", _currentSessionResult);
+                Broadcast("N_RESULT", _currentSessionResult);
             }
         }
 
@@ -939,7 +939,7 @@ namespace ObriNoService
             {
                 using (_instrumentation.Instrument())
                 {
-                    Braodcast("N_PASADD", new PassingAdded
+                    Broadcast("N_PASADD", new PassingAdded
                     {
                         SessionId = passing.Session?.Id ?? 0,
                         Passing = passing.ToPassingInfo(isLive)
@@ -951,7 +951,7 @@ namespace ObriNoService
     {
         using (_instrumentation.Instrument())
         {
-            Braodcast("N_AUXINPADD", new AuxInputAdded
+            Broadcast("N_AUXINPADD", new AuxInputAdded
             {
                 SessionId = input.Session?.Id ?? 0,
                 AuxInput = new AuxInputInfo
@@ -973,7 +973,7 @@ namespace ObriNoService
                 // An empty set is ignored, and the session id is taken from the first passing.
                 if (passings.Any())
                 {
-                    Braodcast("N_PASUPD", new PassingsUpdated
+                    Broadcast("N_PASUPD", new PassingsUpdated
                     {
                         SessionId = passings.First().Session.Id,
                         Passings = passings.Select(p => p.ToPassingInfo(isLiveMessage: false)).ToArray()
@@ -986,7 +986,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_SESTIME", new SessionTimeChanged
+                Broadcast("N_SESTIME", new SessionTimeChanged
                 {
                     Time = raceTime.ToTimeStamp(),
                     RunningTime = runningTime.ToTimeStamp()
@@ -1028,7 +1028,7 @@ namespace ObriNoService
                     ManualEndMode = duration.ManualEndMode
                 };
 
-                Braodcast("N_REMDUR", _currentRemainingDuration);
+                Broadcast("N_REMDUR", _currentRemainingDuration);
             }
         }
 
@@ -1040,7 +1040,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_WARN", new SessionWarning
+                Broadcast("N_WARN", new SessionWarning
                 {
                     SessionId = warning.SessionId,
                     Message = warning.Message
@@ -1052,7 +1052,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_SESTMRPSD", new SessionTimerPaused
+                Broadcast("N_SESTMRPSD", new SessionTimerPaused
                 {
                     ElapsedTime = pauseTime
                 });
@@ -1063,7 +1063,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_SESTMRRES", new SessionTimerResumed());
+                Broadcast("N_SESTMRRES", new SessionTimerResumed());
             }
         }
 
@@ -1076,7 +1076,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_LOOPSTSCHG", new LoopStatusChanged
+                Broadcast("N_LOOPSTSCHG", new LoopStatusChanged
                 {
                     Loop = loop
                 });
@@ -1098,7 +1098,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_ADSETCHG", GetArriveAndDriveSettings());
+                Broadcast("N_ADSETCHG", GetArriveAndDriveSettings());
             }
         }
 
@@ -1106,7 +1106,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_CMPQCHG", new EventCompetitorQueueChanged
+                Broadcast("N_CMPQCHG", new EventCompetitorQueueChanged
                 {
                     EventId = eventId
                 });
@@ -1117,7 +1117,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_MISLAPS", new MayHaveMissedLaps());
+                Broadcast("N_MISLAPS", new MayHaveMissedLaps());
             }
         }
 
@@ -1126,7 +1126,7 @@ namespace ObriNoService
             using (_instrumentation.Instrument())
             {
 
-                Braodcast("N_SESWEACHG", new SessionWeatherChanged
+                Broadcast("N_SESWEACHG", new SessionWeatherChanged
                 {
                     SessionId = sessionId,
                     WeatherStatus = weatherStatus.ToWeatherStatusInfo()
@@ -1138,7 +1138,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_UPDCOMP", new CompetitorUpdated
+                Broadcast("N_UPDCOMP", new CompetitorUpdated
                 {
                     EventId = eventId,
                     OriginalEventCompetitorId = ec.Id,
@@ -1152,7 +1152,7 @@ namespace ObriNoService
         {
             using (_instrumentation.Instrument())
             {
-                Braodcast("N_ASGNKART", new KartAssigned
+                Broadcast("N_ASGNKART", new KartAssigned
                 {
                     SessionId = session.Id,
                     RaceCompetitorId = raceCompetitor.Id,
@@ -1191,7 +1191,7 @@ namespace ObriNoService
             _currentSession = null;
             _server = null;
             _sessionEvents.Clear();
-            _currentTimingStateSatate = null;
+            _currentTimingState = null;
             _currentSessionResult = null;
             _currentRemainingDuration = null;
         }

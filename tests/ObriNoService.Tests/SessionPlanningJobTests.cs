@@ -94,7 +94,7 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
-        public async Task ArchivingATracksRecords_KeepsTheClasssRecordsOnOtherTracks()
+        public async Task ArchivingATracksRecords_KeepsTheClassRecordsOnOtherTracks()
         {
             var client = _club.Client;
             var otherTrack = (await client.AddTrack("OTR", "Other Circuit", 800, "Standard", false, false, null, null, new TrackFlagPointInfo[0])).TrackId;

@@ -121,7 +121,7 @@ namespace ObriNoService.Command
             public int SessionId { get; set; }
             public int RaceCompetitorId { get; set; }
             public int EventCompetitorId { get; set; }
-            public string CompettorNumber { get; set; }
+            public string CompetitorNumber { get; set; }
             public int PersonalTx { get; set; }
             public int HireTx { get; set; }
             public int TxNumber
@@ -234,7 +234,7 @@ namespace ObriNoService.Command
                     .Select(() => s.Id).WithAlias(() => scDto.SessionId)
                     .Select(() => rc.Id).WithAlias(() => scDto.RaceCompetitorId)
                     .Select(() => ec.Id).WithAlias(() => scDto.EventCompetitorId)
-                    .Select(() => comp.Number).WithAlias(() => scDto.CompettorNumber)
+                    .Select(() => comp.Number).WithAlias(() => scDto.CompetitorNumber)
                     .Select(() => comp.PersonalTransponder).WithAlias(() => scDto.PersonalTx)
                     .Select(() => ec.HireTransponder).WithAlias(() => scDto.HireTx)
                 )
@@ -337,8 +337,8 @@ namespace ObriNoService.Command
                             .Any(x => x.Count() > 1);
                         // Blank numbers are ignored. Numbers are compared as exact ordinal
                         // strings, so "7" and "07" are not duplicates.
-                        hasDuplicateNumbers = competitors.Where(x => !string.IsNullOrWhiteSpace(x.CompettorNumber))
-                            .ToLookup(x => x.CompettorNumber)
+                        hasDuplicateNumbers = competitors.Where(x => !string.IsNullOrWhiteSpace(x.CompetitorNumber))
+                            .ToLookup(x => x.CompetitorNumber)
                             .Any(x => x.Count() > 1);
                     }
                     else

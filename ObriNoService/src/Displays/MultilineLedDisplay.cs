@@ -418,14 +418,14 @@ namespace ObriNoService.Displays
 				var len = message.Length + 11;
 				var strLength = len.ToString().PadLeft(4, '0');
 				var body = $"{'A'}{strLength}00000000080{message}";
-				var checksum = CalclateChecksum(body);
+				var checksum = CalculateChecksum(body);
 				var strMsg = $"#@&{body}";
 
 				var bytes = Encoding.ASCII.GetBytes(strMsg).Concat(new byte[] { (byte)checksum }).ToArray();
 				serialPort.Send(bytes);
 			}
 
-			private int CalclateChecksum(string msg)
+			private int CalculateChecksum(string msg)
 			{
 				var sum = msg.Select(c => (int)c).Sum();
 				int h = sum / 256 * 256;
@@ -548,12 +548,12 @@ namespace ObriNoService.Displays
 			private void SendMessage(ISerialPort serialPort, int displayId, string message)
 			{
 				var msg = (new byte[] {0x00, 0x53, (byte) displayId, 0x03}).Concat(Encoding.ASCII.GetBytes(message.PadRight(384, ' '))).Concat(new byte[] { 0x04 }).ToArray();
-				var checksum = CalclateChecksum(msg);
+				var checksum = CalculateChecksum(msg);
 				var bytes = msg.Concat(new[] {(byte) checksum}).ToArray();
 				serialPort.Send(bytes);
 			}
 
-			private int CalclateChecksum(byte[] data)
+			private int CalculateChecksum(byte[] data)
 			{
 				return data.Aggregate(0, (current, c) => current ^ c);
 			}
@@ -696,12 +696,12 @@ namespace ObriNoService.Displays
 				}
 				msg.Add(0x04);
 
-				var checksum = CalclateChecksum(msg);
+				var checksum = CalculateChecksum(msg);
 				var bytes = msg.Concat(new[] { (byte)checksum }).ToArray();
 				serialPort.Send(bytes);
 			}
 
-			private int CalclateChecksum(IEnumerable<byte> data)
+			private int CalculateChecksum(IEnumerable<byte> data)
 			{
 				return data.Aggregate(0, (current, c) => current ^ c);
 			}

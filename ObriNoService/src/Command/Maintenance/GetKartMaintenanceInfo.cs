@@ -79,7 +79,7 @@ namespace ObriNoService.Command.Maintenance
                             LastWork = x.Log?.LastChanged
                         };
                         
-                        log.HoursRemaining = CalclateServiceRemainingHours(x.si, x.Log, kartUsage);
+                        log.HoursRemaining = CalculateServiceRemainingHours(x.si, x.Log, kartUsage);
 
                         // Laps left only count for lap-based items with a recorded last change at
                         // a non-zero lap count; otherwise 0. E.g. interval 500, laps 1200, last
@@ -156,7 +156,7 @@ namespace ObriNoService.Command.Maintenance
         /// Returns hours left before an hour-based service is due, never below 0; any other
         /// interval type yields 0.
         /// </summary>
-        private static double CalclateServiceRemainingHours(ServiceItem si, KartServiceLog log, Tuple<int, TimeStamp> kartUsage)
+        private static double CalculateServiceRemainingHours(ServiceItem si, KartServiceLog log, Tuple<int, TimeStamp> kartUsage)
         {
             if (si.ServiceIntervalType != ServiceIntervalType.Hours)
             {

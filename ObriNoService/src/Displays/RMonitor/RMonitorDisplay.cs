@@ -95,7 +95,7 @@ namespace ObriNoService.Displays.RMonitor
                 .ToList();
 
             // Sorting copies the list but the elements are the same objects, so setting
-            // BestLapPostion here also sets it on the items in results.
+            // BestLapPosition here also sets it on the items in results.
             var positionedResults = results
                 .OrderBy(r => r, new CompetitorResultComparer())
                 .ToList();
@@ -103,7 +103,7 @@ namespace ObriNoService.Displays.RMonitor
             // Best-lap positions are 1-based. With three ranked results they get 1, 2 and 3.
             for (int i = 1; i <= positionedResults.Count; i++)
             {
-                positionedResults[i - 1].BestLapPostion = i;
+                positionedResults[i - 1].BestLapPosition = i;
             }
 
             // A number counts as duplicate when two or more results in this update share it. Such
@@ -236,7 +236,7 @@ namespace ObriNoService.Displays.RMonitor
         public TimeStamp BestLapTimestamp { get; private set; }
         public int BestLapNumber { get; private set; }
         public int GridPosition { get; private set; }
-        public int BestLapPostion { get; set; }
+        public int BestLapPosition { get; set; }
 
         public static CompetitorResult FromCompetitorInfo(CompetitorInfo ci) => new()
         {
@@ -336,7 +336,7 @@ namespace ObriNoService.Displays.RMonitor
             var totalTimeChanged = Set(() => TotalTime, v => TotalTime = v, res.RaceTime.ToTimeSpan());
             var bestLaptimeChanged = Set(() => BestLapTime, v => BestLapTime = v, res.BestLaptime.ToTimeSpan());
             var bestLapNumberChanged = Set(() => BestLapNumber, v => BestLapNumber = v, res.BestLapNumber);
-            var bestLapPositionChanged = Set(() => BestLapPosition, v => BestLapPosition = v, res.BestLapPostion);
+            var bestLapPositionChanged = Set(() => BestLapPosition, v => BestLapPosition = v, res.BestLapPosition);
 
             var anyStatusChanged = numberChanged
                 || firstNameChanged
