@@ -375,9 +375,9 @@ namespace ObriNoService.Builders
             // forward to a later session.
             foreach (var linkedMerge in linkedMerges)
             {
-                if (sessionsByName.TryGetValue(linkedMerge.Item2.Repecharge, out var repechargedSession))
+                if (sessionsByName.TryGetValue(linkedMerge.Item2.Repecharge, out var repechageSession))
                 {
-                    linkedMerge.Item1.Repechage = repechargedSession;
+                    linkedMerge.Item1.Repechage = repechageSession;
                     linkedMerge.Item1.NumberToQualify = (short)linkedMerge.Item2.Promote;
                 }
             }
@@ -446,12 +446,12 @@ namespace ObriNoService.Builders
                         // Groups that share any session in the rule's set are joined into one
                         // cluster, so competitors from the joined groups are spread across the
                         // same sessions.
-                        var groupsShareingSessions = new List<HashSet<CompetitorGroup>>();
+                        var groupsSharingSessions = new List<HashSet<CompetitorGroup>>();
 
                         foreach (var grp in groups)
                         {
                             var groupSessions = gridGenSessions.Where(s => s.Groups.Any(g => g.Equals(grp))).SelectMany(s => s.Groups).Distinct().ToList();
-                            var hs = groupsShareingSessions.FirstOrDefault(hg => groupSessions.Any(sg => hg.Contains(sg)));
+                            var hs = groupsSharingSessions.FirstOrDefault(hg => groupSessions.Any(sg => hg.Contains(sg)));
 
                             if (hs != null)
                             {
@@ -459,11 +459,11 @@ namespace ObriNoService.Builders
                             }
                             else
                             {
-                                groupsShareingSessions.Add(new HashSet<CompetitorGroup>(groupSessions));
+                                groupsSharingSessions.Add(new HashSet<CompetitorGroup>(groupSessions));
                             }
                         }
 
-                        foreach (var competitorGroups in groupsShareingSessions)
+                        foreach (var competitorGroups in groupsSharingSessions)
                         {
                             var sessionsGroupIsIn = gridGenSessions.Where(s => s.Groups.Any(sg => competitorGroups.Contains(sg))).ToList();
                             var groupCompetitors = competitors.Where(c => competitorGroups.Contains(c.Group)).ToList().AsReadOnly();

@@ -130,9 +130,9 @@ namespace ObriNoService.Command
                 // The merge belongs to every event its sources come from, not only the event that
                 // was requested. For example, sessions from events 1 and 2 plus a merge covering
                 // events 2 and 3 give the events 1, 2 and 3.
-                var evnts = avm.QualifyingSessions.Select(s => s.Event).Concat(
+                var events = avm.QualifyingSessions.Select(s => s.Event).Concat(
                     avm.QualifyingMerges.SelectMany(m => m.Events)).Distinct().ToList();
-                avm.Events.AddRange(evnts);
+                avm.Events.AddRange(events);
 
                 // The same scheme id may appear in both lists, and it is then added once as a heat
                 // scheme and once as a championship scheme.

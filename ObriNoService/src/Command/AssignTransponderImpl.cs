@@ -116,9 +116,9 @@ namespace ObriNoService.Command
 
                 // The kart map is used only when both the service setting and the event allow it,
                 // and only for a positive transponder number.
-                bool useKartNuberMap = _settings.UseTransponderMap && session.Event.UseTransponderMap;
+                bool useKartNumberMap = _settings.UseTransponderMap && session.Event.UseTransponderMap;
                 bool kartSetViaMap = false;
-                if (useKartNuberMap && args.Transponder > 0)
+                if (useKartNumberMap && args.Transponder > 0)
                 {
                     var mapEntry = _nhSession.QueryOver<TransponderMap>().Where(m => m.TransponderId == args.Transponder).List().FirstOrDefault();
                     if (mapEntry != null)
@@ -195,7 +195,7 @@ namespace ObriNoService.Command
             }
             // A kart assignment message is sent only when the kart number came from the
             // transponder map.
-            if (useKartNuberMap && kartSetViaMap && raceCompetitor != null)
+            if (useKartNumberMap && kartSetViaMap && raceCompetitor != null)
             {
                 _messenger.Send(new KartAssignmentChangedMessage { SessionId = args.SessionId, UseTxMap = true, RaceCompetitorIds = new[] { raceCompetitor.Id } });
             }

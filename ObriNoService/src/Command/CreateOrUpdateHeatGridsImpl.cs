@@ -74,7 +74,7 @@ namespace ObriNoService.Command
 
 
             List<Session> createdSessions;
-            List<Session> upatedSessions;
+            List<Session> updatedSessions;
 
             using (var tx = _nhSession.BeginTransactionEx())
             {
@@ -177,15 +177,15 @@ namespace ObriNoService.Command
                 var (created, updatedMerge) = builder.CreateSessions(evt, racesToCreate, merge);
                 // Unsaved sessions have Id 0; those with an Id already exist and count as updated.
                 createdSessions = created.Where(x => x.Id == 0).ToList();
-                upatedSessions = created.Where(x => x.Id > 0).ToList();
+                updatedSessions = created.Where(x => x.Id > 0).ToList();
 
-                var firstHeat = createdSessions.Concat(upatedSessions).FirstOrDefault(s => s.SessionType?.Id == (int)SessionTypeEnum.Heat && !string.IsNullOrWhiteSpace(s.GridKey));
+                var firstHeat = createdSessions.Concat(updatedSessions).FirstOrDefault(s => s.SessionType?.Id == (int)SessionTypeEnum.Heat && !string.IsNullOrWhiteSpace(s.GridKey));
 
                 if (firstHeat != null)
                 {
                     // Heats of this class group that already exist but were not regenerated keep
                     // no competitors, so stale grids do not linger.
-                    foreach (var h in evt.FindSessionsForClassGroup(firstHeat.GridKey, "H").Where(h=>h.Id>0 && !upatedSessions.Any(s=>s.Id == h.Id)).ToList())
+                    foreach (var h in evt.FindSessionsForClassGroup(firstHeat.GridKey, "H").Where(h=>h.Id>0 && !updatedSessions.Any(s=>s.Id == h.Id)).ToList())
                     {
                         h.ClearCompetitors();
                         _nhSession.SaveOrUpdate(h);
@@ -279,9 +279,9 @@ namespace ObriNoService.Command
                 }
             }
 
-            if (upatedSessions != null)
+            if (updatedSessions != null)
             {
-                foreach (var evtSes in upatedSessions)
+                foreach (var evtSes in updatedSessions)
                 {
                     _messenger.Send(new SessionUpdated() { SessionId = evtSes.Id, EventId = evtSes.Event.Id });
                 }

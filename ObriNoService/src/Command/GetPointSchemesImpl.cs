@@ -20,14 +20,14 @@ namespace ObriNoService.Command
         public override GetPointSchemesArgs.Response Execute(GetPointSchemesArgs args)
         {
             // Queries the base type, so every points scheme subclass is returned.
-            var pointsSchemeq = _nhSession.QueryOver<PointsSchemeBase>();
+            var pointsSchemeQuery = _nhSession.QueryOver<PointsSchemeBase>();
             // Archived here means soft-deleted; deleted schemes are hidden unless ShowArchived is
             // set.
             if (!args.ShowArchived) {
-                pointsSchemeq = pointsSchemeq.Where(x => x.Deleted == false);
+                pointsSchemeQuery = pointsSchemeQuery.Where(x => x.Deleted == false);
             }
 
-            var results = pointsSchemeq.List()
+            var results = pointsSchemeQuery.List()
                 .Select(st => new PointSchemeInfo() {
                     PointSchemeId = st.Id,
                     PointSchemeName = st.Name,

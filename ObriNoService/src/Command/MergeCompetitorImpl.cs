@@ -46,12 +46,12 @@ namespace ObriNoService.Command
 
                 foreach (var e in events)
                 {
-                    var compentitorsToRemove = e
+                    var eventCompetitorsToRemove = e
                         .EventCompetitors
                         .Where(c=>c.Competitor.Id == args.IdOfCompetitorToRemove)
                         .ToList();
 
-                    if (compentitorsToRemove.Count == 0)
+                    if (eventCompetitorsToRemove.Count == 0)
                         continue;
 
                     var eventCompetitorToKeep = e.EventCompetitors.FirstOrDefault(c => c.Competitor.Id == args.IdOfCompetitorToKeep);
@@ -59,7 +59,7 @@ namespace ObriNoService.Command
                     // least one lap, or null when the kept competitor has no entry in this event.
                     var keepLaps = eventCompetitorToKeep == null ? null: e.Sessions.FirstOrDefault(s => s.RaceCompetitors.Any(rc => rc.EventCompetitor != null && rc.EventCompetitor.Competitor == competitorToKeep && s.GetLapsForCompetitor(rc).Any()));
 
-                    foreach (var compentitorToRemove in compentitorsToRemove)
+                    foreach (var eventCompetitorToRemove in eventCompetitorsToRemove)
                     {
                         if (eventCompetitorToKeep != null)
                         {
@@ -77,21 +77,21 @@ namespace ObriNoService.Command
                             // entry is reassigned, so the entry holding laps always survives.
                             if (removeLaps == null)
                             {
-                                e.RemoveCompetitor(compentitorToRemove.Competitor);
-                                _nhSession.Delete(compentitorToRemove);
+                                e.RemoveCompetitor(eventCompetitorToRemove.Competitor);
+                                _nhSession.Delete(eventCompetitorToRemove);
                             }
                             else
                             {
                                 e.RemoveCompetitor(eventCompetitorToKeep.Competitor);
                                 _nhSession.Delete(eventCompetitorToKeep);
-                                compentitorToRemove.Competitor = competitorToKeep;
+                                eventCompetitorToRemove.Competitor = competitorToKeep;
                             }
                         }
                         else
                         {
                             // The kept competitor has no entry in this event, so the existing
                             // entry is just repointed to it.
-                            compentitorToRemove.Competitor = competitorToKeep;
+                            eventCompetitorToRemove.Competitor = competitorToKeep;
                         }
                     }
                 }

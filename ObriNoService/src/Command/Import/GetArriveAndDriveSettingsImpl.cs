@@ -47,7 +47,7 @@ namespace ObriNoService.Command.Import
             var runIndividualSessions = true;
             var runDuration = SessionDuration.WithTime(10.Minutes());
             var delay = 90;
-            var hideCompeitorAfter = 120;
+            var hideCompetitorAfter = 120;
 
             var printResult = false;
             var printLaptimes = false;
@@ -104,7 +104,7 @@ namespace ObriNoService.Command.Import
                         // time to one value, e.g. 60 gives 60 for each; zero or a negative value
                         // keeps the defaults of 90 and 120.
                         delay = endRunAfter;
-                        hideCompeitorAfter = endRunAfter;
+                        hideCompetitorAfter = endRunAfter;
                     }
 
                     // Each print and publish flag changes only when its key is present; otherwise
@@ -144,7 +144,7 @@ namespace ObriNoService.Command.Import
                         RunIndividualSessions = runIndividualSessions,
                         RunDuration = runDuration.EditValue,
                         DelayBetweenSessions = delay,
-                        HideCompeitorAfter = hideCompeitorAfter,
+                        HideCompeitorAfter = hideCompetitorAfter,
                         AutoPrintResult = printResult,
                         AutoPrintLaptimes = printLaptimes,
                         PublishResultsToWeb = publishResult

@@ -436,13 +436,13 @@ namespace ObriNoService.Command.Templates
                             earliest: evt.Date,
                             latest: evt.EndDate),
                         (
-                            viets,
+                            range,
                             session) => 
                         (
-                            earliest: viets.earliest,
-                            latest: session.ScheduledStartTime.Value.Date > viets.latest
+                            earliest: range.earliest,
+                            latest: session.ScheduledStartTime.Value.Date > range.latest
                                 ? session.ScheduledStartTime.Value.Date
-                                : viets.latest));    
+                                : range.latest));    
 
 
                 if (lastDate > firstDate)

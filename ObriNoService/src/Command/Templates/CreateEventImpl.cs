@@ -354,14 +354,14 @@ namespace ObriNoService.Command.Templates
                 {
                     evBuilder.WithAllCompetitorsSignedOn();
                     var champ = classChampMap.Select(x => x.Value).FirstOrDefault().Item1;
-                    var numberDisaplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.CompetitorNumber);
+                    var numberDisplayMode = ta.NumberDisplayMode != null ? ta.NumberDisplayMode.Value : (useTransponders ? ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber : promoter != null ? promoter.DriverNumberDisplayMode : ObriNo.Core.Enums.NumberDisplayMode.CompetitorNumber);
                     var prefix = ta.CompetitorPrefix ?? "Driver";
                     if (champ != null)
                     {
                         Enumerable.Range(1, ta.NumberOfCompetitors)
                             .Select(i =>
                             evBuilder.WithCompetitor(
-                                numberDisaplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
+                                numberDisplayMode == ObriNo.Core.Enums.NumberDisplayMode.TransponderNumber ? string.Empty : i.ToString(),
                                 $"{prefix} {i} ",
                                 champ.RaceClass,
                                 false)).ToList();

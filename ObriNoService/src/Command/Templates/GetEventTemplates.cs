@@ -69,7 +69,7 @@ namespace ObriNoService.Command.Templates
             });
         }
 
-        private TemplateSessionInfo[] GetSessionSettings(EventTemplate eventTemplate, Dictionary<int, SessionTypeBase> sessionTypesz)
+        private TemplateSessionInfo[] GetSessionSettings(EventTemplate eventTemplate, Dictionary<int, SessionTypeBase> sessionTypes)
         {
             // A null result means the parameters could not be read, and the template is then shown
             // with no sessions.
@@ -89,7 +89,7 @@ namespace ObriNoService.Command.Templates
             {
                 // Sessions whose type id is unknown are dropped from the result rather than
                 // reported.
-                if (sessionTypesz.TryGetValue(s.Type, out var sessionType))
+                if (sessionTypes.TryGetValue(s.Type, out var sessionType))
                 {
                     return new TemplateSessionInfo
                                {

@@ -87,11 +87,11 @@ namespace ObriNoService.Integrations.Import
         /// Only ImportUrl and ImportToken are sent here; ImportKey and ImportResources are not used
         /// for results.
         /// </summary>
-        public async Task UpdateEventResults(Promoter promoter, string extenalEventId, string eventResultsUrl, ImportSessionResult[] sessionResults, bool eventComplete)
+        public async Task UpdateEventResults(Promoter promoter, string externalEventId, string eventResultsUrl, ImportSessionResult[] sessionResults, bool eventComplete)
         {
-            _logger.Info($"Updating results for external event {extenalEventId} resultsUrl: {eventResultsUrl}, eventComplete: {eventComplete}");
+            _logger.Info($"Updating results for external event {externalEventId} resultsUrl: {eventResultsUrl}, eventComplete: {eventComplete}");
             var source = CreateEventSource(promoter.EventSource);
-            await source.UpdateEventResults(promoter.ImportUrl, promoter.ImportToken, extenalEventId, eventResultsUrl, sessionResults, eventComplete);
+            await source.UpdateEventResults(promoter.ImportUrl, promoter.ImportToken, externalEventId, eventResultsUrl, sessionResults, eventComplete);
         }
 
         public ImportEventDetails GetCachedImport(Guid importId)

@@ -174,12 +174,12 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
         private async Task<TResult> FetchFromServer<TResponse, TResult>(Uri uri, string token, 
             Func<TResponse, TResult> resultConverter)
         {
-            using (var httpClinet = new HttpClient())
+            using (var httpClient = new HttpClient())
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 // The API expects the "Token token=<value>" authorization scheme on every request.
                 request.Headers.Add("Authorization", "Token token=" + token);
-                var response = await httpClinet.SendAsync(request);
+                var response = await httpClient.SendAsync(request);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -197,7 +197,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
 
         private async Task PostToServer(Uri uri, string token, object body)
         {
-            using (var httpClinet = new HttpClient())
+            using (var httpClient = new HttpClient())
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, uri);
                 request.Headers.Add("Authorization", "Token token=" + token);
@@ -206,7 +206,7 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
                 {
                     request.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
                 }
-                var response = await httpClinet.SendAsync(request);
+                var response = await httpClient.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)
                 {
