@@ -49,9 +49,9 @@ public class UpdatePassingStatusImpl :
       {
         // Throws when the session id is unknown, so the transaction is rolled back on dispose and
         // nothing is committed.
-        Session session = this._nhSession.Get<Session>((Object) args.SessionId);
+        Session session = this._nhSession.Get<Session>(args.SessionId);
         if (session == null)
-          throw new Exception(string.Format("Session {0} not found", (Object) args.SessionId));
+          throw new Exception(string.Format("Session {0} not found", args.SessionId));
         HashSet<Lap> lapSet = [];
         int sectors = 0;
         Passing passing = session.GetPassing(args.PassingId);
@@ -65,13 +65,13 @@ public class UpdatePassingStatusImpl :
           }, newStatus);
           source.AddRange(passings);
           foreach (Passing passing1 in source)
-            this._nhSession.SaveOrUpdate((Object) passing1);
+            this._nhSession.SaveOrUpdate(passing1);
           // Results are recalculated after the changed passings are saved, so the committed result
           // reflects the new status.
           session.RecalculateResult();
           // Uses the largest sector count seen in the first 10 laps; for example, competitors with
           // 2, 3 and 3 sectors give 3. An empty session gives 0.
-          sectors = session.GetSessionLaps().Take<Lap>(10).SelectMany<Lap, CompetitorLap>((Func<Lap, IEnumerable<CompetitorLap>>) (l => (IEnumerable<CompetitorLap>) l.Competitors)).Select<CompetitorLap, int>((Func<CompetitorLap, int>) (l => l.SectorTimes.Count)).OrderByDescending<int, int>((Func<int, int>) (x => x)).FirstOrDefault<int>();
+          sectors = session.GetSessionLaps().Take<Lap>(10).SelectMany<Lap, CompetitorLap>(l => l.Competitors).Select<CompetitorLap, int>(l => l.SectorTimes.Count).OrderByDescending<int, int>(x => x).FirstOrDefault<int>();
           lapSet.AddRange<Lap>(laps);
         }
         transaction.Commit();
@@ -85,14 +85,14 @@ public class UpdatePassingStatusImpl :
           this._messenger.Send<LapsChanged>(new LapsChanged()
           {
             SessionId = session.Id,
-            ChangedLaps = lapSet.Select<Lap, LapInfo>((Func<Lap, LapInfo>) (x => x.ToLapInfo(sectors, session.ChequeredFlagTimestamp, session))).ToArray<LapInfo>(),
+            ChangedLaps = lapSet.Select<Lap, LapInfo>(x => x.ToLapInfo(sectors, session.ChequeredFlagTimestamp, session)).ToArray<LapInfo>(),
             MaxSequence = session.MaxLapSequence()
           });
         if (source.Any<Passing>())
           this._messenger.Send<PassingsUpdated>(new PassingsUpdated()
           {
             SessionId = args.SessionId,
-            Passings = source.Select<Passing, PassingInfo>((Func<Passing, PassingInfo>) (p => p.ToPassingInfo())).ToArray<PassingInfo>()
+            Passings = source.Select<Passing, PassingInfo>(p => p.ToPassingInfo()).ToArray<PassingInfo>()
           });
       }
     }
