@@ -36,7 +36,7 @@ public class UpdatePassingStatusImpl :
   public override UpdatePassingStatusArgs.Response Execute(UpdatePassingStatusArgs args)
   {
     PassingStatus newStatus = args.NewStatus.ToPassingStatus();
-    List<Passing> source = [];
+    List<Passing> updatedPassings = [];
     // When the session is the live race, the engine owns the passing state, so no database write
     // or notification happens here.
     if (_timingEngine.Race != null && _timingEngine.Race.Id == args.SessionId)
@@ -63,9 +63,9 @@ public class UpdatePassingStatusImpl :
           {
             passing
           }, newStatus);
-          source.AddRange(passings);
-          foreach (Passing passing1 in source)
-            this._nhSession.SaveOrUpdate(passing1);
+          updatedPassings.AddRange(passings);
+          foreach (Passing updatedPassing in updatedPassings)
+            this._nhSession.SaveOrUpdate(updatedPassing);
           // Results are recalculated after the changed passings are saved, so the committed result
           // reflects the new status.
           session.RecalculateResult();
@@ -88,11 +88,11 @@ public class UpdatePassingStatusImpl :
             ChangedLaps = lapSet.Select<Lap, LapInfo>(x => x.ToLapInfo(sectors, session.ChequeredFlagTimestamp, session)).ToArray<LapInfo>(),
             MaxSequence = session.MaxLapSequence()
           });
-        if (source.Any<Passing>())
+        if (updatedPassings.Any<Passing>())
           this._messenger.Send<PassingsUpdated>(new PassingsUpdated()
           {
             SessionId = args.SessionId,
-            Passings = source.Select<Passing, PassingInfo>(p => p.ToPassingInfo()).ToArray<PassingInfo>()
+            Passings = updatedPassings.Select<Passing, PassingInfo>(p => p.ToPassingInfo()).ToArray<PassingInfo>()
           });
       }
     }
