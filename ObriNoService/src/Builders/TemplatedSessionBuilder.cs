@@ -512,7 +512,7 @@ namespace ObriNoService.Builders
                                     }
                                 }
                             }
-                            if (sessionsGroupIsIn.Any(x => x.SessionType?.Id == (int)SessionTypeEnum.TimedRace || x.SessionType?.Id == (int)SessionTypeEnum.Timed))
+                            if (sessionsGroupIsIn.Any(x => x.SessionType?.Id == SessionTypeEnum.TimedRace || x.SessionType?.Id == SessionTypeEnum.Timed))
                             {
                                 evt.ShowGridGeneration = true;
                                 evt.AddGridSetting(competitorGroups, gridGenRule.HeatsPerDriver, gridGenRule.MaxOnGrid, gridGenRule.KeepGroupsTogether);
@@ -621,21 +621,21 @@ namespace ObriNoService.Builders
         {
             string code;
 
-            if (si.SessionTypeId == (int)SessionTypeEnum.Practice)
+            if (si.SessionTypeId == SessionTypeEnum.Practice)
             {
                 code = "p";
             }
-            else if (si.SessionTypeId == (int)SessionTypeEnum.Qualifying)
+            else if (si.SessionTypeId == SessionTypeEnum.Qualifying)
             {
                 // Qualifying uses the "h" code when the template also has a practice session, and
                 // "p" otherwise.
-                code = ta.Sessions.Any(s => s.SessionTypeId == (int) SessionTypeEnum.Practice) ? "h" : "p";
+                code = ta.Sessions.Any(s => s.SessionTypeId == SessionTypeEnum.Practice) ? "h" : "p";
             }
-            else if (si.SessionTypeId == (int)SessionTypeEnum.TimedRace || si.SessionTypeId == (int)SessionTypeEnum.Heat)
+            else if (si.SessionTypeId == SessionTypeEnum.TimedRace || si.SessionTypeId == SessionTypeEnum.Heat)
             {
                 code = "h";
             }
-            else if (si.SessionTypeId == (int) SessionTypeEnum.Final)
+            else if (si.SessionTypeId == SessionTypeEnum.Final)
             {
                 // A final counts as a "b" final when some template session names it as its
                 // repechage, and as an "a" final otherwise.

@@ -179,7 +179,7 @@ namespace ObriNoService.Command
                 createdSessions = created.Where(x => x.Id == 0).ToList();
                 updatedSessions = created.Where(x => x.Id > 0).ToList();
 
-                var firstHeat = createdSessions.Concat(updatedSessions).FirstOrDefault(s => s.SessionType?.Id == (int)SessionTypeEnum.Heat && !string.IsNullOrWhiteSpace(s.GridKey));
+                var firstHeat = createdSessions.Concat(updatedSessions).FirstOrDefault(s => s.SessionType?.Id == SessionTypeEnum.Heat && !string.IsNullOrWhiteSpace(s.GridKey));
 
                 if (firstHeat != null)
                 {

@@ -85,24 +85,24 @@ namespace ObriNoService.Command
             public bool IsFinal()
             {
                 // Only Final and FinalB count as finals for HasAllCompetitors.
-                return SessionTypeId == (int)SessionTypeEnum.Final || SessionTypeId == (int)SessionTypeEnum.FinalB;
+                return SessionTypeId == SessionTypeEnum.Final || SessionTypeId == SessionTypeEnum.FinalB;
             }
 
             public bool IsRace()
             {
                 switch (SessionTypeId)
                 {
-                    case (int)SessionTypeEnum.Practice:
-                    case (int)SessionTypeEnum.Qualifying:
-                    case (int)SessionTypeEnum.Grid:
+                    case SessionTypeEnum.Practice:
+                    case SessionTypeEnum.Qualifying:
+                    case SessionTypeEnum.Grid:
                         return false;
-                    case (int)SessionTypeEnum.HeatA:
-                    case (int)SessionTypeEnum.HeatB:
-                    case (int)SessionTypeEnum.Final:
-                    case (int)SessionTypeEnum.Warmup:
-                    case (int)SessionTypeEnum.FinalB:
-                    case (int)SessionTypeEnum.Quickfire:
-                    case (int)SessionTypeEnum.Transition:
+                    case SessionTypeEnum.HeatA:
+                    case SessionTypeEnum.HeatB:
+                    case SessionTypeEnum.Final:
+                    case SessionTypeEnum.Warmup:
+                    case SessionTypeEnum.FinalB:
+                    case SessionTypeEnum.Quickfire:
+                    case SessionTypeEnum.Transition:
                         return true;
                     default:
                         // An unknown type id throws here, and the whole session list then fails,

@@ -348,7 +348,7 @@ namespace ObriNoService.Displays
                     {
                         msg.blt = new BestTime
                         {
-                            tm = bLtime.BestLaptime, ln = (int?) bLtime.BestLapNumber,
+                            tm = bLtime.BestLaptime, ln = bLtime.BestLapNumber,
                             cn = bLtime.CompetitorOrKartNumber(numberDisplayMode), cnpf = bLtime.NumberFgColour,
                             cnpb = bLtime.NumberBgColour
                         };

@@ -64,7 +64,7 @@ namespace ObriNoService.Extensions
                 ClassCode = l.ClassCode,
                 KartNumber = l.KartNumber,
                 KartId = l.KartId,
-                LapNumber = (int)l.LapNumber,
+                LapNumber = l.LapNumber,
                 LapTime = l.LapTime.PrimaryTime ?? TimeStamp.Zero,
                 RaceTime = raceTime, 
                 EstimatedRaceTime = CalculateEstimatedRaceTime(l),

@@ -182,7 +182,7 @@ namespace ObriNoService.Command.Import
                         ExternalId = c.CustomerId,
                         CompetitorId = 0,
                         EventCompetitorId = 0,
-                        RaceClassId = (int)classId,
+                        RaceClassId = classId,
                         RaceClassName = className,
                         OriginalName = c.Name,
                         OriginalNumber = c.Number,

@@ -79,7 +79,7 @@ namespace ObriNoService.Command.Reports
             }
             else
             {
-                var sessions = nhReadonlySession.Query<Session>().Where(s => s.Event.Id == args.EventId && s.SessionType.Id == (int) SessionTypeEnum.Heat).ToList();
+                var sessions = nhReadonlySession.Query<Session>().Where(s => s.Event.Id == args.EventId && s.SessionType.Id == SessionTypeEnum.Heat).ToList();
                 if (sessions.Any())
                 {
                     // A null GroupId matches every group session; otherwise a session is kept if
