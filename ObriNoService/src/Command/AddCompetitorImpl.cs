@@ -409,7 +409,7 @@ namespace ObriNoService.Command
                     var heats = _nhSession.QueryOver(() => ses)
                                           .JoinAlias(() => ses.Groups, () => cg)
                                           .Where(() => ses.Event.Id == evt.Id)
-                                          .And(() => ses.SessionType.Id == 4)
+                                          .And(() => ses.SessionType.Id == SessionTypeEnum.Heat)
                                           .And(() => cg.RaceClass == ec.RaceClass)
                                           .CacheMode(CacheMode.Refresh)
                                           .List();

@@ -73,7 +73,7 @@ namespace ObriNoService.Command
                         // Race numbers go to races only, and also to sessions of type id 2 when
                         // the promoter's RaceNumebrsForQual flag is set; other sessions keep their
                         // race number.
-                        if (s.SessionType.IsRace || (s.Event.Promoter.RaceNumebrsForQual && s.SessionType.Id == 2))
+                        if (s.SessionType.IsRace || (s.Event.Promoter.RaceNumebrsForQual && s.SessionType.Id == SessionTypeEnum.Qualifying))
                         {
                             s.RaceNumber = prevRaceNumber++;
                         }

@@ -172,7 +172,7 @@ namespace ObriNoService.Extensions
                          
                          HasCompetitors = evt.EventCompetitors.Any(c => c.IsRacing && c.Group.Equals(grp)),
                          Competitors = evt.EventCompetitors.Count(c => c.IsRacing && c.Group.Equals(grp)),
-                         NumberOfHeatsWithGrid = evt.Sessions.Count(s => (s.SessionType.Id == 4) && s.Groups.Any(g => g.Id == grp.Id)
+                         NumberOfHeatsWithGrid = evt.Sessions.Count(s => (s.SessionType.Id == SessionTypeEnum.Heat) && s.Groups.Any(g => g.Id == grp.Id)
                                                                          && (s.ActiveRaceCompetitors.Count > 0))
                      };
 

@@ -140,7 +140,7 @@ namespace ObriNoService.Extensions
                 // Generation is offered only for sessions whose type id is 4 that have not
                 // started, that share a group with some grid setting, and whose groups have
                 // competitors.
-                return s.SessionType.Id == 4 && 
+                return s.SessionType.Id == SessionTypeEnum.Heat && 
                     !s.RaceStartTime.HasValue &&
                     s.Event.GridSettings != null &&
                     s.Event.GridSettings.Any(gs => 
@@ -166,7 +166,7 @@ namespace ObriNoService.Extensions
         {
             try 
             {
-                if (s.SessionType.Id == 4 && 
+                if (s.SessionType.Id == SessionTypeEnum.Heat && 
                     !s.RaceStartTime.HasValue &&
                     s.Event.GridSettings != null &&
                     s.Event.GridSettings.Any(gs => 

@@ -284,7 +284,7 @@ namespace ObriNoService.Command.Templates
 
             // The last heat round is found by session type id 4 among the sessions built so far.
             // With no match it falls back to 0, and the Math.Max floors below then apply.
-            var lastHeatRound = sessions.Where(s => s.Session.SessionType.Id == 4)
+            var lastHeatRound = sessions.Where(s => s.Session.SessionType.Id == SessionTypeEnum.Heat)
                 .OrderByDescending(s => s.Round)
                 .Select(s => s.Round)
                 .FirstOrDefault();
