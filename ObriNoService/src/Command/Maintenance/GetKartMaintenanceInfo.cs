@@ -108,14 +108,12 @@ namespace ObriNoService.Command.Maintenance
                             })
                     .Select(x =>
                     {
-                        var log = new KartComponentLogInfo
+                        return new KartComponentLogInfo
                         {
                             KartComponentId = x.c.Id,
                             Description = x.c.Description,
                             LastWork = x.Log?.LastChanged
                         };
-
-                        return log;
                     })
                     .ToArray();
 

@@ -130,12 +130,10 @@ namespace ObriNoService.Integrations.Import.BookNow
             {
                 return Enumerable.Empty<ImportEventCompetitor>();
             }
-            var competitors = 
+            return
                     importEvent.ClassGroups.SelectMany(g =>
                         g.Classes.SelectMany(c => c.Competitors))
                         .ToList();
-
-            return competitors;
         }
 
         private string BuildUrl(string baseUrl, Dictionary<string, string> queryParameters, bool useSiteParameter = true)

@@ -247,7 +247,7 @@ namespace ObriNoService.Integrations.Import.Privenex.StandardApi
             
             if( ev != null )
             {
-                var competitors = 
+                return
                     ev.ClassGroups.SelectMany(g => g.Classes.SelectMany(c => c.Competitors.Where( comp => {
                         // A competitor is dropped only when both timestamps exist and it changed
                         // strictly before lastChange. Entries with no LastChanged are always kept.
@@ -258,8 +258,6 @@ namespace ObriNoService.Integrations.Import.Privenex.StandardApi
 
                         return true;
                     }))).ToList();
-		
-                return competitors;
             }
 
             return Enumerable.Empty<ImportEventCompetitor>();
