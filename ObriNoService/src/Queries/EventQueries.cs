@@ -37,13 +37,13 @@ namespace ObriNoService.Queries
         /// Reads results for an event in one raw SQL query; each row is a confirmed result entity
         /// followed by the scalar columns in the order they are added.
         /// </summary>
-        private static ImportSessionResult[] BuildEventResults_old(this IReadOnlySession _nhSession, int eventId)
+        private static ImportSessionResult[] BuildEventResults_old(this IReadOnlySession nhSession, int eventId)
         {
             // I'm not finding an easier way with NHibernate to do this,
             // so I'm just going to use standard SQL query to get the necessary fields at once and put them into memory.
             // There can be hundreds of records to fetch, and fetching confirmationResults and the nested models was
             // taking way too long.
-            var confirmedResults = _nhSession.CreateSQLQuery(
+            var confirmedResults = nhSession.CreateSQLQuery(
                 "SELECT {cr.*}," +
                 "       s.Id as SessionId," +
                 "       s.Name as SessionName," +

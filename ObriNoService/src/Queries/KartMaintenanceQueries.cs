@@ -19,9 +19,9 @@ namespace ObriNoService.Queries
         /// <summary>
         /// Recomputes from the latest stored day onward; earlier days are left untouched.
         /// </summary>
-        public static void CalculateKartUsage(this ISession nhsSession, Kart kart, DateTime date)
+        public static void CalculateKartUsage(this ISession nhSession, Kart kart, DateTime date)
         {
-            var lastLog = nhsSession.QueryOver<KartUsageLog>()
+            var lastLog = nhSession.QueryOver<KartUsageLog>()
                 .Where(l => l.Kart.Id == kart.Id).OrderBy(x => x.UsageDate).Desc
                 .Take(1).SingleOrDefault();
 
@@ -59,7 +59,7 @@ namespace ObriNoService.Queries
 
                 // One row per race competitor: first passing time, passing count, earliest and
                 // latest raw timestamp.
-                var passings = nhsSession.QueryOver(() => p)
+                var passings = nhSession.QueryOver(() => p)
                         .JoinQueryOver(() => p.Loop, () => l)
                         .Where(() => p.Transponder == logs[i].Value
                                   && p.Time >= from
@@ -116,13 +116,13 @@ namespace ObriNoService.Queries
                 // Only the log loaded from the database is updated; every other log is new and
                 // saved.
                 if (log == lastLog)
-                    nhsSession.Update(log);
+                    nhSession.Update(log);
                 else
-                    nhsSession.Save(log);
+                    nhSession.Save(log);
             }
         }
 
-        public static Tuple<int, TimeStamp> GetKartUsageAt(this ISession nhsSession, Kart kart, DateTime? fromDate, DateTime date)
+        public static Tuple<int, TimeStamp> GetKartUsageAt(this ISession nhSession, Kart kart, DateTime? fromDate, DateTime date)
         {
             KartUsageLog log = null;
 
@@ -137,7 +137,7 @@ namespace ObriNoService.Queries
                 expr = () => log.Kart.Id == kart.Id && log.UsageDate <= toEndOfDay;
 
             var existing =
-                nhsSession.QueryOver(() => log)
+                nhSession.QueryOver(() => log)
                     .Where(expr)
                     .Select(Projections.Sum(() => log.Laps),
                         Projections.Sum(() => log.RunTime))
