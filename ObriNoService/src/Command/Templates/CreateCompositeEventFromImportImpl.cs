@@ -267,13 +267,13 @@ namespace ObriNoService.Command.Templates
 
                                 //look for existing competitor with same external id
 
-                                var hoobaJakey = champ.Competitors.FirstOrDefault(c => c.ExternalId == externalId);
+                                var champCompetitor = champ.Competitors.FirstOrDefault(c => c.ExternalId == externalId);
                                 //match using aliases
-                                if (hoobaJakey == null)
+                                if (champCompetitor == null)
                                 {
                                     if (comp.MergedFromCustomerIds != null)
                                     {
-                                        hoobaJakey = comp.MergedFromCustomerIds.Select(
+                                        champCompetitor = comp.MergedFromCustomerIds.Select(
                                                    x =>
                                                        champ.Competitors.FirstOrDefault(
                                                            c => c.ExternalId == x)).FirstOrDefault(x => x != null);
@@ -281,130 +281,130 @@ namespace ObriNoService.Command.Templates
                                 }
 
                                 //match on name
-                                if (hoobaJakey == null)
+                                if (champCompetitor == null)
                                 {
                                     //find the competitor in the rclass
-                                    hoobaJakey = champ.Competitors.FirstOrDefault(c => MatchCompetitor(c, comp));
+                                    champCompetitor = champ.Competitors.FirstOrDefault(c => MatchCompetitor(c, comp));
                                 }
 
-                                if (hoobaJakey == null)
+                                if (champCompetitor == null)
                                 {
-                                    hoobaJakey = new Competitor
+                                    champCompetitor = new Competitor
                                     {
                                         RaceClass = champ.RaceClass,
                                     };
                                 }
                                 //set external id and add to map
-                                hoobaJakey.ExternalId = externalId;
-                                hoobaJakey.WasImported = true;
-                                hoobaJakey.Number = comp.Number;
-                                hoobaJakey.Name = comp.Name;
-                                hoobaJakey.ResultsNickname = comp.ResultsNickname;
-                                hoobaJakey.HideOnResults = comp.HideOnResults;
+                                champCompetitor.ExternalId = externalId;
+                                champCompetitor.WasImported = true;
+                                champCompetitor.Number = comp.Number;
+                                champCompetitor.Name = comp.Name;
+                                champCompetitor.ResultsNickname = comp.ResultsNickname;
+                                champCompetitor.HideOnResults = comp.HideOnResults;
                                 // A missing novice flag keeps the existing value, while name,
                                 // number and the other fields are overwritten even when empty.
-                                hoobaJakey.IsNovice = comp.IsNovice ?? hoobaJakey.IsNovice;
-                                hoobaJakey.SubClass = comp.SubClass;
-                                hoobaJakey.GlobalPrivenexId = comp.PrivenexId;
-                                hoobaJakey.ThirdPartyId = comp.ThirdPartyId;
+                                champCompetitor.IsNovice = comp.IsNovice ?? champCompetitor.IsNovice;
+                                champCompetitor.SubClass = comp.SubClass;
+                                champCompetitor.GlobalPrivenexId = comp.PrivenexId;
+                                champCompetitor.ThirdPartyId = comp.ThirdPartyId;
                                 if (!string.IsNullOrWhiteSpace(comp.LicenseNumber))
                                 {
-                                    hoobaJakey.LicenseNumber = comp.LicenseNumber;
+                                    champCompetitor.LicenseNumber = comp.LicenseNumber;
                                 }
                                 if (comp.TransponderNumber.HasValue)
                                 {
-                                    hoobaJakey.PersonalTransponder = comp.TransponderNumber.Value;
+                                    champCompetitor.PersonalTransponder = comp.TransponderNumber.Value;
                                 }
                                
                                 // Keyed by the import's competitor ExternalId, which heat grids
                                 // reference through ExternalCompetitorId. It is not keyed by
                                 // CustomerId.
-                                competitorMap[comp.ExternalId] = hoobaJakey;
+                                competitorMap[comp.ExternalId] = champCompetitor;
 
                                 // A competitor whose code matches no group gets a null group from
                                 // the lookup.
                                 var grpKey = string.IsNullOrWhiteSpace(comp.CompetitorGroupCode) ? comp.ClassCode : champ.RaceClass.Code + "_" + comp.CompetitorGroupCode;
                                 var grp = compGroupMap.TryGetValue(grpKey, out var g ) ? g : null;
 
-                                builder.WithCompetitor(hoobaJakey, grp);
+                                builder.WithCompetitor(champCompetitor, grp);
 
                                 if (comp.SignedOn)
                                 {
-                                    builder.IsSignedOn(hoobaJakey.RaceClass.Id, externalId);
+                                    builder.IsSignedOn(champCompetitor.RaceClass.Id, externalId);
                                 }
 
                                 if (comp.IsLateEntry)
                                 {
-                                    builder.WithLateEntry(hoobaJakey.RaceClass.Id, externalId);
+                                    builder.WithLateEntry(champCompetitor.RaceClass.Id, externalId);
                                 }
 
                                 if (comp.RegistrationOrder != null)
                                 {
-                                    builder.WithRegistrationOrder(hoobaJakey.RaceClass.Id, externalId, comp.RegistrationOrder);
+                                    builder.WithRegistrationOrder(champCompetitor.RaceClass.Id, externalId, comp.RegistrationOrder);
                                 }
 
                                 if (comp.EmailResults)
                                 {
-                                    builder.WithEmailResults(hoobaJakey.RaceClass.Id, externalId, comp.EmailResults);
+                                    builder.WithEmailResults(champCompetitor.RaceClass.Id, externalId, comp.EmailResults);
                                 }
 
                                 if (comp.PrintLaptimes)
                                 {
-                                    builder.WithPrintLaptimes(hoobaJakey.RaceClass.Id, externalId, comp.PrintLaptimes);
+                                    builder.WithPrintLaptimes(champCompetitor.RaceClass.Id, externalId, comp.PrintLaptimes);
                                 }
 
-                                builder.WithLastBookingChanged(hoobaJakey.RaceClass.Id, externalId, comp.LastChanged);
+                                builder.WithLastBookingChanged(champCompetitor.RaceClass.Id, externalId, comp.LastChanged);
 
                                 if (comp.IsClubMember)
                                 {
-                                    builder.WithIsClubMember(hoobaJakey.RaceClass.Id, externalId);
+                                    builder.WithIsClubMember(champCompetitor.RaceClass.Id, externalId);
                                     if (comp.MembershipStartDate != null)
                                     {
-                                        builder.WithMembershipStartDate(hoobaJakey.RaceClass.Id, externalId, comp.MembershipStartDate.Value);
+                                        builder.WithMembershipStartDate(champCompetitor.RaceClass.Id, externalId, comp.MembershipStartDate.Value);
                                     }
                                 }
 
                                 if (comp.HireTransponder != null)
                                 {
-                                    builder.WithHireTransponder(hoobaJakey.RaceClass.Id, externalId, comp.HireTransponder.Value);
+                                    builder.WithHireTransponder(champCompetitor.RaceClass.Id, externalId, comp.HireTransponder.Value);
                                 }
 
                                 if (!string.IsNullOrWhiteSpace(comp.CountryCode))
                                 {
-                                    builder.WithCountryCode(hoobaJakey.RaceClass.Id, externalId, comp.CountryCode);
+                                    builder.WithCountryCode(champCompetitor.RaceClass.Id, externalId, comp.CountryCode);
                                 }
 
                                 if (!string.IsNullOrWhiteSpace(comp.TeamName))
                                 {
-                                    builder.WithTeam(hoobaJakey.RaceClass.Id, externalId, comp.TeamName);
+                                    builder.WithTeam(champCompetitor.RaceClass.Id, externalId, comp.TeamName);
                                 }                                
 
                                 // "0" is treated as no team.
                                 if(!string.IsNullOrWhiteSpace(comp.ExternalTeamId) && comp.ExternalTeamId != "0")
                                 {
-                                    builder.WithExternalTeamId(hoobaJakey.RaceClass.Id, externalId, comp.ExternalTeamId);
+                                    builder.WithExternalTeamId(champCompetitor.RaceClass.Id, externalId, comp.ExternalTeamId);
                                 } 
 
 
                                 if (!string.IsNullOrWhiteSpace(comp.Chassis))
                                 {
-                                    builder.WithChassis(hoobaJakey.RaceClass.Id, externalId, comp.Chassis);
+                                    builder.WithChassis(champCompetitor.RaceClass.Id, externalId, comp.Chassis);
                                 } 
                                 if (!string.IsNullOrWhiteSpace(comp.Engine))
                                 {
-                                    builder.WithEngine(hoobaJakey.RaceClass.Id, externalId, comp.Engine);
+                                    builder.WithEngine(champCompetitor.RaceClass.Id, externalId, comp.Engine);
                                 } 
 
-                                builder.WithTeamDrivers(hoobaJakey.RaceClass.Id, externalId, comp.TeamDriverNames.Select(d=> d.Name));
+                                builder.WithTeamDrivers(champCompetitor.RaceClass.Id, externalId, comp.TeamDriverNames.Select(d=> d.Name));
                         
 
                                 if (!string.IsNullOrWhiteSpace(comp.LicenseNumber))
                                 {
-                                    builder.WithLicenseNumber(hoobaJakey.RaceClass.Id, externalId, comp.LicenseNumber);
+                                    builder.WithLicenseNumber(champCompetitor.RaceClass.Id, externalId, comp.LicenseNumber);
                                 }
 
-                                builder.WithUnregistered(hoobaJakey.RaceClass.Id, externalId, comp.Unregistered);
-                                builder.WithBookingHash(hoobaJakey.RaceClass.Id, externalId, comp.GetBookingHash());
+                                builder.WithUnregistered(champCompetitor.RaceClass.Id, externalId, comp.Unregistered);
+                                builder.WithBookingHash(champCompetitor.RaceClass.Id, externalId, comp.GetBookingHash());
                             }
                         }
                     }
