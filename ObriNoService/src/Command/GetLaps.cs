@@ -42,8 +42,8 @@ namespace ObriNoService.Command
             if (_timingEngine.Race != null && _timingEngine.Race.Id == args.SessionId)
             {
                 numberOfSectors = _timingEngine.GetNumberOfSectors();
-                var chequedFlagTimeStamp = _timingEngine.Race.ChequeredFlagTimestamp;
-                laps = LapsBuilder(_timingEngine.Race.GetSessionLaps(true), numberOfSectors, chequedFlagTimeStamp, _timingEngine.Race);
+                var chequeredFlagTimestamp = _timingEngine.Race.ChequeredFlagTimestamp;
+                laps = LapsBuilder(_timingEngine.Race.GetSessionLaps(true), numberOfSectors, chequeredFlagTimestamp, _timingEngine.Race);
             }
             else
             {
@@ -89,8 +89,8 @@ namespace ObriNoService.Command
                                     .OrderByDescending(l => l.Sequence)
                                     .Select(s => s.Sequence)
                                     .FirstOrDefault() + 1; //remember to add one because this is a split sequence.  race crossing split will always be zero, but we still have a split sector
-            var chequedFlagTimeStamp = session.ChequeredFlagTimestamp;
-            return (lapsBuilder(session.GetSessionLaps(true), numberOfSectors, chequedFlagTimeStamp, session), numberOfSectors);
+            var chequeredFlagTimestamp = session.ChequeredFlagTimestamp;
+            return (lapsBuilder(session.GetSessionLaps(true), numberOfSectors, chequeredFlagTimestamp, session), numberOfSectors);
         }
         
         /// <summary>

@@ -77,9 +77,9 @@ namespace ObriNoService.Command.Templates
                             }
                             else
                             {
-                                var dumchamp = Championship.CreateDummy(_nhSession.Load<RaceClass>(tgd.RaceClassId));
-                                _nhSession.Save(dumchamp);
-                                classChampMap[tgd.RaceClassId.Value] = (dumchamp, tgd.ExternalId);
+                                var dummyChamp = Championship.CreateDummy(_nhSession.Load<RaceClass>(tgd.RaceClassId));
+                                _nhSession.Save(dummyChamp);
+                                classChampMap[tgd.RaceClassId.Value] = (dummyChamp, tgd.ExternalId);
                             }
                         }
                     }

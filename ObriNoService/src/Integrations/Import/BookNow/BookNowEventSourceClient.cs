@@ -179,12 +179,12 @@ namespace ObriNoService.Integrations.Import.BookNow
         /// </summary>
         private async Task<TResult> FetchFromServer<TResponse, TResult>(Uri uri, Func<TResponse, TResult> resultConverter)
         {
-            using (var httpClinet = new System.Net.Http.HttpClient())
+            using (var httpClient = new System.Net.Http.HttpClient())
             {
                 try
                 {
                     var message = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, uri);
-                    var response = await httpClinet.SendAsync(message);
+                    var response = await httpClient.SendAsync(message);
                     if (response.IsSuccessStatusCode)
                     {
                         var responseData = JsonConvert.DeserializeObject<TResponse>(await response.Content.ReadAsStringAsync());
@@ -206,7 +206,7 @@ namespace ObriNoService.Integrations.Import.BookNow
 
         private async Task PostToServer(Uri uri, object body)
         {
-            using (var httpClinet = new System.Net.Http.HttpClient())
+            using (var httpClient = new System.Net.Http.HttpClient())
             {
                 try
                 {
@@ -215,7 +215,7 @@ namespace ObriNoService.Integrations.Import.BookNow
                     {
                         message.Content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                     }
-                    var response = await httpClinet.SendAsync(message);
+                    var response = await httpClient.SendAsync(message);
                     if (!response.IsSuccessStatusCode)
                     {
                         _logger.Error($"Error sending to server: {response.StatusCode}");

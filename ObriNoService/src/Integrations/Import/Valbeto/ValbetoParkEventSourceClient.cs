@@ -279,7 +279,7 @@ namespace ObriNoService.Integrations.Import.Valbeto
             // Results are only sent back once the event is complete. Earlier calls do nothing.
             if (!eventComplete) return;
             
-            using (var httpClinet = new HttpClient())
+            using (var httpClient = new HttpClient())
             {
                 var uri = $"{baseUri}/api/privenex/event/{externalEventId}";
                 var request = new HttpRequestMessage(HttpMethod.Post, uri);
@@ -291,7 +291,7 @@ namespace ObriNoService.Integrations.Import.Valbeto
                 // The results link is sent as the form field timing_url.
                 request.Content = new FormUrlEncodedContent(content);
 
-                using (var response = await httpClinet.SendAsync(request))
+                using (var response = await httpClient.SendAsync(request))
                 {
                     // Any status outside 2xx becomes an exception carrying the status code.
                     if (!response.IsSuccessStatusCode)

@@ -42,8 +42,8 @@ namespace ObriNoService.Integrations.Import.Privenex.Ams
 
         public Task<ImportEventDetails> LoadEvent(string baseUri, string key, string token, string externalEventId, DateTime eventDate, IEnumerable<string> resourceIds)
         {
-            var querys = resourceIds.Select(r => new QueryArg("res", r)).ToArray();
-            var url = FormatUrl($"{baseUri}/api/v1/integration/reservation/{externalEventId}", querys);
+            var queryArgs = resourceIds.Select(r => new QueryArg("res", r)).ToArray();
+            var url = FormatUrl($"{baseUri}/api/v1/integration/reservation/{externalEventId}", queryArgs);
 
             return FetchFromServer<PrivenexAmsDriverInfoWrapper, ImportEventDetails>(
                 new Uri(url),
