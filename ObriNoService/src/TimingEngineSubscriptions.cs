@@ -602,7 +602,7 @@ namespace ObriNoService
                 // without sending.
                 if (_server != null)
                 {
-                    _server.Broadcst(commandName, message);
+                    _server.Broadcast(commandName, message);
                 }
             }
         }

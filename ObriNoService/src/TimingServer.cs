@@ -135,25 +135,25 @@ namespace ObriNoService
             {
                 _messenger.Register<CompetitorAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDCOMP", msg);
+                    Broadcast("N_ADDCOMP", msg);
                 }),
                 _messenger.Register<CompetitorUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDCOMP", msg);
+                    Broadcast("N_UPDCOMP", msg);
                 }),
                 _messenger.Register<CompetitorDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DLTCOMP", msg);
+                    Broadcast("N_DLTCOMP", msg);
                 }),
                 _messenger.Register<CompetitorMerged>().Subscribe(msg =>
                 {
-                    Broadcst("N_COMPMRGD", msg);
+                    Broadcast("N_COMPMRGD", msg);
                 }),
                 _messenger.Register<KartAssignmentMessage>().Subscribe(msg =>
                 {
                     // Kart assignments are mapped to the contract KartAssigned and KartSummaryInfo
                     // types rather than sent as the engine message itself.
-                    Broadcst("N_ASGNKART", new KartAssigned()
+                    Broadcast("N_ASGNKART", new KartAssigned()
                     {
                         SessionId = msg.SessionId,
                         EventCompetitorId = msg.EventCompetitorId,
@@ -173,169 +173,169 @@ namespace ObriNoService
                 }),
                 _messenger.Register<EventAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDEVT", msg);
+                    Broadcast("N_ADDEVT", msg);
                 }),
                 _messenger.Register<EventUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDEVT", msg);
+                    Broadcast("N_UPDEVT", msg);
                 }),
                 _messenger.Register<EventDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DELEVT", msg);
+                    Broadcast("N_DELEVT", msg);
                 }),
                 _messenger.Register<SessionAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDSES", msg);
+                    Broadcast("N_ADDSES", msg);
                 }),
                 _messenger.Register<SessionUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDSES", msg);
+                    Broadcast("N_UPDSES", msg);
                 }),
                 _messenger.Register<SessionDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_SESDEL", msg);
+                    Broadcast("N_SESDEL", msg);
                 }),
                 _messenger.Register<SessionPrinted>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDSESPRTD", msg);
+                    Broadcast("N_UPDSESPRTD", msg);
                 }),
                 _messenger.Register<ChampionshipChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_CHAMPCHGD", msg);
+                    Broadcast("N_CHAMPCHGD", msg);
                 }),
                 _messenger.Register<CompetitorGroupsChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_COMPGRPSCHG", msg);
+                    Broadcast("N_COMPGRPSCHG", msg);
                 }),
                 _messenger.Register<EventSessionsUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDEVTSES", msg);
+                    Broadcast("N_UPDEVTSES", msg);
                 }),
                 _messenger.Register<MergeAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDMERG", msg);
+                    Broadcast("N_ADDMERG", msg);
                 }),
                 _messenger.Register<MergeUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDMERG", msg);
+                    Broadcast("N_UPDMERG", msg);
                 }),
                 _messenger.Register<MergeDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_MERGEDEL", msg);
+                    Broadcast("N_MERGEDEL", msg);
                 }),
                 _messenger.Register<SessionGridChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_SESGRDCHG", msg);
+                    Broadcast("N_SESGRDCHG", msg);
                 }),
                 _messenger.Register<KartAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_KARTADD", msg);
+                    Broadcast("N_KARTADD", msg);
                 }),
                 _messenger.Register<KartUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDKART", msg);
+                    Broadcast("N_UPDKART", msg);
                 }),
                 _messenger.Register<TrackUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDTRK", msg);
+                    Broadcast("N_UPDTRK", msg);
                 }),
                 _messenger.Register<TrackAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDTRK", msg);
+                    Broadcast("N_ADDTRK", msg);
                 }),
                 _messenger.Register<TrackRecordAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDTRKRCD", msg);
+                    Broadcast("N_ADDTRKRCD", msg);
                 }),
                 _messenger.Register<TrackRecordUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDTRKRCD", msg);
+                    Broadcast("N_UPDTRKRCD", msg);
                 }),
                 _messenger.Register<TrackRecordDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DELTRKRCD", msg);
+                    Broadcast("N_DELTRKRCD", msg);
                 }),
                 _messenger.Register<PromoterAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDPRMTR", msg);
+                    Broadcast("N_ADDPRMTR", msg);
                 }),
                 _messenger.Register<PromoterUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UODPRMTR", msg);
+                    Broadcast("N_UODPRMTR", msg);
                 }),
                 _messenger.Register<RaceClassAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDRACLS", msg);
+                    Broadcast("N_ADDRACLS", msg);
                 }),
                 _messenger.Register<RaceClassUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDCLS", msg);
+                    Broadcast("N_UPDCLS", msg);
                 }),
                 _messenger.Register<PrinterAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDPRT", msg);
+                    Broadcast("N_ADDPRT", msg);
                 }),
                 _messenger.Register<PrinterUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDDPRT", msg);
+                    Broadcast("N_UPDDPRT", msg);
                 }),
                 _messenger.Register<PrinterDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_PRTSDEL", msg);
+                    Broadcast("N_PRTSDEL", msg);
                 }),
                 _messenger.Register<PointSchemeAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDPTSCHM", msg);
+                    Broadcast("N_ADDPTSCHM", msg);
                 }),
                 _messenger.Register<PointSchemeUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDPTSCHM", msg);
+                    Broadcast("N_UPDPTSCHM", msg);
                 }),
                 _messenger.Register<ArriveAndDriveRegReceived>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADREGRCVD", msg);
+                    Broadcast("N_ADREGRCVD", msg);
                 }),
                 _messenger.Register<ConfirmedResultChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDSESCNFRES", msg);
+                    Broadcast("N_UPDSESCNFRES", msg);
                 }),
                 _messenger.Register<MergeResultChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDMERGRES", msg);
+                    Broadcast("N_UPDMERGRES", msg);
                 }),
                 _messenger.Register<PassingsUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_PASUPD", msg);
+                    Broadcast("N_PASUPD", msg);
                 }),
                 _messenger.Register<TyresRegistered>().Subscribe(msg =>
                 {
-                    Broadcst("N_TYREREG", msg);
+                    Broadcast("N_TYREREG", msg);
                 }),
                 _messenger.Register<KartComponentChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_KARTCMPCHG", msg);
+                    Broadcast("N_KARTCMPCHG", msg);
                 }),
                 _messenger.Register<KartItemServiced>().Subscribe(msg =>
                 {
-                    Broadcst("N_KARTITMSRVC", msg);
+                    Broadcast("N_KARTITMSRVC", msg);
                 }),
                 _messenger.Register<KartSafetyChecked>().Subscribe(msg =>
                 {
-                    Broadcst("N_KARTSFTYCHK", msg);
+                    Broadcast("N_KARTSFTYCHK", msg);
                 }),
                 _messenger.Register<CircuitSafetyChecksComplete>().Subscribe(msg =>
                 {
-                    Broadcst("N_CIRCHKCMPLT", msg);
+                    Broadcast("N_CIRCHKCMPLT", msg);
                 }),
                 _messenger.Register<TransponderUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDTXP", msg);
+                    Broadcast("N_UPDTXP", msg);
                 }),
                 _messenger.Register<TransponderMapChanged>().Subscribe(msg =>
                 {
                     // Only the kart number and transponder id are sent for a transponder map
                     // change.
-                    Broadcst("N_TXMAPUPD", new TransponderMapUpdated()
+                    Broadcast("N_TXMAPUPD", new TransponderMapUpdated()
                     {
                         KartNumber = msg.KartNumber,
                         TransponderId = msg.TransponderId
@@ -343,159 +343,159 @@ namespace ObriNoService
                 }),
                 _messenger.Register<ChampionshipUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDCHAMP", msg);
+                    Broadcast("N_UPDCHAMP", msg);
                 }),
                 _messenger.Register<ChampionshipAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDCHAMP", msg);
+                    Broadcast("N_ADDCHAMP", msg);
                 }),
                 _messenger.Register<CompetitorAddedToHeats>().Subscribe(msg =>
                 {
-                    Broadcst("N_ECADTOHTS", msg);
+                    Broadcast("N_ECADTOHTS", msg);
                 }),
                 _messenger.Register<SessionWeatherChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_SESWEACHG", msg);
+                    Broadcast("N_SESWEACHG", msg);
                 }),
                 _messenger.Register<EventCompetitorsUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDEVTCOMPS", msg);
+                    Broadcast("N_UPDEVTCOMPS", msg);
                 }),
                 _messenger.Register<PenaltySchemeAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDPENSCHM", msg);
+                    Broadcast("N_ADDPENSCHM", msg);
                 }),
                 _messenger.Register<PenaltySchemeUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDPENSCHM", msg);
+                    Broadcast("N_UPDPENSCHM", msg);
                 }),
                 _messenger.Register<ReportImageAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDRPTIMG", msg);
+                    Broadcast("N_ADDRPTIMG", msg);
                 }),
                 _messenger.Register<LeaderboardUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDLDBRD", msg);
+                    Broadcast("N_UPDLDBRD", msg);
                 }),
                 _messenger.Register<LapsChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_LPSCHG", msg);
+                    Broadcast("N_LPSCHG", msg);
                 }),
                 _messenger.Register<TxMappedKartAssigned>().Subscribe(msg =>
                 {
-                    Broadcst("N_ASGNTXMPKART", msg);
+                    Broadcast("N_ASGNTXMPKART", msg);
                 }),
                 _messenger.Register<EflagSettingsChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_EFLGSETCHG", msg);
+                    Broadcast("N_EFLGSETCHG", msg);
                 }),
                 _messenger.Register<TimingSettingChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_TMGSETCHG", msg);
+                    Broadcast("N_TMGSETCHG", msg);
                 }),
                 _messenger.Register<EventNumbercolourOverridesChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_EVTCOLOVRDCHG", msg);
+                    Broadcast("N_EVTCOLOVRDCHG", msg);
                 }),
                 _messenger.Register<TeamDriversChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_TMDRVCHG", msg);
+                    Broadcast("N_TMDRVCHG", msg);
                 }),
                 _messenger.Register<BreakAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDBRK", msg);
+                    Broadcast("N_ADDBRK", msg);
                 }),
                 _messenger.Register<BreakUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDBRK", msg);
+                    Broadcast("N_UPDBRK", msg);
                 }),
                 _messenger.Register<BreakDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DELBRK", msg);
+                    Broadcast("N_DELBRK", msg);
                 }),
                 _messenger.Register<DatabaseRestored>().Subscribe(msg =>
                 {
-                    Broadcst("N_DBRESTD", msg);
+                    Broadcast("N_DBRESTD", msg);
                 }),
                 _messenger.Register<ExternalEventsChanged>().Subscribe(msg =>
                 {
-                    Broadcst("N_EXTEVTCHG", msg);
+                    Broadcast("N_EXTEVTCHG", msg);
                 }),
                 _messenger.Register<TvPlayListAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDTVPLYLST", msg);
+                    Broadcast("N_ADDTVPLYLST", msg);
                 }),
                 _messenger.Register<TvPlayListUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDDTVPLYLST", msg);
+                    Broadcast("N_UPDDTVPLYLST", msg);
                 }),
                 _messenger.Register<TvConfigurationAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDTVCFG", msg);
+                    Broadcast("N_ADDTVCFG", msg);
                 }),
                 _messenger.Register<TvConfigurationUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDTVCFG", msg);
+                    Broadcast("N_UPDTVCFG", msg);
                 }),
                 _messenger.Register<TvConfigurationDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DELTVCFG", msg);
+                    Broadcast("N_DELTVCFG", msg);
                 }),
                 _messenger.Register<MechanicAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDMECH", msg);
+                    Broadcast("N_ADDMECH", msg);
                 }),
                 _messenger.Register<MechanicUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDMECH", msg);
+                    Broadcast("N_UPDMECH", msg);
                 }),
                 _messenger.Register<ServiceItemAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDSREVITM", msg);
+                    Broadcast("N_ADDSREVITM", msg);
                 }),
                 _messenger.Register<ServiceItemUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDSREVITM", msg);
+                    Broadcast("N_UPDSREVITM", msg);
                 }),
                 _messenger.Register<KartComponentAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDKTCOMP", msg);
+                    Broadcast("N_ADDKTCOMP", msg);
                 }),
                 _messenger.Register<KartComponentUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDKTCOMP", msg);
+                    Broadcast("N_UPDKTCOMP", msg);
                 }),
                 _messenger.Register<ImportDefaultsUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_IMPDFTCHG", msg);
+                    Broadcast("N_IMPDFTCHG", msg);
                 }),
                 _messenger.Register<EventTemplateAdded>().Subscribe(msg =>
                 {
-                    Broadcst("N_ADDEVTTMPLT", msg);
+                    Broadcast("N_ADDEVTTMPLT", msg);
                 }),
                 _messenger.Register<EventTemplateUpdated>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPDEVTTMPLT", msg);
+                    Broadcast("N_UPDEVTTMPLT", msg);
                 }),
                 _messenger.Register<EventTemplateDeleted>().Subscribe(msg =>
                 {
-                    Broadcst("N_DELEVTTMPLT", msg);
+                    Broadcast("N_DELEVTTMPLT", msg);
                 }),
                 _messenger.Register<IncidentDecisionsChanged>().Subscribe(msg=>
                 {
-                    Broadcst("N_INCDTDSCCHG", msg);
+                    Broadcast("N_INCDTDSCCHG", msg);
                 }),
                 _messenger.Register<IncidentManagementConnected>().Subscribe(msg =>
                 {
-                    Broadcst("N_INCDTMGMTCNT", msg);
+                    Broadcast("N_INCDTMGMTCNT", msg);
                 }),
                 _messenger.Register<IncidentManagementDisconnected>().Subscribe(msg =>
                 {
-                    Broadcst("N_INCDTMGMTDSCNT", msg);
+                    Broadcast("N_INCDTMGMTDSCNT", msg);
                 }),
                 _messenger.Register<ResultUploadStatus>().Subscribe(msg =>
                 {
-                    Broadcst("N_UPLDSTSCHG", msg);
+                    Broadcast("N_UPLDSTSCHG", msg);
                 })
             });
 
@@ -505,13 +505,13 @@ namespace ObriNoService
             _notificationService.NotificationsChanged.Subscribe(x =>
             {
                 // Carries no data; clients are only told that the driver notifications changed.
-                Broadcst("N_NOTCNG", new DriverNotificationsChanged());
+                Broadcast("N_NOTCNG", new DriverNotificationsChanged());
             });
 
             _notificationService.CurrentStatus.Subscribe(x =>
             {
                 // Item2 and Item3 may be null, in which case Number1 or Number2 is sent as null.
-                Broadcst("N_CURNOTCNG", new CurrentNotificationChanged()
+                Broadcast("N_CURNOTCNG", new CurrentNotificationChanged()
                 {
                     NotificationType = x.Item1,
                     Number1 = x.Item2?.Item1,
@@ -634,7 +634,7 @@ namespace ObriNoService
             }
         }
 
-        public void Broadcst(string commandName, object message)
+        public void Broadcast(string commandName, object message)
         {
             using (_instrumentation.Instrument("Broadcst", commandName: () => commandName))
             {
