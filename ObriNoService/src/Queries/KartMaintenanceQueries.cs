@@ -65,7 +65,7 @@ namespace ObriNoService.Queries
                                   && p.Time >= from
                                   && p.Time <= to
                                   && p.Session != null
-                                  && (int)p.Status == 2
+                                  && (int)p.Status == (int)PassingStatus.Valid
                                   && l.LoopType.IsIn(new [] { LoopType.FinishLine, LoopType.StartFinish }))
                         .SelectList(list => list
                                       .SelectGroup(() => p.RaceCompetitor.Id)
