@@ -324,121 +324,121 @@ namespace ObriNoService.Client
         /// to a notification name on the wire and must match the service's name exactly. Renaming
         /// the property is harmless, but changing the key silently stops delivery.
         /// </summary>
-        public IObservable<KartAdded> KartAdded => RegisterObservalbe<KartAdded>("N_KARTADD");
+        public IObservable<KartAdded> KartAdded => RegisterObservable<KartAdded>("N_KARTADD");
 
-        public IObservable<KartUpdated> KartUpdated => RegisterObservalbe<KartUpdated>("N_UPDKART");
+        public IObservable<KartUpdated> KartUpdated => RegisterObservable<KartUpdated>("N_UPDKART");
 
-        public IObservable<TrackUpdated> TrackUpdated => RegisterObservalbe<TrackUpdated>("N_UPDTRK");
+        public IObservable<TrackUpdated> TrackUpdated => RegisterObservable<TrackUpdated>("N_UPDTRK");
 
-        public IObservable<TrackAdded> TrackAdded => RegisterObservalbe<TrackAdded>("N_ADDTRK");
+        public IObservable<TrackAdded> TrackAdded => RegisterObservable<TrackAdded>("N_ADDTRK");
 
-        public IObservable<TrackRecordAdded> TrackRecordAdded => RegisterObservalbe<TrackRecordAdded>("N_ADDTRKRCD");
+        public IObservable<TrackRecordAdded> TrackRecordAdded => RegisterObservable<TrackRecordAdded>("N_ADDTRKRCD");
 
-        public IObservable<TrackRecordUpdated> TrackRecordUpdated => RegisterObservalbe<TrackRecordUpdated>("N_UPDTRKRCD");
+        public IObservable<TrackRecordUpdated> TrackRecordUpdated => RegisterObservable<TrackRecordUpdated>("N_UPDTRKRCD");
 
-        public IObservable<TrackRecordDeleted> TrackRecordDeleted => RegisterObservalbe<TrackRecordDeleted>("N_DELTRKRCD");
+        public IObservable<TrackRecordDeleted> TrackRecordDeleted => RegisterObservable<TrackRecordDeleted>("N_DELTRKRCD");
 
-        public IObservable<PromoterAdded> PromoterAdded => RegisterObservalbe<PromoterAdded>("N_ADDPRMTR");
+        public IObservable<PromoterAdded> PromoterAdded => RegisterObservable<PromoterAdded>("N_ADDPRMTR");
 
-        public IObservable<PromoterUpdated> PromoterUpdated => RegisterObservalbe<PromoterUpdated>("N_UODPRMTR");
+        public IObservable<PromoterUpdated> PromoterUpdated => RegisterObservable<PromoterUpdated>("N_UODPRMTR");
 
-        public IObservable<RaceClassAdded> RaceClassAdded => RegisterObservalbe<RaceClassAdded>("N_ADDRACLS");
+        public IObservable<RaceClassAdded> RaceClassAdded => RegisterObservable<RaceClassAdded>("N_ADDRACLS");
 
-        public IObservable<RaceClassUpdated> RaceClassUpdated => RegisterObservalbe<RaceClassUpdated>("N_UPDCLS");
+        public IObservable<RaceClassUpdated> RaceClassUpdated => RegisterObservable<RaceClassUpdated>("N_UPDCLS");
 
-        public IObservable<PrinterAdded> PrinterAdded => RegisterObservalbe<PrinterAdded>("N_ADDPRT");
+        public IObservable<PrinterAdded> PrinterAdded => RegisterObservable<PrinterAdded>("N_ADDPRT");
 
-        public IObservable<PrinterUpdated> PrinterUpdated => RegisterObservalbe<PrinterUpdated>("N_UPDDPRT");
+        public IObservable<PrinterUpdated> PrinterUpdated => RegisterObservable<PrinterUpdated>("N_UPDDPRT");
 
-        public IObservable<PrinterDeleted> PrinterDeleted => RegisterObservalbe<PrinterDeleted>("N_PRTSDEL");
+        public IObservable<PrinterDeleted> PrinterDeleted => RegisterObservable<PrinterDeleted>("N_PRTSDEL");
 
-        public IObservable<PointSchemeAdded> PointSchemeAdded => RegisterObservalbe<PointSchemeAdded>("N_ADDPTSCHM");
+        public IObservable<PointSchemeAdded> PointSchemeAdded => RegisterObservable<PointSchemeAdded>("N_ADDPTSCHM");
 
-        public IObservable<PointSchemeUpdated> PointSchemeUpdated => RegisterObservalbe<PointSchemeUpdated>("N_UPDPTSCHM");
+        public IObservable<PointSchemeUpdated> PointSchemeUpdated => RegisterObservable<PointSchemeUpdated>("N_UPDPTSCHM");
 
-        public IObservable<RemainingDurationChanged> RemainingDurationChanged => RegisterObservalbe<RemainingDurationChanged>("N_REMDUR");
+        public IObservable<RemainingDurationChanged> RemainingDurationChanged => RegisterObservable<RemainingDurationChanged>("N_REMDUR");
 
-        public IObservable<NextSessionCountdownChanged> NextSessionCountdownChanged => RegisterObservalbe<NextSessionCountdownChanged>("N_NSESCNTD");
+        public IObservable<NextSessionCountdownChanged> NextSessionCountdownChanged => RegisterObservable<NextSessionCountdownChanged>("N_NSESCNTD");
 
-        public IObservable<SessionTimeChanged> SessionTimeChanged => RegisterObservalbe<SessionTimeChanged>("N_SESTIME");
+        public IObservable<SessionTimeChanged> SessionTimeChanged => RegisterObservable<SessionTimeChanged>("N_SESTIME");
 
         /// <summary>
         /// Unlike every other notification in this class, TimingStateChanged goes through
-        /// RegisterMemoizedObservalbe rather than RegisterObservalbe. Keep that distinction if this
+        /// RegisterMemoizedObservable rather than RegisterObservable. Keep that distinction if this
         /// line is rewritten or the notifications are regrouped.
         /// </summary>
-        public IObservable<TimingStateChanged> TimingStateChanged => RegisterMemoizedObservalbe<TimingStateChanged>("N_TSTATE");
+        public IObservable<TimingStateChanged> TimingStateChanged => RegisterMemoizedObservable<TimingStateChanged>("N_TSTATE");
 
-        public IObservable<SessionTimerPaused> SessionTimerPaused => RegisterObservalbe<SessionTimerPaused>("N_SESTMRPSD");
+        public IObservable<SessionTimerPaused> SessionTimerPaused => RegisterObservable<SessionTimerPaused>("N_SESTMRPSD");
 
-        public IObservable<SessionTimerResumed> SessionTimerResumed => RegisterObservalbe<SessionTimerResumed>("N_SESTMRRES");
+        public IObservable<SessionTimerResumed> SessionTimerResumed => RegisterObservable<SessionTimerResumed>("N_SESTMRRES");
 
-        public IObservable<SessionStateChanged> SessionStateChanged => RegisterObservalbe<SessionStateChanged>("N_SESSTATE");
+        public IObservable<SessionStateChanged> SessionStateChanged => RegisterObservable<SessionStateChanged>("N_SESSTATE");
 
-        public IObservable<SessionWarning> SessionWarning => RegisterObservalbe<SessionWarning>("N_WARN");
+        public IObservable<SessionWarning> SessionWarning => RegisterObservable<SessionWarning>("N_WARN");
 
-        public IObservable<SessionEventAdded> SessionEventAdded => RegisterObservalbe<SessionEventAdded>("N_SESEVTADD");
+        public IObservable<SessionEventAdded> SessionEventAdded => RegisterObservable<SessionEventAdded>("N_SESEVTADD");
 
-        public IObservable<SessionEventUpdated> SessionEventUpdated => RegisterObservalbe<SessionEventUpdated>("N_SESEVTUPD");
+        public IObservable<SessionEventUpdated> SessionEventUpdated => RegisterObservable<SessionEventUpdated>("N_SESEVTUPD");
 
-        public IObservable<SessionResultChanged> SessionResultChanged => RegisterObservalbe<SessionResultChanged>("N_RESULT");
+        public IObservable<SessionResultChanged> SessionResultChanged => RegisterObservable<SessionResultChanged>("N_RESULT");
 
         /// <summary>
         /// ConfirmedResultChanged and MergeResultChanged are separate keys from
         /// SessionResultChanged. Subscribing to one does not deliver the others.
         /// </summary>
-        public IObservable<ConfirmedResultChanged> ConfirmedResultChanged => RegisterObservalbe<ConfirmedResultChanged>("N_UPDSESCNFRES");
+        public IObservable<ConfirmedResultChanged> ConfirmedResultChanged => RegisterObservable<ConfirmedResultChanged>("N_UPDSESCNFRES");
 
-        public IObservable<MergeResultChanged> MergeResultChanged => RegisterObservalbe<MergeResultChanged>("N_UPDMERGRES");
+        public IObservable<MergeResultChanged> MergeResultChanged => RegisterObservable<MergeResultChanged>("N_UPDMERGRES");
         
-        public IObservable<TyresRegistered> TyresRegistered => RegisterObservalbe<TyresRegistered>("N_TYREREG");
+        public IObservable<TyresRegistered> TyresRegistered => RegisterObservable<TyresRegistered>("N_TYREREG");
 
-        public IObservable<KartComponentChanged> KartComponentChanged => RegisterObservalbe<KartComponentChanged>("N_KARTCMPCHG");
+        public IObservable<KartComponentChanged> KartComponentChanged => RegisterObservable<KartComponentChanged>("N_KARTCMPCHG");
 
-        public IObservable<KartItemServiced> KartItemServiced => RegisterObservalbe<KartItemServiced>("N_KARTITMSRVC");
+        public IObservable<KartItemServiced> KartItemServiced => RegisterObservable<KartItemServiced>("N_KARTITMSRVC");
 
-        public IObservable<KartSafetyChecked> KartSafetyChecked => RegisterObservalbe<KartSafetyChecked>("N_KARTSFTYCHK");
+        public IObservable<KartSafetyChecked> KartSafetyChecked => RegisterObservable<KartSafetyChecked>("N_KARTSFTYCHK");
 
-        public IObservable<KartReportAdded> KartReportAdded => RegisterObservalbe<KartReportAdded>("N_ADKTRPT");
+        public IObservable<KartReportAdded> KartReportAdded => RegisterObservable<KartReportAdded>("N_ADKTRPT");
 
-        public IObservable<CircuitSafetyChecksComplete> CircuitSafetyChecksComplete => RegisterObservalbe<CircuitSafetyChecksComplete>("N_CIRCHKCMPLT");
+        public IObservable<CircuitSafetyChecksComplete> CircuitSafetyChecksComplete => RegisterObservable<CircuitSafetyChecksComplete>("N_CIRCHKCMPLT");
 
-        public IObservable<TransponderUpdated> TransponderUpdated => RegisterObservalbe<TransponderUpdated>("N_UPDTXP");
+        public IObservable<TransponderUpdated> TransponderUpdated => RegisterObservable<TransponderUpdated>("N_UPDTXP");
 
-        public IObservable<TransponderMapUpdated> TransponderMapUpdated => RegisterObservalbe<TransponderMapUpdated>("N_TXMAPUPD");
+        public IObservable<TransponderMapUpdated> TransponderMapUpdated => RegisterObservable<TransponderMapUpdated>("N_TXMAPUPD");
 
-        public IObservable<ChampionshipUpdated> ChampionshipUpdated => RegisterObservalbe<ChampionshipUpdated>("N_UPDCHAMP");
+        public IObservable<ChampionshipUpdated> ChampionshipUpdated => RegisterObservable<ChampionshipUpdated>("N_UPDCHAMP");
 
-        public IObservable<ChampionshipAdded> ChampionshipAdded => RegisterObservalbe<ChampionshipAdded>("N_ADDCHAMP");
+        public IObservable<ChampionshipAdded> ChampionshipAdded => RegisterObservable<ChampionshipAdded>("N_ADDCHAMP");
 
-        public IObservable<PassingAdded> PassingAdded => RegisterObservalbe<PassingAdded>("N_PASADD");
+        public IObservable<PassingAdded> PassingAdded => RegisterObservable<PassingAdded>("N_PASADD");
 
-        public IObservable<AuxInputAdded> AuxInputAdded => RegisterObservalbe<AuxInputAdded>("N_AUXINPADD");
+        public IObservable<AuxInputAdded> AuxInputAdded => RegisterObservable<AuxInputAdded>("N_AUXINPADD");
 
-        public IObservable<FirstContactReceived> FirstContactReceived => RegisterObservalbe<FirstContactReceived>("N_FSTCTRCV");
+        public IObservable<FirstContactReceived> FirstContactReceived => RegisterObservable<FirstContactReceived>("N_FSTCTRCV");
 
         /// <summary>
         /// The property is named PassingUpdated but its payload type is PassingsUpdated. Callers
         /// bind to the property name.
         /// </summary>
-        public IObservable<PassingsUpdated> PassingUpdated => RegisterObservalbe<PassingsUpdated>("N_PASUPD");
+        public IObservable<PassingsUpdated> PassingUpdated => RegisterObservable<PassingsUpdated>("N_PASUPD");
 
-        public IObservable<LapsChanged> LapsChanged => RegisterObservalbe<LapsChanged>("N_LPSCHG");
+        public IObservable<LapsChanged> LapsChanged => RegisterObservable<LapsChanged>("N_LPSCHG");
 
-        public IObservable<CompetitorAdded> CompetitorAdded => RegisterObservalbe<CompetitorAdded>("N_ADDCOMP");
+        public IObservable<CompetitorAdded> CompetitorAdded => RegisterObservable<CompetitorAdded>("N_ADDCOMP");
 
-        public IObservable<CompetitorUpdated> CompetitorUpdated => RegisterObservalbe<CompetitorUpdated>("N_UPDCOMP");
+        public IObservable<CompetitorUpdated> CompetitorUpdated => RegisterObservable<CompetitorUpdated>("N_UPDCOMP");
         
-        public IObservable<CompetitorDeleted> CompetitorDeleted => RegisterObservalbe<CompetitorDeleted>("N_DLTCOMP");
+        public IObservable<CompetitorDeleted> CompetitorDeleted => RegisterObservable<CompetitorDeleted>("N_DLTCOMP");
 
-        public IObservable<CompetitorMerged> CompetitorMerged => RegisterObservalbe<CompetitorMerged>("N_COMPMRGD");
+        public IObservable<CompetitorMerged> CompetitorMerged => RegisterObservable<CompetitorMerged>("N_COMPMRGD");
 
-        public IObservable<ChampionshipChanged> ChampionshipChanged => RegisterObservalbe<ChampionshipChanged>("N_CHAMPCHGD");
+        public IObservable<ChampionshipChanged> ChampionshipChanged => RegisterObservable<ChampionshipChanged>("N_CHAMPCHGD");
 
-        public IObservable<CompetitorGroupsChanged> CompetitorGroupsChanged => RegisterObservalbe<CompetitorGroupsChanged>("N_COMPGRPSCHG");
+        public IObservable<CompetitorGroupsChanged> CompetitorGroupsChanged => RegisterObservable<CompetitorGroupsChanged>("N_COMPGRPSCHG");
 
-        public IObservable<EventAdded> EventAdded => RegisterObservalbe<EventAdded>("N_ADDEVT");
+        public IObservable<EventAdded> EventAdded => RegisterObservable<EventAdded>("N_ADDEVT");
 
-        public IObservable<EventUpdated> EventUpdated => RegisterObservalbe<EventUpdated>("N_UPDEVT");
+        public IObservable<EventUpdated> EventUpdated => RegisterObservable<EventUpdated>("N_UPDEVT");
     }
 }

@@ -184,18 +184,18 @@ namespace ObriNoService.Client
             /// the same change on the service side silently stops that stream, because the code
             /// raises no error for an unmatched name.
             /// </summary>
-            public IObservable<Contracts.Notification.Maintenance.MechanicAdded> MechanicAdded => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.MechanicAdded>("N_ADDMECH");
-            public IObservable<Contracts.Notification.Maintenance.MechanicUpdated> MechanicUpdated => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.MechanicUpdated>("N_UPDMECH");
+            public IObservable<Contracts.Notification.Maintenance.MechanicAdded> MechanicAdded => _tsc.RegisterObservable<Contracts.Notification.Maintenance.MechanicAdded>("N_ADDMECH");
+            public IObservable<Contracts.Notification.Maintenance.MechanicUpdated> MechanicUpdated => _tsc.RegisterObservable<Contracts.Notification.Maintenance.MechanicUpdated>("N_UPDMECH");
 
             /// <summary>
             /// These two names are used by the service as written. Keep their spelling as it stands
             /// when editing.
             /// </summary>
-            public IObservable<Contracts.Notification.Maintenance.ServiceItemAdded> ServiceItemAdded => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.ServiceItemAdded>("N_ADDSREVITM");
-            public IObservable<Contracts.Notification.Maintenance.ServiceItemUpdated> ServiceItemUpdated => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.ServiceItemUpdated>("N_UPDSREVITM");
+            public IObservable<Contracts.Notification.Maintenance.ServiceItemAdded> ServiceItemAdded => _tsc.RegisterObservable<Contracts.Notification.Maintenance.ServiceItemAdded>("N_ADDSREVITM");
+            public IObservable<Contracts.Notification.Maintenance.ServiceItemUpdated> ServiceItemUpdated => _tsc.RegisterObservable<Contracts.Notification.Maintenance.ServiceItemUpdated>("N_UPDSREVITM");
 
-            public IObservable<Contracts.Notification.Maintenance.KartComponentAdded> KartComponentAdded => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.KartComponentAdded>("N_ADDKTCOMP");
-            public IObservable<Contracts.Notification.Maintenance.KartComponentUpdated> KartComponentUpdated => _tsc.RegisterObservalbe<Contracts.Notification.Maintenance.KartComponentUpdated>("N_UPDKTCOMP");
+            public IObservable<Contracts.Notification.Maintenance.KartComponentAdded> KartComponentAdded => _tsc.RegisterObservable<Contracts.Notification.Maintenance.KartComponentAdded>("N_ADDKTCOMP");
+            public IObservable<Contracts.Notification.Maintenance.KartComponentUpdated> KartComponentUpdated => _tsc.RegisterObservable<Contracts.Notification.Maintenance.KartComponentUpdated>("N_UPDKTCOMP");
 
             public Task<Contracts.Command.Maintenance.AddServiceItemArgs.Response> AddServiceItem(string code, string description, Contracts.Dto.Maintenance.ServiceIntervalTypeInfo intervalType, int interval) =>
                 _tsc.Query<Contracts.Command.Maintenance.AddServiceItemArgs, Contracts.Command.Maintenance.AddServiceItemArgs.Response>(Contracts.Command.Maintenance.AddServiceItemArgs.Command, new Contracts.Command.Maintenance.AddServiceItemArgs
@@ -373,15 +373,15 @@ namespace ObriNoService.Client
             }
 
             /// <summary>
-            /// Each read of these properties calls RegisterObservalbe again with the name string.
+            /// Each read of these properties calls RegisterObservable again with the name string.
             /// The strings must match, character for character, the notification names the service
             /// sends, or the observable will never fire. They are kept exactly as they stand.
             /// </summary>
-            public IObservable<Contracts.Notification.TvPlayListAdded> TvPlayListAdded => _tsc.RegisterObservalbe<Contracts.Notification.TvPlayListAdded>("N_ADDTVPLYLST");
-            public IObservable<Contracts.Notification.TvPlayListUpdated> TvPlayListUpdated => _tsc.RegisterObservalbe<Contracts.Notification.TvPlayListUpdated>("N_UPDDTVPLYLST");
-            public IObservable<Contracts.Notification.TvConfigurationAdded> TvConfigurationAdded => _tsc.RegisterObservalbe<Contracts.Notification.TvConfigurationAdded>("N_ADDTVCFG");
-            public IObservable<Contracts.Notification.TvConfigurationUpdated> TvConfigurationUpdated => _tsc.RegisterObservalbe<Contracts.Notification.TvConfigurationUpdated>("N_UPDTVCFG");
-            public IObservable<Contracts.Notification.TvConfigurationDeleted> TvConfigurationDeleted => _tsc.RegisterObservalbe<Contracts.Notification.TvConfigurationDeleted>("N_DELTVCFG");
+            public IObservable<Contracts.Notification.TvPlayListAdded> TvPlayListAdded => _tsc.RegisterObservable<Contracts.Notification.TvPlayListAdded>("N_ADDTVPLYLST");
+            public IObservable<Contracts.Notification.TvPlayListUpdated> TvPlayListUpdated => _tsc.RegisterObservable<Contracts.Notification.TvPlayListUpdated>("N_UPDDTVPLYLST");
+            public IObservable<Contracts.Notification.TvConfigurationAdded> TvConfigurationAdded => _tsc.RegisterObservable<Contracts.Notification.TvConfigurationAdded>("N_ADDTVCFG");
+            public IObservable<Contracts.Notification.TvConfigurationUpdated> TvConfigurationUpdated => _tsc.RegisterObservable<Contracts.Notification.TvConfigurationUpdated>("N_UPDTVCFG");
+            public IObservable<Contracts.Notification.TvConfigurationDeleted> TvConfigurationDeleted => _tsc.RegisterObservable<Contracts.Notification.TvConfigurationDeleted>("N_DELTVCFG");
 
             /// <summary>
             /// The 15 is a much shorter wait than the backup and restore calls use, so a screen

@@ -74,217 +74,217 @@ namespace ObriNoService.Client
         #region boilerplate members
         public IObservable<Contracts.Notification.EventDeleted> EventDeleted
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventDeleted>("N_DELEVT"); }
+            get { return RegisterObservable<Contracts.Notification.EventDeleted>("N_DELEVT"); }
         }
 
         public IObservable<Contracts.Notification.SessionAdded> SessionAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionAdded>("N_ADDSES"); }
+            get { return RegisterObservable<Contracts.Notification.SessionAdded>("N_ADDSES"); }
         }
 
         public IObservable<Contracts.Notification.MergeAdded> MergeAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.MergeAdded>("N_ADDMERG"); }
+            get { return RegisterObservable<Contracts.Notification.MergeAdded>("N_ADDMERG"); }
         }
 
         public IObservable<Contracts.Notification.MergeUpdated> MergeUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.MergeUpdated>("N_UPDMERG"); }
+            get { return RegisterObservable<Contracts.Notification.MergeUpdated>("N_UPDMERG"); }
         }
 
         public IObservable<Contracts.Notification.SessionUpdated> SessionUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionUpdated>("N_UPDSES"); }
+            get { return RegisterObservable<Contracts.Notification.SessionUpdated>("N_UPDSES"); }
         }
 
         public IObservable<Contracts.Notification.SessionPrinted> SessionPrinted
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionPrinted>("N_UPDSESPRTD"); }
+            get { return RegisterObservable<Contracts.Notification.SessionPrinted>("N_UPDSESPRTD"); }
         }
 
         public IObservable<Contracts.Notification.EventSessionsUpdated> EventSessionsUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventSessionsUpdated>("N_UPDEVTSES"); }
+            get { return RegisterObservable<Contracts.Notification.EventSessionsUpdated>("N_UPDEVTSES"); }
         }
 
         public IObservable<Contracts.Notification.EventCompetitorsUpdated> EventCompetitorsUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventCompetitorsUpdated>("N_UPDEVTCOMPS"); }
+            get { return RegisterObservable<Contracts.Notification.EventCompetitorsUpdated>("N_UPDEVTCOMPS"); }
         }
 
         public IObservable<Contracts.Notification.SessionDeleted> SessionDeleted
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionDeleted>("N_SESDEL"); }
+            get { return RegisterObservable<Contracts.Notification.SessionDeleted>("N_SESDEL"); }
         }
 
         public IObservable<Contracts.Notification.MergeDeleted> MergeDeleted
         {
-            get { return RegisterObservalbe<Contracts.Notification.MergeDeleted>("N_MERGEDEL"); }
+            get { return RegisterObservable<Contracts.Notification.MergeDeleted>("N_MERGEDEL"); }
         }
 
         public IObservable<Contracts.Notification.SessionDurationChanged> SessionDurationChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionDurationChanged>("N_SESDUR"); }
+            get { return RegisterObservable<Contracts.Notification.SessionDurationChanged>("N_SESDUR"); }
         }
 
         public IObservable<Contracts.Notification.SessionTimingConfigurationChanged> SessionTimingConfigurationChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionTimingConfigurationChanged>("N_SESTIMCFGCHG"); }
+            get { return RegisterObservable<Contracts.Notification.SessionTimingConfigurationChanged>("N_SESTIMCFGCHG"); }
         }
 
         public IObservable<Contracts.Notification.SessionGridChanged> SessionGridChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionGridChanged>("N_SESGRDCHG"); }
+            get { return RegisterObservable<Contracts.Notification.SessionGridChanged>("N_SESGRDCHG"); }
         }
 
         public IObservable<Contracts.Notification.KartAssigned> KartAssigned
         {
-            get { return RegisterObservalbe<Contracts.Notification.KartAssigned>("N_ASGNKART"); }
+            get { return RegisterObservable<Contracts.Notification.KartAssigned>("N_ASGNKART"); }
         }
 
         public IObservable<Contracts.Notification.TxMappedKartAssigned> TxMappedKartAssigned
         {
-            get { return RegisterObservalbe<Contracts.Notification.TxMappedKartAssigned>("N_ASGNTXMPKART"); }
+            get { return RegisterObservable<Contracts.Notification.TxMappedKartAssigned>("N_ASGNTXMPKART"); }
         }
 
         public IObservable<Contracts.Notification.LoopStatusChanged> LoopStateChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.LoopStatusChanged>("N_LOOPSTSCHG"); }
+            get { return RegisterObservable<Contracts.Notification.LoopStatusChanged>("N_LOOPSTSCHG"); }
         }
 
         public IObservable<Contracts.Notification.ArriveAndDriveRegReceived> ArriveAndDriveRegReceived
         {
-            get { return RegisterObservalbe<Contracts.Notification.ArriveAndDriveRegReceived>("N_ADREGRCVD"); }
+            get { return RegisterObservable<Contracts.Notification.ArriveAndDriveRegReceived>("N_ADREGRCVD"); }
         }
 
         public IObservable<Contracts.Notification.ArriveAndDriveSettingsChanged> ArriveAndDriveSettingsChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.ArriveAndDriveSettingsChanged>("N_ADSETCHG"); }
+            get { return RegisterObservable<Contracts.Notification.ArriveAndDriveSettingsChanged>("N_ADSETCHG"); }
         }
 
         public IObservable<Contracts.Notification.EventCompetitorQueueChanged> EventCompetitorQueueChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventCompetitorQueueChanged>("N_CMPQCHG"); }
+            get { return RegisterObservable<Contracts.Notification.EventCompetitorQueueChanged>("N_CMPQCHG"); }
         }
 
         public IObservable<Contracts.Notification.DisplayStateChanged> DisplayStateChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.DisplayStateChanged>("N_DSPSTCHG"); }
+            get { return RegisterObservable<Contracts.Notification.DisplayStateChanged>("N_DSPSTCHG"); }
         }
 
         public IObservable<Contracts.Notification.EflagSettingsChanged> EflagSettingsChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.EflagSettingsChanged>("N_EFLGSETCHG"); }
+            get { return RegisterObservable<Contracts.Notification.EflagSettingsChanged>("N_EFLGSETCHG"); }
         }
 
         public IObservable<Contracts.Notification.CompetitorAddedToHeats> CompetitorAddedToHeats
         {
-            get { return RegisterObservalbe<Contracts.Notification.CompetitorAddedToHeats>("N_ECADTOHTS"); }
+            get { return RegisterObservable<Contracts.Notification.CompetitorAddedToHeats>("N_ECADTOHTS"); }
         }
 
         public IObservable<Contracts.Notification.SessionWeatherChanged> SessionWeatherChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SessionWeatherChanged>("N_SESWEACHG"); }
+            get { return RegisterObservable<Contracts.Notification.SessionWeatherChanged>("N_SESWEACHG"); }
         }
 
         public IObservable<Contracts.Notification.PenaltySchemeAdded> PenaltySchemeAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.PenaltySchemeAdded>("N_ADDPENSCHM"); }
+            get { return RegisterObservable<Contracts.Notification.PenaltySchemeAdded>("N_ADDPENSCHM"); }
         }
 
         public IObservable<Contracts.Notification.PenaltySchemeUpdated> PenaltySchemeUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.PenaltySchemeUpdated>("N_UPDPENSCHM"); }
+            get { return RegisterObservable<Contracts.Notification.PenaltySchemeUpdated>("N_UPDPENSCHM"); }
         }
 
         public IObservable<Contracts.Notification.ReportImageAdded> ReportImageAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.ReportImageAdded>("N_ADDRPTIMG"); }
+            get { return RegisterObservable<Contracts.Notification.ReportImageAdded>("N_ADDRPTIMG"); }
         }
 
         public IObservable<Contracts.Notification.LeaderboardUpdated> LeaderboardUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.LeaderboardUpdated>("N_UPDLDBRD"); }
+            get { return RegisterObservable<Contracts.Notification.LeaderboardUpdated>("N_UPDLDBRD"); }
         }
 
         public IObservable<Contracts.Notification.ActiveSessionChanged> SessionChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.ActiveSessionChanged>("N_SES"); }
+            get { return RegisterObservable<Contracts.Notification.ActiveSessionChanged>("N_SES"); }
         }
 
         public IObservable<Contracts.Notification.MayHaveMissedLaps> MayHaveMissedLaps
         {
-            get { return RegisterObservalbe<Contracts.Notification.MayHaveMissedLaps>("N_MISLAPS"); }
+            get { return RegisterObservable<Contracts.Notification.MayHaveMissedLaps>("N_MISLAPS"); }
         }
 
         public IObservable<Contracts.Notification.TimingSettingChanged> TimingSettingChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.TimingSettingChanged>("N_TMGSETCHG"); }
+            get { return RegisterObservable<Contracts.Notification.TimingSettingChanged>("N_TMGSETCHG"); }
         }
 
         public IObservable<Contracts.Notification.EventNumbercolourOverridesChanged> EventNumbercolourOverridesChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventNumbercolourOverridesChanged>("N_EVTCOLOVRDCHG"); }
+            get { return RegisterObservable<Contracts.Notification.EventNumbercolourOverridesChanged>("N_EVTCOLOVRDCHG"); }
         }
 
         public IObservable<Contracts.Notification.TeamDriversChanged> TeamDriversChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.TeamDriversChanged>("N_TMDRVCHG"); }
+            get { return RegisterObservable<Contracts.Notification.TeamDriversChanged>("N_TMDRVCHG"); }
         }
 
         public IObservable<Contracts.Notification.SafetyLightsChanged> SafetyLightsChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SafetyLightsChanged>("N_SFTLTSCHG"); }
+            get { return RegisterObservable<Contracts.Notification.SafetyLightsChanged>("N_SFTLTSCHG"); }
         }
 
         public IObservable<Contracts.Notification.SafetyLightChanged> SafetyLightChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.SafetyLightChanged>("N_SFTLTCHG"); }
+            get { return RegisterObservable<Contracts.Notification.SafetyLightChanged>("N_SFTLTCHG"); }
         }
 
         public IObservable<Contracts.Notification.BreakAdded> BreakAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.BreakAdded>("N_ADDBRK"); }
+            get { return RegisterObservable<Contracts.Notification.BreakAdded>("N_ADDBRK"); }
         }
 
         public IObservable<Contracts.Notification.BreakUpdated> BreakUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.BreakUpdated>("N_UPDBRK"); }
+            get { return RegisterObservable<Contracts.Notification.BreakUpdated>("N_UPDBRK"); }
         }
 
         public IObservable<Contracts.Notification.BreakDeleted> BreakDeleted
         {
-            get { return RegisterObservalbe<Contracts.Notification.BreakDeleted>("N_DELBRK"); }
+            get { return RegisterObservable<Contracts.Notification.BreakDeleted>("N_DELBRK"); }
         }
 
         public IObservable<Contracts.Notification.DatabaseRestored> DatabaseRestored
         {
-            get { return RegisterObservalbe<Contracts.Notification.DatabaseRestored>("N_DBRESTD"); }
+            get { return RegisterObservable<Contracts.Notification.DatabaseRestored>("N_DBRESTD"); }
         }
 
         public IObservable<Contracts.Notification.ExternalEventsChanged> ExternalEventsChanged
         {
-            get { return RegisterObservalbe<Contracts.Notification.ExternalEventsChanged>("N_EXTEVTCHG"); }
+            get { return RegisterObservable<Contracts.Notification.ExternalEventsChanged>("N_EXTEVTCHG"); }
         }
 
         public IObservable<Contracts.Notification.EventTemplateAdded> EventTemplateAdded
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventTemplateAdded>("N_ADDEVTTMPLT"); }
+            get { return RegisterObservable<Contracts.Notification.EventTemplateAdded>("N_ADDEVTTMPLT"); }
         }
 
         public IObservable<Contracts.Notification.EventTemplateUpdated> EventTemplateUpdated
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventTemplateUpdated>("N_UPDEVTTMPLT"); }
+            get { return RegisterObservable<Contracts.Notification.EventTemplateUpdated>("N_UPDEVTTMPLT"); }
         }
 
         public IObservable<Contracts.Notification.EventTemplateDeleted> EventTemplateDeleted
         {
-            get { return RegisterObservalbe<Contracts.Notification.EventTemplateDeleted>("N_DELEVTTMPLT"); }
+            get { return RegisterObservable<Contracts.Notification.EventTemplateDeleted>("N_DELEVTTMPLT"); }
         }
 
         public IObservable<Contracts.Notification.ResultUploadStatus> ResultUploadStatus
         {
-            get { return RegisterObservalbe<Contracts.Notification.ResultUploadStatus>("N_UPLDSTSCHG"); }
+            get { return RegisterObservable<Contracts.Notification.ResultUploadStatus>("N_UPLDSTSCHG"); }
         }
 
         #endregion
@@ -306,46 +306,46 @@ namespace ObriNoService.Client
         /// </summary>
         private void SetupCacheHandlers()
         {
-            RegisterObservalbe<Contracts.Notification.PrinterAdded>("N_ADDPRT")
+            RegisterObservable<Contracts.Notification.PrinterAdded>("N_ADDPRT")
                 .Subscribe(_ => _cache.Remove(GetPrintersArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.PrinterUpdated>("N_UPDDPRT")
+            RegisterObservable<Contracts.Notification.PrinterUpdated>("N_UPDDPRT")
                 .Subscribe(_ => _cache.Remove(GetPrintersArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.PrinterDeleted>("N_PRTSDEL")
+            RegisterObservable<Contracts.Notification.PrinterDeleted>("N_PRTSDEL")
                 .Subscribe(_ => _cache.Remove(GetPrintersArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.PointSchemeAdded>("N_ADDPTSCHM")
+            RegisterObservable<Contracts.Notification.PointSchemeAdded>("N_ADDPTSCHM")
                 .Subscribe(_ => _cache.Remove(GetPointSchemesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.PointSchemeUpdated>("N_UPDPTSCHM")
+            RegisterObservable<Contracts.Notification.PointSchemeUpdated>("N_UPDPTSCHM")
                 .Subscribe(_ => _cache.Remove(GetPointSchemesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.RaceClassAdded>("N_ADDRACLS")
+            RegisterObservable<Contracts.Notification.RaceClassAdded>("N_ADDRACLS")
                 .Subscribe(_ => _cache.Remove(GetRaceClassesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.RaceClassUpdated>("N_UPDCLS")
+            RegisterObservable<Contracts.Notification.RaceClassUpdated>("N_UPDCLS")
                 .Subscribe(_ => _cache.Remove(GetRaceClassesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.TrackAdded>("N_ADDTRK")
+            RegisterObservable<Contracts.Notification.TrackAdded>("N_ADDTRK")
                 .Subscribe(_ => _cache.Remove(GetTracksArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.TrackUpdated>("N_UPDTRK")
+            RegisterObservable<Contracts.Notification.TrackUpdated>("N_UPDTRK")
                 .Subscribe(_ => _cache.Remove(GetTracksArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.TransponderUpdated>("N_UPDTXP")
+            RegisterObservable<Contracts.Notification.TransponderUpdated>("N_UPDTXP")
                 .Subscribe(_ => _cache.Remove(GetTranspondersArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.Import.ImportDefaultsUpdated>("N_IMPDFTCHG")
+            RegisterObservable<Contracts.Notification.Import.ImportDefaultsUpdated>("N_IMPDFTCHG")
                 .Subscribe(_ => _cache.Remove(GetEventTemplatesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.EventTemplateAdded>("N_ADDEVTTMPLT")
+            RegisterObservable<Contracts.Notification.EventTemplateAdded>("N_ADDEVTTMPLT")
                 .Subscribe(_ => _cache.Remove(GetEventTemplatesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.EventTemplateUpdated>("N_UPDEVTTMPLT")
+            RegisterObservable<Contracts.Notification.EventTemplateUpdated>("N_UPDEVTTMPLT")
                 .Subscribe(_ => _cache.Remove(GetEventTemplatesArgs.Command));
 
-            RegisterObservalbe<Contracts.Notification.EventTemplateDeleted>("N_DELEVTTMPLT")
+            RegisterObservable<Contracts.Notification.EventTemplateDeleted>("N_DELEVTTMPLT")
                 .Subscribe(_ => _cache.Remove(GetEventTemplatesArgs.Command));
         }
 
@@ -516,7 +516,7 @@ namespace ObriNoService.Client
         /// getters and SetupCacheHandlers share streams this way, for example the event template
         /// notices.
         /// </summary>
-        private IObservable<T> RegisterObservalbe<T>(string key)
+        private IObservable<T> RegisterObservable<T>(string key)
         {
             if (!(_observables.TryGetValue(key, out object e)))
             {
@@ -556,11 +556,11 @@ namespace ObriNoService.Client
         }
 
         /// <summary>
-        /// Like RegisterObservalbe, but backed by a BehaviorSubject, so a new subscriber first gets
+        /// Like RegisterObservable, but backed by a BehaviorSubject, so a new subscriber first gets
         /// the latest value. Before any notification arrives, that value is default(T), which is
         /// null for reference types, so subscribers must allow for it.
         /// </summary>
-        private IObservable<T> RegisterMemoizedObservalbe<T>(string key)
+        private IObservable<T> RegisterMemoizedObservable<T>(string key)
         {
             if (!(_observables.TryGetValue(key, out object e)))
             {
@@ -577,7 +577,7 @@ namespace ObriNoService.Client
 
         /// <summary>
         /// Shared by the memoized streams. Logging level and the 250 ms slow-observer report match
-        /// RegisterObservalbe.
+        /// RegisterObservable.
         /// </summary>
         private void NotifyObservers<T>(IObserver<T> observable, string key, T args)
         {

@@ -418,13 +418,13 @@ namespace ObriNoService.Client
             }
 
             /// <summary>
-            /// Each read of these properties calls RegisterObservalbe again, and nothing here
+            /// Each read of these properties calls RegisterObservable again, and nothing here
             /// caches the result. Code that needs a single subscription should keep the returned
             /// observable. The key string is passed as it stands, so changing it changes which
             /// registration is requested.
             /// </summary>
-            public IObservable<DriverNotificationsChanged> DriverNotificationsChanged => _tsc.RegisterObservalbe<DriverNotificationsChanged>("N_NOTCNG");
-            public IObservable<CurrentNotificationChanged> CurrentNotificationChanged => _tsc.RegisterObservalbe<CurrentNotificationChanged>("N_CURNOTCNG");
+            public IObservable<DriverNotificationsChanged> DriverNotificationsChanged => _tsc.RegisterObservable<DriverNotificationsChanged>("N_NOTCNG");
+            public IObservable<CurrentNotificationChanged> CurrentNotificationChanged => _tsc.RegisterObservable<CurrentNotificationChanged>("N_CURNOTCNG");
         }
 
         public partial class ImportImpl : IImport

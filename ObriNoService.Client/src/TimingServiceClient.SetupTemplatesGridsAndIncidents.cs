@@ -179,9 +179,9 @@ namespace ObriNoService.Client
             /// The notification key strings have to match the names the server publishes under
             /// exactly; a misspelled key compiles but the stream never yields anything.
             /// </summary>
-            public IObservable<IncidentDecisionsChanged> IncidentDecisionsChanged => _tsc.RegisterObservalbe<IncidentDecisionsChanged>("N_INCDTDSCCHG");
-            public IObservable<IncidentManagementConnected> IncidentManagementConnected => _tsc.RegisterObservalbe<IncidentManagementConnected>("N_INCDTMGMTCNT");
-            public IObservable<IncidentManagementDisconnected> IncidentManagementDisconnected => _tsc.RegisterObservalbe<IncidentManagementDisconnected>("N_INCDTMGMTDSCNT");
+            public IObservable<IncidentDecisionsChanged> IncidentDecisionsChanged => _tsc.RegisterObservable<IncidentDecisionsChanged>("N_INCDTDSCCHG");
+            public IObservable<IncidentManagementConnected> IncidentManagementConnected => _tsc.RegisterObservable<IncidentManagementConnected>("N_INCDTMGMTCNT");
+            public IObservable<IncidentManagementDisconnected> IncidentManagementDisconnected => _tsc.RegisterObservable<IncidentManagementDisconnected>("N_INCDTMGMTDSCNT");
             
             public Task<AddIncidentPenaltiesArgs.Response> AddIncidentPenalties(int sessionId, IncidentPenalty[] penalties)
             {
