@@ -470,7 +470,7 @@ namespace ObriNoService.Client
         /// </summary>
         Task<SaveUploadResultFileArgs.Response> SaveUploadResultFile(int eventId, DateTime eventDate, string eventName, string eventCode, int[] sessionIds, int[] mergeIds, bool showInWebsiteEventList);
         Task<SaveTkzExportFileArgs.Response> SaveTkzExportFile(int eventId);
-        Task<UploadChampionshipTableArgs.Response> UploadChamptionshipTable(int championshipId);
+        Task<UploadChampionshipTableArgs.Response> UploadChampionshipTable(int championshipId);
         Task<GetTranspondersArgs.Response> GetTransponders(bool forceRefresh = false);
         Task<SaveTransponderArgs.Response> SaveTransponder(int transponderId, int longNumber);
         Task<SaveTranspondersArgs.Response> SaveTransponders(TransponderInfo[] transponders);

@@ -94,7 +94,7 @@ namespace ObriNoService.Client
         /// <summary>
         /// Only the championship id is sent.
         /// </summary>
-        public Task<UploadChampionshipTableArgs.Response> UploadChamptionshipTable(int championshipId)
+        public Task<UploadChampionshipTableArgs.Response> UploadChampionshipTable(int championshipId)
         {
             return Query<UploadChampionshipTableArgs, UploadChampionshipTableArgs.Response>(UploadChampionshipTableArgs.Command, new UploadChampionshipTableArgs
             {

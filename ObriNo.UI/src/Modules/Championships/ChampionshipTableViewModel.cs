@@ -626,7 +626,7 @@ namespace ObriNo.UI.Modules.Championships
 
             try
             {
-                var response = await _timingServiceClient.UploadChamptionshipTable(_championshipId);
+                var response = await _timingServiceClient.UploadChampionshipTable(_championshipId);
                 // The upload result is read but not shown; failures and exceptions are not
                 // reported.
                 var successful = response.Success;
