@@ -12,12 +12,8 @@ namespace ObriNoService.Client
     /// </summary>
     public interface ISessionGrids
     {
-        /// <summary>
-        /// The misspelled method name matches its RamdomizeSessionGridArgs contract type, so both
-        /// change together.
-        /// </summary>
         [WebSocketClientMethod]
-        Task<RamdomizeSessionGridArgs.Response> RamdomizeGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass);
+        Task<RandomizeSessionGridArgs.Response> RandomizeGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass);
 
         [WebSocketClientMethod]
         Task<ReverseSessionGridArgs.Response> ReverseGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass);

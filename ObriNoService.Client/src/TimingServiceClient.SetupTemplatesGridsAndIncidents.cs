@@ -133,13 +133,9 @@ namespace ObriNoService.Client
                 return _tsc.Query<ApplyGridChangeArgs, ApplyGridChangeArgs.Response>(ApplyGridChangeArgs.Command, new ApplyGridChangeArgs { SessionId = sessionId, SessionCompetitors = sessionCompetitors}, 20);
             }
 
-            /// <summary>
-            /// The member name is spelled as RamdomizeGrid and is matched by the interface and the
-            /// command type, so it has to stay spelled this way in all three places.
-            /// </summary>
-            public Task<RamdomizeSessionGridArgs.Response> RamdomizeGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass)
+            public Task<RandomizeSessionGridArgs.Response> RandomizeGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass)
             {
-                return _tsc.Query<RamdomizeSessionGridArgs, RamdomizeSessionGridArgs.Response>(RamdomizeSessionGridArgs.Command, new RamdomizeSessionGridArgs { SessionId = sessionId, SessionCompetitors = sessionCompetitors, SplitGridByClass = splitGridByClass}, 20);
+                return _tsc.Query<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response>(RandomizeSessionGridArgs.Command, new RandomizeSessionGridArgs { SessionId = sessionId, SessionCompetitors = sessionCompetitors, SplitGridByClass = splitGridByClass}, 20);
             }
 
             public Task<ReverseSessionGridArgs.Response> ReverseGrid(int sessionId, SessionCompetitorInfo[] sessionCompetitors, bool splitGridByClass)

@@ -130,7 +130,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 // Option matching is by Id; an Id outside the three options sends nothing.
                 if(SelectedOption.Id == _randomizeOption.Id)
                 {
-                    await UpdateGrid(async () => await _timingServiceClient.SessionGrids.RamdomizeGrid(_sessionId, competitors, SplitGridByClass));
+                    await UpdateGrid(async () => await _timingServiceClient.SessionGrids.RandomizeGrid(_sessionId, competitors, SplitGridByClass));
                 }
                 else if (SelectedOption.Id == _reverseOption.Id)
                 {

@@ -6,18 +6,18 @@ using ObriNoService.Contracts.Dto;
 
 namespace ObriNoService.Command.SessionGrids
 {
-    public class RamdomizeSessionGrid : CommandBase<RamdomizeSessionGridArgs, RamdomizeSessionGridArgs.Response, RamdomizeSessionGridImpl>
+    public class RamdomizeSessionGrid : CommandBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response, RamdomizeSessionGridImpl>
     {
-        public override string Name => RamdomizeSessionGridArgs.Command;
+        public override string Name => RandomizeSessionGridArgs.Command;
     }
     
     /// <summary>
     /// Shuffles the competitors, within each class block when split, and renumbers them from zero.
     /// Qualification data is cleared because the new order no longer comes from qualifying.
     /// </summary>
-    public class RamdomizeSessionGridImpl : SessionGridCommandImplBase<RamdomizeSessionGridArgs, RamdomizeSessionGridArgs.Response>
+    public class RamdomizeSessionGridImpl : SessionGridCommandImplBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response>
     {
-        public override RamdomizeSessionGridArgs.Response Execute(RamdomizeSessionGridArgs args)
+        public override RandomizeSessionGridArgs.Response Execute(RandomizeSessionGridArgs args)
         {
             var rtnCompetitors = new List<SessionCompetitorInfo>();
 
@@ -36,7 +36,7 @@ namespace ObriNoService.Command.SessionGrids
                 rtnCompetitors[i].QualificationBreakdown = Array.Empty<string>();
             }
 
-            return Success(new RamdomizeSessionGridArgs.Response { SessionCompetitors = rtnCompetitors.ToArray() });
+            return Success(new RandomizeSessionGridArgs.Response { SessionCompetitors = rtnCompetitors.ToArray() });
         }
     }
 }

@@ -5,7 +5,7 @@ namespace ObriNoService.Contracts.Command.SessionGrids
 	/// <summary>
 	/// Randomizes a session grid.
 	/// </summary>
-	public class RamdomizeSessionGridArgs : CommandArgsBase<RamdomizeSessionGridArgs.Response>
+	public class RandomizeSessionGridArgs : CommandArgsBase<RandomizeSessionGridArgs.Response>
 	{
 		/// <summary>
 		/// Gets the command identifier.
@@ -28,12 +28,12 @@ namespace ObriNoService.Contracts.Command.SessionGrids
 		/// </summary>
 		public bool SplitGridByClass { get; set; }
 
-		/// <summary>Initialises a new instance of the <see cref="RamdomizeSessionGridArgs" /> class.</summary>
-		public RamdomizeSessionGridArgs()
+		/// <summary>Initialises a new instance of the <see cref="RandomizeSessionGridArgs" /> class.</summary>
+		public RandomizeSessionGridArgs()
 		{
 		}
 
-		/// <summary>Contains all the information returned in response to a call on the <see cref="RamdomizeSessionGridArgs"/> command.</summary>
+		/// <summary>Contains all the information returned in response to a call on the <see cref="RandomizeSessionGridArgs"/> command.</summary>
 		public class Response : CommandResponseBase, IUpdateSessionGridResult
 		{
 			/// <summary>Gets the command identifier of the command that issued this response.</summary>
@@ -41,7 +41,7 @@ namespace ObriNoService.Contracts.Command.SessionGrids
 			{
 				// Paired with the RNDMZSESGRID command identifier so the response matches its
 				// request.
-				get { return RamdomizeSessionGridArgs.Command; }
+				get { return RandomizeSessionGridArgs.Command; }
 			}
 
 			/// <summary>
