@@ -19,7 +19,7 @@ namespace ObriNoService.Client
         Task<SaveDecoderSettingsArgs.Response> SaveDecoderSettings(DecoderType decoderType, string server,
                                                                    string username, string password,
                                                                    TimeSyncModeInfo timeSyncMode, int photocellMatchThreshold, bool disableAck,
-                                                                   ExternalPhotocellSettings extenrnalPhotocellSettings,
+                                                                   ExternalPhotocellSettings externalPhotocellSettings,
                                                                    LoopSettingsInfo[] loops);
 
         [WebSocketClientMethod]

@@ -308,7 +308,7 @@ namespace ObriNoService.Client
         /// </summary>
         Task<CreateArriveAndDriveArgs.Response> CreateArriveAndDrive(int trackId, int raceClassId, KartAssignmentType assignmentType, DateTime eventStartTime, bool runSeparateSessions, string runDuration, TimeSpan delayBetweenSessions, TimeSpan hideCompetitorsAfter, bool printResult, bool printLaptimes, string externalEventBookingId = null, bool publishToWeb = false);
         Task<ChangeSessionDurationArgs.Response> ChangeSessionDuration(int sessionId, string duration, DurationDirectionInfo direction);
-        Task<SetRaceTimeVisibilityArgs.Response> SetRaceTimeVisibility(bool shorRaceTime);
+        Task<SetRaceTimeVisibilityArgs.Response> SetRaceTimeVisibility(bool showRaceTime);
         /// <summary>
         /// Every argument except clockStartMode is nullable. There is no sessionId, so the call has
         /// no per-session target in its signature.
@@ -564,7 +564,7 @@ namespace ObriNoService.Client
         Task<GetArriveAndDriveRunsArgs.Response> GetArriveAndDriveRuns(int eventId);
         Task<ShowClockOnLapCounterArgs.Response> ShowClockOnLapCounter();
         Task<ClearAllocatedKartsArgs.Response> ClearAllocatedKarts(int eventId, int sessionId, int[] raceCompetitorIds);
-        Task<UpdateCompetitorGroupsArgs.Response> UpdateCompetitorGroups(int eventId, CompetitorGroupInfo[] competitorGroups, int raceClassid);
+        Task<UpdateCompetitorGroupsArgs.Response> UpdateCompetitorGroups(int eventId, CompetitorGroupInfo[] competitorGroups, int raceClassId);
         /// <summary>
         /// The argument order sets the direction: the first id is kept and the second is removed.
         /// </summary>

@@ -227,9 +227,9 @@ namespace ObriNoService.Client {
         /// <summary>
         /// The race class id comes last, after the group array, not next to eventId.
         /// </summary>
-        public Task<UpdateCompetitorGroupsArgs.Response> UpdateCompetitorGroups(int eventId, CompetitorGroupInfo[] competitorGroups, int raceClassid) =>
+        public Task<UpdateCompetitorGroupsArgs.Response> UpdateCompetitorGroups(int eventId, CompetitorGroupInfo[] competitorGroups, int raceClassId) =>
             Query<UpdateCompetitorGroupsArgs, UpdateCompetitorGroupsArgs.Response>(UpdateCompetitorGroupsArgs.Command,
-                new UpdateCompetitorGroupsArgs { EventId = eventId, CompetitorGroups = competitorGroups, RaceClassId = raceClassid });
+                new UpdateCompetitorGroupsArgs { EventId = eventId, CompetitorGroups = competitorGroups, RaceClassId = raceClassId });
 
         /// <summary>
         /// Both competitor ids are ints, so passing them in the wrong order compiles and would keep

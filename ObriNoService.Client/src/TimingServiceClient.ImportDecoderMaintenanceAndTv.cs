@@ -135,7 +135,7 @@ namespace ObriNoService.Client
             /// ServerAddress. Credentials are placed in the request as given and sent with the
             /// other settings.
             /// </summary>
-            public Task<Contracts.Command.Decoder.SaveDecoderSettingsArgs.Response> SaveDecoderSettings(ObriNo.Core.Enums.DecoderType decoderType, string server, string username, string password, Contracts.Dto.Decoder.TimeSyncModeInfo timeSyncMode, int photocellMatchThreshold, bool disableAck, Contracts.Dto.Decoder.ExternalPhotocellSettings extenrnalPhotocellSettings, Contracts.Dto.Decoder.LoopSettingsInfo[] loops)
+            public Task<Contracts.Command.Decoder.SaveDecoderSettingsArgs.Response> SaveDecoderSettings(ObriNo.Core.Enums.DecoderType decoderType, string server, string username, string password, Contracts.Dto.Decoder.TimeSyncModeInfo timeSyncMode, int photocellMatchThreshold, bool disableAck, Contracts.Dto.Decoder.ExternalPhotocellSettings externalPhotocellSettings, Contracts.Dto.Decoder.LoopSettingsInfo[] loops)
                 => _tsc.Query<Contracts.Command.Decoder.SaveDecoderSettingsArgs, Contracts.Command.Decoder.SaveDecoderSettingsArgs.Response>(Contracts.Command.Decoder.SaveDecoderSettingsArgs.Command, new Contracts.Command.Decoder.SaveDecoderSettingsArgs
                 {
                     DecoderType = decoderType,
@@ -145,7 +145,7 @@ namespace ObriNoService.Client
                     TimeSyncMode = timeSyncMode,
                     PhotocellMatchThreshold = photocellMatchThreshold,
                     DisableAck = disableAck,
-                    ExternalPhotocellSettings = extenrnalPhotocellSettings,
+                    ExternalPhotocellSettings = externalPhotocellSettings,
                     Loops = loops
                 });
 

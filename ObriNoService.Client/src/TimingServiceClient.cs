@@ -308,9 +308,9 @@ namespace ObriNoService.Client
             return Query<ChangeSessionDurationArgs, ChangeSessionDurationArgs.Response>(ChangeSessionDurationArgs.Command, new ChangeSessionDurationArgs { SessionId = sessionId, Duration = duration, Direction = direction });
         }
 
-        public Task<SetRaceTimeVisibilityArgs.Response> SetRaceTimeVisibility(bool shorRaceTime)
+        public Task<SetRaceTimeVisibilityArgs.Response> SetRaceTimeVisibility(bool showRaceTime)
         {
-            return Query<SetRaceTimeVisibilityArgs, SetRaceTimeVisibilityArgs.Response>(SetRaceTimeVisibilityArgs.Command, new SetRaceTimeVisibilityArgs() { ShowRaceTime = shorRaceTime });
+            return Query<SetRaceTimeVisibilityArgs, SetRaceTimeVisibilityArgs.Response>(SetRaceTimeVisibilityArgs.Command, new SetRaceTimeVisibilityArgs() { ShowRaceTime = showRaceTime });
         }
 
         /// <summary>
