@@ -559,7 +559,7 @@ namespace ObriNoService.Client
         Task<GetSignatureImagesArgs.Response> GetSignatureImages();
         Task<AddSignatureImageArgs.Response> AddSignatureImage(string fileName, byte[] data);
         Task<GetDisplaySettingsArgs.Response> GetDisplaySettings();
-        Task<UpdateDisplaySettingsArgs.Response> UpdateDisplaySettings(SingleLineDisplaySettings sld, MultiLineDisplaySettings[] mld, LiveTimingDisplaySettings lt, EflagDisplaySettings ef, SafetyLightDisplaySettings safetyLightSettings, FlagPointInfo[] flagPoints, RMonitorDisplaySettings rMonitorSettings);
+        Task<UpdateDisplaySettingsArgs.Response> UpdateDisplaySettings(SingleLineDisplaySettings singleLineDisplaySettings, MultiLineDisplaySettings[] multiLineDisplaySettings, LiveTimingDisplaySettings liveTimingSettings, EflagDisplaySettings eflagDisplaySettings, SafetyLightDisplaySettings safetyLightSettings, FlagPointInfo[] flagPoints, RMonitorDisplaySettings rMonitorSettings);
         Task<TestDisplayArgs.Response> TestDisplay(int displayId);
         Task<GetArriveAndDriveRunsArgs.Response> GetArriveAndDriveRuns(int eventId);
         Task<ShowClockOnLapCounterArgs.Response> ShowClockOnLapCounter();

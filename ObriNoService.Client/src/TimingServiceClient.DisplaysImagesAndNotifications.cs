@@ -273,14 +273,14 @@ namespace ObriNoService.Client
         /// point arrays. Any argument left null is sent as null rather than being filled from the
         /// current settings. Callers that change one part should start from GetDisplaySettings.
         /// </summary>
-        public Task<UpdateDisplaySettingsArgs.Response> UpdateDisplaySettings(SingleLineDisplaySettings sld, MultiLineDisplaySettings[] mld, LiveTimingDisplaySettings lt, EflagDisplaySettings ef, SafetyLightDisplaySettings safetyLightSettings, FlagPointInfo[] flagPoints, RMonitorDisplaySettings rMonitorSettings)
+        public Task<UpdateDisplaySettingsArgs.Response> UpdateDisplaySettings(SingleLineDisplaySettings singleLineDisplaySettings, MultiLineDisplaySettings[] multiLineDisplaySettings, LiveTimingDisplaySettings liveTimingSettings, EflagDisplaySettings eflagDisplaySettings, SafetyLightDisplaySettings safetyLightSettings, FlagPointInfo[] flagPoints, RMonitorDisplaySettings rMonitorSettings)
         {
             return Query<UpdateDisplaySettingsArgs, UpdateDisplaySettingsArgs.Response>(UpdateDisplaySettingsArgs.Command, new UpdateDisplaySettingsArgs
             {
-                SingleLineDisplaySettings = sld,
-                MultiLineDisplaySettings = mld,
-                LiveTimingSettings = lt,
-                EflagDisplaySettings = ef,
+                SingleLineDisplaySettings = singleLineDisplaySettings,
+                MultiLineDisplaySettings = multiLineDisplaySettings,
+                LiveTimingSettings = liveTimingSettings,
+                EflagDisplaySettings = eflagDisplaySettings,
                 SafetyLightSettings = safetyLightSettings,
                 FlagPoints = flagPoints,
                 RMonitorSettings = rMonitorSettings
