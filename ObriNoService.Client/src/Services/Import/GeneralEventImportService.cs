@@ -54,7 +54,7 @@ namespace ObriNoService.Client.Services.Import
 
 						// Booking groupings with no matching setting keep whatever race class,
 						// championship and subclass they already had.
-						if (settings != null) // In rare cases the Id's may not match (e.g. till #95098)
+						if (settings != null) // In rare cases the Id's may not match
 						{
 							x.RaceClassId = settings.RaceClassId;
 							x.ChampionshipId = settings.ChampionshipId;
