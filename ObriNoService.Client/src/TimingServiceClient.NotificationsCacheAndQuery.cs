@@ -454,8 +454,7 @@ namespace ObriNoService.Client
                         if (_callTimers.TryGetValue(requestId, out var timer))
                         {
                             timer.Stop();
-                            var msg = $"Query<{typeof(TArgs)},{typeof(TResponse)}>: received response {command} [{requestId}] - {timer.ElapsedMilliseconds} elapsed";
-                            Logger.Debug(msg);
+                            Logger.Debug($"Query<{typeof(TArgs)},{typeof(TResponse)}>: received response {command} [{requestId}] - {timer.ElapsedMilliseconds} elapsed");
                             _callTimers.Remove(requestId);
                         }
 

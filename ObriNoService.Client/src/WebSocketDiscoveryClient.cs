@@ -143,9 +143,7 @@ namespace ObriNoService.Client
                     // the filter below only has to drop the misses.
                     await Task.WhenAll(tasks).ConfigureAwait(false);
 
-                    List<DiscoveredServer> g = tasks.Where(t => t.Exception == null && t.IsCompleted && !t.IsCanceled && !t.IsFaulted).Select(r => r.Result).Where(r => r.success).Select(r => r.discoveredServer).ToList();
-
-                    servers.AddRange(g);
+                    servers.AddRange(tasks.Where(t => t.Exception == null && t.IsCompleted && !t.IsCanceled && !t.IsFaulted).Select(r => r.Result).Where(r => r.success).Select(r => r.discoveredServer));
                 }
                 catch (Exception)
                 {
@@ -172,7 +170,7 @@ namespace ObriNoService.Client
             try
             {
                 IPHostEntry entry = Dns.GetHostEntry(addr);
-                return Tuple.Create(entry.HostName, entry.AddressList.Select(x => x).ToList());
+                return Tuple.Create(entry.HostName, entry.AddressList.ToList());
             }
             catch (Exception)
             {

@@ -205,7 +205,7 @@ namespace ObriNoService.Client.Services.Import
                     MaxPerPractice = settings.MaxPerPractice,
                     Settings = new SessionSettingsInfo()
                     {
-                        Duration = (settings?.PracticeDuration?.EditValue ?? "").ToString()
+                        Duration = settings?.PracticeDuration?.EditValue ?? ""
                     }
                 };
 
