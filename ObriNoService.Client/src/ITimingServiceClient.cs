@@ -217,8 +217,8 @@ namespace ObriNoService.Client
         Task<AddTrackRecordArgs.Response> AddTrackRecord(int trackId, int classId, string subClass, DateTime whenSet, TimeStamp lapTime, string setBy);
         Task<UpdateTrackRecordArgs.Response> UpdateTrackRecord(int trackRecordId, DateTime whenSet, TimeStamp lapTime, string competitorName);
         Task<DeleteTrackRecordArgs.Response> DeleteTrackRecord(int trackRecordId);
-        Task<AcceptTrackRecordArgs.Response> AcceptTrackRecord(int sesionId, int raceCompetitorId);
-        Task<IgnoreTrackRecordArgs.Response> IgnoreTrackRecord(int sesionId, int raceCompetitorId);
+        Task<AcceptTrackRecordArgs.Response> AcceptTrackRecord(int sessionId, int raceCompetitorId);
+        Task<IgnoreTrackRecordArgs.Response> IgnoreTrackRecord(int sessionId, int raceCompetitorId);
         /// <summary>
         /// matchSubClass decides whether subClass narrows the archive. archiveToDate gives the
         /// upper bound.

@@ -150,20 +150,20 @@ namespace ObriNoService.Client
 
         /// <summary>
         /// The record is identified by session and race competitor, not by a track record id. The
-        /// sesionId parameter feeds SessionId.
+        /// sessionId parameter feeds SessionId.
         /// </summary>
-        public Task<AcceptTrackRecordArgs.Response> AcceptTrackRecord(int sesionId, int raceCompetitorId)
+        public Task<AcceptTrackRecordArgs.Response> AcceptTrackRecord(int sessionId, int raceCompetitorId)
         {
-            return Query<AcceptTrackRecordArgs, AcceptTrackRecordArgs.Response>(AcceptTrackRecordArgs.Command, new AcceptTrackRecordArgs { SessionId = sesionId, RaceCompetitorId = raceCompetitorId});
+            return Query<AcceptTrackRecordArgs, AcceptTrackRecordArgs.Response>(AcceptTrackRecordArgs.Command, new AcceptTrackRecordArgs { SessionId = sessionId, RaceCompetitorId = raceCompetitorId});
         }
 
         /// <summary>
         /// This takes the same pair of keys as AcceptTrackRecord, so the two calls address the same
         /// pending record from opposite sides.
         /// </summary>
-        public Task<IgnoreTrackRecordArgs.Response> IgnoreTrackRecord(int sesionId, int raceCompetitorId)
+        public Task<IgnoreTrackRecordArgs.Response> IgnoreTrackRecord(int sessionId, int raceCompetitorId)
         {
-            return Query<IgnoreTrackRecordArgs, IgnoreTrackRecordArgs.Response>(IgnoreTrackRecordArgs.Command, new IgnoreTrackRecordArgs { SessionId = sesionId, RaceCompetitorId = raceCompetitorId});
+            return Query<IgnoreTrackRecordArgs, IgnoreTrackRecordArgs.Response>(IgnoreTrackRecordArgs.Command, new IgnoreTrackRecordArgs { SessionId = sessionId, RaceCompetitorId = raceCompetitorId});
         }
 
         /// <summary>
