@@ -37,7 +37,7 @@ namespace ObriNoService.Queries
                     ClassDefaultTracks = new Dictionary<string, int>()};
 
                 defaultInfo = string.IsNullOrWhiteSpace(defaults?.Defaults)
-                    ? new ImportDefaultInfo {HeatSettings = new Heatsettings(),
+                    ? new ImportDefaultInfo {HeatSettings = new HeatSettings(),
                         DefaultClassFormat = new ImportFormatInfo {Format = ClassGroupFormatInfo.Dynamic},
                         ClassFormats = new Dictionary<string, ImportFormatInfo>(), TrackDefaults = empty}
                     : JsonConvert.DeserializeObject<ImportDefaultInfo>(defaults.Defaults);

@@ -8,7 +8,7 @@ namespace ObriNoService.Contracts.Dto.Import
     /// </summary>
     public class ImportDefaultInfo
     {
-        public Heatsettings HeatSettings { get; set; }
+        public HeatSettings HeatSettings { get; set; }
         public ImportFormatInfo DefaultClassFormat { get; set; }
         public Dictionary<string, ImportFormatInfo> ClassFormats { get; set; }
         public ImportTrackDefaults TrackDefaults { get; set; }

@@ -12,7 +12,7 @@ namespace ObriNoService.Command.Templates
         /// the duration. Any() stops at that match, so clsOverride still holds its entry. With no
         /// codes or no match, the template default is used.
         /// </summary>
-        public static string GetPracticeDuration(this Heatsettings defaults, IEnumerable<string> classCodes)
+        public static string GetPracticeDuration(this HeatSettings defaults, IEnumerable<string> classCodes)
         {
             DurationSettingsInfo clsOverride = null;
 
@@ -23,7 +23,7 @@ namespace ObriNoService.Command.Templates
                 : defaults.PracticeDuration;
         }
 
-        public static string GetHeatDuration(this Heatsettings defaults, IEnumerable<string> classCodes)
+        public static string GetHeatDuration(this HeatSettings defaults, IEnumerable<string> classCodes)
         {
             DurationSettingsInfo clsOverride = null;
 
@@ -33,7 +33,7 @@ namespace ObriNoService.Command.Templates
                 : defaults.HeatDuration;
         }
 
-        public static string GetAFinalDuration(this Heatsettings defaults, IEnumerable<string> classCodes)
+        public static string GetAFinalDuration(this HeatSettings defaults, IEnumerable<string> classCodes)
         {
             DurationSettingsInfo clsOverride = null;
 
@@ -42,7 +42,7 @@ namespace ObriNoService.Command.Templates
                 : defaults.FinalDuration;
         }
 
-        public static string GetBFinalDuration(this Heatsettings defaults, IEnumerable<string> classCodes)
+        public static string GetBFinalDuration(this HeatSettings defaults, IEnumerable<string> classCodes)
         {
             DurationSettingsInfo clsOverride = null;
 
@@ -51,7 +51,7 @@ namespace ObriNoService.Command.Templates
                 : defaults.BFinalDuration;
         }
 
-        public static string GetCFinalDuration(this Heatsettings defaults, IEnumerable<string> classCodes)
+        public static string GetCFinalDuration(this HeatSettings defaults, IEnumerable<string> classCodes)
         {
             DurationSettingsInfo clsOverride = null;
 

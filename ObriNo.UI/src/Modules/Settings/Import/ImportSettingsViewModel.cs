@@ -769,7 +769,7 @@ namespace ObriNo.UI.Modules.Settings.Import
                             .ToLookup(x => x.SelectedClasse.Code, x => x.SelectedTrack.TrackId)
                             .ToDictionary(x => x.Key, x => x.FirstOrDefault())
                     },
-                    HeatSettings = new Heatsettings
+                    HeatSettings = new HeatSettings
                     {
                         AutoPrintResults = AutoPrintResults,
                         HeatGridPoints =

@@ -6,7 +6,7 @@ namespace ObriNoService.Contracts.Dto.Import
     /// Defaults for events run as heats and finals: point schemes, durations, thresholds and the
     /// result merge. Durations are session duration edit values.
     /// </summary>
-    public class Heatsettings
+    public class HeatSettings
     {
         public bool AutoPrintResults { get; set; }
         public int[] HeatGridPoints { get; set; }
