@@ -88,10 +88,10 @@ namespace ObriNoService.Client.Services.Import
                 result.ShowClassSelection = true;
             }
 
-            var rspCmp = await _timingServiceClient.GetChampionships(false);
-            if (rspCmp.Success)
+            var rspChamps = await _timingServiceClient.GetChampionships(false);
+            if (rspChamps.Success)
             {
-                result.Championships.AddRange(rspCmp.Championships);
+                result.Championships.AddRange(rspChamps.Championships);
             }
 
             var rspPnt = await _timingServiceClient.GetPointSchemes(false);
