@@ -7,7 +7,7 @@ namespace RaceManagement.Exports
 {
     public abstract class ExportBase
     {
-        private readonly IReadOnlySession _nhSesion;
+        private readonly IReadOnlySession _nhSession;
         private readonly string _filePath;
 
         protected abstract void ExportToStream(StreamWriter sw, IReadOnlySession nhSession);
@@ -16,9 +16,9 @@ namespace RaceManagement.Exports
         /// <summary>
         /// filePath is the target folder; the file name comes from the subclass.
         /// </summary>
-        protected ExportBase(IReadOnlySession nhSesion, string filePath)
+        protected ExportBase(IReadOnlySession nhSession, string filePath)
         {
-            _nhSesion = nhSesion;
+            _nhSession = nhSession;
             _filePath = filePath;
         }
 
@@ -27,7 +27,7 @@ namespace RaceManagement.Exports
             // Overwrites any existing file; the writer is closed even if the export throws.
             using (StreamWriter sw = new StreamWriter(FullFilename, false))
             {
-                ExportToStream(sw, _nhSesion);
+                ExportToStream(sw, _nhSession);
             }
             return FullFilename;
         }
@@ -35,7 +35,7 @@ namespace RaceManagement.Exports
         /// <summary>
         /// Fields are joined without quoting, so a delimiter inside a value shifts the columns.
         /// </summary>
-        protected void WriteRow(StreamWriter sw, IEnumerable<string> rowData, string delimter = ",") => sw.WriteLine(string.Join(delimter, rowData));
+        protected void WriteRow(StreamWriter sw, IEnumerable<string> rowData, string delimiter = ",") => sw.WriteLine(string.Join(delimiter, rowData));
 
         protected string FullFilename => Path.Combine(_filePath, FileName);
     }

@@ -149,7 +149,7 @@ namespace RaceManagement.Timing.Engine
             {
                 lock (_lock)
                 {
-                    var (passings, laps) = Race.UpdateManualPasssingTimestamp(raceCompetitorId, lapPassingId, timestamp);
+                    var (passings, laps) = Race.UpdateManualPassingTimestamp(raceCompetitorId, lapPassingId, timestamp);
                     UpdatePassings(passings);
                     NotifyLapsChanged(laps);
                     OnResultsChanged();

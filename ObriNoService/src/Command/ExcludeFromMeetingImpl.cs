@@ -66,7 +66,7 @@ namespace ObriNoService.Command
 				var penaltyType = _nhSession.Load<PenaltyTypeBase>(args.ExclusionOption == ExcludeFromMeetingType.Disqualify ? 9 : 6);
 				// Every session the exclusion affects is returned. Sessions not in
 				// SessionIdsToReissue still get the penalty but are not recalculated or printed.
-				foreach (var ses in evt.ExludeFromMeeting(ec, args.ExclusionComment, penaltyType))
+				foreach (var ses in evt.ExcludeFromMeeting(ec, args.ExclusionComment, penaltyType))
 				{
 					ResultReport report = null;
 					try

@@ -60,7 +60,7 @@ namespace ObriNoService.Command {
 
                     // Returns the passings to save and the laps whose times changed because of the
                     // new timestamp.
-                    var (passings, changedLaps) = ses.UpdateManualPasssingTimestamp(args.RaceCompetitorId, args.LapPassingId, args.TimeStamp);
+                    var (passings, changedLaps) = ses.UpdateManualPassingTimestamp(args.RaceCompetitorId, args.LapPassingId, args.TimeStamp);
                     foreach (var p in passings)
                         _nhSession.Save(p);
                     ses.RecalculateResult(false);

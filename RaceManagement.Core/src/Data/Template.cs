@@ -10,7 +10,7 @@ namespace RaceManagement.Core.Data
         /// The short names are the stored keys, so renaming them breaks data already saved.
         /// </summary>
         [DataMember(Name = "e")]
-        public int NumberOfComptitors { get; set; }
+        public int NumberOfCompetitors { get; set; }
 
         [DataMember(Name = "k")]
         public int MaxPerRace { get; set; }

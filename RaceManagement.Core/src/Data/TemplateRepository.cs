@@ -81,7 +81,7 @@ namespace RaceManagement.Core.Data
 
             return new Template
             {
-                NumberOfComptitors = numberOfCompetitors,
+                NumberOfCompetitors = numberOfCompetitors,
                 MaxPerRace = perRace,
                 NumberOfRacesPerDriver = heatsPerCompetitor,
                 NumberOfActualRaces = numberOfRaces,

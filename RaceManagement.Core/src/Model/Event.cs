@@ -886,7 +886,7 @@ namespace RaceManagement.Core.Model
             return currentBest < maxAllowedTime ? toCompare : TimeStamp.Min(currentBest, toCompare);
         }
 
-        public virtual IEnumerable<Session> ExludeFromMeeting(EventCompetitor eventCompetitor, string reason, PenaltyTypeBase exclusionType)
+        public virtual IEnumerable<Session> ExcludeFromMeeting(EventCompetitor eventCompetitor, string reason, PenaltyTypeBase exclusionType)
         {
             eventCompetitor.ExcludedFromMeeting = true;
             eventCompetitor.ExclusionType = exclusionType;

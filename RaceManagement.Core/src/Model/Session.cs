@@ -1063,7 +1063,7 @@ namespace RaceManagement.Core.Model
             return _lapsBycompetitor.Value.AssignLap(lapPassingId, raceCompetitor);
         }
 
-        public virtual (IEnumerable<Passing>, IReadOnlyCollection<Lap>) UpdateManualPasssingTimestamp(int raceCompetitorId, long passingId, RawTimeStamp timestamp)
+        public virtual (IEnumerable<Passing>, IReadOnlyCollection<Lap>) UpdateManualPassingTimestamp(int raceCompetitorId, long passingId, RawTimeStamp timestamp)
         {
             return _lapsBycompetitor.Value.UpdateManualPassingTimestamp(raceCompetitorId, passingId, timestamp);
         }
@@ -1085,17 +1085,17 @@ namespace RaceManagement.Core.Model
 
         public virtual CurrentResult? CalculateRunResult(RaceCompetitor raceCompetitor)
         {
-            List<CompetitorLap> raceComplatorLaps = _lapsBycompetitor.Value.GetLapsForCompetitor(raceCompetitor)
+            List<CompetitorLap> raceCompetitorLaps = _lapsBycompetitor.Value.GetLapsForCompetitor(raceCompetitor)
                 .Where(l => l.Status == LapStatus.Valid)
                 .ToList();
 
-            if (!raceComplatorLaps.Any())
+            if (!raceCompetitorLaps.Any())
             {
                 return null;
             }
 
-            CompetitorLap startLap = raceComplatorLaps.First();
-            CompetitorLap finishLap = raceComplatorLaps.Last();
+            CompetitorLap startLap = raceCompetitorLaps.First();
+            CompetitorLap finishLap = raceCompetitorLaps.Last();
 
             TimeStamp startTime = startLap.EarliestSfTimestamp;
             TimeStamp finishTime = finishLap.LatestSfTimestamp;

@@ -43,9 +43,9 @@ public partial class SessionBuilder
     /// Order matters: penalties are applied to the raw order before the top is reversed, so a
     /// penalised driver can drop out of the reversed group.
     /// </summary>
-    public (List<Qualification> qualifications, string logText, double logMultiplyer) BuildQualifications(Event evt)
+    public (List<Qualification> qualifications, string logText, double logMultiplier) BuildQualifications(Event evt)
     {
-        var (qualifications, logText, logMultiplyer) = CreateQualifications(evt, _qualifyingSessions, _qualifyingMerges);
+        var (qualifications, logText, logMultiplier) = CreateQualifications(evt, _qualifyingSessions, _qualifyingMerges);
 
         var gridPenalties = _qualifyingSessions.SelectMany(s => s.Penalties.OfType<GridPenalty>()).ToList();
         ApplyGridPenalties(qualifications, gridPenalties);
@@ -80,7 +80,7 @@ public partial class SessionBuilder
             }
         }
 
-        return (qualifications, logText, logMultiplyer);
+        return (qualifications, logText, logMultiplier);
     }
 
     /// <summary>
@@ -161,12 +161,12 @@ public partial class SessionBuilder
         {
             EventCompetitorId = x.Key, 
             Position = qualifications.Where(q => q.EventCompetitorId == x.Key).Select(q => q.Position).FirstOrDefault(),
-            Panelties = x.OrderBy(p => p.WhenApplied).ToList()
+            Penalties = x.OrderBy(p => p.WhenApplied).ToList()
         }).OrderByDescending(x => x.Position).ToList();
 
         foreach (var grouping in ordered)
         {
-            ApplyPenalty(qualifications, grouping.EventCompetitorId, grouping.Panelties);
+            ApplyPenalty(qualifications, grouping.EventCompetitorId, grouping.Penalties);
         }
     }
 

@@ -105,9 +105,9 @@ public class TimingResultViewModel : ScreenEx, ITimingView, IDropTarget
 
    private bool HasThirdBestTimeTiebreak(SessionInfo sessionInfo)
    {
-      return sessionInfo.ResultTiebreak1Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestaptime
-         || sessionInfo.ResultTiebreak2Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestaptime
-         || sessionInfo.ResultTiebreak3Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestaptime;
+      return sessionInfo.ResultTiebreak1Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestLaptime
+         || sessionInfo.ResultTiebreak2Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestLaptime
+         || sessionInfo.ResultTiebreak3Id == RaceManagement.Core.Model.Tiebreaks.Tiebreak.ThirdBestLaptime;
    }
 
    private IReadOnlyCollection<ConfirmedResultInfo> Init(IReadOnlyCollection<ConfirmedResultInfo> sessionResult)

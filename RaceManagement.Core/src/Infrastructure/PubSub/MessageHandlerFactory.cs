@@ -6,7 +6,7 @@ namespace RaceManagement.Core.Infrastructure.PubSub
     {
         public IMessageHandler GetHandlerFor(Type messageType)
         {
-            var handlerType = typeof(MesssageHandler<>).MakeGenericType(messageType);
+            var handlerType = typeof(MessageHandler<>).MakeGenericType(messageType);
             return (IMessageHandler)Activator.CreateInstance(handlerType);
         }
     }

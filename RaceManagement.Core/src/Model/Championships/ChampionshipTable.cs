@@ -122,7 +122,7 @@ namespace RaceManagement.Core.Model.Championships
                     }
                     else
                     {
-                        score.SetIneligableBounsRounds(competitorRounds);
+                        score.SetIneligableBonusRounds(competitorRounds);
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace RaceManagement.Core.Model.Championships
 
                 // NumberToQualify comes from the session whose Repechage is this session. If there
                 // is none it is 0, so every position is allowed.
-                var numberToQualfiy = sessions.FirstOrDefault(x => x.Repechage == s)?.NumberToQualify ?? 0;
+                var numberToQualify = sessions.FirstOrDefault(x => x.Repechage == s)?.NumberToQualify ?? 0;
 
                 foreach (var rc in s.RaceCompetitors.Where(rc => rc.EventCompetitor != null && rc.EventCompetitor.Competitor != null
                                                                  && rc.EventCompetitor.Competitor.Championship.Id == Championship.Id))
@@ -296,7 +296,7 @@ namespace RaceManagement.Core.Model.Championships
                     // A result counts only with a confirmed position at or above the qualify
                     // number, a class that met MinEntry, a competitor not removed, and one who is
                     // racing.
-                    var hasResult = res != null && res.Position >= numberToQualfiy && classEntries.ContainsKey(res.RaceCompetitor.RaceClassCode) && !rc.Removed && rc.EventCompetitor.IsRacing;
+                    var hasResult = res != null && res.Position >= numberToQualify && classEntries.ContainsKey(res.RaceCompetitor.RaceClassCode) && !rc.Removed && rc.EventCompetitor.IsRacing;
 
                     // A competitor with no result but with a kept manual score is left out of the
                     // updated set, so the manual score is restored later.
@@ -594,10 +594,10 @@ namespace RaceManagement.Core.Model.Championships
 
             if (currentScores.Any())
             {
-                var chaimpScores = currentScores.SelectMany(x => x.Scores).ToList();
-                var numberOfRounds = chaimpScores.Any() ? chaimpScores.Max(x => x.RoundNumber) : 0;
+                var champScores = currentScores.SelectMany(x => x.Scores).ToList();
+                var numberOfRounds = champScores.Any() ? champScores.Max(x => x.RoundNumber) : 0;
                 // The earliest event date seen for each round, used to fill in missing rounds.
-                Dictionary<int, DateTime> roundDateLookup = chaimpScores.Where(x => x.Event != null)
+                Dictionary<int, DateTime> roundDateLookup = champScores.Where(x => x.Event != null)
                                         .ToLookup(x => x.RoundNumber, x => x.Event.Date)
                                         .ToDictionary(x => (int)x.Key, x => x.Min(d => d));
 
@@ -675,7 +675,7 @@ namespace RaceManagement.Core.Model.Championships
         /// manual score or must-count override. Scores with manual values from other events stay in
         /// place.
         /// </summary>
-        public virtual Dictionary<int, List<ChampionshipScore>> ClearScores(int eventId, IEnumerable<short> roundNubmers)
+        public virtual Dictionary<int, List<ChampionshipScore>> ClearScores(int eventId, IEnumerable<short> roundNumbers)
         {
             var oldScores = new Dictionary<int, List<ChampionshipScore>>();
             if (Scores == null)
@@ -689,7 +689,7 @@ namespace RaceManagement.Core.Model.Championships
                 {
                     if (x.Event == null || x.Event.Id != eventId)
                     {
-                        if (roundNubmers.Any(r => r == x.RoundNumber) 
+                        if (roundNumbers.Any(r => r == x.RoundNumber) 
                                 && x.Event == null && x.Session == null && x.Merge == null 
                                 && !x.ManualScore.HasValue
                                 && !x.MustCountOverride.IsTrue())

@@ -107,7 +107,7 @@ namespace RaceManagement.Core.Model.Championships
             EligableBonusRounds = EligableBonusRounds.Concat(eligableChampRounds).Distinct().ToArray();
         }
 
-        public virtual void SetIneligableBounsRounds(HashSet<int> eligableChampRounds)
+        public virtual void SetIneligableBonusRounds(HashSet<int> eligableChampRounds)
         {
             EligableBonusRounds = EligableBonusRounds.Where((rn) => !eligableChampRounds.Contains(rn)).ToArray();
         }
@@ -136,11 +136,11 @@ namespace RaceManagement.Core.Model.Championships
                     return new Dictionary<short, double>();
                 }
 
-                var eligableBounsRounds = EligableBonusRounds;
+                var eligableBonusRounds = EligableBonusRounds;
                 return Scores
                     .Where(s => s.Score(MembersOnly).HasValue || s.Event != null)
                     .GroupBy(s => s.RoundNumber)
-                    .Where(g => bonusRounds.Any(br => br.RoundNumber == g.Key) && eligableBounsRounds.Contains(g.Key))
+                    .Where(g => bonusRounds.Any(br => br.RoundNumber == g.Key) && eligableBonusRounds.Contains(g.Key))
                     .ToDictionary(x => x.Key, x => bonusRounds.Where(r => r.RoundNumber == x.Key).Select(t => t.Points).FirstOrDefault());
             }
         }

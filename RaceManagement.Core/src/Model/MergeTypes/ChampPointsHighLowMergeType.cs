@@ -125,7 +125,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 			var mergeResultsList = mergeResults.ToList();
 
 			// Tiebreaks are worked out per class key before the final sort uses them.
-			this.ApplyTiebreks(mergeResultsList.ToLookup(mr => classKeySelector(mr.CompetitorClassCode, mr.CompetitorSubClass)), tiebreaks);
+			this.ApplyTiebreaks(mergeResultsList.ToLookup(mr => classKeySelector(mr.CompetitorClassCode, mr.CompetitorSubClass)), tiebreaks);
 			// Higher points first; ties fall to the lower tiebreak value, and null points sort
 			// last.
 			return mergeResultsList.OrderByDescending(x => x.OverallPoints).ThenBy(x => x.Tiebreak).ToList();

@@ -93,7 +93,7 @@ namespace RaceManagement.Core.Model.MergeTypes
             // The results are materialised once so the tiebreaks are written onto the same objects
             // that are then sorted. Re-running the query would build new objects and lose them.
             var mrs = mergeResults.ToList();
-            ApplyTiebreks(mrs.ToLookup(mr => classKeySelector(mr.CompetitorClassCode, mr.CompetitorSubClass)), tiebreaks);
+            ApplyTiebreaks(mrs.ToLookup(mr => classKeySelector(mr.CompetitorClassCode, mr.CompetitorSubClass)), tiebreaks);
             // The lowest overall figure comes first, and the tiebreak value only orders
             // competitors whose figures are equal.
             return mrs.OrderBy(x => x.OverallPosition).ThenBy(x => x.Tiebreak).ToList();

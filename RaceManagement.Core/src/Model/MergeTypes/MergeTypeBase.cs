@@ -53,13 +53,13 @@ public abstract class MergeTypeBase : IEntity
         var singleChamp = sessionResults.GroupBy(x => x.EventCompetitor.RaceClass.Code).Select(x => x.Select(c => c.EventCompetitor?.Competitor?.Championship?.Id ?? 0).Where(c => c > 0).GroupBy(c => c).Count()).All(x => x == 1);
 
         // Results whose grouping key is null, empty or whitespace are dropped, e.g. team grouping
-        // with no team name. Entries are matched by Key alone through GropingComparer, so the
+        // with no team name. Entries are matched by Key alone through GroupingComparer, so the
         // other Grouping fields come from the first result seen for that key.
         var competitorLookup = sessionResults.Select(x => new
         {
             Grouping = Grouping(x, multiCls, multiGroup, singleChamp),
             X = x
-        }).Where(x => !string.IsNullOrWhiteSpace(x.Grouping.Key)).ToLookup(x => x.Grouping, x => x.X, new GropingComparer());
+        }).Where(x => !string.IsNullOrWhiteSpace(x.Grouping.Key)).ToLookup(x => x.Grouping, x => x.X, new GroupingComparer());
 
         // Positions are numbered from 1 in the order BuildResult returns, across all classes,
         // before the results are split into lookups by class key.
@@ -150,7 +150,7 @@ public abstract class MergeTypeBase : IEntity
     /// Equality and hash both use only Key, so Key must not be null for any Grouping that is put
     /// into the lookup.
     /// </summary>
-    protected class GropingComparer : IEqualityComparer<Grouping>
+    protected class GroupingComparer : IEqualityComparer<Grouping>
     {
         /// <inheritdoc />
         public bool Equals(Grouping x, Grouping y)
@@ -291,7 +291,7 @@ public abstract class MergeTypeBase : IEntity
     /// Within each class, results are grouped by OverallResult. A result with no tie gets Tiebreak
     /// 0 and empty text, and each tied group is ranked from 1.
     /// </summary>
-    protected void ApplyTiebreks(ILookup<string, MergeResult> mergeGroups, IReadOnlyCollection<MergeTiebreak> tiebreaks)
+    protected void ApplyTiebreaks(ILookup<string, MergeResult> mergeGroups, IReadOnlyCollection<MergeTiebreak> tiebreaks)
     {
         foreach (var mergeGroup in mergeGroups)
         {

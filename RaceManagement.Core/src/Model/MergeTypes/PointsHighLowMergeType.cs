@@ -181,7 +181,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 
             // Tiebreaks are applied within each class key from classKeySelector, never across the
             // whole field.
-            ApplyTiebreks(
+            ApplyTiebreaks(
                 mergelist.ToLookup(mr => classKeySelector.Invoke(mr.CompetitorClassCode, mr.CompetitorSubClass)),
                 tiebreaks);
 

@@ -177,7 +177,7 @@ namespace RaceManagement.Core.Model.MergeTypes
 
             // Tiebreaks are scoped to each class key, so equal points in different classes are not
             // compared.
-            ApplyTiebreks(
+            ApplyTiebreaks(
                 mergelist.ToLookup(mr => classKeySelector.Invoke(mr.CompetitorClassCode, mr.CompetitorSubClass)),
                 tiebreaks);
 

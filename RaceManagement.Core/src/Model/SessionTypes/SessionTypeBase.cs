@@ -39,7 +39,7 @@ namespace RaceManagement.Core.Model.SessionTypes
         public abstract string FormatFormationGap(CompetitorInfo leader, CompetitorInfo entrantInfo, TimeStamp.Precision precision);
         public abstract string FormatGap(ConfirmedResult leader, ConfirmedResult entrantInfo, TimeStamp.Precision precision);
 
-        public virtual TimeStamp CalclateGapDelta(CompetitorInfo leader, CompetitorInfo entrantInfo)
+        public virtual TimeStamp CalculateGapDelta(CompetitorInfo leader, CompetitorInfo entrantInfo)
         {
             // If the leader crossed before this entry, the leader's last lap is compared.
             // Otherwise the leader has already started a newer lap, so its previous lap is used.
@@ -221,7 +221,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                     // An entry that has crossed since the leader's last crossing is on the
                     // leader's lap. Otherwise it is still on the lap before.
                     cr.RaceLapNumber = leader != null ? (short)(cr.LastLapTimestamp >= leader.LastLapTimestamp ? leader.AdjustedLaps : leader.AdjustedLaps - 1) : cr.AdjustedLaps;
-                    cr.GapDelta = topOnScreenCi != null && !isOverdue && session.RaceStartTimestamp.HasValue ? CalclateGapDelta(topOnScreenCi, cr) : TimeStamp.Zero;
+                    cr.GapDelta = topOnScreenCi != null && !isOverdue && session.RaceStartTimestamp.HasValue ? CalculateGapDelta(topOnScreenCi, cr) : TimeStamp.Zero;
                     // When the event gives no value, finished runs stay visible for 120 seconds
                     // after their last crossing.
                     var hide = session.Event.HideCompetitorsAfter ?? TimeSpan.FromSeconds(120);

@@ -11,9 +11,9 @@ namespace RaceManagement.Core.Model.Tiebreaks
         public static int TimeSetFirst = 3;
         public static int BestLaptime = 4;
         public static int BestResultThenBestLapinLastRace = 5;
-        public static int SecondBestaptime = 6;
+        public static int SecondBestLaptime = 6;
         public static int BestRaceTime = 7;
         public static int BestQualifyingTime = 8;
-        public static int ThirdBestaptime = 9;
+        public static int ThirdBestLaptime = 9;
     }
 }

@@ -44,7 +44,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
             return this;
         }
 
-        public CellBuilder WithAlighment(HorizontalAlignment alignment)
+        public CellBuilder WithAlignment(HorizontalAlignment alignment)
         {
             _alignment = alignment;
             return this;

@@ -92,19 +92,19 @@ namespace RaceManagement.Exports.Excel.ChampTable
             // about 30.
             sheet.SetColumnWidth(colIndex, 1024);
             columns["Pos"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("Pos").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("Pos").WithAlignment(HorizontalAlignment.Center).Build();
 
             sheet.SetColumnWidth(colIndex, 1280);
             columns["No"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("No").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("No").WithAlignment(HorizontalAlignment.Center).Build();
 
             sheet.SetColumnWidth(colIndex, 1280);
             columns["SC"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("SC").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("SC").WithAlignment(HorizontalAlignment.Center).Build();
 
             sheet.SetColumnWidth(colIndex, 7680);
             columns["Name"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("Name").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("Name").WithAlignment(HorizontalAlignment.Center).Build();
 
             // The columns dictionary records where each key landed. The data rows must use exactly
             // the same keys and the same collapse test, or the lookup throws KeyNotFoundException.
@@ -116,7 +116,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                 {
                     columns[$"R{round}"] = colIndex;
                     string roundCellValue = $"R{round}";
-                    new CellBuilder(headersRow, colIndex).WithValue(roundCellValue).WithAlighment(HorizontalAlignment.Center).Build();
+                    new CellBuilder(headersRow, colIndex).WithValue(roundCellValue).WithAlignment(HorizontalAlignment.Center).Build();
 
                     sheet.SetColumnWidth(colIndex, 1280);
 
@@ -124,7 +124,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                 }
                 else
                 {
-                    new CellBuilder(mainHeadersRow, colIndex).WithValue($"Round {round}").WithAlighment(HorizontalAlignment.Center).Build();
+                    new CellBuilder(mainHeadersRow, colIndex).WithValue($"Round {round}").WithAlignment(HorizontalAlignment.Center).Build();
                     var mergeFrom = colIndex;
 
                     for (int heat = 1; heat <= heatsPerRound; heat++)
@@ -133,7 +133,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                         // A lone session is labelled plainly ("H"); with several sessions each
                         // gets a number ("H1", "H2").
                         string heatCellValue = heatsPerRound == 1 ? "H" : $"H{heat}";
-                        new CellBuilder(headersRow, colIndex).WithValue(heatCellValue).WithAlighment(HorizontalAlignment.Center).Build();
+                        new CellBuilder(headersRow, colIndex).WithValue(heatCellValue).WithAlignment(HorizontalAlignment.Center).Build();
                         sheet.SetColumnWidth(colIndex, 1280);
                         colIndex++;
                     }
@@ -142,7 +142,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                     {
                         columns[$"R{round}PF{preFinal}"] = colIndex;
                         string preFinalCellValue = preFinalsPerRound == 1 ? "PF" : $"PF{preFinal}";
-                        new CellBuilder(headersRow, colIndex).WithValue(preFinalCellValue).WithAlighment(HorizontalAlignment.Center)
+                        new CellBuilder(headersRow, colIndex).WithValue(preFinalCellValue).WithAlignment(HorizontalAlignment.Center)
                                                              .Build();
                         sheet.SetColumnWidth(colIndex, 1280);
                         colIndex++;
@@ -152,7 +152,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                     {
                         columns[$"R{round}F{final}"] = colIndex;
                         string finalCellValue = finalsPerRound == 1 ? "F" : $"F{final}";
-                        new CellBuilder(headersRow, colIndex).WithValue(finalCellValue).WithAlighment(HorizontalAlignment.Center).Build();
+                        new CellBuilder(headersRow, colIndex).WithValue(finalCellValue).WithAlignment(HorizontalAlignment.Center).Build();
                         sheet.SetColumnWidth(colIndex, 1280);
                         colIndex++;
                     }
@@ -164,7 +164,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                             columns[$"R{round}{sessionTypeCode}"] = colIndex;
                             string sessionTypeCodeCellValue = sessionTypeCode;
                             new CellBuilder(headersRow, colIndex).WithValue(sessionTypeCodeCellValue)
-                                                                 .WithAlighment(HorizontalAlignment.Center)
+                                                                 .WithAlignment(HorizontalAlignment.Center)
                                                                  .Build();
                             sheet.SetColumnWidth(colIndex, 1280);
                             colIndex++;
@@ -197,17 +197,17 @@ namespace RaceManagement.Exports.Excel.ChampTable
                 sheet.SetColumnWidth(colIndex, 2048);
                 columns[$"BPR{bonusRound}"] = colIndex;
                 new CellBuilder(headersRow, colIndex++).WithValue($"BP R{bonusRound}")
-                                                       .WithAlighment(HorizontalAlignment.Center)
+                                                       .WithAlignment(HorizontalAlignment.Center)
                                                        .Build();
             }
 
             sheet.SetColumnWidth(colIndex, 2048);
             columns["Total"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("Total").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("Total").WithAlignment(HorizontalAlignment.Center).Build();
 
             sheet.SetColumnWidth(colIndex, 2560);
             columns["ToCount"] = colIndex;
-            new CellBuilder(headersRow, colIndex++).WithValue("To Count").WithAlighment(HorizontalAlignment.Center).Build();
+            new CellBuilder(headersRow, colIndex++).WithValue("To Count").WithAlignment(HorizontalAlignment.Center).Build();
 
             // Recalculates positions, totals and drop flags before rows are read, so the Dropped,
             // MustCount and Total values below are current.
@@ -216,10 +216,10 @@ namespace RaceManagement.Exports.Excel.ChampTable
             foreach (var competitorScore in table.ScoresToShow)
             {
                 var row = sheet.CreateRow(rowIndex++);
-                new CellBuilder(row, columns["Pos"]).WithValue(competitorScore.Position).WithAlighment(HorizontalAlignment.Right).Build();
-                new CellBuilder(row, columns["No"]).WithValue(competitorScore.Competitor.Number).WithAlighment(HorizontalAlignment.Right).Build();
-                new CellBuilder(row, columns["SC"]).WithValue(competitorScore.Competitor.SubClass + (competitorScore.Competitor.IsNovice ? " N" : "")).WithAlighment(HorizontalAlignment.Left).Build();
-                new CellBuilder(row, columns["Name"]).WithValue(competitorScore.Competitor.Name).WithAlighment(HorizontalAlignment.Left).Build();
+                new CellBuilder(row, columns["Pos"]).WithValue(competitorScore.Position).WithAlignment(HorizontalAlignment.Right).Build();
+                new CellBuilder(row, columns["No"]).WithValue(competitorScore.Competitor.Number).WithAlignment(HorizontalAlignment.Right).Build();
+                new CellBuilder(row, columns["SC"]).WithValue(competitorScore.Competitor.SubClass + (competitorScore.Competitor.IsNovice ? " N" : "")).WithAlignment(HorizontalAlignment.Left).Build();
+                new CellBuilder(row, columns["Name"]).WithValue(competitorScore.Competitor.Name).WithAlignment(HorizontalAlignment.Left).Build();
 
                 for (short round = 1; round <= numberOfRounds; round++)
                 {
@@ -227,7 +227,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                     {
                         var roundScore = competitorScore.GetRoundScore(round);
                         var roundCell = new CellBuilder(row, columns[$"R{round}"])
-                                       .WithAlighment(HorizontalAlignment.Right);
+                                       .WithAlignment(HorizontalAlignment.Right);
 
                         if (roundScore.Value.HasValue)
                         {
@@ -270,7 +270,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                                 heatCell.WithValue("");
                             }
 
-                            heatCell.WithAlighment(HorizontalAlignment.Right);
+                            heatCell.WithAlignment(HorizontalAlignment.Right);
 
                             if (heatScore.Dropped)
                             {
@@ -297,7 +297,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                             {
                                 var preFinalCell = new CellBuilder(row, columns[$"R{round}PF{preFinal}"])
                                                   .WithValue(preFinalScore.Value.Value)
-                                                  .WithAlighment(HorizontalAlignment.Right);
+                                                  .WithAlignment(HorizontalAlignment.Right);
 
                                 if (preFinalScore.Dropped)
                                 {
@@ -325,7 +325,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                             {
                                 var finalCell = new CellBuilder(row, columns[$"R{round}F{final}"])
                                                .WithValue(finalScore.Value.Value)
-                                               .WithAlighment(HorizontalAlignment.Right);
+                                               .WithAlignment(HorizontalAlignment.Right);
 
                                 if (finalScore.Dropped)
                                 {
@@ -356,7 +356,7 @@ namespace RaceManagement.Exports.Excel.ChampTable
                                 {
                                     var roundCell = new CellBuilder(row, columns[$"R{round}{sessionTypeCode}"])
                                                    .WithValue(roundScore.Value.Value)
-                                                   .WithAlighment(HorizontalAlignment.Right);
+                                                   .WithAlignment(HorizontalAlignment.Right);
 
                                     if (roundScore.Dropped)
                                     {
@@ -389,14 +389,14 @@ namespace RaceManagement.Exports.Excel.ChampTable
                     }
 
                     new CellBuilder(row, columns[$"BPR{bonusRound}"]).WithValue(cellValue)
-                                                                     .WithAlighment(HorizontalAlignment.Right)
+                                                                     .WithAlignment(HorizontalAlignment.Right)
                                                                      .Build();
                 }
 
-                new CellBuilder(row, columns["Total"]).WithValue(competitorScore.TotalScore).WithAlighment(HorizontalAlignment.Right).Build();
+                new CellBuilder(row, columns["Total"]).WithValue(competitorScore.TotalScore).WithAlignment(HorizontalAlignment.Right).Build();
                 // "To Count" shows BestScore, the total after dropped scores, next to the raw
                 // TotalScore.
-                new CellBuilder(row, columns["ToCount"]).WithValue(competitorScore.BestScore).WithAlighment(HorizontalAlignment.Right).Build();
+                new CellBuilder(row, columns["ToCount"]).WithValue(competitorScore.BestScore).WithAlignment(HorizontalAlignment.Right).Build();
             }
         }
 

@@ -2,7 +2,7 @@ using System;
 
 namespace RaceManagement.Core.Infrastructure.PubSub
 {
-    public class MesssageHandler<T> : IMessageHandler
+    public class MessageHandler<T> : IMessageHandler
     {
         public void Handle(object message)
         {
