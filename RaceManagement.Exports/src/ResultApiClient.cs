@@ -69,24 +69,24 @@ namespace RaceManagement.Exports
         {
             return Task.Run(async () => //Run the async stuff on a thread pool thread in the background. This gets round an issue with WebClient where the timeout CancelAsync() method firing on .Net version of the timer
             {
-                Event Event;
+                Event evt;
                 ResultsUpload uploadModel;
                 Promoter promoter;
 
                 try
                 {
                     var eventResultData = GetEventWithSessionsAndLapsQuery.GetEventWithSessionsAndLaps(_nhSession, eventId);
-                    Event = eventResultData.Event;
-                    var Merges = eventResultData.Merges;
+                    evt = eventResultData.Event;
+                    var merges = eventResultData.Merges;
                     var laps = eventResultData.Laps;
 
                     var dns = _nhSession.Query<SpecificDriverNotification>().Where(dn => dn.Session.Event.Id == eventId && (dn.IsCancelled ?? false) == false).ToList();
 
 
-                    promoter = Event.Promoter;
+                    promoter = evt.Promoter;
 
 
-                    uploadModel = new JsonResultBuilder().CreateExportModel(Event, laps, Merges, dns, eventCode, eventName, provisional, hide);
+                    uploadModel = new JsonResultBuilder().CreateExportModel(evt, laps, merges, dns, eventCode, eventName, provisional, hide);
 
                     var serializer = new JsonSerializer { NullValueHandling = NullValueHandling.Ignore };
                     serializer.Converters.Add(new TimeStampJsonConverter());
@@ -177,19 +177,19 @@ namespace RaceManagement.Exports
 
                 // Forwarding failures are reported through progress only; the overall result stays
                 // successful.
-                if (promoter != null && Event != null && uploadModel != null)
+                if (promoter != null && evt != null && uploadModel != null)
                 {
                     if (!string.IsNullOrWhiteSpace(promoter.UkartUrl))
                     {
                         // UKart forwarding needs both a promoter URL and an event id on the event;
                         // the id is appended as an extra query parameter, so the URL is expected
                         // to already hold a query string.
-                        if (!string.IsNullOrWhiteSpace(Event?.UkartEventId))
+                        if (!string.IsNullOrWhiteSpace(evt?.UkartEventId))
                         {
                             try
                             {
                                 uploadProgressStatus(ResultUploadState.UkartQueued, "");
-                                var ukartUrl = promoter.UkartUrl + "&eventId=" + Event.UkartEventId;
+                                var ukartUrl = promoter.UkartUrl + "&eventId=" + evt.UkartEventId;
                                 _logger.Info("Uploading results to UKart: " + ukartUrl);
                                 await _ukartApiClient.UploadResult(ukartUrl, uploadModel);
                                 _logger.Info("UKart upload complete");

@@ -259,18 +259,18 @@ namespace RaceManagement.Core.Model
             }
 
             // get a tree branch for the number of competitors we're going to use.
-            var jDspInfoTreeBranch =
+            var template =
                 _templateRepository.Load(initialCompetitors.Count, Math.Min(initialCompetitors.Count, maxCompetitors),
                     HeatsPerCompetitor, true, KeepGroupsTogether, _gridTemplatesDirectoryOverride);
 
             // generate a map of heat position to competitor
             var inRace = (FirstHeatInRegistrationOrder || onlyLateCompetitors)
-                ? MapFirstHeatCompetitors(initialCompetitors, jDspInfoTreeBranch)
+                ? MapFirstHeatCompetitors(initialCompetitors, template)
                 : RandomizeCompetitors(initialCompetitors);
 
             // build the heats
             var heatIndex = 1;
-            foreach (var heat in jDspInfoTreeBranch.Heats)
+            foreach (var heat in template.Heats)
             {
                 // create or retrieve a race info to represent the heat
                 NewRaceInfo newRaceInfo;
@@ -369,13 +369,13 @@ namespace RaceManagement.Core.Model
                 // infinity before the cast.
                 var initNewNumPerHeat =
                     (int) Math.Ceiling((double) initialCompetitors.Count * HeatsPerCompetitor / newRaces.Count);
-                var jDspInfoTreeBranch =
+                var template =
                     _templateRepository.Load(initialCompetitors.Count,
                         Math.Min(initialCompetitors.Count, initNewNumPerHeat), HeatsPerCompetitor, true,
                         KeepGroupsTogether, _gridTemplatesDirectoryOverride);
 
                 var inRace = (firstHeatInRegistrationOrder)
-                    ? MapFirstHeatCompetitors(initialCompetitors, jDspInfoTreeBranch)
+                    ? MapFirstHeatCompetitors(initialCompetitors, template)
                     : RandomizeCompetitors(initialCompetitors);
 
                 var newRaceIndex = 0;
@@ -385,7 +385,7 @@ namespace RaceManagement.Core.Model
                 var newRacesList = newRaces.OrderBy(x => x.NumberOfCompetitors).ToList();
                 // Template heats are taken largest first, so the largest novice block goes into
                 // the least-filled existing heat.
-                foreach (var heat in jDspInfoTreeBranch.Heats.OrderByDescending(x => x.Count))
+                foreach (var heat in template.Heats.OrderByDescending(x => x.Count))
                 {
                     NewRaceInfo newRaceInfo;
                     if (newRacesList.Count > newRaceIndex)
@@ -748,8 +748,8 @@ namespace RaceManagement.Core.Model
                 // Looking up by grid key lets a rebuild update the session that already exists
                 // instead of creating a duplicate.
                 session.WithExistingSession(FindExistingSession(@event, session.GridKey));
-                foreach (var jQualification in heat.Qualifications)
-                    session.WithCompetitor(jQualification.Position, jQualification.Competitor);
+                foreach (var qualification in heat.Qualifications)
+                    session.WithCompetitor(qualification.Position, qualification.Competitor);
 
                 var generatedSession = session.Build(@event);
 
@@ -792,13 +792,13 @@ namespace RaceManagement.Core.Model
             // Finals are built from the last added to the first. Each lower final therefore exists
             // before the next one up, which can take its repechage from it.
             var finals = Finals.ToArray().Reverse();
-            var jCodeIndex = 0;
+            var letterIndex = 0;
             foreach (var final in finals)
             {
                 SessionBuilder session;
                 // An explicit final code takes priority over the letter, but the letter index
                 // still advances.
-                var code = string.IsNullOrWhiteSpace(final.FinalCode) ? letters[jCodeIndex].ToString() : final.FinalCode;
+                var code = string.IsNullOrWhiteSpace(final.FinalCode) ? letters[letterIndex].ToString() : final.FinalCode;
 
                 for (var groupIndex = 0; groupIndex < numberOfGroups; groupIndex++)
                 {
@@ -858,7 +858,7 @@ namespace RaceManagement.Core.Model
                 }
 
 
-                jCodeIndex++;
+                letterIndex++;
             }
 
 

@@ -299,9 +299,9 @@ public abstract class MergeTypeBase : IEntity
             {
                 if (result.Count() == 1)
                 {
-                    var xx = result.First();
-                    xx.Tiebreak = 0;
-                    xx.TiebreakText = string.Empty;
+                    var singleResult = result.First();
+                    singleResult.Tiebreak = 0;
+                    singleResult.TiebreakText = string.Empty;
                     continue;
                 }
 

@@ -139,11 +139,11 @@ namespace RaceManagement.Core.Model.SessionTypes
                 }
             }
             // At most one entry per sector ends up flagged, even when several share the time.
-            foreach (var stuff in bestSectorDict)
+            foreach (var bestSector in bestSectorDict)
             {
-                if (stuff.Key == 1) stuff.Value.IsBestSector1 = true;
-                if (stuff.Key == 2) stuff.Value.IsBestSector2 = true;
-                if (stuff.Key == 3) stuff.Value.IsBestSector3 = true;
+                if (bestSector.Key == 1) bestSector.Value.IsBestSector1 = true;
+                if (bestSector.Key == 2) bestSector.Value.IsBestSector2 = true;
+                if (bestSector.Key == 3) bestSector.Value.IsBestSector3 = true;
             }
             if (result.Count > 0)
             {
@@ -179,23 +179,23 @@ namespace RaceManagement.Core.Model.SessionTypes
                 }).ToList();
                 // The rolled-back standings give each competitor's position one lap ago, by id,
                 // for use in PositionChange.
-                var cihs = SortResults(session.RaceStartTime, session.RaceStartTimestamp, adjustedResult, isArriveAndDrive, arriveAndDriveDelay).Select((cr, p) => new { rcid = cr.RaceCompetitorId, p = p + 1 }).ToDictionary(x => x.rcid, x => x.p);
+                var previousPositions = SortResults(session.RaceStartTime, session.RaceStartTimestamp, adjustedResult, isArriveAndDrive, arriveAndDriveDelay).Select((cr, p) => new { rcid = cr.RaceCompetitorId, p = p + 1 }).ToDictionary(x => x.rcid, x => x.p);
 
                 // For each class and subclass key, only the fastest lap that beats the stored
                 // record (or sets the first one for that key) is flagged, with the earlier
                 // timestamp winning a tie.
-                var foo = result.Where(r => r.Competitor != null && r.Competitor.EventCompetitor != null && r.Seen && r.IsEligableForBestLap && r.AdjustedLaps > 0 && r.BestLapTimestamp > TimeStamp.Zero && r.BestLaptime > TimeStamp.Zero)
+                var recordHolders = result.Where(r => r.Competitor != null && r.Competitor.EventCompetitor != null && r.Seen && r.IsEligableForBestLap && r.AdjustedLaps > 0 && r.BestLapTimestamp > TimeStamp.Zero && r.BestLaptime > TimeStamp.Zero)
                     .Select(cr => new { Key = TrackRecord.BuildKey(cr.Competitor.EventCompetitor.RaceClass, cr.CompetitorSubClass), cr })
                     .Where(x => !records.ContainsKey(x.Key) || x.cr.BestLaptime < records[x.Key])
                     .ToLookup(x => x.Key, x => x.cr).ToDictionary(x => x.Key, x => x.OrderBy(r => r.BestLaptime).ThenBy(r => r.BestLapTimestamp).FirstOrDefault()).Values.Where(r => r != null);
-                foreach (var fff in foo)
+                foreach (var recordHolder in recordHolders)
                 {
-                    fff.IsBestLapNewRecord = true;
+                    recordHolder.IsBestLapNewRecord = true;
                     // The current lap is also flagged when the record lap is the lap just
                     // completed.
-                    if (fff.LastLaptime == fff.BestLaptime && fff.BestLapNumber == fff.AdjustedLaps)
+                    if (recordHolder.LastLaptime == recordHolder.BestLaptime && recordHolder.BestLapNumber == recordHolder.AdjustedLaps)
                     {
-                        fff.IsCurrentLapNewRecord = true;
+                        recordHolder.IsCurrentLapNewRecord = true;
                     }
                 }
                 var confirmedResults = (session.ConfirmedResults ?? new List<ConfirmedResult>()).Where(x => x != null && x.RaceCompetitorId != 0).ToLookup(x => x.RaceCompetitorId).ToDictionary(x => x.Key, x => x.FirstOrDefault());
@@ -242,7 +242,7 @@ namespace RaceManagement.Core.Model.SessionTypes
                     // Outside live mode every entry is shown. In arrive-and-drive, unseen entries
                     // are hidden.
                     cr.ShowOnScreen = !isLive || ((!isArriveAndDrive || cr.Seen) && (!cr.RunComplete || lastLapTimestamp.Add(hide.TotalSeconds) >= timestamp));
-                    if (cihs.TryGetValue(cr.RaceCompetitorId, out int p))
+                    if (previousPositions.TryGetValue(cr.RaceCompetitorId, out int p))
                     {
                         // A positive value means places gained. Entries with no adjusted laps get
                         // 0.
