@@ -28,7 +28,7 @@ namespace RaceManagement.Exports
             bool isOwnerDriver = evt.Groups.Any(g => g.RaceClass.IsOwnerDriver.IsTrue());
             RaceStatus lastSessionStatus = evt.Sessions.OrderByDescending(s => s.ScheduledStartTime).Select(s => s.Status).FirstOrDefault();
             bool publishEvent = lastSessionStatus is RaceStatus.ResultConfirmed or RaceStatus.Finished;
-            var output = new ResultsUpload
+            return new ResultsUpload
             {
                 TimingSystemId = evt.Promoter.ResultsSiteId!.Value,
                 EventId = evt.Id.ToString(),
@@ -75,8 +75,6 @@ namespace RaceManagement.Exports
                     .Select(m => CreateResultMerge(m, evt.UseTransponderMap))
                     .ToList()
             };
-
-            return output;
         }
 
         /// <summary>
@@ -101,7 +99,7 @@ namespace RaceManagement.Exports
 
         private static ResultCompetitor CreateResultCompetitor(EventCompetitor c)
         {
-            var output = new ResultCompetitor
+            return new ResultCompetitor
             {
                 Number = c.Number,
                 Name = FormatName(c.Name, c.Competitor?.ResultsNickname) ?? null,
@@ -125,7 +123,6 @@ namespace RaceManagement.Exports
                 NumberBackgroundColour = c.GetNumberPlateColour(),
                 NumberForegroundColour = c.GetNumberPlateTextColour()
             };
-            return output;
         }
 
         private static bool ShouldPublish(bool provisional, RaceStatus state)

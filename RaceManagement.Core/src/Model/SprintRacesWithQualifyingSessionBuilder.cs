@@ -57,9 +57,7 @@ namespace RaceManagement.Core.Model
         {
             _numberOfGroups = numberOfGroups;
             var competitorMap = RandomizeCompetitors(_group);
-            var newRaces = CreateGroups(competitorMap, qualifyingSessionType, gridType, track);
-            
-            return newRaces;
+            return CreateGroups(competitorMap, qualifyingSessionType, gridType, track);
         }
      
         protected override (List<Qualification> qualifications, string qualificationText, double percentage) CreateQualifications(Event evt, IReadOnlyCollection<Session> qualifyingSessions, IReadOnlyCollection<Merge> qualifyingMerges)

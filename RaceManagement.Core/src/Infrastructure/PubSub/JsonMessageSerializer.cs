@@ -46,8 +46,7 @@ namespace RaceManagement.Core.Infrastructure.PubSub
             using (var sr = new StringReader(json))
             using (var reader = new JsonTextReader(sr))
             {
-                var obj = serializer.Deserialize(reader, type);
-                return obj;
+                return serializer.Deserialize(reader, type);
             }
         }
 
