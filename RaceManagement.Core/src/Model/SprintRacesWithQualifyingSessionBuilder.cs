@@ -142,11 +142,10 @@ namespace RaceManagement.Core.Model
 
         /// <summary>
         /// Keeps only the competitors whose group id matches the given group, in shuffled order.
-        /// The parameter hides the field of the same name.
         /// </summary>
-        private List<EventCompetitor> RandomizeCompetitors(CompetitorGroup _group)
+        private List<EventCompetitor> RandomizeCompetitors(CompetitorGroup group)
         {
-            var retVal = _competitors.Where(c => c.Group.Id == _group.Id).ToList();
+            var retVal = _competitors.Where(c => c.Group.Id == group.Id).ToList();
             retVal.Shuffle();
             return retVal;
         }
