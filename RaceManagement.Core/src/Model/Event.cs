@@ -85,7 +85,7 @@ namespace RaceManagement.Core.Model
         {
             var heatGroups = new Dictionary<string, List<CompetitorGroup>>();
 
-            foreach (Session s in Sessions.Where(s => s.SessionType.Id == 4))
+            foreach (Session s in Sessions.Where(s => s.SessionType.Id == SessionTypeEnum.Heat))
             {
                 // Groups are ordered by id so that the same groups always give the same joined
                 // key, whatever order the session holds them in.
@@ -910,7 +910,7 @@ namespace RaceManagement.Core.Model
 
         public virtual IEnumerable<Session> GetMainFinals()
         {
-            return _sessions.Where(s => s.SessionType.Id == 7);
+            return _sessions.Where(s => s.SessionType.Id == SessionTypeEnum.Final);
         }
 
         public virtual string GetResultsUrl()

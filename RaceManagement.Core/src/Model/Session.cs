@@ -414,7 +414,7 @@ namespace RaceManagement.Core.Model
                 && Status != RaceStatus.ResultConfirmed 
                 && newStatus == RaceStatus.Finished 
                 && Event.Promoter.AutoHoldResult
-                && SessionType.Id != 1) // never for practice sessions
+                && SessionType.Id != SessionTypeEnum.Practice) // never for practice sessions
             {
                 // Only a state that is ClearNoInvestigations is moved to OnHold, so any state already under
                 // investigation is kept.
@@ -1070,7 +1070,7 @@ namespace RaceManagement.Core.Model
 
         public virtual bool IsFinal()
         {
-            return this.SessionType != null && (this.SessionType.Id == 7 || this.SessionType.Id == 6);
+            return this.SessionType != null && (this.SessionType.Id == SessionTypeEnum.Final || this.SessionType.Id == SessionTypeEnum.FinalB);
         }
 
         public virtual CurrentResult? GetSessionResult()

@@ -403,7 +403,7 @@ namespace RaceManagement.Core.Model.PointSchemes
             // Finds sessions of type id 4 that include the competitor's group and takes the
             // largest active grid among them. It returns 0 when there is none.
             var heats = raceCompetitor.Session.Event.Sessions
-                .Where(s => s.SessionType.Id == 4 && s.Groups.Any(g => g.Id == raceCompetitor.Group?.Id))
+                .Where(s => s.SessionType.Id == SessionTypeEnum.Heat && s.Groups.Any(g => g.Id == raceCompetitor.Group?.Id))
                 .ToList();
 
             if (!heats.Any())
@@ -419,7 +419,7 @@ namespace RaceManagement.Core.Model.PointSchemes
             // Collects the distinct sessions from all merged session results before filtering by
             // group.
             var heats = results.SelectMany(x => x.SessionResults.Select(r => r.Session)).Distinct()
-                .Where(s => s.SessionType.Id == 4 && s.Groups.Any(g => g.Id == grp.Id))
+                .Where(s => s.SessionType.Id == SessionTypeEnum.Heat && s.Groups.Any(g => g.Id == grp.Id))
                 .ToList();
 
             if (!heats.Any())
