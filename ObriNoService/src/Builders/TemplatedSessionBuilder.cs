@@ -268,7 +268,7 @@ namespace ObriNoService.Builders
                         sb.SplitGridByClass();
                     }
 
-                    sb.withGridOption(si.Grid.GridOption);
+                    sb.WithGridOption(si.Grid.GridOption);
 
                     // A grid can only draw on heats from groups that have already been built.
                     // Names not built yet are kept, so the session can later be linked to a merge

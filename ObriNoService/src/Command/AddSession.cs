@@ -143,7 +143,7 @@ namespace ObriNoService.Command
                             if (args.GridTypeInfo.FromPosition != null) builder.WithSkipFirst(startpos);
                         }
                         builder.WithCompetitorFilter(args.GridTypeInfo.SelectEveryNthDriver, args.GridTypeInfo.SelectOffset);
-                        builder.withGridOption(args.GridTypeInfo.GridOption);
+                        builder.WithGridOption(args.GridTypeInfo.GridOption);
                     }
                 }
 

@@ -1767,7 +1767,7 @@ namespace RaceManagement.Core.Model
                 && transpondersUnmapped;
         }
 
-        public virtual void EnsureRaceStatTimestampSet()
+        public virtual void EnsureRaceStartTimestampSet()
         {
             // Only if it hasn't been set, and should always be the first passing
             if (!RaceStartTimestamp.HasValue)

@@ -193,7 +193,7 @@ namespace RaceManagement.Core.Model
             return this;
         }
 
-        public SessionBuilder withGridOption(GridOption gridOption)
+        public SessionBuilder WithGridOption(GridOption gridOption)
         {
             _gridOption = gridOption;
             return this;

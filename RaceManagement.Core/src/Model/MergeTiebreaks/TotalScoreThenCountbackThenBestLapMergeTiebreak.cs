@@ -45,14 +45,14 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
                 .OrderBy(x => x.Key.Item1, isLowHigh ? new AscendingPointsComparer() as IComparer<Tuple<double, bool?>[]> : new DescendingPointsComparer())
                 .ThenBy(x => x.Key.Item2 == null ? 1 : 0)
                 .ThenBy(x => x.Key.Item2)
-                .Select(x => x.Select(r => Tuple.Create(r.tbText + " " + FormatTiebreaktext(r.Countback.Item1, r.Countback.Item2), r.mr)).ToArray());
+                .Select(x => x.Select(r => Tuple.Create(r.tbText + " " + FormatTiebreakText(r.Countback.Item1, r.Countback.Item2), r.mr)).ToArray());
         }
 
         /// <summary>
         /// Dropped scores are shown in brackets and padded to width 2, e.g. "[(3),25,18] " followed
         /// by the best lap.
         /// </summary>
-        private string FormatTiebreaktext(
+        private string FormatTiebreakText(
             Tuple<double, bool?>[] item1,
             TimeStamp? item2)
         {
