@@ -201,8 +201,8 @@ namespace RaceManagement.Core.Model
             {
                 // B Final 2 draws only from B Final 1, skipping its first 4 finishers. If B Final
                 // 1 is not configured this list holds a null.
-                var repecharge = new List<Session> {bConsolation1};
-                bConsolation2 = CreateSession(@event, string.Format(BFinal2Config.NameTemplate, _group), repecharge, BFinal2Config.GridType, BFinal2Points, BFinal2Points, null, 40,
+                var heats = new List<Session> {bConsolation1};
+                bConsolation2 = CreateSession(@event, string.Format(BFinal2Config.NameTemplate, _group), heats, BFinal2Config.GridType, BFinal2Points, BFinal2Points, null, 40,
                     0, 4,BFinal2Config.RoundNumber , FinalDuration, BFinal2Config.GridTiebreak);
                 mainRaces.Add(bConsolation2);
             }
@@ -213,9 +213,9 @@ namespace RaceManagement.Core.Model
                 // Final 2. These counts follow whether B Final 1 exists, not B Final 2; with no B
                 // Final 2 the repechage is null and the counts fall back to 40 and 0.
                 var autoQualifiers = BFinal1Config == null ? (short)40 : (short)24;
-                var repecharge = new List<Session> {aConsolation1};
+                var heats = new List<Session> {aConsolation1};
                 var numberToQualify = BFinal1Config == null ? (short)0 : (short)2;
-                var aConsolation2 = CreateSession(@event, string.Format(AFinal2Config.NameTemplate, _group), repecharge, AFinal2Config.GridType, AFinalPoints, AFinalPoints, bConsolation2,
+                var aConsolation2 = CreateSession(@event, string.Format(AFinal2Config.NameTemplate, _group), heats, AFinal2Config.GridType, AFinalPoints, AFinalPoints, bConsolation2,
                     autoQualifiers, numberToQualify, 0, AFinal2Config.RoundNumber, FinalDuration, AFinal2Config.GridTiebreak);
                 mainRaces.Add(aConsolation2);
             }
@@ -223,7 +223,7 @@ namespace RaceManagement.Core.Model
             return mainRaces;
         }
         
-        private Session CreateSession(Event @event, string sessionName, List<Session> heats, GridTypeBase gridType, PointsSchemeBase heatPoints, PointsSchemeBase champPoints, Session repecharge, short autoQualifiers,
+        private Session CreateSession(Event @event, string sessionName, List<Session> heats, GridTypeBase gridType, PointsSchemeBase heatPoints, PointsSchemeBase champPoints, Session repechage, short autoQualifiers,
             short numberToQualify, short numberToSkip, short? roundNumber, SessionDuration duration, GridTiebreakBase gridTiebreak)
         {
             // An existing session with the same name is reused and its point schemes are cleared,
@@ -248,11 +248,11 @@ namespace RaceManagement.Core.Model
             session.GridType = gridType;
 
             session.RefreshQualifyingSessions(heats, new List<CompetitorGroup>());
-            session.Repechage = repecharge;
+            session.Repechage = repechage;
             // Without a repechage, the automatic qualifier count is forced to 40 and the number to
             // qualify to 0, whatever was passed in.
-            session.AutomaticQualifiers = (short?)(repecharge == null ? 40 : autoQualifiers);
-            session.NumberToQualify = (short?)(repecharge == null ? 0 : numberToQualify);
+            session.AutomaticQualifiers = (short?)(repechage == null ? 40 : autoQualifiers);
+            session.NumberToQualify = (short?)(repechage == null ? 0 : numberToQualify);
             session.Duration = duration;
             session.GridTiebreak = gridTiebreak;
 

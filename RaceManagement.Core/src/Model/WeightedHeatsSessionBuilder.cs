@@ -162,7 +162,7 @@ namespace RaceManagement.Core.Model
                 gridType: Final1Config.GridType,
                 heatPoints: FinalPoints,
                 champPoints: FinalPoints,
-                repecharge: null,
+                repechage: null,
                 autoQualifiers: 40,
                 numberToQualify: 0,
                 roundNumber: Final1Config.RoundNumber,
@@ -176,7 +176,7 @@ namespace RaceManagement.Core.Model
                 gridType: Final2Config.GridType,
                 heatPoints: FinalPoints,
                 champPoints: FinalPoints,
-                repecharge: null,
+                repechage: null,
                 autoQualifiers: 40,
                 numberToQualify: 0,
                 roundNumber: Final2Config.RoundNumber,
@@ -197,7 +197,7 @@ namespace RaceManagement.Core.Model
             GridTypeBase gridType,
             IEnumerable<PointsSchemeBase> heatPoints,
             IEnumerable<PointsSchemeBase> champPoints,
-            Session repecharge,
+            Session repechage,
             short autoQualifiers,
             short numberToQualify,
             short? roundNumber,
@@ -225,11 +225,11 @@ namespace RaceManagement.Core.Model
             session.GridType = gridType;
             
             session.RefreshQualifyingSessions(heats, new List<CompetitorGroup>());
-            session.Repechage = repecharge;
+            session.Repechage = repechage;
             // With no repechage every driver qualifies automatically (40) and none go through
             // extra qualifying; the passed counts only apply with a repechage.
-            session.AutomaticQualifiers = repecharge == null ? (short)40 : autoQualifiers;
-            session.NumberToQualify = repecharge == null ? (short)0 : numberToQualify;
+            session.AutomaticQualifiers = repechage == null ? (short)40 : autoQualifiers;
+            session.NumberToQualify = repechage == null ? (short)0 : numberToQualify;
 
             session.Duration = duration;
 
