@@ -846,18 +846,18 @@ namespace RaceManagement.Core.Model
 
                         if (session.Status == RaceStatus.ResultConfirmed)
                         {
-                            var arch = session.ConfirmedResults.FirstOrDefault(x => x?.RaceCompetitor?.EventCompetitor == ec);
-                            if (arch != null)
+                            var teamResult = session.ConfirmedResults.FirstOrDefault(x => x?.RaceCompetitor?.EventCompetitor == ec);
+                            if (teamResult != null)
                             {
                                 while (sessionPoints.Points.Count <= index) sessionPoints.Points.Add(0);
-                                sessionPoints.Points[index] = (short?)(sessionPoints.Points[index].GetValueOrDefault() + (pointSchemeType == PointSchemeType.Heat ? arch.HeatPoints : arch.ChampPoints));
+                                sessionPoints.Points[index] = (short?)(sessionPoints.Points[index].GetValueOrDefault() + (pointSchemeType == PointSchemeType.Heat ? teamResult.HeatPoints : teamResult.ChampPoints));
 
                                 while (sessionPoints.Positions.Count <= index) sessionPoints.Positions.Add(null);
                                 sessionPoints.Positions[index] = sessionPoints.Positions[index].HasValue
-                                     ? Math.Min(sessionPoints.Positions[index].Value, arch.Position)
-                                     : arch.Position;
+                                     ? Math.Min(sessionPoints.Positions[index].Value, teamResult.Position)
+                                     : teamResult.Position;
 
-                                sessionPoints.BestLaptime = GetBetterLaptime(sessionPoints.BestLaptime, arch.BestLapTime);
+                                sessionPoints.BestLaptime = GetBetterLaptime(sessionPoints.BestLaptime, teamResult.BestLapTime);
                             }
                         }
                     }

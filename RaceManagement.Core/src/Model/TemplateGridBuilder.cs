@@ -484,7 +484,7 @@ namespace RaceManagement.Core.Model
             Template template)
         {
             var inRace = new Dictionary<int, EventCompetitor>();
-            var rgo = competitors
+            var inRegistrationOrder = competitors
                 .Where(x => (x.RegistrationOrder != null) && (x.RegistrationOrder > 0))
                 .OrderBy(x => x.RegistrationOrder)
                 .ToList();
@@ -493,16 +493,16 @@ namespace RaceManagement.Core.Model
             {
                 // If there are fewer registered entrants than first-heat slots, the leftover slots
                 // are filled from the general pool below.
-                if (rgo.Count == 0)
+                if (inRegistrationOrder.Count == 0)
                     break;
-                inRace[position] = rgo[0];
-                rgo.RemoveAt(0);
+                inRace[position] = inRegistrationOrder[0];
+                inRegistrationOrder.RemoveAt(0);
             }
 
             var thisRange = Enumerable.Range(1, competitors.Count).Except(inRace.Keys);
             // Registered entrants who did not fit in the first heat come first, ahead of those
             // with no registration order.
-            var entries = rgo.Concat(competitors.Except(inRace.Values).Except(rgo)).ToList();
+            var entries = inRegistrationOrder.Concat(competitors.Except(inRace.Values).Except(inRegistrationOrder)).ToList();
             foreach (var position in thisRange)
             {
                 if (entries.Count == 0)
