@@ -1101,14 +1101,14 @@ namespace RaceManagement.Core.Model
             TimeStamp finishTime = finishLap.LatestSfTimestamp;
 
             // The window runs from 60 s before the competitor's first valid lap to 60 s after
-            // their last, and the result is never locked.
+            // their last, and no finished competitor is hidden.
             IList<CompetitorInfo> currentResult = SessionType.CalculateCurrentResult(
                 this,
                 excludeAdjustments: false,
                 start: startTime.Add(-60d),
                 finish: finishTime.Add(60d),
                 recordsByClass: this.Track.GetRecordsByClass(),
-                lockResultAfterTime: TimeSpan.MaxValue,
+                arriveAndDriveDelay: TimeSpan.MaxValue,
                 isLive: false);
 
             return new CurrentResult(this, currentResult.Where(x => x != null && x.Seen && x.NumberOfLaps > 0).ToList());
@@ -1138,7 +1138,7 @@ namespace RaceManagement.Core.Model
                     start: null,
                     finish: null,
                     recordsByClass: this.Track.GetRecordsByClass(),
-                    lockResultAfterTime: this.Event.HideCompetitorsAfter ?? TimeSpan.FromSeconds(120),
+                    arriveAndDriveDelay: this.Event.HideCompetitorsAfter ?? TimeSpan.FromSeconds(120),
                     isLive: isLive);
             }
         }

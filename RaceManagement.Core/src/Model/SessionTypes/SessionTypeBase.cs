@@ -58,9 +58,9 @@ namespace RaceManagement.Core.Model.SessionTypes
             return TimeStamp.Zero;
         }
 
-        public virtual IList<CompetitorInfo> CalculateCurrentResult(Session session, bool excludeAdjustments, TimeStamp? start, TimeStamp? finish, IDictionary<string, TimeStamp> recordsByClass, TimeSpan lockResultAfterTime, bool isLive)
+        public virtual IList<CompetitorInfo> CalculateCurrentResult(Session session, bool excludeAdjustments, TimeStamp? start, TimeStamp? finish, IDictionary<string, TimeStamp> recordsByClass, TimeSpan arriveAndDriveDelay, bool isLive)
         {
-            var result = CalculateCurrentResultV1(session, excludeAdjustments, start, finish, recordsByClass, lockResultAfterTime, isLive);
+            var result = CalculateCurrentResultV1(session, excludeAdjustments, start, finish, recordsByClass, arriveAndDriveDelay, isLive);
             //if there are non-kart competitors, unseen kart competitors are removed from the list
             var hasNonKart = result.Any(x => !x.IsKartCompetitor);
             // Unseen kart entries are dropped only when at least one non-kart entry is present.
