@@ -29,13 +29,13 @@ namespace RaceManagement.Exports
             Event e = null;
             // Loads every passing of the event in one batch so that the lap data read below comes
             // from the session instead of per-competitor lazy loads.
-            var session = nhSession.QueryOver<Passing>().JoinAlias(p => p.RaceCompetitor, () => rc)
+            var passings = nhSession.QueryOver<Passing>().JoinAlias(p => p.RaceCompetitor, () => rc)
                 .JoinAlias(() => rc.EventCompetitor, () => ec).JoinAlias(() => ec.Competitor, () => c)
                 .JoinAlias(p => p.Session, () => s).JoinAlias(() => s.Event, () => e)
                 .Where(() => e.Id == _event.Id);
 
             // fetch it
-            session.Future();
+            passings.Future();
 
             // Rows arrive ordered by session, then competitor number, then lap, so each session is
             // complete before the next starts and can be flushed on change.
@@ -46,7 +46,7 @@ namespace RaceManagement.Exports
                 .Where(t => t.l.LapNumber > 0
                             && t.l.Status == ObriNo.Core.Enums.LapStatus.Valid
                             && t.l.RaceCompetitor != null)
-                .OrderBy(as1 => as1.l.Session.Number).ThenBy(cr => cr.l.RaceCompetitor.EventCompetitor.Competitor.Number).ThenBy(cr => cr.l.LapNumber)
+                .OrderBy(t => t.l.Session.Number).ThenBy(t => t.l.RaceCompetitor.EventCompetitor.Competitor.Number).ThenBy(t => t.l.LapNumber)
                 .Select(t =>
                     new
                     {
