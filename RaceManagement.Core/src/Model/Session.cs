@@ -1292,7 +1292,7 @@ namespace RaceManagement.Core.Model
                 // The best lap status is only recomputed when it is unset or the best lap time has
                 // changed, so a status set earlier survives a recalculation that keeps the same
                 // lap.
-                if (r.BestLapStatus == 0 || r.BestLapTime != rc.BestLaptime) 
+                if (r.BestLapStatus == ResultBestLapStatus.None || r.BestLapTime != rc.BestLaptime) 
                 {
                     r.BestLapStatus = rc.IsBestLapNewRecord ? ResultBestLapStatus.NewSessionRecord : ResultBestLapStatus.None;
                 }
