@@ -67,30 +67,30 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
         private bool DeterminePointsDirection(IReadOnlyCollection<Tuple<string, MergeResult>> tiedResults)
         {
             //for the first (out of the tied) session, order by the position and get the points of the first
-            var lowestWinsSessionsFirst = tiedResults.SelectMany(x => x.Item2.SessionResults)
+            var firstSessionPointsByPosition = tiedResults.SelectMany(x => x.Item2.SessionResults)
                 .ToLookup(x => x.Session.Id).First().Select(mr => new { Pos = mr.Position, Pts = mr.Points })
                 .GroupBy(x => x.Pos).OrderBy(x => x.Key).Select(x => x.First().Pts).ToArray();
 
             bool lowIsMoreDesirable = false;
 
             // With no data, high-wins is assumed.
-            switch (lowestWinsSessionsFirst.Length)
+            switch (firstSessionPointsByPosition.Length)
             {
                 case 0:
                     break;
                 case 1:
                     // With a single position, a winner on fewer than 2 points is taken as low-wins
                     // scoring.
-                    lowIsMoreDesirable = lowestWinsSessionsFirst[0] < 2;
+                    lowIsMoreDesirable = firstSessionPointsByPosition[0] < 2;
                     break;
                 case 2:
-                    lowIsMoreDesirable = lowestWinsSessionsFirst[0] < lowestWinsSessionsFirst[1];
+                    lowIsMoreDesirable = firstSessionPointsByPosition[0] < firstSessionPointsByPosition[1];
                     break;
                 default:
                     // Three or more positions must rise strictly over the first three for
                     // low-wins. Ties at the top fall back to high-wins.
-                    lowIsMoreDesirable = lowestWinsSessionsFirst[0] < lowestWinsSessionsFirst[1]
-                                         && lowestWinsSessionsFirst[1] < lowestWinsSessionsFirst[2];
+                    lowIsMoreDesirable = firstSessionPointsByPosition[0] < firstSessionPointsByPosition[1]
+                                         && firstSessionPointsByPosition[1] < firstSessionPointsByPosition[2];
                     break;
             }
 
