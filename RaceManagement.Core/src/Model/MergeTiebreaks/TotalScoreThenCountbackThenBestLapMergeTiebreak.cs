@@ -53,10 +53,10 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
         /// by the best lap.
         /// </summary>
         private string FormatTiebreakText(
-            Tuple<double, bool?>[] item1,
-            TimeStamp? item2)
+            Tuple<double, bool?>[] countback,
+            TimeStamp? bestLap)
         {
-            return $"[{string.Join(",", item1.Select(r => r.Item2.IsTrue() ? "(" + r.Item1.ToString().PadLeft(2) + ")" : r.Item1.ToString().PadLeft(2)))}] {item2}";
+            return $"[{string.Join(",", countback.Select(r => r.Item2.IsTrue() ? "(" + r.Item1.ToString().PadLeft(2) + ")" : r.Item1.ToString().PadLeft(2)))}] {bestLap}";
         }
 
         /// <summary>
