@@ -11,7 +11,7 @@ namespace ObriNo.Core.Data
     void CreateDatabaseIfNotExists();
     void UpgradeDb();
     void BackupDb(string backupPath);
-    void RestoreDb(string backupDbPath, bool retailLocalSettings);
+    void RestoreDb(string backupDbPath, bool retainLocalSettings);
     IDbConnection CreateConnection();
   }
 }

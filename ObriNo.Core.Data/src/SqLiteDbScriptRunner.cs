@@ -533,7 +533,7 @@ namespace ObriNo.Core.Data
     /// Table names come from the current database. Every one must also exist in the backup with at
     /// least the current columns, or the select fails.
     /// </summary>
-    private void CopyTables(SQLiteConnection currentDbConnection, SQLiteConnection backupConnectoion, bool retainLocalSettings)
+    private void CopyTables(SQLiteConnection currentDbConnection, SQLiteConnection backupConnection, bool retainLocalSettings)
     {
       //get all the tables in the current db
       var tables = new List<string>();
@@ -564,7 +564,7 @@ namespace ObriNo.Core.Data
 
 
           double rows;
-          using (var cmd1 = backupConnectoion.CreateCommand())
+          using (var cmd1 = backupConnection.CreateCommand())
           {
             cmd1.CommandText = $"SELECT COUNT(*) FROM [{table}]";
             cmd1.CommandType = CommandType.Text;
@@ -597,7 +597,7 @@ namespace ObriNo.Core.Data
             }
 
             //bulk insert
-            using (var selectallcmd = backupConnectoion.CreateCommand())
+            using (var selectallcmd = backupConnection.CreateCommand())
             {
               selectallcmd.CommandText = $"SELECT {string.Join(",", columns.Select(c => $"[{c.Item1}]"))} FROM [{table}]";
               selectallcmd.CommandType = CommandType.Text;
