@@ -14,7 +14,7 @@ namespace ObriNo.Core.MultiProcess
     /// starts the child, waits for it to connect, then reads lines until it goes quiet, and loops
     /// until cancelled.
     /// </summary>
-    public class ProcessCoordinater
+    public class ProcessCoordinator
     {
         public const int BufferSize = 1024;
 
@@ -22,7 +22,7 @@ namespace ObriNo.Core.MultiProcess
         private CancellationTokenSource _cancellationToken;
         private readonly ILogger _logger;
 
-        public ProcessCoordinater(ILogger logger)
+        public ProcessCoordinator(ILogger logger)
         {
             _logger = logger;
         }
