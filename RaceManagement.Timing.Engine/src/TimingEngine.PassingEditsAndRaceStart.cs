@@ -60,7 +60,7 @@ namespace RaceManagement.Timing.Engine
         {
             if (_simulatorConnected)
             {
-                return (_simulatorLoop, new RawTimeStamp(_systemTime.UtcNow.ToEpocTime()));
+                return (_simulatorLoop, new RawTimeStamp(_systemTime.UtcNow.ToEpochTime()));
             }
 
             return await _timingDevices.GetCurrentTimestamp();

@@ -111,7 +111,7 @@ namespace ObriNo.UI.Tests
             await Until(() => states.Contains(TimingState.Running), "the race to run");
             try
             {
-                Assert.True((await _client.Decoder.SimulatePassing(5005, DateTime.UtcNow.ToEpocTime())).Success);
+                Assert.True((await _client.Decoder.SimulatePassing(5005, DateTime.UtcNow.ToEpochTime())).Success);
                 var panel = new PassingOrderStatusViewModel(_client, new DispatchedSchedulerWrapper(ImmediateScheduler.Instance), new TimingSettings(_client, NullLogger.Instance),
                     null, null, new ReactiveMessenger(), null);
                 await ScreenExtensions.TryActivateAsync(panel);

@@ -11,11 +11,11 @@ namespace ObriNo.Core.Extensions
         /// <summary>
         /// The Unix epoch in UTC is used for Utc values and for Unspecified and Local ones after conversion.
         /// </summary>
-        private static readonly DateTime EpocUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static readonly DateTime EpochUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         /// <summary>
         /// A local-kind epoch: local midnight of 1970-01-01.
         /// </summary>
-        private static readonly DateTime Epoc = new DateTime(1970,1,1,0,0,0,DateTimeKind.Local);
+        private static readonly DateTime Epoch = new DateTime(1970,1,1,0,0,0,DateTimeKind.Local);
 
         /// <summary>
         /// Rounds to next minute.
@@ -45,24 +45,24 @@ namespace ObriNo.Core.Extensions
         }
 
         /// <summary>
-        /// Converts to epoc time.
+        /// Converts to epoch time.
         /// </summary>
         /// <param name="dateTime">The date time.</param>
         /// <returns></returns>
-        public static long ToEpocTime(this DateTime dateTime)
+        public static long ToEpochTime(this DateTime dateTime)
         {
             switch (dateTime.Kind)
             {
                 case DateTimeKind.Utc:
-                    return (long)(dateTime - EpocUtc).TotalMilliseconds;
+                    return (long)(dateTime - EpochUtc).TotalMilliseconds;
                 case DateTimeKind.Unspecified:
                 {
                     // Unspecified is treated as local time by ToUniversalTime before measuring.
-                    return (long)(dateTime.ToUniversalTime() - EpocUtc).TotalMilliseconds;
+                    return (long)(dateTime.ToUniversalTime() - EpochUtc).TotalMilliseconds;
                 }
                 case DateTimeKind.Local:
                 default:
-                    return (long)(dateTime.ToUniversalTime() - EpocUtc).TotalMilliseconds;
+                    return (long)(dateTime.ToUniversalTime() - EpochUtc).TotalMilliseconds;
             }
         }
 

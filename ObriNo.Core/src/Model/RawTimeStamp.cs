@@ -13,7 +13,7 @@ namespace ObriNo.Core.Model
     {
         public static readonly RawTimeStamp Zero = new RawTimeStamp(0L);
 
-        private static readonly DateTime EpocUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static readonly DateTime EpochUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         private readonly long _value;
 
@@ -85,7 +85,7 @@ namespace ObriNo.Core.Model
         public string ToTimeOfDayString(TimeStamp.Precision precision = TimeStamp.Precision.Thousandths)
         {
             var format = "HH:mm:ss." + new string('f', precision >= TimeStamp.Precision.Tenths && precision <= TimeStamp.Precision.Thousandths ? (int)precision : 3);
-            return EpocUtc.AddMilliseconds(_value).ToLocalTime().ToString(format, CultureInfo.InvariantCulture);
+            return EpochUtc.AddMilliseconds(_value).ToLocalTime().ToString(format, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
