@@ -718,30 +718,30 @@ namespace ObriNo.Reports
             // is an owner driver.
             var hasOwnerDriver = session.Competitors.Any(c => c.IsOwnerDriver);
             if (hasOwnerDriver) {
-                var officals = evt.Officials;
-                var officalsRow = finalReportFooter.AddRow();
-                officalsRow.Height = Unit.FromMillimeter(8);
+                var officials = evt.Officials;
+                var officialsRow = finalReportFooter.AddRow();
+                officialsRow.Height = Unit.FromMillimeter(8);
                 // The first official is used as the timekeeper. When there is none, or it has no
                 // role, a placeholder titled "Timekeeper" is used, so the signature line is still
                 // printed.
-                var timekeeper = officals.Count > 0 && officals[0].Role != null ? officals[0] : new EventOfficial() { Role = new OfficialRole() { Role = "Timekeeper" } };
-                officalsRow.Cells[0].AddParagraph(timekeeper.Role.Role);
-                officalsRow.Cells[0].Format.Font.Size = 9;
+                var timekeeper = officials.Count > 0 && officials[0].Role != null ? officials[0] : new EventOfficial() { Role = new OfficialRole() { Role = "Timekeeper" } };
+                officialsRow.Cells[0].AddParagraph(timekeeper.Role.Role);
+                officialsRow.Cells[0].Format.Font.Size = 9;
                 if (timekeeper.Official != null && !string.IsNullOrWhiteSpace(timekeeper.Official.Name))
                 {
-                    officalsRow.Cells[0].AddParagraph(timekeeper.Official.Name);
+                    officialsRow.Cells[0].AddParagraph(timekeeper.Official.Name);
                 }
                 else
                 {
                     // Without a name, extra space above keeps the role label level with the cells
                     // that show two lines.
-                    officalsRow.Cells[0].Format.SpaceBefore = Unit.FromMillimeter(2);
+                    officialsRow.Cells[0].Format.SpaceBefore = Unit.FromMillimeter(2);
                 }
 
                 var timeKeeperSignatureFilepath = PrivenexFolders.GetSignatureFilePath(timekeeper?.Official?.SignatureImagePath);
                 if (!string.IsNullOrWhiteSpace(timeKeeperSignatureFilepath) && File.Exists(timeKeeperSignatureFilepath))
                 {
-                    var timeKeeperSignature = officalsRow.Cells[1].AddImage(timeKeeperSignatureFilepath);
+                    var timeKeeperSignature = officialsRow.Cells[1].AddImage(timeKeeperSignatureFilepath);
                     timeKeeperSignature.Height = SignatureImageHeight;
                     timeKeeperSignature.LockAspectRatio = true;
                     timeKeeperSignature.RelativeVertical = RelativeVertical.Line;
@@ -751,38 +751,38 @@ namespace ObriNo.Reports
 
                 // The second official is shown only when it exists, has a role object, and has a
                 // non-blank role name.
-                if (officals.Count > 1 && officals[1].Role != null)
+                if (officials.Count > 1 && officials[1].Role != null)
                 {
 
-                    var eo2 = officals[1];
-                    if (!string.IsNullOrWhiteSpace(eo2.Role.Role))
+                    var official2 = officials[1];
+                    if (!string.IsNullOrWhiteSpace(official2.Role.Role))
                     {
-                        officalsRow.Cells[2].AddParagraph(eo2.Role.Role);
-                        officalsRow.Cells[2].Format.Font.Size = 9;
-                        officalsRow.Cells[2].MergeRight = 2;
-                        if (eo2.Official != null && !string.IsNullOrWhiteSpace(eo2.Official.Name))
+                        officialsRow.Cells[2].AddParagraph(official2.Role.Role);
+                        officialsRow.Cells[2].Format.Font.Size = 9;
+                        officialsRow.Cells[2].MergeRight = 2;
+                        if (official2.Official != null && !string.IsNullOrWhiteSpace(official2.Official.Name))
                         {
-                            officalsRow.Cells[2].AddParagraph(eo2.Official.Name);
+                            officialsRow.Cells[2].AddParagraph(official2.Official.Name);
                         }
                         else
                         {
-                            officalsRow.Cells[2].Format.SpaceBefore = Unit.FromMillimeter(2);
+                            officialsRow.Cells[2].Format.SpaceBefore = Unit.FromMillimeter(2);
                         }
 
-                        var matingOfficialSignatureFilpath = PrivenexFolders.GetSignatureFilePath(eo2?.Official?.SignatureImagePath);
-                        if (!string.IsNullOrWhiteSpace(matingOfficialSignatureFilpath) && File.Exists(matingOfficialSignatureFilpath))
+                        var official2SignatureFilePath = PrivenexFolders.GetSignatureFilePath(official2?.Official?.SignatureImagePath);
+                        if (!string.IsNullOrWhiteSpace(official2SignatureFilePath) && File.Exists(official2SignatureFilePath))
                         {
-                            var matingOfficialSignature = officalsRow.Cells[4].AddImage(matingOfficialSignatureFilpath);
-                            officalsRow.Cells[4].MergeRight = 2;
-                            matingOfficialSignature.Height = SignatureImageHeight;
-                            matingOfficialSignature.LockAspectRatio = true;
-                            matingOfficialSignature.RelativeVertical = RelativeVertical.Line;
-                            matingOfficialSignature.RelativeHorizontal = RelativeHorizontal.Margin;
-                            matingOfficialSignature.Left = ShapePosition.Left;
+                            var official2Signature = officialsRow.Cells[4].AddImage(official2SignatureFilePath);
+                            officialsRow.Cells[4].MergeRight = 2;
+                            official2Signature.Height = SignatureImageHeight;
+                            official2Signature.LockAspectRatio = true;
+                            official2Signature.RelativeVertical = RelativeVertical.Line;
+                            official2Signature.RelativeHorizontal = RelativeHorizontal.Margin;
+                            official2Signature.Left = ShapePosition.Left;
                         }
                     }
                 }
-                var postedDateCell = officalsRow.Cells[6].AddParagraph("Posted:");
+                var postedDateCell = officialsRow.Cells[6].AddParagraph("Posted:");
                 postedDateCell.Format.Font.Size = 9;
                 postedDateCell.Format.SpaceBefore = Unit.FromMillimeter(2);
             }

@@ -303,14 +303,14 @@ namespace ObriNo.Reports.CompetitorResult
 					// assumed if sector 3 has a value, otherwise two if sector 2 has one,
 					// otherwise one.
 					var numberOfSectors = res.BestSector3Lap.HasValue ? 3 : res.BestSector2Lap.HasValue ? 2 : 1;
-					var laptimes2 = laptimes.Where(l => l.Status == LapStatus.Valid).ToList();
+					var validLaptimes = laptimes.Where(l => l.Status == LapStatus.Valid).ToList();
 					if (numberOfSectors > 1)
 					{
-						AddLaptimeChartWithSectors(frame, res, laptimes2, numberOfSectors);
+						AddLaptimeChartWithSectors(frame, res, validLaptimes, numberOfSectors);
 					}
 					else
 					{
-						AddLaptimeChart(frame, res, laptimes2);
+						AddLaptimeChart(frame, res, validLaptimes);
 					}
 
 					section.AddParagraph();
@@ -344,13 +344,13 @@ namespace ObriNo.Reports.CompetitorResult
 
 		private void AddExtraImage(Section mainSection, string competitorResultReportImage)
 		{
-			var apth = PrivenexFolders.GetImageFilePath(competitorResultReportImage);
-			if (!string.IsNullOrWhiteSpace(apth) && File.Exists(apth))
+			var imagePath = PrivenexFolders.GetImageFilePath(competitorResultReportImage);
+			if (!string.IsNullOrWhiteSpace(imagePath) && File.Exists(imagePath))
 			{
-				var observation_img_par = mainSection.AddParagraph();
-				observation_img_par.Format.SpaceBefore = Unit.FromMillimeter(8);
-				observation_img_par.Format.Alignment = ParagraphAlignment.Center;
-				Image img = observation_img_par.AddImage(apth);
+				var imageParagraph = mainSection.AddParagraph();
+				imageParagraph.Format.SpaceBefore = Unit.FromMillimeter(8);
+				imageParagraph.Format.Alignment = ParagraphAlignment.Center;
+				Image img = imageParagraph.AddImage(imagePath);
 				img.LockAspectRatio = true;
 				img.RelativeVertical = RelativeVertical.Line;
 				img.RelativeHorizontal = RelativeHorizontal.Margin;

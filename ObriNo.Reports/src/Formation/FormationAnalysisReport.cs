@@ -269,7 +269,7 @@ namespace ObriNo.Reports.Formation
 
             //Build list of results for:
             // * (isNonstarter, isAboveOnGrid, isOnSameSideOfGrid, StartPosition)
-            var oSComp = competitors.Select(ac => (isNonstrter: nonStarters.Contains(ac.Id), isAboveOnGrid: ac.GridPosition < gridPos,
+            var oSComp = competitors.Select(ac => (isNonStarter: nonStarters.Contains(ac.Id), isAboveOnGrid: ac.GridPosition < gridPos,
                             isOnSameSideOfGrid: (competitor.GridPosition % 2) == (ac.GridPosition % 2), startPosition: ac.GetPosition(startLoopIndex)))
                 .ToList();
             
@@ -281,8 +281,8 @@ namespace ObriNo.Reports.Formation
 
             // Comparing against a null start position is false, so competitors with no position at
             // this index never count as ahead.
-            int startRacePosition = oSComp.Where(c => !c.isNonstrter && c.isOnSameSideOfGrid && c.startPosition < startPos).Count() + 1;
-            int nonStarterUp = oSComp.Where(c => c.isNonstrter && c.isOnSameSideOfGrid && c.isAboveOnGrid).Count();
+            int startRacePosition = oSComp.Where(c => !c.isNonStarter && c.isOnSameSideOfGrid && c.startPosition < startPos).Count() + 1;
+            int nonStarterUp = oSComp.Where(c => c.isNonStarter && c.isOnSameSideOfGrid && c.isAboveOnGrid).Count();
             // Score is the row within this grid side minus non-starters ahead on that side minus
             // the start-order rank among starters on that side. Example: grid 7 is row 4, one
             // non-starter ahead on its side and third among its side's starters gives 4 - 1 - 3 =
@@ -698,24 +698,24 @@ namespace ObriNo.Reports.Formation
             footer.AddColumn(Unit.FromCentimeter(0.6));
             footer.AddColumn(Unit.FromCentimeter(2.9));
 
-            var rXLGained = footer.AddRow();
-            rXLGained.Cells[0].Shading.Color = ThreePositions;
-            rXLGained.Cells[1].AddParagraph("3 row gain");
-            rXLGained.Cells[1].Format.LeftIndent = Unit.FromMillimeter(1);
-            rXLGained.Cells[2].Shading.Color = FourPositions;
-            rXLGained.Cells[3].AddParagraph("4 row gain");
-            rXLGained.Cells[3].Format.LeftIndent = Unit.FromMillimeter(1);
-            rXLGained.Cells[4].Shading.Color = FivePositions;
-            rXLGained.Cells[5].AddParagraph("5+ row gain");
-            rXLGained.Cells[5].Format.LeftIndent = Unit.FromMillimeter(1);
+            var legendRow = footer.AddRow();
+            legendRow.Cells[0].Shading.Color = ThreePositions;
+            legendRow.Cells[1].AddParagraph("3 row gain");
+            legendRow.Cells[1].Format.LeftIndent = Unit.FromMillimeter(1);
+            legendRow.Cells[2].Shading.Color = FourPositions;
+            legendRow.Cells[3].AddParagraph("4 row gain");
+            legendRow.Cells[3].Format.LeftIndent = Unit.FromMillimeter(1);
+            legendRow.Cells[4].Shading.Color = FivePositions;
+            legendRow.Cells[5].AddParagraph("5+ row gain");
+            legendRow.Cells[5].Format.LeftIndent = Unit.FromMillimeter(1);
 
-            rXLGained.Cells[6].Shading.Color = LostPlaces;
-            rXLGained.Cells[7].AddParagraph("place loss");
-            rXLGained.Cells[7].Format.LeftIndent = Unit.FromMillimeter(1);
+            legendRow.Cells[6].Shading.Color = LostPlaces;
+            legendRow.Cells[7].AddParagraph("place loss");
+            legendRow.Cells[7].Format.LeftIndent = Unit.FromMillimeter(1);
 
-            rXLGained.Cells[8].Shading.Color = NonStarter;
-            rXLGained.Cells[9].AddParagraph("DNS");
-            rXLGained.Cells[9].Format.LeftIndent = Unit.FromMillimeter(1);
+            legendRow.Cells[8].Shading.Color = NonStarter;
+            legendRow.Cells[9].AddParagraph("DNS");
+            legendRow.Cells[9].Format.LeftIndent = Unit.FromMillimeter(1);
 
             var row1 = footer.AddRow();
             var leftContent = row1.Cells[0];

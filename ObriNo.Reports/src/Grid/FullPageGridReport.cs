@@ -87,7 +87,7 @@ namespace ObriNo.Reports.Grid
                 // A split needs more than one class. With a single class, the position labels stay
                 // without a class suffix.
                 var splitByClass = ses.SplitGridByClass && classOrder.Count > 1;
-                var competitors = BuildGridCompetitoList(ses, classOrder, numberOfGroups, splitByClass);
+                var competitors = BuildGridCompetitorList(ses, classOrder, numberOfGroups, splitByClass);
 
                 var poleSide = CalculatePrintedPoleSide(ses);
                 if (ses.GridType.StartsWith(Track.TwoByTwo))
@@ -119,7 +119,7 @@ namespace ObriNo.Reports.Grid
             return _printUpsideDown ? PoleSide.Right : PoleSide.Left;
         }
 
-        private List<GridCompetitor> BuildGridCompetitoList(SessionGrid ses, Dictionary<string, int> classOrder, int numberOfGroups, bool splitByClass)
+        private List<GridCompetitor> BuildGridCompetitorList(SessionGrid ses, Dictionary<string, int> classOrder, int numberOfGroups, bool splitByClass)
         {
             IOrderedEnumerable<SessionGridCompetitor> sessionGridCompetitors;
             // This tests the session flag, not the splitByClass argument. A session flagged for
@@ -465,7 +465,7 @@ namespace ObriNo.Reports.Grid
             // As in the other grids, rows are walked one number at a time toward each competitor's
             // row. A competitor's row takes the three-wide layout when its class position falls in
             // the first three of a five-car block, and the two-wide layout otherwise. This matches
-            // BuildGridCompetitoList. Gap rows between classes keep the odd and even alternation.
+            // BuildGridCompetitorList. Gap rows between classes keep the odd and even alternation.
             var nextRow = printUpsideDown ? competitors.Max(x => x.RowNumber) + 1 : 0;
             foreach (var competitor in competitors)
             {
@@ -741,9 +741,9 @@ namespace ObriNo.Reports.Grid
             AddColumn(headerTable, 1, ParagraphAlignment.Left);
 
             var row = headerTable.AddRow();
-            var logoParagrapth = AddTextToCell(resultsSection.Document, row.Cells[0], "Grid", 16, '…');
-            logoParagrapth.Format.Font.Color = HeadingColour;
-            logoParagrapth.Format.Font.Bold = true;
+            var headingParagraph = AddTextToCell(resultsSection.Document, row.Cells[0], "Grid", 16, '…');
+            headingParagraph.Format.Font.Color = HeadingColour;
+            headingParagraph.Format.Font.Bold = true;
 
             var titleParagraph = AddTextToCell(resultsSection.Document, row.Cells[1], session.Name, 14, '…');
             titleParagraph.Format.SpaceBefore = Unit.FromMillimeter(0.5);

@@ -134,7 +134,7 @@ namespace ObriNo.Reports.Result
                 // The sector count is the highest found across all results: 3 if any result has
                 // S3, otherwise 2 if any has S2. Concat with 1 guarantees a value of 1 when there
                 // are no results.
-                var numberOfSectotrs = results
+                var numberOfSectors = results
                     .Select(x => x.Sector3Time.HasValue ? 3 : x.Sector2Time.HasValue ? 2 : 1)
                     .OrderByDescending(x => x)
                     .Concat(new[] {1})
@@ -161,10 +161,10 @@ namespace ObriNo.Reports.Result
                     // Notifications go on the first page's footer only when there are between 1
                     // and 10 of them, to match the 10 slots in AddNotifications. With more than
                     // 10, none are shown.
-                    var is1Line = showNotifications.Count > 0 && showNotifications.Count <= 10;
+                    var showNotificationRow = showNotifications.Count > 0 && showNotifications.Count <= 10;
                     // The footer height is calculated before the footers are built. It must match
                     // the rows actually added, otherwise the footer overlaps the table.
-                    var footerHeight = CalculateFooterHeight(formatted, is1Line);
+                    var footerHeight = CalculateFooterHeight(formatted, showNotificationRow);
 
                     // Only the first result section starts with a page break. Later sections
                     // already begin on a new page because each one is its own MigraDoc section.
@@ -174,7 +174,7 @@ namespace ObriNo.Reports.Result
                         firstSection = false;
                     }
 
-                    if (is1Line)
+                    if (showNotificationRow)
                     {
                         // The notification row appears only on the first page. So the first page
                         // gets its own footer and a copy of the primary header, and later pages
@@ -197,21 +197,21 @@ namespace ObriNo.Reports.Result
                     var numberOfClasses = separateByClass && orderedSections.Count() > 1 ? 1 : classCount;
                     if (session.SessionType.IsRace)
                     {
-                        SetupRaceResultTable(resultsSection, session.SessionType, resultsList, numberOfClasses, numberOfSectotrs,
+                        SetupRaceResultTable(resultsSection, session.SessionType, resultsList, numberOfClasses, numberOfSectors,
                             sessionKvp.Key.MaxPrecision, isOwnerDrivers, showHeatPts, showChampPts, showNationality, addSubHeading, subHeading);
                     }
                     else
                     {
-                        SetupPracticeResultTable(resultsSection, session.SessionType, resultsList, numberOfClasses, numberOfSectotrs,
+                        SetupPracticeResultTable(resultsSection, session.SessionType, resultsList, numberOfClasses, numberOfSectors,
                             sessionKvp.Key.MaxPrecision, isOwnerDrivers, showHeatPts, showChampPts, showNationality, addSubHeading, subHeading);
                     }
                     SetupComment(resultsSection, session);
-                    SetupPenaltiesAndBestLaps(resultsSection, session, resultsList, numberOfClasses, numberOfSectotrs, sessionKvp.Key.MaxPrecision);
+                    SetupPenaltiesAndBestLaps(resultsSection, session, resultsList, numberOfClasses, numberOfSectors, sessionKvp.Key.MaxPrecision);
                 }
 
                 if (_showLaptimes)
                 {
-                    SetupLaptimesTable(document, pageSetup, session, numberOfSectotrs, sessionKvp.Key.MaxPrecision);
+                    SetupLaptimesTable(document, pageSetup, session, numberOfSectors, sessionKvp.Key.MaxPrecision);
                 }
 
             }
@@ -449,7 +449,7 @@ namespace ObriNo.Reports.Result
 
             var cellIx = 0;
             // At most 10 notifications fit, each taking one icon column and one text column. With
-            // more than 10, is1Line is false in BuildDocument, so this row is never requested.
+            // more than 10, showNotificationRow is false in BuildDocument, so this row is never requested.
             foreach (var notification in notifications.Take(10))
             {
                 // Returns on the first unmapped type instead of skipping it. The caller already
@@ -487,7 +487,7 @@ namespace ObriNo.Reports.Result
             return Math.Min(Math.Max(maxClsLength * 0.22, 0.5), maxColumnWidth);
         }
 
-        private void SetupRaceResultTable(Section resultsSection, SessionTypeBase sessionType, IReadOnlyCollection<ConfirmedResult> results, int classCount, int numberOfSectotrs, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality, bool addSubHeading, string subHeading)
+        private void SetupRaceResultTable(Section resultsSection, SessionTypeBase sessionType, IReadOnlyCollection<ConfirmedResult> results, int classCount, int numberOfSectors, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality, bool addSubHeading, string subHeading)
         {
             if (addSubHeading)
             {
@@ -509,7 +509,7 @@ namespace ObriNo.Reports.Result
             // points gives 3.4 + 0.7 + 1.3 = 5.4 cm.
             var nameWidth = 3.4 + (1.2 - clsColWidth) + (showHeatPts ? 0 : .65) + (showChampPts ? 0 : .65);
 
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 AddColumn(table, 0.66, ParagraphAlignment.Right);
                 AddColumn(table, 0.76, ParagraphAlignment.Right);
@@ -576,7 +576,7 @@ namespace ObriNo.Reports.Result
             header.Cells[5].AddParagraph("Laps");
             header.Cells[6].AddParagraph("Time");
             header.Cells[7].AddParagraph("Gap");
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 header.Cells[8].AddParagraph("Split");
                 header.Cells[9].AddParagraph("Best Lap");
@@ -635,7 +635,7 @@ namespace ObriNo.Reports.Result
 
                 // The gap is measured to the first classified finisher and the split to the
                 // previous row. The first row passes null for both and compares itself.
-                AddRaceResultRow(showCls, classCount, numberOfSectotrs, table, sessionType, i.ToString(), posCount, r,
+                AddRaceResultRow(showCls, classCount, numberOfSectors, table, sessionType, i.ToString(), posCount, r,
                     firstPlace, prevFinisher, precision, showTeamDrivers, showHeatPts, showChampPts, showNationality);
                 posCount++;
                 i++;
@@ -666,7 +666,7 @@ namespace ObriNo.Reports.Result
                 {
                     // Unclassified rows keep the official formatted position and measure gaps from
                     // the last classified finisher.
-                    AddRaceResultRow(showCls, classCount, numberOfSectotrs, table, sessionType, crs.FormattedPosition, posCount,
+                    AddRaceResultRow(showCls, classCount, numberOfSectors, table, sessionType, crs.FormattedPosition, posCount,
                         crs, firstPlace, prevFinisher, precision, showTeamDrivers, showHeatPts, showChampPts, showNationality);
                     posCount++;
                     if (firstPlace == null)
@@ -690,7 +690,7 @@ namespace ObriNo.Reports.Result
             classRow.Format.SpaceAfter = Unit.FromMillimeter(2);
         }
 
-        private Row AddRaceResultRow(bool showCls, int classCount, int numberOfSectotrs, Table tbl, SessionTypeBase sessionType, string position, int ix, ConfirmedResult cr, ConfirmedResult leader, ConfirmedResult prev, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality)
+        private Row AddRaceResultRow(bool showCls, int classCount, int numberOfSectors, Table tbl, SessionTypeBase sessionType, string position, int ix, ConfirmedResult cr, ConfirmedResult leader, ConfirmedResult prev, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality)
         {
             var row = AddStripedRow(tbl, 1);
             row.Cells[0].AddParagraph(position);
@@ -725,7 +725,7 @@ namespace ObriNo.Reports.Result
             row.Cells[5].AddParagraph(cr.Laps.ToString());
             row.Cells[6].AddParagraph(cr.RaceTime.ToString(precision));
             row.Cells[7].AddParagraph(sessionType.FormatGap(leader ?? cr, cr, precision));
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 row.Cells[8].AddParagraph(sessionType.FormatGap(prev ?? cr, cr, precision));
                 row.Cells[9].AddParagraph(cr.BestLapTime.ToString(precision));
@@ -791,7 +791,7 @@ namespace ObriNo.Reports.Result
             var diff = gridPosition - position;
             return diff == 0 ? "=" : $"{(diff > 0 ? "+" : "-")}{Math.Abs(diff)}";
         }
-        private void SetupPracticeResultTable(Section resultsSection, SessionTypeBase sessionType, IReadOnlyCollection<ConfirmedResult> results, int classCount, int numberOfSectotrs, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality, bool addSubHeading, string subHeading)
+        private void SetupPracticeResultTable(Section resultsSection, SessionTypeBase sessionType, IReadOnlyCollection<ConfirmedResult> results, int classCount, int numberOfSectors, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality, bool addSubHeading, string subHeading)
         {
             if (addSubHeading)
             {
@@ -822,7 +822,7 @@ namespace ObriNo.Reports.Result
             AddColumn(table, 0.76, ParagraphAlignment.Right);
             AddColumn(table, 1.4, ParagraphAlignment.Right);
             AddColumn(table, 1.4, ParagraphAlignment.Right);
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 AddColumn(table, 1.66, ParagraphAlignment.Right);
                 AddColumn(table, 1.66, ParagraphAlignment.Right);
@@ -865,7 +865,7 @@ namespace ObriNo.Reports.Result
             header.Cells[7].AddParagraph("On");
             header.Cells[8].AddParagraph("Gap");
             header.Cells[9].AddParagraph("Split");
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 header.Cells[10].AddParagraph("2nd Best");
                 header.Cells[11].AddParagraph("3rd Best");
@@ -910,7 +910,7 @@ namespace ObriNo.Reports.Result
             ConfirmedResult prevFinisher = null;
             foreach (var r in results.Where(cr => cr != null && cr.IsClassified))
             {
-                AddPrcticeResultRow(showCls, classCount, numberOfSectotrs, table, sessionType, posCount.ToString(), r,
+                AddPracticeResultRow(showCls, classCount, numberOfSectors, table, sessionType, posCount.ToString(), r,
                     firstPlace, prevFinisher, precision, showTeamDrivers, showHeatPts, showChampPts, showNationality);
                 posCount++;
                 if (firstPlace == null)
@@ -935,7 +935,7 @@ namespace ObriNo.Reports.Result
 
                 foreach (var r in notClassified)
                 {
-                    AddPrcticeResultRow(showCls, classCount, numberOfSectotrs, table, sessionType, r.FormattedPosition, r,
+                    AddPracticeResultRow(showCls, classCount, numberOfSectors, table, sessionType, r.FormattedPosition, r,
                         firstPlace, prevFinisher, precision, showTeamDrivers, showHeatPts, showChampPts, showNationality);
                     if (firstPlace == null)
                     {
@@ -947,7 +947,7 @@ namespace ObriNo.Reports.Result
             }
         }
 
-        private Row AddPrcticeResultRow(bool showCls, int classCount, int numberOfSectotrs, Table tbl, SessionTypeBase sessionType, string position, ConfirmedResult cr, ConfirmedResult leader, ConfirmedResult prev, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality)
+        private Row AddPracticeResultRow(bool showCls, int classCount, int numberOfSectors, Table tbl, SessionTypeBase sessionType, string position, ConfirmedResult cr, ConfirmedResult leader, ConfirmedResult prev, TimeStamp.Precision precision, bool showTeamDrivers, bool showHeatPts, bool showChampPts, bool showNationality)
         {
             var row = AddStripedRow(tbl, 1);
             row.Cells[0].AddParagraph(position);
@@ -982,7 +982,7 @@ namespace ObriNo.Reports.Result
             row.Cells[7].AddParagraph(cr.BestLapNumber.ToString());
             row.Cells[8].AddParagraph(sessionType.FormatGap(leader ?? cr, cr, precision));
             row.Cells[9].AddParagraph(sessionType.FormatGap(prev ?? cr, cr, precision));
-            if (numberOfSectotrs == 1)
+            if (numberOfSectors == 1)
             {
                 row.Cells[10].AddParagraph(cr.SecondBestLapTime.HasValue ? cr.SecondBestLapTime.Value.ToString(precision) : string.Empty);
                 row.Cells[11].AddParagraph(cr.ThirdBestLapTime.HasValue ? cr.ThirdBestLapTime.Value.ToString(precision) : string.Empty);
@@ -1373,7 +1373,7 @@ namespace ObriNo.Reports.Result
                 foreach (var c in cRow)
                 {
                     numberHeader.Cells[cix].AddParagraph(c.CompetitorNumber);
-                    AddTextToCell(doc, nameHeader.Cells[cix], FomatShortName(c.CompetitorName), 11);
+                    AddTextToCell(doc, nameHeader.Cells[cix], FormatShortName(c.CompetitorName), 11);
                     cix++;
                 }
 
@@ -1459,7 +1459,7 @@ namespace ObriNo.Reports.Result
         }
 
 
-        private string FomatShortName(string fullName)
+        private string FormatShortName(string fullName)
         {
             var names = fullName.Split(new[] { ' ', }, StringSplitOptions.RemoveEmptyEntries);
             switch (names.Length)
