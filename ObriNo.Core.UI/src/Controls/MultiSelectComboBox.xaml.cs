@@ -311,7 +311,7 @@ namespace ObriNo.Core.UI.Controls {
             // no readable code falls back to its ToString.
             Text = SelectedItems != null
                        ? string.Join
-                           ( ",", ( (IEnumerable) SelectedItems ).Cast<object>()
+                           ( ",", SelectedItems.Cast<object>()
                                                                 .Select( x => TryGetPropertyValue( x, ShortCodeMemberPath )
                                                                           ?? x.ToString() ) )
                        : DefaultText;

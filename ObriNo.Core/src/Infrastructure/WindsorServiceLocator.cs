@@ -71,7 +71,7 @@ namespace ObriNo.Core.Infrastructure
                         .Select(p => new KeyValuePair<string, object>(p.Name, p.GetValue(args))).ToList();
 
 
-                var instance = _container.Resolve<TService>((IEnumerable<KeyValuePair<string, object>>)arguments);
+                var instance = _container.Resolve<TService>(arguments);
 
                 _resolvedObjects.Add(instance);
                 return instance;

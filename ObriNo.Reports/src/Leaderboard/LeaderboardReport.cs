@@ -51,7 +51,7 @@ namespace ObriNo.Reports.Leaderboard
 
             // Only confirmed heats count; other session types and unconfirmed heats add no points
             // or laps.
-            var races = _evt.Sessions.Where(s => s.Status == RaceStatus.ResultConfirmed && s.SessionType.Id == (int)(SessionTypeEnum.Heat)).ToList();
+            var races = _evt.Sessions.Where(s => s.Status == RaceStatus.ResultConfirmed && s.SessionType.Id == SessionTypeEnum.Heat).ToList();
 
             // Results missing a competitor link are dropped here so the lookup below never holds a
             // null entry; a competitor with no results gets an empty sequence, not an exception.

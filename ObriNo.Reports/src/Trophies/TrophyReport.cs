@@ -75,10 +75,10 @@ namespace ObriNo.Reports.Trophies
 
             foreach (var kvp in BuildData())
             {
-                var side = (Side)(sideYOffset[(int)Side.Left] <= sideYOffset[(int)Side.Right] ? Side.Left : Side.Right);
+                var side = sideYOffset[(int)Side.Left] <= sideYOffset[(int)Side.Right] ? Side.Left : Side.Right;
                 // Columns 0-3 form the left block, 4 is a narrow spacer, and 5-8 form the right
                 // block.
-                var sideOffset = (int)side == (int)Side.Left ? 0 : 5;
+                var sideOffset = side == Side.Left ? 0 : 5;
                 var offsetY = sideYOffset[(int)side];
 
                 // Leaves one blank row between consecutive classes in the same column; the first
