@@ -54,7 +54,7 @@ namespace Privenex.Updater
 
             if (latest != null)
             {
-                var current = GetCurrentApplciationVersion();
+                var current = GetCurrentApplicationVersion();
                 var latestAvailableVersion = new Version(latest.Version);
 
                 // The comparison is against this assembly's version, not the installed product
@@ -112,7 +112,7 @@ namespace Privenex.Updater
 
         public Tuple<bool, Release> IsReleaseAvailable()
         {
-            return _updater.HasUpdateReady(GetCurrentApplciationVersion());
+            return _updater.HasUpdateReady(GetCurrentApplicationVersion());
         }
 
         public async Task InstallSpecificVersion(string version, string pathOverride)
@@ -171,7 +171,7 @@ namespace Privenex.Updater
             }
         }
 
-        private static Version GetCurrentApplciationVersion()
+        private static Version GetCurrentApplicationVersion()
         {
             return Assembly.GetExecutingAssembly().GetName().Version;
         }
