@@ -115,7 +115,7 @@ namespace ObriNoService.Tests
             var sessionList = await new ObriNo.Web.Private.Core.Controllers.EventController(_race.Client, new PrivenexLog4NetLoggerFactory())
                 .GetEventSessionList(_race.EventId);
             var previousResult = await new ObriNo.Web.Public.Core.Controllers.PreviousRaceResultController(_race.Client,
-                new ObriNo.Web.Public.Core.Services.DnsClient(), new HttpContextAccessor()).GetNextRaceGrid(_race.EventId);
+                new ObriNo.Web.Public.Core.Services.DnsClient(), new HttpContextAccessor()).GetPreviousResult(_race.EventId);
 
             var sessions = JsonSerializer.SerializeToElement(Assert.IsType<OkObjectResult>(sessionList).Value).GetProperty("sessions");
             var final = Assert.Single(sessions.EnumerateArray());

@@ -26,7 +26,7 @@ public class GrandPrixController : ApiControllerBase
     /// order to format times the same way.
     /// </summary>
     [HttpGet("/gpleaderboard/{eventId}")]
-    public async Task<IActionResult> GetNextRaceGrid(int eventId)
+    public async Task<IActionResult> GetLeaderboard(int eventId)
     {
         var leaderboard = await _timingServiceClient.GetLeaderboard(eventId);
         // Success is compared to true so that a null result does not count as success. Any failure

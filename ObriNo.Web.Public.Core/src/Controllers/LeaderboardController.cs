@@ -26,7 +26,7 @@ public class LeaderboardController : ApiControllerBase
     /// absent it binds as false.
     /// </summary>
     [HttpGet("/currentLeaderboard")]
-    public async Task<IActionResult> GetPitstops([FromQuery]bool team)
+    public async Task<IActionResult> GetCurrentLeaderboard([FromQuery]bool team)
     {
         var leaderboard = await _timingServiceClient.GetMergeLeaderboard(team);
         // Only a result with Success set to true is returned. Otherwise the service's error text

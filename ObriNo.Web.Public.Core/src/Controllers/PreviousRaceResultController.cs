@@ -29,25 +29,25 @@ public class PreviousRaceResultController : ApiControllerBase
     /// </summary>
     [HttpGet("/previousResult")]
     [HttpGet("/previousResult/{eventId}")]
-    public async Task<IActionResult> GetNextRaceGrid(int? eventId)
+    public async Task<IActionResult> GetPreviousResult(int? eventId)
     {
-        var q1Result = await _timingServiceClient.GetPreviousResult(eventId);
+        var previousResult = await _timingServiceClient.GetPreviousResult(eventId);
         // The start time and max precision are passed through so screens can label the result and
         // format its times consistently. Failure is raised as an exception, not returned as a
         // body.
-        if (q1Result?.Success == true)
+        if (previousResult?.Success == true)
         {
             return Ok(new
             {
-                eventId = q1Result.EventId,
-                sessionId = q1Result.SessionId,
-                sessionName = q1Result.SessionName,
-                startTime = q1Result.StartTime,
-                items = q1Result.Result,
-                maxprecision= q1Result.MaxPrecision,
+                eventId = previousResult.EventId,
+                sessionId = previousResult.SessionId,
+                sessionName = previousResult.SessionName,
+                startTime = previousResult.StartTime,
+                items = previousResult.Result,
+                maxprecision= previousResult.MaxPrecision,
             });
         }
 
-        throw new Exception(q1Result.Error);
+        throw new Exception(previousResult.Error);
     }
 }
