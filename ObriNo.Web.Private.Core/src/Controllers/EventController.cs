@@ -495,12 +495,8 @@ namespace ObriNo.Web.Private.Core.Controllers
             }
         }
 
-        /// <summary>
-        /// This shares its method name with the grand prix action. The two are told apart only by
-        /// route and parameter type.
-        /// </summary>
         [HttpPost("/createArriveAndDriveEvent")]
-        public async Task<IActionResult> CreateGrandPrixEvent([FromBody]ArriveAndDriveSettings settings)
+        public async Task<IActionResult> CreateArriveAndDriveEvent([FromBody]ArriveAndDriveSettings settings)
         {
             // The delay and hide-after values arrive as whole seconds and are converted to
             // TimeSpan here; for example, 90 becomes 1 minute 30 seconds.

@@ -145,7 +145,7 @@ namespace ObriNo.Web.Private.Core.Controllers
         }
 
         [HttpGet("/session/{sessionId}/competitors")]
-        public async Task<IActionResult> GetKarts(int sessionId)
+        public async Task<IActionResult> GetSessionCompetitors(int sessionId)
         {
             var competitors = await _timingServiceClient.GetSessionCompetitors(sessionId);
 
