@@ -360,11 +360,11 @@ namespace ObriNo.Reports
             style.Font.Name = "Calibri";
             style.Font.Size = 9;
 
-            var style2 = doc.AddStyle("HorizontalRule", "Normal");
+            var horizontalRuleStyle = doc.AddStyle("HorizontalRule", "Normal");
             var border = new Border { Width = "0.75pt", Color = Colors.Black };
-            style2.ParagraphFormat.Borders.Bottom = border;
-            style2.ParagraphFormat.LineSpacing = 0;
-            style2.ParagraphFormat.SpaceBefore = 0;
+            horizontalRuleStyle.ParagraphFormat.Borders.Bottom = border;
+            horizontalRuleStyle.ParagraphFormat.LineSpacing = 0;
+            horizontalRuleStyle.ParagraphFormat.SpaceBefore = 0;
 
             doc.Styles.AddStyle("Table", "Normal");
         }
@@ -459,9 +459,9 @@ namespace ObriNo.Reports
             p.Format.Font.Color = HeadingColour;
             p.Format.Font.Bold = true;
 
-            var fullName0 = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
-            fullName0.Format.SpaceBefore = Unit.FromMillimeter(0.5);
-            fullName0.Format.Font.Bold = true;
+            var fullNameParagraph = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
+            fullNameParagraph.Format.SpaceBefore = Unit.FromMillimeter(0.5);
+            fullNameParagraph.Format.Font.Bold = true;
 
             tbl.SetEdge(0, 0, 2, 1, Edge.Top | Edge.Bottom, BorderStyle.Single, 0.75, HRColour);
 
@@ -491,9 +491,9 @@ namespace ObriNo.Reports
             p.Format.Font.Color = HeadingColour;
             p.Format.Font.Bold = true;
 
-            var fullName0 = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
-            fullName0.Format.SpaceBefore = Unit.FromMillimeter(0.5);
-            fullName0.Format.Font.Bold = true;
+            var fullNameParagraph = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
+            fullNameParagraph.Format.SpaceBefore = Unit.FromMillimeter(0.5);
+            fullNameParagraph.Format.Font.Bold = true;
 
             tbl.SetEdge(0, 0, 2, 1, Edge.Top | Edge.Bottom, BorderStyle.Single, 0.75, HRColour);
 
@@ -571,9 +571,9 @@ namespace ObriNo.Reports
             p.Format.Font.Color = HeadingColour;
             p.Format.Font.Bold = true;
 
-            var fullName0 = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
-            fullName0.Format.SpaceBefore = Unit.FromMillimeter(0.5);
-            fullName0.Format.Font.Bold = true;
+            var fullNameParagraph = AddTextToCell(section.Document, row.Cells[1], fullName, SubHeaderFontSize);
+            fullNameParagraph.Format.SpaceBefore = Unit.FromMillimeter(0.5);
+            fullNameParagraph.Format.Font.Bold = true;
 
             // Issue status and version are shown only for owner-driver results.
             if (isOwnerDriver)

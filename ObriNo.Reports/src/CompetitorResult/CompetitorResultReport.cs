@@ -221,25 +221,25 @@ namespace ObriNo.Reports.CompetitorResult
 					AddColumn(table, 1.3, ParagraphAlignment.Right);
 					AddColumn(table, 1.6, ParagraphAlignment.Right);
 
-					Row itemRow4 = table.AddRow();
-					itemRow4.Cells[0].MergeRight = 5;
-					itemRow4.Cells[0].AddParagraph(ses.SessionType.IsRace ? "Race result" : "Best Laptimes");
-					itemRow4.HeadingFormat = true;
-					itemRow4.Format.Alignment = ParagraphAlignment.Center;
-					itemRow4.Format.Font.Bold = true;
-					itemRow4.Format.Font.Size = 11;
+					Row titleRow = table.AddRow();
+					titleRow.Cells[0].MergeRight = 5;
+					titleRow.Cells[0].AddParagraph(ses.SessionType.IsRace ? "Race result" : "Best Laptimes");
+					titleRow.HeadingFormat = true;
+					titleRow.Format.Alignment = ParagraphAlignment.Center;
+					titleRow.Format.Font.Bold = true;
+					titleRow.Format.Font.Size = 11;
 
-					Row itemRow3 = table.AddRow();
-					itemRow3.HeadingFormat = true;
-					itemRow3.Format.Alignment = ParagraphAlignment.Center;
-					itemRow3.Format.Font.Bold = true;
-					itemRow3.Cells[0].AddParagraph("Pos");
-					itemRow3.Cells[1].AddParagraph("No");
-					itemRow3.Cells[2].AddParagraph("Name");
-					itemRow3.Cells[2].Format.Alignment = ParagraphAlignment.Left;
-					itemRow3.Cells[3].AddParagraph("Laps");
-					itemRow3.Cells[4].AddParagraph("Best");
-					itemRow3.Cells[5].AddParagraph("Gap");
+					Row headingRow = table.AddRow();
+					headingRow.HeadingFormat = true;
+					headingRow.Format.Alignment = ParagraphAlignment.Center;
+					headingRow.Format.Font.Bold = true;
+					headingRow.Cells[0].AddParagraph("Pos");
+					headingRow.Cells[1].AddParagraph("No");
+					headingRow.Cells[2].AddParagraph("Name");
+					headingRow.Cells[2].Format.Alignment = ParagraphAlignment.Left;
+					headingRow.Cells[3].AddParagraph("Laps");
+					headingRow.Cells[4].AddParagraph("Best");
+					headingRow.Cells[5].AddParagraph("Gap");
 					table.SetEdge(
 						0,
 						1,
@@ -405,36 +405,36 @@ namespace ObriNo.Reports.CompetitorResult
 
 			var row = 0;
 			var position = 0;
-			Row itemRow3 = null;
+			Row lapsRow = null;
 			foreach (CompetitorLap lap in laptimes)
 			{
 				// Each row holds 10 laps in 20 columns, with a label column followed by a time
 				// column for each lap. A new row starts when the current row is full.
-				if (itemRow3 == null || position >= 20)
+				if (lapsRow == null || position >= 20)
 				{
-					itemRow3 = dataTable.AddRow();
+					lapsRow = dataTable.AddRow();
 					if (row % 2 == 0)
 					{
-						itemRow3.Shading.Color = StripedRowColor;
+						lapsRow.Shading.Color = StripedRowColor;
 					}
 
 					position = 0;
 					row++;
 				}
 
-				itemRow3.Cells[position].Format.Font.Size = 6;
+				lapsRow.Cells[position].Format.Font.Size = 6;
 
 				if (!_hideSectorTimes && numberOfSectors > 1)
 				{
-					Paragraph toAddMulti = itemRow3.Cells[position].AddParagraph("s1");
+					Paragraph toAddMulti = lapsRow.Cells[position].AddParagraph("s1");
 					toAddMulti.Format.SpaceBefore = Unit.FromMillimeter(0.75);
 					toAddMulti.Format.SpaceAfter = Unit.FromMillimeter(0.75);
-					Paragraph toAddMulti2 = itemRow3.Cells[position].AddParagraph("s2");
+					Paragraph toAddMulti2 = lapsRow.Cells[position].AddParagraph("s2");
 					toAddMulti2.Format.SpaceBefore = Unit.FromMillimeter(0.75);
 					toAddMulti2.Format.SpaceAfter = Unit.FromMillimeter(0.75);
 					if (numberOfSectors > 2)
 					{
-						Paragraph toAddMulti3 = itemRow3.Cells[position].AddParagraph("s3");
+						Paragraph toAddMulti3 = lapsRow.Cells[position].AddParagraph("s3");
 						toAddMulti3.Format.SpaceBefore = Unit.FromMillimeter(0.75);
 						toAddMulti3.Format.SpaceAfter = Unit.FromMillimeter(0.75);
 					}
@@ -444,7 +444,7 @@ namespace ObriNo.Reports.CompetitorResult
 				// in parentheses, in italics, and are never highlighted as the best lap.
 				var delete = lap.Status == LapStatus.Ignored || lap.Status == LapStatus.Invalid;
 				Paragraph lapNumberPara =
-					itemRow3.Cells[position].AddParagraph(delete ? "DEL" : $"L{lap.LapNumber}");
+					lapsRow.Cells[position].AddParagraph(delete ? "DEL" : $"L{lap.LapNumber}");
 				lapNumberPara.Format.SpaceBefore = Unit.FromMillimeter(0.75);
 				lapNumberPara.Format.SpaceAfter = Unit.FromMillimeter(0.75);
 				position++;
@@ -452,7 +452,7 @@ namespace ObriNo.Reports.CompetitorResult
 				if (!_hideSectorTimes && numberOfSectors > 1)
 				{
 					var sector1 = lap.SectorTimes.LastOrDefault(x => x.Loop != null && x.Loop.IsSector && x.Loop.Sequence == 1);
-					Paragraph para = itemRow3.Cells[position].AddParagraph(sector1?.SectorTime?.ToString(precision) ?? "-");
+					Paragraph para = lapsRow.Cells[position].AddParagraph(sector1?.SectorTime?.ToString(precision) ?? "-");
 					para.Format.Font.Size = 8;
 					if (sector1?.SectorTime != null && sector1.SectorTime == res.Sector1Time)
 					{
@@ -466,7 +466,7 @@ namespace ObriNo.Reports.CompetitorResult
 					
 					
 					var sector2 = lap.SectorTimes.LastOrDefault(predicate2);
-					Paragraph para2 = itemRow3.Cells[position].AddParagraph(sector2?.SectorTime?.ToString(precision)  ?? "-");
+					Paragraph para2 = lapsRow.Cells[position].AddParagraph(sector2?.SectorTime?.ToString(precision)  ?? "-");
 					para2.Format.Font.Size = 8;
 					if (sector2?.SectorTime != null && sector2.SectorTime == res.Sector2Time)
 					{
@@ -478,7 +478,7 @@ namespace ObriNo.Reports.CompetitorResult
 					{
 						Func<LapSectorTime, bool> predicate3 = x => x.Loop != null && (numberOfSectors == 3 ? x.Loop?.IsFinish == true : x.Loop.IsSector && x.Loop.Sequence == 3);
 						var sector3 = lap.SectorTimes.LastOrDefault(predicate3);
-						Paragraph para3 = itemRow3.Cells[position].AddParagraph(sector3?.SectorTime?.ToString(precision) ?? "-");
+						Paragraph para3 = lapsRow.Cells[position].AddParagraph(sector3?.SectorTime?.ToString(precision) ?? "-");
 						para3.Format.Font.Size = 8;
 						if (sector3?.SectorTime != null && sector3.SectorTime == res.Sector3Time)
 						{
@@ -488,7 +488,7 @@ namespace ObriNo.Reports.CompetitorResult
 					}
 				}
 
-				Paragraph para4 = itemRow3.Cells[position].AddParagraph(delete || lap.LapTimeDisallowed ? $"({lap.LapTime.ToString(precision)})" : lap.LapTime.ToString(precision));
+				Paragraph para4 = lapsRow.Cells[position].AddParagraph(delete || lap.LapTimeDisallowed ? $"({lap.LapTime.ToString(precision)})" : lap.LapTime.ToString(precision));
 				if (delete || lap.LapTimeDisallowed)
 				{
 					para4.Format.Font.Size = 7;
