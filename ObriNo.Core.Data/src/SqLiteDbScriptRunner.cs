@@ -679,8 +679,7 @@ namespace ObriNo.Core.Data
       {
         cmd.CommandType = CommandType.Text;
         cmd.CommandText = command;
-        var o = cmd.ExecuteScalar();
-        return (T) o;
+        return (T) cmd.ExecuteScalar();
       }
     }
 

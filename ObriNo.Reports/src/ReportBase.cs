@@ -350,8 +350,7 @@ namespace ObriNo.Reports
             // Widths are padded by 10% over the measured size, which leaves room for kerning and
             // cell rendering. For example, a 100pt measurement is reported as 110pt. Headers and
             // truncation both depend on this margin.
-            var size = Unit.FromPoint(width + (width * 0.1));
-            return size;
+            return Unit.FromPoint(width + (width * 0.1));
         }
 
         protected static void ConfigureStyles(Document doc)
@@ -468,9 +467,7 @@ namespace ObriNo.Reports
             // The returned value is the header's total height: the image height plus 2.13 cm for
             // the heading table. Callers use it to position body content below the header.
             var paraHeight = headerImageHeight.Centimeter + 2.13;
-            var headerPos = Unit.FromCentimeter(paraHeight);
-
-            return headerPos;
+            return Unit.FromCentimeter(paraHeight);
         }
 
         protected Unit SetupLandscapeHeader(Section section, string headerImage, string fullName, string headerText, double? headerHeight)
@@ -498,9 +495,7 @@ namespace ObriNo.Reports
             tbl.SetEdge(0, 0, 2, 1, Edge.Top | Edge.Bottom, BorderStyle.Single, 0.75, HRColour);
 
             var paraHeight = headerImageHeight.Centimeter + 2.13;
-            var headerPos = Unit.FromCentimeter(paraHeight);
-
-            return headerPos;
+            return Unit.FromCentimeter(paraHeight);
         }
 
         protected Unit SetupHeaderImage(HeaderFooter section, string headerImagePath, double? headerHeight)

@@ -183,11 +183,9 @@ namespace ObriNo.Core.Model
             {
                 if (char.IsDigit(c))
                 {
-                    var tmp = cur;
                     var numeric = char.GetNumericValue(c);
                     // No overflow check; a long run of digits wraps the int.
-                    tmp = (tmp*10) + (int) (numeric);
-                    cur = tmp;
+                    cur = (cur*10) + (int) (numeric);
                     continue;
                 }
 

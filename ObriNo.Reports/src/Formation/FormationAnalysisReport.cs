@@ -536,9 +536,7 @@ namespace ObriNo.Reports.Formation
             section.PageSetup.TopMargin = headerHeight;
             section.PageSetup.BottomMargin = Unit.FromCentimeter(3.7);
 
-            var table = section.AddTable();
-
-            return table;
+            return section.AddTable();
         }
 
         class CompetitorPositionsBySector

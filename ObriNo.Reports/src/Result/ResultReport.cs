@@ -43,8 +43,7 @@ namespace ObriNo.Reports.Result
             var entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
             // Falls back to the empty string when there is no entry assembly or it has no
             // location. Image paths are then relative to the working directory.
-            var location = entryAssembly == null || string.IsNullOrEmpty(entryAssembly.Location) ? "" : Path.GetDirectoryName(entryAssembly.Location);
-            return location;
+            return entryAssembly == null || string.IsNullOrEmpty(entryAssembly.Location) ? "" : Path.GetDirectoryName(entryAssembly.Location);
         }
         #endregion
 

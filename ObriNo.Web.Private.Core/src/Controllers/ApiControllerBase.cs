@@ -30,8 +30,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
         protected string UserAgent => _accessor.HttpContext!.Request.Headers["User-Agent"];
 
         protected string? GetDeviceId() {
-            var deviceId = _accessor.HttpContext!.Request.Cookies["dt"];
-            return deviceId;
+            return _accessor.HttpContext!.Request.Cookies["dt"];
         }
 
         protected IPAddress? GetIpAddress() {

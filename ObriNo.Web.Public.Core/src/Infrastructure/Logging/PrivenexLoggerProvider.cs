@@ -10,8 +10,7 @@ public class PrivenexLoggerProvider : ILoggerProvider
 {
     public ILogger CreateLogger(string categoryName)
     {
-        var logger = new PrivenexLoggerAdapter(Log4NetLogger.LoggerFor(categoryName));
-        return logger;
+        return new PrivenexLoggerAdapter(Log4NetLogger.LoggerFor(categoryName));
     }
 
     public void Dispose()
