@@ -166,7 +166,7 @@ namespace ObriNo.Core.Data
                   {
                     Console.WriteLine("DB Upgrade Running script " + file);
 
-                    var sw2 = Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     _logger.Info("Running script " + file);
 
                     // The script and its Scripts row commit together, so a failing script leaves
@@ -185,8 +185,8 @@ namespace ObriNo.Core.Data
 
                       transaction.Commit();
                       _logger.Info("Script " + file + " complete");
-                      sw2.Stop();
-                      Console.WriteLine("DB Upgrade Script " + file + " complete in " + sw2.ElapsedMilliseconds + "ms");
+                      sw.Stop();
+                      Console.WriteLine("DB Upgrade Script " + file + " complete in " + sw.ElapsedMilliseconds + "ms");
                     }
                   }
                   else
@@ -210,10 +210,10 @@ namespace ObriNo.Core.Data
             _logger.Info("DB upgrade complete");
           }
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-          _logger.Error("Unable to connect to db to execute scripts. ", ex2);
-          Console.WriteLine("DB Upgrade failed: " + ex2.Message);
+          _logger.Error("Unable to connect to db to execute scripts. ", ex);
+          Console.WriteLine("DB Upgrade failed: " + ex.Message);
           throw;
         }
       }
@@ -260,13 +260,13 @@ namespace ObriNo.Core.Data
           {
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = sql;
-            var v1 = cmd.ExecuteScalar();
-            _logger.Info(string.Format("{0} = {1}", sql, v1));
+            var value = cmd.ExecuteScalar();
+            _logger.Info(string.Format("{0} = {1}", sql, value));
           }
         }
-        catch (Exception ex1)
+        catch (Exception ex)
         {
-          _logger.Info(sql + " = ERROR: " + ex1.Message);
+          _logger.Info(sql + " = ERROR: " + ex.Message);
         }
       }
     }
