@@ -42,7 +42,7 @@ namespace ObriNo.Core
                 return dictionary.ContainsKey(fieldName) ? Convert.ToInt32(dictionary[fieldName]) : 0;
             });
 
-            obj.GetfloatValue = (Func<string, float>) (fieldName =>
+            obj.GetFloatValue = (Func<string, float>) (fieldName =>
             {
                 var dictionary = (IDictionary<string, object>) obj;
                 return dictionary.ContainsKey(fieldName) ? Convert.ToSingle(dictionary[fieldName]) : 0;
