@@ -108,7 +108,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
         [HttpGet("/api/localizationSettings")]
         public IActionResult GetLocalizationSettings() {
             var dateFormat = GetDateFormat();
-            var timeFormat = GetTimeformat();
+            var timeFormat = GetTimeFormat();
             return Ok(new {
                 DateFormat = dateFormat,
                 TimeFormat = timeFormat
@@ -259,7 +259,7 @@ namespace ObriNo.Web.Private.Core.Controllers {
                 return DateFormat.EuFormat;
             }
         }
-        private TimeFormat GetTimeformat() {
+        private TimeFormat GetTimeFormat() {
             var shortTimePattern = CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern;
             if (!shortTimePattern.Contains('H')) {
                 return TimeFormat.TwelveHour;
