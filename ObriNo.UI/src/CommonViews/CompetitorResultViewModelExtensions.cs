@@ -3,7 +3,7 @@ using System;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
 using ObriNo.UI.CommonViewModels;
-using ObriNo.UI.CommonViews.TiminScreens;
+using ObriNo.UI.CommonViews.TimingScreens;
 using ObriNo.UI.Extensions;
 using ObriNo.UI.Infrastructure;
 using ObriNoService.Contracts.Dto;

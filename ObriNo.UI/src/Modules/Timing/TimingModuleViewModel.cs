@@ -12,7 +12,7 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.CommonViews;
-using ObriNo.UI.CommonViews.TiminScreens;
+using ObriNo.UI.CommonViews.TimingScreens;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Messages;
 using ObriNo.UI.Modules.Events.EventTypes;
@@ -24,7 +24,7 @@ using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Notification;
 using Caliburn.Micro;
-using Conductor = Caliburn.Micro.Conductor<ObriNo.UI.CommonViews.TiminScreens.TimingSessionViewModel>;
+using Conductor = Caliburn.Micro.Conductor<ObriNo.UI.CommonViews.TimingScreens.TimingSessionViewModel>;
 
 namespace ObriNo.UI.Modules.Timing
 {

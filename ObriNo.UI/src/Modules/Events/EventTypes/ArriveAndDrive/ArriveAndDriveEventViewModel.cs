@@ -13,7 +13,7 @@ using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
 using ObriNo.UI.CommonViews;
 using ObriNo.UI.CommonViews.Flyouts;
-using ObriNo.UI.CommonViews.TiminScreens;
+using ObriNo.UI.CommonViews.TimingScreens;
 using ObriNo.UI.CommonViewModels;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Messages;

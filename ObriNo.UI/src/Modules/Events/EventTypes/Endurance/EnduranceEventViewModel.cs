@@ -11,7 +11,7 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.CommonViews; 
-using ObriNo.UI.CommonViews.TiminScreens;
+using ObriNo.UI.CommonViews.TimingScreens;
 using ObriNo.UI.GridWizard;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Messages;

@@ -4,7 +4,7 @@ using ObriNo.Core.Extensions;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.CommonViews;
 using ObriNo.UI.CommonViews.Flyouts;
-using ObriNo.UI.CommonViews.TiminScreens;
+using ObriNo.UI.CommonViews.TimingScreens;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Messages;
 using ObriNo.UI.Modules.Events.EventTypes.GrandPrix.Flyouts;
