@@ -59,7 +59,7 @@ namespace ObriNo.UI
 
                     // The splash is shown before InitializeComponent and Run so it appears while
                     // startup resources load.
-                    app.ShowSplah();
+                    app.ShowSplash();
 
                     app.InitializeComponent();
                     exitCode = app.Run();
@@ -108,7 +108,7 @@ namespace ObriNo.UI
             }
         }
 
-        private void ShowSplah()
+        private void ShowSplash()
         {
             _splashTimer = Stopwatch.StartNew();
 
