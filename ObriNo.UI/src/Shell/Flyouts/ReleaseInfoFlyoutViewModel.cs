@@ -173,7 +173,7 @@ namespace ObriNo.UI.Shell.Flyouts
             {
                 // Nothing happens unless the user chooses the affirmative button; cancelling or
                 // closing returns false.
-                if (await ConfirmInatallRelease(release))
+                if (await ConfirmInstallRelease(release))
                 {
                     // The app must shut down right after handing off to the updater so that files
                     // can be replaced; exit code 4 marks this shutdown.
@@ -185,7 +185,7 @@ namespace ObriNo.UI.Shell.Flyouts
             {
             }
         }
-        private async Task<bool> ConfirmInatallRelease(Release release)
+        private async Task<bool> ConfirmInstallRelease(Release release)
         {
             var title = "Confirm upgrade";
             var message = $"Are you sure you want to install version {release.Version}?  " +
