@@ -117,7 +117,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
         /// <summary>
         /// Stores the weather from the service as the current weather.
         /// </summary>
-        private void OmWeatherChanged(WeatherStatusInfo weather)
+        private void OnWeatherChanged(WeatherStatusInfo weather)
         {
             CurrentWeather = weather;
         }
@@ -262,7 +262,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                 _subscriptions.Add(_timingServiceClient.SessionWeatherChanged
                     .Where(m => m.SessionId == SessionId)
                     .ObserveOn(_dispatcherScheduler)
-                    .Subscribe(m => OmWeatherChanged(m.WeatherStatus)));
+                    .Subscribe(m => OnWeatherChanged(m.WeatherStatus)));
 
                 _subscriptions.Add(_timingServiceClient.TransponderMapUpdated
                     .ObserveOn(_dispatcherScheduler)
