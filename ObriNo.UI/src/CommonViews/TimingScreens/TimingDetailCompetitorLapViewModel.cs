@@ -55,7 +55,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
         private string _numberBgColour;
 
         private RawTimeStamp? _fallbackRawTimestamp;
-        private RawTimeStamp _primaryRawTimestap;
+        private RawTimeStamp _primaryRawTimestamp;
 
         private string _classCode;
 
@@ -245,10 +245,10 @@ namespace ObriNo.UI.CommonViews.TimingScreens
 
         public RawTimeStamp PrimaryRawTimestamp
         {
-            get { return _primaryRawTimestap; }
+            get { return _primaryRawTimestamp; }
             set
             {
-                Set(ref _primaryRawTimestap, value);
+                Set(ref _primaryRawTimestamp, value);
                 // FormattedPassingTimestamp reads this value, so its change is raised too.
                 NotifyOfPropertyChange(nameof(FormattedPassingTimestamp));
             }
