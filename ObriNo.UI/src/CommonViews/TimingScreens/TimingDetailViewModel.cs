@@ -1398,11 +1398,11 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                     return;
                 }
 
-                var insertPostion = InsertPositionInfo.Before;
+                var insertPosition = InsertPositionInfo.Before;
                 if (dropTarget == null && dropInfo.InsertIndex >= Laps.Count)
                 {
                     dropTarget = Laps.LastOrDefault();
-                    insertPostion = InsertPositionInfo.After;
+                    insertPosition = InsertPositionInfo.After;
                 }
 
                 if (dropTarget == null)
@@ -1411,7 +1411,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                 }
 
                 RawTimeStamp? rawTimestamp = null;
-                if (insertPostion == InsertPositionInfo.After)
+                if (insertPosition == InsertPositionInfo.After)
                 {
                     // Dropping past the last row reuses the last row's own raw timestamp.
                     rawTimestamp = dropTarget.PrimaryRawTimestamp;
