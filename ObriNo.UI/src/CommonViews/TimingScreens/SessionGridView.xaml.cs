@@ -230,12 +230,12 @@ public class TimingGridViewModel : ScreenEx, ITimingView, GongSolutions.Wpf.Drag
 
 
 
-    public void UpdateKartAssignment(int raceCompetitorId, bool persistantAssignment, int eventCompetitorId, IReadOnlyCollection<KartSummaryInfo> assignedKartIds)
+    public void UpdateKartAssignment(int raceCompetitorId, bool persistentAssignment, int eventCompetitorId, IReadOnlyCollection<KartSummaryInfo> assignedKartIds)
     {
         // With a persistent assignment, a match on the event competitor id is also accepted, so a
         // kart assigned to the competitor across sessions finds their row here even when the race
         // competitor id differs.
-        var competitor = GridCompetitors.FirstOrDefault(x => x.RaceCompetitorId == raceCompetitorId || (persistantAssignment && x.EventCompetitorId == eventCompetitorId));
+        var competitor = GridCompetitors.FirstOrDefault(x => x.RaceCompetitorId == raceCompetitorId || (persistentAssignment && x.EventCompetitorId == eventCompetitorId));
         if (competitor != null)
         {
             _updateCompetitorKarts(competitor, assignedKartIds);

@@ -296,13 +296,13 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                 r.TyreType = tyreType;
         }
 
-        public void UpdateKartAssignment(int raceCompetitorId, bool persistantAssignment, int eventCompetitorId,
+        public void UpdateKartAssignment(int raceCompetitorId, bool persistentAssignment, int eventCompetitorId,
             IReadOnlyCollection<KartSummaryInfo> assignedKartIds)
         {
             // With a persistent assignment, a row also matches on event competitor id, which
             // reaches the same person across race competitor ids.
             var resultViewModel =
-                CurrentResults.FirstOrDefault(x => x.RaceCompetitorId == raceCompetitorId || (persistantAssignment && x.EventCompetitorId == eventCompetitorId));
+                CurrentResults.FirstOrDefault(x => x.RaceCompetitorId == raceCompetitorId || (persistentAssignment && x.EventCompetitorId == eventCompetitorId));
             if (resultViewModel != null)
                 _updateCompetitorKarts(resultViewModel, assignedKartIds.ToList().AsReadOnly());
         }

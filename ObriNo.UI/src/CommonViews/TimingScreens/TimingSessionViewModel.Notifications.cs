@@ -119,12 +119,12 @@ namespace ObriNo.UI.CommonViews.TimingScreens
 		/// live result, so both views get identical assignments. Kart states and tasks are
 		/// refreshed after both views have been updated.
 		/// </summary>
-		private void UpdateKartAssignment(int raceCompetitorId, bool persistantAssignment, int eventCompetitorId, IEnumerable<KartSummaryInfo> assignedKartIds)
+		private void UpdateKartAssignment(int raceCompetitorId, bool persistentAssignment, int eventCompetitorId, IEnumerable<KartSummaryInfo> assignedKartIds)
 		{
 			var updatedKartAssignments = assignedKartIds.ToList().AsReadOnly();
 
-			SessionGrid.UpdateKartAssignment(raceCompetitorId, persistantAssignment, eventCompetitorId, updatedKartAssignments);
-			SessionLiveResult.UpdateKartAssignment(raceCompetitorId, persistantAssignment, eventCompetitorId, updatedKartAssignments);
+			SessionGrid.UpdateKartAssignment(raceCompetitorId, persistentAssignment, eventCompetitorId, updatedKartAssignments);
+			SessionLiveResult.UpdateKartAssignment(raceCompetitorId, persistentAssignment, eventCompetitorId, updatedKartAssignments);
 			UpdateKartStates();
 			RefreshTasks();
 		}
