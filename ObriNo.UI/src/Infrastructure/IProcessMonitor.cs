@@ -14,7 +14,7 @@ namespace ObriNo.UI.Infrastructure
         /// <summary>
         /// Processes are identified by executable name, which is also the key used to detach.
         /// </summary>
-        void Attatch(string processExecutable, string processPath);
+        void Attach(string processExecutable, string processPath);
         void Detatch(string processExecutable);
 
         void ShutDown();

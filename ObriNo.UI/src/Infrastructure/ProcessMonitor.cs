@@ -43,7 +43,7 @@ namespace ObriNo.UI.Infrastructure
 
         public IObservable<ProcessState> StateChanged => _stateChangedObservers;
 
-        public void Attatch(string processExecutable, string processPath)
+        public void Attach(string processExecutable, string processPath)
         {
             var resolvedExecutable = Path.Combine(processPath, processExecutable);
 
@@ -239,7 +239,7 @@ namespace ObriNo.UI.Infrastructure
 
                 if (_processPaths.TryGetValue(process.Id, out var fileName) && oldState == ProcessState.Started)
                 {
-                    // Not awaited; after 10000 ms Attatch runs again on whichever thread resumes
+                    // Not awaited; after 10000 ms Attach runs again on whichever thread resumes
                     // the delay.
                     Restart(fileName, 10000).NotAwaited(_logger);
                 }
@@ -249,11 +249,11 @@ namespace ObriNo.UI.Infrastructure
         private async Task Restart(string fileName, int delayInMilliseconds)
         {
             await Task.Delay(delayInMilliseconds);
-            // Splits the stored path back up because Attatch combines them again, e.g.
+            // Splits the stored path back up because Attach combines them again, e.g.
             // "C:\svc\Timing.exe" gives "C:\svc" and "Timing.exe".
             var processPath = Path.GetDirectoryName(fileName);
             var processExecutable = Path.GetFileName(fileName);
-            Attatch(processExecutable, processPath);
+            Attach(processExecutable, processPath);
         }
 
         /// <summary>

@@ -580,7 +580,7 @@ namespace ObriNo.UI.Modules.Startup
 
             Message = "Starting timing, please wait";
 
-            // Subscribed before Attatch so no startup messages or state changes from the launched
+            // Subscribed before Attach so no startup messages or state changes from the launched
             // service are missed.
             _processMonitor.StartupMessages
                 .DistinctUntilChanged()
@@ -607,7 +607,7 @@ namespace ObriNo.UI.Modules.Startup
                 });
 
             _logger.InfoFormat("Startup: Connecting to timing service ({0})", executable);
-            _processMonitor.Attatch("ObriNoService.exe", directory);
+            _processMonitor.Attach("ObriNoService.exe", directory);
         }
 
         private void OnMessageRecevied(string message)
