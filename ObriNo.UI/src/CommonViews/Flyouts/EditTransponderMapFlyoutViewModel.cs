@@ -26,10 +26,10 @@ namespace ObriNo.UI.CommonViews.Flyouts
             : base("EditTransponderMap", "Transponder map", Position.Left)
         {
             _timingServiceClient = timingServiceClient;
-            Map = new BindableCollection<TrasponderMapViewModel>();
+            Map = new BindableCollection<TransponderMapViewModel>();
         }
 
-        public IObservableCollection<TrasponderMapViewModel> Map { get; }
+        public IObservableCollection<TransponderMapViewModel> Map { get; }
 
         public async Task Show()
         {
@@ -45,7 +45,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 // NumberComparer's rules, not by plain ordinal string order.
                 foreach (var item in map.Map.OrderBy(x => x.KartNumber, new NumberComparer()))
                 {
-                    Map.Add(new TrasponderMapViewModel
+                    Map.Add(new TransponderMapViewModel
                     {
                         KartNumber = item.KartNumber,
                         TransponderId = item.TransponderId,
@@ -55,7 +55,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 }
                 // The blank row is added only when the map loaded; on failure the list stays empty
                 // and nothing can be added.
-                Map.Add(new TrasponderMapViewModel
+                Map.Add(new TransponderMapViewModel
                 {
                     IsNew = true,
                     ValidateCallback = async vm => await OnMapViewModelChanged(vm)
@@ -75,7 +75,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         /// Runs on every KartNumber or TransponderId change of a row; checks it, then saves it.
         /// An exception during the check or save is shown as a message on the row.
         /// </summary>
-        private async Task OnMapViewModelChanged(TrasponderMapViewModel vm)
+        private async Task OnMapViewModelChanged(TransponderMapViewModel vm)
         {
             try
             {
@@ -111,7 +111,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     if (result.Success && vm.IsNew)
                     {
                         vm.IsNew = false;
-                        Map.Add(new TrasponderMapViewModel
+                        Map.Add(new TransponderMapViewModel
                         {
                             IsNew = true,
                             ValidateCallback = async x => await OnMapViewModelChanged(x)

@@ -7,7 +7,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
     /// One row of the transponder map; setting KartNumber or TransponderId calls ValidateCallback,
     /// which checks the row and saves it.
     /// </summary>
-    public class TrasponderMapViewModel : NotifyObject
+    public class TransponderMapViewModel : NotifyObject
     {
         private bool _isKartNumberInvalid;
         private bool _isNew;
@@ -56,7 +56,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             get => _isKartNumberInvalid;
             set => Set(ref _isKartNumberInvalid, value);
         }
-        public Action<TrasponderMapViewModel> ValidateCallback { get; set; }
+        public Action<TransponderMapViewModel> ValidateCallback { get; set; }
 
         /// <summary>
         /// Sets the backing field directly to show a value pushed from the service without calling

@@ -2,9 +2,9 @@ using System.Windows.Controls;
 
 namespace ObriNo.UI.CommonViews.Flyouts
 {
-    public partial class TrasponderMapView : UserControl
+    public partial class TransponderMapView : UserControl
     {
-        public TrasponderMapView()
+        public TransponderMapView()
         {
             InitializeComponent();
         }
