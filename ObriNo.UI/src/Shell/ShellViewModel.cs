@@ -311,8 +311,7 @@ namespace ObriNo.UI.Shell
         {
             var canClose = await base.CanCloseAsync(cancellationToken);
             // && short-circuits, so no dialog is shown when base refuses to close.
-            bool result = canClose && await ConfirmClose();
-            return result;
+            return canClose && await ConfirmClose();
         }
 
         private async Task<bool> ConfirmClose()
