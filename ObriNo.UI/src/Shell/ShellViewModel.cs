@@ -55,7 +55,7 @@ namespace ObriNo.UI.Shell
         /// Written only by the local finish-loop subscription and read once at the start of
         /// ConfirmClose.
         /// </summary>
-        private bool _decoderRequresStop = false;
+        private bool _decoderRequiresStop = false;
         private bool _showDisconnectedOverlay;
         private string _licensedTo;
         private bool _updateAvailable;
@@ -121,12 +121,12 @@ namespace ObriNo.UI.Shell
         private void SetupTimingSubscriptions()
         {
             // Only a local service's finish loop drives the exit prompt. Remote connections leave
-            // _decoderRequresStop unchanged.
+            // _decoderRequiresStop unchanged.
             if (_timingServiceClient.IsLocal)
             {
                 _timingServiceClient.LoopStateChanged
                     .Where(l => l.Loop != null && l.Loop.IsFinish)
-                    .Subscribe(l => _decoderRequresStop = l.Loop.RequiresStartStop && l.Loop.Running);
+                    .Subscribe(l => _decoderRequiresStop = l.Loop.RequiresStartStop && l.Loop.Running);
             }
         }
 
@@ -317,7 +317,7 @@ namespace ObriNo.UI.Shell
         private async Task<bool> ConfirmClose()
         {
             // Read once so the flag cannot change between the awaited dialogs.
-            bool askToStopDecoder = _decoderRequresStop;
+            bool askToStopDecoder = _decoderRequiresStop;
 
             // In this branch the decoder prompt is never shown, even when a running finish loop
             // was seen.
