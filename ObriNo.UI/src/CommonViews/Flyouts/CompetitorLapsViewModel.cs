@@ -277,7 +277,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         /// Unlike the load, this does not apply the 5-second minimum, so a best lap can change once
         /// a status is edited.
         /// </summary>
-        private void RecaucluateBestLap()
+        private void RecalculateBestLap()
         {
             BestLap = Laps.Where( l => l.Status == LapStatus.Valid && !l.LapTimeDisallowed && l.LapNumber > 0 )
                           .OrderBy( x => x.LapTime )
@@ -295,7 +295,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 if ( response.Success )
                 {
                     // Only the best lap is recalculated; the average keeps its loaded value.
-                    RecaucluateBestLap();
+                    RecalculateBestLap();
                 }
             }
             catch ( Exception )
@@ -338,7 +338,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 {
                     // The local flag is flipped only after the service accepts the change.
                     dc.LapTimeDisallowed = !currentLapTimeState;
-                    RecaucluateBestLap();
+                    RecalculateBestLap();
                 }
             }
             catch ( Exception )
