@@ -814,7 +814,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             var minSequence = orderedChangesLaps.Select(x => x.Sequence).Take(1).First();
 
             // handle skipped sequences of final formation laps
-            CleanupSkippedSeuqneces(orderedChangesLaps);
+            CleanupSkippedSequences(orderedChangesLaps);
 
             // find insertion point
             var insertionPoint = Laps.Count;
@@ -982,7 +982,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             SetTopLap();
         }
 
-        private void CleanupSkippedSeuqneces(List<LapInfo> orderedChangesLaps)
+        private void CleanupSkippedSequences(List<LapInfo> orderedChangesLaps)
         {
             // handle skipped sequences of final formation laps
             var finalFormationLaps = new HashSet<int>(orderedChangesLaps
