@@ -6,13 +6,13 @@ namespace ObriNo.UI.CommonViews
     public class EflagCompetitorSelectionItem
     {
         public EflagCompetitorSelectionItem(int raceCompetitorId,
-                                            string competitornumber,
+                                            string competitorNumber,
                                             string competitorName,
                                             string backgroundColour,
                                             string textColour)
         {
             RaceCompetitorId = raceCompetitorId;
-            CompetitorNumber = competitornumber;
+            CompetitorNumber = competitorNumber;
             CompetitorName = competitorName;
             BackgroundColour = backgroundColour;
             TextColour = textColour;
