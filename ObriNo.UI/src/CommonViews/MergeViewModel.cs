@@ -18,6 +18,7 @@ using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Messages;
 using ObriNo.UI.Modules.Timing.Flyouts.Session;
 using Caliburn.Micro;
+using RaceManagement.Core.Model.MergeTypes;
 
 namespace ObriNo.UI.CommonViews
 {
@@ -320,12 +321,12 @@ namespace ObriNo.UI.CommonViews
                 MergeInfo = mr.Merge;
                 // The column flags follow the merge type id. Laptime-based types show both the
                 // laptime column and the percentage-difference column.
-                ShowOverallLaps = MergeInfo.MergeTypeId == 2;
-                ShowOverallTime = MergeInfo.MergeTypeId == 2;
+                ShowOverallLaps = MergeInfo.MergeTypeId == MergeType.Race;
+                ShowOverallTime = MergeInfo.MergeTypeId == MergeType.Race;
                 ShowOverallLaptime = MergeTypeInfo.IsLaptimeBased(MergeInfo.MergeTypeId);
-                ShowOverallPoints = MergeInfo.MergeTypeId == 3 || MergeInfo.MergeTypeId == 4;
+                ShowOverallPoints = MergeInfo.MergeTypeId == MergeType.PointsLowHigh || MergeInfo.MergeTypeId == MergeType.PointsHighLow;
                 ShowPercentageDiff = MergeTypeInfo.IsLaptimeBased(MergeInfo.MergeTypeId);
-                ShowOverallPosition = MergeInfo.MergeTypeId == 5;
+                ShowOverallPosition = MergeInfo.MergeTypeId == MergeType.FinishingPosition;
 
                 ShowHeatPoints = MergeInfo.HeatPointSchemeIds.Any();
                 // Championship points show only when the merge has a champ round and at least one
