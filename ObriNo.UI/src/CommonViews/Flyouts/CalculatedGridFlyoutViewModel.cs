@@ -15,6 +15,7 @@ using ObriNoService.Contracts.Dto;
 using Caliburn.Micro;
 using GongSolutions.Wpf.DragDrop;
 using MahApps.Metro.Controls;
+using RaceManagement.Core.Model.Grids;
 
 namespace ObriNo.UI.CommonViews.Flyouts
 {
@@ -151,7 +152,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 NotifyOfPropertyChange("CanApplyChanges");
                 // Grid type 1 needs a grid option, so picking it without one selects the first
                 // option.
-                if (value?.GridTypeId == 1 && SelectedGridOption == null)
+                if (value?.GridTypeId == GridType.QualifyingPosition && SelectedGridOption == null)
                 {
                     SelectedGridOption = GridOptions.FirstOrDefault();
                 }
