@@ -315,20 +315,20 @@ public class TimingResultViewModel : ScreenEx, ITimingView, IDropTarget
    /// </summary>
    public async void Drop(IDropInfo dropInfo)
    {
-      if (dropInfo.TargetItem is CompetitorResultViewModel drtarget)
+      if (dropInfo.TargetItem is CompetitorResultViewModel dropTarget)
       {
          // Unlike DragOver, this does not recheck the target's kart state before allocating a
          // dropped kart.
          if (dropInfo.Data is KartViewModel kartViewModel)
          {
-            await _allocateKart(drtarget, kartViewModel);
+            await _allocateKart(dropTarget, kartViewModel);
          }
          else if (dropInfo.Data is MappedTransponderViewModel txMappedKart &&
                   !txMappedKart.Allocated &&
                   txMappedKart.TransponderId > 0 &&
-                  !drtarget.IsKartCompetitor)
+                  !dropTarget.IsKartCompetitor)
          {
-            await _allocateTxMappedKart(drtarget, txMappedKart);
+            await _allocateTxMappedKart(dropTarget, txMappedKart);
          }
       }
    }
