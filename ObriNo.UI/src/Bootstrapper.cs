@@ -393,7 +393,7 @@ namespace ObriNo.UI
                 processMonitor.ShutDown();
             }
 
-            processMonitor.DetatchAll();
+            processMonitor.DetachAll();
 
             // The monitor is a singleton, so this disposes the same instance started in OnStartup.
             _container.Resolve<ISerialPortMonitor>().SafeDispose();

@@ -15,10 +15,10 @@ namespace ObriNo.UI.Infrastructure
         /// Processes are identified by executable name, which is also the key used to detach.
         /// </summary>
         void Attach(string processExecutable, string processPath);
-        void Detatch(string processExecutable);
+        void Detach(string processExecutable);
 
         void ShutDown();
 
-        void DetatchAll();
+        void DetachAll();
     }
 }

@@ -258,17 +258,17 @@ namespace ObriNo.UI.Infrastructure
 
         /// <summary>
         /// Only unhooks exit events and forgets the processes; they keep running. The keys are
-        /// copied because Detatch removes entries while this loops.
+        /// copied because Detach removes entries while this loops.
         /// </summary>
-        public void DetatchAll()
+        public void DetachAll()
         {
             foreach (string processExecutable in _attachedProcesses.Keys.ToList())
             {
-                Detatch(processExecutable);
+                Detach(processExecutable);
             }
         }
 
-        public void Detatch(string processExecutable)
+        public void Detach(string processExecutable)
         {
             if (_attachedProcesses.TryGetValue(processExecutable, out var process))
             {
@@ -296,7 +296,7 @@ namespace ObriNo.UI.Infrastructure
                     // Waits at most 2000 ms per process and ignores the result; a process still
                     // running is detached anyway.
                     exitProcess.WaitForExit(2000);
-                    Detatch(processExecutable);
+                    Detach(processExecutable);
                 }
             }
         }
