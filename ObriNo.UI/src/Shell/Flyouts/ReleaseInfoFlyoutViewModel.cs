@@ -44,10 +44,10 @@ namespace ObriNo.UI.Shell.Flyouts
 
         public async Task Show()
         {
-            var (item1, item2) = _updateProcessor.GetCurrentInstallationInformation();
-            InstalledVersion = item1;
-            InstalledVersionString = item1.ToString();
-            InstallationDate = item2;
+            var (installedVersion, installationDate) = _updateProcessor.GetCurrentInstallationInformation();
+            InstalledVersion = installedVersion;
+            InstalledVersionString = installedVersion.ToString();
+            InstallationDate = installationDate;
             UpdateStatus = "Checking for updates";
             UpdateState = "Checking";
             ShowInstallUpdate = false;
