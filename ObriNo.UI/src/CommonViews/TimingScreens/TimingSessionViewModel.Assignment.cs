@@ -124,7 +124,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             var now = DateTime.Now;
             // Two clicks on the same competitor row within 300 ms count as a double-click and open
             // the editor; a click on a different row never does.
-            if (_lastMouseClick.Item1 == vm.RaceCompetitorId && _lastMouseClick.Item2 >= now.AddMilliseconds(-300))
+            if (_lastMouseClick.raceCompetitorId == vm.RaceCompetitorId && _lastMouseClick.time >= now.AddMilliseconds(-300))
             {
                 await EditResultCompetitor(vm);
             }

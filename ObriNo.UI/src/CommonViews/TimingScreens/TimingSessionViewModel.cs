@@ -126,7 +126,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
         /// The control and time of the last mouse click, kept so a later click can be compared
         /// against it; default is control 0 at DateTime.MinValue.
         /// </summary>
-        private (int controlNumber, DateTime controlTime) _lastMouseClick;
+        private (int raceCompetitorId, DateTime time) _lastMouseClick;
 
 
         /// <summary>
