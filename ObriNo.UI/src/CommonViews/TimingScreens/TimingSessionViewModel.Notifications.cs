@@ -107,7 +107,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
 			if (newEventInfo.UseTransponderMap != _eventSettings.UseTransponderMap)
 			{
 				var result = await LoadEventSettings(_eventId);
-				_eventSettings = result.Item1;
+				_eventSettings = result.Settings;
 				await LoadKarts(_eventSettings.UseTransponderMap);
 				FilterKarts();
 				NotifyOfPropertyChange(() => ShowUpdateTxMap);
