@@ -135,7 +135,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
 
         private void OnSelectedLapsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            SetcontextItems();
+            SetContextItems();
         }
 
         private bool _contextMenuOpen;
@@ -152,7 +152,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             }
         }
 
-        private void SetcontextItems()
+        private void SetContextItems()
         {
             // The menu is not rebuilt while it is open, so its entries do not change under the
             // operator.
@@ -962,7 +962,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                     }
                 }
 
-                SetcontextItems();
+                SetContextItems();
 
             }
             finally
