@@ -21,7 +21,7 @@ namespace ObriNo.UI.CommonViews.Records
 
         /// <summary>
         /// This is the session that accept and ignore calls act on. It is replaced on each
-        /// UpdateRecordlaps call.
+        /// UpdateRecordLaps call.
         /// </summary>
         private int _sessionId;
 
@@ -43,7 +43,7 @@ namespace ObriNo.UI.CommonViews.Records
         /// Replaces the whole list, so earlier entries are dropped even if they were never handled.
         /// Each row gets the handlers from this instance.
         /// </summary>
-        public void UpdateRecordlaps(int sessionId, IEnumerable<ConfirmedResultInfo> records)
+        public void UpdateRecordLaps(int sessionId, IEnumerable<ConfirmedResultInfo> records)
         {
             _sessionId = sessionId;
 

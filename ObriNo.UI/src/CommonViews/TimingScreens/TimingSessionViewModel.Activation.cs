@@ -168,7 +168,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
                     RefreshTasks();
                     if (SessionId == sessionId)
                     {
-                        RecordLaps.UpdateRecordlaps(sessionId, records);
+                        RecordLaps.UpdateRecordLaps(sessionId, records);
                     }
                     NotifyOfPropertyChange(nameof(GenerateGridText));
                     ShowClass = res.ClassesInSession.Length > 1;

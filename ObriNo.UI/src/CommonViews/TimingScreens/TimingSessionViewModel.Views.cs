@@ -110,7 +110,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
 
                 // Clears the record-lap display for the new session before any data arrives, so
                 // records from a previously shown session do not linger while loading.
-                RecordLaps.UpdateRecordlaps(SessionId, Enumerable.Empty<ConfirmedResultInfo>());
+                RecordLaps.UpdateRecordLaps(SessionId, Enumerable.Empty<ConfirmedResultInfo>());
                 var (eventSettings, errorMessage) = await LoadEventSettings(_eventId).ConfigureAwait(true);
                 _eventSettings = eventSettings;
                 // A null settings result means the event could not be loaded; errorMessage from
