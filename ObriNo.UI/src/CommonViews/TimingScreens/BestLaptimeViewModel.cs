@@ -31,7 +31,7 @@ namespace ObriNo.UI.CommonViews.TimingScreens
         private int _raceCompetitorId;
         private readonly Action _ignoreLapAction;
         private readonly Action _cancelIgnoreAction;
-        private readonly Func<Task> _confirmIgnoreLAction;
+        private readonly Func<Task> _confirmIgnoreLapAction;
 
         private string _numberFgColour;
         private string _numberBgColour;
@@ -45,10 +45,10 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             _ignoreLap = new RelayCommand(_ignoreLapAction);
             _cancelIgnoreAction = CancelIgnoreLap;
             _cancelIgnoreLap = new RelayCommand(_cancelIgnoreAction);
-            _confirmIgnoreLAction = ConfirmIgnoreLap;
+            _confirmIgnoreLapAction = ConfirmIgnoreLap;
             // ConfirmIgnoreLap catches anything the status callback throws, so no exception from
             // the update escapes this command.
-            _confirmIgnoreLap = new RelayCommand(async () => await _confirmIgnoreLAction());
+            _confirmIgnoreLap = new RelayCommand(async () => await _confirmIgnoreLapAction());
         }
 
 
