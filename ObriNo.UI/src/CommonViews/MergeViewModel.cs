@@ -44,7 +44,7 @@ namespace ObriNo.UI.CommonViews
         private string _lapsHeading;
         private string _laptimeHeading;
         private bool _loaded;
-        private IDisposable _mergeChangedChangedSubscription;
+        private IDisposable _mergeChangedSubscription;
         private int _mergeId;
         private MergeInfo _mergeInfo;
         private string _pointsHeading;
@@ -531,7 +531,7 @@ namespace ObriNo.UI.CommonViews
             // Both subscriptions are created on every activation and disposed in OnDeactivate.
             // That pairing keeps one handler per notification. A reload always forces a
             // recalculation.
-            _mergeChangedChangedSubscription =
+            _mergeChangedSubscription =
                 _timingServiceClient.MergeUpdated
                     .Where(x => x.MergeId == _mergeId)
                     .ObserveOn(_dispatcherScheduler)
@@ -550,7 +550,7 @@ namespace ObriNo.UI.CommonViews
             base.OnDeactivate(close);
 
             _resultChangedSubscription.SafeDispose();
-            _mergeChangedChangedSubscription.SafeDispose();
+            _mergeChangedSubscription.SafeDispose();
 
             _flyoutViewModels.ForEach(vm =>
                 _messenger.Send(new UnregisterFlyout
