@@ -122,9 +122,9 @@ namespace ObriNo.UI.CommonViews.TimingScreens
             CurrentWeather = weather;
         }
 
-        private void DismissMessage(SessionMessageViewModel obj)
+        private void DismissMessage(SessionMessageViewModel message)
         {
-            SessionMessages.Remove(obj);
+            SessionMessages.Remove(message);
         }
 
         private async Task LoadSessionResult(int sessionId, bool sessionChanged, bool forceRecalculate = false)
