@@ -1,9 +1,17 @@
-namespace ObriNo.UI.Modules.Tools;
+using System.Windows.Controls;
 
-/// <summary>
-/// Returned as the module's Icon; the view for it is located by naming convention.
-/// </summary>
-public class ToolsIconViewModel
+namespace ObriNo.UI.Modules.Tools
 {
-
+    /// <summary>
+    /// Interaction logic for ToolsIconView.xaml
+    /// </summary>
+    public partial class ToolsIconView : UserControl
+    {
+        public ToolsIconView()
+        {
+            // Builds the element tree from ToolsIconView.xaml; without this call the control shows
+            // nothing.
+            InitializeComponent();
+        }
+    }
 }
