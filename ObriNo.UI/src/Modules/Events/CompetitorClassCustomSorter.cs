@@ -10,7 +10,7 @@ namespace ObriNo.UI.Modules.Events
     /// </summary>
     public class CompetitorClassCustomSorter : ICustomSorter
     {
-        private readonly NumberComparer _numbercomparer = new NumberComparer();
+        private readonly NumberComparer _numberComparer = new NumberComparer();
 
         public ListSortDirection SortDirection { get; set; }
 
@@ -43,7 +43,7 @@ namespace ObriNo.UI.Modules.Events
                 return classCodeCompare;
             }
 
-            return _numbercomparer.Compare(l.Number, r.Number);
+            return _numberComparer.Compare(l.Number, r.Number);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace ObriNo.UI.Modules.Events
         /// <summary>
         /// Number text is compared by NumberComparer rather than as plain strings.
         /// </summary>
-        private readonly NumberComparer _numbercomparer = new NumberComparer();
+        private readonly NumberComparer _numberComparer = new NumberComparer();
 
         public int Compare(object x, object y)
         {
@@ -34,7 +34,7 @@ namespace ObriNo.UI.Modules.Events
                 return 1;
             }
 
-            var result = _numbercomparer.Compare(l.Number, r.Number);
+            var result = _numberComparer.Compare(l.Number, r.Number);
             // Negated when not ascending; the blank checks above return before this, so blanks
             // stay first either way.
             return SortDirection != ListSortDirection.Ascending ? result * -1 : result;

@@ -43,7 +43,7 @@ namespace ObriNo.UI.Modules.Events
     private readonly List<IDisposable> _timingSubscriptions = new List<IDisposable>();
     private readonly IPrintOptionsFlyoutViewModel _printOptionsFlyout;
     private readonly IMergeCompetitorFlyoutViewModel _mergeCompetitorFlyout;
-    private readonly IResyncCompetitorsFlyoutViewModel _recyncCompetitorsFlyout;
+    private readonly IResyncCompetitorsFlyoutViewModel _resyncCompetitorsFlyout;
     private readonly IMessenger _messenger;
     private readonly ILogger _logger;
     private string _totalCompetitorCount;
@@ -73,13 +73,13 @@ namespace ObriNo.UI.Modules.Events
     private bool _canResyncCompetitors;
     private string _nameFilter;
 
-    public EventCompetitorsViewModel(ITimingServiceClient timingServiceClient, IDispatcherScheduler dispatcherScheduler, IPrintOptionsFlyoutViewModel printOptionsFlyout, IMergeCompetitorFlyoutViewModel mergeCompetitorFlyout, IResyncCompetitorsFlyoutViewModel recyncCompetitorsFlyout, IMessenger messenger, ILogger logger)
+    public EventCompetitorsViewModel(ITimingServiceClient timingServiceClient, IDispatcherScheduler dispatcherScheduler, IPrintOptionsFlyoutViewModel printOptionsFlyout, IMergeCompetitorFlyoutViewModel mergeCompetitorFlyout, IResyncCompetitorsFlyoutViewModel resyncCompetitorsFlyout, IMessenger messenger, ILogger logger)
     {
       _timingServiceClient = timingServiceClient;
       _dispatcherScheduler = dispatcherScheduler;
       _printOptionsFlyout = printOptionsFlyout;
       _mergeCompetitorFlyout = mergeCompetitorFlyout;
-      _recyncCompetitorsFlyout = recyncCompetitorsFlyout;
+      _resyncCompetitorsFlyout = resyncCompetitorsFlyout;
       _messenger = messenger;
       _logger = logger;
 
@@ -156,7 +156,7 @@ namespace ObriNo.UI.Modules.Events
     {
       _messenger.Send(new RegisterFlyout { FlyoutViewModel = _printOptionsFlyout });
       _messenger.Send(new RegisterFlyout { FlyoutViewModel = _mergeCompetitorFlyout });
-      _messenger.Send(new RegisterFlyout { FlyoutViewModel = _recyncCompetitorsFlyout });
+      _messenger.Send(new RegisterFlyout { FlyoutViewModel = _resyncCompetitorsFlyout });
 
       base.OnActivate();
     }
@@ -165,7 +165,7 @@ namespace ObriNo.UI.Modules.Events
     {
       _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _printOptionsFlyout });
       _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _mergeCompetitorFlyout });
-      _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _recyncCompetitorsFlyout });
+      _messenger.Send(new UnregisterFlyout { FlyoutViewModel = _resyncCompetitorsFlyout });
 
       base.OnDeactivate(close);
     }
@@ -629,7 +629,7 @@ namespace ObriNo.UI.Modules.Events
         CanResyncCompetitors = false;
         try
         {
-          await _recyncCompetitorsFlyout.Show(_eventId);
+          await _resyncCompetitorsFlyout.Show(_eventId);
         }
         finally
         {
@@ -1012,7 +1012,7 @@ namespace ObriNo.UI.Modules.Events
     {
       // A lookup by transponder among entered competitors. A key that occurs more than once marks
       // every row that uses it.
-      var repeted = _competitorList
+      var repeated = _competitorList
         .Where(x => x.Selected)
         .ToLookup(x => x.Transponder)
         .Where(x => x.Count() > 1)
@@ -1023,7 +1023,7 @@ namespace ObriNo.UI.Modules.Events
       {
         // Zero and negative transponders never count as duplicates, so unassigned rows are not
         // flagged.
-        c.IsDuplicateTx = c.Transponder > 0 && repeted.Contains(c.Transponder);
+        c.IsDuplicateTx = c.Transponder > 0 && repeated.Contains(c.Transponder);
         // Only numbers from 1 to 998 are checked against the hire list. Numbers of 999 or more are
         // never flagged as unknown.
         c.TransponderError = c.Selected && c.Transponder > 0 && c.Transponder < 999 && _hireTransponderNumbers.All(t => t != c.Transponder);
@@ -1278,9 +1278,9 @@ namespace ObriNo.UI.Modules.Events
       await _mergeCompetitorFlyout.Show(SelectedClasse.ChampionshipId, competitor.CompetitorId);
     }
 
-    private IEnumerable<CompetitorListViewModel> CheckForDuplicates(int competiorId, string name)
+    private IEnumerable<CompetitorListViewModel> CheckForDuplicates(int competitorId, string name)
     {
-      return _competitorList.Where(c => c.CompetitorId != competiorId && NameMatch(c.Name, name)).ToList();
+      return _competitorList.Where(c => c.CompetitorId != competitorId && NameMatch(c.Name, name)).ToList();
     }
 
     /// <summary>

@@ -79,7 +79,7 @@ namespace ObriNo.UI.Modules.Events
             _initialized = true;
             Refresh();
             // Runs after the initialized flag is set, since it does nothing before then.
-            EnableDiableButtons();
+            EnableDisableButtons();
             IsOpen = true;
         }
 
@@ -110,7 +110,7 @@ namespace ObriNo.UI.Modules.Events
             }
         }
 
-        private void EnableDiableButtons()
+        private void EnableDisableButtons()
         {
             // Keeps the export button state untouched while sessions are still loading.
             if (!_initialized)

@@ -337,7 +337,7 @@ namespace ObriNo.UI.Modules.Maintenance
 			{
 				Set(ref _remainingFuelLaps, value, () => RemainingFuelLaps);
 				NotifyOfPropertyChange(() => RemainingFuel);
-			    NotifyOfPropertyChange(() => RemaininingFuelState);
+			    NotifyOfPropertyChange(() => RemainingFuelState);
 			}
 		}
 
@@ -347,7 +347,7 @@ namespace ObriNo.UI.Modules.Maintenance
 			set
 			{
 				Set(ref _remainingFuelPercentage, value, () => RemainingFuelPercentage);
-				NotifyOfPropertyChange(() => RemaininingFuelState);
+				NotifyOfPropertyChange(() => RemainingFuelState);
 			}
 		}
 
@@ -361,7 +361,7 @@ namespace ObriNo.UI.Modules.Maintenance
 			}
 		}
 
-		public FuelState RemaininingFuelState
+		public FuelState RemainingFuelState
 		{
 			get
 			{

@@ -34,13 +34,13 @@ namespace ObriNo.UI.Modules.Maintenance
             get { return _isAvailable; }
             set
             {
-                // ShowKartUnavialable is the inverse of this value, so it is raised here too.
+                // ShowKartUnavailable is the inverse of this value, so it is raised here too.
                 Set(ref _isAvailable, value);
-                NotifyOfPropertyChange(nameof(ShowKartUnavialable));
+                NotifyOfPropertyChange(nameof(ShowKartUnavailable));
             }
         }
 
-        public bool ShowKartUnavialable => !IsAvailable;
+        public bool ShowKartUnavailable => !IsAvailable;
 
         public string Number
         {

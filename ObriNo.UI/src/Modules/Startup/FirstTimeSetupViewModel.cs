@@ -13,9 +13,9 @@ namespace ObriNo.UI.Modules.Startup
     /// </summary>
     public class FirstTimeSetupViewModel: ScreenEx, IDataErrorInfo
     {
-        private readonly ITimingServiceClient _timingServiceClinet;
+        private readonly ITimingServiceClient _timingServiceClient;
         private readonly ITimingSettings _timingSettings;
-        private bool _useForCompetititionRacing;
+        private bool _useForCompetitionRacing;
         private bool _useForRentalKarting;
         private bool _loopKartAssignment;
         private bool _useTxMap;
@@ -34,17 +34,17 @@ namespace ObriNo.UI.Modules.Startup
         private string _competitionPromoterName;
         private string _error;
 
-        public FirstTimeSetupViewModel(ITimingServiceClient timingServiceClinet, ITimingSettings timingSettings)
+        public FirstTimeSetupViewModel(ITimingServiceClient timingServiceClient, ITimingSettings timingSettings)
         {
-            _timingServiceClinet = timingServiceClinet;
+            _timingServiceClient = timingServiceClient;
             _timingSettings = timingSettings;
         }
 
 
-        public bool UseForCompetititionRacing
+        public bool UseForCompetitionRacing
         {
-            get { return _useForCompetititionRacing; }
-            set { Set(ref _useForCompetititionRacing, value, "UseForCompetititionRacing"); }
+            get { return _useForCompetitionRacing; }
+            set { Set(ref _useForCompetitionRacing, value, "UseForCompetitionRacing"); }
         }
 
         public bool UseForRentalKarting
@@ -164,8 +164,8 @@ namespace ObriNo.UI.Modules.Startup
             Error = "";
             // Argument order is fixed by ApplyInitialSettings: the two use flags, then the
             // competition block, then the rental block, then the transponder and kart options.
-            var result = await _timingServiceClinet.Setup.ApplyInitialSettings(
-                UseForCompetititionRacing,
+            var result = await _timingServiceClient.Setup.ApplyInitialSettings(
+                UseForCompetitionRacing,
                 UseForRentalKarting,
 
                 CompetitionPromoterName,
@@ -218,7 +218,7 @@ namespace ObriNo.UI.Modules.Startup
         /// </summary>
         public void CompetitionRacing()
         {
-            UseForCompetititionRacing = !UseForCompetititionRacing;
+            UseForCompetitionRacing = !UseForCompetitionRacing;
         }
 
         public void RentalKarting()

@@ -584,7 +584,7 @@ namespace ObriNo.UI.Modules.Startup
             // service are missed.
             _processMonitor.StartupMessages
                 .DistinctUntilChanged()
-                .Subscribe(OnMessageRecevied);
+                .Subscribe(OnMessageReceived);
             _processMonitor.StateChanged
                 .Where(s => s == ProcessState.Started || s == ProcessState.StartupFailed)
                 .Take(1)
@@ -610,7 +610,7 @@ namespace ObriNo.UI.Modules.Startup
             _processMonitor.Attach("ObriNoService.exe", directory);
         }
 
-        private void OnMessageRecevied(string message)
+        private void OnMessageReceived(string message)
         {
             if (message == "Upgrading database")
             {

@@ -43,7 +43,7 @@ namespace ObriNo.UI.Modules.TimingControl
         private readonly ISystemSettings _systemSettings;
         private readonly ITimingServiceClient _timingServiceClient;
         private readonly ITimingSettings _timingSettings;
-        private bool _canAddManaulPassing;
+        private bool _canAddManualPassing;
         private bool _canChequredFlag;
         private bool _canEditRedFlagSessionTime;
         private bool _canFalseStart;
@@ -55,7 +55,7 @@ namespace ObriNo.UI.Modules.TimingControl
         private TimeStamp _currentRaceTime;
         private SessionInfo _currentSession;
         private SessionState _currentSessionState;
-        private bool _decoderRequresStop;
+        private bool _decoderRequiresStop;
         private string _duration;
         private bool _enableSessionDuration;
         private bool _enableSwapRemainingDurationDirection;
@@ -93,7 +93,7 @@ namespace ObriNo.UI.Modules.TimingControl
         private bool _showYellowFlagOptions;
         private TimingState _timingState;
         private readonly Dictionary<string, System.Timers.Timer> _timers = new Dictionary<string, System.Timers.Timer>();
-        private bool _highlightRemainginDuration;
+        private bool _highlightRemainingDuration;
         private bool _showEventComplete;
         private bool _showRestartDecoder;
         private bool _showStartClock2;
@@ -307,7 +307,7 @@ namespace ObriNo.UI.Modules.TimingControl
                 {
                     if (value.Groups.Any(g => g.RaceClass.IsOwnerDriver))
                     {
-                        if (this._decoderRequresStop)
+                        if (this._decoderRequiresStop)
                         {
                             this.ShowRestartDecoder = true;
                         }
@@ -398,10 +398,10 @@ namespace ObriNo.UI.Modules.TimingControl
             set => Set(ref _remainingDuration, value);
         }
 
-        public bool HighlightRemainginDuration
+        public bool HighlightRemainingDuration
         {
-            get => _highlightRemainginDuration;
-            set => Set(ref _highlightRemainginDuration, value);
+            get => _highlightRemainingDuration;
+            set => Set(ref _highlightRemainingDuration, value);
         }
 
         public DurationDirectionInfo RemainingDurationDirection
@@ -505,8 +505,8 @@ namespace ObriNo.UI.Modules.TimingControl
 
         public bool CanAddManualPassing
         {
-            get => _canAddManaulPassing;
-            private set => Set(ref _canAddManaulPassing, value);
+            get => _canAddManualPassing;
+            private set => Set(ref _canAddManualPassing, value);
         }
 
         public bool ShowFormationOptions => ShowRestartDecoder || ShowStartClock2;
@@ -760,7 +760,7 @@ namespace ObriNo.UI.Modules.TimingControl
 
         public string Error { get; }
         
-        #region overides
+        #region overrides
 
         protected override void OnInitialize()
         {
@@ -852,7 +852,7 @@ namespace ObriNo.UI.Modules.TimingControl
                 _timingServiceClient.LoopStateChanged.Where(l => l.Loop != null && l.Loop.IsFinish)
                     .Subscribe(l =>
                     {
-                        this._decoderRequresStop = l.Loop.RequiresStartStop;
+                        this._decoderRequiresStop = l.Loop.RequiresStartStop;
                     });
             }
             this.ShowFlagsPanel = this._timingServiceClient.IsLocal || this._systemSettings.FullTimingControlWhenRemote;
@@ -884,7 +884,7 @@ namespace ObriNo.UI.Modules.TimingControl
         private void OnRemainingDurationChanged(RemainingDurationChanged duration)
         {
             this.RemainingDuration = duration.Duration;
-            this.HighlightRemainginDuration = duration.IsLastLap || duration.HasFinished;
+            this.HighlightRemainingDuration = duration.IsLastLap || duration.HasFinished;
             this.ShowRaceTime = duration.ShowRaceTime;
         }
 

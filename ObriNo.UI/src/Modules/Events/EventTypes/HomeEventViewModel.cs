@@ -264,9 +264,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes
             // LoadTemplates relies on both, so it must not run before OnInitialize.
             Templates = new BindableCollection<EventTemplateSelectionViewModel>();
             TemplatesView = (ListCollectionView)CollectionViewSource.GetDefaultView(Templates);
-            // The view sorts templates by Sequence through EventTamplateSort, whatever order they
+            // The view sorts templates by Sequence through EventTemplateSort, whatever order they
             // are added in.
-            TemplatesView.CustomSort = new EventTamplateSort();
+            TemplatesView.CustomSort = new EventTemplateSort();
 
             // Templates and event dates are loaded first. Resynchronize runs last, once every
             // subscription above is in place, so notifications it triggers have handlers.
@@ -821,7 +821,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes
         {
         }
 
-        public class EventTamplateSort : IComparer
+        public class EventTemplateSort : IComparer
         {
             public int Compare(object x, object y)
             {

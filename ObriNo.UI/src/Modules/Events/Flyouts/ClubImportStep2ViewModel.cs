@@ -27,14 +27,14 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             _timingServiceClient = timingServiceClient;
             _validations = BuildValidations();
             ClassGroups = new BindableCollection<ClassGroupViewModel>();
-            SessionTypeDurations = new BindableCollection<TempateSessionsViewModel>();
+            SessionTypeDurations = new BindableCollection<TemplateSessionsViewModel>();
         }
 
         public IObservableCollection<ClassGroupViewModel> ClassGroups { get; private set; }
 
         public IObservableCollection<ClassFormatViewModel> ClassFormats { get; private set; }
 
-        public IObservableCollection<TempateSessionsViewModel> SessionTypeDurations { get; private set; }
+        public IObservableCollection<TemplateSessionsViewModel> SessionTypeDurations { get; private set; }
 
         public bool EnableNumberOfEmergencyPracticeSessions => _importEventInfo != null;
 
@@ -165,7 +165,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             // edited survives a format or heat-count change. A row is only built from template
             // data when no earlier row has the same key.
             var ptses = SessionTypeDurations.ToDictionary(x => Tuple.Create(x.TemplateId, x.ClassCode));
-            var nptses = new Dictionary<Tuple<int, string>, TempateSessionsViewModel>();
+            var nptses = new Dictionary<Tuple<int, string>, TemplateSessionsViewModel>();
 
             SessionTypeDurations.Clear();
             foreach (var t in groups) {
@@ -182,7 +182,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                     // B final only appears when the class is large enough. Example:
                     // CFinalThreshold 10 and 14 competitors keeps the C final.
                     if (_templateSessions.TryGetValue(k, out var sts) && sts.Any()) {
-                        p = new TempateSessionsViewModel {
+                        p = new TemplateSessionsViewModel {
                             TemplateId = k.Item1,
                             ClassCode = k.Item2,
                             TemplateName = t.cf.Name,
@@ -203,7 +203,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                         else
                         {
                             if (_templateSessions.TryGetValue(k, out sts) && sts.Any()) {
-                                p = new TempateSessionsViewModel {
+                                p = new TemplateSessionsViewModel {
                                     TemplateId = k.Item1,
                                     ClassCode = k.Item2,
                                     TemplateName = t.cf.Name,
@@ -424,7 +424,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             public string Error { get; private set; }
         }
 
-        public class TempateSessionsViewModel : NotifyObject
+        public class TemplateSessionsViewModel : NotifyObject
         {
             public int TemplateId { get; set; }
             public string ClassCode { get; set; }

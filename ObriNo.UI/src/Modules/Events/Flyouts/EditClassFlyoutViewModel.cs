@@ -430,7 +430,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
         /// colour.
         /// </summary>
         private static System.Windows.Media.Color? GetSelectedColour(IEnumerable<ColorItem> standardColours,
-                                                                     IEnumerable<ColorItem> recentColouts,
+                                                                     IEnumerable<ColorItem> recentColours,
                                                                      string selectedColour)
         {
             if (string.IsNullOrWhiteSpace(selectedColour)) return null;
@@ -440,7 +440,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             var found = standardColours.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
             if (found != null) return found.Color;
 
-            found = recentColouts.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
+            found = recentColours.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
             if (found != null) return found.Color;
 
             return selectedColour.ToColor();

@@ -176,7 +176,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                     r.Competitor2Points = value?.Item.ChampScores.Skip(r.RoundNumber - 1).FirstOrDefault();
                 }
 
-                Updatemessage();
+                UpdateMessage();
                 NotifyOfPropertyChange(nameof(CanMerge));
             }
         }
@@ -201,7 +201,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                     r.Competitor1Points = value?.Item.ChampScores.Skip(r.RoundNumber - 1).FirstOrDefault();
                 }
 
-                Updatemessage();
+                UpdateMessage();
                 NotifyOfPropertyChange(nameof(CanMerge));
             }
         }
@@ -210,7 +210,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
         /// Checks run in this order, so only the first unmet rule is shown; the same rules are
         /// repeated in CanMerge and must be changed together.
         /// </summary>
-        private void Updatemessage()
+        private void UpdateMessage()
         {
             if (CompetitorToKeep == null)
             {
@@ -256,7 +256,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
         }
 
         /// <summary>
-        /// Must match the rules in Updatemessage; the button is enabled only when that method would
+        /// Must match the rules in UpdateMessage; the button is enabled only when that method would
         /// clear the message.
         /// </summary>
         public bool CanMerge =>

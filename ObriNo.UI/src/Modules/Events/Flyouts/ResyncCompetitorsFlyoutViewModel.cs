@@ -120,7 +120,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
         /// Works out the tri-state AcceptAll value: true or false when all rows agree, null when
         /// they differ, and null when there are no rows.
         /// </summary>
-        private void OnChangeAcceptedChanged(bool accpected)
+        private void OnChangeAcceptedChanged(bool accepted)
         {
             bool? x = null;
             foreach (var c in Changes)

@@ -333,13 +333,13 @@ namespace ObriNo.UI.Modules.Settings.Classes
         /// list second, so a picker bound to those lists shows it as selected. Otherwise it parses
         /// the stored string. A blank string means no colour.
         /// </summary>
-        private static Color? GetSelectedColour(IEnumerable<ColorItem> standardColours, IEnumerable<ColorItem> recentColouts, string selectedColour)
+        private static Color? GetSelectedColour(IEnumerable<ColorItem> standardColours, IEnumerable<ColorItem> recentColours, string selectedColour)
         {
             if(String.IsNullOrWhiteSpace(selectedColour)) return null;
             var standard = standardColours.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
             if(standard != null) return standard.Color;
 
-            var recent = recentColouts.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
+            var recent = recentColours.FirstOrDefault(c => c.Color.HasValue && c.Color.ToHtmlString() == selectedColour);
             if (recent != null) return recent.Color;
 
             return selectedColour.ToColor();

@@ -136,14 +136,14 @@ namespace ObriNo.UI.Modules.Settings.Displays
         /// Properties are assigned while _initialized is still false, so none of them triggers a
         /// save. The flag is set last and never cleared, so calling this again will schedule saves.
         /// </summary>
-        public void Initialise(int displayid, string name, StartupModeInfo startupMode, bool enabled, string comPort, MultilineDisplayModelInfo model,
+        public void Initialise(int displayId, string name, StartupModeInfo startupMode, bool enabled, string comPort, MultilineDisplayModelInfo model,
             int number, string[] comPorts, Action save, Func<int, Task> test)
         {
             _save = save;
             _test = test;
             ComPorts.Clear();
             ComPorts.AddRange(comPorts);
-            DisplayId = displayid;
+            DisplayId = displayId;
             Name = name;
             SelectedStartupMode = StartupModes.FirstOrDefault(x => x.Item == startupMode);
             Enabled = enabled;

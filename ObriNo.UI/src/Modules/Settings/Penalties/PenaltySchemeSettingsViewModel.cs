@@ -18,7 +18,7 @@ namespace ObriNo.UI.Modules.Settings.Penalties
         private readonly IResolutionContext _resolutionContext;
         private readonly IDispatcherScheduler _dispatcherScheduler;
         private readonly ITimingSettings _timingSettings;
-        private PenaltySchemeListItemViewModel _selectedPelantyScheme;
+        private PenaltySchemeListItemViewModel _selectedPenaltyScheme;
         private IDisposable _penaltySchemeChangedSubscription;
         private IDisposable _penaltySchemeAddedSubscription;
 
@@ -53,16 +53,16 @@ namespace ObriNo.UI.Modules.Settings.Penalties
 
         public PenaltySchemeListItemViewModel SelectedPenaltyScheme
         {
-            get => _selectedPelantyScheme;
+            get => _selectedPenaltyScheme;
             // Clears the flag on the previous item before replacing it, so at most one list item
             // shows as selected.
             set
             {
-                if (_selectedPelantyScheme != null)
+                if (_selectedPenaltyScheme != null)
                 {
-                    _selectedPelantyScheme.ItemSelected = false;
+                    _selectedPenaltyScheme.ItemSelected = false;
                 }
-                _selectedPelantyScheme = value;
+                _selectedPenaltyScheme = value;
 
                 // Setting null only deselects; the previously active editor stays active.
                 if (value != null)
@@ -72,7 +72,7 @@ namespace ObriNo.UI.Modules.Settings.Penalties
                     var psvm = _resolutionContext.Resolve<PenaltySchemeViewModel>(new ExplicitConstructorArgument<int>(value.PenaltySchemeId));
                     ActivateItemAsync(psvm);
 
-                    _selectedPelantyScheme.ItemSelected = true;
+                    _selectedPenaltyScheme.ItemSelected = true;
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace ObriNo.UI.Modules.Settings.Promoters
         private readonly IObservableCollection<OfficialRoleViewModel> _roles;
         private IObservableCollection<OfficialViewModel> _officials;
         private IObservableCollection<OfficialRoleViewModel> _originalRoles;
-        private IObservableCollection<OfficialViewModel> _originalOficials;
+        private IObservableCollection<OfficialViewModel> _originalOfficials;
 
         public DefaultOfficialViewModel()
         {
@@ -84,9 +84,9 @@ namespace ObriNo.UI.Modules.Settings.Promoters
             get { return _officials; }
             set
             {
-                if (_originalOficials != null)
+                if (_originalOfficials != null)
                 {
-                    _originalOficials.CollectionChanged -= OnOfficialsChanged;
+                    _originalOfficials.CollectionChanged -= OnOfficialsChanged;
                 }
                 _officials.Clear();
                 if (value != null)
@@ -94,7 +94,7 @@ namespace ObriNo.UI.Modules.Settings.Promoters
                     UpdateOfficials(value);
                     value.CollectionChanged += OnOfficialsChanged;
                 }
-                _originalOficials = value;
+                _originalOfficials = value;
             }
         }
 

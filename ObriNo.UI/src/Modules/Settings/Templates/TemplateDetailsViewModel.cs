@@ -368,11 +368,11 @@ namespace ObriNo.UI.Modules.Settings.Templates
 
         private async Task LoadChampionships()
         {
-            var championshipesReponse = await _timingServiceClient.GetChampionships(false);
-            if (championshipesReponse.Success)
+            var championshipsResponse = await _timingServiceClient.GetChampionships(false);
+            if (championshipsResponse.Success)
             {
                 _championships.Clear();
-                _championships.AddRange(championshipesReponse.Championships);
+                _championships.AddRange(championshipsResponse.Championships);
             }
         }
 

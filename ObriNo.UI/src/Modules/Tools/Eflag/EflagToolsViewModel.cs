@@ -23,7 +23,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
 
         private EflagUpdateViewModel _updateViewModel;
         private string _eflagInfo;
-        private bool _enableEfalgTasks;
+        private bool _enableEflagTasks;
         private string _message;
         private bool _show;
         private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
@@ -93,10 +93,10 @@ namespace ObriNo.UI.Modules.Tools.Eflag
             set => Set(ref _eflagInfo, value);
         }
 
-        public bool EnableEfalgTasks
+        public bool EnableEflagTasks
         {
-            get => _enableEfalgTasks;
-            set => Set(ref _enableEfalgTasks, value);
+            get => _enableEflagTasks;
+            set => Set(ref _enableEflagTasks, value);
         }
 
         public EflagUpdateViewModel UpdateViewModel
@@ -111,7 +111,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
             {
                 // The eflag actions stay disabled while the request runs. The finally block turns
                 // them back on after success, failure or an exception.
-                EnableEfalgTasks = false;
+                EnableEflagTasks = false;
                 // Clearing the message first makes the next assignment raise a change notification
                 // even if the same text was already set.
                 Message = null;
@@ -134,7 +134,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
             }
             finally
             {
-                EnableEfalgTasks = true;
+                EnableEflagTasks = true;
             }
         }
 
@@ -142,7 +142,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
         {
             try
             {
-                EnableEfalgTasks = false;
+                EnableEflagTasks = false;
                 Message = null;
                 Message = "Downloading log files, please wait";
 
@@ -172,7 +172,7 @@ namespace ObriNo.UI.Modules.Tools.Eflag
             }
             finally
             {
-                EnableEfalgTasks = true;
+                EnableEflagTasks = true;
             }
         }
     }

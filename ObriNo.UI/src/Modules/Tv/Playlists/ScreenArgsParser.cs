@@ -29,9 +29,9 @@ namespace ObriNo.UI.Modules.Tv.Playlists
         {
             return _vals.TryGetValue(key, out var val) && int.TryParse(val, out var result) ? result : 0;
         }
-        public int IntVal(string key, int devaultValue )
+        public int IntVal(string key, int defaultValue )
         {
-            return _vals.TryGetValue(key, out var val) && int.TryParse(val, out var result) ? result : devaultValue;
+            return _vals.TryGetValue(key, out var val) && int.TryParse(val, out var result) ? result : defaultValue;
         }
 
         public string StringVal(string key)

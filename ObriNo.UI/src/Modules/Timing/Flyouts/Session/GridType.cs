@@ -355,7 +355,7 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 
 		private SessionListInfo _selectedMerge;
 
-		public MergeResultGridTypeOptionsViewModel(SessionInfo session, IEnumerable<SessionListInfo> allSessions, IEnumerable<SessionListInfo> allMerges, MergeInfo selectedMerge, string[] mergeGropups)
+		public MergeResultGridTypeOptionsViewModel(SessionInfo session, IEnumerable<SessionListInfo> allSessions, IEnumerable<SessionListInfo> allMerges, MergeInfo selectedMerge, string[] mergeGroups)
 			: base(session, allSessions.Where(s => s.Type == SessionListTypeInfo.Combined || s.GridTypeId == 5), 5, si => false, Enumerable.Empty<SessionListInfo>(), false)
 		{
 			_allMerges = allMerges;
@@ -363,7 +363,7 @@ namespace ObriNo.UI.Modules.Timing.Flyouts.Session
 			// rejects it by requiring Id above 0.
 			Merges = new BindableCollection<SessionListInfo>(new[] { new SessionListInfo { Name = "<select merge>" } }.Concat(_allMerges));
 			MergeGroups = new BindableCollection<SelectionItem<string>>();
-			SelectedMergeGroups = new BindableCollection<SelectionItem<string>>(mergeGropups.Select(x => new SelectionItem<string> { Code = x, Name = x }));
+			SelectedMergeGroups = new BindableCollection<SelectionItem<string>>(mergeGroups.Select(x => new SelectionItem<string> { Code = x, Name = x }));
 			// With no stored merge the predicate matches every item, so the placeholder is chosen.
 			SelectedMerge = Merges.FirstOrDefault(x => selectedMerge == null || x.Id == selectedMerge.Id);
 		}

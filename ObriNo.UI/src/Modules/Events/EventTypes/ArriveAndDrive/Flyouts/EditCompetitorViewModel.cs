@@ -28,7 +28,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 		private int _sessionId;
 		private int _raceCompetitorId;
 		private string _competitorName;
-		private string _orginalName;
+		private string _originalName;
 		private SessionDuration _runDuration;
 		private int _eventId;
 		private EventChampionshipInfo[] _eventChampionships;
@@ -56,7 +56,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 			int eventId,
 			int sessionId,
 			int eventCompetitorId,
-			int raceComptitorId,
+			int raceCompetitorId,
 			string competitorName,
 			int raceClassId,
 			SessionDuration runDuration,
@@ -67,9 +67,9 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 			_eventChampionships = eventChampionships;
 			_sessionId = sessionId;
 			_eventCompetitorId = eventCompetitorId;
-			_raceCompetitorId = raceComptitorId;
+			_raceCompetitorId = raceCompetitorId;
 			_competitorName = competitorName;
-			_orginalName = competitorName;
+			_originalName = competitorName;
 			_runDuration = runDuration;
 
 			_kartId = kartId;
@@ -132,7 +132,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
 				NotifyOfPropertyChange(nameof(Classes));
 				// A new class only resaves once the name has been edited, and it uses the same
 				// timer key as the name so the two edits make one save.
-				if (_orginalName != CompetitorName)
+				if (_originalName != CompetitorName)
 				{
 					Delay("CompetitorName", 500, async () =>
 					{

@@ -12,6 +12,6 @@ namespace ObriNo.UI.Modules.Events.EventTypes.ArriveAndDrive.Flyouts
         /// <summary>
         /// The kart id is nullable; null means no kart is assigned.
         /// </summary>
-        Task Show(int eventId, int sessionId, int eventCompetitorId, int raceComptitorId, string competitorName, int raceClassId, SessionDuration runDuration, int? kartId, EventChampionshipInfo[] eventChampionships);
+        Task Show(int eventId, int sessionId, int eventCompetitorId, int raceCompetitorId, string competitorName, int raceClassId, SessionDuration runDuration, int? kartId, EventChampionshipInfo[] eventChampionships);
     }
 }
