@@ -164,15 +164,15 @@ namespace ObriNo.UI.Modules.Events.Flyouts
             // The rows shown before the rebuild are kept by key so a duration the user already
             // edited survives a format or heat-count change. A row is only built from template
             // data when no earlier row has the same key.
-            var ptses = SessionTypeDurations.ToDictionary(x => Tuple.Create(x.TemplateId, x.ClassCode));
-            var nptses = new Dictionary<Tuple<int, string>, TemplateSessionsViewModel>();
+            var previousDurations = SessionTypeDurations.ToDictionary(x => Tuple.Create(x.TemplateId, x.ClassCode));
+            var newDurations = new Dictionary<Tuple<int, string>, TemplateSessionsViewModel>();
 
             SessionTypeDurations.Clear();
             foreach (var t in groups) {
                 var k = t.key;
-                if (ptses.TryGetValue(k, out var p))
+                if (previousDurations.TryGetValue(k, out var p))
                 {
-                    nptses[k] = p;
+                    newDurations[k] = p;
                 }
                 else
                 {
@@ -188,7 +188,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                             TemplateName = t.cf.Name,
                             Sessions = sts.Where(s => (s.MinCompetitors ?? t.comps) <= t.comps).Select(x => new TemplateSessionDurationViewModel { SessionTypeId = x.SessionTypeId, SessionTypeCode = x.SessionTypeCode, SessionTypeName = x.SessionTypeName, SessionName = x.SessionName, GroupName = x.GroupName, Duration = x.Duration, DurationChanged = validationCallback }).ToArray()
                         };
-                        nptses[k] = p;
+                        newDurations[k] = p;
                     }
                     else
                     {
@@ -196,9 +196,9 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                         // with an empty class code. Several classes then share one row, and the
                         // competitor filter is not applied to it.
                         k = Tuple.Create(t.key.Item1, string.Empty);
-                        if (ptses.TryGetValue(k, out p))
+                        if (previousDurations.TryGetValue(k, out p))
                         {
-                            nptses[k] = p;
+                            newDurations[k] = p;
                         }
                         else
                         {
@@ -209,7 +209,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
                                     TemplateName = t.cf.Name,
                                     Sessions = sts.Select(x => new TemplateSessionDurationViewModel { SessionTypeId = x.SessionTypeId, SessionTypeCode = x.SessionTypeCode, SessionTypeName = x.SessionTypeName, SessionName = x.SessionName, GroupName = x.GroupName, Duration = x.Duration, DurationChanged = validationCallback }).ToArray()
                                 };
-                                nptses[k] = p;
+                                newDurations[k] = p;
                             }
                         }
                     }
@@ -218,7 +218,7 @@ namespace ObriNo.UI.Modules.Events.Flyouts
 
             // A key with neither class-specific nor template-wide sessions gets no row, so a
             // format can be selected and still show no durations.
-            SessionTypeDurations.AddRange(nptses.Values);
+            SessionTypeDurations.AddRange(newDurations.Values);
         }
 
         public ClassGroupViewModel SelectedClassGroup
