@@ -116,9 +116,7 @@ namespace ObriNo.UI.Modules.Events
             if (!_initialized)
                 return;
    
-            var vaid = Validate();
-
-            CanExportResults = vaid;
+            CanExportResults = Validate();
         }
 
         public bool CanExportResults 

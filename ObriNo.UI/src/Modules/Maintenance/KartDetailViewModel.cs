@@ -749,7 +749,6 @@ namespace ObriNo.UI.Modules.Maintenance
 				foreach (var component in
 					infoResp.Components.OrderBy(c => c.Description))
 				{
-				    var c1 = component;
 					Components.Add(
 						new KartComponentViewModel
 						{
@@ -757,7 +756,7 @@ namespace ObriNo.UI.Modules.Maintenance
 							Description = component.Description,
 							LastWork = component.LastWork,
 							CanChanged = CurrentMechanic.Id > 0,
-							ChangedCallback = async () => await ComponentChanged(c1)
+							ChangedCallback = async () => await ComponentChanged(component)
 						});
 				}
 			}

@@ -164,8 +164,7 @@ namespace ObriNo.UI.Modules.Settings.Displays
         {
             try
             {
-                var response = await _timingServiceClient.UpdateDisplaySettings(sld, mld, lt, ef, sls, flagPoints, rMonitorSettings);
-                return response;
+                return await _timingServiceClient.UpdateDisplaySettings(sld, mld, lt, ef, sls, flagPoints, rMonitorSettings);
             }
             catch (Exception)
             {

@@ -243,7 +243,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                 var sequenceOverride = 0.0;
                 foreach (var ses in template.Sessions)
                 {
-                    var sessionSequence = (double) (ses.Sequence ?? sequenceOverride + 1);
+                    var sessionSequence = ses.Sequence ?? sequenceOverride + 1;
 
                     sessions.Add(Map(ses, sessionSequence,
                         templateItemNames.Where(n => n != ses.Name).ToList(), competitorGroups, sessionGroups, mergeNames));
