@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Data;
+using ObriNo.Core.Enums;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Command.Templates;
 using ObriNoService.Contracts.Dto;
@@ -445,7 +446,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
             var ses = new SessionTemplateInfo
             {
                 Name = "New Session",
-                SessionTypeId = 1,
+                SessionTypeId = (int)SessionType.Practice,
                 Sequence = newSequence,
                 Duration = "10m"
             };
