@@ -728,9 +728,6 @@ namespace ObriNo.UI.Modules.Maintenance
 				foreach (var serviceItem in
 					infoResp.ServiceItems.OrderBy(i => i, new ServiceItemComparer()))
 				{
-				    // Each loop variable is copied so that every row's callback records work
-				    // against its own item.
-				    var si1 = serviceItem;
 					ServiceItems.Add(
 						new KartServiceItemViewModel
 						{
@@ -741,7 +738,7 @@ namespace ObriNo.UI.Modules.Maintenance
 							HoursRemaining = serviceItem.HoursRemaining,
 							LapsRemaining = serviceItem.LapsRemaining,
 							CanServiced = CurrentMechanic.Id > 0,
-							ServicedCallback = async () => await ItemServiced(si1)
+							ServicedCallback = async () => await ItemServiced(serviceItem)
 						});
 				}
 

@@ -150,8 +150,7 @@ namespace ObriNo.UI.Modules.Timing.Flyouts
         public async void AddCompetitorToSession(EventCompetitorViewModel ec)
         {
             // Reuses the existing event competitor's class and name, linking it to this session.
-            var response = await _timingServiceClient.AddCompetitor(_eventId, ec.RaceClassId, ec.Name, ec.EventCompetitorId, _sessionId, _kartId);
-            var x = response.Success;
+            await _timingServiceClient.AddCompetitor(_eventId, ec.RaceClassId, ec.Name, ec.EventCompetitorId, _sessionId, _kartId);
         }
     }
 }
