@@ -217,13 +217,13 @@ namespace ObriNo.UI.Modules.Maintenance
             {
                 if(!_active)
                     break;
-                var moh = await _timingServiceClient.GetKartMaintenanceInfo(k.KartId, null, DateTime.UtcNow);
-                if (moh.Success)
+                var maintenanceInfo = await _timingServiceClient.GetKartMaintenanceInfo(k.KartId, null, DateTime.UtcNow);
+                if (maintenanceInfo.Success)
                 {
                     // A negative value from the service means unknown and is shown as blank; for
                     // example, 12 is shown as "12L".
-                    k.FuelLapsLeft = moh.FuelLapsLeft < 0 ? string.Empty : $"{moh.FuelLapsLeft}L";
-                    k.LastChecksComplete = moh.LastSafetyCheckTime;
+                    k.FuelLapsLeft = maintenanceInfo.FuelLapsLeft < 0 ? string.Empty : $"{maintenanceInfo.FuelLapsLeft}L";
+                    k.LastChecksComplete = maintenanceInfo.LastSafetyCheckTime;
                 }
             }
         }

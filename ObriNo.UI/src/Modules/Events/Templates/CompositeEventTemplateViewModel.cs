@@ -204,13 +204,13 @@ namespace ObriNo.UI.Modules.Events.Templates
         {
             var templateDefinitionData = group.GroupFormat.TemplateData;
 
-            var t1 = TemplateParser.ParseTemplate(
+            var parsedTemplate = TemplateParser.ParseTemplate(
                 group.GroupFormat.TemplateId,
                 group.GroupFormat.TemplateName,
                 TemplateParser.DeserializeTemplateParameters(templateDefinitionData, _logger),
                 KartAssignmentType.None);
 
-            var templateArgs = t1.TemplateArgs;
+            var templateArgs = parsedTemplate.TemplateArgs;
 
             // Name and code are written over the parsed template arguments, so each group keeps
             // its own label even when two groups share a format.
