@@ -263,7 +263,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists.ScreenSettings
             SelectedFont = Fonts.FirstOrDefault(f => string.Equals(f, font, System.StringComparison.OrdinalIgnoreCase))
                               ?? Fonts.First();
 
-            var selLastLapStyle = (LastLapStyle) parser.IntVal("fls", 0);
+            var selLastLapStyle = (LastLapStyle) parser.IntVal("fls", (int) LastLapStyle.Black);
             SelectedLastLapStyle = LastLapStyles.FirstOrDefault(i => i.Item == selLastLapStyle) ?? LastLapStyles[0];
 
             var col = parser.StringVal("txtCol");
