@@ -330,7 +330,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
                 await LoadGridTypes();
                 await LoadGridTiebreaks();
                 await LoadMergeTypes();
-                await LoadGMergeTiebreaks();
+                await LoadMergeTiebreaks();
                 var template = await _timingServiceClient.Templates.GetEventTemplate(templateId);
 
                 if (template.Success)
@@ -427,13 +427,13 @@ namespace ObriNo.UI.Modules.Settings.Templates
             }
         }
 
-        private async Task LoadGMergeTiebreaks()
+        private async Task LoadMergeTiebreaks()
         {
-            var mergeTypesResponse = await _timingServiceClient.GetMergeTiebreaks();
-            if (mergeTypesResponse.Success)
+            var mergeTiebreaksResponse = await _timingServiceClient.GetMergeTiebreaks();
+            if (mergeTiebreaksResponse.Success)
             {
                 _mergeTiebreaks.Clear();
-                _mergeTiebreaks.AddRange(mergeTypesResponse.MergeTiebreaks);
+                _mergeTiebreaks.AddRange(mergeTiebreaksResponse.MergeTiebreaks);
             }
         }
 

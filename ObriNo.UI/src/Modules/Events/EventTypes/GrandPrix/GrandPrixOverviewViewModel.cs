@@ -434,7 +434,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
                .TimingStateChanged
                .Where(s => s != null)
                .ObserveOn(_dispatcherScheduler)
-               .Subscribe(s => OnTImingStateChanged(s.TimingState)));
+               .Subscribe(s => OnTimingStateChanged(s.TimingState)));
 
             // The filter reads _nextSession on the dispatcher; OnSessionGridChanged checks the id
             // again because a reload can replace _nextSession before the handler runs.
@@ -899,7 +899,7 @@ namespace ObriNo.UI.Modules.Events.EventTypes.GrandPrix
             }
         }
 
-        private void OnTImingStateChanged(TimingState? timingState)
+        private void OnTimingStateChanged(TimingState? timingState)
         {
             _timingState = timingState;
 
