@@ -55,7 +55,7 @@ namespace ObriNo.UI.Modules.Settings.Import
 
         public const string OneGroup = "One group";
         public const string TwoGroup = "Two groups";
-        public const string OddAndEventGroup = "Odds/Evens";
+        public const string OddAndEvenGroup = "Odds/Evens";
 
         public int Order => 80;
 
@@ -437,7 +437,7 @@ namespace ObriNo.UI.Modules.Settings.Import
             {
                 OneGroup,
                 TwoGroup,
-                OddAndEventGroup
+                OddAndEvenGroup
             };
             MergeTypes = new BindableCollection<MergeTypeInfo>();
             MergeTiebreaks = new BindableCollection<MergeTiebreakInfo>();
