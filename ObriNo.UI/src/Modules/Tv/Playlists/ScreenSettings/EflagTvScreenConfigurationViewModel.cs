@@ -232,7 +232,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists.ScreenSettings
         public async Task Initialize(string args)
         {
             var presetResponse = await _timingServiceClient.GetDisplaySettings();
-            var plangTextColour = presetResponse?.DisplaySettings?.EflagDisplay?.InfoTextColour ?? "#FFFFFF";
+            var presetTextColour = presetResponse?.DisplaySettings?.EflagDisplay?.InfoTextColour ?? "#FFFFFF";
 
             var parser = new ScreenArgsParser(args);
 
@@ -267,7 +267,7 @@ namespace ObriNo.UI.Modules.Tv.Playlists.ScreenSettings
             SelectedLastLapStyle = LastLapStyles.FirstOrDefault(i => i.Item == selLastLapStyle) ?? LastLapStyles[0];
 
             var col = parser.StringVal("txtCol");
-            TextColourOverride = string.IsNullOrWhiteSpace(col) ? plangTextColour: col;
+            TextColourOverride = string.IsNullOrWhiteSpace(col) ? presetTextColour: col;
 
             // The full-width option only holds while double width is on, so a stored "true" is
             // dropped for single-width screens.
