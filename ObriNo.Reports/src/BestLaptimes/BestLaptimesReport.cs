@@ -68,7 +68,7 @@ namespace ObriNo.Reports.BestLaptimes
             // With the official-only flag set, only race sessions and sessions of type id 2 count.
             // Sessions with no confirmed results are always skipped.
             var laptimes = _evt.Sessions
-                .Where(s => (!_restrictToOfficialSessions || s.SessionType.IsRace || s.SessionType.Id == 2) && s.ConfirmedResults != null)
+                .Where(s => (!_restrictToOfficialSessions || s.SessionType.IsRace || s.SessionType.Id == SessionTypeEnum.Qualifying) && s.ConfirmedResults != null)
                 .SelectMany(s => s.ConfirmedResults)
                 .Where(r => r != null && r.RaceCompetitor != null && r.RaceCompetitor.EventCompetitor != null && r.TrueBestLapTime > TimeStamp.FromSeconds(5) && !r.IsExcluded)
                 .GroupBy(r => r.ClassCode, r => r)

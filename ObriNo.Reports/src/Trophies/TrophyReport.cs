@@ -173,7 +173,7 @@ namespace ObriNo.Reports.Trophies
                 .Select(c => new
                 {
                     Cls = c,
-                    BestLap = _evt.Sessions.Where(s => ((s.SessionType.Id != 1) && (s.ConfirmedResults != null) && s.ConfirmedResults.Any()))
+                    BestLap = _evt.Sessions.Where(s => ((s.SessionType.Id != Model.SessionTypeEnum.Practice) && (s.ConfirmedResults != null) && s.ConfirmedResults.Any()))
                         .SelectMany(s => s.ConfirmedResults.Where(cr => (cr != null) && (cr.RaceCompetitor != null) && (cr.RaceCompetitor.RaceClassCode == c.Item1.Code) && cr.Starter && !cr.IsExcluded && cr.TrueBestLapTime > new TimeStamp(5.0)))
                         .OrderBy(x => x.TrueBestLapTime).Take(1).FirstOrDefault()
                 })
