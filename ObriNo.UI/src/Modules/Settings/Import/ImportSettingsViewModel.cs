@@ -10,6 +10,7 @@ using ObriNoService.Contracts.Command.Import;
 using ObriNoService.Contracts.Dto;
 using ObriNoService.Contracts.Dto.Import;
 using Caliburn.Micro;
+using RaceManagement.Core.Model.Tiebreaks;
 
 namespace ObriNo.UI.Modules.Settings.Import
 {
@@ -592,10 +593,10 @@ namespace ObriNo.UI.Modules.Settings.Import
 
                 FinalGridTiebreaks.Clear();
                 FinalGridTiebreaks.AddRange(response.GridTiebreaks);
-                // When the stored tiebreak is not found, the entry with TiebreakId 2 is used as
+                // When the stored tiebreak is not found, the first heat finishing position is used as
                 // the default. If that is absent too, the selection stays null, and Save sends -1.
                 SelectedFinalGridTiebreak = FinalGridTiebreaks.FirstOrDefault(t => t.TiebreakId == hs.FinalsGridTiebreak) ??
-                                            FinalGridTiebreaks.FirstOrDefault(x => x.TiebreakId == 2);
+                                            FinalGridTiebreaks.FirstOrDefault(x => x.TiebreakId == Tiebreak.FirstHeatFinishingPosition);
 
                 HeatChampPoints.Clear();
                 HeatChampPoints.AddRange(response.Points);
