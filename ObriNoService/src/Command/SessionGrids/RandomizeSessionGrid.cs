@@ -6,7 +6,7 @@ using ObriNoService.Contracts.Dto;
 
 namespace ObriNoService.Command.SessionGrids
 {
-    public class RamdomizeSessionGrid : CommandBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response, RamdomizeSessionGridImpl>
+    public class RandomizeSessionGrid : CommandBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response, RandomizeSessionGridImpl>
     {
         public override string Name => RandomizeSessionGridArgs.Command;
     }
@@ -15,7 +15,7 @@ namespace ObriNoService.Command.SessionGrids
     /// Shuffles the competitors, within each class block when split, and renumbers them from zero.
     /// Qualification data is cleared because the new order no longer comes from qualifying.
     /// </summary>
-    public class RamdomizeSessionGridImpl : SessionGridCommandImplBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response>
+    public class RandomizeSessionGridImpl : SessionGridCommandImplBase<RandomizeSessionGridArgs, RandomizeSessionGridArgs.Response>
     {
         public override RandomizeSessionGridArgs.Response Execute(RandomizeSessionGridArgs args)
         {
