@@ -172,5 +172,16 @@ namespace ObriNoService.Tests
             var version = await client.GetServerVersion();
             Assert.True(version.Success, version.Error);
         }
+
+        [Fact]
+        public async Task EndingTimingForAnEventNotBeingTimed_IsRefused()
+        {
+            using var client = _service.Connect();
+
+            var ended = await client.EndTimingForEvent(999, false);
+
+            Assert.False(ended.Success);
+            Assert.Equal("Event 999 is not being timed", ended.Error);
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace ObriNoService.Command
             // engine.
             var ret = _timingEngine.EndTimingForEvent(eventId, args.ForceStopDecoder);
 
-            return new EndTimingForEventArgs.Response() { Success = ret };
+            return new EndTimingForEventArgs.Response() { Success = ret, Error = ret ? null : $"Event {eventId} is not being timed" };
             
         }     
     }
