@@ -66,6 +66,26 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task TemplateSessionOnTheNextDay_StartsAtTheEventStartTimeThatDay()
+        {
+            var start = DateTime.Today.AddHours(9);
+            var created = await _club.Client.CreateEvent("Two Day Meeting", new EventTemplateArgs
+            {
+                TemplateName = "Two days", RaceClassIds = new int[0], ChampionshipIds = new int[0], TrackId = _club.TrackId, EventDate = DateTime.Today, StartTime = start,
+                KartAssignmentType = KartAssignmentType.Manual, CompetitorGroups = new CompetitorGroupTemplateInfo[0], GenerateGridsForGroups = new GridGenerationOptions[0], Merges = new MergeTemplateInfo[0],
+                Sessions = new[]
+                {
+                    new SessionTemplateInfo { Name = "Practice", SessionTypeId = 1, Duration = "10m", AllCompetitors = true, Sequence = 1 },
+                    new SessionTemplateInfo { Name = "Sunday Practice", SessionTypeId = 1, Duration = "10m", AllCompetitors = true, Sequence = 2, StartDayOffset = 1 }
+                }
+            });
+
+            Assert.True(created.Success, created.Error);
+            var sessions = (await _club.Client.GetEventSessionList(created.NewEventId)).Sessions.OrderBy(s => s.Number);
+            Assert.Equal(new DateTime?[] { start, start.AddDays(1) }, sessions.Select(s => s.ScheduledStartTime));
+        }
+
+        [Fact]
         public async Task EnduranceEvent_HasPracticeQualifyingAndRaceForItsDrivers()
         {
             var created = await _club.Client.CreateEndurance(_club.TrackId, _club.RaceClassId, "Enduro", KartAssignmentType.Manual, false, DateTime.Now, null,

@@ -426,9 +426,10 @@ namespace ObriNoService.Builders
 
                 // The first session overall keeps the base time. Every later one, including the
                 // first of a new day, moves on by its own StartTimeOffset, or else by the previous
-                // session's duration. For example, after a 15-minute session with no offset, the
-                // next one starts 15 minutes later.
-                currentStartTime = previousSession == null ? currentStartTime : currentStartTime.Value.Add(templateSession.StartTimeOffset ?? GetSessionDurationTime(previousSession.Value.Session.Duration));
+                // session's duration when that session is on the same day, so the first of a new
+                // day with no offset keeps the day's base time. For example, after a 15-minute
+                // session with no offset, the next one on that day starts 15 minutes later.
+                currentStartTime = previousSession == null ? currentStartTime : currentStartTime.Value.Add(templateSession.StartTimeOffset ?? (previousSession.Value.StartDayOffset == lastDayOffset ? GetSessionDurationTime(previousSession.Value.Session.Duration) : TimeSpan.Zero));
 
                 templateSession.Session.ScheduledStartTime = currentStartTime;
                 templateSession.Session.Number = num++;
