@@ -124,6 +124,21 @@ namespace ObriNoService.Tests
             Assert.Equal("Heats result", Assert.Single(list.Sessions).Name);
         }
 
+        [Fact]
+        public async Task DriversCopiedIntoAnEmptySession_TakeItsFirstGridSlots()
+        {
+            var client = _club.Client;
+            var (eventId, drivers) = await _club.NewEvent("Copy Cup", 2);
+            var practice = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Practice", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 1 });
+            var race = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7 });
+            Assert.True((await client.AddCompetitorsToSession(eventId, practice.NewSessionId, drivers)).Success);
+
+            Assert.True((await client.CopyCompetitorsFromSession(eventId, practice.NewSessionId, race.NewSessionId)).Success);
+
+            // Grid positions count from 0.
+            Assert.Equal(new[] { 0, 1 }, (await client.GetSessionResult(race.NewSessionId, null, false)).Result.Select(c => (int)c.GridPosition).OrderBy(p => p));
+        }
+
         public sealed class Club : TimedServiceRun
         {
             protected override Task Arrange() => Task.CompletedTask;

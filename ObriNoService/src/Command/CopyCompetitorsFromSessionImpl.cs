@@ -55,10 +55,10 @@ namespace ObriNoService.Command
                     throw new System.Exception($"Session {args.TargetSessionId} not found");
                 }
 
-                // Source grid positions are shifted past the target's highest position. Example:
-                // target max 6 gives an offset of 7, so source positions 1, 2 and 3 become 8, 9
-                // and 10. An empty target gives an offset of 1.
-                maxGrid = targetSession.ActiveRaceCompetitors.Select(x => x.GridPosition).OrderByDescending(x => x).FirstOrDefault() + 1;
+                // Source grid positions, which count from 0, are shifted past the target's highest
+                // position. Example: target max 6 gives an offset of 7, so source positions 0, 1
+                // and 2 become 7, 8 and 9. An empty target gives an offset of 0.
+                maxGrid = targetSession.ActiveRaceCompetitors.Select(x => x.GridPosition).OrderByDescending(x => x).DefaultIfEmpty((short)-1).First() + 1;
 
                 //Get list first as we are now gonna enumerate twice (once to new session other to raise messages) and we dont want to copy the cloned competitors
                 targetSessionCompetitors = sourceSession.ActiveRaceCompetitors
