@@ -102,6 +102,20 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task PassingAnalysis_GivesTheTransponderNumberOfAMappedTransponder()
+        {
+            Assert.True((await _heats.Client.SaveTransponder(21, 1001)).Success);
+
+            var analysis = await _heats.Client.Analysis.GetPassingAnalysis(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2));
+
+            Assert.True(analysis.Success, analysis.Error);
+            var passings = analysis.Loops.SelectMany(l => l.Passings).ToList();
+            Assert.All(passings.Where(p => p.TransponderId == 1001), p => Assert.Equal(21, p.TransponderNumber));
+            Assert.All(passings.Where(p => p.TransponderId == 1002), p => Assert.Equal(1002, p.TransponderNumber));
+            Assert.Contains(passings, p => p.TransponderId == 1001);
+        }
+
+        [Fact]
         public void MergeResultGrid_HoldsTheQualifiedDrivers()
         {
             var grid = Assert.Single(_heats.FinalGrid.Grid);

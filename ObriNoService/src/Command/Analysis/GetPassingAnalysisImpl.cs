@@ -95,7 +95,7 @@ namespace ObriNoService.Command.Analysis
                                         Noise = (int)(p.Noise < 0 ? FromDbm(p.Noise, p.Source) : p.Noise),
                                         Time = p.Time.Value,
                                         Source = p.Source,
-                                        TransponderNumber = p.Transponder,
+                                        TransponderNumber = p.TransponderNumber,
                                         EventCompetitorId = p.EventCompetitorId
                                     }).ToArray()
                                 })
