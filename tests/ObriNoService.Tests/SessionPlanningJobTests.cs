@@ -40,6 +40,22 @@ namespace ObriNoService.Tests
             Assert.Equal(new[] { "11", "12", "14", "13" }, await _club.Grid(session.NewSessionId));
         }
 
+        [Theory]
+        [InlineData(InsertPositionInfo.Before, new[] { "12", "11", "13", "14" })]
+        [InlineData(InsertPositionInfo.After, new[] { "12", "13", "11", "14" })]
+        public async Task DriverMovedBackOnTheGrid_LandsNextToTheTarget(InsertPositionInfo insertPosition, string[] expected)
+        {
+            var client = _club.Client;
+            var (eventId, drivers) = await _club.NewEvent("Back Cup", 4);
+            var session = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7 });
+            Assert.True((await client.AddCompetitorsToSession(eventId, session.NewSessionId, drivers)).Success);
+
+            var grid = (await client.GetSessionCompetitors(session.NewSessionId)).SessionCompetitors.OrderBy(c => c.GridPosition).ToList();
+            Assert.True((await client.UpdateGridPosition(session.NewSessionId, grid[0].RaceCompetitorId, grid[2].RaceCompetitorId, insertPosition)).Success);
+
+            Assert.Equal(expected, await _club.Grid(session.NewSessionId));
+        }
+
         [Fact]
         public async Task DriverMovedIntoAGroup_IsSentOnTheGridOfThatGroupsSession()
         {

@@ -58,13 +58,14 @@ namespace ObriNoService.Command
                 }
 
                 // BeforeTarget takes the target's slot; AfterTarget takes the slot after it.
-                // Target at 5 gives 5 or 6.
-                var newGridPosition = (short)(target.GridPosition + ((args.InsertPosition == InsertPositionInfo.After) ? 1 : 0));
+                // Moving forward, target at 5 gives 5 or 6. Moving back, the target itself shifts
+                // up one into the freed slot, so one less: rc at 2 and target at 5 give 4 or 5.
+                var newGridPosition = (short)(target.GridPosition + ((args.InsertPosition == InsertPositionInfo.After) ? 1 : 0) - ((target.GridPosition > rc.GridPosition) ? 1 : 0));
 
                 //Handle other race competitors affected by this change
                 List<RaceCompetitor> gridShuffled = session.ActiveRaceCompetitors.Where(x => x.GridPosition > rc.GridPosition && x.GridPosition <= newGridPosition && x != rc).OrderBy(x => x.GridPosition).ToList();
                 // Moving back: competitors between the old and new slot each shift up one into the
-                // freed slot. With rc at 2 and new slot 6, those at 3..6 become 2..5. When moving
+                // freed slot. With rc at 2 and new slot 5, those at 3..5 become 2..4. When moving
                 // forward this range is empty.
                 var newCompetitorGridPosition = rc.GridPosition;
                 foreach (var shuffled in gridShuffled)
