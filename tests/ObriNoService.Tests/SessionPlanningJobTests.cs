@@ -155,6 +155,25 @@ namespace ObriNoService.Tests
             Assert.Equal(new[] { 0, 1 }, (await client.GetSessionResult(race.NewSessionId, null, false)).Result.Select(c => (int)c.GridPosition).OrderBy(p => p));
         }
 
+        [Fact]
+        public async Task MergeGivenAnotherEventsMerge_IsListedInThatEventToo()
+        {
+            var client = _club.Client;
+            var tiebreak = (await client.GetMergeTiebreaks()).MergeTiebreaks.First();
+            var (roundOne, _) = await _club.NewEvent("Round One", 0);
+            var heat = await client.AddSession(roundOne, new UpdateSessionParams { SessionName = "Heat", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 4 });
+            var roundOneResult = await client.AddMerge(roundOne, new UpdateMergeParams { MergeName = "Round one result", EventId = roundOne, MergeTypeId = 4, MergeTiebreakId = tiebreak.MergeTiebreakId, QualifyingSessionIds = new[] { heat.NewSessionId } });
+            var (roundTwo, _) = await _club.NewEvent("Round Two", 0);
+            var final = await client.AddSession(roundTwo, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 4 });
+            var standings = new UpdateMergeParams { MergeName = "Standings", EventId = roundTwo, MergeTypeId = 4, MergeTiebreakId = tiebreak.MergeTiebreakId, QualifyingSessionIds = new[] { final.NewSessionId } };
+            var merge = await client.AddMerge(roundTwo, standings);
+
+            standings.QualifyingMergeIds = new[] { roundOneResult.NewMergeId };
+            Assert.True((await client.UpdateMerge(merge.NewMergeId, standings)).Success);
+
+            Assert.Contains((await client.GetEventSessionList(roundOne)).Sessions, s => s.Name == "Standings");
+        }
+
         public sealed class Club : TimedServiceRun
         {
             protected override Task Arrange() => Task.CompletedTask;

@@ -158,8 +158,8 @@ namespace ObriNoService.Command
                 }
 
                 // Events are collected from the qualifying sessions and the kept qualifying
-                // merges, without duplicates. This happens before new qualifying merges are added
-                // below, so those merges' events are not part of this set.
+                // merges, without duplicates. New qualifying merges are added below, and their
+                // events with them.
                 List<Event> events = merge.QualifyingSessions.Select(s => s.Event).Concat(merge.QualifyingMerges.SelectMany(m => m.Events)).Distinct().ToList();
                 // An EventId of zero or less adds nothing. A positive id is added if no collected
                 // event matches it.
@@ -177,6 +177,7 @@ namespace ObriNoService.Command
                 foreach (Merge mgExisting in _nhSession.QueryOver<Merge>().WhereRestrictionOn(x => x.Id).IsIn(qualifyingMergeIds).List())
                 {
                     merge.AddQualifyingMerge(mgExisting);
+                    merge.Events.AddRange(mgExisting.Events);
                 }
 
                 // update boundary
