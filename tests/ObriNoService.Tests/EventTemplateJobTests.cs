@@ -135,6 +135,9 @@ namespace ObriNoService.Tests
             var session = Assert.Single((await _club.Client.GetEventSessionList(created.NewEventId)).Sessions);
             Assert.Equal("Running", session.State);
             Assert.Equal("10m", session.Duration);
+            // A running session leaves the event started but not complete.
+            Assert.False((await _club.Client.FindEvent(created.NewEventId)).Event.IsComplete);
+            Assert.False((await _club.Client.FindEvents(start.Date, start.Date.AddDays(1))).Events.Single(e => e.EventId == created.NewEventId).IsComplete);
             Assert.True((await _club.Client.StopArriveAndDrive(created.NewEventId)).Success);
         }
 

@@ -59,7 +59,7 @@ namespace ObriNoService.Command
                             .ToRowCountQuery())
                     .SelectSubQuery(
                         QueryOver.Of<Session>()
-                            .Where(s => s.Event.Id == evt.Id)
+                            .Where(s => s.Event.Id == evt.Id && s.Status != RaceStatus.Finished && s.Status != RaceStatus.ResultConfirmed)
                             .ToRowCountQuery())
                 )
                 .List<object[]>()
@@ -72,7 +72,7 @@ namespace ObriNoService.Command
                                      EventType = (EventType) x[4],
                                      StartTime = ((DateTime?) x[6]) ?? ((DateTime?) x[5]) ?? ((DateTime) x[2]),
                                      IsStarted = ((int) x[7]) > 0,
-                                     IsComplete = ((int) x[8]) > 0 && ((int) x[7]) == ((int) x[8])
+                                     IsComplete = ((int) x[7]) > 0 && ((int) x[8]) == 0
                                  })
                 .OrderBy(e => e.EventDate)
                 .ThenBy(e => e.StartTime)

@@ -60,9 +60,10 @@ namespace ObriNoService.Extensions
             i.ShowGridGeneration = e.ShowGridGeneration.IsTrue();
             // Started once any session has left NotStarted.
             i.IsStarted = e.Sessions.Any(s => s.Status != RaceStatus.NotStarted);
-            // Any() is needed because All() is true on an empty list, so an event with no sessions
-            // would count as complete.
-            i.IsComplete = e.Sessions.Any() && e.Sessions.All(s => s.Status != RaceStatus.NotStarted);
+            // Complete once every session has finished or had its result confirmed. Any() is
+            // needed because All() is true on an empty list, so an event with no sessions would
+            // count as complete.
+            i.IsComplete = e.Sessions.Any() && e.Sessions.All(s => s.Status == RaceStatus.Finished || s.Status == RaceStatus.ResultConfirmed);
             // A booking id of "0" counts as not imported, the same as a blank one.
             i.IsImported = !string.IsNullOrWhiteSpace(e.BookingEventId) && e.BookingEventId != "0";
             i.DefaultGridReportFormat = e.Promoter.DefaultGridReportFormat;
