@@ -37,7 +37,7 @@ namespace ObriNoService.Contracts
                                    {
                                        NamingStrategy = new CamelCaseNamingStrategy()
                                    }
-                               });
+                               }) ?? new EventTemplateArgs();
                 }
                 catch (Exception exception)
                 {

@@ -65,6 +65,8 @@ namespace ObriNoService.Contracts.Tests
         [Theory]
         [InlineData(null)]
         [InlineData("{ not json")]
+        [InlineData("")]
+        [InlineData("null")]
         public void MissingOrBrokenTemplate_GivesDefaults(string json)
         {
             var setup = Parse(json);
