@@ -1,8 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using ObriNo.Core.Model;
 using ObriNo.Core.Enums;
+using ObriNo.UI.CommonViews.Flyouts;
 using ObriNo.UI.Modules.Timing.Flyouts.Session;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
@@ -14,7 +17,7 @@ namespace ObriNo.UI.Tests
     /// <summary>
     /// The edit session panel of a session in a two-group event: the user sets its points, group
     /// and grid type and presses save, and the service's session carries them. The session lies
-    /// on a day after the event's date and keeps that day.
+    /// on a day after the event's date and keeps that day. The weather panel of a session.
     /// </summary>
     [Collection(TimingServiceCollection.Name)]
     public class EditSessionJobTests
@@ -53,6 +56,36 @@ namespace ObriNo.UI.Tests
             Assert.False(panel.IsOpen);
             var saved = (await _client.GetSession(session.NewSessionId)).Session;
             Assert.Equal($"{scheme.PointSchemeId} {group.Id} 1 {DateTime.Today.AddDays(2).AddHours(10)}", $"{string.Join(",", saved.PointsSchemeIds)} {string.Join(",", saved.Groups.Select(g => g.Id))} {saved.GridType?.GridTypeId} {saved.ScheduledStartTime}");
+        }
+
+        [Fact]
+        public async Task WeatherThatFailsToLoad_IsNotOverwrittenWithTheDefaults()
+        {
+            var track = await _client.AddTrack("EDW", "Weather Circuit", 800, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Wet Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9), new ClassGroupInfo[0]);
+            var session = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
+            Assert.True((await _client.SetSessionWeather(session.NewSessionId, new WeatherStatusInfo { Weather = Weather.Rain, AirTemp = 12 })).Success);
+            var client = DispatchProxy.Create<ITimingServiceClient, WeatherLoadFails>();
+            ((WeatherLoadFails)(object)client).Client = _client;
+
+            await new SetWeatherFlyoutViewModel(client).Show(session.NewSessionId);
+            // The panel saves half a second after a change.
+            await Task.Delay(1500);
+
+            var weather = (await _client.GetSessionWeather(session.NewSessionId)).Weather;
+            Assert.Equal((Weather.Rain, 12), (weather.Weather, weather.AirTemp));
+        }
+
+        /// <summary>
+        /// The service's client, but loading a session's weather fails as on a dropped connection.
+        /// </summary>
+        public class WeatherLoadFails : DispatchProxy
+        {
+            public ITimingServiceClient Client;
+
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == nameof(ITimingServiceClient.GetSessionWeather) ? throw new IOException("The connection dropped") : method.Invoke(Client, args);
         }
     }
 }

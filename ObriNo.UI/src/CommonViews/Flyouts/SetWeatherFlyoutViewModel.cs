@@ -78,7 +78,8 @@ namespace ObriNo.UI.CommonViews.Flyouts
     /// <summary>
     /// Setting these values goes through the setters, so loading also schedules the debounced
     /// UpdateWeather calls. Each one writes back what was just read, or the defaults of Cloudy, Dry
-    /// and no temperature.
+    /// and no temperature. After an exception the defaults are set without a save, so the server's
+    /// weather stays.
     /// </summary>
     public async Task Show(int sessionId)
     { 
@@ -104,9 +105,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
       }
       catch (Exception ex)
       {
-        SelectedWeatherState = WeatherStates.FirstOrDefault(x => x.Item == Weather.LightCloud);
-        SelectedTrackCondition = TrackConditions.FirstOrDefault(x => x.Item == TrackCondition.Dry);
-        AirTemp = null;
+        Set(ref _selectedWeatherState, WeatherStates.FirstOrDefault(x => x.Item == Weather.LightCloud), nameof(SelectedWeatherState));
+        Set(ref _selectedTrackCondition, TrackConditions.FirstOrDefault(x => x.Item == TrackCondition.Dry), nameof(SelectedTrackCondition));
+        Set(ref _airTemp, null, nameof(AirTemp));
       }
     }
 
