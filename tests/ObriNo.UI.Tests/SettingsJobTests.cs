@@ -68,6 +68,25 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task AddedTrack_SavedAgain_IsUpdatedNotAddedTwice()
+        {
+            var details = new TrackDetailsViewModel(0, _client);
+            await ScreenExtensions.TryActivateAsync(details);
+            await Until(() => details.IsNew && details.CircuitMap == string.Empty, "the new track screen to load");
+            details.Code = "UIR";
+            details.TrackName = "Desktop Resave Circuit";
+            details.Length = 900;
+            details.SelectedGridType = details.GridTypes[0];
+            details.Save();
+            await Until(() => !details.IsNew, "the added track to load");
+            details.Length = 950;
+            details.Save();
+
+            await Until(() => _client.GetTracks(true).Result.Tracks.Any(t => t.Name == "Desktop Resave Circuit" && t.Length == 950), "the second save");
+            Assert.Single((await _client.GetTracks(true)).Tracks, t => t.Name == "Desktop Resave Circuit");
+        }
+
+        [Fact]
         public async Task AddedPromoter_IsSavedWithItsOfficialAndListed()
         {
             var settings = new PromoterSettingsViewModel(_client, _serviceLocator, new DispatchedSchedulerWrapper(ImmediateScheduler.Instance));

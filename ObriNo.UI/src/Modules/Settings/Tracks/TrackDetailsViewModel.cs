@@ -24,7 +24,7 @@ namespace ObriNo.UI.Modules.Settings.Tracks
     public class TrackDetailsViewModel : ScreenEx, IDataErrorInfo
     {
         private readonly ITimingServiceClient _timingServiceClient;
-        private readonly int _trackId;
+        private int _trackId;
         private string _circuitMap;
         private string _code;
         private bool _isNew;
@@ -407,9 +407,11 @@ namespace ObriNo.UI.Modules.Settings.Tracks
                 // updated.
                 if (_originalState == null)
                 {
-                    success = (await _timingServiceClient.AddTrack(Code, TrackName, Length, SelectedGridType,
+                    var added = await _timingServiceClient.AddTrack(Code, TrackName, Length, SelectedGridType,
                             ShortcutOnFirstLap, StartLineAfterLoop, _minimumLaptime, CircuitMap,
-                            flagPoints)).Success;
+                            flagPoints);
+                    success = added.Success;
+                    _trackId = added.TrackId;
                 }
                 else
                 {
@@ -420,9 +422,8 @@ namespace ObriNo.UI.Modules.Settings.Tracks
 
                 if (success)
                 {
-                    // Reloads so the saved track becomes the new baseline and CanSave turns false.
-                    // For a newly added track _trackId is still 0, so this reload asks for track
-                    // 0.
+                    // Reloads so the saved track becomes the new baseline and CanSave turns false;
+                    // a newly added track is loaded by the id it was added under.
                     await LoadTrack();
                     NotifyOfPropertyChange(nameof(CanSave));
                 }
