@@ -514,8 +514,8 @@ namespace ObriNo.UI.Modules.Events.EventTypes.Endurance
                         a => ScheduleReloadSessionList()), 
                 _timingServiceClient
                     .MergeResultChanged
-                    .Where(m => _sessions.OfType<SessionSelectionViewModel>().Any(x => x.Type == SessionListTypeInfo.Merge && x.SessionId == m.MergeId))
                     .ObserveOn(_dispatcherScheduler)
+                    .Where(m => _sessions.OfType<SessionSelectionViewModel>().Any(x => x.Type == SessionListTypeInfo.Merge && x.SessionId == m.MergeId))
                     .Subscribe(
                         async a =>
                         {
