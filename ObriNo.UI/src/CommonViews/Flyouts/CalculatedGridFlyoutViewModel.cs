@@ -189,13 +189,12 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             get
             {
-                // Any grid type other than 4 or 5 also needs a tiebreak, so with a complete
-                // selection the button stays enabled even when nothing has changed. With an
-                // incomplete selection it is enabled only if something differs from the last
-                // loaded grid.
-                if (!(SelectedGridType == null || (SelectedGridType.GridTypeId != 5 && SelectedGridType.GridTypeId != 4 && SelectedTiebreak == null)))
+                // Any grid type other than 4 or 5 also needs a tiebreak, so with an incomplete
+                // selection the button stays disabled. With a complete selection it is enabled
+                // only if something differs from the last loaded grid.
+                if (SelectedGridType == null || (SelectedGridType.GridTypeId != 5 && SelectedGridType.GridTypeId != 4 && SelectedTiebreak == null))
                 {
-                    return true;
+                    return false;
                 }
 
                 return _originalSplitByClass != SplitByClass
