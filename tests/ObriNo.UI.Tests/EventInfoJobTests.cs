@@ -60,6 +60,18 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task FailedFiaExport_CanBeTriedAgain()
+        {
+            var export = new ExportFiaIrkResultFlyoutViewModel(_client);
+            // An event the service no longer holds, so the export fails.
+            await export.Show(int.MaxValue);
+            export.ExportResults();
+
+            await TimingServiceCollection.Until(() => export.CanExportResults, "the export button to come back");
+            Assert.StartsWith("Export failed, please retry", export.Message);
+        }
+
+        [Fact]
         public async Task ImportedCompetitorsFile_AddsEachRowByItsMappedColumns()
         {
             var track = await _client.AddTrack("IMC", "Import Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);

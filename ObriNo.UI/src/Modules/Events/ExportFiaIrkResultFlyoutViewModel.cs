@@ -132,7 +132,8 @@ namespace ObriNo.UI.Modules.Events
         public async void ExportResults()
         {
             Message = null;
-            // Disabled at the start to block a second export while one is running.
+            // Disabled at the start to block a second export while one is running, and enabled
+            // again when it ends.
             CanExportResults = false;
 
             try
@@ -161,6 +162,10 @@ namespace ObriNo.UI.Modules.Events
                 Message = "Save complete";
             }
             catch(Exception){ 
+            }
+            finally
+            {
+                EnableDisableButtons();
             }
         }
 
