@@ -3,8 +3,8 @@ using System.Configuration;
 namespace ObriNo.UI.Properties
 {
     /// <summary>
-    /// The client's settings: where the updater and the local timing service are, and the
-    /// operator's choice of software rendering.
+    /// The client's settings: where the updater and the local timing service are, the PIN of the
+    /// template settings, and the operator's choice of software rendering.
     /// </summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
@@ -34,5 +34,12 @@ namespace ObriNo.UI.Properties
         /// </summary>
         [ApplicationScopedSetting]
         public string ServicePath => (string)this[nameof(ServicePath)];
+
+        /// <summary>
+        /// The PIN that opens the template settings.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("CEA80")]
+        public string TemplatesPin => (string)this[nameof(TemplatesPin)];
     }
 }

@@ -100,7 +100,7 @@ namespace ObriNo.UI.Modules.Settings.Templates
 
         public void Authorize()
         {
-            if (Pin == "CEA80")
+            if (Pin == Properties.Settings.Default.TemplatesPin)
             {
                 LoggedIn = true;
                 LoginError = null;
