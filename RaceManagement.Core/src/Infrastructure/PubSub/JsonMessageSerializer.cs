@@ -39,7 +39,12 @@ namespace RaceManagement.Core.Infrastructure.PubSub
         public object Deserialize(byte[] data)
         {
             var typeNameLength = BitConverter.ToInt32(data, 0);
-            var type = Type.GetType(Encoding.UTF8.GetString(data, 4, typeNameLength));
+            var typeName = Encoding.UTF8.GetString(data, 4, typeNameLength);
+            var type = Type.GetType(typeName);
+            if (!typeof(IMessage).IsAssignableFrom(type))
+            {
+                throw new ArgumentException("message type is not a message: " + typeName, nameof(data));
+            }
             var json = Encoding.UTF8.GetString(data, 4 + typeNameLength, data.Length - typeNameLength - 4);
             var serializer = CreateSerializer();
 
