@@ -79,15 +79,11 @@ namespace ObriNo.Core.Infrastructure
 
             public void Dispose()
             {
-                // Each object is released to the container and is then also disposed directly if
-                // it implements IDisposable.
+                // Each object is released to the container, which disposes the transients it tracks
+                // and keeps the singletons and instances it owns.
                 foreach (var obj in _resolvedObjects)
                 {
                     _container.Release(obj);
-
-                    var d = obj as IDisposable;
-                    if (d != null)
-                        d.Dispose();
                 }
 
                 _resolvedObjects.Clear();
@@ -95,13 +91,10 @@ namespace ObriNo.Core.Infrastructure
             
             public void Release(object obj)
             {
-                // Release does not remove obj from the tracked list, so a later Dispose of this
-                // context releases and disposes it again.
+                // The container disposes obj if it tracks it; obj leaves the tracked list, so a later
+                // Dispose of this context does not release it again.
                 _container.Release(obj);
-
-                var d = obj as IDisposable;
-                if (d != null)
-                    d.Dispose();
+                _resolvedObjects.Remove(obj);
             }
         }
     }
