@@ -318,14 +318,14 @@ namespace ObriNo.Reports
             var sb = new StringBuilder(text);
             // Shortens the text in steps until its measured width, rounded up, fits within the
             // room left after the suffix. Each pass removes about half the proportional overrun,
-            // and always at least one character. Example: a 40-character string measuring 120pt
-            // against 100pt of room removes (40*0.2)-1 = 7 characters. The loop stops at 3
-            // characters even if the text still overflows.
+            // and always at least one character, but never more than leaves 3. Example: a
+            // 40-character string measuring 120pt against 100pt of room removes (40*0.2)-1 = 7
+            // characters. The loop stops at 3 characters even if the text still overflows.
             while (sb.Length > 3 && Math.Ceiling(GetTextLength(pageSetup, sb.ToString(), fontsize, style).Point) > Math.Floor(adjustedMaxWidth))
             {
                 var factorToMaximum = GetTextLength(pageSetup, sb.ToString(), fontsize, style).Point / adjustedMaxWidth;
                 var percentageReductionFromEstablished = (factorToMaximum - 1) * 0.5;
-                var charactersToRemove = (int)Math.Max(sb.Length * percentageReductionFromEstablished - 1, 1);
+                var charactersToRemove = (int)Math.Min(Math.Max(sb.Length * percentageReductionFromEstablished - 1, 1), sb.Length - 3);
                 sb.Remove(sb.Length - charactersToRemove, charactersToRemove);
             }
 

@@ -52,6 +52,15 @@ namespace ObriNo.Reports.Tests
         }
 
         [Fact]
+        public void ResultReportShortensANameFarWiderThanTheBestTimesColumn()
+        {
+            var race = RaceFixture.TimedRace();
+            race.ActiveRaceCompetitors.Last().EventCompetitor.Competitor.Name = "Maximilian Alexander Fitzgerald-Montgomery";
+
+            Assert.Contains("Maximilian Alexander", RenderedText(NewResultReport(race)));
+        }
+
+        [Fact]
         public void LapChartShowsWhoLedAtEachCrossing()
         {
             var report = new LapChartReport(new PdfPrintProcessor(_folder), new[] { RaceFixture.TimedRace() });
