@@ -730,8 +730,8 @@ namespace RaceManagement.Exports
                 foreach (var lap in lapDetails)
                 {
                     lapCount++;
-                    // A run closes only when the tyre type changes. The new type is recorded after
-                    // the previous run is written.
+                    // A run closes only when the tyre type changes, with the laps counted before
+                    // this one. The new type is recorded after the previous run is written.
                     if (lap.TyreType != null && lap.TyreType != currentTyreType)
                     {
                         if(currentTyreType != null)
@@ -739,7 +739,7 @@ namespace RaceManagement.Exports
                             results.Add(new TyreInfo
                             {
                                 TyreType = currentTyreType,
-                                Laps = lapCount,
+                                Laps = lapCount - 1,
                                 IsBestLap = isBestLap
                             });
                         }

@@ -73,6 +73,27 @@ namespace RaceManagement.Exports.Tests
         }
 
         [Fact]
+        public async Task Each_tyre_run_closes_at_the_laps_run_before_the_next_type()
+        {
+            using var db = new RaceDatabase($"http://127.0.0.1:{_port}/");
+            using (var session = db.Factory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                // Ann: the formation crossing and laps 1 and 2 on primes, lap 3 on options
+                var passings = session.Query<RaceManagement.Core.Model.Passing>().Where(p => p.Transponder == 7).OrderBy(p => p.Time).ToList();
+                passings.ForEach(p => p.TyreType = p == passings.Last() ? TyreType.Option : TyreType.Prime);
+                tx.Commit();
+            }
+
+            await Upload(db);
+
+            var upload = JObject.Parse(File.ReadAllText(Path.Combine(_serverFolder, "0001-api_v2_uploads.json")));
+            var ann = upload["sessions"][0]["results"].Single(r => (int)r["p"] == 1);
+            Assert.Equal(new[] { "P", "O" }, ann["ty"].Select(t => (string)t["t"]));
+            Assert.Equal(new[] { 2, 3 }, ann["ty"].Select(t => (int)t["l"]));
+        }
+
+        [Fact]
         public async Task The_tkz_export_is_put_in_its_s3_bucket_under_the_events_key()
         {
             using var db = new RaceDatabase($"http://127.0.0.1:{_port}/");
