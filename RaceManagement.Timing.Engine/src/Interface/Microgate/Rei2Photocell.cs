@@ -336,7 +336,7 @@ namespace RaceManagement.Timing.Engine.Interface.Microgate
 
                                 // this isn't necessarily required, as the unit will only send syncs every 10 seconds or so, so we'll already have an
                                 // offset established. but this helps to get an initial offset quicker
-                                CalculateTempOffset(RawTimeStamp.Zero);
+                                CalculateTempOffset(unadjustedTime);
                             }
                             else if (ms == 200 || ms == 100)
                             {
