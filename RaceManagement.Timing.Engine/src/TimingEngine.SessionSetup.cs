@@ -396,9 +396,9 @@ namespace RaceManagement.Timing.Engine
                 newTrack = MainSession.Get<Track>(trackId);
             }
 
-            // Computed from the raw argument, so a null start lap counts as changed whenever a
-            // configuration exists.
-            var startLapChanged = oldConfig != null && oldConfig.StartLapNumber != startLapNumber;
+            // A start lap counts as changed only when one is given and differs from the
+            // configuration's; a null start lap keeps the current one.
+            var startLapChanged = oldConfig != null && startLapNumber != null && oldConfig.StartLapNumber != startLapNumber;
             if (oldSession != null && (minLaptime != null || startLapNumber != null))
             {
                 // Passing a null minLaptime clears the override whenever startLapNumber alone is

@@ -97,6 +97,26 @@ namespace RaceManagement.Timing.Engine.Tests
             Assert.Equal((101, expected), (passing.Transponder, passing.Status));
         }
 
+        [Fact]
+        public void ChangingOnlyTheClockStartModeOfAFinishedRaceKeepsItsStart()
+        {
+            using (var session = _sessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                var race = session.Get<Session>(_sessionId);
+                race.Status = RaceStatus.Finished;
+                race.SetRaceStartTime(new TimeStamp(1000.0), DateTime.Now, new TimeStamp(1000.0));
+                tx.Commit();
+            }
+
+            StartTiming(startRace: false, redFlag: false);
+            var raceStart = _engine.Race.RaceStartTimestamp;
+
+            _engine.UpdateSessionTimingConfiguration(null, ClockStartMode.GreenFlag, null, null);
+
+            Assert.Equal(raceStart, _engine.Race.RaceStartTimestamp);
+        }
+
         /// <summary>
         /// Loads the race into the engine and, when asked, starts it with the race clock at the
         /// returned time and shows the red flag.
