@@ -17,7 +17,8 @@ namespace ObriNo.UI.Tests
     /// <summary>
     /// The edit session panel of a session in a two-group event: the user sets its points, group
     /// and grid type and presses save, and the service's session carries them. The session lies
-    /// on a day after the event's date and keeps that day. The weather panel of a session.
+    /// on a day after the event's date and keeps that day. The session's weather panel keeps the
+    /// service's weather when loading it fails.
     /// </summary>
     [Collection(TimingServiceCollection.Name)]
     public class EditSessionJobTests
