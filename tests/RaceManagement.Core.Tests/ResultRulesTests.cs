@@ -95,6 +95,28 @@ namespace RaceManagement.Core.Tests
         }
 
         [Fact]
+        public void HighPointsCountbackComparesTheBestScoresFirst()
+        {
+            var a = Entry(1, "11");
+            var b = Entry(2, "22");
+            var heat1 = new Session { Id = 1, Name = "Heat 1" };
+            heat1.ConfirmedResults = new List<ConfirmedResult> { Result(heat1, a, 1, 25, 30.5), Result(heat1, b, 2, 18, 30.0) };
+            var heat2 = new Session { Id = 2, Name = "Heat 2" };
+            heat2.ConfirmedResults = new List<ConfirmedResult> { Result(heat2, b, 1, 17, 30.0), Result(heat2, a, 2, 10, 30.5) };
+
+            var tiebreaks = new[] { new MergeTiebreak { Tiebreak = new TotalScoreThenCountbackThenBestLapMergeTiebreak(), ApplyTo = MergeTiebreakApplication.Both } };
+            var result = new PointsHighLowMergeType().CalculateResult(
+                    new[] { new MergeSourceSession(heat1, 1, "H1"), new MergeSourceSession(heat2, 2, "H2") },
+                    new Merge[0], MergeGrouping.Driver, MergeOptions.Sum, false, tiebreaks, GridOption.None, 0, ec => true, (cls, sub) => "")
+                .SelectMany(g => g)
+                .OrderBy(r => r.Position)
+                .ToList();
+
+            // Both have 35 points; A's best score, 25, beats B's 18.
+            Assert.Equal(new[] { "11", "22" }, result.Select(r => r.CompetitorNumber));
+        }
+
+        [Fact]
         public void PointsGoToFinishersInOrderAndNonStartersDoNotUseAScoringPlace()
         {
             var scheme = new StandardPointsScheme();

@@ -27,9 +27,9 @@ namespace RaceManagement.Core.Model.MergeTiebreaks
                     t.Item1,
                     t.Item2,
                     Countback = t.Item2.SessionResults.Where(x => x.Dropped.IsTrue())
-                        .ConditionalOrderBy(x => x.Points, !isLowHigh)
+                        .ConditionalOrderBy(x => x.Points, isLowHigh)
                         .Concat(t.Item2.SessionResults.Where(x => !x.Dropped.IsTrue())
-                            .ConditionalOrderBy(x => x.Points, !isLowHigh))
+                            .ConditionalOrderBy(x => x.Points, isLowHigh))
                         .Select(x => Tuple.Create(x.Points, x.Dropped))
                         .ToArray(),
                     bl = t.Item2.SessionResults.Select(x => x.BestLapTime).OrderBy(x => x)
