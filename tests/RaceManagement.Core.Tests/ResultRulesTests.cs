@@ -117,6 +117,27 @@ namespace RaceManagement.Core.Tests
         }
 
         [Fact]
+        public void CombinedQualifyingListsACompetitorOnceWithTheBestLapOfTheSessions()
+        {
+            var q1 = new Session { Id = 1, Status = RaceStatus.ResultConfirmed, SessionType = new Practice() };
+            var q2 = new Session { Id = 2, Status = RaceStatus.ResultConfirmed, SessionType = new Practice() };
+            var a1 = Entry(1, "11");
+            var a2 = new RaceCompetitor { Id = 3, EventCompetitor = a1.EventCompetitor };
+            var b1 = Entry(2, "22");
+            var b2 = new RaceCompetitor { Id = 4, EventCompetitor = b1.EventCompetitor };
+            q1.ConfirmedResults = new List<ConfirmedResult> { Result(q1, a1, 1, 0, 30.4), Result(q1, b1, 2, 0, 30.6) };
+            q2.ConfirmedResults = new List<ConfirmedResult> { Result(q2, a2, 1, 0, 30.2), Result(q2, b2, 2, 0, 0, starter: false) };
+            var combined = new Session { SessionType = new CombinedQualifying() };
+            combined.AddQualifyingSession(q1);
+            combined.AddQualifyingSession(q2);
+
+            var result = combined.SessionType.CalculateCurrentResult(combined, false, null, null, new Dictionary<string, TimeStamp>(), System.TimeSpan.Zero, false);
+
+            Assert.Equal(new[] { "11", "22" }, result.Select(r => r.Competitor.EventCompetitor.Number));
+            Assert.Equal(new[] { 30.2, 30.6 }, result.Select(r => r.BestLaptime.TotalSeconds));
+        }
+
+        [Fact]
         public void PointsGoToFinishersInOrderAndNonStartersDoNotUseAScoringPlace()
         {
             var scheme = new StandardPointsScheme();

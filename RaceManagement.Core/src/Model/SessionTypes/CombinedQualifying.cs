@@ -18,8 +18,8 @@ namespace RaceManagement.Core.Model.SessionTypes
                 .Where(s => s.Status == RaceStatus.ResultConfirmed && s.SessionType is Practice)
                 .SelectMany(s => s.ConfirmedResults)
                 .Where(cr => cr != null && !cr.RaceCompetitor.Removed)
-                .GroupBy(cr => cr.RaceCompetitor, v => v)
-                .Select(g => g.OrderBy(x => x.BestLapTime).First())
+                .GroupBy(cr => cr.RaceCompetitor.EventCompetitorId, v => v)
+                .Select(g => g.OrderBy(x => x.BestLapTime == TimeStamp.Zero).ThenBy(x => x.BestLapTime).First())
                 .Select(x => new CompetitorInfo(x.RaceCompetitor, excludeAdjustments)
                 {
                     BestLaptime = x.BestLapTime,
