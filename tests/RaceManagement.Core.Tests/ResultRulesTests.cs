@@ -125,7 +125,7 @@ namespace RaceManagement.Core.Tests
             var a2 = new RaceCompetitor { Id = 3, EventCompetitor = a1.EventCompetitor };
             var b1 = Entry(2, "22");
             var b2 = new RaceCompetitor { Id = 4, EventCompetitor = b1.EventCompetitor };
-            q1.ConfirmedResults = new List<ConfirmedResult> { Result(q1, a1, 1, 0, 30.4), Result(q1, b1, 2, 0, 30.6) };
+            q1.ConfirmedResults = new List<ConfirmedResult> { Result(q1, a1, 1, 0, 30.4), Result(q1, b1, 2, 0, 30.6), new ConfirmedResult { Session = q1, Transponder = 1234, Position = 3, Starter = true } };
             q2.ConfirmedResults = new List<ConfirmedResult> { Result(q2, a2, 1, 0, 30.2), Result(q2, b2, 2, 0, 0, starter: false) };
             var combined = new Session { SessionType = new CombinedQualifying() };
             combined.AddQualifyingSession(q1);

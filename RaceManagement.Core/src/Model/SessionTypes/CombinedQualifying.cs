@@ -13,11 +13,12 @@ namespace RaceManagement.Core.Model.SessionTypes
 
         public override IList<CompetitorInfo> CalculateCurrentResult(Session session, bool excludeAdjustments, TimeStamp? fromTime, TimeStamp? toTime, IDictionary<string, TimeStamp> records, TimeSpan arriveAndDriveDelay, bool isLive)
         {
-            // Only confirmed practice-type sessions count and removed competitors are dropped.
+            // Only confirmed practice-type sessions count; removed competitors and unmatched
+            // transponders are dropped.
             List<CompetitorInfo> result = session.QualifyingSessions
                 .Where(s => s.Status == RaceStatus.ResultConfirmed && s.SessionType is Practice)
                 .SelectMany(s => s.ConfirmedResults)
-                .Where(cr => cr != null && !cr.RaceCompetitor.Removed)
+                .Where(cr => cr?.RaceCompetitor != null && !cr.RaceCompetitor.Removed)
                 .GroupBy(cr => cr.RaceCompetitor.EventCompetitorId, v => v)
                 .Select(g => g.OrderBy(x => x.BestLapTime == TimeStamp.Zero).ThenBy(x => x.BestLapTime).First())
                 .Select(x => new CompetitorInfo(x.RaceCompetitor, excludeAdjustments)
