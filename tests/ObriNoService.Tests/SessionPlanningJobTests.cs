@@ -174,6 +174,19 @@ namespace ObriNoService.Tests
             Assert.Contains((await client.GetEventSessionList(roundOne)).Sessions, s => s.Name == "Standings");
         }
 
+        [Fact]
+        public async Task ManualPassingInAStoredSessionWithNoLaps_IsRecordedAsItsFirstLap()
+        {
+            var client = _club.Client;
+            var (eventId, _) = await _club.NewEvent("Manual Cup", 0);
+            var session = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Race", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7 });
+
+            var added = await client.AddManualPassing(session.NewSessionId, null, new RawTimeStamp(1700000000000L));
+
+            Assert.True(added.Success, added.Error);
+            Assert.Contains((await client.GetLaps(session.NewSessionId)).Laps.SelectMany(l => l.CompetitorLaps), c => c.LapPassingId == added.NewPassingId);
+        }
+
         public sealed class Club : TimedServiceRun
         {
             protected override Task Arrange() => Task.CompletedTask;

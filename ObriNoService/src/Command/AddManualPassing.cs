@@ -6,6 +6,7 @@ using ObriNo.Core.Model;
 using ObriNoService.Contracts.Command;
 using ObriNoService.Contracts.Notification;
 using ObriNoService.Extensions;
+using NHibernate.Linq;
 using RaceManagement.Core.Data.NHibernate;
 using RaceManagement.Core.Extensions;
 using RaceManagement.Core.Model;
@@ -68,15 +69,17 @@ namespace ObriNoService.Command
                 var existingLaps = session.GetSessionLaps(false);
 
                 // The new passing takes the status of the last lap at or before its time; one
-                // earlier than every lap takes the first lap's status.
+                // earlier than every lap takes the first lap's status, and one in a session with
+                // no laps yet is valid.
                 var previousLap = existingLaps.LastOrDefault(l => l.LeaderRaceTimestamp <= args.TimeStamp!.Value);
                 if (previousLap == null && existingLaps.Count > 0 && existingLaps.First().LeaderRaceTimestamp > args.TimeStamp!.Value)
                     previousLap = existingLaps.First();
                 
                 // The loop is taken from the first stored passing that has an end, so the manual
-                // one is recorded on the same loop.
-                var loop = existingLaps.SelectMany(l => l.Competitors).Where(x => x.EndPassing != null).Select(x => x.EndPassing!.Loop).FirstOrDefault();
-                var passingStatus = previousLap!.Status.ToPassingStatus();
+                // one is recorded on the same loop; with no laps yet it is the first finish loop.
+                var loop = existingLaps.SelectMany(l => l.Competitors).Where(x => x.EndPassing != null).Select(x => x.EndPassing!.Loop).FirstOrDefault()
+                           ?? _nhSession.Query<Loop>().ToList().FirstOrDefault(l => l.IsFinish);
+                var passingStatus = previousLap?.Status.ToPassingStatus() ?? PassingStatus.Valid;
                 var newPassing = Passing.Create(loop!, 0, new RawTimeStamp(args.TimeStamp!.Value.LongValue), 0, 0, session, null, passingStatus, PassingSource.Manual);
                 // Adding a passing can renumber or change other passings and laps; all changed
                 // passings must be saved too.
