@@ -413,7 +413,9 @@ namespace RaceManagement.Timing.Engine
                 TrackId = newTrack?.Id ?? oldConfig.TrackId,
                 TrackName = newTrack?.Name ?? oldConfig.TrackName,
                 ClockStartMode = clockStartMode,
-                MinimumLaptime = minLaptime,
+                // Kept when neither it nor the start lap is given, as the session's own is then
+                // left unchanged.
+                MinimumLaptime = minLaptime != null || startLapNumber != null ? minLaptime : oldConfig.MinimumLaptime,
                 StartLapNumber = startLapNumber ?? oldConfig.StartLapNumber
             };
 

@@ -98,7 +98,7 @@ namespace RaceManagement.Timing.Engine.Tests
         }
 
         [Fact]
-        public void ChangingOnlyTheClockStartModeOfAFinishedRaceKeepsItsStart()
+        public void ChangingOnlyTheClockStartModeOfAFinishedRaceKeepsItsStartAndMinimumLaptime()
         {
             using (var session = _sessionFactory.OpenSession())
             using (var tx = session.BeginTransaction())
@@ -106,15 +106,19 @@ namespace RaceManagement.Timing.Engine.Tests
                 var race = session.Get<Session>(_sessionId);
                 race.Status = RaceStatus.Finished;
                 race.SetRaceStartTime(new TimeStamp(1000.0), DateTime.Now, new TimeStamp(1000.0));
+                race.MinLaptimeOverride = TimeStamp.FromSeconds(20);
                 tx.Commit();
             }
 
             StartTiming(startRace: false, redFlag: false);
             var raceStart = _engine.Race.RaceStartTimestamp;
+            SessionTimingConfiguration published = null;
+            using var subscription = _engine.SessionTimingConfigurationChanged.Subscribe(c => published = c);
 
             _engine.UpdateSessionTimingConfiguration(null, ClockStartMode.GreenFlag, null, null);
 
             Assert.Equal(raceStart, _engine.Race.RaceStartTimestamp);
+            Assert.Equal((ClockStartMode.GreenFlag, (TimeStamp?)TimeStamp.FromSeconds(20)), (published.ClockStartMode, published.MinimumLaptime));
         }
 
         /// <summary>
