@@ -6,8 +6,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using ObriNo.Core.Model;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
+using RaceManagement.Core.Model;
+using CompetitorInfo = RaceManagement.Core.Model.CompetitorInfo;
+using SessionState = ObriNoService.Displays.RMonitor.SessionState;
 using ResultServer;
 using Xunit;
 
@@ -84,6 +88,20 @@ namespace ObriNoService.Tests
             var line = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
 
             Assert.StartsWith("$", line);
+        }
+
+        [Fact]
+        public void RMonitorBestLapPositions_GoToTheEarlierOfTwoEqualBestLaps()
+        {
+            var state = new SessionState(new Session { Name = "Race", Track = new Track { Name = "Track" }, Duration = SessionDuration.WithLaps(5) });
+            CompetitorInfo Entry(int id, double bestLapAt) => new CompetitorInfo(new RaceCompetitor { EventCompetitor = new EventCompetitor { Id = id, Competitor = new Competitor { Number = id.ToString(), Name = "Driver " + id } } }, false)
+            {
+                Seen = true, BestLaptime = TimeStamp.FromSeconds(30), BestLapTimestamp = TimeStamp.FromSeconds(bestLapAt)
+            };
+
+            state.UpdateCompetitors(new CurrentResult(null, new[] { Entry(1, 95), Entry(2, 65) }));
+
+            Assert.Equal((2, 1), (state.SessionCompetitorMap[1].BestLapPosition, state.SessionCompetitorMap[2].BestLapPosition));
         }
 
         /// <summary>

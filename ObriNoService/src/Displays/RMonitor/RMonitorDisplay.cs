@@ -253,6 +253,7 @@ namespace ObriNoService.Displays.RMonitor
             LastLaptime = ci.LastLaptime,
             RaceTime = ci.SessionElapsedTime,
             BestLaptime = ci.BestLaptime,
+            BestLapTimestamp = ci.BestLapTimestamp,
             BestLapNumber = ci.BestLapNumber,
             GridPosition = ci.GridPosition,
             Seen = ci.Seen
