@@ -291,8 +291,10 @@ namespace ObriNoService
             // A session may be attached as a basic grid to many sessions.
             // E.g. A heat may be used for 2 finals (to the front and rear of the field) - a change to the heat results should cause both finals to refresh
 
-            using (var ctx = _serviceLocator.CreateResolutionContext())
-            using (var session = ctx.Resolve<ISession>())
+            // The NHibernate session stays open to the end, as the grid notices read the synced
+            // sessions.
+            using var ctx = _serviceLocator.CreateResolutionContext();
+            using var session = ctx.Resolve<ISession>();
             using (var t = session.BeginTransactionEx("HandleSessionGridChanged"))
             {
                 // Only pending sessions are updated, so grids of sessions already under way are
@@ -343,6 +345,8 @@ namespace ObriNoService
                                 // session.
                                 pushSyncedCompetitors.Add((s.Event.Id, s.Id, sc.EventCompetitor.Competitor.Id, sc.EventCompetitorId, sc.Id, sc.TransponderNumber));
                             }
+
+                            sessionsToNotify.Add(s);
                         }
                     }
                 }
@@ -364,7 +368,7 @@ namespace ObriNoService
                 } );
             }
 
-            // sessionsToNotify is never filled in this method, so this loop sends nothing.
+            // Each synced session gets its grid notices.
             foreach (var s in sessionsToNotify)
             {
                 _messenger.Send(new RaceGridChanged { EventId = s.Event.Id, SessionId = s.Id, Provisional = s.IsOwnerDriver() });

@@ -79,6 +79,27 @@ namespace ObriNoService.Tests
         }
 
         [Fact]
+        public async Task GridSyncedFromAnotherSession_IsSentOnTheSyncedSessionsGrid()
+        {
+            var client = _club.Client;
+            var (eventId, drivers) = await _club.NewEvent("Sync Cup", 2);
+            var heat = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Heat", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7 });
+            var final = await client.AddSession(eventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Now, Duration = "3L", TrackId = _club.TrackId, SessionTypeId = 7, SyncGridsWithSessionId = heat.NewSessionId });
+            var grid = new TaskCompletionSource<SessionGridChanged>();
+            using var subscription = client.SessionGridChanged.Subscribe(n =>
+            {
+                if (n.SessionId == final.NewSessionId && n.SessionCompetitors.Length == 2)
+                {
+                    grid.TrySetResult(n);
+                }
+            });
+
+            Assert.True((await client.AddCompetitorsToSession(eventId, heat.NewSessionId, drivers)).Success);
+
+            Assert.Equal(new[] { "11", "12" }, (await grid.Task.WaitAsync(TimeSpan.FromSeconds(10))).SessionCompetitors.Select(c => c.Number).OrderBy(n => n));
+        }
+
+        [Fact]
         public async Task BreakFromASessionsStart_PushesTheSessionToItsEnd()
         {
             var client = _club.Client;
