@@ -104,6 +104,17 @@ namespace ObriNoService.Tests
             Assert.Equal((2, 1), (state.SessionCompetitorMap[1].BestLapPosition, state.SessionCompetitorMap[2].BestLapPosition));
         }
 
+        [Fact]
+        public void RMonitorFeed_LeavesOutTranspondersOfNoCompetitor()
+        {
+            var state = new SessionState(new Session { Name = "Race", Track = new Track { Name = "Track" }, Duration = SessionDuration.WithLaps(5) });
+            var driver = new CompetitorInfo(new RaceCompetitor { EventCompetitor = new EventCompetitor { Id = 1, Competitor = new Competitor { Number = "11", Name = "Ann Able" } } }, false) { Seen = true };
+
+            state.UpdateCompetitors(new CurrentResult(null, new[] { driver, new CompetitorInfo { Transponder = 9001, Seen = true }, new CompetitorInfo { Transponder = 9002, Seen = true } }));
+
+            Assert.Equal(new[] { 1 }, state.SessionCompetitorMap.Keys);
+        }
+
         /// <summary>
         /// Uploads the race's results; the event competitor ids of the upload the stand-in
         /// received, in finishing order.

@@ -87,10 +87,11 @@ namespace ObriNoService.Displays.RMonitor
         public Dictionary<int, (bool lapIncreased, bool runningInfoChanged, bool compChange)> UpdateCompetitors(CurrentResult result)
         {
             var updated = new Dictionary<int, (bool, bool, bool)>();
-            // Null rows and rows whose kart is unassigned are dropped before ranking, so they get
-            // no best-lap position and never enter the competitor map.
+            // Null rows, rows whose kart is unassigned and rows of transponders with no
+            // competitor are dropped before ranking, so they get no best-lap position and never
+            // enter the competitor map.
             var results = result.Result
-                .Where(r => r is not null && !r.KartUnassigned)
+                .Where(r => r is not null && !r.KartUnassigned && !r.IsUnmatchedTx)
                 .Select(CompetitorResult.FromCompetitorInfo)
                 .ToList();
 
