@@ -72,6 +72,22 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task FiaExport_OfAnEventThatFailsToLoad_ListsNoSessionsOfTheEventBefore()
+        {
+            var track = await _client.AddTrack("FIA", "Export Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Export Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9), new ClassGroupInfo[0]);
+            await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
+            var export = new ExportFiaIrkResultFlyoutViewModel(_client);
+            await export.Show(created.NewEventId);
+            Assert.Single(export.Sessions);
+
+            // An event the service no longer holds, so its sessions fail to load.
+            await export.Show(int.MaxValue);
+            Assert.Empty(export.Sessions);
+        }
+
+        [Fact]
         public async Task ImportedCompetitorsFile_AddsEachRowByItsMappedColumns()
         {
             var track = await _client.AddTrack("IMC", "Import Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);

@@ -85,13 +85,14 @@ namespace ObriNo.UI.Modules.Events
 
         private async Task LoadSessions(int eventId)
         {
+            // Emptied first, so on a failure, or an exception, no sessions of an event shown
+            // before stay listed.
+            Sessions.Clear();
             try
             {
                 var result = await _timingServiceClient.GetEventSessionList(eventId);
-                // On failure, or on an exception, the previous list is kept unchanged.
                 if (result.Success)
                 {
-                    Sessions.Clear();
                     // Sessions of type Sm are left out of the export choices; all others start
                     // unticked.
                     Sessions.AddRange(result.Sessions.Where(s => s.Type != ObriNoService.Contracts.Dto.SessionListTypeInfo.Sm).Select(s =>
