@@ -88,6 +88,25 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task StartTimesThatFailToSaveOnClose_StayOpenWithTheChanges()
+        {
+            var track = await _client.AddTrack("AST", "Start Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);
+            var promoter = (await _client.GetPromoters()).Promoters.Single(p => p.IsDefault);
+            var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Start Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9), new ClassGroupInfo[0]);
+            await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
+            var times = new AdjustSessionStartTimesViewModel(_client);
+            await times.Show(created.NewEventId);
+
+            times.Sessions.Single().StartTimeStrig = "10.30";
+            times.CloseFlyout.Execute(null);
+            await times.ExitApplyChanges();
+
+            Assert.True(times.ShowErrorMessage);
+            Assert.True(times.IsOpen);
+            Assert.Equal("10.30", times.Sessions.Single().StartTimeStrig);
+        }
+
+        [Fact]
         public async Task ImportedCompetitorsFile_AddsEachRowByItsMappedColumns()
         {
             var track = await _client.AddTrack("IMC", "Import Circuit", 900, "3x2L", false, false, null, null, new TrackFlagPointInfo[0]);

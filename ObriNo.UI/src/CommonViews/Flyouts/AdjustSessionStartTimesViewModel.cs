@@ -250,8 +250,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     ErrorMessage = result.Error;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = ex.Message;
             }
         }
 
@@ -280,8 +281,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
             ShowOverlay = false;
             await Save();
 
-            // The flyout closes after the save attempt even if the save failed or was rejected.
-            _confirmExitActionTask.SetResult(true);
+            // The flyout closes after the save attempt only if it left no error; otherwise it
+            // stays open with the error and the user's changes.
+            _confirmExitActionTask.SetResult(!ShowErrorMessage);
         }
 
         public void ExitDiscardChanges()
