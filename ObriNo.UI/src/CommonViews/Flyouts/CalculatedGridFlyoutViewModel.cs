@@ -349,7 +349,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             ShowGridOptionSelection = gridResult.SessionDifferenceExceeds101Percent;
             
             _grid.Clear();
-            _grid.AddRange(gridResult.Grid
+            _grid.AddRange((gridResult.Grid ?? new SessionGridInfo[0])
                 .Select((s, i) => new {s, i})
                 .SelectMany(x => x.s.Qualifications, (x, q) => new GridSlotViewModel
                 {
