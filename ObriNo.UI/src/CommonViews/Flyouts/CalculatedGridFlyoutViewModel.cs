@@ -256,7 +256,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 sessionIds,
                 splitByClass,
                 splitBySubClass,
-                _originalSplitByClass != splitByClass || _originalSplitBySubClass != SplitBySubClass || _originalClassOrder.SequenceEqual(newClassOrder) ? null : newClassOrder,
+                _originalSplitByClass != splitByClass || _originalSplitBySubClass != SplitBySubClass || _originalClassOrder == null || _originalClassOrder.SequenceEqual(newClassOrder) ? null : newClassOrder,
                 sessionGridSettings.ToArray(),
                 gridType,
                 tiebreak,
