@@ -415,9 +415,9 @@ namespace ObriNo.UI.CommonViews.Flyouts
         {
             ShowOverlay = false;
             await ApplyChanges();
-            // The close completes even if applying failed, because ApplyChanges swallows its
-            // exceptions.
-            _confirmExitActionTask.SetResult(true);
+            // The close completes only if applying left no error; a failed apply keeps the panel
+            // open with its error and the user's settings.
+            _confirmExitActionTask.SetResult(!ShowError);
         }
 
         public void ExitDiscardChanges()
