@@ -131,5 +131,19 @@ namespace ObriNo.UI.Tests
                 await Until(() => states.Contains(TimingState.Ended), "the race to end");
             }
         }
+
+        [Fact]
+        public async Task PenaltyTheServiceRejects_ShowsItsError()
+        {
+            var penalties = new CompetitorPenaltiesViewModel();
+            // A session the service no longer holds, so adding the penalty fails.
+            await penalties.Initialize(int.MaxValue, 1, _client, false, true, () => { });
+            penalties.SelectedPenaltyType = penalties.PenaltyTypes.First(t => t.Id > 0 && !t.CannotHaveValue);
+            penalties.PenaltyValue = 5;
+            penalties.PenaltyText = "Track limits";
+
+            await penalties.ApplyPenalty();
+            Assert.Equal($"Session {int.MaxValue} not found", penalties.Error);
+        }
     }
 }

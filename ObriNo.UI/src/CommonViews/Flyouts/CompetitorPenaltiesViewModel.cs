@@ -19,6 +19,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
         private int _champPenaltyValue;
         private Action _closeAction;
         private bool _enablePenaltyValue;
+        private string _error;
         private string _penaltyText;
         private int _penaltyValue;
         private bool _processing;
@@ -198,7 +199,11 @@ namespace ObriNo.UI.CommonViews.Flyouts
                 return null;
             }
         }
-        public string Error { get; }
+        public string Error
+        {
+            get => _error;
+            set => Set(ref _error, value);
+        }
 
         public async Task Initialize(int sessionId, int raceCompetitorId, ITimingServiceClient timingServiceClient, bool hasChampPenalties, bool isRace, Action closeAction)
         {
@@ -226,6 +231,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             PenaltyText = null;
             ApplyChampPenalty = false;
             ChampPenaltyValue = 0;
+            Error = null;
         }
 
         private async Task LoadPenaltyTypes()
@@ -316,12 +322,15 @@ namespace ObriNo.UI.CommonViews.Flyouts
             try
             {
                 Processing = true;
+                Error = null;
                 var data = await _timingServiceClient.RemovePenalty(_sessionId, _raceCompetitorId, penalty.PenaltyId);
                 // The row is removed only after the service confirms the removal.
                 if (data.Success) CompetitorPenalties.Remove(penalty);
+                else Error = data.Error;
             }
             catch (Exception ex)
             {
+                Error = ex.Message;
             }
             finally
             {
@@ -334,6 +343,7 @@ namespace ObriNo.UI.CommonViews.Flyouts
             try
             {
                 Processing = true;
+                Error = null;
 
                 var data = await _timingServiceClient.AddPenalty(_sessionId, _raceCompetitorId, SelectedPenaltyType, 
                     PenaltyValue, PenaltyText, ApplyChampPenalty, ChampPenaltyValue);
@@ -346,9 +356,14 @@ namespace ObriNo.UI.CommonViews.Flyouts
                     ClearPenalty();
                     _closeAction.Invoke();
                 }
+                else
+                {
+                    Error = data.Error;
+                }
             }
             catch (Exception ex)
             {
+                Error = ex.Message;
             }
             finally
             {
