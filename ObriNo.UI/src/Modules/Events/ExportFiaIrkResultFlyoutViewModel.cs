@@ -162,7 +162,8 @@ namespace ObriNo.UI.Modules.Events
 
                 Message = "Save complete";
             }
-            catch(Exception){ 
+            catch(Exception ex){ 
+                Message = "Export failed, please retry. Error " + ex.Message;
             }
             finally
             {
