@@ -556,8 +556,8 @@ namespace ObriNo.UI.GridWizard
                 _printOptionsFlyoutViewModel = printOptionsFlyoutViewModel;
                 ShowProcessingOverlay = false;
                 
-                // If the call fails, the screen keeps its earlier state, and any exception is
-                // swallowed by the catch below.
+                // If the call fails, its error is shown and the preview of the groups picked before
+                // is dropped, so it cannot be saved for these. An exception is shown by the catch.
                 var gridSettingsResult = await _timingServiceClient.GetHeatGridSettings(_eventId, groups);
                 if (gridSettingsResult.Success)
                 {
@@ -698,6 +698,11 @@ namespace ObriNo.UI.GridWizard
                     ClassOrder.AddRange(groups);
 
                     var mergeTypes = await _timingServiceClient.GetMergeTypes();
+                    if (!mergeTypes.Success)
+                    {
+                        GridError = mergeTypes.Error;
+                        return;
+                    }
                     MergeTypes.Clear();
                     MergeTypes.AddRange(mergeTypes.MergeTypes);
                     // Without saved merge settings, the first merge type from the service is used.
@@ -706,6 +711,11 @@ namespace ObriNo.UI.GridWizard
                     SelectedMergeOption = MergeOptions.FirstOrDefault(t => t.Item == _settings.MergeSettings?.MergeOption) ?? MergeOptions[0];
                     
                     var mergeTiebreaks = await _timingServiceClient.GetMergeTiebreaks();
+                    if (!mergeTiebreaks.Success)
+                    {
+                        GridError = mergeTiebreaks.Error;
+                        return;
+                    }
                     MergeTiebreaks.Clear();
                     // A placeholder is placed at index 0 with no id set, so an unchosen tiebreak
                     // stays visible. Validation treats any id below 1 as "not selected".
@@ -736,11 +746,17 @@ namespace ObriNo.UI.GridWizard
                     NotifyOfPropertyChange(() => CanUpdateGrids);
 
                 }
+                else
+                {
+                    Grid.Clear();
+                    NotifyOfPropertyChange(() => CanUpdateGrids);
+                    GridError = gridSettingsResult.Error;
+                }
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                GridError = ex.Message;
             }
         }
 
