@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
@@ -13,9 +15,9 @@ using Xunit;
 namespace ObriNo.UI.Tests
 {
     /// <summary>
-    /// The random heat grid screen of a class: it loads the class's grid settings and draws a
-    /// preview. A load that fails is shown, and a preview of the classes chosen before is not left
-    /// to be saved for others.
+    /// The random heat grid screen of a class: it loads the class's grid settings, draws a preview
+    /// and saves it. A load, a draw or a save that fails is shown, and a preview of the classes
+    /// chosen before is not left to be saved for others.
     /// </summary>
     [Collection(TimingServiceCollection.Name)]
     public class HeatGridsJobTests
@@ -68,6 +70,39 @@ namespace ObriNo.UI.Tests
 
             Assert.Contains("not found", settings.GridError);
             Assert.False(settings.CanUpdateGrids);
+        }
+
+        [Fact]
+        public async Task GridsThatFailToSaveOrDraw_ShowTheError()
+        {
+            var (eventId, groups) = await EventWithDrivers("HGS");
+            var client = DispatchProxy.Create<ITimingServiceClient, CallFails>();
+            ((CallFails)(object)client).Client = _client;
+            var settings = new RandomGridSettingsViewModel(() => Task.CompletedTask);
+            await settings.Initialize(eventId, groups, client, new PrintOptionsFlyoutViewModel(client));
+            Enter(settings);
+            await settings.Regenerate();
+            Assert.True(settings.CanUpdateGrids, settings.GridError);
+
+            ((CallFails)(object)client).Fails = nameof(ITimingServiceClient.CreateOrUpdateHeatGrids);
+            await settings.UpdateGrids();
+            Assert.Equal("Error updating grids. The connection dropped", settings.GridError);
+
+            ((CallFails)(object)client).Fails = nameof(ITimingServiceClient.GenerateRandomHeatGrids);
+            await settings.Regenerate();
+            Assert.Equal("The connection dropped", settings.GridError);
+        }
+
+        /// <summary>
+        /// The service's client, but the call it names fails as on a dropped connection.
+        /// </summary>
+        public class CallFails : DispatchProxy
+        {
+            public ITimingServiceClient Client;
+            public string Fails;
+
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == Fails ? throw new IOException("The connection dropped") : method.Invoke(Client, args);
         }
     }
 }

@@ -799,8 +799,9 @@ namespace ObriNo.UI.GridWizard
                     GridError = generateResult.Error;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GridError = ex.Message;
             }
             finally 
             {
@@ -843,8 +844,9 @@ namespace ObriNo.UI.GridWizard
                     GridError = "Error updating grids. " + createResult.Error;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GridError = "Error updating grids. " + ex.Message;
             }
             finally
             {
