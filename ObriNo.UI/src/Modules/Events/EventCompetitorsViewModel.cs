@@ -500,9 +500,10 @@ namespace ObriNo.UI.Modules.Events
 
       set
       {
-        // Also runs when the list is empty, so setting the same class again forces a reload. This
-        // is how LoadData's reselection refreshes the data.
-        if (_selectedClass?.RaceClassId != value?.RaceClassId || _competitorList.Count == 0)
+        // Runs for each new entry, so a rebuilt list's entry of the same class replaces the old one,
+        // and when the list is empty, so setting the same class again forces a reload. This is how
+        // LoadData's reselection refreshes the data.
+        if (_selectedClass != value || _competitorList.Count == 0)
         {
           Set(ref _selectedClass, value);
           _competitorList.Clear();
