@@ -248,7 +248,7 @@ namespace ObriNo.UI.Modules.Events
 
     private async Task OnCompetitorsMerged(CompetitorMerged message)
     {
-      if (message.ChampionshipId == SelectedClasse.ChampionshipId)
+      if (SelectedClasse != null && message.ChampionshipId == SelectedClasse.ChampionshipId)
         await LoadCompetitors(message.ChampionshipId);
     }
 
