@@ -125,6 +125,24 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task PenaltySchemeThatFailsToLoad_IsNotSavedBlankOverTheStoredOne()
+        {
+            var type = (await _client.GetPenaltyTypes()).PenaltyTypes.First();
+            var id = (await _client.AddPenaltyScheme(new PenaltySchemeInfo { Name = "Kept Penalties", Templates = new[]
+            {
+                new PenaltyTemplateInfo { Name = "Jump start", Comment = "Jumped the start", Sequence = 1, PenaltyType = type, PenaltyValue = 5 }
+            } })).NewPenaltySchemeId;
+
+            var scheme = new PenaltySchemeViewModel(id, CallFails.Create(_client, nameof(ITimingServiceClient.GetPenaltyScheme)));
+            await ScreenExtensions.TryActivateAsync(scheme);
+            await Until(() => scheme.ErrorMessage != null, "the failed load to show");
+            scheme.PenaltySchemeName = "Kept Penalties";
+            await scheme.Save();
+
+            Assert.Single((await _client.GetPenaltyScheme(id)).Scheme.Templates);
+        }
+
+        [Fact]
         public async Task TypedTimingName_SurvivesAReloadBeforeItIsSaved()
         {
             var settings = new TimingSettings(_client, NullLogger.Instance);

@@ -1,5 +1,8 @@
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
+using ObriNoService.Client;
+using ObriNoService.Contracts.Command;
 using Xunit;
 
 namespace ObriNo.UI.Tests
@@ -28,6 +31,37 @@ namespace ObriNo.UI.Tests
 
                 await Task.Delay(20);
             }
+        }
+    }
+
+    /// <summary>
+    /// The service's client, but the named call answers as the client does when the connection
+    /// drops: a failed response with its error.
+    /// </summary>
+    public class CallFails : DispatchProxy
+    {
+        private ITimingServiceClient _client;
+        private string _call;
+
+        public static ITimingServiceClient Create(ITimingServiceClient client, string call)
+        {
+            var proxy = Create<ITimingServiceClient, CallFails>();
+            ((CallFails)(object)proxy)._client = client;
+            ((CallFails)(object)proxy)._call = call;
+            return proxy;
+        }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            if (method.Name != _call)
+            {
+                return method.Invoke(_client, args);
+            }
+
+            var type = method.ReturnType.GetGenericArguments()[0];
+            var response = (CommandResponseBase)Activator.CreateInstance(type);
+            response.Error = "Operation timed out";
+            return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(type).Invoke(null, new object[] { response });
         }
     }
 }

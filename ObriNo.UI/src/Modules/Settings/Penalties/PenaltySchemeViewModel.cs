@@ -30,6 +30,8 @@ namespace ObriNo.UI.Modules.Settings.Penalties
         private bool _isArchived;
         private bool _itemSelected;
         private int _penaltySchemeId;
+        private bool _loadFailed;
+        private string _errorMessage;
 
         private string _penaltySchemeName;
 
@@ -95,6 +97,12 @@ namespace ObriNo.UI.Modules.Settings.Penalties
         {
             get { return _itemSelected; }
             set { Set(ref _itemSelected, value); }
+        }
+
+        public string ErrorMessage
+        {
+            get { return _errorMessage; }
+            set { Set(ref _errorMessage, value); }
         }
 
         public IObservableCollection<PenaltySchemeTemplateViewModel> Templates { get; }
@@ -166,9 +174,16 @@ namespace ObriNo.UI.Modules.Settings.Penalties
 
                     ReloadTemplates(response.Scheme);
                 }
+                else
+                {
+                    _loadFailed = true;
+                    ErrorMessage = "Unable to load penalty scheme, " + response.Error;
+                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _loadFailed = true;
+                ErrorMessage = "Unable to load penalty scheme, " + ex.Message;
             }
         }
 
@@ -237,6 +252,12 @@ namespace ObriNo.UI.Modules.Settings.Penalties
 
         public async Task Save()
         {
+            // A scheme that failed to load shows blank, and saving it would overwrite the stored one.
+            if (_loadFailed)
+            {
+                return;
+            }
+
             try
             {
                 var penaltySchemeInfo = new PenaltySchemeInfo()
