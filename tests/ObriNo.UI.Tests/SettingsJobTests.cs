@@ -143,6 +143,18 @@ namespace ObriNo.UI.Tests
         }
 
         [Fact]
+        public async Task PenaltySchemeSaveThatFails_IsShown()
+        {
+            var scheme = new PenaltySchemeViewModel(0, CallFails.Create(_client, nameof(ITimingServiceClient.AddPenaltyScheme)));
+            await ScreenExtensions.TryActivateAsync(scheme);
+            await Until(() => scheme.PenaltySchemeName == string.Empty, "the new scheme to load");
+            scheme.PenaltySchemeName = "Unsaved Penalties";
+            await scheme.Save();
+
+            Assert.Equal("Unable to save penalty scheme, Operation timed out", scheme.ErrorMessage);
+        }
+
+        [Fact]
         public async Task TypedTimingName_SurvivesAReloadBeforeItIsSaved()
         {
             var settings = new TimingSettings(_client, NullLogger.Instance);

@@ -279,6 +279,7 @@ namespace ObriNo.UI.Modules.Settings.Penalties
                 };
 
                 PenaltySchemeInfo updated = null;
+                ErrorMessage = null;
 
                 // An id below 1 creates the scheme, and later saves update it.
                 if (_penaltySchemeId < 1)
@@ -289,24 +290,29 @@ namespace ObriNo.UI.Modules.Settings.Penalties
                         _penaltySchemeId = res.NewPenaltySchemeId;
                         updated = res.NewPenaltyScheme;
                     }
+                    else
+                        ErrorMessage = "Unable to save penalty scheme, " + res.Error;
                 }
                 else
                 {
                     var res = await _timingServiceClient.UpdatePenaltyScheme(penaltySchemeInfo);
                     if (res.Success)
                         updated = res.PenaltyScheme;
+                    else
+                        ErrorMessage = "Unable to save penalty scheme, " + res.Error;
                 }
 
                 // Rows are rebuilt from the stored scheme only on success. On failure or an
-                // exception the edits stay on screen.
+                // exception the edits stay on screen with the error.
                 if (updated != null)
                 {
                     _penaltySchemeId = updated.PenaltySchemeId;
                     ReloadTemplates(updated);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = "Unable to save penalty scheme, " + ex.Message;
             }
         }
 
