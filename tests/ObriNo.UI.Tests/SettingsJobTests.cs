@@ -7,10 +7,12 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
+using ObriNo.Core;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Infrastructure;
 using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.UI.Infrastructure;
+using ObriNo.UI.Modules.Maintenance;
 using ObriNo.UI.Modules.Settings.Penalties;
 using ObriNo.UI.Modules.Settings.Promoters;
 using ObriNo.UI.Modules.Settings.Tracks;
@@ -152,6 +154,20 @@ namespace ObriNo.UI.Tests
             await scheme.Save();
 
             Assert.Equal("Unable to save penalty scheme, Operation timed out", scheme.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task FuelLapsSaveThatFails_IsShown()
+        {
+            var settings = new MaintenanceSettingsViewModel(CallFails.Create(_client, nameof(ITimingServiceClient.UpdateKartMaintenanceSettings)),
+                new DispatchedSchedulerWrapper(ImmediateScheduler.Instance), new ReactiveMessenger(), null, null, null);
+            await ScreenExtensions.TryActivateAsync(settings);
+            await Until(() => settings.ServiceItemCode == "", "the settings to load");
+            settings.FuelLapsPerTank += 1;
+
+            // The page saves a second after a change.
+            await Until(() => settings.ErrorMessage != null, "the failed save to show");
+            Assert.Equal("Unable to save fuel laps per tank, Operation timed out", settings.ErrorMessage);
         }
 
         [Fact]

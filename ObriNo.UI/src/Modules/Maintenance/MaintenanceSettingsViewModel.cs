@@ -44,6 +44,7 @@ namespace ObriNo.UI.Modules.Maintenance
         private string _serviceItemCode;
         private string _componentDesc;
         private string _componentCode;
+        private string _errorMessage;
         private readonly Dictionary<string, Timer> _timers = new Dictionary<string, Timer>();
         private bool _initialized = false;
         private readonly List<IFlyoutBaseViewModel> _flyoutViewModels;
@@ -104,6 +105,12 @@ namespace ObriNo.UI.Modules.Maintenance
             // Each change restarts a one-second timer keyed by the property name; only the last
             // value within that second is sent.
             set => SetAndSave(ref _fuelLapsPerTank, value, async () => await SaveMaintenanceSettings());
+        }
+
+        public string ErrorMessage
+        {
+            get => _errorMessage;
+            set => Set(ref _errorMessage, value);
         }
 
         public string ServiceItemCode
@@ -328,9 +335,13 @@ namespace ObriNo.UI.Modules.Maintenance
         {
             try
             {
-                await _timingServiceClient.UpdateKartMaintenanceSettings(FuelLapsPerTank);
+                var response = await _timingServiceClient.UpdateKartMaintenanceSettings(FuelLapsPerTank);
+                ErrorMessage = response.Success ? null : "Unable to save fuel laps per tank, " + response.Error;
             }
-            catch (Exception){ }
+            catch (Exception e)
+            {
+                ErrorMessage = "Unable to save fuel laps per tank, " + e.Message;
+            }
         }
         
         public void EditMechanic(MechanicViewModel mechanic)
