@@ -36,6 +36,7 @@ namespace ObriNo.UI.Modules.Championships
         private List<PropertyDescriptor> _columnMap;
         private bool _showProcessingOverlay;
         private bool _updatingGrids;
+        private string _errorMessage;
         private DynamicItemCollection<CompetitorChampScoresViewModel> _competitors;
         private readonly IPrintOptionsFlyoutViewModel _printOptionsFlyout;
         private readonly IImportCompetitorsFlyoutViewModel _importCompetitorsFlyout;
@@ -100,6 +101,12 @@ namespace ObriNo.UI.Modules.Championships
         {
             get => _updatingGrids;
             set => Set(ref _updatingGrids, value);
+        }
+
+        public string ErrorMessage
+        {
+            get => _errorMessage;
+            set => Set(ref _errorMessage, value);
         }
 
         private bool _hasChanges;
@@ -173,10 +180,11 @@ namespace ObriNo.UI.Modules.Championships
             _championshipId = championshipId;
             ChampionshipName = championshipName;
 
-            // Clears the cached table and rows so a failed first load does not leave the previous
-            // championship on screen.
+            // Clears the cached table, rows and upload error so a failed first load does not leave
+            // the previous championship on screen.
             _currentTable = null;
             Competitors = null;
+            ErrorMessage = null;
 
             // Load up the data and event handlers
 
@@ -627,13 +635,13 @@ namespace ObriNo.UI.Modules.Championships
             try
             {
                 var response = await _timingServiceClient.UploadChampionshipTable(_championshipId);
-                // The upload result is read but not shown; failures and exceptions are not
-                // reported.
+                // A failed upload stays shown until an upload succeeds or another championship opens.
                 var successful = response.Success;
+                ErrorMessage = successful ? null : "Upload failed, please retry. Error " + response.Error;
             }
             catch (Exception ex)
             {
-
+                ErrorMessage = "Upload failed, please retry. Error " + ex.Message;
             }
             finally
             {
