@@ -6,6 +6,7 @@ using ObriNo.Core.Infrastructure.Logging;
 using ObriNo.Core.Model;
 using ObriNo.UI.Infrastructure;
 using ObriNo.UI.Modules.Championships;
+using ObriNo.UI.Modules.Championships.Flyouts;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
 using Xunit;
@@ -38,6 +39,17 @@ namespace ObriNo.UI.Tests
 
             await table.UploadToWeb();
             Assert.Equal("Upload failed, please retry. Error Operation timed out", table.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task CopyOfAChampionshipThatFailsToLoad_ShowsWhy()
+        {
+            var copy = new CopyChampionshipFlyoutViewModel(_client);
+            // A championship the service no longer holds.
+            await copy.Show(int.MaxValue);
+
+            Assert.True(copy.IsOpen);
+            Assert.Equal($"Loading failed, Championship {int.MaxValue} not found", copy.Error);
         }
     }
 }

@@ -77,6 +77,7 @@ namespace ObriNo.UI.Modules.Championships.Flyouts
             _initialized = false;
             ChampionshipName = string.Empty;
             ChampionshipCode = string.Empty;
+            Error = null;
 
             try
             {
@@ -87,6 +88,10 @@ namespace ObriNo.UI.Modules.Championships.Flyouts
                 {
                     championship = championshipResponse.Championship;
                     ExistingChampionshipName = championshipResponse.Championship.ChampionshipName;
+                }
+                else
+                {
+                    Error = $"Loading failed, {championshipResponse.Error}";
                 }
 
                 var classResponse = await _timingServiceClient.GetRaceClasses(false);
@@ -100,16 +105,23 @@ namespace ObriNo.UI.Modules.Championships.Flyouts
                     // one.
                     SelectedClasse = Classes.FirstOrDefault(c => championship != null && championship.RaceClass.RaceClassId == c.RaceClassId);
                 }
+                else
+                {
+                    Error = $"Loading failed, {classResponse.Error}";
+                }
 
                 _initialized = true;
                 IsOpen = true;
                 // An empty property name tells WPF that every property changed, so bindings
-                // re-read the error indexer and CanSave now that validation is active.
+                // re-read the error indexer, Error and CanSave now that validation is active.
                 NotifyOfPropertyChange(string.Empty);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-               
+                // Opened anyway, so the error shows in the flyout.
+                Error = $"Loading failed, {ex.Message}";
+                NotifyOfPropertyChange(nameof(Error));
+                IsOpen = true;
             }
         }
 
