@@ -16,8 +16,10 @@ using ObriNo.UI.Modules.Maintenance;
 using ObriNo.UI.Modules.Settings.Penalties;
 using ObriNo.UI.Modules.Settings.Promoters;
 using ObriNo.UI.Modules.Settings.Tracks;
+using ObriNo.UI.Modules.Tv.TvConfig;
 using ObriNoService.Client;
 using ObriNoService.Contracts.Dto;
+using ObriNoService.Contracts.Dto.Tv;
 using Xunit;
 using static ObriNo.UI.Tests.TimingServiceCollection;
 
@@ -168,6 +170,21 @@ namespace ObriNo.UI.Tests
             // The page saves a second after a change.
             await Until(() => settings.ErrorMessage != null, "the failed save to show");
             Assert.Equal("Unable to save fuel laps per tank, Operation timed out", settings.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task TvSaveThatFails_IsShown()
+        {
+            // A screen the service no longer holds.
+            var tv = new TvDetailViewModel(_client)
+            {
+                Tv = new TvViewModel { Id = int.MaxValue },
+                FriendlyName = "Pit Lane",
+                SelectedPlayList = new TvPlaylistInfo { Id = 1, Name = "Results" }
+            };
+            await tv.Save();
+
+            Assert.StartsWith("The TV could not be saved: TvConfig", tv.Error);
         }
 
         [Fact]

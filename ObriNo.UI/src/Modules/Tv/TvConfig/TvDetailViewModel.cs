@@ -31,6 +31,8 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
 
         private Boolean _showBorder;
 
+        private String _error;
+
         #endregion
 
         #region Constructor
@@ -47,6 +49,7 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
         public async Task InitializeForTv(TvViewModel tvValues)
         {
             Tv = tvValues;
+            Error = null;
 
             FriendlyName = tvValues.FriendlyName;
             ScreenWidth = tvValues.ScreenWidth;
@@ -170,9 +173,13 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
         }
 
         /// <summary>
-        /// Never assigned, so it is always null and no object-level error is reported.
+        /// Why the last save or delete of this screen failed; null when it succeeded.
         /// </summary>
-        public String Error { get; }
+        public String Error
+        {
+            get { return _error; }
+            private set { Set(ref _error, value); }
+        }
 
         #endregion
 
@@ -189,13 +196,12 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
 
             try
             {
-                // The result is read and then dropped; a failed update and an exception both look
-                // the same to the caller.
-                var _ = (await _timingServiceClient.Tv.UpdateTvConfiguration(Tv.Id, FriendlyName, ScreenWidth, ScreenHeight, SelectedPlayList.Id, ShowBorder)).Success;
+                var response = await _timingServiceClient.Tv.UpdateTvConfiguration(Tv.Id, FriendlyName, ScreenWidth, ScreenHeight, SelectedPlayList.Id, ShowBorder);
+                Error = response.Success ? null : "The TV could not be saved: " + response.Error;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Error = "The TV could not be saved: " + ex.Message;
             }
         }
 
@@ -203,11 +209,12 @@ namespace ObriNo.UI.Modules.Tv.TvConfig
         {
             try
             {
-                var _ = (await _timingServiceClient.Tv.DeleteTvConfiguration(Tv.Id)).Success;
+                var response = await _timingServiceClient.Tv.DeleteTvConfiguration(Tv.Id);
+                Error = response.Success ? null : "The TV could not be deleted: " + response.Error;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Error = "The TV could not be deleted: " + ex.Message;
             }
         }
 
