@@ -269,9 +269,10 @@ namespace ObriNo.UI.Modules.Settings.Printers
                 set
                 {
                     Set(ref _isDefault, value);
-                    // ShowDelete is derived from IsDefault, so it must be raised here; the default
-                    // printer shows no delete button.
+                    // ShowDelete and DefaultText are derived from IsDefault, so they must be raised
+                    // here; the default printer shows no delete button.
                     NotifyOfPropertyChange("ShowDelete");
+                    NotifyOfPropertyChange("DefaultText");
                 }
             }
 
