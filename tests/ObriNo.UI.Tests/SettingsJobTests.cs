@@ -27,7 +27,9 @@ namespace ObriNo.UI.Tests
 {
     /// <summary>
     /// The settings pages as the user works them: open the page, press add, fill in the details
-    /// screen it opens, save, and see the new entry listed; the service then holds it.
+    /// screen it opens, save, and see the new entry listed; the service then holds it. A save that
+    /// fails shows why on the page (penalty scheme, fuel laps, TV screen), and a penalty scheme that
+    /// fails to load is not saved blank over the stored one.
     /// </summary>
     [Collection(TimingServiceCollection.Name)]
     public class SettingsJobTests
