@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -67,8 +66,9 @@ namespace ObriNo.UI.Tests
             var created = await _client.CreateEmptyEvent(track.TrackId, promoter.PromoterId, "Wet Round", KartAssignmentType.Manual, false, DateTime.Today.AddHours(9), new ClassGroupInfo[0]);
             var session = await _client.AddSession(created.NewEventId, new UpdateSessionParams { SessionName = "Final", ScheduledStartTime = DateTime.Today.AddHours(10), Duration = "10m", TrackId = track.TrackId, SessionTypeId = 1 });
             Assert.True((await _client.SetSessionWeather(session.NewSessionId, new WeatherStatusInfo { Weather = Weather.Rain, AirTemp = 12 })).Success);
-            var client = DispatchProxy.Create<ITimingServiceClient, WeatherLoadFails>();
-            ((WeatherLoadFails)(object)client).Client = _client;
+            var client = DispatchProxy.Create<ITimingServiceClient, CallThrows>();
+            ((CallThrows)(object)client).Client = _client;
+            ((CallThrows)(object)client).Call = nameof(ITimingServiceClient.GetSessionWeather);
 
             await new SetWeatherFlyoutViewModel(client).Show(session.NewSessionId);
             // The panel saves half a second after a change.
@@ -76,17 +76,6 @@ namespace ObriNo.UI.Tests
 
             var weather = (await _client.GetSessionWeather(session.NewSessionId)).Weather;
             Assert.Equal((Weather.Rain, 12), (weather.Weather, weather.AirTemp));
-        }
-
-        /// <summary>
-        /// The service's client, but loading a session's weather fails as on a dropped connection.
-        /// </summary>
-        public class WeatherLoadFails : DispatchProxy
-        {
-            public ITimingServiceClient Client;
-
-            protected override object Invoke(MethodInfo method, object[] args) =>
-                method.Name == nameof(ITimingServiceClient.GetSessionWeather) ? throw new IOException("The connection dropped") : method.Invoke(Client, args);
         }
     }
 }

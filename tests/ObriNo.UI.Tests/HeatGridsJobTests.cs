@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -76,33 +75,21 @@ namespace ObriNo.UI.Tests
         public async Task GridsThatFailToSaveOrDraw_ShowTheError()
         {
             var (eventId, groups) = await EventWithDrivers("HGS");
-            var client = DispatchProxy.Create<ITimingServiceClient, CallFails>();
-            ((CallFails)(object)client).Client = _client;
+            var client = DispatchProxy.Create<ITimingServiceClient, CallThrows>();
+            ((CallThrows)(object)client).Client = _client;
             var settings = new RandomGridSettingsViewModel(() => Task.CompletedTask);
             await settings.Initialize(eventId, groups, client, new PrintOptionsFlyoutViewModel(client));
             Enter(settings);
             await settings.Regenerate();
             Assert.True(settings.CanUpdateGrids, settings.GridError);
 
-            ((CallFails)(object)client).Fails = nameof(ITimingServiceClient.CreateOrUpdateHeatGrids);
+            ((CallThrows)(object)client).Call = nameof(ITimingServiceClient.CreateOrUpdateHeatGrids);
             await settings.UpdateGrids();
             Assert.Equal("Error updating grids. The connection dropped", settings.GridError);
 
-            ((CallFails)(object)client).Fails = nameof(ITimingServiceClient.GenerateRandomHeatGrids);
+            ((CallThrows)(object)client).Call = nameof(ITimingServiceClient.GenerateRandomHeatGrids);
             await settings.Regenerate();
             Assert.Equal("The connection dropped", settings.GridError);
-        }
-
-        /// <summary>
-        /// The service's client, but the call it names fails as on a dropped connection.
-        /// </summary>
-        public class CallFails : DispatchProxy
-        {
-            public ITimingServiceClient Client;
-            public string Fails;
-
-            protected override object Invoke(MethodInfo method, object[] args) =>
-                method.Name == Fails ? throw new IOException("The connection dropped") : method.Invoke(Client, args);
         }
     }
 }

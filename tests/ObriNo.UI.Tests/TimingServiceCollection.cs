@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using ObriNoService.Client;
@@ -63,5 +64,17 @@ namespace ObriNo.UI.Tests
             response.Error = "Operation timed out";
             return typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(type).Invoke(null, new object[] { response });
         }
+    }
+
+    /// <summary>
+    /// The service's client, but the named call throws as on a dropped connection.
+    /// </summary>
+    public class CallThrows : DispatchProxy
+    {
+        public ITimingServiceClient Client;
+        public string Call;
+
+        protected override object Invoke(MethodInfo method, object[] args) =>
+            method.Name == Call ? throw new IOException("The connection dropped") : method.Invoke(Client, args);
     }
 }
