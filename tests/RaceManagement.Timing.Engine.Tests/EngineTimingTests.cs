@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reactive.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using DecoderSimulator;
@@ -20,6 +23,7 @@ using RaceManagement.Core.Model;
 using RaceManagement.Core.Model.Championships;
 using RaceManagement.Timing.Engine.Interface;
 using RaceManagement.Timing.Engine.Model;
+using RaceManagement.Timing.Engine.Notification;
 using Xunit;
 using RaceSessionType = RaceManagement.Core.Model.SessionTypes.Race;
 
@@ -27,7 +31,8 @@ namespace RaceManagement.Timing.Engine.Tests
 {
     /// <summary>
     /// A session timed through the engine from the passings the decoder stand-in sends: the loop's
-    /// decoder points at the stand-in, so the engine's own timing devices connect to it.
+    /// decoder points at the stand-in, so the engine's own timing devices connect to it. The driver
+    /// notification service runs on the same engine.
     /// </summary>
     public class EngineTimingTests : IDisposable
     {
@@ -122,6 +127,30 @@ namespace RaceManagement.Timing.Engine.Tests
         }
 
         /// <summary>
+        /// A flag raised while the board still draws the one before is drawn after it, so the
+        /// board and the status both end on the newer flag.
+        /// </summary>
+        [Fact]
+        public async Task AFlagRaisedWhileTheBoardDrawsTheOneBefore_EndsOnTheBoardAndTheStatus()
+        {
+            var board = DispatchProxy.Create<IDriverNotificationDisplay, SlowBoard>();
+            var slowBoard = (SlowBoard)(object)board;
+            using var notifications = new NotificationService(board, _engine, new WindsorServiceLocator(_container), NullLogger.Instance,
+                new Instrumentation(NullLogger.Instance), new SystemTime());
+            DriverNotificationType? status = null;
+            using var subscription = notifications.CurrentStatus.Subscribe(s => status = s.Item1);
+
+            var yellow = notifications.ShowFlashingYellowFlag(_sessionId);
+            var red = notifications.ShowFlashingRedFlag(_sessionId);
+            await Task.WhenAny(red, Task.Delay(500));
+            slowBoard.Release.SetResult(true);
+            await Task.WhenAll(yellow, red);
+
+            Assert.Equal((DriverNotificationType.FlashingYellowFlag, DriverNotificationType.FlashingRedFlag), (slowBoard.Shown.First(), slowBoard.Shown.Last()));
+            Assert.Equal(DriverNotificationType.FlashingRedFlag, status);
+        }
+
+        /// <summary>
         /// Loads the race into the engine and, when asked, starts it with the race clock at the
         /// returned time and shows the red flag.
         /// </summary>
@@ -212,6 +241,34 @@ namespace RaceManagement.Timing.Engine.Tests
 
             _eventId = evt.Id;
             _sessionId = race.Id;
+        }
+
+        /// <summary>
+        /// A notification board that records what it is asked to show and holds the first drawing
+        /// until released, as a slow board does.
+        /// </summary>
+        public class SlowBoard : DispatchProxy
+        {
+            public readonly TaskCompletionSource<bool> Release = new TaskCompletionSource<bool>();
+            public readonly ConcurrentQueue<DriverNotificationType> Shown = new ConcurrentQueue<DriverNotificationType>();
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name == nameof(IDriverNotificationDisplay.ShowNotification))
+                {
+                    Shown.Enqueue((DriverNotificationType)args[0]);
+                    return Shown.Count == 1 ? Draw() : Task.FromResult(Tuple.Create(true, (Exception)null));
+                }
+
+                if (method.Name == "get_State") return Observable.Never<string>();
+                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+
+            private async Task<Tuple<bool, Exception>> Draw()
+            {
+                await Release.Task;
+                return Tuple.Create(true, (Exception)null);
+            }
         }
 
         public void Dispose()

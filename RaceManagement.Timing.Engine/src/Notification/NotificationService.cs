@@ -15,6 +15,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 using System.Threading.Tasks;
 using ObriNo.Core.Enums;
 using ObriNo.Core.Model;
@@ -41,6 +42,7 @@ namespace RaceManagement.Timing.Engine.Notification
         Tuple<DriverNotificationType, DriverNotificationItem, DriverNotificationItem> _currentNotification;
         Session _currentSession;
         readonly object _padlock = new object();
+        readonly SemaphoreSlim _displayGate = new SemaphoreSlim(1, 1);
         readonly Subject<Tuple<DriverNotificationType, Tuple<string, string, string>, Tuple<string, string, string>>> _statusObservers = new Subject<Tuple<DriverNotificationType, Tuple<string, string, string>, Tuple<string, string, string>>>();
         readonly Subject<Unit> _notificationsChangedObservers = new Subject<Unit>();
         readonly List<IDisposable> _disposables = new List<IDisposable>();
@@ -63,8 +65,7 @@ namespace RaceManagement.Timing.Engine.Notification
             _notifications = new NotificationList(_systemTime, () => _display.HoldTime, _logger);
 
             // Every subscription below runs its handler on the task pool, so handlers for
-            // different events can run at the same time. Only the save and comparison in
-            // UpdateDisplay are under the lock.
+            // different events can run at the same time. UpdateDisplay runs one call at a time.
             var scheduler = TaskPoolScheduler.Default;
 
             // Only passings where Item2 is true and the loop is the finish or the pit loop reach
@@ -288,44 +289,52 @@ namespace RaceManagement.Timing.Engine.Notification
 
         private async Task UpdateDisplay(List<DriverNotification> modified, DriverNotificationItem first, DriverNotificationItem second)
         {
-            bool shouldUpdate = false;
-            // The lock serialises the comparison and the database save across task-pool callbacks,
-            // which can overlap. The awaited display call stays outside because an await cannot
-            // sit inside a lock.
-            lock (_padlock)
+            // Task-pool callbacks can overlap. The gate lets one update at a time compare, save,
+            // draw and record its pair, so the recorded pair is the one the board last drew. The
+            // lock still serialises the comparison and the database save.
+            await _displayGate.WaitAsync();
+            try
             {
-                // Redraw only when the top pair differs from what was last shown successfully.
-                // Repeated events that leave the top pair unchanged then cost no display write.
-                shouldUpdate = _currentNotification == null || _currentNotification.Item2 != first || _currentNotification.Item3 != second;
-                if (modified.Any())
-                    SaveChangedNotifications(modified);
-            }
-
-            // Change listeners are told once the save has run, before the display write, so they
-            // hear about it even if the display call fails.
-            if (modified.Any()) _notificationsChangedObservers.OnNext(Unit.Default);
-            if (shouldUpdate)
-            {
-
-                var toShow = Tuple.Create(first?.NotificationType ?? DriverNotificationType.None, first, second);
-                var msg = first != null ? first.NotificationMessage : second != null ? second.NotificationMessage : string.Empty;
-
-
-                try
+                bool shouldUpdate = false;
+                lock (_padlock)
                 {
-                    await _display.ShowNotification(toShow.Item1, first?.DisplayNumber(), second?.DisplayNumber(),msg);
-                    // This is recorded only after ShowNotification returns. If the display throws,
-                    // the next update still sees a difference and tries again.
-                    _currentNotification = toShow;
-                    _statusObservers.OnNext(Tuple.Create(toShow.Item1, first?.DisplayNumber(), second?.DisplayNumber()));
-                }
-                catch (Exception ex)
-                {
-                    _logger.Info("Failed to show notification. " + ex);
+                    // Redraw only when the top pair differs from what was last shown successfully.
+                    // Repeated events that leave the top pair unchanged then cost no display write.
+                    shouldUpdate = _currentNotification == null || _currentNotification.Item2 != first || _currentNotification.Item3 != second;
+                    if (modified.Any())
+                        SaveChangedNotifications(modified);
                 }
 
-
+                // Change listeners are told once the save has run, before the display write, so they
+                // hear about it even if the display call fails.
                 if (modified.Any()) _notificationsChangedObservers.OnNext(Unit.Default);
+                if (shouldUpdate)
+                {
+
+                    var toShow = Tuple.Create(first?.NotificationType ?? DriverNotificationType.None, first, second);
+                    var msg = first != null ? first.NotificationMessage : second != null ? second.NotificationMessage : string.Empty;
+
+
+                    try
+                    {
+                        await _display.ShowNotification(toShow.Item1, first?.DisplayNumber(), second?.DisplayNumber(),msg);
+                        // This is recorded only after ShowNotification returns. If the display throws,
+                        // the next update still sees a difference and tries again.
+                        _currentNotification = toShow;
+                        _statusObservers.OnNext(Tuple.Create(toShow.Item1, first?.DisplayNumber(), second?.DisplayNumber()));
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Info("Failed to show notification. " + ex);
+                    }
+
+
+                    if (modified.Any()) _notificationsChangedObservers.OnNext(Unit.Default);
+                }
+            }
+            finally
+            {
+                _displayGate.Release();
             }
         }
 
