@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,8 +15,13 @@ namespace RaceManagement.Timing.Engine.Tests
     /// </summary>
     public class LapSnapperConnectionTests
     {
-        [Fact]
-        public async Task Connect_ReadsTheServerStatus_ThatArrivesInOneReadBehindAHeartbeat()
+        /// <summary>
+        /// A heartbeat whose body is not JSON is logged, and the status behind it is still read.
+        /// </summary>
+        [Theory]
+        [InlineData("{}")]
+        [InlineData("{\"counter\":")]
+        public async Task Connect_ReadsTheServerStatus_ThatArrivesInOneReadBehindAHeartbeat(string heartbeatBody)
         {
             var listener = new TcpListener(IPAddress.Loopback, 9001);
             listener.Start();
@@ -26,17 +32,19 @@ namespace RaceManagement.Timing.Engine.Tests
                 var stream = client.GetStream();
                 // the login, then the heartbeat and the status in a single write
                 await stream.ReadAsync(new byte[4096], 0, 4096);
-                var reply = Frame(6003, "{}").Concat(Frame(6001, "{\"decoderInfo\":{\"deviceID\":7}}")).ToArray();
+                var reply = Frame(6003, heartbeatBody).Concat(Frame(6001, "{\"decoderInfo\":{\"deviceID\":7}}")).ToArray();
                 await stream.WriteAsync(reply, 0, reply.Length);
                 await done.Task;
             });
 
             try
             {
-                using var connection = new LapSnapperConnection(IPAddress.Loopback, _ => { });
+                var log = new ConcurrentQueue<string>();
+                using var connection = new LapSnapperConnection(IPAddress.Loopback, log.Enqueue);
 
                 Assert.True(await connection.Connect());
                 Assert.Equal("7", connection.ServerVersion.DeviceId);
+                Assert.Equal(heartbeatBody != "{}", log.Any(l => l.StartsWith("Malformed message 6003")));
             }
             finally
             {

@@ -212,8 +212,9 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
                     _log("Connection to decoder lost");
                     break;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _log("Error reading from decoder: " + ex.Message);
                 }
             }
         }
@@ -247,48 +248,57 @@ namespace RaceManagement.Timing.Engine.Interface.LapSnapper
 
                         _log(body);
 
-                        switch (messageId)
+                        // A body that is not valid JSON is logged and skipped, and the frames
+                        // behind it are still read.
+                        try
                         {
-                            case 6001: // Server Status
-                                var serverStatus = JsonConvert.DeserializeObject<ServerStatusMessage>(body, _jsonSettings);
+                            switch (messageId)
+                            {
+                                case 6001: // Server Status
+                                    var serverStatus = JsonConvert.DeserializeObject<ServerStatusMessage>(body, _jsonSettings);
 
-                                det = serverStatus;
+                                    det = serverStatus;
 
-                                _serverStatusReceived.OnNext(serverStatus);
-                                break;
-                            case 6002: // Connect Error
-                                det = JsonConvert.DeserializeObject<ConnectErrorMessage>(body, _jsonSettings);
+                                    _serverStatusReceived.OnNext(serverStatus);
+                                    break;
+                                case 6002: // Connect Error
+                                    det = JsonConvert.DeserializeObject<ConnectErrorMessage>(body, _jsonSettings);
 
-                                // After OnError a Subject is terminated, so later subscribers
-                                // receive this error at once.
-                                _serverStatusReceived.OnError(new Exception("Unsupported server version"));
-                                break;
-                            case 6003: // Heartbeat Server
-                                var heartbeat = JsonConvert.DeserializeObject<HeartbeatMessage>(body, _jsonSettings);
+                                    // After OnError a Subject is terminated, so later subscribers
+                                    // receive this error at once.
+                                    _serverStatusReceived.OnError(new Exception("Unsupported server version"));
+                                    break;
+                                case 6003: // Heartbeat Server
+                                    var heartbeat = JsonConvert.DeserializeObject<HeartbeatMessage>(body, _jsonSettings);
 
-                                det = heartbeat;
+                                    det = heartbeat;
 
-                                _heartbeat.OnNext(heartbeat);
-                                break;
-                            case 6101: // get time
-                                var time = JsonConvert.DeserializeObject<DecoderTimeMessage>(body, _jsonSettings);
+                                    _heartbeat.OnNext(heartbeat);
+                                    break;
+                                case 6101: // get time
+                                    var time = JsonConvert.DeserializeObject<DecoderTimeMessage>(body, _jsonSettings);
 
-                                det = time;
+                                    det = time;
 
-                                _getTimeReceived.OnNext(time);
-                                break;
-                            case 6102: // get time error
-                                det = JsonConvert.DeserializeObject<DecoderTimeErrorMessage>(body, _jsonSettings);
+                                    _getTimeReceived.OnNext(time);
+                                    break;
+                                case 6102: // get time error
+                                    det = JsonConvert.DeserializeObject<DecoderTimeErrorMessage>(body, _jsonSettings);
 
-                                _getTimeReceived.OnError(new Exception("Error getting decoder time - decodet time is not available"));
-                                break;
-                            case 6110: // Response Server Strike 
-                                var passing = JsonConvert.DeserializeObject<TimeEvent>(body, _jsonSettings);
+                                    _getTimeReceived.OnError(new Exception("Error getting decoder time - decodet time is not available"));
+                                    break;
+                                case 6110: // Response Server Strike 
+                                    var passing = JsonConvert.DeserializeObject<TimeEvent>(body, _jsonSettings);
 
-                                det = passing;
+                                    det = passing;
 
-                                _passings.OnNext(passing);
-                                break;
+                                    _passings.OnNext(passing);
+                                    break;
+                            }
+                        }
+                        catch (JsonException ex)
+                        {
+                            _log($"Malformed message {messageId} from decoder: {ex.Message}");
                         }
 
                         // With 30 bytes held and msgLength 10, 16 bytes are consumed and the 14
